@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using Syderio.Models;
+using Syderio.Modules.Invoice.Models;
+using Syderio.Modules.TimeTracker.Installation;
+using Syderio.Modules.TimeTracker.Services;
+
+namespace Syderio.Services
+{
+    /// <summary>
+    /// Every outcome except Started leaves the hand-off not begun.
+    /// </summary>
+    public enum CloudHandOffResult { Started, Declined, Unverified, Postponed, PostponedForUnsavedEntry, Rejected }
+
+    /// <summary>
+    /// Ready alone lets the drive letter be used.
+    /// </summary>
+    internal enum CompanyDriveLetterOutcome { Ready, WaitForOwner, Declined, SaveFailed, NoFreeLetter }
+
+    /// <summary>
+    /// Which first-run path the app takes.
+    /// </summary>
+    internal enum FirstRunRoute { Legacy, CloudJoin, WaitForCloud }
+}

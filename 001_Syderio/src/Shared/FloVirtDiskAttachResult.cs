@@ -1,0 +1,12 @@
+namespace Syderio.Shared
+{
+    public sealed class FloVirtDiskAttachResult
+    {
+        /// <summary>
+        /// The device path is left unset until given.
+        /// </summary>
+        public string DevicePath { get; set; }
+
+        public bool AttachedNow { get; set; }
+    }
+}

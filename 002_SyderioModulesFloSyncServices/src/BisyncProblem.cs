@@ -1,0 +1,6 @@
+namespace Syderio.Modules.FloSync.Services;
+
+/// <summary>
+/// Problems a two-way sync run can report.
+/// </summary>
+public enum BisyncProblem { None, NeedsResync, TooManyDeletes, AllFilesChanged }

@@ -1,0 +1,6 @@
+namespace Syderio.Modules.FloSync.Services;
+
+/// <summary>
+/// Cloud services a folder can use.
+/// </summary>
+public enum CloudProvider { GoogleDrive, OneDrive, Nas }

@@ -1,0 +1,6 @@
+namespace Syderio.Modules.FloSync.Services;
+
+/// <summary>
+/// Phase of a cloud run.
+/// </summary>
+public enum CloudRunPhase { Idle, Checking, Transferring }

@@ -1,0 +1,2 @@
+using Syderio.Modules.FloSync.Services;
+namespace Syderio.Modules.FloSync.Views; public sealed class FloSyncMyCopyHooks { public Func<string,string,IProgress<MyCopyProgress>,CancellationToken,Task<MyCopyPreview>>? Preview{get;init;} public Func<MyCopyStartRequest,IProgress<MyCopyProgress>,CancellationToken,Task<MyCopyResult>>? Run{get;init;} public Func<string,MyCopyStopResult>? StopResilio{get;init;} public Func<string>? PickFolder{get;init;} public Action<string>? Open{get;init;} }

@@ -1,0 +1,652 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using Syderio.Modules.FloSync.Services;
+
+namespace Syderio.Modules.FloSync.Views
+{
+    public sealed partial class FloSyncView : UserControl
+    {
+        internal void SetCloudSpeedLimit(CloudProvider p)
+        {
+            var svc = CloudOf(p);
+            if (svc == null || !IsManager()) return;
+            // Without a running app there is no owner window for a modal dialog, so the request is
+            // logged and dropped. The same check guards every dialog in this file.
+            if (!CanShowDialogs)
+            {
+                WarnLog("[FloSync] speed limit dialog not shown (no running Syderio app)");
+                return;
+            }
+            var current = svc.SpeedLimit;
+            CloudBandwidthLimit? chosen = null;
+
+            var win = new Window
+            {
+                Title = CloudProviderInfo.DisplayName(p) + " speed limit",
+                Width = 400,
+                SizeToContent = SizeToContent.Height,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = Window.GetWindow(this),
+                ShowInTaskbar = false,
+                Background = Card,
+            };
+            StackPanel stack = new StackPanel { Margin = new Thickness(16) };
+
+            stack.Children.Add(new TextBlock
+            {
+                Text = "How fast may " + CloudProviderInfo.DisplayName(p) + " sync?",
+                Foreground = Ink, FontSize = 14, FontWeight = FontWeights.SemiBold,
+            });
+            stack.Children.Add(new TextBlock
+            {
+                Text = "In Mbit/s, like internet speeds (1 Mbit/s is about 125 KB a second). " +
+                       "Leave a box empty for no limit. It applies from the next sync.",
+                Foreground = Grey, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 10),
+            });
+
+            // The boxes are in Mbit/s, but the service still stores KB/s, so convert.
+            var up = AddLimitRow("Upload (Mbit/s)", current.UpKBps);
+            var down = AddLimitRow("Download (Mbit/s)", current.DownKBps);
+
+            var window = current.Window;
+            StackPanel timeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+            timeRow.Children.Add(new TextBlock
+            {
+                Text = "Only between", Foreground = Ink, FontSize = 13, VerticalAlignment = VerticalAlignment.Center,
+            });
+            var from = new TextBox
+            {
+                Width = 56, FontSize = 13, Margin = new Thickness(8, 0, 6, 0),
+                Text = window?.From ?? "", ToolTip = "For example 07:00. Empty: all day.",
+            };
+            timeRow.Children.Add(from);
+            timeRow.Children.Add(new TextBlock { Text = "and", Foreground = Ink, FontSize = 13, VerticalAlignment = VerticalAlignment.Center });
+            var to = new TextBox
+            {
+                Width = 56, FontSize = 13, Margin = new Thickness(6, 0, 0, 0),
+                Text = window?.To ?? "", ToolTip = "For example 17:00. Empty: all day.",
+            };
+            timeRow.Children.Add(to);
+            stack.Children.Add(timeRow);
+
+            var weekdays = new CheckBox
+            {
+                Content = "Weekdays only (full speed at the weekend)",
+                IsChecked = !current.IsLimited || current.WeekdaysOnly,
+                Foreground = Ink, FontSize = 13, Margin = new Thickness(0, 8, 0, 0),
+            };
+            stack.Children.Add(weekdays);
+            stack.Children.Add(new TextBlock
+            {
+                Text = "Outside these times it syncs at full speed.",
+                Foreground = Grey, FontSize = 11, Margin = new Thickness(0, 4, 0, 0),
+            });
+
+            var error = new TextBlock { Foreground = Grey, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+            stack.Children.Add(error);
+
+            StackPanel row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                Margin = new Thickness(0, 14, 0, 0),
+            };
+            var ok = SmallButton("Save", true);
+            var cancel = SmallButton("Cancel", true);
+            ok.IsDefault = true;
+            cancel.IsCancel = true;
+            ok.Click += (_, _) =>
+            {
+                CloudBandwidthLimit limit = new CloudBandwidthLimit();
+                static int? kbPerSecond(string text)
+                {
+                    // A comma is turned into a point and the text is read with the invariant
+                    // culture, so "1,5" and "1.5" both mean one and a half. Empty text, text that
+                    // isn't a number, zero and negative values all give null, which stands for no
+                    // limit in that direction.
+                    text = text.Trim().Replace(',', '.');
+                    // Megabits a second in the box, KB/s underneath: 1 Mbit/s is 1000 Kbit/s is 125 KB/s.
+                    if (!double.TryParse(text, System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out double v) || v <= 0) return null;
+                    // The box is in megabits a second and the service keeps kilobytes a second:
+                    // divide by 8 for bytes, then times 1000. 2 Mbit/s gives 2 * 1000 / 8 = 250
+                    // KB/s; 0.5 Mbit/s gives 62.5, rounded to 62 by banker's rounding.
+                    return (int)Math.Round(v * 1000 / 8);
+                }
+                limit.UpKBps = kbPerSecond(up.Text);
+                limit.DownKBps = kbPerSecond(down.Text);
+                string? f = from.Text.Trim(), t = to.Text.Trim();
+                // A time window is kept only when both boxes hold text. With one box empty the
+                // limit applies all day, as the tooltips say.
+                if (!string.IsNullOrEmpty(f) && !string.IsNullOrEmpty(t)) limit.Window = new ValueTuple<string, string>(f, t);
+                limit.WeekdaysOnly = weekdays.IsChecked == true;
+                // ParseTime giving zero or less counts as unreadable, except when the text is
+                // literally "0", which is read as midnight. Only the start time is checked here;
+                // the end time is passed on as typed.
+                if (limit.Window != null && CloudBandwidthLimit.ParseTime(limit.Window.Value.From) <= 0
+                    && limit.Window.Value.From.Trim() != "0")
+                {
+                    error.Text = "The times must look like 07:00.";
+                    return;
+                }
+                chosen = limit;
+                // Setting DialogResult closes the modal window and makes ShowDialog return true.
+                // On a bad time the method returns before this, so the window stays open with the
+                // message.
+                win.DialogResult = true;
+            };
+            row.Children.Add(cancel);
+            row.Children.Add(ok);
+            stack.Children.Add(row);
+
+            win.Content = stack;
+            // Closing with Escape, Cancel or the title bar leaves chosen null, and nothing is
+            // saved.
+            if (win.ShowDialog() != true || chosen == null) return;
+
+            // The message from the service is shown as it is, and the view is refreshed so the new
+            // limit appears.
+            var result = svc.SetSpeedLimit(chosen, true);
+            Say(result.Message);
+            RefreshAsync();
+        }
+
+        /// <summary>Test hook: a choice instead of the window.</summary>
+        internal Func<StorageChoice?>? PickStorageOverride { get; set; }
+
+        /// <summary>Test hook: the server address and the server login.</summary>
+        internal Func<CloudCopyService, NasCredential?>? NasDetailsOverride { get; set; }
+
+        /// <summary>Test hook: the computer through which the server gets its copy.</summary>
+        internal Func<IReadOnlyList<HandoverTarget>, HandoverTarget?>? ChooseComputerOverride { get; set; }
+
+        /// <summary>Test hook: the folder of this PC to keep in a storage of your own.</summary>
+        internal Func<string?>? PersonalFolderOverride { get; set; }
+
+        /// <summary>Test hook: the name.</summary>
+        internal Func<string, string?>? PersonalNameOverride { get; set; }
+
+        /// <summary>Test hook: after choosing a folder that already carries a link.</summary>
+        internal Func<string, bool>? ConfirmUnlinkOverride { get; set; }
+
+        /// <summary>Test hook: the rows under "My personal storage", without the card or the limit button.</summary>
+        internal Func<IReadOnlyList<PersonalLinkView>>? PersonalViewsOverride { get; set; }
+
+        /// <summary>
+        /// Reads the message as the user sees it: a collapsed message counts as empty, whatever
+        /// text it still holds.
+        /// </summary>
+        internal string StorageMessageText => _storageMessage.Visibility != Visibility.Visible ? "" : _storageMessage.Text;
+        internal bool StorageMessageIsProblem
+            => _storageMessage.Visibility == Visibility.Visible && ReferenceEquals(_storageMessage.Foreground, RedDark);
+
+        internal Button AddStorageButton => _addStorageButton;
+
+        /// <summary>The link under "My personal storage": its name in the storage and the status.</summary>
+        internal IReadOnlyList<(string Id, string Name, string Status, bool Problem)> PersonalRows
+            => LogicalDescendants(_personalHost).OfType<Grid>()
+                .Where(g => g.Tag is string t && t.StartsWith("personal-row:", StringComparison.Ordinal))
+                .Select(g =>
+                {
+                    List<TextBlock> texts = LogicalDescendants(g).OfType<TextBlock>().ToList();
+                    // The row id comes from the Tag after the "personal-row:" prefix. The name is
+                    // the first TextBlock in the row and the status the third, so changing the row
+                    // layout in PersonalRow changes what this reads.
+                    return (((string)g.Tag!).Substring("personal-row:".Length),
+                            texts.ElementAtOrDefault(0)?.Text ?? "",
+                            texts.ElementAtOrDefault(2)?.Text ?? "",
+                            texts.ElementAtOrDefault(2)?.Foreground is { } br && ReferenceEquals(br, RedDark));
+                })
+                .ToList();
+
+        internal bool PersonalSectionVisible => _personalHost.Visibility == Visibility.Visible;
+
+        /// <summary>All elements below an element, in the logical tree.</summary>
+        private static IEnumerable<object> LogicalDescendants(DependencyObject root)
+        {
+            // Walks the logical tree depth first, parent before its children. Children that are
+            // not DependencyObjects, such as plain strings, are returned but not walked further.
+            foreach (object child in LogicalTreeHelper.GetChildren(root))
+            {
+                yield return child;
+                if (child is DependencyObject subtree)
+                    foreach (object d in LogicalDescendants(subtree)) yield return d;
+            }
+        }
+
+        internal Button? PersonalUnlinkButton(string id)
+            => LogicalDescendants(_personalHost).OfType<Button>().FirstOrDefault(b => Equals(b.Tag, "personal-unlink:" + id));
+
+        private void BuildStorageArea()
+        {
+            Grid row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            Button add = SmallButton("+ Add storage", true);
+            add.Margin = new Thickness(0);
+            add.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            add.ToolTip = "Add Google Drive, OneDrive or a network storage (Synology, NAS)";
+            // The task is discarded, since a click handler can't await it; the work reports
+            // through Say and the storage message.
+            add.Click += (_, _) => _ = AddStorageClicked();
+            _addStorageButton = add;
+            row.Children.Add(add);
+
+            TextBlock names = new TextBlock
+            {
+                Text = "Google Drive, OneDrive, Synology and other network storage",
+                Foreground = LightGrey, FontSize = 11, VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(10, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis,
+            };
+            Grid.SetColumn(names, 1);
+            row.Children.Add(names);
+
+            _storageHost.Children.Add(row);
+            _storageHost.Children.Add(_storageMessage);
+            // A placeholder child; UpdatePersonal clears the host before building the section.
+            _personalHost.Children.Add(new Border());
+            _storageHost.Children.Add(_personalHost);
+            UpdatePersonal();
+        }
+
+        private void UpdateStorageArea()
+        {
+            UpdatePersonal();
+        }
+
+        private void ShowStorageMessage(string text, bool problem)
+        {
+            _storageMessage.Text = text;
+            _storageMessage.Foreground = problem ? RedDark : Grey;
+            // Empty text hides the message, so passing "" clears any earlier problem.
+            _storageMessage.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        internal Task AddStorageClicked()
+        {
+            ShowStorageMessage("", false);
+            StorageChoice? choice = PickStorageOverride != null ? PickStorageOverride() : PickStorage();
+            if (choice == null) return Task.CompletedTask;
+            return StartStorage(choice.Option, choice.Scope);
+        }
+
+        /// <summary>Goes straight to Google or OneDrive, to asking for the details of a
+        /// network storage, or says why not. Internal so the test can run it without a window.</summary>
+        internal Task StartStorage(StorageOption option, StorageScope scope)
+        {
+            // StoragePicker decides from the choice and whether the user is a manager. Anything
+            // that isn't one of the three connect steps is shown as a problem with the reason it
+            // gave.
+            StorageDecision step = StoragePicker.Decide(option, scope, IsManager());
+            switch (step.Step)
+            {
+                case StorageStep.ConnectCloudAccount:
+                    ShowStorageMessage("", false);
+                    return ConnectCloudAsync(step.Provider!.Value);
+                case StorageStep.ConnectNetworkStorage:
+                    ShowStorageMessage("", false);
+                    return ConnectNasAsync();
+                case StorageStep.LinkPersonalCloud:
+                    ShowStorageMessage("", false);
+                    return LinkPersonalAsync(step.Provider!.Value);
+                default:
+                    ShowStorageMessage(step.Message, true);
+                    return Task.CompletedTask;
+            }
+        }
+
+        private StorageChoice? PickStorage()
+        {
+            if (!CanShowDialogs) { WarnLog("[FloSync] add storage window not shown (no running Syderio app)"); return null; }
+            StorageChoice? result = null;
+            Window win = NewDialog("Add storage", PopupHeight);
+            var panel = new FloSyncStoragePickerPanel();
+            // A null choice means the panel was left without a pick; DialogResult false closes the
+            // window and the method returns null.
+            panel.Completed += c => { result = c; win.DialogResult = c != null; };
+            win.Content = panel;
+            win.ShowDialog();
+            return result;
+        }
+
+        private Window NewDialog(string title, double width)
+        {
+            return new Window
+            {
+                Title = title,
+                Width = width,
+                SizeToContent = SizeToContent.Height,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = Window.GetWindow(this),
+                ShowInTaskbar = false,
+                Background = Card,
+            };
+        }
+
+        /// <summary>
+        /// The server's copy on a network storage: it asks for the share, the server login
+        /// and the computer that keeps the connection.
+        /// </summary>
+        internal async Task ConnectNasAsync()
+        {
+            var svc = CloudOf(CloudProvider.Nas);
+            // Only managers connect network storage, and only when the network storage service
+            // exists.
+            if (svc == null || !IsManager()) return;
+
+            NasCredential? details = NasDetailsOverride != null ? NasDetailsOverride(svc) : PromptNasDetails(svc);
+            if (details == null) return;
+
+            SetBusy(true);
+            Say("");
+            try
+            {
+                // What the PCs know: who has a copy, who is still waiting. The computer through
+                // which the server runs is chosen after the connection, same as for the cloud.
+                DeviceStatusReadResult devices = await _service.ReadDevicesAsync();
+                // When the device ledger is in a newer format than this program reads, nothing is
+                // connected, since the device list can't be trusted.
+                if (!devices.Readable && devices.Problem == StatusProblem.LedgerHasNewerFormat)
+                {
+                    Say("This copy of " + AppName.Name + " is too old. A newer one keeps " + AppName.ProductName + ".");
+                    return;
+                }
+                // How many items this PC has already copied to network storage. A PC absent from
+                // the list counts as zero.
+                int fromHere = devices.Devices.FirstOrDefault(d => d.Id == _service.DeviceId)?.NasSyncedCount ?? 0;
+                List<HandoverTarget> targets = StorageStatusFormatter.HandoverTargets(
+                    devices.Devices, _service.DeviceId, DevicesWithinDays,
+                    CloudProvider.Nas, _service.CurrentNasSignature, SoftwareVersion);
+                var who = new List<string>();
+                if (fromHere > 0) who.Add("this PC");
+                if (targets.Count > 0) who.Add(string.Join(", ", targets.Select(t => t.Name)));
+                string waiting = who.Count == 0
+                    ? "Nobody keeps a copy yet. Connecting starts the first one, and the server fetches every new change within 15 minutes."
+                    : cap(string.Join(" and ", who)) + " keep" + (targets.Count + (fromHere > 0 ? 1 : 0) == 1 ? "s" : "") + " a copy. The server connects and asks for the changes right away.";
+
+                bool ok = await _service.CreateNetworkStorageConnectionAsync(details.Address, details.User,
+                    details.Password ?? "", rootExists: NasRootExists, message: waiting);
+                if (!ok)
+                {
+                    Say("That didn't go through. Does the address point at the share as a whole, for example \\\\nas\\Backup, and are the user name and password right?");
+                    return;
+                }
+                // This PC keeps the connection when it already has a copy, or when no other
+                // computer qualifies. Otherwise the user picks one and the connection is handed to
+                // it.
+                if (fromHere > 0 || targets.Count == 0)
+                {
+                    // This computer runs the connection and keeps its own copy; the server fetches from here.
+                    Say("This computer keeps the copy of the network storage and transfers it to the server. "
+                        + "The server checks every 15 minutes and fetches everything new, anytime including "
+                        + "midnight. The token stays on this computer.");
+                }
+                else
+                {
+                    HandoverTarget? chosen = ChooseNasComputer(targets);
+                    // Backing out of the choice here leaves the connection made but not handed
+                    // over.
+                    if (chosen == null) return;
+                    string? failed = await DelegateNasConnectionAsync(details, chosen);
+                    if (failed != null)
+                        Say("The connection already exists, but " + chosen.Name + " didn't take it over: " + failed);
+                }
+            }
+            finally
+            {
+                SetBusy(false);
+                // Runs on every way out, including the early returns, so the busy state always
+                // ends and the view shows what was saved.
+                RefreshAsync();
+            }
+
+            static string cap(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
+        }
+
+        /// <summary>Which computer keeps the connection running.</summary>
+        private HandoverTarget? ChooseNasComputer(IReadOnlyList<HandoverTarget> targets)
+        {
+            return ChooseComputerOverride != null ? ChooseComputerOverride(targets) : PickSyncingComputer(targets, CloudProvider.Nas);
+        }
+
+        /// <summary>The server details, checked against the server before they are asked for.</summary>
+        private NasCredential? PromptNasDetails(CloudCopyService svc)
+        {
+            if (!CanShowDialogs) { WarnLog("[FloSync] network storage dialog not shown (no running Syderio app)"); return null; }
+            NasCredential? result = null;
+            bool closed = false;
+            Window win = NewDialog("Add network storage", 420);
+            // The check below is awaited, and the user may close the window meanwhile. This flag
+            // keeps the handler from touching a closed window.
+            win.Closed += (_, _) => closed = true;
+
+            var stack = new StackPanel { Margin = new Thickness(16) };
+            stack.Children.Add(new TextBlock { Text = "Network storage (Synology, NAS)", Foreground = Ink, FontSize = 14, FontWeight = FontWeights.SemiBold });
+            stack.Children.Add(new TextBlock
+            {
+                Text = "The server keeps a copy of every company folder in a folder called FloDrive"
+                    + " on the share. Enter the address of the share, for example \\\\nas\\Backup.",
+                Foreground = Grey, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 8),
+            });
+            AddLabel("Address of the share");
+            TextBox address = new TextBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 200 };
+            stack.Children.Add(address);
+            AddLabel("User name");
+            TextBox user = new TextBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 128 };
+            stack.Children.Add(user);
+            AddLabel("Password");
+            PasswordBox pass = new PasswordBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 256 };
+            stack.Children.Add(pass);
+            TextBlock status = new TextBlock { Foreground = RedDark, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
+            stack.Children.Add(status);
+
+            StackPanel row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                Margin = new Thickness(0, 12, 0, 0),
+            };
+            Button ok = SmallButton("Check and continue", true);
+            var cancel = SmallButton("Cancel", true);
+            ok.IsDefault = true;
+            cancel.IsCancel = true;
+            ok.Click += async (_, _) =>
+            {
+                string destination = address.Text.Trim();
+                if (destination == "" || user.Text.Trim() == "")
+                {
+                    status.Text = "Address and user name are needed.";
+                    status.Visibility = Visibility.Visible;
+                    return;
+                }
+                ok.IsEnabled = false;
+                (bool found, string foundStatus, string foundAt) = await svc.SearchNetworkStorageAsync(destination, user.Text.Trim(), pass.Password);
+                if (closed) return;
+                if (!found)
+                {
+                    // An empty status means nothing answered at all; a status means the server
+                    // answered but refused the login.
+                    status.Text = string.IsNullOrEmpty(foundStatus)
+                        ? "Nothing answered at that address. Try \\\\IP\\share, for example \\\\192.168.30.245\\Backup, or \\\\server.local\\Backup."
+                        : "The address is reachable, but the login didn't fit: " + foundStatus + ". Is the share the whole network share, with the user's folder under it?";
+                    status.Visibility = Visibility.Visible;
+                    ok.IsEnabled = true;
+                    return;
+                }
+                // The address kept is the one the search found, foundAt, which may differ from
+                // what was typed.
+                result = new NasCredential(foundAt, user.Text.Trim(), pass.Password);
+                win.DialogResult = true;
+            };
+            row.Children.Add(cancel);
+            row.Children.Add(ok);
+            stack.Children.Add(row);
+
+            win.Content = stack;
+            // Focus once the window is on screen. Doing it right after ShowDialog, before the
+            // window is up, lands the cursor in the title bar instead of the address box.
+            win.Loaded += (_, _) => address.Focus();
+            win.ShowDialog();
+            // Clears the password from the box once the window is closed; the result keeps its own
+            // copy.
+            pass.Clear();
+            return result;
+        }
+
+        /// <summary>
+        /// A folder of this PC, kept in the user's own cloud storage.
+        /// </summary>
+        internal async Task LinkPersonalAsync(CloudProvider p)
+        {
+            string? chosen = PersonalFolderOverride != null ? PersonalFolderOverride() : PickPersonalFolder(p);
+            if (chosen == null) return;
+            SetBusy(true);
+            try
+            {
+                (string dir, string? why) = await _service.AcquirePersonalFolderAsync(p, chosen);
+                if (why != null) { Say(why); return; }
+                // If the company shared this folder before, it still has a link here. The new one
+                // would give it a second identity; it must be removed first.
+                if (_service.FindPersonalLink(dir) is { } existing)
+                {
+                    Say("");
+                    if (!ConfirmUnlink(p, existing,
+                        "This folder was already linked to " + (existing.Name.Length == 0 ? "the company" : existing.Name) + "."))
+                        return;
+                    // Busy is set again before each service call, since a dialog may have run in
+                    // between.
+                    SetBusy(true);
+                    (_, string? unlinkError) = await _service.UnlinkPersonalAsync(existing.Id);
+                    if (unlinkError != null) { Say(unlinkError); return; }
+                }
+                string? name = PersonalNameOverride != null
+                    ? PersonalNameOverride(PersonalFolderName.Suggest(dir))
+                    : PromptPersonalName(PersonalFolderName.Suggest(dir), p);
+                if (name == null) return;
+                SetBusy(true);
+                (PersonalLink? link, string? error) = await _service.LinkPersonalAsync(p, dir, name);
+                // A made link ends here; refreshing in finally shows the new row.
+                if (link != null) return;
+                Say(error ?? "The storage didn't give permission for the folder.");
+                // When only the name is taken, the user is asked once more for a name and one more
+                // attempt is made; other errors only show their message.
+                if (error != null && error.StartsWith("The folder already has the name", StringComparison.Ordinal))
+                {
+                    string? other = PersonalNameOverride != null
+                        ? PersonalNameOverride(PersonalFolderName.Suggest(dir))
+                        : PromptPersonalName(PersonalFolderName.Suggest(dir), p);
+                    if (other != null)
+                    {
+                        SetBusy(true);
+                        (PersonalLink? linked, string? retry) = await _service.LinkPersonalAsync(p, dir, other);
+                        Say(linked != null ? "" : retry ?? "The storage didn't give permission for the folder.");
+                    }
+                }
+            }
+            finally { SetBusy(false); RefreshAsync(); }
+        }
+
+        /// <summary>The folder of this PC to keep in a personal storage, not the company's own.</summary>
+        private string? PickPersonalFolder(CloudProvider p)
+        {
+            if (!CanShowDialogs) { WarnLog("[FloSync] folder picker not shown (no running Syderio app)"); return null; }
+            using System.Windows.Forms.FolderBrowserDialog dialog = new()
+            {
+                Description = "Choose the folder of this PC to keep in your own " + CloudProviderInfo.DisplayName(p)
+                    + ". It stays where it is.",
+                UseDescriptionForTitle = true,
+                ShowNewFolderButton = false,
+            };
+            // The chosen folder is neither moved nor copied here; only its path is returned, or
+            // null on cancel.
+            return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null;
+        }
+
+        /// <summary>
+        /// The name of the folder's copy in your own storage.
+        /// </summary>
+        private string? PromptPersonalName(string suggestion, CloudProvider p)
+        {
+            if (!CanShowDialogs) { WarnLog("[FloSync] name dialog not shown (no running Syderio app)"); return null; }
+            string? result = null;
+            Window win = NewDialog("Link folder", 400);
+            var stack = new StackPanel { Margin = new Thickness(16) };
+            stack.Children.Add(new TextBlock { Text = "Name in your " + CloudProviderInfo.DisplayName(p), Foreground = Ink, FontSize = 13, FontWeight = FontWeights.SemiBold });
+            stack.Children.Add(new TextBlock
+            {
+                Text = "The folder stays where it is. A copy is kept in a folder called FloSync"
+                    + ", in this name, in your own " + CloudProviderInfo.DisplayName(p) + ".",
+                Foreground = Grey, FontSize = 11, Margin = new Thickness(0, 2, 0, 8), TextWrapping = TextWrapping.Wrap,
+            });
+            var box = new TextBox { Text = suggestion, FontSize = 13, Padding = new Thickness(4), MaxLength = 60 };
+            stack.Children.Add(box);
+            var error = new TextBlock { Foreground = RedDark, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
+            stack.Children.Add(error);
+            StackPanel row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+                Margin = new Thickness(0, 12, 0, 0),
+            };
+            var ok = SmallButton("Link", true);
+            var cancel = SmallButton("Cancel", true);
+            ok.IsDefault = true;
+            cancel.IsCancel = true;
+            ok.Click += (_, _) =>
+            {
+                // CheckName checks the name against this provider and the links already made. It
+                // returns null with the reason in why, and the window stays open to show it.
+                string? name = PersonalRules.CheckName(box.Text, p, _service?.Personal?.Links ?? Array.Empty<PersonalLink>(), out string? why);
+                if (name == null) { error.Text = why; error.Visibility = Visibility.Visible; return; }
+                result = name;
+                win.DialogResult = true;
+            };
+            row.Children.Add(cancel);
+            row.Children.Add(ok);
+            stack.Children.Add(row);
+            win.Content = stack;
+            // Selecting the suggestion lets typing replace it at once.
+            win.Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
+            win.ShowDialog();
+            return result;
+        }
+
+        /// <summary>The rows under "My personal storage", from the link and what the last sync said.</summary>
+        private IReadOnlyList<PersonalLinkView> PersonalViewsNow()
+            => PersonalViewsOverride != null ? PersonalViewsOverride() : _service?.Personal?.Views() ?? new List<PersonalLinkView>();
+
+        internal void UpdatePersonal()
+        {
+            IReadOnlyList<PersonalLinkView> views = PersonalViewsNow();
+            // A fingerprint of everything a row shows. When it matches the last one, the rows are
+            // not rebuilt, which keeps refreshes from flickering.
+            string sig = string.Join("\n", views.Select(v => v.Id + "|" + v.Name + "|" + v.Status + "|" + v.Problem + "|" + v.Syncing));
+            if (sig == _personalSig) return;
+            _personalSig = sig;
+            _personalHost.Children.Clear();
+            _personalHost.Visibility = views.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            // With no links the whole section is hidden, heading included.
+            if (views.Count == 0) return;
+
+            AddSection(_personalHost, "personal", "My personal storage", () =>
+            {
+                var stack = new StackPanel();
+                bool first = true;
+                foreach (PersonalLinkView v in views)
+                {
+                    // A thin line goes between rows, never above the first one.
+                    if (!first) stack.Children.Add(new Border { Height = 1, Background = DLine });
+                    first = false;
+                    stack.Children.Add(PersonalRow(v));
+                }
+                return CardBox(stack, new Thickness(0, 0, 0, 14));
+            });
+        }
+
+    }
+}
