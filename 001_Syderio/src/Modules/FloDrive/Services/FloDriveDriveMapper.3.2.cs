@@ -4,10 +4,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Windows;
 using Syderio.Helpers;
-using Syderio.Modules.Common.Native;
-using Syderio.Modules.FloDrive.ViewModels;
 using Syderio.Shared;
-using Syderio.Shared.QDrive;
 using Syderio.Modules.FloSync.Services;
 
 namespace Syderio.Modules.FloDrive.Services;

@@ -14,7 +14,7 @@ namespace Syderio.Modules.FloDrive.Services;
 /// All writes to HKLM\...\Explorer\DriveIcons and the scheduled tasks are elevated ONCE (to set up)
 /// via the protected external script.
 /// </summary>
-public static class FloDriveDriveMapper
+public static partial class FloDriveDriveMapper
 {
     internal const string DesktopUpdateTaskName = "Syderio - Desktop Update";
     /// <summary>
@@ -135,6 +135,10 @@ public static class FloDriveDriveMapper
     /// </summary>
     internal const string AutomatedInstallerArguments =
         "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /NOCLOSEAPPLICATIONS";
+
+    // Puts the Windows system folders at the front of $env:Path (SystemRoot defaults to
+    // C:\Windows when unset), so the cmdlets and tools the elevated scripts call are found.
+    internal const string WindowsPathGuard = "$__fr = if ($env:SystemRoot) { $env:SystemRoot } else { 'C:\\Windows' }; foreach ($__fp in @(($__fr + '\\System32\\Wbem'), ($__fr + '\\System32\\WindowsPowerShell\\v1.0'), $__fr, ($__fr + '\\System32'))) { if (-not ((('' + $env:Path) -split ';') -contains $__fp)) { $env:Path = $__fp + ';' + $env:Path } }";
 
     // Default VHDX size = 2 TB. It is expandable/thin, so it only consumes space as data is written.
     public const int DefaultFloVhdSizeMb = 2097152; // 2048 GB = 2 TB

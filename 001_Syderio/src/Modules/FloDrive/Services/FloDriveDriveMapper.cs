@@ -83,9 +83,6 @@ namespace Syderio.Modules.FloDrive.Services
         /// </summary>
         public const int DefaultFloVhdSizeMb = 2 * 1024 * 1024; // 2 TB, dynamic: only uses real space
 
-        // Puts the Windows system folders at the front of $env:Path (SystemRoot defaults to
-        // C:\Windows when unset), so the cmdlets and tools the elevated scripts call are found.
-        internal const string WindowsPathGuard = "$__fr = if ($env:SystemRoot) { $env:SystemRoot } else { 'C:\\Windows' }; foreach ($__fp in @(($__fr + '\\System32\\Wbem'), ($__fr + '\\System32\\WindowsPowerShell\\v1.0'), $__fr, ($__fr + '\\System32'))) { if (-not ((('' + $env:Path) -split ';') -contains $__fp)) { $env:Path = $__fp + ';' + $env:Path } }";
 
         private const string FloMachineDir = @"C:\ProgramData\Syderio";
         private const string FloIcoPath = @"C:\ProgramData\Syderio\FloDrive.ico";

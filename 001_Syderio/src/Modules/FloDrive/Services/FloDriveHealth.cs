@@ -4,7 +4,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using Syderio.Services.ProductSwitch;
 using Microsoft.Win32;
 
 namespace Syderio.Modules.FloDrive.Services
@@ -12,7 +11,7 @@ namespace Syderio.Modules.FloDrive.Services
     /// <summary>
     /// What to do when a file is in use.
     /// </summary>
-    internal enum FileInUseChoice { ReadOnly, Notify, Cancel }
+    internal enum FileInUseChoice { ReadOnly, Notify, Cancel, Recheck }
 
     /// <summary>
     /// The result of checking a drive alias. Unknown means the check could not answer, not that the
@@ -25,7 +24,7 @@ namespace Syderio.Modules.FloDrive.Services
     /// </summary>
     public enum FloDriveDiskSpaceSeverity
     {
-        Ok,
+        None,
         Low,
         Critical
     }

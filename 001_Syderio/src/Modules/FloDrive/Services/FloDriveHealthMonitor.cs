@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using Syderio.Helpers;
-using Syderio.Modules.FloDrive.Models;
 using Syderio.Modules.FloSync.Services;
 using Forms = System.Windows.Forms;
 
@@ -40,9 +39,9 @@ public sealed class FloDriveHealthMonitor : IDisposable
             new FloDriveResilioKeeper(
                 new FloDriveResilioKeeperRuntime(),
                 log: Logger.Info,
-                notify: msg => tray?.ShowBalloonTip(
+                tray: msg => tray?.ShowBalloonTip(
                     15000, "File syncing is not running", msg, Forms.ToolTipIcon.Warning),
-                triggerEmptyFolderFilesCheck: EmptyFolderFiles.RequestCheck),
+                afterStart: EmptyFolderFiles.RequestCheck),
             FloDriveShrinkService.CreateDefault(state)) { }
 
     internal FloDriveHealthMonitor(
@@ -265,7 +264,7 @@ public sealed class FloDriveHealthMonitor : IDisposable
 
         try
         {
-            _keeper?.Tick(driveIsRunning: true, pauseIntentActive: CurrentPauseIntent() != null);
+            _keeper?.Tick(driveHealthy: true, protectivePause: CurrentPauseIntent() != null);
         }
         catch (Exception ex)
         {

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Syderio.Helpers;
-using Syderio.Modules.AI.Services;
 
 namespace Syderio.Modules.FloDrive.Services
 {
@@ -112,7 +111,7 @@ namespace Syderio.Modules.FloDrive.Services
                             // flock's own directory.
                             var foreignTargetPath = Path.Combine(Path.GetDirectoryName(flockPath)!, fp.TargetName);
                             if (!IsReleasedFlock(foreignTargetPath, fp))
-                                ApplyForeignLock(foreignTargetPath, fp.TargetName, DisplayOwner(fp.Owner), viaPoll: false);
+                                ApplyForeignLock(foreignTargetPath, fp.TargetName, DisplayOwner(fp.Owner), fromCloud: false);
                         }
 
                         var fileName = Path.GetFileName(flockPath);
@@ -206,7 +205,7 @@ namespace Syderio.Modules.FloDrive.Services
                         // under this target. The old file stays on disk until the fresh one is
                         // confirmed.
                         lock (_gate) _ownFlocks.Remove(targetPath);
-                        CreateOwnFlock(targetPath, checkHeldLocal: true);
+                        CreateOwnFlock(targetPath, forceFresh: true);
                         // Recreate first, then delete the old flock, so close-release coverage is never lost.
                         string? freshFlock;
                         lock (_gate) _ownFlocks.TryGetValue(targetPath, out freshFlock);
@@ -289,7 +288,7 @@ namespace Syderio.Modules.FloDrive.Services
             // while it is iterated.
             lock (_gate) armed = _foreignReadOnlyApplied.ToList();
             foreach (var path in armed)
-                EvaluateForeignLock(path, Path.GetFileName(path), "lock removed", viaPoll: false);
+                EvaluateForeignLock(path, Path.GetFileName(path), "lock removed", explicitRelease: false);
         }
 
         /// <summary>Age of a flock from the creation stamp embedded in its file name,
@@ -390,15 +389,15 @@ namespace Syderio.Modules.FloDrive.Services
                             Logger.Info($"[FloDriveLocks] ignoring stale or released flock ({owner}, {parsed.Stamp:g}): {Path.GetFileName(flockPath)}");
                     }
                     catch { Logger.Info($"[FloDriveLocks] ignoring stale or released flock ({owner}, {parsed.Stamp:g}): {Path.GetFileName(flockPath)}"); }
-                    EvaluateForeignLock(targetPath, fileName, DisplayOwner(owner), viaPoll: false);
+                    EvaluateForeignLock(targetPath, fileName, DisplayOwner(owner), explicitRelease: false);
                 }
                 else
-                    ApplyForeignLock(targetPath, fileName, DisplayOwner(best.Owner), viaPoll: false);
+                    ApplyForeignLock(targetPath, fileName, DisplayOwner(best.Owner), fromCloud: false);
             }
             else
             {
                 // Removal: re-evaluate whether any foreign lock remains.
-                EvaluateForeignLock(targetPath, fileName, DisplayOwner(owner), viaPoll: false);
+                EvaluateForeignLock(targetPath, fileName, DisplayOwner(owner), explicitRelease: false);
             }
             }
             catch (Exception ex)

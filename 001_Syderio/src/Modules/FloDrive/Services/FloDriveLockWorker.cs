@@ -486,12 +486,12 @@ namespace Syderio.Modules.FloDrive.Services
             };
             // Only creations and rename targets are passed on as possible new markers. A delete or
             // a rename source means the marker is gone.
-            watcher.Created += (_, e) => QueueArtifact(folder, e.FullPath, isFlock: true);
-            watcher.Deleted += (_, e) => QueueArtifact(folder, e.FullPath, isFlock: false);
+            watcher.Created += (_, e) => QueueArtifact(folder, e.FullPath, appeared: true);
+            watcher.Deleted += (_, e) => QueueArtifact(folder, e.FullPath, appeared: false);
             watcher.Renamed += (_, e) =>
             {
-                QueueArtifact(folder, e.OldFullPath, isFlock: false);
-                QueueArtifact(folder, e.FullPath, isFlock: true);
+                QueueArtifact(folder, e.OldFullPath, appeared: false);
+                QueueArtifact(folder, e.FullPath, appeared: true);
             };
             watcher.Error += (_, e) =>
             {

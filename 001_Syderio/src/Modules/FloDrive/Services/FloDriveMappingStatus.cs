@@ -1,14 +1,14 @@
 namespace Syderio.Modules.FloDrive.Services;
 
 /// <summary>
-/// ActualTarget holds the letter's current target, which may differ from BackingPath.
+/// CurrentTarget holds the letter's current target, which may differ from BackingPath.
 /// </summary>
 public sealed record FloDriveMappingStatus(
     char Letter,
     string BackingPath,
     bool IsMapped,
     bool IsMappedToExpectedPath,
-    bool CanCreate,
-    string ActualTarget,
+    bool BackingPathExists,
+    string CurrentTarget,
     string Status,
-    string Detail);
+    string Message);

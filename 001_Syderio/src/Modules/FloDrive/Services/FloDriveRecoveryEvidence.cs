@@ -51,7 +51,7 @@ public static class FloDriveRecoveryEvidence
             // Any failure while building or writing the journal yields null; recording an
             // inspection never throws to the caller.
             var journal = new FloDriveFaultJournal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Syderio", "Drive Health Reports"), AppConstants.SharedDataPath(@"Drive Health Reports\History\Desktop"));
-            return journal.Record(new FloDriveHealthSnapshot("RepairInspection", JsonSerializer.Serialize(new { decision, evidence }), DateTimeOffset.UtcNow, ResilioRunning: FloDriveResilioInspector.Inspect().IsRunning, OperationTarget: decision.Path ?? "", MachineName: Environment.MachineName, WindowsUser: Environment.UserName, ApplicationVersion: typeof(FloDriveRecoveryEvidence).Assembly.GetName().Version?.ToString() ?? "unknown"));
+            return journal.Record(new FloDriveHealthSnapshot("RepairInspection", JsonSerializer.Serialize(new { decision, evidence }), DateTimeOffset.UtcNow, null, null, false, ResilioRunning: FloDriveResilioInspector.Inspect().IsRunning, VhdPath: decision.Path ?? "", Machine: Environment.MachineName, User: Environment.UserName, AppVersion: typeof(FloDriveRecoveryEvidence).Assembly.GetName().Version?.ToString() ?? "unknown"));
         }
         catch { return null; }
     }

@@ -13,6 +13,9 @@ namespace Syderio.Modules.FloDrive.Services
     /// </summary>
     internal sealed class FloDriveShrinkSystemRuntime : IFloDriveShrinkRuntime
     {
+        public const string ReTrimRequest = FloDriveDriveMapper.FloReTrimRequestPath;
+        public const string ShrinkRequest = FloDriveDriveMapper.FloShrinkRequestPath;
+
         static readonly string UserStatePath = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "Syderio", "flodrive-shrink-user.json");
 

@@ -450,8 +450,8 @@ public partial class FloDriveSetupWindow : Window
     private void SetMappingStatus(FloDriveMappingStatus status)
     {
         TxtMappingStatus.Text = status.Status;
-        TxtMappingDetail.Text = status.Detail;
-        MappingStatusPanel.BorderBrush = status.IsMappedToExpectedPath || status.CanCreate
+        TxtMappingDetail.Text = status.Message;
+        MappingStatusPanel.BorderBrush = status.IsMappedToExpectedPath || status.BackingPathExists
             ? new SolidColorBrush(WpfColor.FromRgb(34, 197, 94))
             : new SolidColorBrush(WpfColor.FromRgb(248, 113, 113));
         // The boot breadcrumb belongs to the VHDX route only, so it is hidden whenever the legacy

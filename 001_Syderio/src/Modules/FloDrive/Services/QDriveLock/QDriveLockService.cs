@@ -87,7 +87,7 @@ namespace Syderio.Modules.FloDrive.Services.QDriveLock
     public enum QDriveLockVerdict
     {
         NotEnrolled,
-        NoLease,
+        NoLeaseYet,
         /// <summary>The lease claims nothing is owed.</summary>
         Disabled,
         Allowed,
@@ -95,7 +95,7 @@ namespace Syderio.Modules.FloDrive.Services.QDriveLock
         NoSyderioSession,
         Expired,
         Revoked,
-        ClockRollback,
-        NoServerShare,
+        ClockWentBack,
+        ShareMissing,
     }
 }
