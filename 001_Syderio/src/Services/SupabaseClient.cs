@@ -207,6 +207,7 @@ namespace Syderio.Services
             {
                 AutoConnectRealtime = false,
                 AutoRefreshToken = false,
+                HttpHandler = HttpHandlerOverride,
             };
             _client = new Supabase.Client(SupabaseUrl, SupabaseAnonKey, options);
             await _client.InitializeAsync();

@@ -10,7 +10,7 @@ using Syderio.Modules.Invoice.Models;
 using Syderio.Modules.Invoice.Services;
 using Syderio.Services;
 using Syderio.Helpers;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace Syderio.Modules.Invoice.Views.Tabs;
 
