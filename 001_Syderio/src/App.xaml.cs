@@ -12,7 +12,6 @@ using Syderio.Data;
 using Syderio.Services;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Modules.Planner.Services;
-using Syderio.Modules.AccessPlus.Services;
 using Syderio.Modules.Diary.Services;
 using Syderio.Modules.Invoice.Services;
 using Syderio.Modules.EmailArchive.Services;
@@ -23,7 +22,6 @@ using Syderio.Modules.FarmGent.Services;
 using Syderio.Modules.AiAssistant.Services;
 using Syderio.Shell;
 using Syderio.Helpers;
-using Syderio.Resources;
 
 namespace Syderio;
 

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using Syderio.Models;
 using Syderio.Modules.Invoice.Models;
-using Syderio.Modules.TimeTracker.Installation;
 using Syderio.Modules.TimeTracker.Services;
 
 namespace Syderio.Services

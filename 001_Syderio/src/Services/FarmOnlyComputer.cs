@@ -1,4 +1,3 @@
-using Syderio.FloSync;
 using System.Collections.Generic;
 
 namespace Syderio.Services;

@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using Syderio.Modules.FarmGent.Data;
 using Syderio.Modules.FarmGent.Services;
-using Syderio.Platform;
 
 namespace Syderio.Services
 {

@@ -1,5 +1,4 @@
 using System;
-using Syderio.Logging;
 using Syderio.Modules.EmailArchive.Services;
 
 namespace Syderio.Services;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Supabase;
-using Syderio.Modules.TimeTracker.Installation;
 using Syderio.Modules.TimeTracker.Services;
 
 namespace Syderio.Services.CompanyJoin

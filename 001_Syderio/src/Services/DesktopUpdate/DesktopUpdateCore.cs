@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Syderio.Platform;
 using Microsoft.Win32;
 
 namespace Syderio.Services.DesktopUpdate

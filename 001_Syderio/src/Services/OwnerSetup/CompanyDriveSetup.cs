@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Syderio.Modules.TimeTracker.Data;
 using Syderio.Modules.TimeTracker.Models;
-using Syderio.Platform;
 
 namespace Syderio.Services.OwnerSetup
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Security.Principal;
 using System.Windows;
-using Syderio.Modules.TimeTracker.Installation;
-using Syderio.Platform;
 
 namespace Syderio.Services.OwnerSetup
 {

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Syderio.Models;
 using Syderio.Modules.Invoice.Services;
-using Syderio.Modules.TimeTracker.Data;
 using Syderio.Modules.TimeTracker.Models;
-using Syderio.Platform;
 using Syderio.Services.CompanyJoin;
 
 namespace Syderio.Services.OwnerSetup

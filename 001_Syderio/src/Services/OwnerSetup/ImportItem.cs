@@ -1,4 +1,3 @@
-using Syderio.Modules.SmartImport.Services;
 
 namespace Syderio.Services.OwnerSetup;
 

@@ -1,4 +1,3 @@
-using Syderio.Modules.TimeTracker.Data;
 using Syderio.Modules.TimeTracker.Models;
 using System;
 using System.Net.Http;

@@ -11,9 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Syderio.Helpers;
 using Syderio.Modules.AiAssistant.Models;
-using Syderio.Modules.ActivityMonitor;
 using Syderio.Modules.AiAssistant;
-using Syderio.Modules.Timesheet;
 
 namespace Syderio.Modules.AiAssistant.Services;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Syderio.Modules.AiAssistant.Analysis;
 using Syderio.Services;
 
 namespace Syderio.Modules.AiAssistant.Services;

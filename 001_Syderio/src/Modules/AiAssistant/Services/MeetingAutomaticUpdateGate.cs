@@ -1,4 +1,3 @@
-using Syderio.FloSync;
 
 namespace Syderio.Modules.AiAssistant.Services;
 

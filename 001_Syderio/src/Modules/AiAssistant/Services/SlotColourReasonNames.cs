@@ -1,4 +1,3 @@
-using Syderio.Models.SlotDecision;
 
 namespace Syderio.Modules.AiAssistant.Services;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Syderio.Models.SlotDecision;
 
 namespace Syderio.Modules.AiAssistant.Services;
 

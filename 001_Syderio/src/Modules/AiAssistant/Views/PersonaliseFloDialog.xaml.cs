@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Syderio;
-using Syderio.FloSync;
 using Syderio.Services;
 using Syderio.Modules.AiAssistant.Services;
 using Syderio.Modules.AiAssistant.Services.Notices;

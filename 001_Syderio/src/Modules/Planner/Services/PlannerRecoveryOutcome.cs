@@ -1,7 +1,6 @@
 using Syderio.Models;
 using Syderio.Modules.Planner.Models;
 using Syderio.Services;
-using Syderio.Services.Audit;
 using Microsoft.Data.Sqlite;
 
 namespace Syderio.Modules.Planner.Services

@@ -1,4 +1,3 @@
-using Syderio.Modules.Integrations.Models;
 
 namespace Syderio.Modules.TimeTracker.Services;
 

@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Syderio.Platform;
 using Syderio.Shell;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;

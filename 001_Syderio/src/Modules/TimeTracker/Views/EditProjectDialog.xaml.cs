@@ -1,7 +1,6 @@
 using System.Windows;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Services;
-using TimesheetApp;
 
 namespace Syderio.Modules.TimeTracker.Views
 {

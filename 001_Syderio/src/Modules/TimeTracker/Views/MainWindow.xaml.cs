@@ -9,8 +9,6 @@ using System.Windows.Shapes;
 using Syderio.Helpers;
 using Syderio.Models;
 using Syderio.Modules.AiAssistant.Services;
-using Syderio.Modules.Shared.Services;
-using Syderio.Modules.TimeTracker.Helpers;
 using Syderio.Services;
 using System.Text.Json;
 using Syderio.Modules.TimeTracker.Services;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Syderio.Platform;
 using Syderio.Shell;
 using Microsoft.Data.Sqlite;
 
