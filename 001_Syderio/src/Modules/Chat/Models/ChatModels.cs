@@ -153,3 +153,86 @@ public sealed class RailUnread
     /// </summary>
     [JsonPropertyName("unread")]        public int Unread { get; set; }
 }
+
+/// <summary>One thread: a person (1:1 or the caller's own Flo thread), a group or a project chat.</summary>
+public sealed class ChatThread
+{
+    [JsonPropertyName("id")]              public Guid Id { get; set; }
+    [JsonPropertyName("tenant_id")]       public Guid TenantId { get; set; }
+    /// <summary>"person", "group" or "project".</summary>
+    [JsonPropertyName("kind")]            public string Kind { get; set; } = "person";
+    [JsonPropertyName("title")]           public string? Title { get; set; }
+    /// <summary>Set on project chats only.</summary>
+    [JsonPropertyName("project_id")]      public Guid? ProjectId { get; set; }
+    [JsonPropertyName("created_by")]      public Guid CreatedBy { get; set; }
+    [JsonPropertyName("is_archived")]     public bool IsArchived { get; set; }
+    /// <summary>Null until the first message; the thread lists sort these last.</summary>
+    [JsonPropertyName("last_message_at")] public DateTimeOffset? LastMessageAt { get; set; }
+    [JsonPropertyName("created_at")]      public DateTimeOffset? CreatedAt { get; set; }
+}
+
+/// <summary>One member row of a thread: "owner" for whoever made it, "member" for the rest.</summary>
+public sealed class ChatMember
+{
+    [JsonPropertyName("tenant_id")]    public Guid TenantId { get; set; }
+    [JsonPropertyName("thread_id")]    public Guid ThreadId { get; set; }
+    [JsonPropertyName("user_id")]      public Guid UserId { get; set; }
+    [JsonPropertyName("role")]         public string Role { get; set; } = "member";
+    /// <summary>The member's read watermark; null until they first open the thread.</summary>
+    [JsonPropertyName("last_read_at")] public DateTimeOffset? LastReadAt { get; set; }
+}
+
+/// <summary>An active staff member with a login, as chat lists them.</summary>
+public sealed class ChatPerson
+{
+    [JsonPropertyName("profile_id")] public Guid ProfileId { get; set; }
+    [JsonPropertyName("name")]       public string Name { get; set; } = "";
+    /// <summary>Shown on admin-only surfaces, never on DM pickers.</summary>
+    [JsonPropertyName("email")]      public string? Email { get; set; }
+}
+
+/// <summary>A project a chat can be opened for.</summary>
+public sealed class ChatProject
+{
+    [JsonPropertyName("id")]   public Guid Id { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}
+
+/// <summary>One person's emoji on one message.</summary>
+public sealed class ChatReaction
+{
+    [JsonPropertyName("id")]         public Guid Id { get; set; }
+    [JsonPropertyName("tenant_id")]  public Guid TenantId { get; set; }
+    [JsonPropertyName("thread_id")]  public Guid ThreadId { get; set; }
+    [JsonPropertyName("message_id")] public Guid MessageId { get; set; }
+    [JsonPropertyName("user_id")]    public Guid UserId { get; set; }
+    [JsonPropertyName("emoji")]      public string Emoji { get; set; } = "";
+    [JsonPropertyName("created_at")] public DateTimeOffset? CreatedAt { get; set; }
+}
+
+/// <summary>A card captured from a thread's messages, filed against the thread's project.</summary>
+public sealed class ChatCaptureCard
+{
+    [JsonPropertyName("id")]               public Guid Id { get; set; }
+    [JsonPropertyName("tenant_id")]        public Guid TenantId { get; set; }
+    [JsonPropertyName("source_thread_id")] public Guid SourceThreadId { get; set; }
+    /// <summary>Denormalized from the thread so project reads stay a single-key filter.</summary>
+    [JsonPropertyName("project_id")]       public Guid? ProjectId { get; set; }
+    [JsonPropertyName("title")]            public string? Title { get; set; }
+    [JsonPropertyName("body")]             public string? Body { get; set; }
+    [JsonPropertyName("created_at")]       public DateTimeOffset? CreatedAt { get; set; }
+}
+
+/// <summary>A claimed capture batch: the token that completes or releases it.</summary>
+public sealed class ChatCaptureClaim
+{
+    [JsonPropertyName("capture_token")] public Guid CaptureToken { get; set; }
+    [JsonPropertyName("thread_id")]     public Guid ThreadId { get; set; }
+}
+
+/// <summary>One card a capture run hands back to be created.</summary>
+public sealed class ChatCaptureCardInput
+{
+    [JsonPropertyName("title")] public string? Title { get; set; }
+    [JsonPropertyName("body")]  public string? Body { get; set; }
+}

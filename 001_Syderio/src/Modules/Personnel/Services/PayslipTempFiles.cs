@@ -25,6 +25,9 @@ public static class PayslipTempFiles
         }
     }
 
+    /// <summary>Deletes payslip PDFs older than the default <see cref="KeepFor"/>.</summary>
+    public static int Cleanup() => Cleanup(KeepFor);
+
     /// <summary>Deletes payslip PDFs in <see cref="Folder"/> not written in the last <paramref name="olderThan"/>, returns how many it removed.</summary>
     public static int Cleanup(TimeSpan olderThan, DateTime? nowUtc = null)
     {

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Syderio.Helpers;
@@ -100,7 +101,7 @@ public sealed class StaffDetailSubmissionService
 
         foreach (var (field, raw) in requests)
         {
-            var (value, error) = DetailChanges.Normalise(field, raw);
+            var (value, error, _) = DetailChanges.Normalise(field, raw);
             if (error is not null) { problems[field] = error; continue; }
             try
             {
@@ -323,7 +324,7 @@ public sealed class StaffDetailSubmissionService
     {
         // The stored value is normalised again with the same rule used at submit time, so a value
         // that became invalid in between is refused before saving.
-        var (value, error) = DetailChanges.Normalise(p.Change, p.Value);
+        var (value, error, _) = DetailChanges.Normalise(p.Change, p.Value);
         if (error is not null) return error;
         try
         {

@@ -138,13 +138,13 @@ public sealed class FloPaySetupWindow : Window
         // Build only runs after a successful load, so the context is set here and in every card
         // builder it calls.
         var ctx = _ctx!;
-        _storage.Text = ctx.StoredIn == SetupStorageLocation.Cloud
+        _storage.Text = ctx.StoredIn == FloPaySetupStore.Location.Cloud
             ? "Saved in the company's cloud (owner and finance only)."
             : "⚠ Saved on THIS COMPUTER only (encrypted for your Windows login) until the cloud "
               + "table for FloPay setup is added. Other computers will not see these answers yet.";
         // The local-only notice is yellow, like other unconfirmed items, so the user can see that
         // other computers will not get these answers.
-        _storage.Foreground = Brush(ctx.StoredIn == SetupStorageLocation.Cloud ? "#9CA3AF" : "#FBBF24");
+        _storage.Foreground = Brush(ctx.StoredIn == FloPaySetupStore.Location.Cloud ? "#9CA3AF" : "#FBBF24");
 
         _body.Children.Clear();
         _body.Children.Add(ApproverCard());
@@ -693,7 +693,7 @@ public sealed class FloPaySetupWindow : Window
             _dirty = false;
             // The store decides where the setup went (cloud or this computer), so the message
             // reads LastLocation after the save, not the location shown at load.
-            _status.Text = store.LastLocation == SetupStorageLocation.Cloud
+            _status.Text = store.LastLocation == FloPaySetupStore.Location.Cloud
                 ? "Saved to the cloud."
                 : "Saved on this computer only (the cloud table is not there yet).";
         }

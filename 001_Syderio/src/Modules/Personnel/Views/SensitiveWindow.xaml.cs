@@ -1184,7 +1184,7 @@ namespace Syderio.Modules.Personnel.Views
             }, System.Windows.Threading.DispatcherPriority.Input);
 
             // Identifiers cannot be typed while masked, so the user is told how to edit them.
-            if (field is DetailField.TaxNumber or DetailField.IdNumber)
+            if (field is DetailField.TaxNumber or DetailField.IdOrPassport)
                 SetStatus("Tick Reveal to edit the ID, tax and passport numbers.");
         }
 

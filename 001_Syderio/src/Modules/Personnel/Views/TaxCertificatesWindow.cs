@@ -189,7 +189,7 @@ public sealed class TaxCertificatesWindow : Window
         _missingPanel.Show(_ctx.MissingDetailsFor(set.Certificates.Select(c => c.Employee.StaffId)));
         _body.Children.Add(_missingPanel);
         // settings not yet confirmed for this company and these people
-        var unknowns = _ctx.Unknowns(Company, set.Certificates.Select(c => c.Employee.StaffId));
+        var unknowns = _ctx.Unknowns([Company], set.Certificates.Select(c => c.Employee.StaffId));
         if (unknowns.Count > 0)
             _body.Children.Add(Note($"⚠ {unknowns.Count} FloPay setting(s) still unconfirmed for {Company}: "
                 + string.Join(" ", unknowns.Select(u => u.Message)), "#FBBF24"));
@@ -380,7 +380,7 @@ public sealed class TaxCertificatesWindow : Window
         var problems = new List<string>();
         problems.AddRange(_set.Certificates.SelectMany(c => c.Missing.Select(m => c.Employee.DisplayName + ": " + m)));
         problems.AddRange(_set.Emp501.Flags);
-        problems.AddRange(_ctx.Unknowns(Company, _set.Certificates.Select(c => c.Employee.StaffId)).Select(u => u.Message));
+        problems.AddRange(_ctx.Unknowns([Company], _set.Certificates.Select(c => c.Employee.StaffId)).Select(u => u.Message));
         problems.AddRange(_ctx.MissingDetailsFor(_set.Certificates.Select(c => c.Employee.StaffId))
             .Where(m => m.Pending != null).Select(m => $"{m.Name}: {m.FieldLabel} submitted, not approved yet."));
         // Each certificate is grouped by the text in its box, or by its built number when it has

@@ -1,6 +1,4 @@
 using Syderio.Services;
-using Syderio.Services.Audit;
-using Syderio.Services.Data;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 

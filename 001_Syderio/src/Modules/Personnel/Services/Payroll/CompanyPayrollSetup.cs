@@ -64,6 +64,7 @@ namespace Syderio.Modules.Personnel.Services.Payroll
         public string? StreetName { get; init; }
         public string? Suburb { get; init; }
         public string? City { get; init; }
+        public string? Province { get; init; }
         public string? PostalCode { get; init; }
         /// <summary>
         /// Defaults to "ZA" only when the property is not set; an explicit null or other code from

@@ -126,7 +126,7 @@ public static class PayrollCalculator
             months.Add(new MonthlyPayrollLine(
                 PNumber: i + 1,
                 CalendarMonth: calMonth,
-                Salary: monthlyGross,
+                GrossSalary: monthlyGross,
                 Bonus: thisBonus,
                 PayeSalary: monthlyPaye,
                 PayeBonus: thisBonusTax,
@@ -303,7 +303,7 @@ public static class PayrollCalculator
             months.Add(new MonthlyPayrollLine(
                 PNumber: i + 1,
                 CalendarMonth: calMonth,
-                Salary: monthlyGross,
+                GrossSalary: monthlyGross,
                 Bonus: thisBonus,
                 PayeSalary: monthlyPaye,
                 PayeBonus: thisBonusTax,

@@ -1,5 +1,4 @@
 using Syderio.Services;
-using Syderio.Services.Data;
 
 namespace Syderio.Modules.Personnel.Services.Payroll
 {

@@ -38,7 +38,7 @@ public sealed record PayPackage
     /// Calendar month of the bonus, 12 unless set, and it matters only when BonusEnabled is true.
     /// </summary>
     public int BonusMonth { get; init; } = 12;
-    public decimal? BonusAmountOverride { get; init; }
+    public decimal? BonusAmountOverride { get; set; }
     public bool ExtraBonusEnabled { get; init; }
     public int ExtraBonusMonth { get; init; } = 12;
     public decimal? ExtraBonusAmount { get; init; }
@@ -49,7 +49,7 @@ public sealed record PayPackage
     /// Defaults to true, so a package built with no flags reads MonthlyGross as already including
     /// the car allowance.
     /// </summary>
-    public bool GrossIncludesTravel { get; init; } = true;
+    public bool GrossIncludesTravel { get; set; } = true;
     public DirectorKind Director { get; init; }
 }
 
@@ -57,7 +57,7 @@ public sealed record PayPackage
 /// One calendar month of payroll figures.
 /// </summary>
 public sealed record MonthlyPayrollLine(
-    int MonthIndex,
+    int PNumber,
     int CalendarMonth,
     decimal GrossSalary,
     decimal Bonus,

@@ -49,6 +49,11 @@ public sealed class PayrollRulebook
     public const string IdDirectors = "payroll.directors.paye_uif_sdl";
     public const string IdIrp5Codes = "payroll.returns.irp5_codes";
 
+    /// <summary>The last month of the interim tax certificate period (March to August).</summary>
+    public const int InterimPeriodMonth = 8;
+    /// <summary>The last month of the annual tax certificate period (March to February).</summary>
+    public const int AnnualPeriodMonth = 2;
+
     readonly Dictionary<string, JsonElement> _rules = new(StringComparer.OrdinalIgnoreCase);
     readonly List<JsonDocument> _docs = [];
     readonly List<string> _loadWarnings = [];

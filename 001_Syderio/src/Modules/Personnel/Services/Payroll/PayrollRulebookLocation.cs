@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Syderio.Modules.Personnel.Payroll;
 
 namespace Syderio.Modules.Personnel.Services.Payroll;
 

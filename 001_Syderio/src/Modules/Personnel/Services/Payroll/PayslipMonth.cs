@@ -1,7 +1,4 @@
 using ClosedXML.Excel;
-using Syderio.Modules.Personnel.Domain;
-using Syderio.Modules.Personnel.Payroll;
-using Syderio.Modules.Personnel.Services.Supabase;
 
 namespace Syderio.Modules.Personnel.Services.Payroll;
 

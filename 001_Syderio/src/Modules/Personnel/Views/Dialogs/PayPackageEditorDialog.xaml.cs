@@ -101,12 +101,12 @@ public partial class PayPackageEditorDialog : Window
     {
         var director = new RuleHelpPanel(
             ruleId: "payroll.directors.paye_uif_sdl",
-            blurb: "Most people are employees. An executive director on a salary is also an employee: "
+            fallback: "Most people are employees. An executive director on a salary is also an employee: "
                  + "PAYE, UIF and SDL apply. A non-executive director living in South Africa who is paid "
                  + "fees is not an employee: no PAYE, UIF or SDL. A non-resident non-executive director: "
                  + "PAYE and SDL, no UIF. The standard setting is Employee.",
             rulebook: rulebook, taxYear: taxYear,
-            showBookAReference: true);
+            offerStandard: true);
         // The standard choice resets the person to Employee and counts as a confirmation.
         director.StandardRequested += (_, _) =>
         {
@@ -118,11 +118,11 @@ public partial class PayPackageEditorDialog : Window
 
         var travel = new RuleHelpPanel(
             ruleId: "payroll.travel.inclusion_rate",
-            blurb: "A travel allowance is partly taxed: 80% of it is added to taxable pay. If the "
+            fallback: "A travel allowance is partly taxed: 80% of it is added to taxable pay. If the "
                  + "employer is satisfied that at least 80% of the car's use is for business (a logbook "
                  + "is kept), only 20% is taxed. The standard setting is unticked (80% taxed).",
             rulebook: rulebook, taxYear: taxYear,
-            showBookAReference: true);
+            offerStandard: true);
         travel.StandardRequested += (_, _) =>
         {
             ChkTravel80.IsChecked = false;
@@ -133,11 +133,11 @@ public partial class PayPackageEditorDialog : Window
 
         var import = new RuleHelpPanel(
             ruleId: "payroll.travel.inclusion_rate",
-            blurb: "The Salarisse workbook kept the car allowance inside the monthly gross. FloPay keeps "
+            fallback: "The Salarisse workbook kept the car allowance inside the monthly gross. FloPay keeps "
                  + "them apart. The standard setting assumes yes: the gross includes the allowance, so "
                  + "FloPay takes the allowance out of it to find the salary.",
             rulebook: rulebook, taxYear: taxYear,
-            showBookAReference: true);
+            offerStandard: true);
         import.StandardRequested += (_, _) =>
         {
             // Index 0 is the "Yes" item: the gross includes the travel allowance.
