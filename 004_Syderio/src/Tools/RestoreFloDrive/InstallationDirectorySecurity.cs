@@ -147,7 +147,7 @@ namespace Syderio.Tools.RestoreFloDrive
             else
             {
                 if ((generic & 0x80000000) != 0) value |= 0x00120089;
-                if ((generic & 0x40000000) != 0) value |= 0x001200A6;
+                if ((generic & 0x40000000) != 0) value |= 0x00120116;
                 if ((generic & 0x20000000) != 0) value |= 0x001200A0;
             }
             // Any bit left above the standard and specific rights cannot be judged, so the rule is
@@ -177,7 +177,7 @@ namespace Syderio.Tools.RestoreFloDrive
         /// LocalSystem, Administrators and one fixed service SID are trusted; every other identity
         /// is untrusted.
         /// </summary>
-        private static bool IsTrusted(string sid)
+        internal static bool IsTrusted(string sid)
         {
             return sid.Equals("S-1-5-18", StringComparison.OrdinalIgnoreCase) ||
                    sid.Equals("S-1-5-32-544", StringComparison.OrdinalIgnoreCase) ||

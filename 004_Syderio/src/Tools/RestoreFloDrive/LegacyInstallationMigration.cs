@@ -190,7 +190,7 @@ namespace Syderio.Tools.RestoreFloDrive
             }
         }
 
-        private static FileSecurity ProtectedStateAcl()
+        internal static FileSecurity ProtectedStateAcl()
         {
             var security = new FileSecurity();
             security.SetAccessRuleProtection(true, false);

@@ -206,7 +206,7 @@ namespace Syderio.Tools.RestoreFloDrive
         }
 
         [DataContract]
-        private sealed class ElevatedRecoveryDetail
+        internal sealed class ElevatedRecoveryDetail
         {
             [DataMember(Name = "exitCode")] public int ExitCode { get; set; }
             [DataMember(Name = "error")] public string Error { get; set; }
