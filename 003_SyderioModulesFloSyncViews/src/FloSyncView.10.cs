@@ -37,6 +37,7 @@ namespace Syderio.Modules.FloSync.Views
                 Background = Card,
             };
             StackPanel stack = new StackPanel { Margin = new Thickness(16) };
+            var limits = new BandwidthLimitDialog { stack = stack, win = win };
 
             stack.Children.Add(new TextBlock
             {
@@ -51,8 +52,8 @@ namespace Syderio.Modules.FloSync.Views
             });
 
             // The boxes are in Mbit/s, but the service still stores KB/s, so convert.
-            var up = AddLimitRow("Upload (Mbit/s)", current.UpKBps);
-            var down = AddLimitRow("Download (Mbit/s)", current.DownKBps);
+            var up = limits.up = limits.AddLimitRow("Upload (Mbit/s)", current.UpKBps);
+            var down = limits.down = limits.AddLimitRow("Download (Mbit/s)", current.DownKBps);
 
             var window = current.Window;
             StackPanel timeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
@@ -90,6 +91,7 @@ namespace Syderio.Modules.FloSync.Views
 
             var error = new TextBlock { Foreground = Grey, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
             stack.Children.Add(error);
+            (limits.from, limits.to, limits.weekdays, limits.error) = (from, to, weekdays, error);
 
             StackPanel row = new StackPanel
             {
@@ -100,46 +102,7 @@ namespace Syderio.Modules.FloSync.Views
             var cancel = SmallButton("Cancel", true);
             ok.IsDefault = true;
             cancel.IsCancel = true;
-            ok.Click += (_, _) =>
-            {
-                CloudBandwidthLimit limit = new CloudBandwidthLimit();
-                static int? kbPerSecond(string text)
-                {
-                    // A comma is turned into a point and the text is read with the invariant
-                    // culture, so "1,5" and "1.5" both mean one and a half. Empty text, text that
-                    // isn't a number, zero and negative values all give null, which stands for no
-                    // limit in that direction.
-                    text = text.Trim().Replace(',', '.');
-                    // Megabits a second in the box, KB/s underneath: 1 Mbit/s is 1000 Kbit/s is 125 KB/s.
-                    if (!double.TryParse(text, System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out double v) || v <= 0) return null;
-                    // The box is in megabits a second and the service keeps kilobytes a second:
-                    // divide by 8 for bytes, then times 1000. 2 Mbit/s gives 2 * 1000 / 8 = 250
-                    // KB/s; 0.5 Mbit/s gives 62.5, rounded to 62 by banker's rounding.
-                    return (int)Math.Round(v * 1000 / 8);
-                }
-                limit.UpKBps = kbPerSecond(up.Text);
-                limit.DownKBps = kbPerSecond(down.Text);
-                string? f = from.Text.Trim(), t = to.Text.Trim();
-                // A time window is kept only when both boxes hold text. With one box empty the
-                // limit applies all day, as the tooltips say.
-                if (!string.IsNullOrEmpty(f) && !string.IsNullOrEmpty(t)) limit.Window = new ValueTuple<string, string>(f, t);
-                limit.WeekdaysOnly = weekdays.IsChecked == true;
-                // ParseTime giving zero or less counts as unreadable, except when the text is
-                // literally "0", which is read as midnight. Only the start time is checked here;
-                // the end time is passed on as typed.
-                if (limit.Window != null && CloudBandwidthLimit.ParseTime(limit.Window.Value.From) <= 0
-                    && limit.Window.Value.From.Trim() != "0")
-                {
-                    error.Text = "The times must look like 07:00.";
-                    return;
-                }
-                chosen = limit;
-                // Setting DialogResult closes the modal window and makes ShowDialog return true.
-                // On a bad time the method returns before this, so the window stays open with the
-                // message.
-                win.DialogResult = true;
-            };
+            ok.Click += limits.OnSaveClick;
             row.Children.Add(cancel);
             row.Children.Add(ok);
             stack.Children.Add(row);
@@ -147,7 +110,7 @@ namespace Syderio.Modules.FloSync.Views
             win.Content = stack;
             // Closing with Escape, Cancel or the title bar leaves chosen null, and nothing is
             // saved.
-            if (win.ShowDialog() != true || chosen == null) return;
+            if (win.ShowDialog() != true || (chosen = limits.chosen) == null) return;
 
             // The message from the service is shown as it is, and the view is refreshed so the new
             // limit appears.
@@ -330,86 +293,6 @@ namespace Syderio.Modules.FloSync.Views
             };
         }
 
-        /// <summary>
-        /// The server's copy on a network storage: it asks for the share, the server login
-        /// and the computer that keeps the connection.
-        /// </summary>
-        internal async Task ConnectNasAsync()
-        {
-            var svc = CloudOf(CloudProvider.Nas);
-            // Only managers connect network storage, and only when the network storage service
-            // exists.
-            if (svc == null || !IsManager()) return;
-
-            NasCredential? details = NasDetailsOverride != null ? NasDetailsOverride(svc) : PromptNasDetails(svc);
-            if (details == null) return;
-
-            SetBusy(true);
-            Say("");
-            try
-            {
-                // What the PCs know: who has a copy, who is still waiting. The computer through
-                // which the server runs is chosen after the connection, same as for the cloud.
-                DeviceStatusReadResult devices = await _service.ReadDevicesAsync();
-                // When the device ledger is in a newer format than this program reads, nothing is
-                // connected, since the device list can't be trusted.
-                if (!devices.Readable && devices.Problem == StatusProblem.LedgerHasNewerFormat)
-                {
-                    Say("This copy of " + AppName.Name + " is too old. A newer one keeps " + AppName.ProductName + ".");
-                    return;
-                }
-                // How many items this PC has already copied to network storage. A PC absent from
-                // the list counts as zero.
-                int fromHere = devices.Devices.FirstOrDefault(d => d.Id == _service.DeviceId)?.NasSyncedCount ?? 0;
-                List<HandoverTarget> targets = StorageStatusFormatter.HandoverTargets(
-                    devices.Devices, _service.DeviceId, DevicesWithinDays,
-                    CloudProvider.Nas, _service.CurrentNasSignature, SoftwareVersion);
-                var who = new List<string>();
-                if (fromHere > 0) who.Add("this PC");
-                if (targets.Count > 0) who.Add(string.Join(", ", targets.Select(t => t.Name)));
-                string waiting = who.Count == 0
-                    ? "Nobody keeps a copy yet. Connecting starts the first one, and the server fetches every new change within 15 minutes."
-                    : cap(string.Join(" and ", who)) + " keep" + (targets.Count + (fromHere > 0 ? 1 : 0) == 1 ? "s" : "") + " a copy. The server connects and asks for the changes right away.";
-
-                bool ok = await _service.CreateNetworkStorageConnectionAsync(details.Address, details.User,
-                    details.Password ?? "", rootExists: NasRootExists, message: waiting);
-                if (!ok)
-                {
-                    Say("That didn't go through. Does the address point at the share as a whole, for example \\\\nas\\Backup, and are the user name and password right?");
-                    return;
-                }
-                // This PC keeps the connection when it already has a copy, or when no other
-                // computer qualifies. Otherwise the user picks one and the connection is handed to
-                // it.
-                if (fromHere > 0 || targets.Count == 0)
-                {
-                    // This computer runs the connection and keeps its own copy; the server fetches from here.
-                    Say("This computer keeps the copy of the network storage and transfers it to the server. "
-                        + "The server checks every 15 minutes and fetches everything new, anytime including "
-                        + "midnight. The token stays on this computer.");
-                }
-                else
-                {
-                    HandoverTarget? chosen = ChooseNasComputer(targets);
-                    // Backing out of the choice here leaves the connection made but not handed
-                    // over.
-                    if (chosen == null) return;
-                    string? failed = await DelegateNasConnectionAsync(details, chosen);
-                    if (failed != null)
-                        Say("The connection already exists, but " + chosen.Name + " didn't take it over: " + failed);
-                }
-            }
-            finally
-            {
-                SetBusy(false);
-                // Runs on every way out, including the early returns, so the busy state always
-                // ends and the view shows what was saved.
-                RefreshAsync();
-            }
-
-            static string cap(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
-        }
-
         /// <summary>Which computer keeps the connection running.</summary>
         private HandoverTarget? ChooseNasComputer(IReadOnlyList<HandoverTarget> targets)
         {
@@ -428,6 +311,8 @@ namespace Syderio.Modules.FloSync.Views
             win.Closed += (_, _) => closed = true;
 
             var stack = new StackPanel { Margin = new Thickness(16) };
+            var form = new NasCredentialDialog { stack = stack, svc = svc, win = win };
+            win.Closed += form.OnClosed;
             stack.Children.Add(new TextBlock { Text = "Network storage (Synology, NAS)", Foreground = Ink, FontSize = 14, FontWeight = FontWeights.SemiBold });
             stack.Children.Add(new TextBlock
             {
@@ -435,17 +320,18 @@ namespace Syderio.Modules.FloSync.Views
                     + " on the share. Enter the address of the share, for example \\\\nas\\Backup.",
                 Foreground = Grey, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 8),
             });
-            AddLabel("Address of the share");
+            form.AddLabel("Address of the share");
             TextBox address = new TextBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 200 };
             stack.Children.Add(address);
-            AddLabel("User name");
+            form.AddLabel("User name");
             TextBox user = new TextBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 128 };
             stack.Children.Add(user);
-            AddLabel("Password");
+            form.AddLabel("Password");
             PasswordBox pass = new PasswordBox { FontSize = 13, Padding = new Thickness(4), MaxLength = 256 };
             stack.Children.Add(pass);
             TextBlock status = new TextBlock { Foreground = RedDark, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
             stack.Children.Add(status);
+            (form.address, form.user, form.pass, form.status) = (address, user, pass, status);
 
             StackPanel row = new StackPanel
             {
@@ -456,34 +342,8 @@ namespace Syderio.Modules.FloSync.Views
             var cancel = SmallButton("Cancel", true);
             ok.IsDefault = true;
             cancel.IsCancel = true;
-            ok.Click += async (_, _) =>
-            {
-                string destination = address.Text.Trim();
-                if (destination == "" || user.Text.Trim() == "")
-                {
-                    status.Text = "Address and user name are needed.";
-                    status.Visibility = Visibility.Visible;
-                    return;
-                }
-                ok.IsEnabled = false;
-                (bool found, string foundStatus, string foundAt) = await svc.SearchNetworkStorageAsync(destination, user.Text.Trim(), pass.Password);
-                if (closed) return;
-                if (!found)
-                {
-                    // An empty status means nothing answered at all; a status means the server
-                    // answered but refused the login.
-                    status.Text = string.IsNullOrEmpty(foundStatus)
-                        ? "Nothing answered at that address. Try \\\\IP\\share, for example \\\\192.168.30.245\\Backup, or \\\\server.local\\Backup."
-                        : "The address is reachable, but the login didn't fit: " + foundStatus + ". Is the share the whole network share, with the user's folder under it?";
-                    status.Visibility = Visibility.Visible;
-                    ok.IsEnabled = true;
-                    return;
-                }
-                // The address kept is the one the search found, foundAt, which may differ from
-                // what was typed.
-                result = new NasCredential(foundAt, user.Text.Trim(), pass.Password);
-                win.DialogResult = true;
-            };
+            form.ok = ok;
+            ok.Click += form.OnCheckClick;
             row.Children.Add(cancel);
             row.Children.Add(ok);
             stack.Children.Add(row);
@@ -496,7 +356,7 @@ namespace Syderio.Modules.FloSync.Views
             // Clears the password from the box once the window is closed; the result keeps its own
             // copy.
             pass.Clear();
-            return result;
+            return form.result;
         }
 
         /// <summary>

@@ -513,7 +513,7 @@ public sealed partial class FloSyncView : UserControl
         internal async void OnCheckClick(object sender, RoutedEventArgs e)
         {
             string problem = null;
-            var credential = NasCredential.Create(address.Text, user.Text, pass.Password, ref problem, null);
+            var credential = NasCredential.Create(address.Text, user.Text, pass.Password, out problem, null);
             if (credential is null)
             {
                 ShowStatus(problem, true);

@@ -21,7 +21,7 @@ namespace Syderio.Modules.FloSync.Views
         /// question when the caller has already asked it. Nothing happens when CloudOf returns null
         /// for the provider.
         /// </summary>
-        private async Task ConnectCloud(CloudProvider p, bool alreadyAskedCompany)
+        private async Task ConnectCloudAsync(CloudProvider p, bool alreadyAskedCompany = false)
         {
             if (CloudOf(p) is { } c)
             {
@@ -107,7 +107,7 @@ namespace Syderio.Modules.FloSync.Views
             if (folder == null) return;
             string detail = null;
             // A non-null return is the reason the folder is refused, shown as is.
-            var refused = ps.Rules.CheckFolder(folder, ps.Links, ref detail, null);
+            var refused = ps.Rules.CheckFolder(folder, ps.Links, out detail, null);
             if (refused != null) { ShowStorageMessage(refused, true); return; }
 
             var suggested = PersonalRules.SuggestName(folder);

@@ -148,7 +148,7 @@ namespace Syderio.Modules.FloSync.Views
                 return true;
             }
             var info = TargetInfo(id);
-            bool server = info.HasValue && info.Value.kind == AccessTargetKind.Server;
+            bool server = info.HasValue && info.Value.Kind == AccessTargetKind.Server;
             var health = HealthOf(id);
             bool canOpenAccess = CanOpenAccessId(id);
             IReadOnlyList<string> speedLimits = server ? CloudSpeedLimitText.Lines(_last.Cloud) : null;
@@ -161,7 +161,7 @@ namespace Syderio.Modules.FloSync.Views
                     {
                         var rowInfo = TargetInfo(x.DeviceId.ToUpperInvariant());
                         return DriveEncryptionFleet.RowFor(x.Name, x.DriveEncryption,
-                            rowInfo.HasValue && rowInfo.Value.kind == AccessTargetKind.Server);
+                            rowInfo.HasValue && rowInfo.Value.Kind == AccessTargetKind.Server);
                     }))
                 : null;
             // Null means the question is not asked (not the server, not the owner, or no service).
@@ -270,16 +270,16 @@ namespace Syderio.Modules.FloSync.Views
             {
                 return;
             }
-            OpenAccessView?.SetTitle(info.Value.name);
+            OpenAccessView?.SetTitle(info.Value.Name);
             OpenAccessView?.SetHealth(HealthOf(_popupTarget));
             if (OpenAccessView != null)
             {
-                SetMachineInfoOf(OpenAccessView, _popupTarget, info.Value.kind);
+                SetMachineInfoOf(OpenAccessView, _popupTarget, info.Value.Kind);
             }
             var details = OpenDetailsView;
             if (details != null)
             {
-                details.SetTitle(info.Value.name);
+                details.SetTitle(info.Value.Name);
                 details.SetHealth(HealthOf(_popupTarget));
                 // Connected / up / last seen move on, so the card is told about it.
                 var device = _last?.Devices.FirstOrDefault(x =>

@@ -5,7 +5,6 @@ using WpfClipboard = System.Windows.Clipboard;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using Forms = System.Windows.Forms;
-using Syderio.Infrastructure;
 using Syderio.Modules.FloSync.Services;
 using IOPath = System.IO.Path;
 

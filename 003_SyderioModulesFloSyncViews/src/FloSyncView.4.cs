@@ -12,6 +12,7 @@ using System.Windows.Automation;
 using Syderio.Modules.FloSync.Services;
 using MessageBox = System.Windows.MessageBox;
 using FormsMessageBox = System.Windows.Forms.MessageBox;
+using Path = System.Windows.Shapes.Path;
 
 namespace Syderio.Modules.FloSync.Views
 {
@@ -37,7 +38,7 @@ namespace Syderio.Modules.FloSync.Views
             {
                 stack.Children.Add(new TextBlock
                 {
-                    Text = "“" + problem.Name + "” could not be repaired (" + problem.Tries + " tries): " + problem.Problem,
+                    Text = "“" + problem.Path + "” could not be repaired (" + problem.Retries + " tries): " + problem.Reason,
                     Foreground = DRed, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Tag = "repair-problem"
                 });
             }
@@ -77,7 +78,7 @@ namespace Syderio.Modules.FloSync.Views
             yield return folder.Id;
             // Tries is included so a retry count going up changes the signature even when the same
             // file fails again.
-            foreach (var problem in _source.PlaceholderRepairProblems(folder.Id)) yield return problem.Name + "#" + problem.Tries;
+            foreach (var problem in _source.PlaceholderRepairProblems(folder.Id)) yield return problem.Path + "#" + problem.Retries;
             foreach (var line in _source.PlaceholderHealthOf(folder.Id).Lines(folder.Name, DateTime.Now)) yield return line;
         }
 
@@ -222,7 +223,7 @@ namespace Syderio.Modules.FloSync.Views
             // The panel is rebuilt only when this signature changes. It covers rows, repair text,
             // ticks and share buttons, so a change in any of them must also appear here.
             return Cached("files:" + rel, rows + "|repair:" + repairSig + "|ticks:" + tickSig + "|" + share,
-                () => new StackPanel { Margin = new Thickness(14 + depth * 8, 4, 14, 14), Children = { TreeCard(lines, ticks) } });
+                () => new StackPanel { Margin = new Thickness(14 + depth * 8, 4, 14, 14), Children = { new FileRowBuilder { Owner = this, relativePath = rel, depth = depth, lines = lines, ticks = ticks }.BuildPanel() } });
         }
 
         private void AddLevel(List<(FloSyncFileEntry Entry, string Path, int Level, string Note)> lines, string rel, int level)

@@ -35,7 +35,7 @@ public sealed partial class FloSyncView : UserControl
     {
         _peopleFilter = f;
         // With no snapshot seen yet only the chip is remembered, and the next FillPeople uses it.
-        if (_peopleNow is { } n) FillPeople(n.S, n.Row);
+        if (_peopleNow is { } n) FillPeople(n.Snap, n.Folder);
     }
 
     /// <summary>The chip in force (for the tests that check the view's choices).</summary>

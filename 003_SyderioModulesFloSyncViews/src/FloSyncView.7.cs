@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Syderio.Modules.FloSync.Services;
+using Path = System.Windows.Shapes.Path;
 
 namespace Syderio.Modules.FloSync.Views;
 
@@ -74,23 +75,23 @@ public sealed partial class FloSyncView : UserControl
         // An unfinished takeover always shows its card. A finished one shows only its line on the
         // row, unless the row is open, in which case the full card comes back under it.
         if (take is not null && (!folded || filesOpen || peopleOpen)) list.Add(TakeoverCard(take, owner));
-        foreach (var sa in SetAsidesOf(s, row.FolderId, owner).Where(sa => IsSetAsideVisible(sa)))
+        foreach (var sa in SetAsidesOf(s, row.FolderId, owner).Where(sa => !owner || !IsLineCleared(sa.ClearKey)))
         {
             // Keyed per folder and device, so each computer's set-aside copy caches separately.
             // The clear key is in the content key so the card rebuilds when a clear starts or
             // ends.
             list.Add(Cached("set-aside:" + sa.FolderId + ":" + sa.DeviceId,
                             string.Join("|", sa.Line, sa.HoldingPath, sa.ListPath, sa.IsThisPc, owner, sa.ClearKey),
-                            () => SetAsideCard(sa, owner)));
+                            () => SetAsideLine(sa, owner)));
         }
         foreach (var copy in MyCopyLinesOf(row.FolderId, row.Name)) list.Add(copy);
         if (owner)
         {
             // Old copies are only listed to the owner.
-            foreach (var oc in OldCopiesOf(s, row.FolderId).Where(oc => IsOldCopyVisible(oc)))
+            foreach (var oc in OldCopiesOf(s, row.FolderId).Where(oc => !IsLineCleared(oc.ClearKey)))
                 list.Add(Cached("old-copy:" + oc.FolderId + ":" + oc.DeviceId,
                                 oc.Line + "|" + oc.KeptListPath + "|" + oc.ClearKey,
-                                () => OldCopyCard(oc)));
+                                () => OldCopyLine(oc)));
         }
         // People needs the folder row. An open People id without a matching folder row shows
         // nothing.
@@ -394,7 +395,7 @@ public sealed partial class FloSyncView : UserControl
         return FloSyncDeleteDialogs.Choose(Window.GetWindow(this), plan.Name, plan.StopRefusal);
     }
 
-    private bool ConfirmDanger(string title, string question, string yesText, string? small)
+    private bool ConfirmDanger(string title, string question, string yesText, string? small = null)
     {
         // Recorded before the override and before the no-dialog exit, so tests can read the exact
         // question in every path.

@@ -102,7 +102,7 @@ public sealed partial class FloSyncView : UserControl
             // One message per removal, with an OK that closes it for good.
             foreach (var n in s.RemovalNotices)
             {
-                var ok = DarkButton("OK", primary: false, h: 26);
+                var ok = DarkButton("OK", primary: false, height: 26);
                 ok.Tag = "notice-removed-ok";
                 ok.Margin = new Thickness(12, 0, 0, 0);
 
@@ -166,7 +166,7 @@ public sealed partial class FloSyncView : UserControl
             // Without a restart action the notice is only text, and RestartButton finds nothing.
             if (RestartAction is not null)
             {
-                var restart = DarkButton("Restart Syderio", primary: true, h: 26);
+                var restart = DarkButton("Restart Syderio", primary: true, height: 26);
                 restart.Tag = "notice-restart-button";
                 restart.Margin = new Thickness(12, 0, 0, 0);
                 restart.Click += (_, _) => RestartNow();

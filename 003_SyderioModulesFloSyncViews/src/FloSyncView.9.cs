@@ -64,17 +64,17 @@ public sealed partial class FloSyncView : UserControl
             null,
             null,
             () => scope,
-            ticks: true,
-            kind: AccessTargetKind.PhoneAndComputers,
+            Compact: true,
+            Kind: AccessTargetKind.PhoneAndComputers,
             null,
             false,
             null,
             () => folderList,
             null,
             null,
-            tickScope: tickScope,
-            phoneSummary: PhoneAccess.KeptText(phone.KeptFiles, phone.KeptBytes),
-            phoneActions: actions));
+            Scope: tickScope,
+            ExtraLine: PhoneAccess.KeptText(phone.KeptFiles, phone.KeptBytes),
+            Actions: actions));
         view.ConfirmRemovals = (name, lines) => ConfirmRemovals(AccessTargetKind.PhoneAndComputers, name, lines);
         view.CloseRequested += HidePopup;
         // Keeps a reference to this view for the Saved handler to compare against OpenAccessView.

@@ -368,8 +368,12 @@ public sealed partial class FloSyncView
 	}
 
 	/// <summary>A flat button that stays readable inside a dark card.</summary>
-	internal static Button DarkButton(string text, bool primary = false, double height = 26)
-		=> FloSyncAccessView.BuildButton(text, 12, new Thickness(6, 0, 0, 0), double.NaN, height, primary, new Thickness(12, 0, 12, 0));
+	internal static Button DarkButton(string text, bool primary = false, double height = 26, bool enabled = true)
+	{
+		var button = FloSyncAccessView.BuildButton(text, 12, new Thickness(6, 0, 0, 0), double.NaN, height, primary, new Thickness(12, 0, 12, 0));
+		button.IsEnabled = enabled;
+		return button;
+	}
 
 	private void ToggleComputerKeepAll(Services.FloSyncDeviceView d)
 	{

@@ -69,7 +69,7 @@ public sealed partial class FloSyncView : UserControl
     private readonly StackPanel _emptyFilesHost;
     private string? _filesOpenPath;
     private readonly HashSet<string> _treeOpen;
-    private readonly Dictionary<string, (FloSyncFileListingResult, DateTime, bool)> _files;
+    private readonly Dictionary<string, (FloSyncFileListingResult Result, DateTime At, bool)> _files;
     private PeopleFilter? _peopleFilter;
     private readonly TextBox _peopleSearch;
     private readonly Grid _peopleSearchHost;
@@ -82,7 +82,7 @@ public sealed partial class FloSyncView : UserControl
     private string? _peopleTopSig;
     private string? _peopleListSig;
     private string? _peopleChipsSig;
-    private (FloSyncSnapshot, FolderRow)? _peopleNow;
+    private (FloSyncSnapshot Snap, FolderRow Folder)? _peopleNow;
     private IReadOnlyList<DriveFolderRow>? _driveRows;
     private DateTime _driveRowsReadUtc;
     internal const string ListTitle = "FloDrive";
@@ -92,7 +92,7 @@ public sealed partial class FloSyncView : UserControl
     private readonly Dictionary<string, (string, UIElement)> _rowCache;
     private readonly StackPanel _dropHost;
     internal const string KeepOnEveryPcMenuText = "Keep on every PC...";
-    private readonly Dictionary<string, (DateTime, MyCopySummary)> _myCopyCache;
+    private readonly Dictionary<string, (DateTime At, MyCopySummary Summary)> _myCopyCache;
     private bool _myCopyBusy;
     private readonly StackPanel _myCopyUnfinishedHost;
     private DateTime _myCopyUnfinishedAt;
@@ -106,7 +106,7 @@ public sealed partial class FloSyncView : UserControl
     internal const int ResilioFilesShown = 30;
     internal const string SharedLinksKey = "shared-links";
     private SharedLinksRead? _sharedLinks;
-    private readonly Dictionary<Guid, (IReadOnlyList<ShareEvent>, bool, string)> _shareEvents;
+    private readonly Dictionary<Guid, (IReadOnlyList<ShareEvent> Events, bool Reading, string Error)> _shareEvents;
     private readonly HashSet<Guid> _shareEventsOpen;
     private readonly Dictionary<Guid, string> _shareRowMessage;
     private readonly StackPanel _storageHost;
