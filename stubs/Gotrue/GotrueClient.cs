@@ -65,7 +65,7 @@ public class GotrueClient
             throw GotrueException.FromReply(reply.Status, reply.Body);
         }
         _connection.AccessToken = accessToken;
-        CurrentUser = JsonConvert.DeserializeObject<User>(reply.Body);
+        CurrentUser = SupabaseConnection.ParseJson(reply.Body).ToObject<User>();
         return new Session { AccessToken = accessToken, RefreshToken = refreshToken };
     }
 
@@ -86,7 +86,7 @@ public class GotrueClient
         {
             throw GotrueException.FromReply(reply.Status, reply.Body);
         }
-        CurrentUser = JsonConvert.DeserializeObject<User>(reply.Body);
+        CurrentUser = SupabaseConnection.ParseJson(reply.Body).ToObject<User>();
         return CurrentUser;
     }
 
@@ -97,7 +97,7 @@ public class GotrueClient
         {
             throw GotrueException.FromReply(reply.Status, reply.Body);
         }
-        return JObject.Parse(reply.Body);
+        return (JObject)SupabaseConnection.ParseJson(reply.Body);
     }
 
     /// <summary>

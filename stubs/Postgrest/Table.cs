@@ -151,7 +151,7 @@ public sealed class Table<T> where T : BaseModel, new()
         {
             return new ModeledResponse<T>(new List<T>());
         }
-        JToken token = JToken.Parse(reply.Body);
+        JToken token = SupabaseConnection.ParseJson(reply.Body);
         List<T> models = token.Type == JTokenType.Array
             ? token.ToObject<List<T>>(Serializer) ?? new List<T>()
             : new List<T> { token.ToObject<T>(Serializer)! };

@@ -47,7 +47,7 @@ public class StorageBucket
         ThrowIfRefused(reply.Status, reply.Body);
         try
         {
-            return JObject.Parse(reply.Body).Value<string>("Key") ?? _bucketId + "/" + supabasePath;
+            return SupabaseConnection.ParseJson(reply.Body).Value<string>("Key") ?? _bucketId + "/" + supabasePath;
         }
         catch (Newtonsoft.Json.JsonException)
         {

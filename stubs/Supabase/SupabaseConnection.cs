@@ -1,6 +1,8 @@
 // Part of the stand-in for the Supabase C# client (package "Supabase", not served by any registry):
 // the one HTTP connection its auth, PostgREST and storage parts share.
 using System.Net.Http.Headers;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Supabase;
 
@@ -49,6 +51,16 @@ internal sealed class SupabaseConnection
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         byte[] bytes = await ReadAllAsync(response.Content, onProgress).ConfigureAwait(false);
         return ((int)response.StatusCode, System.Text.Encoding.UTF8.GetString(bytes), bytes);
+    }
+
+    /// <summary>
+    /// Parses a JSON reply keeping text as text: a string that looks like a date is not turned into
+    /// a DateTime on the way (the model's own property type decides).
+    /// </summary>
+    internal static JToken ParseJson(string body)
+    {
+        using var reader = new JsonTextReader(new StringReader(body)) { DateParseHandling = DateParseHandling.None };
+        return JToken.Load(reader);
     }
 
     /// <summary>
