@@ -5,7 +5,6 @@ using System.Windows;
 using Syderio.Data;
 using Syderio.Helpers;
 using Syderio.Services.OwnerSetup;
-using Syderio.Views.CompanyJoin;
 using Syderio.Views.OwnerSetup;
 
 namespace Syderio.Services.CompanyJoin;

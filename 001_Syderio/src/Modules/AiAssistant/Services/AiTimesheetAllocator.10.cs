@@ -4,11 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Syderio.Helpers;
-using Syderio.Infrastructure;
 using Syderio.Models;
-using Syderio.Modules.AiAssistant.Data;
 using Syderio.Modules.AiAssistant.Models;
-using Syderio.Services.Support;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
@@ -28,7 +25,7 @@ public partial class AiTimesheetAllocator
     /// applies the replies, re-checks cached and sibling answers, verifies optimistic winners, then
     /// builds one outcome per slot.
     /// </summary>
-    private async Task<Evaluation> EvaluateDayAsync(string date, List<ReviewItem> items, List<string> projectNames, DateTime now, IReadOnlyList<ProcessActivity> dayActivities, CancellationToken ct)
+    private async Task<Evaluation> EvaluateDayAsync(string date, List<ReviewItem> items, List<string> projectNames, DateTime now, IReadOnlyList<ActivityRecord> dayActivities, CancellationToken ct)
     {
         var eval = new Evaluation();
         // Project names are keyed case-insensitively on their trimmed form; the first spelling

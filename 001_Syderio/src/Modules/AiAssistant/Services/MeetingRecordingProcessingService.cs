@@ -1,5 +1,4 @@
 using System.IO;
-using static Syderio.Services.MeetingRecordingService;
 using static Syderio.Services.MeetingTranscriptionService;
 
 namespace Syderio.Modules.AiAssistant.Services;

@@ -12,11 +12,8 @@ using Syderio.Data;
 using Syderio.Helpers;
 using Syderio.Models;
 using Syderio.Modules.AiAssistant.Services;
-using Syderio.Modules.Desk.Services;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Services;
-using Syderio.Services.Input;
-using Syderio.UI;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 
