@@ -8,20 +8,8 @@ namespace Syderio.Data;
 
 public partial class SyderioDatabase
 {
-    /// <summary>
-    /// Picks colours round-robin by the current project count. For example, with 5 projects and an
-    /// 8-colour palette, this returns entry 5. Deleting projects lowers the count, so colours can
-    /// repeat.
-    /// </summary>
-    private string GetNextColor()
-    {
-        using var cmd = Conn.CreateCommand();
-        cmd.CommandText = "SELECT COUNT(*) FROM Projects";
-        // ExecuteScalar may return null; the fallback gives a count of 0 and the first palette
-        // colour.
-        var count = (long)(cmd.ExecuteScalar() ?? 0L);
-        return ColorPalette[count % ColorPalette.Length];
-    }
+    /// <summary>Task notes are stored in the same JSON form as the planner's event log.</summary>
+    private static readonly System.Text.Json.JsonSerializerOptions _plannerJson = PlannerEvent.JsonOptions;
 
     /// <summary>
     /// Maps a row in the column order that GetAllFolderMappings and GetFolderMapping select;
