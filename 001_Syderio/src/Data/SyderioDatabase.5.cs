@@ -1,6 +1,7 @@
 using System.Data.Common;
 using Syderio.Helpers;
 using Syderio.Models;
+using Syderio.Modules.AiAssistant.Models;
 using Syderio.Services;
 using Microsoft.Data.Sqlite;
 

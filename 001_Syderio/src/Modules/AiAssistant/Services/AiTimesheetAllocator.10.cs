@@ -28,7 +28,7 @@ public partial class AiTimesheetAllocator
     /// applies the replies, re-checks cached and sibling answers, verifies optimistic winners, then
     /// builds one outcome per slot.
     /// </summary>
-    private async Task<Evaluation> EvaluateDayAsync(string date, List<ReviewItem> items, List<string> projectNames, DateTime now, IReadOnlyList<ProcessActivity> dayActivities, CancellationToken ct)
+    private async Task<Evaluation> EvaluateDayAsync(string date, List<ReviewItem> items, List<string> projectNames, DateTime now, IReadOnlyList<ActivityRecord> dayActivities, CancellationToken ct)
     {
         var eval = new Evaluation();
         // Project names are keyed case-insensitively on their trimmed form; the first spelling
