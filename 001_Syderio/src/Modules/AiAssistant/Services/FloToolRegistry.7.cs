@@ -3,14 +3,12 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Syderio.Modules.Planner.Services;
-using Syderio.Modules.Timesheet;
 using Syderio.Services;
-using Syderio.Services.Supabase;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Supabase.Postgrest;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
