@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Modules.FloSync.Models;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -3,7 +3,6 @@ using Syderio.App.Services;
 using Syderio.Core;
 using Syderio.Licensing;
 
-using Syderio.Modules.FloSync.Models;
 using Microsoft.Win32;
 
 namespace Syderio.Modules.FloSync.Services;

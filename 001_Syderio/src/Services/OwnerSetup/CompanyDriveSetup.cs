@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Syderio.Modules.TimeTracker.Models;
 
 namespace Syderio.Services.OwnerSetup
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Syderio.Models;
 using Syderio.Modules.Invoice.Services;
-using Syderio.Modules.TimeTracker.Models;
 using Syderio.Services.CompanyJoin;
 
 namespace Syderio.Services.OwnerSetup

@@ -1,4 +1,3 @@
-using Syderio.Modules.TimeTracker.Models;
 using System;
 using System.Net.Http;
 using System.Text.Json;

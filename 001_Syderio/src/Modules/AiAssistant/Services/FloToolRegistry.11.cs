@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Net.Http;
 using Syderio.Helpers;
-using Syderio.Modules.TimeTracker.Models;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Modules.AiAssistant.Models;
 using Syderio.Modules.AiAssistant.Services;

@@ -12,7 +12,6 @@ using Syderio.Modules.Auth;
 using Syderio.Modules.Auth.ViewModels;
 using Syderio.Modules.Auth.Views;
 using Syderio.Modules.Settings.Views;
-using Syderio.Modules.TimeTracker.Models;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Helpers;
 using Syderio.Services;
