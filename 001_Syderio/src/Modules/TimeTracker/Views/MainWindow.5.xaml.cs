@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Supabase.Gotrue;
 using Syderio;
-using Syderio.Modules.TimeTracker.Models;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Helpers;
 using Syderio.Services;
