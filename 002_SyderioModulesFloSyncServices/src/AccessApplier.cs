@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Syderio.Modules.Sync.Api;
 
 namespace Syderio.Modules.FloSync.Services
 {

@@ -49,7 +49,7 @@ public static class AccessApply
 		{
 			return true;
 		}
-		if (read.Status is not AccessReadStatus.Ok || isServer is null)
+		if (read.Status is not AccessStatus.Ok || isServer is null)
 		{
 			return true;
 		}

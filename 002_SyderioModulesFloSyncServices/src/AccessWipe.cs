@@ -1,5 +1,4 @@
 using System.Linq;
-using Syderio.Runtime;
 
 namespace Syderio.Modules.FloSync.Services;
 

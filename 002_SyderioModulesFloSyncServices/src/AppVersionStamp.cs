@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Modules.Security.Services;
 
 namespace Syderio.Modules.FloSync.Services;
 

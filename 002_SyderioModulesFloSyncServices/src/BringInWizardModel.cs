@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Models;
 
 namespace Syderio.Modules.FloSync.Services;
 

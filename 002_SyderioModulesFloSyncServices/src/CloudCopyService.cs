@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Syderio.Modules.FloStart.Core;
-using Syderio.Modules.FloSync.Settings;
 using Syderio.Services;
 using Microsoft.Win32;
 

@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Syderio.Manager.Lite.Integrations.FloSync;
-using Syderio.Manager.Lite.Protocol;
-using Syderio.Logging;
 
 namespace Syderio.Modules.FloSync.Services
 {

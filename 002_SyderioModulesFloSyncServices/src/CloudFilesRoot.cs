@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using Syderio.Modules.FloSync.Services.Logging;
 
 namespace Syderio.Modules.FloSync.Services;
 

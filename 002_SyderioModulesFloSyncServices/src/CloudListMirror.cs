@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Syderio.Modules.FloSync;
 using Syderio.Modules.FloSync.Services;
-using Syderio.Modules.FloSync.Services.ListMirror;
 
 namespace Syderio.Modules.FloSync.Services;
 

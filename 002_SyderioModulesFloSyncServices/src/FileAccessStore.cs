@@ -45,11 +45,11 @@ public sealed class FileAccessStore : IAccessStore
 
     public FileAccessStore(
         string folder,
-        bool writable = true,
+        bool isWriter = true,
         Func<IReadOnlyList<FloSyncFolder>?>? folders = null)
     {
         _folder = folder;
-        _writable = writable;
+        _writable = isWriter;
         _folders = folders;
     }
 

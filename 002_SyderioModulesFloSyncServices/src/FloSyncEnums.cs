@@ -86,17 +86,6 @@ namespace Syderio.Modules.FloSync.Services
     }
 
     /// <summary>
-    /// Missing and Corrupt are kept apart, so no state file and an unreadable one can be handled
-    /// differently.
-    /// </summary>
-    public enum StateLoadStatus
-    {
-        Missing = 0,
-        Ok = 1,
-        Corrupt = 2
-    }
-
-    /// <summary>
     /// Ok is zero here, unlike StateLoadStatus, where Missing is zero.
     /// </summary>
     public enum StopsStatus

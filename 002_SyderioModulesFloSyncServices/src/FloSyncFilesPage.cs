@@ -499,7 +499,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
         // A folder already in the removed part of the list gets its own message, so a second click
         // does not read as "not in the list".
         if (found is null) return new FolderAddResult(false, read.Removed.Any(r => r.Id == folderId) ? "That folder is already being removed for everyone." : "That folder is not in the list.", null);
-        var result = store.Remove(folderId, isWriter: true);
+        var result = store.Remove(folderId, isOwner: true);
         if (result.Ok)
         {
             FloSyncLog.WriteInfo($"[FloSync] folder removed for everyone from the server window: {found.Name} ({found.RelativePath}).");
@@ -523,7 +523,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
         if (plan.Kind == FloSyncDeleteKind.FloSyncFolder) return RemoveFolderForEveryone(plan.Folder.Id, isOwner);
         var tombstone = FloSyncDelete.TombstoneFor(plan.Path, ChangedBy());
         var store = new FileFolderListStore(SharedFile("folders.json"), isWriter: true, now: _now);
-        var marked = store.MarkRemoved(tombstone, isWriter: true);
+        var marked = store.MarkRemoved(tombstone, isOwner: true);
         if (!marked.Ok) return marked;
         _history.DeletedForEveryone(marked.Folder ?? tombstone);
         var cleared = ClearTicks(plan.Path);

@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Services.Access;
 
 namespace Syderio.Modules.FloSync.Services;
 
@@ -289,19 +288,4 @@ public static class FloSyncFilesSnapshot
     }
 
     internal static string Cei(string? x) => FloSyncAccess.NormalizeDevice(x);
-}
-
-public sealed class FloSyncFilesPageOptions
-{
-    public string FloSyncFolder { get; init; }
-    public string DriveRoot { get; init; }
-    public string ServerMachine { get; init; }
-    public string RcloneExe { get; init; }
-    public Func<DateTime>? Now { get; init; }
-
-    public string WriterMachine { get; init; }
-    public string WriterUser { get; init; }
-    public Action<string>? Warn { get; init; }
-
-    public string InstallerFolder { get; init; }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Syderio.Catalog;
 namespace Syderio.Modules.FloSync.Services;
 
 /// <summary>One short "what happened" line a takeover keeps for the justified rollback

@@ -5,30 +5,6 @@ using System.Linq;
 
 namespace Syderio.Modules.FloSync.Services;
 
-/// <summary>Why a move stopped where it did.</summary>
-public enum MoveOutcome
-{
-    /// <summary>Finished.</summary>
-    Done,
-    /// <summary>Could not start or finish, nothing is wrong with the folder itself. Retry.</summary>
-    Stopped,
-    /// <summary>Could not finish because the folder (or something in it) is in use. Retry when the other program lets go.</summary>
-    InUse,
-    /// <summary>Stopped because something looks wrong where that would take an answer from you.</summary>
-    Blocked
-}
-
-/// <summary>What blocked the move.</summary>
-public enum MoveProblemKind
-{
-    /// <summary>Its timestamp went down between two changes: either of them could have come last.</summary>
-    TimestampWentBackwards,
-    /// <summary>It changed and then changed back inside a few seconds.</summary>
-    ChangedTwice,
-    /// <summary>The same name exists twice on the server with different copies.</summary>
-    DuplicateOnServer
-}
-
 /// <summary>Who to ask, what happened and where to look, for one reason the move stopped.</summary>
 public sealed record MoveProblem(string Path, MoveProblemKind Kind, string Text);
 
@@ -38,8 +14,8 @@ public sealed record MoveResult(MoveOutcome Outcome, string Message, IReadOnlyLi
     string? JournalId = null, IReadOnlyList<string>? Notes = null)
 {
     /// <summary>
-    /// Only Done counts as success. Stopped, InUse and Blocked all mean the move did not finish,
-    /// even though the first two are retryable.
+    /// Only Done counts as success. Refused, Stopped, Cancelled and Failed all mean the move did
+    /// not finish.
     /// </summary>
     public bool Ok => Outcome == MoveOutcome.Done;
 

@@ -244,7 +244,7 @@ public static class FloSyncNames
     {
         var file = FileFor(site);
         // Only this PC's own site may be written, even when the names file can be found.
-        if (file is null || site.Kind != FloSyncSiteKind.ThisPc)
+        if (file is null || site.Kind != FloSyncSiteKind.Desktop)
             throw new InvalidOperationException("this site cannot change names");
         Set(Path.GetDirectoryName(file)!, deviceId, name, changedBy, nowUtc);
     }

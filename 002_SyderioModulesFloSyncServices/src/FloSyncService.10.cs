@@ -11,8 +11,6 @@ using System.Threading;
 using System.Net.Http;
 using System.Net;
 using System.Threading.Tasks;
-using Syderio.Modules.FloSync.Errors;
-using Syderio.Modules.FloSync.Models;
 using Syderio.Modules.FloSync.Views;
 
 namespace Syderio.Modules.FloSync.Services

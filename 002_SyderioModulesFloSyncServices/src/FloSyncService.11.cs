@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Modules.FloSync.Models;
 
 namespace Syderio.Modules.FloSync.Services;
 
@@ -495,7 +494,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     private void RetireOldIdentities(string myId)
     {
         // Only a client running in machine mode has old per-user identities of itself to clear.
-        if (!_site.MachineMode || _site.Kind != FloSyncSiteKind.Client)
+        if (!_site.MachineMode || _site.Kind != FloSyncSiteKind.Desktop)
         {
             return;
         }
@@ -677,7 +676,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         }
 
         // Only a PC writes the label file. The server reads it and renames its D: drive to match.
-        if (_site.Kind != FloSyncSiteKind.Client)
+        if (_site.Kind != FloSyncSiteKind.Desktop)
         {
             return "This can only be changed from a PC.";
         }
@@ -747,7 +746,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
             var id = _myId;
             // Only a client with a known device ID that is not in machine mode checks for a shared
             // disk; every other case yields no warning.
-            if (_site.Kind != FloSyncSiteKind.Client || string.IsNullOrEmpty(id)) return null;
+            if (_site.Kind != FloSyncSiteKind.Desktop || string.IsNullOrEmpty(id)) return null;
             if (_site.MachineMode) return null;
             return SharedDiskFor(id, DateTime.UtcNow);
         }

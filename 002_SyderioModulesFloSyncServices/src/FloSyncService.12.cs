@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using Syderio.Shared.Ipc;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Core.Paths;
-using Syderio.Core.Services;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -82,7 +82,7 @@ namespace Syderio.Modules.FloSync.Services
         {
             // Acts only for a company site with a known device id while storage is healthy, so an
             // unhealthy drive is never read as deleted folders.
-            if (_site.Kind != FloSyncSiteKind.Company || string.IsNullOrEmpty(_myId) || !SafeHealthy())
+            if (_site.Kind != FloSyncSiteKind.Desktop || string.IsNullOrEmpty(_myId) || !SafeHealthy())
             {
                 return false;
             }

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Syderio.Modules.FloSync.Sites;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -2,10 +2,6 @@ namespace Syderio.Modules.FloSync.Services;
 
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Agent.Logging;
-using Syderio.Agent.Paths;
-using Syderio.Agent.Updates.Channel;
-using Syderio.Agent.Updates.Github;
 using Syderio.Modules.FloSync;
 
 public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
@@ -373,9 +369,9 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
 
         // Forgetting removed or stopped folders happens only on clients, after a good folder-list
         // read, and only on the owning computer.
-        if (_site.Kind == FloSyncSiteKind.Client && removedIds.Count > 0 && _keeper.LastReadWasOk && IsOwnerHere())
+        if (_site.Kind == FloSyncSiteKind.Desktop && removedIds.Count > 0 && _keeper.LastReadWasOk && IsOwnerHere())
             ForgetRemovedFolders(pass.round, others);
-        if (_site.Kind == FloSyncSiteKind.Client && pass.round.Stops.Count > 0 && _keeper.LastReadWasOk && IsOwnerHere())
+        if (_site.Kind == FloSyncSiteKind.Desktop && pass.round.Stops.Count > 0 && _keeper.LastReadWasOk && IsOwnerHere())
             UnlistStoppedFolders(pass.round, others);
 
         // Clearing the last logged text lets the same message be logged again if a later pass hits

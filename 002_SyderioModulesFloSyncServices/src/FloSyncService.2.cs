@@ -1,6 +1,4 @@
-using Syderio.Configuration;
 using Syderio.Data;
-using Syderio.RemoteAgents.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
 using System.Text.Json;
-using Syderio.App.Services;
-using Syderio.Core;
 using Syderio.Licensing;
 
-using Syderio.Modules.FloSync.Models;
 using Microsoft.Win32;
 
 namespace Syderio.Modules.FloSync.Services;

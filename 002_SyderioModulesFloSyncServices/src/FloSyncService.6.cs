@@ -90,7 +90,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         var none = new Dictionary<string, AccessDiff>();
         if (!isOwner) return new AccessSaveResult(false,
             "Only an admin or the owner can make changes.", null, none);
-        if (_site.Kind != FloSyncSiteKind.Pc)
+        if (_site.Kind != FloSyncSiteKind.Desktop)
             return new AccessSaveResult(false, "This can only be changed from a PC.", null, none);
         if (!SafeHealthy()) return new AccessSaveResult(false, FloSyncDriveText.NotAvailable, null, none);
         var store = _access.Store;
@@ -166,7 +166,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     public FolderAddResult ClearForEveryone(string relativePath, bool isOwner)
     {
         if (!isOwner) return new FolderAddResult(false, "Only an admin or the owner can make changes.", null);
-        if (_site.Kind != FloSyncSiteKind.Pc)
+        if (_site.Kind != FloSyncSiteKind.Desktop)
             return new FolderAddResult(false, "This can only be changed from a PC.", null);
         if (!SafeHealthy()) return new FolderAddResult(false, FloSyncDriveText.NotAvailable, null);
         var store = _access.Store;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Syderio.Shared.Commands;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -441,7 +441,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     private string MyCopyRemovedRoot => _myCopy?.RemovedRoot ?? RemovedCopiesStore.DefaultRoot;
 
     /// <summary>Whether bringing in a copy is offered here: only on a PC, and only on the Cloud Company PC when the policy says so.</summary>
-    public bool MyCopyAvailable => _site.Kind == FloSyncSiteKind.Pc
+    public bool MyCopyAvailable => _site.Kind == FloSyncSiteKind.Desktop
                                    && (!MyCopyAvailabilityPolicy.Current.OnlyCloudCompanies || CloudCompany);
 
     /// <summary>The folder the panel shows for the list.</summary>
@@ -453,7 +453,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     /// </summary>
     public IReadOnlyList<MyCopyFolderChoice> MyCopyFolders()
     {
-        if (_site.Kind != FloSyncSiteKind.Pc)
+        if (_site.Kind != FloSyncSiteKind.Desktop)
             return [];
 
         var folders = new List<MyCopyFolderChoice>();
@@ -640,7 +640,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     /// <summary>The folder a copy is brought into and where it is on this PC, or why it cannot be.</summary>
     private (FloSyncFolder Entry, string Base, string Error) MyCopyTarget(string folderId)
     {
-        if (_site.Kind != FloSyncSiteKind.Pc)
+        if (_site.Kind != FloSyncSiteKind.Desktop)
             return (null, "", "Bring in my copy only runs on a PC.");
         // The drive check comes before the folder lookup, so a missing Q: drive is reported even
         // for a folder this PC does get.

@@ -450,7 +450,7 @@ namespace Syderio.Modules.FloSync.Services
             // Removed-computer records are written only by a PC whose owner check passes while the
             // drive is healthy; every other machine still drops gone devices from its Syncthing
             // config.
-            var manager = SafeManager() && _site.Kind == FloSyncSiteKind.Pc && SafeHealthy();
+            var manager = SafeManager() && _site.Kind == FloSyncSiteKind.Desktop && SafeHealthy();
             var store = manager ? _access.Store : null;
             var folder = manager ? RemovedPcsFolder() : null;
             var canWrite = manager && store != null && store.CanWrite && folder != null;

@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Domain;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,6 +1,4 @@
 using System.IO;
-using Syderio.Modules.FloSync.Engine;
-using Syderio.Modules.FloSync.Transport;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -21,7 +21,7 @@ namespace Syderio.Modules.FloSync.Services
             {
                 return new FolderAddResult(false, OwnerOnlyMessage, null);
             }
-            if (site.Kind != FloSyncSiteKind.Pc)
+            if (site.Kind != FloSyncSiteKind.Desktop)
             {
                 return new FolderAddResult(false, "Folders can only be given back from a PC.", null);
             }

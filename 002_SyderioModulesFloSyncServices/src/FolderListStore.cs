@@ -46,10 +46,10 @@ public sealed class FileFolderListStore : IFolderListStore
     /// The clock can be injected so removal timestamps are testable. UtcNow is used when none is
     /// given.
     /// </summary>
-    public FileFolderListStore(string file, bool writable, Func<DateTime> now = null)
+    public FileFolderListStore(string file, bool isWriter, Func<DateTime> now = null)
     {
         _file = file;
-        _writable = writable;
+        _writable = isWriter;
         _now = now ?? (() => DateTime.UtcNow);
     }
 
@@ -58,7 +58,7 @@ public sealed class FileFolderListStore : IFolderListStore
     /// </summary>
     public static FileFolderListStore ForSite(FloSyncSite site, string testFile = null) =>
         new(testFile ?? FloSyncFolders.FileFor(site),
-            writable: site.Kind == FloSyncSiteKind.Desktop);
+            isWriter: site.Kind == FloSyncSiteKind.Desktop);
 
     public string File => _file;
     /// <summary>

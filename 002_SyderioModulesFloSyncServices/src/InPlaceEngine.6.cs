@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using Syderio.Modules.FloSync.Models;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -189,7 +189,7 @@ namespace Syderio.Modules.FloSync.Services
       Func<IReadOnlyCollection<string>> freeUpHolders, string statePath = null)
     {
       if (freeUpHolders == null) throw new ArgumentNullException(nameof(freeUpHolders));
-      if (site.Kind != FloSyncSiteKind.DesktopFolder)
+      if (site.Kind != FloSyncSiteKind.Desktop)
         throw new InvalidOperationException("placeholders are for desktop sites only");
       if (!FloSyncPathGuard.IsAllowedFolderPath(site.FolderPath, site))
         throw new InvalidOperationException("the site's folder path is not allowed");

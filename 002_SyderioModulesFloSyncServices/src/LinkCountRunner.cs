@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.State;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Syderio.CloudFiles;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-using Syderio.Shared.Integrations.CloudStorage;
 
 namespace Syderio.Modules.FloSync.Services;
 

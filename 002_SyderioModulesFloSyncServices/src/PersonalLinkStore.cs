@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Syderio.Services.Activity;
 
 namespace Syderio.Modules.FloSync.Services;
 

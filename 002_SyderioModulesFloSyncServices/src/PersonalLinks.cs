@@ -1,5 +1,4 @@
 using System.IO;
-using Syderio.Services.Activity;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Net.Http.Headers;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;

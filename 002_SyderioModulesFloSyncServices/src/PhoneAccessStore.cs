@@ -37,9 +37,9 @@ public sealed class PhoneAccessStore : IAccessStore
             // The returned list holds only this phone's roots and metadata, so the page never sees
             // other targets.
             var list = AccessList.Empty.With(Target, read.Access.List.Roots(Target), read.Folders);
-            // The status is Incomplete unless both the phone read and the access list allow
+            // The status is Partial unless both the phone read and the access list allow
             // adding, which is presumably what the page uses to limit saving.
-            var status = read.Ok && read.Access.CanAdd ? AccessStatus.Ok : AccessStatus.Incomplete;
+            var status = read.Ok && read.Access.CanAdd ? AccessStatus.Ok : AccessStatus.Partial;
             return new AccessRead(list, status, meta, Array.Empty<string>());
         }
         catch

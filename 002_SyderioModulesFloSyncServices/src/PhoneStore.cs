@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Adapter;
 
 namespace Syderio.Modules.FloSync.Services;
 

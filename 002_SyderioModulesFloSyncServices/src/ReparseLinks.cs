@@ -1,5 +1,3 @@
-using Syderio.Modules.FloSync.Services.CloudFiles;
-using Syderio.Modules.FloSync.Services.Platform;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Syderio.Modules.FloSync.Services.Cloud;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,7 +1,5 @@
 namespace Syderio.Modules.FloSync.Services;
 
-public enum ShareEntryKind { File, Folder, Symlink }
-
 public sealed record ShareEntry(
     string Path,                    // share-relative
     long Size,

@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Computers;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
-using Syderio.Modules.FloSync.Services.Bin;
 using Syderio.Services;
 
 namespace Syderio.Modules.FloSync.Services;

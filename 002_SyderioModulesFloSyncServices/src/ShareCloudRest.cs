@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;

@@ -2,24 +2,6 @@ using System.Security.Cryptography;
 
 namespace Syderio.Modules.FloSync.Services;
 
-/// Why a stale file stays.
-public enum StaleKeepReason
-{
-    /// Altered or missing on the server. Never deleted blind.
-    Differs,
-    /// Only this device has it -- the whole reason it cannot be retired yet.
-    OnlyHere,
-    /// A placeholder awaiting download. Clearing it just to remove it
-    /// would download the file again, for nothing.
-    Placeholder,
-    /// A reparse point. Following it could delete data outside our folder.
-    Link,
-    /// <summary>
-    /// Listing or attributes could not be read; the entry is kept rather than guessed at.
-    /// </summary>
-    Unreadable
-}
-
 /// One kept file: RelativePath under the root, Why=reason.
 public sealed record StaleKeptItem(string RelativePath, StaleKeepReason Why);
 

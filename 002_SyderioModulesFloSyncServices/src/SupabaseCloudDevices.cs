@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;

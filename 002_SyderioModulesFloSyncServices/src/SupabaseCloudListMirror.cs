@@ -99,7 +99,7 @@ public sealed class SupabaseCloudListMirror : SupabaseTableStore, IFloSyncCloudL
         bool owner; try { owner = _isOwner(); } catch { owner = false; }
         if (!owner) return new CloudListMirrorResult(true, "computer row only (not the owner)", deviceRows, 0, 0, 0, 0);
         if (input.Folders.Status != FolderListStatus.Ok) return new CloudListMirrorResult(true, "the folder list file did not read completely: lists not copied", deviceRows, 0, 0, 0, 0);
-        if (input.Access.Status != AccessReadStatus.Ok) return new CloudListMirrorResult(true, "the access file did not read completely: lists not copied", deviceRows, 0, 0, 0, 0);
+        if (input.Access.Status != AccessStatus.Ok) return new CloudListMirrorResult(true, "the access file did not read completely: lists not copied", deviceRows, 0, 0, 0, 0);
 
         // Both cloud lists must read fully before any write; a partial cloud list would plan
         // deletes and rewrites that are wrong.

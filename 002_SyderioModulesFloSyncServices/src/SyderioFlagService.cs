@@ -3,7 +3,6 @@ namespace Syderio.Modules.FloSync.Services;
 // Records kept in the flag files: an area's status with its manifest, an area's move switch,
 // and each device's seen report.
 
-using Syderio.Core;
 
 // ---- Manifest ----
 

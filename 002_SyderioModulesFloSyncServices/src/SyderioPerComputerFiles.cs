@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Syderio.Modules.FloSync.Services.Takeover;
 
 namespace Syderio.Modules.FloSync.Services;
 

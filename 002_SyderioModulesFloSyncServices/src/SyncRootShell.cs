@@ -1,9 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Syderio.Modules.FloSync.Services;
-using Syderio.Modules.FloSync.Services.CloudFiles;
-using Syderio.Modules.FloSync.Services.Platform;
-using Syderio.Modules.FloSync.Services.Shell;
 using Microsoft.Win32;
 
 namespace Syderio.Modules.FloSync.Services;

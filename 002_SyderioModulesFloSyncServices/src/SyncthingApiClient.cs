@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;

@@ -354,7 +354,4 @@ public sealed partial class TakeoverEngine
     /// that has come in since. Shaped like <see cref="SetAsideResult"/>.
     /// </summary>
     public sealed record ReturnResult(List<TakeoverSetAside> Items, int Returned, int Waiting, List<string> Problems);
-
-    /// <summary>Outcome of renaming clash copies beside their folder.</summary>
-    public sealed partial record ClashRenameResult(List<TakeoverClash> Renamed, int Pending);
 }
