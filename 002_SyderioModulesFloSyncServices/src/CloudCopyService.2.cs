@@ -1678,10 +1678,10 @@ public sealed class CloudCopyService : IDisposable, ICloudDeleter
                     {
                         outcome = await jobRunner.RunAsync(target.Folder, target.Allowed,
                             WorkdirFor(entry), versionsFolder, _provider, env,
-                            time: DateTime.Now, ct: ct, cloudRoot: _cloudRoot,
-                            extraConflicts: retryConflicts,
-                            offerToMove: retriedOfferMove,
-                            providerName: entry.CloudName).ConfigureAwait(false);
+                            nowLocal: DateTime.Now, ct: ct, cloudRoot: _cloudRoot,
+                            pendingConflicts: retryConflicts,
+                            forceResync: retriedOfferMove,
+                            cloudFolderName: entry.CloudName).ConfigureAwait(false);
                     }
                     res = outcome;
                     // The root move counts as done for a folder only after a successful run.

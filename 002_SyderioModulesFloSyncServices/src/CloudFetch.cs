@@ -197,6 +197,6 @@ public sealed record CloudFetchOptions
     public DeviceKeyStore Keys { get; init; } = null!;
     public CloudFolderGate Gate { get; init; } = null!;
     public Func<string, string> DeviceName { get; init; } = CloudSync.Sanitize;
-    public Func<CloudFetchJob, CancellationToken, Task<CloudSyncResult>> FetchJob { get; init; } = CloudSync.RunFetchAsync;
+    public Func<CloudFetchJob, CancellationToken, Task<CloudSyncResult>> FetchJob { get; init; }
     public Func<RcloneCall, CancellationToken, Task<RcloneRunResult>> Runner { get; init; } = CloudSync.RunAsync;
 }

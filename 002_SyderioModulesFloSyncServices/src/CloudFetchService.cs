@@ -343,7 +343,7 @@ namespace Syderio.Modules.FloSync.Services
                         RenameGuard = () => SafeHealthy() && CloudSyncTarget.Resolve(_site, null, entry, SafeGuardList()) is { Refusal: null, Allowed: true },
                     };
                     res = await job.RunAsync(target.Folder, target.Allowed, workdir, versionsRoot, p, environment, DateTime.Now, ct,
-                        cloudRoot, pending, cloudNameOverride: entry.CloudName).ConfigureAwait(false);
+                        cloudRoot, pending, cloudFolderName: entry.CloudName).ConfigureAwait(false);
                 }
                 // Pending conflicts are replaced only after a run that returned; an early return
                 // or an exception keeps the earlier set for the next sync.

@@ -522,13 +522,13 @@ public sealed class PersonalStorageService : IDisposable
                             lock (_lock) { pending = _runtime.TryGetValue(link.Id, out var rt2) ? rt2.PendingConflicts.ToArray() : Array.Empty<string>(); }
 
                             res = await job.RunAsync(
-                                folder, prepareFirst: true,
+                                folder, folderAllowed: true,
                                 workdir: WorkdirFor(link),
                                 versionsRoot: versionsRoot, provider: link.Provider,
-                                env: env, runDate: DateTime.Now,
+                                env: env, nowLocal: DateTime.Now,
                                 ct: ct,
                                 cloudRoot: _cloudRoot, pendingConflicts: pending,
-                                resetFirst: false, linkName: link.Name).ConfigureAwait(false);
+                                forceResync: false, cloudFolderName: link.Name).ConfigureAwait(false);
 
                             lock (_lock)
                             {
