@@ -194,12 +194,12 @@ public static class FloSyncFilesSnapshot
             var takeoverChecked = takeover?.Folders
                 .FirstOrDefault(t => t.FolderId == f.Id);
             // The statuses are checked in order. A reported problem comes first, then an
-            // unfinished move, where any computer not InPlace or Excluded counts as still moving,
+            // unfinished move, where any computer not Done or NotHere counts as still moving,
             // then server availability, then whether the server gets the folder.
             if (takeoverChecked != null && takeoverChecked.Pcs.Any(p => p.IsProblem))
                 status = "Error: a computer reports a problem with the move to FloSync (" + takeoverChecked.Summary + ").";
             else if (takeoverChecked != null && takeoverChecked.Pcs.Any(p =>
-                     p.Phase is not (TakeoverPhase.InPlace or TakeoverPhase.Excluded)))
+                     p.Phase is not (TakeoverPhase.Done or TakeoverPhase.NotHere)))
                 status = "Moving to FloSync: " + takeoverChecked.Summary + ".";
             else if (serverId == null || !serverKnown)
                 status = "Not checked here: " + (serverId == null

@@ -708,7 +708,7 @@ public sealed class MyCopyRunner
             // The old file is moved into the removed-copies place instead of being deleted, so it
             // can still be got back.
             var put = store.Put(old, rel, _o.FolderName);
-            if (put.State == SideBackup.MoveState.Moved)
+            if (put.State == BinPutState.Done)
             {
                 journal.Gone(rel, put.Message);
                 moved++;

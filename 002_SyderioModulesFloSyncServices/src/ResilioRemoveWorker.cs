@@ -314,7 +314,7 @@ public sealed class ResilioRemoveWorker
         // A single path goes in, so at most one result comes back. A null result falls through to
         // the file-by-file round.
         var put = _bin.PutMany([shareFolder]).FirstOrDefault();
-        if (put is not null && put.State == BinPutState.Moved)
+        if (put is not null && put.State == BinPutState.Done)
             return Answer(req, c, ResilioRemoveState.Removed, after, verdict,
                 "Removed the Resilio share “" + req.Share + "” from " + c.Machine
                 + ": the folder is in the Recycle Bin. " + stillListed, hash, put.Message);
@@ -351,7 +351,7 @@ public sealed class ResilioRemoveWorker
                 return Answer(req, c, ResilioRemoveState.Problem, listing, verdict,
                     "stopped: " + files[i].rel + " is gone but Windows did not show it in the Recycle Bin. "
                     + bin + " files went to the Recycle Bin before it.", hash);
-            if (put.State == BinPutState.Moved)
+            if (put.State == BinPutState.Done)
             {
                 bin++;
                 continue;
@@ -359,7 +359,7 @@ public sealed class ResilioRemoveWorker
             // Files the bin did not take go to Removed copies. Those that fail there are listed as
             // staying.
             var keep = _removed.Put(files[i].full, files[i].rel, req.Share);
-            if (keep.State == BinPutState.Moved) kept++;
+            if (keep.State == BinPutState.Done) kept++;
             else if (keep.State == BinPutState.Lost)
                 return Answer(req, c, ResilioRemoveState.Problem, listing, verdict,
                     "stopped: " + files[i].rel + " could not be checked in Syderio's Removed copies (" + keep.Message + ").", hash);

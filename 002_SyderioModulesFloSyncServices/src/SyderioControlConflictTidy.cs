@@ -119,9 +119,9 @@ public static class SyderioControlConflictTidy
                     // meet.
                     var relative = Path.GetRelativePath(controlRoot, file);
                     var put = holding.Put(file, relative, HoldingFolderName);
-                    // Any state other than Copied is counted as failed. The copy stays in place,
+                    // Any state other than Done is counted as failed. The copy stays in place,
                     // so a later run meets it again.
-                    if (put.State == RemovedCopyPut.Copied)
+                    if (put.State == BinPutState.Done)
                     {
                         moved++;
                         log?.Invoke("[FloSync] a conflict copy of a computer's own card was put aside for " +

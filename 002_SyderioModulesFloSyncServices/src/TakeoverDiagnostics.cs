@@ -39,4 +39,4 @@ public sealed record JoinObservation(
 
 public sealed record JoinStep(
     TakeoverFolderState State, JoinAction Action, string Text,
-    bool BySettledRule = false);
+    bool ShownAgain = false);

@@ -263,11 +263,11 @@ public sealed partial class TakeoverEngine
         foreach (var kv in states)
         {
             var st = kv.Value.State;
-            // A folder holds the update while it is waiting, joined or working, and either has no
+            // A folder holds the update while it is waiting, joining or settling, and either has no
             // start time yet or started no longer than MaxUpdateHold ago. The join start wins over
             // the let-go time when both are set.
-            if ((st.Phase == TakeoverPhase.Waiting || st.Phase == TakeoverPhase.JoinMade
-                || st.Phase == TakeoverPhase.Working) && ((st.JoinStartedUtc ?? st.LetGoUtc) is not DateTime t || nowUtc - t <= MaxUpdateHold))
+            if ((st.Phase == TakeoverPhase.WaitingForSource || st.Phase == TakeoverPhase.Joining
+                || st.Phase == TakeoverPhase.Settling) && ((st.JoinStartedUtc ?? st.LetGoUtc) is not DateTime t || nowUtc - t <= MaxUpdateHold))
                 return string.IsNullOrEmpty(kv.Value.Name) ? kv.Key : kv.Value.Name;
         }
         return null;

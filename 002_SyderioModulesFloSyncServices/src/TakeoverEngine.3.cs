@@ -389,7 +389,7 @@ public sealed partial class TakeoverEngine
 
         // Devices holds value-type entries, so FirstOrDefault gives a default entry with a null
         // Name when no id matches.
-        string? name = c.Devices.FirstOrDefault(d => string.Equals(d.Id, from, StringComparison.OrdinalIgnoreCase)).Name;
+        string? name = c.Devices.FirstOrDefault(d => string.Equals(d.DeviceId, from, StringComparison.OrdinalIgnoreCase)).Name;
         if (string.IsNullOrWhiteSpace(name))
         {
             try { name = c.NameOfDevice?.Invoke(from); } catch { name = null; }

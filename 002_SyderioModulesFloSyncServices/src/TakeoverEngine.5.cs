@@ -117,7 +117,7 @@ public sealed partial class TakeoverEngine
             {
                 StaleClearItem item = ready[at];
                 BinPut result = results[at];
-                if (result.State == BinPutState.InBin) { toBin++; continue; }
+                if (result.State == BinPutState.Done) { toBin++; continue; }
                 if (result.State == BinPutState.Lost)
                 {
                     // The file is gone and so is its Recycle Bin entry: stop here instead of
@@ -132,7 +132,7 @@ public sealed partial class TakeoverEngine
                 // Fallback for a file the Recycle Bin refused but that is still in place. The
                 // store answers with the same BinPut states.
                 BinPut fallback = held.Put(item.FullPath, item.RelativePath, e.Name);
-                if (fallback.State == BinPutState.InBin) { inHeld++; continue; }
+                if (fallback.State == BinPutState.Done) { inHeld++; continue; }
                 if (fallback.State == BinPutState.Lost)
                 {
                     return new(toBin, inHeld, kept, false, item.RelativePath + " could not be put in Syderio's Removed copies and is not in its place any more, so FloSync stopped clearing the old copy (" + fallback.Message + ")");

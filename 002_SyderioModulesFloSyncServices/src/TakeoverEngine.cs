@@ -50,7 +50,7 @@ public sealed partial class TakeoverEngine
     /// <summary>When the FOLDER has data on its file servers (UTC), for this kind of site.</summary>
     private DateTime? PointUtc(FloSyncFolder e)
         => FloSyncCodeTree.PointFor(e, IsServerSite
-            ? FloSyncSiteKind.BackupServer : FloSyncSiteKind.NormalCopy);
+            ? FloSyncSiteKind.Server : FloSyncSiteKind.Desktop);
 
     /// <summary>
     /// The one-copy store for this folder's kept files, or null when this
@@ -167,15 +167,15 @@ public sealed partial class TakeoverEngine
                 // The kind must be decided here, because after Put the copy is no longer in the
                 // folder to compare.
                 var kind = SameContent(file, orig)
-                    ? TakeoverSetAsideKind.Identical
+                    ? TakeoverSetAsideKind.SameContent
                     : FloSyncCodeTree.KeepJoinersVersion(copyTime, origTime, pointUtc)
-                        ? TakeoverSetAsideKind.JoinersVersionKept
-                        : TakeoverSetAsideKind.IsolatedConflict;
+                        ? TakeoverSetAsideKind.SourceDisplaced
+                        : TakeoverSetAsideKind.Differed;
                 // The one-copy store moves it into the holding place.
                 var put = store.Put(file, relOriginal, "folder");
                 switch (put.State)
                 {
-                    case BinPutState.Ok:
+                    case BinPutState.Done:
                         moved.Add(new TakeoverSetAside(relOriginal, kind, put.Message));
                         break;
                     // Lost means the file is neither in the folder nor in the holding place, so
@@ -280,7 +280,7 @@ public sealed partial class TakeoverEngine
                 var put = store.Put(full, rel, "folder");
                 switch (put.State)
                 {
-                    case BinPutState.Ok:
+                    case BinPutState.Done:
                         moved.Add(new TakeoverSetAside(rel, TakeoverSetAsideKind.OnlyHere, put.Message));
                         break;
                     case BinPutState.Lost:
@@ -384,7 +384,7 @@ public sealed partial class TakeoverEngine
                     // The file in the way goes into the holding place before the rename; File.Move
                     // below does not overwrite, so it must be gone first.
                     var bin = store.Put(target, sa.Original, "folder");
-                    if (bin.State != BinPutState.Ok)
+                    if (bin.State != BinPutState.Done)
                     {
                         TryDelete(tmp);
                         pending++;
@@ -647,7 +647,7 @@ public sealed partial class TakeoverEngine
                 if (s.SetAside == null) continue;
                 // When no device matches, FirstOrDefault gives the default value; if the label is
                 // blank, the machine name is used instead.
-                string label = c.Devices.FirstOrDefault(d => string.Equals(d.Id, s.DeviceId, StringComparison.OrdinalIgnoreCase)).Label;
+                string label = c.Devices.FirstOrDefault(d => string.Equals(d.DeviceId, s.DeviceId, StringComparison.OrdinalIgnoreCase)).Name;
                 if (string.IsNullOrWhiteSpace(label)) label = s.Machine;
                 bool mine = !string.IsNullOrEmpty(c.MyDeviceId) && string.Equals(s.DeviceId, c.MyDeviceId, StringComparison.OrdinalIgnoreCase);
                 // Only this computer's own view gets a holding path, because other computers'

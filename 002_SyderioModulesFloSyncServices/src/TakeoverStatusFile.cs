@@ -35,8 +35,8 @@ public sealed record TakeoverStatusFile(
     long? NeedDeletes = null,
     int? PendingClashCopies = null)
 {
-    /// <summary>A pull that's ground to a halt, one way or the other: finished, or surrendered.</summary>
-    public bool IsDone => Phase is TakeoverPhase.Done or TakeoverPhase.Abandoned;
+    /// <summary>A pull that's ground to a halt, one way or the other: finished, or not here at all.</summary>
+    public bool IsDone => Phase is TakeoverPhase.Done or TakeoverPhase.NotHere;
 
     /// <summary>How many clashes this device holds: the stored count, or the ones still listed, which is larger only for files written before the count was stored.</summary>
     public int ClashCount => Math.Max(ClashTotal, Clashes.Count);

@@ -25,11 +25,11 @@ public sealed record TakeoverFolderView(
     IReadOnlyList<TakeoverClashView> Clashes)
 {
     /// <summary>
-    /// Reads as (phase is VerifiedDeleted or Done) &amp;&amp; !IsProblem, so a PC flagged as a
+    /// Reads as (phase is NotHere or Done) &amp;&amp; !IsProblem, so a PC flagged as a
     /// problem never counts as done, even if its phase has reached the end.
     /// </summary>
     private static bool IsDone(TakeoverPcRow p) =>
-        p.Phase is TakeoverPhase.VerifiedDeleted or TakeoverPhase.Done && !p.IsProblem;
+        p.Phase is TakeoverPhase.NotHere or TakeoverPhase.Done && !p.IsProblem;
 
     // Only the PCs that signed up - rows of the other PCs must not hold
     // "every PC done" back.
