@@ -63,7 +63,7 @@ public partial class InstructionEditorDialog : Window
             var saved = await _write.CreateInstructionAsync(
                 targetId: _targetId,
                 issuedOnDate: _issuedOnDate,
-                type: kind,
+                kind: kind,
                 subject: subject,
                 body: body,
                 location: location,

@@ -129,7 +129,7 @@ public sealed class FloBooksView : UserControl
 
             // Probing first gives the plain message for an unreachable server instead of a browser
             // error page.
-            var probe = await FloBooksLink.ProbeAsync(url);
+            var probe = await FloBooksLink.ProbeAsync(url, FloBooksLink.ProbeTimeout);
             Logger.Info("[FloBooks] " + probe.Describe(url));
             if (!probe.Reachable)
             {

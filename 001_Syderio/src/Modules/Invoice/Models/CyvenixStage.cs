@@ -1,5 +1,4 @@
 using Syderio.Services;
-using Syderio.Services.Formatters;
 
 namespace Syderio.Modules.Invoice.Models
 {

@@ -99,7 +99,7 @@ namespace Syderio.Modules.Invoice.Views.Controls
                 // Names are matched case-insensitively against the local list; a cloud project
                 // with no local entry gets Active = false and appears only under Archived or All.
                 _all = response.Models
-                    .Where(m => !Services.TimeBlockPolicy.IsNonProjectTimesheetName(m.Name))
+                    .Where(m => !Syderio.Services.TimeBlockPolicy.IsNonProjectTimesheetName(m.Name))
                     .Select(p => new ProjectPickerItem
                     {
                         Id     = p.Id,

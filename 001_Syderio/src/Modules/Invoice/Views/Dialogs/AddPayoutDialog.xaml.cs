@@ -158,7 +158,7 @@ public partial class AddPayoutDialog : Window
 
             var upload = new PdfUploadService(app.Supabase);
             var (onedrivePath, thumbPath) = await upload.UploadPayoutPdfAsync(
-                sourcePath: sourcePath,
+                sourceFile: sourcePath,
                 vendorName: saved.VendorName,
                 dateReceived: saved.DateReceived,
                 payoutId: saved.Id,

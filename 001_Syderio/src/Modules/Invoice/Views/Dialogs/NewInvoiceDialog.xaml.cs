@@ -312,7 +312,7 @@ public partial class NewInvoiceDialog : Window
                 invoiceNumber: created.InvoiceNumber,
                 dateInvoiced:  created.DateInvoiced,
                 projectName:   projectName,
-                invoiceGuid:   created.Id,
+                invoiceId:     created.Id,
                 projectId:     projectId);
 
             // The invoice is updated only when the upload returned at least one path. When both

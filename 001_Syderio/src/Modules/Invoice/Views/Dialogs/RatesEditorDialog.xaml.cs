@@ -220,8 +220,8 @@ public partial class RatesEditorDialog : Window
         var ratesToday = _service!.GetRatesAt(row.PersonId, DateTime.Today);
         // Shown with two decimals in the current culture, e.g. 312.5 as "R 312.50"; a missing rate
         // shows as a dash.
-        row.ComputedCostText = ratesToday.CostPerHour.HasValue
-            ? $"R {ratesToday.CostPerHour:N2}" : "—";
+        row.ComputedCostText = ratesToday.CostRate.HasValue
+            ? $"R {ratesToday.CostRate:N2}" : "—";
     }
 
     private string ReadChargeoutAt(int personId, DateTime when)

@@ -1,4 +1,10 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Syderio.Helpers;
 using Syderio.Modules.Invoice.Services;
+using Syderio.Modules.Invoice.Views.Dialogs;
 
 namespace Syderio.Modules.Invoice.Views.Tabs;
 
@@ -84,4 +90,93 @@ public sealed class InvoiceRow
 
     private static long ToDayEpoch(System.DateTime d) =>
         (long)(d.Date - new System.DateTime(1970, 1, 1)).TotalDays;
+}
+
+/// <summary>
+/// "Invoices" tab: the invoice register the user may see, newest-paid and oldest-unpaid
+/// first, with new invoice, payment reconciliation and (double-click) edit.
+/// </summary>
+public partial class InvoicesTab : UserControl
+{
+    private readonly InvoiceService _invoiceService;
+    private readonly InvoiceCounterService _counter;
+    private readonly PermissionsService _permissions;
+    private readonly ProjectNameLookup _projectLookup;
+    private readonly PayoutService _payoutService;
+    private readonly ObservableCollection<InvoiceRow> _rows = new();
+
+    public InvoicesTab(
+        InvoiceService invoiceService,
+        InvoiceCounterService counter,
+        PermissionsService permissions,
+        ProjectNameLookup projectLookup,
+        PayoutService payoutService)
+    {
+        InitializeComponent();
+        _invoiceService = invoiceService;
+        _counter = counter;
+        _permissions = permissions;
+        _projectLookup = projectLookup;
+        _payoutService = payoutService;
+        InvoiceGrid.ItemsSource = _rows;
+
+        BtnNewInvoice.IsEnabled = _permissions.CanViewAnyInvoice;
+        BtnReconcile.Visibility = _permissions.IsAdmin || _permissions.IsFinance
+            ? Visibility.Visible : Visibility.Collapsed;
+
+        Loaded += async (_, _) => await ReloadAsync();
+    }
+
+    public async System.Threading.Tasks.Task ReloadAsync()
+    {
+        try
+        {
+            var invoices = await _invoiceService.ListAsync(includeCancelled: true);
+            // Rows are cleared only after the fetch returns, so a failed fetch leaves the
+            // previous rows on screen. Only invoices on projects the user may work on are shown.
+            _rows.Clear();
+            foreach (var inv in invoices
+                         .Where(i => _permissions.CanCreateOnProject(i.ProjectId))
+                         .Select(i => new InvoiceRow(i, _projectLookup.GetName(i.ProjectId)))
+                         .OrderBy(r => r.StatusSortKey))
+                _rows.Add(inv);
+            FooterText.Text = $"{_rows.Count} invoice(s)";
+        }
+        catch (System.Exception ex)
+        {
+            Logger.Warn("InvoicesTab reload failed: " + ex.Message);
+            FooterText.Text = "Could not load invoices: " + ex.Message;
+        }
+    }
+
+    /// <summary>Client names already on the register, offered by the invoice dialogs.</summary>
+    private System.Collections.Generic.List<string> KnownClients() =>
+        _rows.Select(r => r.ClientName).ToList();
+
+    private async void BtnNewInvoice_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new NewInvoiceDialog(_invoiceService, _counter, _payoutService, KnownClients())
+        {
+            Owner = Window.GetWindow(this)
+        };
+        if (dlg.ShowDialog() == true) await ReloadAsync();
+    }
+
+    private async void BtnReconcile_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new PaymentReconcileDialog(_invoiceService, _projectLookup) { Owner = Window.GetWindow(this) };
+        if (dlg.ShowDialog() == true) await ReloadAsync();
+    }
+
+    private async void BtnRefresh_Click(object sender, RoutedEventArgs e) => await ReloadAsync();
+
+    private async void InvoiceGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (InvoiceGrid.SelectedItem is not InvoiceRow row) return;
+        var dlg = new EditInvoiceDialog(_invoiceService, row.Source, KnownClients())
+        {
+            Owner = Window.GetWindow(this)
+        };
+        if (dlg.ShowDialog() == true) await ReloadAsync();
+    }
 }

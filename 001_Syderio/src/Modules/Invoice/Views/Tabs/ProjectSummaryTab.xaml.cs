@@ -10,7 +10,7 @@ using Syderio.Modules.Invoice.Models;
 using Syderio.Modules.Invoice.Services;
 using Syderio.Services;
 using Syderio.Helpers;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace Syderio.Modules.Invoice.Views.Tabs;
 
@@ -81,7 +81,7 @@ public partial class ProjectSummaryTab : UserControl
         // after either one changes.
         _hoursCache      = new ProjectHoursCache(
             () => ProjectHoursService.FromApp(_sync).LoadAllTimeAsync(),
-            tenantKey: () => $"{TenantContext.ReadFilter}|{_supabase.CurrentUser?.Id}");
+            scopeKey: () => $"{TenantContext.ReadFilter}|{_supabase.CurrentUser?.Id}");
 
         PeopleGrid.ItemsSource         = _people;
         InvoicesOnProjectGrid.ItemsSource = _invoices;
@@ -166,7 +166,7 @@ public partial class ProjectSummaryTab : UserControl
             // Invoices for this project — load first so the header's
             // Total/Paid/Left-to-invoice reflects any just-saved invoice.
             // Hours/rates load afterward (below).
-            var invoices = await _invoiceService.ListAsync(projectId, includePaid: false, includeArchived: false);
+            var invoices = await _invoiceService.ListAsync(projectId, unpaidOnly: false, includeCancelled: false);
             // Cleared and refilled before any further await, so the invoice grid already holds
             // this project's rows even if a later step throws and the reload ends in the catch
             // below.
