@@ -22,6 +22,13 @@ public sealed class PayoutService
     /// </summary>
     private static Guid TenantFilter => TenantContext.ReadFilter;
 
+    /// <summary>The table's columns are snake_case (vendor_name, amount_incl_vat…).</summary>
+    private static readonly JsonSerializerOptions Wire = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+        PropertyNameCaseInsensitive = true
+    };
+
     public PayoutService(SupabaseClient supabase, InvoiceMirrorWorker? mirror = null)
     {
         _supabase = supabase;
@@ -136,7 +143,7 @@ public sealed class PayoutService
         draft.UpdatedAt = DateTime.UtcNow;
 
         using var http = _supabase.CreateAuthenticatedHttp();
-        var content = new StringContent(JsonSerializer.Serialize(ToInsertPayload(draft)), Encoding.UTF8, "application/json");
+        var content = new StringContent(JsonSerializer.Serialize(ToInsertPayload(draft), Wire), Encoding.UTF8, "application/json");
         http.DefaultRequestHeaders.Add("Prefer", "return=representation");
         // The insert goes through raw HTTP with ToInsertPayload, so the wire shape, including
         // date-only formats, is controlled here rather than by the model's attributes.
@@ -161,7 +168,7 @@ public sealed class PayoutService
         payout.UpdatedAt = DateTime.UtcNow;
 
         using var http = _supabase.CreateAuthenticatedHttp();
-        var content = new StringContent(JsonSerializer.Serialize(ToUpdatePayload(payout)), Encoding.UTF8, "application/json");
+        var content = new StringContent(JsonSerializer.Serialize(ToUpdatePayload(payout), Wire), Encoding.UTF8, "application/json");
         http.DefaultRequestHeaders.Add("Prefer", "return=representation");
         // The update is keyed by id alone. The row's tenant is neither filtered here nor sent in
         // the payload.
@@ -180,8 +187,7 @@ public sealed class PayoutService
         try
         {
             var rows = JsonSerializer.Deserialize<List<SubConsultantPayout>>(
-                await resp.Content.ReadAsStringAsync(),
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                await resp.Content.ReadAsStringAsync(), Wire);
             if (rows != null && rows.Count > 0) saved = rows[0];
         }
         catch (Exception ex) { Logger.Warn($"Update payout: response decode ignored: {ex.Message}"); }
@@ -240,7 +246,7 @@ public sealed class PayoutService
         p.AmountExclVat, p.AmountInclVat, p.VatRate,
         DateReceived = p.DateReceived.ToString("yyyy-MM-dd"),
         DatePaid = p.DatePaid?.ToString("yyyy-MM-dd"),
-        p.Notes, p.PdfOneDrivePath, p.ThumbnailStoragePath,
+        p.Notes, pdf_onedrive_path = p.PdfOneDrivePath, p.ThumbnailStoragePath,
         p.CreatedBy
     };
 
@@ -255,7 +261,7 @@ public sealed class PayoutService
         p.AmountExclVat, p.AmountInclVat, p.VatRate,
         DateReceived = p.DateReceived.ToString("yyyy-MM-dd"),
         DatePaid = p.DatePaid?.ToString("yyyy-MM-dd"),
-        p.Notes, p.PdfOneDrivePath, p.ThumbnailStoragePath,
+        p.Notes, pdf_onedrive_path = p.PdfOneDrivePath, p.ThumbnailStoragePath,
         UpdatedAt = p.UpdatedAt.ToString("o"),
         DeletedAt = p.DeletedAt?.ToString("o")
     };
