@@ -1,4 +1,3 @@
-using Syderio.Models;
 using Syderio.Services;
 using Microsoft.Data.Sqlite;
 

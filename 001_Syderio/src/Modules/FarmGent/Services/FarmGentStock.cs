@@ -15,7 +15,7 @@ namespace Syderio.Modules.FarmGent.Services;
 public sealed record FarmCommitResult(
     FarmCommitStatus Status,
     FarmRecord? Record,
-    IReadOnlyDictionary<string, string>? Errors);
+    Dictionary<string, string>? Errors);
 
 public static class FarmGentStock
 {

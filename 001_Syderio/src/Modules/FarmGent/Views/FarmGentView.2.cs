@@ -41,8 +41,8 @@ public partial class FarmGentView : UserControl
         // First throws if no purchase group holds this item, so an open purchase must be in the
         // same list that PurchaseGroups splits.
         return PurchaseGroups(all)
-            .First(g => g.Items.Any(i => i.Id == item.Id))
-            .Items;
+            .First(g => g.items.Any(i => i.Id == item.Id))
+            .items;
     }
 
     private FrameworkElement ListRow(FarmListItem item, bool archived)
@@ -280,11 +280,11 @@ public partial class FarmGentView : UserControl
             UniformGrid moves = new() { Columns = 2, Margin = new Thickness(0, 6, 0, 0) };
             // Moving up needs a neighbour above. At 0, or at -1 when the item was not found, the
             // button stays disabled.
-            Button up = DetailButton("Move up", writable && at > 0, () => MoveAsync(item, -1));
+            Button up = DetailButton("Move up", writable && at > 0, () => MoveItemAsync(item, -1));
             // The at >= 0 check keeps Move down disabled when the item is missing from its sibling
             // list (index -1), where at < Count - 1 alone would still pass.
             Button down = DetailButton("Move down", writable && at >= 0 && at < siblings.Count - 1,
-                () => MoveAsync(item, 1));
+                () => MoveItemAsync(item, 1));
             up.Margin = new Thickness(0, 0, 3, 0);
             down.Margin = new Thickness(3, 0, 0, 0);
             moves.Children.Add(up);
@@ -430,45 +430,6 @@ public partial class FarmGentView : UserControl
             : $"{label} date awaiting sync";
 
     /// <summary>
-    /// Applies one patch to one item, then reloads so the row moves to where
-    /// its new state sorts. Returns whether the service accepted it.
-    /// </summary>
-    private async Task<bool> PatchItemAsync(FarmListItem item, FarmListPatch patch)
-    {
-        // The flag clears in finally before the reload, so a reload that is still running never
-        // sees the list as busy.
-        _listBusy = true;
-        ShowListError(null);
-        try
-        {
-            await _service.PatchListItemAsync(item, patch);
-            return true;
-        }
-        catch (FarmGentConflictException ex)
-        {
-            ShowListError(ex.Message);
-        }
-        catch (ArgumentException ex)
-        {
-            ShowListError(ex.Message);
-        }
-        catch (Exception ex) when (IsCloudError(ex))
-        {
-            ShowListError("Not saved: " + ex.Message);
-        }
-        finally
-        {
-            _listBusy = false;
-            // The reload runs after a failure too, so a refused or conflicting patch still shows
-            // the stored state rather than the local guess. The item stays selected.
-            await RefreshAndSelectAsync(item.Id);
-        }
-        // This line is reached only after one of the handled errors. Any other exception
-        // propagates to the caller after the finally block.
-        return false;
-    }
-
-    /// <summary>
     /// The design's one tick: a todo toggles done, an open purchase is
     /// marked bought, and a bought one opens the delivery screen rather
     /// than ticking a third time.
@@ -559,37 +520,6 @@ public partial class FarmGentView : UserControl
         }
     }
 
-    /// <summary>
-    /// Moves an item one step within its visible list, then reloads with
-    /// the item still selected.
-    /// </summary>
-    private async Task MoveAsync(FarmListItem item, int amount)
-    {
-        _listBusy = true;
-        ShowListError(null);
-        try
-        {
-            await _service.MoveListItemAsync(item, amount);
-        }
-        catch (FarmGentConflictException ex)
-        {
-            ShowListError(ex.Message);
-        }
-        catch (ArgumentException ex)
-        {
-            ShowListError(ex.Message);
-        }
-        catch (Exception ex) when (IsCloudError(ex))
-        {
-            ShowListError("Not moved: " + ex.Message);
-        }
-        finally
-        {
-            _listBusy = false;
-            await RefreshAndSelectAsync(item.Id);
-        }
-    }
-
     private async Task AddItemAsync(string kind, string title, string? quantity)
     {
         if (!ListsWritable)
@@ -645,7 +575,7 @@ public partial class FarmGentView : UserControl
     {
         try
         {
-            await RefreshAsync(includeLists: true);
+            await RefreshAsync(keepForm: true, reloadCaches: false);
         }
         catch (Exception ex)
         {

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Syderio.Base;
 using Syderio.Helpers;
 using Syderio.Modules.FarmGent.Models;
 using Syderio.Modules.FarmGent.Services;
@@ -121,7 +120,7 @@ public partial class FarmGentView
             Logger.Warn($"FarmGent: {ex.GetType().Name}: {ex.Message}");
             // Every failure that reaches here is only reported. It never changes the online flag,
             // because only RefreshAsync decides look-only mode.
-            SetStatus($"Something went wrong: {ex.Message}", error: true);
+            SetStatus($"Something went wrong: {ex.Message}", warn: true);
         }
     }
 

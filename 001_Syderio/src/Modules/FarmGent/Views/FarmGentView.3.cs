@@ -206,7 +206,7 @@ public partial class FarmGentView
                     var saved = result.Record!;
                     // _busy is cleared before the refresh. The finally block clears it again and
                     // recomputes the buttons whatever happens.
-                    if (reloadAfter) { ShowEntry(saved); _busy = false; await RefreshAsync(quiet: false, keepSelection: true, openId: saved.Id); }
+                    if (reloadAfter) { ShowEntry(saved); _busy = false; await RefreshAsync(keepForm: true, reloadCaches: true, openId: saved.Id); }
                     SetStatus("Saved");
                     return true;
                 // A commit can end in a removal instead of a save. The screen then moves to a
@@ -216,7 +216,7 @@ public partial class FarmGentView
                     if (reloadAfter)
                     {
                         _busy = false;
-                        await RefreshAsync(quiet: true, keepSelection: true);
+                        await RefreshAsync(keepForm: true, reloadCaches: true);
                         ShowNewEntry();
                         RenderEntries();
                     }
@@ -291,7 +291,7 @@ public partial class FarmGentView
                 await _service.RemoveRecordAsync(entry, _myName);
                 _dirty = false;
                 _busy = false;
-                await RefreshAsync(quiet: true, keepSelection: true);
+                await RefreshAsync(keepForm: true, reloadCaches: true);
                 ShowNewEntry();
                 RenderEntries();
                 SetStatus("Entry removed");
@@ -320,7 +320,7 @@ public partial class FarmGentView
         _dirty = false;
         // It stays null if SafeAsync did not reach the assignment, and then no status is set here.
         bool? reached = null;
-        await SafeAsync(async () => { reached = await RefreshAsync(quiet: false, keepSelection: true, openId: keep); });
+        await SafeAsync(async () => { reached = await RefreshAsync(keepForm: true, reloadCaches: true, openId: keep); });
         if (reached == true) SetStatus("Reloaded from the cloud");
         else if (reached == false) SetStatus("Could not reach the cloud", warn: true);
     }
@@ -344,7 +344,7 @@ public partial class FarmGentView
 
         // Save, then carry on. The save runs with the form locked, so nothing types past it.
         if (!await SaveAsync(reloadAfter: false)) return false;
-        await RefreshAsync(quiet: true, keepSelection: true);
+        await RefreshAsync(keepForm: true, reloadCaches: true);
         return true;
     }
 
@@ -459,7 +459,7 @@ public partial class FarmGentView
                 };
                 // Only sections that have their own screen open on click, and stock receipts are
                 // left out. The click switches the section tab before opening the entry.
-                if (FarmGentRules.Screens.Any(s => s.Key == entity))
+                if (FarmGentRules.Screens.Any(s => s.Id == entity))
                 {
                     // A stock receipt is shown but not opened from here.
                     if (entity != "stock" || !FarmGentStock.IsStockReceipt(record.Values))
@@ -467,7 +467,7 @@ public partial class FarmGentView
                         card.Cursor = Cursors.Hand;
                         card.ToolTip = "Open this entry";
                         var target = record;
-                        card.MouseLeftButtonUp += (_, _) => { SectionTab.SelectedValue = entity; OpenEntry(target); };
+                        card.MouseLeftButtonUp += async (_, _) => await SafeAsync(() => JumpToAsync(target));
                     }
                 }
                 DayHost.Children.Add(card);
@@ -526,7 +526,7 @@ public partial class FarmGentView
         // The lambda reads emptyNote when it is called, not now, so the loaders see the note that
         // is assigned further down. Until then they see null.
         if (cloud) _ = LoadCloudPicturesAsync(version, cache, () => emptyNote);
-        else _ = LoadPhotosAsync(version, cache, () => emptyNote);
+        else _ = ShowPhotosAsync(cache, version, () => emptyNote);
 
         var lists = ListActivity(_day, _date);
         if (lists.Count > 0)

@@ -11,12 +11,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ClosedXML.Excel;
-using Syderio.FloSync.Views;
 using Syderio.Helpers;
 using Syderio.Modules.FarmGent.Models;
 using Syderio.Modules.FarmGent.Services;
 using Syderio.Services;
-using Syderio.ViewModels;
 using DrawingBitmap = System.Drawing.Bitmap;
 using DrawingColor = System.Drawing.Color;
 using DrawingContentAlignment = System.Drawing.ContentAlignment;
@@ -163,7 +161,7 @@ public partial class FarmGentView : UserControl
             }
 
             TrimCloudCaches(state);
-            var width = TileSize(state.Large).px;
+            var width = TileSize(state.Large).Edge;
             // Downloads are limited to three at once; cached thumbnails and decoding do not take
             // the gate.
             var gate = new SemaphoreSlim(3);
@@ -259,7 +257,7 @@ public partial class FarmGentView : UserControl
             return;
         }
 
-        var width = TileSize(state.Large).px;
+        var width = TileSize(state.Large).Edge;
         if (_cloudThumbs.TryGetValue((pic.Id, width), out var thumb) && thumb is not null)
         {
             // Same frozen thumbnail already shown: skipping avoids replacing the Image and a
@@ -299,7 +297,7 @@ public partial class FarmGentView : UserControl
         {
             _cloudBytes.Remove(key);
         }
-        foreach (var key in _cloudThumbs.Keys.Where(k => !keep.Contains(k.id)).ToList())
+        foreach (var key in _cloudThumbs.Keys.Where(k => !keep.Contains(k.Id)).ToList())
         {
             _cloudThumbs.Remove(key);
         }
@@ -385,16 +383,16 @@ public partial class FarmGentView : UserControl
 
     // The modified time belongs in the key, or a photo the farm edits would
     // carry on showing its old self
-    private static string ThumbKey(string path)
+    private static string ThumbKey(string path, int width)
     {
         try
         {
-            return path + "|" + File.GetLastWriteTimeUtc(path).Ticks;
+            return path + "|" + File.GetLastWriteTimeUtc(path).Ticks + "|" + width;
         }
         catch
         {
             // A file that cannot be stat'ed still gets a key, just without the change marker.
-            return path;
+            return path + "|" + width;
         }
     }
 

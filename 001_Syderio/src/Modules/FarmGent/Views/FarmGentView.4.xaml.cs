@@ -27,7 +27,7 @@ public partial class FarmGentView : UserControl
         try
         {
             // The file lookups run on a background thread: a network path can answer slowly.
-            var paths = await Task.Run(() => FarmGentService.PhotoPathsFor(date));
+            var paths = await Task.Run(() => _service.PhotoPathsFor(date));
 
             // A newer call has started since this one began; its result owns the panel, so this
             // one stops without touching it.
@@ -66,7 +66,7 @@ public partial class FarmGentView : UserControl
             // Only photos not yet in the cache are decoded, and that work runs off the UI thread.
             var missing = photos.Where(entry => !_thumbCache.ContainsKey(entry.Key)).ToList();
             var bitmaps = await Task.Run(() => missing
-                .Select(entry => (entry.Key, Source: FarmGentService.DecodedPhoto(entry.Path, width)))
+                .Select(entry => (entry.Key, Source: LoadThumb(entry.Path, width)))
                 .Where(entry => entry.Source != null)
                 .Select(entry => (entry.Key, Source: (BitmapSource)entry.Source!))
                 .ToList());
@@ -108,7 +108,7 @@ public partial class FarmGentView : UserControl
                 // photo.
                 var index = i;
 
-                tile.MouseLeftButtonUp += (_, _) => _ = ShowPhotoAsync(items, index);
+                tile.MouseLeftButtonUp += (_, _) => OpenViewer(items, index, date);
 
                 panel.Children.Add(tile);
             }
@@ -157,7 +157,7 @@ public partial class FarmGentView : UserControl
         try
         {
             var all = ListItems
-                .Where(other => other.ListId == item.ListId && other.Id != item.Id)
+                .Where(other => other.Kind == item.Kind && other.Id != item.Id)
                 .OrderBy(other => other, FarmGentService.ListOrder)
                 .ToList();
 

@@ -12,7 +12,7 @@ namespace Syderio.Modules.FarmGent.Views;
 public partial class FarmGentView : UserControl
 {
     private void AddRunField(Grid grid, int row, int column, string label, int index,
-        string key, string value, string? tooltip)
+        string key, string value, string? tooltip = null)
     {
         var panel = Field(label);
         var box = NewTextBox(value);
