@@ -44,7 +44,7 @@ public partial class OutlookArchiver : IDisposable
         var conversationsSeen = new List<(string ConversationID, string DiskPath, DateTime WhenUtc)>();
         // Called once for each archived message. Duplicates are kept, since the Sent Items pass
         // works from the whole list.
-        void NoteConversation(string conversationId, string diskPath, DateTime whenUtc) =>
+        Action<string, string, DateTime> NoteConversation = (conversationId, diskPath, whenUtc) =>
             conversationsSeen.Add((conversationId, diskPath, whenUtc));
 
         foreach (var mapping in mapped)

@@ -13,8 +13,6 @@ namespace Syderio.Services;
 /// </summary>
 public partial class OutlookArchiver : IDisposable
 {
-    private static readonly Guid OutlookClsid = new Guid("0006F03A-0000-0000-C000-000000000046");
-
     // ---------------------------------------------------------------------------------
     // Folder resolution
     // ---------------------------------------------------------------------------------

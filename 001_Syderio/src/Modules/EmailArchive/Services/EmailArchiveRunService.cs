@@ -60,7 +60,7 @@ public static class EmailArchiveRunService
                 var result = await Task.Run(() =>
                 {
                     using var archiver = new OutlookArchiver(db);
-                    archiver.Connect(daysToLookBack: 3, archiveSwedishFolders: false);
+                    archiver.Connect(attachRetries: 3, launchIfNotRunning: false);
                     return archiver.ArchiveMappings(toRun);
                 });
 

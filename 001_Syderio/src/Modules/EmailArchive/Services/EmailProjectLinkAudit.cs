@@ -111,11 +111,11 @@ public static class EmailProjectLinkAudit
             {
                 rows.Add(new EmailProjectLinkStatus(
                     projectName,
-                    ExistingMapping: null,
-                    WorksOnThisPc: false,
-                    FolderMissingOnThisPc: false,
-                    NeedsRelinking: false,
-                    StatusText: $"Marked as a duplicate of \"{markedAs}\" - not linked separately."));
+                    Mapping: null,
+                    IsWorking: false,
+                    IsDiskMissing: false,
+                    RequiresAttention: false,
+                    StatusLine: $"Marked as a duplicate of \"{markedAs}\" - not linked separately."));
                 continue;
             }
 
@@ -154,10 +154,10 @@ public static class EmailProjectLinkAudit
             rows.Add(new EmailProjectLinkStatus(
                 projectName,
                 mapping,
-                WorksOnThisPc: works,
-                FolderMissingOnThisPc: staleOrUnresolved,
-                NeedsRelinking: !works,
-                StatusText: statusText));
+                IsWorking: works,
+                IsDiskMissing: staleOrUnresolved,
+                RequiresAttention: !works,
+                StatusLine: statusText));
         }
 
         return rows;

@@ -33,7 +33,7 @@ public partial class BindToProjectDialog : Window
         try
         {
             using var http = _supabase.CreateAuthenticatedHttp();
-            string url = $"{SupabaseClient.Url}/rest/v1/projects" +
+            string url = $"{SupabaseClient.SupabaseUrl}/rest/v1/projects" +
                          $"?tenant_id=eq.{_tenantId}&select=id,name&order=name.asc";
             // ConfigureAwait(true) keeps the rest on the UI thread, which the ListBox updates
             // below need.

@@ -86,7 +86,7 @@ public partial class ForcePullDialog : Window
                 // and goes through the same catch and finally as any other failure.
                 if (!OutlookArchiver.IsOutlookRunning())
                     throw new InvalidOperationException("Outlook isn't open.");
-                archiver.Connect(maxRetries: 3, quiet: false);
+                archiver.Connect(attachRetries: 3);
                 foreach (var row in sel)
                 {
                     int n = archiver.CountFolderItems(row.Mapping.OutlookPath);
@@ -150,7 +150,7 @@ public partial class ForcePullDialog : Window
                 {
                     if (!OutlookArchiver.IsOutlookRunning())
                         throw new InvalidOperationException("Outlook isn't open.");
-                    archiver.Connect(maxRetries: 3, quiet: false);
+                    archiver.Connect(attachRetries: 3);
                     // Progress callbacks arrive from the worker thread, and Dispatcher.Invoke
                     // writes each message straight to the status line.
                     var progress = new Progress<string>(s => Dispatcher.Invoke(() => TxtStatus.Text = s));

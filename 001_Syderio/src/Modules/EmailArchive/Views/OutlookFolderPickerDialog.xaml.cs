@@ -72,7 +72,7 @@ namespace Syderio.Modules.EmailArchive.Views
             {
                 folders = await System.Threading.Tasks.Task.Run(() =>
                 {
-                    _archiver.Connect(maxRetries: 3, quiet: true);
+                    _archiver.Connect(attachRetries: 3);
                     return _archiver.GetAllMailFolders();
                 });
             }

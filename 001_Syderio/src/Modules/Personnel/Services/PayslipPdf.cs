@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using Syderio.Helpers;
-using Syderio.Models.Business;
 using Syderio.Modules.Diary.Services;
 using Syderio.Modules.Personnel.Models;
 
