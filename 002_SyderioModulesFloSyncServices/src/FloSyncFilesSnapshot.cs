@@ -1,4 +1,3 @@
-using Syderio.Modules.FloSync.Services.Access;
 
 namespace Syderio.Modules.FloSync.Services;
 
@@ -195,12 +194,12 @@ public static class FloSyncFilesSnapshot
             var takeoverChecked = takeover?.Folders
                 .FirstOrDefault(t => t.FolderId == f.Id);
             // The statuses are checked in order. A reported problem comes first, then an
-            // unfinished move, where any computer not InPlace or Excluded counts as still moving,
+            // unfinished move, where any computer not Done or NotHere counts as still moving,
             // then server availability, then whether the server gets the folder.
             if (takeoverChecked != null && takeoverChecked.Pcs.Any(p => p.IsProblem))
                 status = "Error: a computer reports a problem with the move to FloSync (" + takeoverChecked.Summary + ").";
             else if (takeoverChecked != null && takeoverChecked.Pcs.Any(p =>
-                     p.Phase is not (TakeoverPhase.InPlace or TakeoverPhase.Excluded)))
+                     p.Phase is not (TakeoverPhase.Done or TakeoverPhase.NotHere)))
                 status = "Moving to FloSync: " + takeoverChecked.Summary + ".";
             else if (serverId == null || !serverKnown)
                 status = "Not checked here: " + (serverId == null
@@ -289,19 +288,4 @@ public static class FloSyncFilesSnapshot
     }
 
     internal static string Cei(string? x) => FloSyncAccess.NormalizeDevice(x);
-}
-
-public sealed class FloSyncFilesPageOptions
-{
-    public string FloSyncFolder { get; init; }
-    public string DriveRoot { get; init; }
-    public string ServerMachine { get; init; }
-    public string RcloneExe { get; init; }
-    public Func<DateTime>? Now { get; init; }
-
-    public string WriterMachine { get; init; }
-    public string WriterUser { get; init; }
-    public Action<string>? Warn { get; init; }
-
-    public string InstallerFolder { get; init; }
 }
