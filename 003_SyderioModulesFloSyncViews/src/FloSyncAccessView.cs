@@ -176,7 +176,7 @@ internal sealed class FloSyncAccessView : UserControl
             foreach (var entry in history.Take(FloSyncView.PopupHistoryLines))
                 stack.Children.Add(new TextBlock
                 {
-                    Text = FloSyncHistory.Line(entry, useLocalTime: true, now: now),
+                    Text = FloSyncHistory.Line(entry, withTarget: false, nowUtc: now),
                     Foreground = Dim,
                     FontSize = 11.5,
                     TextWrapping = TextWrapping.Wrap,

@@ -51,7 +51,7 @@ public sealed partial class FloSyncView : UserControl
         {
             box.Children.Add(new TextBlock
             {
-                Text = FloSyncHistory.Line(entry, useLocalTime: true, now: now),
+                Text = FloSyncHistory.Line(entry, withTarget: true, nowUtc: now),
                 Foreground = DText,
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,

@@ -31,20 +31,6 @@ internal sealed record SharedLinksRead(
     public IReadOnlyDictionary<Guid, string> Tokens { get; init; } = new Dictionary<Guid, string>();
 }
 
-/// <summary>
-/// The name a personal storage link suggests for a folder of this PC: the folder's own name, or
-/// "Drive D" for the root of a disk.
-/// </summary>
-internal static class PersonalFolderName
-{
-    internal static string Suggest(string folder)
-    {
-        var trimmed = (folder ?? "").Trim().TrimEnd('\\', '/');
-        var name = Path.GetFileName(trimmed);
-        if (!string.IsNullOrWhiteSpace(name)) return name;
-        return trimmed.Length >= 1 && char.IsLetter(trimmed[0]) ? "Drive " + char.ToUpperInvariant(trimmed[0]) : "My folder";
-    }
-}
 
 public sealed partial class FloSyncView
 {

@@ -219,7 +219,7 @@ internal sealed class FloDriveResilioKeeperRuntime : IResilioKeeperRuntime
     // Only a share that is still in use by Resilio counts as not taken over;
     // any other state means nothing is left for Resilio to sync there.
     public bool TakenOverOrGone(string shareFolder)
-        => ResilioLetGo.StateOf(shareFolder) != LetGoState.InUse;
+        => ResilioLetGo.StateOf(shareFolder) != LetGoState.Syncing;
 
     public bool Start(string installPath)
     {

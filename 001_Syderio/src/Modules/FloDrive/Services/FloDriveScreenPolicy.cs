@@ -140,13 +140,13 @@ namespace Syderio.Modules.FloDrive.Services
         /// any other health shows the folder's own status text.</summary>
         public static string StatusLabel(FolderRow row)
         {
-            // Offline shows as Listed, since the folder is still one this computer gets.
+            // Not checked shows as Listed, since the folder is still one this computer gets.
             switch (row.Health)
             {
-                case FolderHealth.Synced: return "Up to date";
+                case FolderHealth.UpToDate: return "Up to date";
                 case FolderHealth.Paused: return "Paused";
-                case FolderHealth.Error: return "Needs attention";
-                case FolderHealth.Offline: return "Listed";
+                case FolderHealth.Problem: return "Needs attention";
+                case FolderHealth.NotChecked: return "Listed";
                 default: return row.StatusText;
             }
         }

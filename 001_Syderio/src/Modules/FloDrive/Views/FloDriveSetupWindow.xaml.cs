@@ -336,7 +336,7 @@ public partial class FloDriveSetupWindow : Window
                     map.IsMappedToExpectedPath ? "Ready (old style)" : "Needs action",
                     map.IsMappedToExpectedPath
                         ? "Working, but run Create/repair to upgrade to the branded Flo drive."
-                        : map.Detail));
+                        : map.Message));
             }
         }
         catch (Exception ex)
@@ -1561,7 +1561,7 @@ public partial class FloDriveSetupWindow : Window
                 var map = FloDriveDriveMapper.Inspect(SelectedLetter(), TxtBackingFolder.Text.Trim());
                 TxtWizardDriveStatus.Text = map.IsMappedToExpectedPath
                     ? $"Working (old style): run Create/repair to upgrade to the branded Flo ({map.Letter}:) drive."
-                    : "Needs action: " + (vhd.VhdFileExists ? vhd.Detail : map.Detail);
+                    : "Needs action: " + (vhd.VhdFileExists ? vhd.Detail : map.Message);
             }
         }
         catch (Exception ex)
