@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Syderio.App.Services;
-using Syderio.Core;
 using Syderio.Licensing;
 
 using Microsoft.Win32;

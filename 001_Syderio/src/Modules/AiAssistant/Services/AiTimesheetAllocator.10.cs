@@ -4,11 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Syderio.Helpers;
-using Syderio.Infrastructure;
 using Syderio.Models;
-using Syderio.Modules.AiAssistant.Data;
 using Syderio.Modules.AiAssistant.Models;
-using Syderio.Services.Support;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
