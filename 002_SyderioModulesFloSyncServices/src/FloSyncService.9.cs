@@ -495,7 +495,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     }
 
     /// <summary>What the checks read about this PC, taken at the moment they run.</summary>
-    private MyCopyEnvironment MyCopyEnvironmentNow(string notSettled) => new()
+    private MyCopyEnvironment MyCopyEnvironmentNow(string notSettled = null) => new()
     {
         Tools = _myCopy?.Tools ?? OldToolSources.Real,
         ReadDrive = _myCopy?.ReadDrive ?? FloSyncDiskSpace.ReadDrive,

@@ -256,7 +256,7 @@ public sealed partial class InPlaceEngine : IDisposable
         // Directories, online-only and partly filled files were not opened with their data, so
         // they are not kept.
         if (current is null || current.IsDirectory
-            || current.Kind is DiskKind.Stub or DiskKind.Partial or DiskKind.Unknown)
+            || current.Kind is DiskKind.Stub or DiskKind.Partial or DiskKind.Other)
         {
             return false;
         }
@@ -332,7 +332,7 @@ public sealed partial class InPlaceEngine : IDisposable
                 _dirty = true;
                 continue;
             }
-            if (d.Kind is DiskKind.Partial or DiskKind.Unknown)
+            if (d.Kind is DiskKind.Partial or DiskKind.Other)
             {
                 continue;
             }
@@ -366,7 +366,7 @@ public sealed partial class InPlaceEngine : IDisposable
         {
             ct.ThrowIfCancellationRequested();
             if (!walk.Entries.TryGetValue(rel, out var d) || d.IsDirectory
-                || d.Kind is DiskKind.Stub or DiskKind.Partial or DiskKind.Unknown)
+                || d.Kind is DiskKind.Stub or DiskKind.Partial or DiskKind.Other)
             {
                 continue;
             }
@@ -760,7 +760,7 @@ public sealed partial class InPlaceEngine : IDisposable
                 _dirty = true;
                 continue;
             }
-            if (d.Kind is DiskKind.Partial or DiskKind.Unknown || _busy.ContainsKey(rel))
+            if (d.Kind is DiskKind.Partial or DiskKind.Other || _busy.ContainsKey(rel))
             {
                 continue;
             }

@@ -65,7 +65,7 @@ public static class InPlacePins
             // Nothing counts as newly unpinned until the baseline is done, so the first pass does
             // not treat every unpinned file as a fresh request.
             if (baselineDone && !previous.Contains(d.Rel)
-                && d.Kind is DiskKind.Placeholder or DiskKind.Hydrated
+                && d.Kind is DiskKind.Stub or DiskKind.Hydrated
                 && !IsUnderAny(d.Rel, pinnedTop) && !skip(d.Rel))
                 fresh.Add(d.Rel);
         }

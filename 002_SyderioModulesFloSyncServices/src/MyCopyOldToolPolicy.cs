@@ -13,8 +13,8 @@ public sealed class MyCopyOldToolPolicy
     /// Every kind is treated as writing in one step while TwoStepForCloudTools is off.
     /// </summary>
     public bool IsTwoStep(OldToolKind kind)
-        => TwoStepForCloudTools && kind is OldToolKind.Remote or OldToolKind.Backup or OldToolKind.RemoteGoogle
-                                       or OldToolKind.BackupGoogle or OldToolKind.Settings;
+        => TwoStepForCloudTools && kind is OldToolKind.OneDrive or OldToolKind.Dropbox or OldToolKind.GoogleDrive
+                                       or OldToolKind.OtherCloudFiles;
 
     /// <summary>The live answer; tests set it around their own scope.</summary>
     public static MyCopyOldToolPolicy Current { get; set; } = new();

@@ -486,7 +486,7 @@ public sealed class MyCopyWizardModel
         {
             lines.Add("About " + FolderMover.Size(plan.BytesToDrive) + " will be written into the drive on this PC.");
         }
-        lines.Add(guard.Mode == MyCopyMode.ReplaceWithRecycle
+        lines.Add(guard.Mode == MyCopyMode.OneGo
             ? "When every file is checked, your old files move into FloSync's Removed copies place and stay there for 30 days. Nothing is deleted."
             : "Your old folder is not touched now. You can clean it up later, once your old sync tool no longer covers it.");
         return lines;

@@ -187,7 +187,7 @@ public sealed class MyCopyRunner
         // journalled and no file is touched.
         if (unknown.Count > 0)
         {
-            return new MyCopyResult(MyCopyState.Problem, unknown.Count.ToString("N0", CultureInfo.InvariantCulture) + " files cannot be compared with the server's yet. Nothing was changed. Try again in a minute.",
+            return new MyCopyResult(MyCopyState.Waiting, unknown.Count.ToString("N0", CultureInfo.InvariantCulture) + " files cannot be compared with the server's yet. Nothing was changed. Try again in a minute.",
                 journal.Id, plan, 0, 0, 0, 0, 0, 0, unknown.Select(u => u + " cannot be compared with the server's right now").ToList(), Array.Empty<string>(),
                 Array.Empty<string>(), null);
         }
@@ -297,9 +297,9 @@ public sealed class MyCopyRunner
             // One pending file is enough to keep the whole old folder untouched, because the
             // clean-up works from the journal and a file still waiting has no verified copy to
             // fall back on.
-            if (_o.Mode == MyCopyMode.Real && pending.Count == 0)
+            if (_o.Mode == MyCopyMode.OneGo && pending.Count == 0)
                 cleaned = await CleanUpOldFilesAsync(journal, progress, ct).ConfigureAwait(false);
-            else if (_o.Mode == MyCopyMode.Real)
+            else if (_o.Mode == MyCopyMode.OneGo)
                 message = pending.Count.ToString("N0", CultureInfo.InvariantCulture) + " files are not done yet, so nothing was taken out of your old folder. Run it again.";
 
             // A test run ends Done when nothing is pending, although it never clears the old
