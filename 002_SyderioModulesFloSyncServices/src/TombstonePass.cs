@@ -75,7 +75,7 @@ public sealed class TombstonePass
                 switch (action)
                 {
                     case TombstoneAction.RemovePlaceholder:
-                        (RemovePlaceholder ?? PlaceholderDelete.RemoveWithoutMetadata)(abs);
+                        (RemovePlaceholder ?? (p => PlaceholderDelete.RemoveWithoutMetadata(p)))(abs);
                         removed++; actions++;
                         // Announces the deletion only when the path is known to be alive globally;
                         // false or a failed query (null) skips it.
