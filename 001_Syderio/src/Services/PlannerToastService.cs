@@ -50,7 +50,7 @@ public sealed class PlannerToastService : IDisposable
             var today = DateOnly.FromDateTime(DateTime.Today);
             foreach (var t in _db.GetAllPlannerTasks())
             {
-                if (t.Status != PlannerStatus.NotStarted && t.Status != PlannerStatus.Waiting) continue;
+                if (t.Status != PlannerStatus.New && t.Status != PlannerStatus.Waiting) continue;
                 if (!t.ReminderRequested) continue;
                 // A reminder date earlier than today still fires, so reminders missed while the
                 // app was closed go out on the next check.
@@ -144,7 +144,7 @@ public sealed class PlannerToastService : IDisposable
             "<p style='color:#999;font-size:12px;margin-top:16px'>Sent automatically by Syderio.</p>";
 
         // A false here means "use the toast instead".
-        var ok = await _mail.SendAsync(_userEmail, _currentUser, subject, html: html, text: text);
+        var ok = await _mail.SendAsync(_userEmail, _currentUser, subject, htmlBody: html, textBody: text);
         if (!ok)
         {
             Logger.Warn($"Planner reminder email failed for task {t.Id} ({_mail.LastError ?? "no reason given"}); falling back to toast.");

@@ -1,6 +1,7 @@
 using System.IO;
 using Syderio.Data;
 using Syderio.Helpers;
+using Syderio.Modules.Planner.Services;
 
 namespace Syderio.Modules.Planner;
 

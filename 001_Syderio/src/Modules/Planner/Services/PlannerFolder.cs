@@ -144,7 +144,7 @@ public static class PlannerFolder
                         task.CompletionDate = ev.At;
                         task.MarkedDoneBy = ev.By;
                     }
-                    else if (task.Status is PlannerStatus.New or PlannerStatus.InProcess or PlannerStatus.OnHold)
+                    else if (task.Status is PlannerStatus.New or PlannerStatus.Waiting)
                     {
                         task.CompletionDate = null;
                         task.MarkedDoneBy = null;

@@ -237,7 +237,7 @@ public partial class PlannerView : UserControl
     private bool RowMatchesFilters(PlannerTaskRow r)
     {
         // Tab
-        bool inTab = _showCompleted ? (r.Status is PlannerStatus.Complete or PlannerStatus.Cancelled) : r.Status is PlannerStatus.Open or PlannerStatus.Archived;
+        bool inTab = _showCompleted ? (r.Status is PlannerStatus.Completed or PlannerStatus.Deleted) : r.Status is PlannerStatus.New or PlannerStatus.Waiting;
         if (!inTab) return false;
 
         // People
@@ -274,8 +274,8 @@ public partial class PlannerView : UserControl
     {
         // These counts use the same status split as the tab filter and ignore the people, project
         // and search filters.
-        int active = AllRows.Count(r => r.Status is PlannerStatus.Open or PlannerStatus.Archived);
-        int completed = AllRows.Count(r => r.Status is PlannerStatus.Complete or PlannerStatus.Cancelled);
+        int active = AllRows.Count(r => r.Status is PlannerStatus.New or PlannerStatus.Waiting);
+        int completed = AllRows.Count(r => r.Status is PlannerStatus.Completed or PlannerStatus.Deleted);
         TxtActiveCount.Text = active.ToString();
         TxtCompletedCount.Text = completed.ToString();
     }

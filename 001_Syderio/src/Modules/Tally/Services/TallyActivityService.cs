@@ -44,6 +44,16 @@ namespace Syderio.Modules.Tally.Services
         public List<long> ActivityIds { get; } = new();
     }
 
+    /// <summary>
+    /// One project's share of a day, for the ring and its legend.
+    /// </summary>
+    public class TallyProject
+    {
+        public string Name { get; set; } = "";
+        public string Color { get; set; } = "#6B7280";
+        public double Hours { get; set; }
+    }
+
     public class TallyDay
     {
         public string Date { get; set; } = "";

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Syderio.Data;
 using Syderio.Modules.Tally.Services;
 using Syderio.Services;

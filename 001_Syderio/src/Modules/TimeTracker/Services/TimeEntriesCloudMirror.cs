@@ -833,7 +833,7 @@ namespace Syderio.Modules.TimeTracker.Services
                 {
                     return result;
                 }
-                var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?user_id=eq.{userId}" +
+                var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?user_id=eq.{userId}" +
                           $"&entry_date=eq.{dateStr}&project_id=not.is.null&select=*" +
                           $"&order=start_time.asc&limit=1000&offset={{0}}";
                 var offset = 0;
@@ -1015,7 +1015,7 @@ namespace Syderio.Modules.TimeTracker.Services
 
         private static async Task<PostOutcome> PostOneKeySetAsync(HttpClient http, IReadOnlyList<Dictionary<string, object>> rows)
         {
-            var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?on_conflict=id&select=id";
+            var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?on_conflict=id&select=id";
             using var insReq = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(JsonSerializer.Serialize(rows, _json), Encoding.UTF8, "application/json")
@@ -1303,7 +1303,7 @@ namespace Syderio.Modules.TimeTracker.Services
                                                    IReadOnlyList<string> machines, bool mainLaneOnly,
                                                    bool includeNullMachine = true)
         {
-            var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?user_id=eq.{userId}&entry_date=eq.{dateStr}";
+            var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?user_id=eq.{userId}&entry_date=eq.{dateStr}";
             if (keepIds.Count > 0)
             {
                 // With no keep ids, every matching row of the day is in scope of the delete.
@@ -1812,7 +1812,7 @@ namespace Syderio.Modules.TimeTracker.Services
                 var offset = 0;
                 while (true)
                 {
-                    var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?user_id=eq.{userId}" +
+                    var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?user_id=eq.{userId}" +
                               $"&entry_date=gte.{from:yyyy-MM-dd}&entry_date=lte.{to:yyyy-MM-dd}" +
                               "&order=entry_date.asc,start_time.asc" +
                               "&select=entry_date,start_time,end_time,project_id,machine,source" +
@@ -2011,7 +2011,7 @@ namespace Syderio.Modules.TimeTracker.Services
         /// </summary>
         private static async Task<RecoveryPost?> PostRowsAsync(HttpClient http, IReadOnlyList<Dictionary<string, object>> rows)
         {
-            var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?on_conflict=id";
+            var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?on_conflict=id";
             using var req = new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = new StringContent(JsonSerializer.Serialize(rows, _json), Encoding.UTF8, "application/json")
@@ -2050,7 +2050,7 @@ namespace Syderio.Modules.TimeTracker.Services
                     var dateFilter = chunk.Length == 1
                         ? "entry_date=eq." + chunk[0]
                         : "entry_date=in.(" + string.Join(",", chunk) + ")";
-                    var url = $"{SupabaseConfig.Url}/rest/v1/time_entries?user_id=eq.{userId}&{dateFilter}" +
+                    var url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries?user_id=eq.{userId}&{dateFilter}" +
                               $"&source=eq.phone&select=*&order=entry_date.asc,start_time.asc" +
                               $"&limit=1000&offset={{0}}";
                     var offset = 0;

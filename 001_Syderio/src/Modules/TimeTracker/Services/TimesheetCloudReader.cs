@@ -55,7 +55,7 @@ namespace Syderio.Modules.TimeTracker.Services
                 // back as signed-out.
                 await _supabase.EnsureFreshTokenAsync().ConfigureAwait(false);
                 using var http = _supabase.CreateAuthenticatedHttp();
-                string url = $"{SupabaseConfig.Url}/rest/v1/staff?select=name,profile_id,phone";
+                string url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/staff?select=name,profile_id,phone";
                 using var resp = await http.GetAsync(url).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                 {
@@ -261,7 +261,7 @@ namespace Syderio.Modules.TimeTracker.Services
         private static string BuildUrl(string fromStr, string toStr, string filters, bool withKind,
                                        bool unallocatedOnly, bool withLane = false, bool privateWorkOnly = false)
         {
-            string url = $"{SupabaseConfig.Url}/rest/v1/time_entries" +
+            string url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/time_entries" +
                          $"?entry_date=gte.{fromStr}&entry_date=lte.{toStr}" +
                          "&order=entry_date.asc,user_id.asc,start_time.asc" +
                          "&select=user_id,entry_date,start_time,end_time,project_id," +
@@ -286,7 +286,7 @@ namespace Syderio.Modules.TimeTracker.Services
             {
                 await _supabase.EnsureFreshTokenAsync().ConfigureAwait(false);
                 using var http = _supabase.CreateAuthenticatedHttp();
-                string url = $"{SupabaseConfig.Url}/rest/v1/tenant_settings?select=private_work_treatment&limit=1";
+                string url = $"{Syderio.Services.SupabaseClient.SupabaseUrl}/rest/v1/tenant_settings?select=private_work_treatment&limit=1";
                 using var resp = await http.GetAsync(url).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return null;
                 using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync().ConfigureAwait(false));

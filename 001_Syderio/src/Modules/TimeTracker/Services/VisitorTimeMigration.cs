@@ -208,7 +208,7 @@ internal static class VisitorTimeMigration
         {
             if (run.Migrated) continue;
             if (run.Id == currentSessionId) continue;
-            if (run.Store != TimesheetStore.Standard) continue;
+            if (run.Store != TimesheetStoreKind.Owner) continue;
             var person = TimesheetPerson.Normalise(run.PersonId);
             // Only time recorded under someone other than the owner.
             if (person is null || person == owner) continue;
@@ -219,7 +219,7 @@ internal static class VisitorTimeMigration
             // If the owner identity was confirmed at or after the start of this run, the
             // work may have been theirs all along, and moving it would be a guess. Such
             // days are listed for review instead.
-            var confirmedLater = runs.Any(o => o.Store == TimesheetStore.Standard
+            var confirmedLater = runs.Any(o => o.Store == TimesheetStoreKind.Owner
                                                 && o.OwnerMirrorAttached
                                                 && o.StartLocal >= run.StartLocal
                                                 && o.Id != run.Id);

@@ -273,7 +273,7 @@ namespace Syderio.Modules.TimeTracker.Views
                 // Newest incomplete day first so the most recent gap isn't buried at the bottom of the list.
                 var nagDays = missing
                     .OrderByDescending(d => d)
-                    .Select(d => new NagDayItem(d, IsToday: d == DateTime.Today, IsIncomplete: nagDbSet.Contains(d)))
+                    .Select(d => new NagDayItem { Date = d, Label = d.ToString("ddd dd MMM") + (d == DateTime.Today ? " (today)" : nagDbSet.Contains(d) ? " (incomplete)" : "") })
                     .ToList();
 
                 // A single missing day ignores the 2.5h dismissal gap and shows on every tick

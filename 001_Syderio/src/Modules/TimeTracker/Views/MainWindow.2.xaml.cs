@@ -46,10 +46,10 @@ namespace Syderio.Modules.TimeTracker.Views
                     // was.
                     PushUndo(block.Date);
                     _db.DeleteBlock(block.Id, new TimeBlockMutationContext(
-                        source: "timeline_context_delete",
-                        requestedBy: "user",
-                        reason: "manual_delete",
-                        replacementExpectation: block.Date));
+                        EventSource: "timeline_context_delete",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_delete",
+                        BasisKey: block.Date));
                     // The delete is followed by a forced rebuild and a CSV sync, so the timeline
                     // and the shared timesheet both drop the block at once.
                     _isDirty = true;
@@ -201,10 +201,10 @@ namespace Syderio.Modules.TimeTracker.Views
                     // A block that was never stored has Id 0 or less, so there is no row to delete
                     // and the rebuild below drops it.
                     if (block.Id > 0) _db.DeleteBlock(block.Id, new TimeBlockMutationContext(
-                        source: "block_editor_delete",
-                        requestedBy: "user",
-                        reason: "manual_delete",
-                        replacementExpectation: block.Date));
+                        EventSource: "block_editor_delete",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_delete",
+                        BasisKey: block.Date));
                 }
                 else
                 {
@@ -214,10 +214,10 @@ namespace Syderio.Modules.TimeTracker.Views
                     block.IsConfirmed = true;
                     block.Id = 0;
                     _db.ReplaceBlock(oldId, block, new TimeBlockMutationContext(
-                        source: "block_editor_save",
-                        requestedBy: "user",
-                        reason: "manual_pick",
-                        replacementExpectation: block.Date));
+                        EventSource: "block_editor_save",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_pick",
+                        BasisKey: block.Date));
                     // The project and confidence were captured before the dialog ran, so the AI
                     // can be contradicted only when the worker really changed the pick.
                     ContradictAiIfOverridden(block, originalProject, originalConfidence);
@@ -505,10 +505,10 @@ namespace Syderio.Modules.TimeTracker.Views
                 block.IsConfirmed = true;
                 block.Id = 0;
                 _db.ReplaceBlock(oldId, block, new TimeBlockMutationContext(
-                    source: "accept_suggestions_bulk",
-                    requestedBy: "user",
-                    reason: "suggested_project",
-                    replacementExpectation: block.Date));
+                    EventSource: "accept_suggestions_bulk",
+                    ActorType: "user", ActorId: null,
+                    BasisType: "suggested_project",
+                    BasisKey: block.Date));
                 if (!string.IsNullOrWhiteSpace(block.ProjectName))
                 {
                     _db.EnsureProject(block.ProjectName);
@@ -544,19 +544,19 @@ namespace Syderio.Modules.TimeTracker.Views
                 if (coversStart && coversEnd)
                 {
                     _db.DeleteBlock(b.Id, new TimeBlockMutationContext(
-                        source: "timeline_overlap_delete",
-                        requestedBy: "user",
-                        reason: "manual_drag",
-                        replacementExpectation: b.Date));
+                        EventSource: "timeline_overlap_delete",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_drag",
+                        BasisKey: b.Date));
                 }
                 else if (start > b.StartTime && end < b.EndTime) // Punching a hole in the middle
                 {
                     // Can't split without creating a new block, so the whole block is deleted.
                     _db.DeleteBlock(b.Id, new TimeBlockMutationContext(
-                        source: "timeline_overlap_delete",
-                        requestedBy: "user",
-                        reason: "manual_drag",
-                        replacementExpectation: b.Date));
+                        EventSource: "timeline_overlap_delete",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_drag",
+                        BasisKey: b.Date));
                 }
                 else if (coversStart)
                 {
@@ -566,10 +566,10 @@ namespace Syderio.Modules.TimeTracker.Views
                     b.StartTime = end;
                     b.Id = 0;
                     _db.ReplaceBlock(oldId, b, new TimeBlockMutationContext(
-                        source: "timeline_overlap_trim_start",
-                        requestedBy: "user",
-                        reason: "manual_drag",
-                        replacementExpectation: b.Date));
+                        EventSource: "timeline_overlap_trim_start",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_drag",
+                        BasisKey: b.Date));
                 }
                 else if (coversEnd)
                 {
@@ -578,10 +578,10 @@ namespace Syderio.Modules.TimeTracker.Views
                     b.EndTime = start;
                     b.Id = 0;
                     _db.ReplaceBlock(oldId, b, new TimeBlockMutationContext(
-                        source: "timeline_overlap_trim_end",
-                        requestedBy: "user",
-                        reason: "manual_drag",
-                        replacementExpectation: b.Date));
+                        EventSource: "timeline_overlap_trim_end",
+                        ActorType: "user", ActorId: null,
+                        BasisType: "manual_drag",
+                        BasisKey: b.Date));
                 }
             }
         }
@@ -622,10 +622,10 @@ namespace Syderio.Modules.TimeTracker.Views
             block.IsConfirmed = true;
             block.Id = 0;
             _db.ReplaceBlock(oldId, block, new TimeBlockMutationContext(
-                source: "accept_suggestion",
-                requestedBy: "user",
-                reason: "suggested_project",
-                replacementExpectation: block.Date));
+                EventSource: "accept_suggestion",
+                ActorType: "user", ActorId: null,
+                BasisType: "suggested_project",
+                BasisKey: block.Date));
             if (!string.IsNullOrWhiteSpace(block.ProjectName))
             {
                 _db.EnsureProject(block.ProjectName);

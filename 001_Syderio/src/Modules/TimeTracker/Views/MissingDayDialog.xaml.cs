@@ -108,8 +108,8 @@ public partial class MissingDayDialog : Window
         var ctx = new TimeBlockMutationContext(
             "missing_day_full_day",
             "user",
-            SourceKind: "missing_day_prompt",
-            SourceReference: dateStr);
+            ActorId: null, BasisType: "missing_day_prompt",
+            BasisKey: dateStr);
         _db.InsertBlock(block, ctx);
         _db.EnsureProject(projectName);
         _db.IncrementProjectUsage(projectName);

@@ -304,7 +304,7 @@ public partial class ProjectsWindow : Window
 
             await supabase.EnsureFreshTokenAsync().ConfigureAwait(true);
             using var http = supabase.CreateAuthenticatedHttp();
-            var url = $"{SupabaseConstants.Url}/rest/v1/project_meta" +
+            var url = $"{SupabaseClient.SupabaseUrl}/rest/v1/project_meta" +
                       $"?tenant_id=eq.{tenantId}&select=tenant_id,project_id,flo_role";
             using var resp = await http.GetAsync(url).ConfigureAwait(true);
             if (!resp.IsSuccessStatusCode)
