@@ -91,7 +91,7 @@ public sealed class ShareCloudRest : IShareCloud
     {
         // Unanswered is set when no reply came back at all, so a caller can tell a dropped
         // connection from a refusal.
-        return new ShareWrite(false, r.Reason, r.Denied, Unanswered: !r.Answered);
+        return new ShareWrite(false, r.Reason, r.Denied, Unreachable: !r.Answered);
     }
 
     /// <summary>

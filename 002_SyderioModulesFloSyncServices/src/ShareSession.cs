@@ -215,8 +215,8 @@ namespace Syderio.Modules.FloSync.Services
                     PasswordHash: password != null ? SharePassword.Hash(password) : null,
                     AllowUpload: allowUpload,
                     ExpiresUtc: expiry.EndUtc(now),
-                    CreatedBy: actor.Name ?? "",
-                    CreatedFromPc: PcName());
+                    CreatedByName: actor.Name ?? "",
+                    CreatedOnPc: PcName());
 
                 var created = _ctx.Cloud.CreateLink(draft);
                 // A reply marked Ok but with no row counts as a failure and falls through to the
@@ -263,7 +263,7 @@ namespace Syderio.Modules.FloSync.Services
             {
                 var name = (_ctx.ThisPcName() ?? "").Trim();
                 // An empty name from the context, or a failing call, falls back to the machine
-                // name, so CreatedFromPc is never empty.
+                // name, so CreatedOnPc is never empty.
                 return name.Length > 0 ? name : Environment.MachineName;
             }
             catch { return Environment.MachineName; }
