@@ -62,7 +62,7 @@ public static class BringInChecks
         {
             return "Only the owner adds company folders";
         }
-        if (ctx.Site.Kind != SiteKind.Studio)
+        if (ctx.Site.Kind != FloSyncSiteKind.Desktop)
         {
             return "Folders can only be added from a PC.";
         }

@@ -569,14 +569,14 @@ public sealed class CloudCopyService : IDisposable, ICloudDeleter
         }
         // With an allocation but without this PC's DeviceId nothing can be decided: the
         // token is kept, as it is while FloSync is not healthy.
-        CloudTokenDecision decision = (alloc == null || !string.IsNullOrEmpty(myDeviceId)) && SafeHealthy()
+        TokenAction decision = (alloc == null || !string.IsNullOrEmpty(myDeviceId)) && SafeHealthy()
             ? CloudRunnerPolicy.TokenDecision(alloc, has, _tokens.LoadHandoverMarker(_provider),
                                               CloudAllocationStore.ReadUnlinkNote(_memberFolder), myDeviceId,
                                               runnerStatus)
-            : CloudTokenDecision.Keep;
+            : TokenAction.Keep;
         // A sync in progress, or any other decision, resets the streak; a sign-in is never removed
         // in the middle of a run.
-        if (decision != CloudTokenDecision.RemoveNow || _syncing)
+        if (decision != TokenAction.Remove || _syncing)
         {
             _removeStreak = 0;
             return;

@@ -36,7 +36,7 @@ public sealed class OnDemandHost : IDisposable
 
     public static OnDemandHost ForSite(FloSyncSite site, OnDemandHostOptions? options = null)
     {
-        if (site.Kind != SiteKind.Plain
+        if (site.Kind != FloSyncSiteKind.Desktop
             || site.StoreFolderPath is null
             || site.RecycleFolder is null
             || site.OnDemandStateFolder is null)
