@@ -251,7 +251,7 @@ public static class AccessWipe
             }
             // dwReserved0 holds the reparse tag only when the entry is a reparse point, so any
             // other entry yields 0.
-            return (data.dwFileAttributes & CloudFilesNative.FILE_ATTRIBUTE_REPARSE_POINT) != 0
+            return (data.dwFileAttributes & CloudFilesNative.FileAttributeReparsePoint) != 0
                 ? data.dwReserved0 : 0;
         }
         catch

@@ -19,6 +19,10 @@ internal static class CloudFilesNative
     /// always fully present.</summary>
     internal const ushort PopulationAlwaysFull = 3;
 
+    /// <summary>No hydration or population policy modifier.</summary>
+    internal const ushort HydrationModifierNone = 0;
+    internal const ushort PopulationModifierNone = 0;
+
     // ------------------------------------------------------------------
     // Registration / connection flags
     // ------------------------------------------------------------------
@@ -78,6 +82,8 @@ internal static class CloudFilesNative
     internal const uint DeleteFlagIsDirectory = 0x1;
     /// <summary>Size of CF_ACK_RENAME_PARAMS / CF_ACK_DELETE_PARAMS.</summary>
     internal const int AckParamsSize = 16;
+    /// <summary>CF_OPERATION_TRANSFER_DATA_FLAG_NONE.</summary>
+    internal const uint TransferDataFlagNone = 0x0;
 
     // ------------------------------------------------------------------
     // CfCreatePlaceholders flags (CF_CREATE_FLAGS)
@@ -103,6 +109,23 @@ internal static class CloudFilesNative
     internal const uint FileAttributeOffline = 0x1000;
     /// <summary>FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS.</summary>
     internal const uint FileAttributeRecallOnDataAccess = 0x00400000;
+    /// <summary>FILE_ATTRIBUTE_REPARSE_POINT.</summary>
+    internal const uint FileAttributeReparsePoint = 0x400;
+
+    // ------------------------------------------------------------------
+    // CreateFileW sharing, disposition and flags
+    // ------------------------------------------------------------------
+
+    internal const uint FileShareRead = 0x1;
+    internal const uint FileShareWrite = 0x2;
+    internal const uint FileShareDelete = 0x4;
+    internal const uint OpenExisting = 3;
+    /// <summary>FILE_FLAG_BACKUP_SEMANTICS: needed to open a directory handle.</summary>
+    internal const uint FileFlagBackupSemantics = 0x02000000;
+    internal static readonly IntPtr InvalidHandleValue = new(-1);
+
+    /// <summary>NTSTATUS success, reported through the CompletionStatus of a transfer.</summary>
+    internal const int StatusSuccess = 0;
 
     /// <summary>
     /// NTSTATUS value that can be reported back through the CompletionStatus of a transfer to fail
@@ -338,6 +361,17 @@ internal static class CloudFilesNative
     /// </summary>
     internal const uint PlaceholderStatePartiallyOnDisk = 0x10;
     internal const uint PlaceholderStateInvalid = 0xFFFFFFFF;
+
+    /// <summary>CF_PLACEHOLDER_INFO_BASIC, the info class for CfGetPlaceholderInfo.</summary>
+    internal const uint PlaceholderInfoBasic = 0;
+
+    /// <summary>CF_SYNC_ROOT_INFO_CLASS, for CfGetSyncRootInfoByPath.</summary>
+    internal enum CfSyncRootInfoClass
+    {
+        BasicInformation = 0,
+        StandardInformation = 1,
+        ProviderInformation = 2,
+    }
 
     /// <summary>
     /// Pack = 4 makes the FILETIME fields fall at 4-byte offsets as in the native WIN32_FIND_DATAW;

@@ -105,10 +105,10 @@ public sealed class CloudFilesRoot : IDisposable
 
                 // CF_HYDRATION_POLICY_FULL
                 HydrationPrimary = 2,
-                HydrationModifier = CloudFilesNative.CF_HYDRATION_POLICY_MODIFIER_NONE,
+                HydrationModifier = CloudFilesNative.HydrationModifierNone,
                 // CF_POPULATION_POLICY_ALWAYS_FULL
                 PopulationPrimary = 3,
-                PopulationModifier = CloudFilesNative.CF_POPULATION_POLICY_MODIFIER_NONE,
+                PopulationModifier = CloudFilesNative.PopulationModifierNone,
 
                 InSync = 0,
                 HardLink = 0,
@@ -121,7 +121,7 @@ public sealed class CloudFilesRoot : IDisposable
             {
                 // A previous version may have left a registration with different policy bits behind.
                 // Re-registering with UPDATE succeeds and rewrites it; on-disk state is preserved.
-                if (CloudFilesNative.CfRegisterSyncRoot(root, ref reg, ref policies, CloudFilesNative.CF_REGISTER_FLAG_UPDATE) >= 0)
+                if (CloudFilesNative.CfRegisterSyncRoot(root, ref reg, ref policies, CloudFilesNative.RegisterFlagUpdate) >= 0)
                 {
                     return;
                 }
@@ -215,9 +215,9 @@ public sealed class CloudFilesRoot : IDisposable
         // 35651584 = FILE_FLAG_BACKUP_SEMANTICS | FILE_FLAG_OPEN_REPARSE_POINT
         nint handle = CloudFilesNative.CreateFileW(
             CloudFilesNative.LongPath(path), 0x80u,
-            CloudFilesNative.FILE_SHARE_READ | CloudFilesNative.FILE_SHARE_WRITE | CloudFilesNative.FILE_SHARE_DELETE,
-            IntPtr.Zero, CloudFilesNative.OPEN_EXISTING, 35651584u, IntPtr.Zero);
-        if (handle == CloudFilesNative.INVALID_HANDLE_VALUE)
+            CloudFilesNative.FileShareRead | CloudFilesNative.FileShareWrite | CloudFilesNative.FileShareDelete,
+            IntPtr.Zero, CloudFilesNative.OpenExisting, 35651584u, IntPtr.Zero);
+        if (handle == CloudFilesNative.InvalidHandleValue)
         {
             return null;
         }
@@ -342,7 +342,7 @@ public sealed class CloudFilesRoot : IDisposable
             int i = 0;
             var fetch = new CloudFilesNative.CallbackRegistration
             {
-                Type = CloudFilesNative.CF_CALLBACK_TYPE_FETCH_DATA,
+                Type = CloudFilesNative.CallbackTypeFetchData,
                 Callback = Marshal.GetFunctionPointerForDelegate(instance._fetchDelegate)
             };
             // Entries are written one after another at i * entrySize; i ends as 2 or 4, and the
@@ -351,7 +351,7 @@ public sealed class CloudFilesRoot : IDisposable
 
             var cancel = new CloudFilesNative.CallbackRegistration
             {
-                Type = CloudFilesNative.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA,
+                Type = CloudFilesNative.CallbackTypeCancelFetchData,
                 Callback = Marshal.GetFunctionPointerForDelegate(instance._cancelDelegate)
             };
             Marshal.StructureToPtr(cancel, instance._callbackTable + (i++ * entrySize), false);
@@ -361,14 +361,14 @@ public sealed class CloudFilesRoot : IDisposable
                 // Delete and rename notices only when the caller consumes them.
                 var delete = new CloudFilesNative.CallbackRegistration
                 {
-                    Type = CloudFilesNative.CF_CALLBACK_TYPE_NOTIFY_DELETE,
+                    Type = CloudFilesNative.CallbackTypeNotifyDelete,
                     Callback = Marshal.GetFunctionPointerForDelegate(instance._deleteDelegate)
                 };
                 Marshal.StructureToPtr(delete, instance._callbackTable + (i++ * entrySize), false);
 
                 var rename = new CloudFilesNative.CallbackRegistration
                 {
-                    Type = CloudFilesNative.CF_CALLBACK_TYPE_NOTIFY_RENAME,
+                    Type = CloudFilesNative.CallbackTypeNotifyRename,
                     Callback = Marshal.GetFunctionPointerForDelegate(instance._renameDelegate)
                 };
                 Marshal.StructureToPtr(rename, instance._callbackTable + (i++ * entrySize), false);
@@ -509,13 +509,13 @@ public sealed class CloudFilesRoot : IDisposable
                         LastAccessTime = ft,
                         LastWriteTime = ft,
                         ChangeTime = ft,
-                        FileAttributes = info.IsDirectory ? CloudFilesNative.FILE_ATTRIBUTE_DIRECTORY : 0
+                        FileAttributes = info.IsDirectory ? CloudFilesNative.FileAttributeDirectory : 0
                     },
                     FileSize = info.IsDirectory ? 0 : Math.Max(0, info.Size),
                     FileIdentity = pIdent,
                     FileIdentityLength = (uint)(rel.Length * 2),
-                    Flags = CloudFilesNative.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC
-                            | (info.IsDirectory ? CloudFilesNative.CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION : 0),
+                    Flags = CloudFilesNative.PlaceholderFlagMarkInSync
+                            | (info.IsDirectory ? CloudFilesNative.PlaceholderFlagDisableOnDemandPopulation : 0),
                     Result = ResultNotProcessed
                 };
 
@@ -570,7 +570,7 @@ public sealed class CloudFilesRoot : IDisposable
     {
         string abs = Resolve(relativePath);
 
-        int hr = CloudFilesNative.CfOpenFileWithOplock(abs, CloudFilesNative.CF_OPEN_FILE_FLAG_WRITE_ACCESS, out nint handle);
+        int hr = CloudFilesNative.CfOpenFileWithOplock(abs, CloudFilesNative.OpenFlagWriteAccess, out nint handle);
         if (hr < 0)
         {
             throw new CloudFilesException(nameof(CloudFilesNative.CfOpenFileWithOplock), hr);
@@ -579,7 +579,7 @@ public sealed class CloudFilesRoot : IDisposable
         try
         {
             // Offset 0 with length -1 dehydrates the whole file.
-            hr = CloudFilesNative.CfDehydratePlaceholder(handle, 0, -1, CloudFilesNative.CF_DEHYDRATE_FLAG_NONE, IntPtr.Zero);
+            hr = CloudFilesNative.CfDehydratePlaceholder(handle, 0, -1, CloudFilesNative.DehydrateFlagNone, IntPtr.Zero);
             if (hr < 0)
             {
                 throw new CloudFilesException(nameof(CloudFilesNative.CfDehydratePlaceholder), hr);
@@ -603,9 +603,9 @@ public sealed class CloudFilesRoot : IDisposable
     public string? GetIdentity(string relativePath)
     {
         nint h = CloudFilesNative.CreateFileW(Resolve(relativePath), 0x80u,
-            CloudFilesNative.FILE_SHARE_READ | CloudFilesNative.FILE_SHARE_WRITE | CloudFilesNative.FILE_SHARE_DELETE,
-            IntPtr.Zero, CloudFilesNative.OPEN_EXISTING, CloudFilesNative.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
-        if (h == CloudFilesNative.INVALID_HANDLE_VALUE)
+            CloudFilesNative.FileShareRead | CloudFilesNative.FileShareWrite | CloudFilesNative.FileShareDelete,
+            IntPtr.Zero, CloudFilesNative.OpenExisting, CloudFilesNative.FileFlagBackupSemantics, IntPtr.Zero);
+        if (h == CloudFilesNative.InvalidHandleValue)
         {
             return null;
         }
@@ -613,7 +613,7 @@ public sealed class CloudFilesRoot : IDisposable
         nint buf = Marshal.AllocHGlobal(Align);
         try
         {
-            if (CloudFilesNative.CfGetPlaceholderInfo(h, CloudFilesNative.CF_PLACEHOLDER_INFO_BASIC, buf, Align, out _) < 0)
+            if (CloudFilesNative.CfGetPlaceholderInfo(h, CloudFilesNative.PlaceholderInfoBasic, buf, Align, out _) < 0)
             {
                 return null;
             }
@@ -646,9 +646,9 @@ public sealed class CloudFilesRoot : IDisposable
     {
         identity = null;
         nint h = CloudFilesNative.CreateFileW(Resolve(relativePath), 0x80u,
-            CloudFilesNative.FILE_SHARE_READ | CloudFilesNative.FILE_SHARE_WRITE | CloudFilesNative.FILE_SHARE_DELETE,
-            IntPtr.Zero, CloudFilesNative.OPEN_EXISTING, CloudFilesNative.FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
-        if (h == CloudFilesNative.INVALID_HANDLE_VALUE)
+            CloudFilesNative.FileShareRead | CloudFilesNative.FileShareWrite | CloudFilesNative.FileShareDelete,
+            IntPtr.Zero, CloudFilesNative.OpenExisting, CloudFilesNative.FileFlagBackupSemantics, IntPtr.Zero);
+        if (h == CloudFilesNative.InvalidHandleValue)
         {
             int err = Marshal.GetLastWin32Error();
             // ERROR_CLOUD_FILE_METADATA_CORRUPT, ERROR_CLOUD_FILE_METADATA_TOO_LARGE
@@ -657,7 +657,7 @@ public sealed class CloudFilesRoot : IDisposable
         nint buf = Marshal.AllocHGlobal(Align);
         try
         {
-            int hrInfo = CloudFilesNative.CfGetPlaceholderInfo(h, CloudFilesNative.CF_PLACEHOLDER_INFO_BASIC, buf, Align, out _);
+            int hrInfo = CloudFilesNative.CfGetPlaceholderInfo(h, CloudFilesNative.PlaceholderInfoBasic, buf, Align, out _);
             if (hrInfo < 0)
             {
                 return PlaceholderRepair.ReadOf(hrInfo);
@@ -737,7 +737,7 @@ public sealed class CloudFilesRoot : IDisposable
         string toFind = abs.TrimEnd('\\');
         nint find = CloudFilesNative.FindFirstFileW(CloudFilesNative.LongPath(toFind), out var data);
         // A path that cannot be found is reported as not a placeholder rather than as an error.
-        if (find == CloudFilesNative.INVALID_HANDLE_VALUE)
+        if (find == CloudFilesNative.InvalidHandleValue)
         {
             return PlaceholderState.NotPlaceholder;
         }
@@ -745,7 +745,7 @@ public sealed class CloudFilesRoot : IDisposable
 
         uint state = CloudFilesNative.CfGetPlaceholderStateFromFindData(ref data);
         // uint.MaxValue is the invalid state the API returns when it cannot read the find data.
-        if (state == uint.MaxValue || (state & CloudFilesNative.CF_PLACEHOLDER_STATE_PLACEHOLDER) == 0)
+        if (state == uint.MaxValue || (state & CloudFilesNative.PlaceholderStatePlaceholder) == 0)
         {
             return PlaceholderState.NotPlaceholder;
         }
@@ -755,7 +755,7 @@ public sealed class CloudFilesRoot : IDisposable
         {
             return PlaceholderState.Placeholder;
         }
-        if ((state & CloudFilesNative.CF_PLACEHOLDER_STATE_PARTIAL) != 0)
+        if ((state & CloudFilesNative.PlaceholderStatePartiallyOnDisk) != 0)
         {
             return PlaceholderState.Partial;
         }
@@ -818,7 +818,7 @@ public sealed class CloudFilesRoot : IDisposable
         {
             // The acknowledgement is sent from finally so the delete goes ahead even when the
             // handler throws or the parameters cannot be read.
-            Ack(info, CloudFilesNative.CF_OPERATION_TYPE_ACK_DELETE);
+            Ack(info, CloudFilesNative.OperationAckDelete);
         }
     }
 
@@ -844,7 +844,7 @@ public sealed class CloudFilesRoot : IDisposable
         {
             // As with deletes, the rename is always acknowledged so Windows is not left waiting on
             // this callback.
-            Ack(info, CloudFilesNative.CF_OPERATION_TYPE_ACK_RENAME);
+            Ack(info, CloudFilesNative.OperationAckRename);
         }
     }
 
@@ -868,8 +868,8 @@ public sealed class CloudFilesRoot : IDisposable
         {
             // size of the acknowledgement parameters: size, flags and completion status
             ParamSize = 16,
-            Flags = CloudFilesNative.CF_OPERATION_TRANSFER_DATA_FLAG_NONE,
-            CompletionStatus = CloudFilesNative.STATUS_SUCCESS
+            Flags = CloudFilesNative.TransferDataFlagNone,
+            CompletionStatus = CloudFilesNative.StatusSuccess
         };
 
         int hr = CloudFilesNative.CfExecute(ref op, ref ops);
@@ -1091,8 +1091,8 @@ public sealed class CloudFilesRoot : IDisposable
         var ops = new CloudFilesNative.TransferDataParams
         {
             ParamSize = 40,
-            Flags = CloudFilesNative.CF_OPERATION_TRANSFER_DATA_FLAG_NONE,
-            CompletionStatus = CloudFilesNative.STATUS_SUCCESS,
+            Flags = CloudFilesNative.TransferDataFlagNone,
+            CompletionStatus = CloudFilesNative.StatusSuccess,
             Buffer = pinnedBuffer,
             Offset = offset,
             Length = length
@@ -1116,8 +1116,8 @@ public sealed class CloudFilesRoot : IDisposable
             var ops = new CloudFilesNative.TransferDataParams
             {
                 ParamSize = 40,
-                Flags = CloudFilesNative.CF_OPERATION_TRANSFER_DATA_FLAG_NONE,
-                CompletionStatus = CloudFilesNative.STATUS_UNSUCCESSFUL,
+                Flags = CloudFilesNative.TransferDataFlagNone,
+                CompletionStatus = CloudFilesNative.StatusUnsuccessful,
                 Buffer = IntPtr.Zero,
                 Offset = offset,
                 Length = length
@@ -1139,7 +1139,7 @@ public sealed class CloudFilesRoot : IDisposable
         return new CloudFilesNative.OperationInfo
         {
             StructSize = (uint)Marshal.SizeOf<CloudFilesNative.OperationInfo>(),
-            Type = CloudFilesNative.CF_OPERATION_TYPE_TRANSFER_DATA,
+            Type = CloudFilesNative.OperationTransferData,
             ConnectionKey = info.ConnectionKey,
             TransferKey = info.TransferKey,
             CorrelationVector = IntPtr.Zero,
