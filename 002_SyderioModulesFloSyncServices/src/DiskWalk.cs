@@ -9,7 +9,7 @@ public sealed class DiskWalk
 {
     public Dictionary<string, DiskEntry> Entries { get; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<string> PlainDirs { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public List<string> Unlisted { get; } = new();
+    public HashSet<string> Unlisted { get; } = new(StringComparer.OrdinalIgnoreCase);
     public bool RootPinned { get; set; }
     public bool Incomplete { get; set; }
 }

@@ -148,7 +148,7 @@ public sealed class FloSyncMoveFollower
                         if (released && was)
                         {   // 1.28.21 - the file was online-only before the move, so the new
                             // place is followed until it can be freed up again.
-                            to.StartFollow(relHere, from.FolderId, rel, followReleasedFile: true);
+                            to.StartFollow(relHere, from.FolderId, rel, wasOnlineOnly: true);
                             // The new place is already on the server here, so the follow starts as
                             // released and only the free-up step remains.
                             to.MarkFollowReleased(relHere);
@@ -213,7 +213,7 @@ public sealed class FloSyncMoveFollower
                             log.Add($"ambiguous, kept {to.FolderId}:{f.Rel}");
                         continue;
                     }
-                    to.StartFollow(f.Rel, held[0].engine.FolderId, held[0].h.Rel, followReleasedFile: true);
+                    to.StartFollow(f.Rel, held[0].engine.FolderId, held[0].h.Rel, wasOnlineOnly: true);
                     log.Add($"following {held[0].engine.FolderId}:{held[0].h.Rel} -> {to.FolderId}:{f.Rel}");
                 }
 

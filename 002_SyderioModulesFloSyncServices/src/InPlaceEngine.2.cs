@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using CfProvider;
 
 namespace Syderio.Modules.FloSync.Services;
 

@@ -62,7 +62,7 @@ public sealed partial class InPlaceEngine : IDisposable
     internal async Task<Stream?> OpenStreamAsync(string relativePath, long offset, long length, CancellationToken ct)
     {
         string rel;
-        try { rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmptyRoot: false)); }
+        try { rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmpty: false)); }
         catch (ArgumentException) { return null; }
 
         // An adopted file is not known to the local Syncthing, so its data comes from the PC
@@ -90,7 +90,7 @@ public sealed partial class InPlaceEngine : IDisposable
                 _known.TryGetValue(rel, out KnownPlaceholder? freeHere);
                 // A size of -1 tells ForeignSource that no size is known for this path.
                 var from = ForeignSource(rel, freeHere?.Size ?? -1L);
-                if (from is not null) { listener = from.Value.Api; folderId = from.Value.FolderId; serve = from.Value.Device; }
+                if (from is not null) { listener = from.Value.Api; folderId = from.Value.FolderId; serve = from.Value.Identity; }
             }
             // A length of 0 or less asks for everything from offset to the end.
             FloSyncStreamResponse resp = await listener.OpenFloSyncStreamAsync(
@@ -216,7 +216,7 @@ public sealed partial class InPlaceEngine : IDisposable
     {
         if (_root is null) throw new InvalidOperationException("call Start first");
         string rel;
-        try { rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmptyRoot: false)); }
+        try { rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmpty: false)); }
         catch (ArgumentException ex) { return InPlaceFreeUpResult.No(ex.Message); }
         string abs = Path.Combine(_folder, rel);
         FreeUpCheck check = await CheckFreeUpAsync(rel, abs, ct).ConfigureAwait(false);
@@ -430,11 +430,11 @@ public sealed partial class InPlaceEngine : IDisposable
         if (_root is null) throw new InvalidOperationException("not started");
         NoteSelfTouched(abs);
         // The file is still a regular one: converting it makes it a placeholder without data.
-        if (_root.GetState(rel) == PlaceholderState.Plain)
+        if (_root.GetState(rel) == PlaceholderState.NotPlaceholder)
         {
             // A plain file is converted and dehydrated in one step, with up to three dehydrate
             // attempts.
-            CloudFilesInPlace.ConvertToPlaceholder(abs, rel, aligned: true, dehydrateAttempts: 3);
+            CloudFilesInPlace.ConvertToPlaceholder(abs, rel, dehydrate: true, attempts: 3);
             return;
         }
         if (!Ticks)
@@ -448,12 +448,12 @@ public sealed partial class InPlaceEngine : IDisposable
         {
             // A pinned placeholder is unpinned first. Otherwise dehydrating it would conflict with
             // the pin.
-            CloudFilesInSync.SetPin(abs, PinUnspecified, force: false, out _);
+            CloudFilesInSync.SetPin(abs, PinUnspecified, recurse: false, out _);
         }
         // Dehydration happens only if the size and time still match. A Changed outcome becomes an
         // IOException, so callers keep or undo the free-up rather than lose new data.
         var result = CloudFilesInSync.UpdateHeldIfUnchanged(abs, rel, size, modUtc, dehydrate: true, out var hr);
-        if (result == CloudFilesInSync.Outcome.Updated)
+        if (result == CloudFilesInSync.Outcome.Done)
         {
             return;
         }
@@ -544,7 +544,7 @@ public sealed partial class InPlaceEngine : IDisposable
     public async Task<bool> KeepOnThisPcAsync(string relativePath, CancellationToken ct)
     {
         if (_root is null) throw new InvalidOperationException("call Start first");
-        string rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmptyRoot: false));
+        string rel = InPlaceNames.Normalize(CloudFilesRoot.NormalizeRelative(relativePath, allowEmpty: false));
         string abs = Path.Combine(_folder, rel);
         if (!File.Exists(abs)) return false;
         // Already a real file: nothing to fetch.
@@ -636,7 +636,7 @@ public sealed partial class InPlaceEngine : IDisposable
                 // Links and junctions are skipped, so the conversion never reaches outside the
                 // sync folder.
                 if ((File.GetAttributes(abs) & FileAttributes.ReparsePoint) != 0) continue;   // a link is not followed inside a sync root
-                CloudFilesInSync.ConvertFolder(abs, rel, aligned: false);
+                CloudFilesInSync.ConvertFolder(abs, rel, markInSync: false);
                 NoteSelfTouched(abs);
                 convertedPaths.Add(abs);
                 n++;

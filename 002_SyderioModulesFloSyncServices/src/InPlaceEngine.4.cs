@@ -185,8 +185,8 @@ public sealed partial class InPlaceEngine : IDisposable
         return false;
     }
 
-    /// <summary>Where a missing file can be fetched from : another Syncthing API, its folder id and that folder's root without the drive.</summary>
-    public Func<string, long, (SyncthingApiClient Api, string FolderId, string RootWithoutDrive)?>? ForeignSource { get; set; }
+    /// <summary>Where a missing file can be fetched from : another Syncthing API, its folder id and the file's path in that folder.</summary>
+    public Func<string, long, (SyncthingApiClient Api, string FolderId, string Identity)?>? ForeignSource { get; set; }
 
     private void LoadFollows(InPlaceSavedState st)
     {
@@ -199,7 +199,7 @@ public sealed partial class InPlaceEngine : IDisposable
     }
 
     /// <summary>Everything this PC sent out from under the name, with the place it went to, for the report.</summary>
-    public IReadOnlyList<(string Path, string Target)> MovedOut =>
+    public IReadOnlyList<(string Rel, string Target)> MovedOut =>
         _movedOut.Select(kv => (kv.Key, kv.Value.Target))
                  .OrderBy(x => x.Item1, StringComparer.OrdinalIgnoreCase).ToList();
 

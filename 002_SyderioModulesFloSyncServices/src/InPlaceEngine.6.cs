@@ -139,7 +139,7 @@ public sealed partial class InPlaceEngine
         {
             var id = _root!.TryGetIdentity(rel, out var path);
             if (id == PlaceholderIdentityRead.MetadataUnreadable) _brokenSeen[rel] = 0;
-            return id == PlaceholderIdentityRead.Ours ? path : null;
+            return id == PlaceholderIdentityRead.Ok ? path : null;
         }
         catch { return null; }
     }
@@ -211,8 +211,8 @@ public sealed partial class InPlaceEngine
 
             switch (_repair.Repair(rel, now,
                 remove: () => (_opt.RemoveBroken ?? (p => PlaceholderDelete.RemoveWithoutMetadata(p)))(abs),
-                forgetLocal: () => RemoveKnown(rel),
-                log: () => live is not null,
+                forgetRecord: () => RemoveKnown(rel),
+                liveEntry: () => live is not null,
                 remake: () => CreateStubs([live!], global)))
             {
                 case PlaceholderRepairOutcome.Remade:

@@ -28,7 +28,7 @@ public sealed partial class InPlaceEngine : IDisposable
     /// or invalid, or as deleted while the global side is deleted or unknown, is no longer
     /// wanted. Returns whether anything was pruned; if so, the wanted set is applied again.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> Reconcile(DiskWalk walk, System.Threading.CancellationToken ct)
+    private async System.Threading.Tasks.Task<bool> PruneWantedAsync(DiskWalk walk, System.Threading.CancellationToken ct)
     {
         // An incomplete walk could make present files look missing, so nothing is pruned.
         if (walk.Incomplete) return false;

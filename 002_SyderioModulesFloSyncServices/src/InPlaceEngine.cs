@@ -90,7 +90,7 @@ namespace Syderio.Modules.FloSync.Services
     string _lastProblem = "";
     volatile string[] _pinnedTop = Array.Empty<string>();
     HashSet<string> _unpinnedSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    readonly ConcurrentDictionary<string, (DateTime, DateTime)> _freePending = new ConcurrentDictionary<string, (DateTime, DateTime)>(StringComparer.OrdinalIgnoreCase);
+    readonly ConcurrentDictionary<string, (DateTime Until, DateTime NextTry)> _freePending = new ConcurrentDictionary<string, (DateTime Until, DateTime NextTry)>(StringComparer.OrdinalIgnoreCase);
     readonly ConcurrentDictionary<string, byte> _pinFetching = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
     readonly ConcurrentDictionary<string, DateTime> _pinFetchRetryAt = new ConcurrentDictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
     DateTime _lastPassEndUtc = DateTime.MinValue;
@@ -129,7 +129,7 @@ namespace Syderio.Modules.FloSync.Services
     readonly PlaceholderRepair _repair = new PlaceholderRepair(null, null);
     readonly ConcurrentDictionary<string, byte> _brokenSeen = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
     DateTime _lastProbeUtc = DateTime.MinValue;
-    readonly ConcurrentDictionary<string, (DateTime, long, DateTime)> _inSyncWait = new ConcurrentDictionary<string, (DateTime, long, DateTime)>(StringComparer.OrdinalIgnoreCase);
+    readonly ConcurrentDictionary<string, (DateTime Until, long Length, DateTime Modified)> _inSyncWait = new ConcurrentDictionary<string, (DateTime Until, long Length, DateTime Modified)>(StringComparer.OrdinalIgnoreCase);
     readonly ConcurrentDictionary<string, byte> _inSyncProblemLogged = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
 
     public IReadOnlyCollection<string> Wanted => _wanted.Keys.ToArray();
@@ -175,7 +175,7 @@ namespace Syderio.Modules.FloSync.Services
       // A trailing backslash is trimmed so paths built by joining onto the folder and comparisons
       // against it see one form.
       _folder = Path.GetFullPath(folderPath).TrimEnd('\\');
-      _opt = options ?? new InPlaceOptions();
+      _opt = options ?? new InPlaceOptions { StatePath = InPlaceStateStore.DefaultPath };
       // At least one pin fetch may run even when the option is zero or negative.
       _pinGate = new SemaphoreSlim(Math.Max(1, _opt.PinFetchParallel));
       Source = new InPlaceSource(this);

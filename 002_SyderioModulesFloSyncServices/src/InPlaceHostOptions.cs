@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Syderio.Modules.FloSync.Services;
 
 /// <summary>
-/// Host settings built once with init-only members; the required members have no default, so
-/// construction fails to compile without them.
+/// Host settings built once with init-only members; Healthy is required, and the state folder,
+/// keep file, unregister and pin members left unset fall back to the host's own defaults.
 /// </summary>
 public sealed record InPlaceHostOptions
 {
@@ -35,25 +35,25 @@ public sealed record InPlaceHostOptions
     public Func<FloSyncFolder, IReadOnlyList<string>> ImportedIgnore { get; init; } =
         _ => Array.Empty<string>();
 
-    public required string StateFolder { get; init; }
+    public string? StateFolder { get; init; }
 
-    public required string KeepFoldersFile { get; init; }
+    public string? KeepFoldersFile { get; init; }
 
     /// <summary>
     /// Null leaves the derived options unchanged.
     /// </summary>
     public Func<InPlaceOptions, InPlaceOptions>? Tune { get; init; }
 
-    public required Func<string, string> Unregister { get; init; }
+    public Func<string, string>? Unregister { get; init; }
 
     public Func<FloSyncFolder, IReadOnlyList<string>> PinFolders { get; init; } =
         _ => Array.Empty<string>();
 
     public Func<FloSyncFolder, bool> PlainHere { get; init; } = _ => false;
 
-    public required Func<string, bool> Pin { get; init; }
+    public Func<string, bool>? Pin { get; init; }
 
-    public required Func<string, bool> IsPinned { get; init; }
+    public Func<string, bool>? IsPinned { get; init; }
 
-    public required Func<string, bool> Unpin { get; init; }
+    public Func<string, bool>? Unpin { get; init; }
 }

@@ -45,6 +45,33 @@ public static class InPlaceNames
     }
 
     /// <summary>
+    /// A file that vanished here is on its way out rather than deleted when it, or a folder above
+    /// it, is recorded as moved out of this folder, or when it came in under this name from another
+    /// folder and the server still lists it here while that follow is not released yet.
+    /// </summary>
+    public static bool IsMovingOut(string rel, IReadOnlyDictionary<string, GlobalEntry>? global,
+        IReadOnlyDictionary<string, SavedMove> movedOut, IReadOnlyDictionary<string, SavedFollow> follows)
+    {
+        if (movedOut.ContainsKey(rel)) return true;
+        foreach (var kv in movedOut)
+            if (kv.Value.IsDir && IsUnder(rel, kv.Key)) return true;
+        return follows.TryGetValue(rel, out var f) && !f.Released && global != null && global.ContainsKey(rel);
+    }
+
+    /// <summary>
+    /// A folder that vanished here is on its way out when it, a folder above it or anything under
+    /// it is recorded as moved out, or a file under it is still being followed in.
+    /// </summary>
+    public static bool IsDirMovingOut(string rel, IReadOnlyDictionary<string, SavedMove> movedOut,
+        IReadOnlyDictionary<string, SavedFollow> follows)
+    {
+        foreach (var kv in movedOut)
+            if (string.Equals(kv.Key, rel, StringComparison.OrdinalIgnoreCase) || IsUnder(kv.Key, rel)
+                || (kv.Value.IsDir && IsUnder(rel, kv.Key))) return true;
+        return follows.Any(kv => !kv.Value.Released && IsUnder(kv.Key, rel));
+    }
+
+    /// <summary>
     /// Syncthing's own bookkeeping in the synchronized folder: ".stfolder",
     /// ".stversions", and the ".stignore" file at the root. These are never copied
     /// up, placed, counted, or given a placeholder.
