@@ -12,7 +12,8 @@ namespace Syderio.Modules.AiAssistant.Services
         None,
         Rejected,
         Ambiguous,
-        Contradicted
+        Contradicted,
+        Confirmed
     }
 
     /// <summary>

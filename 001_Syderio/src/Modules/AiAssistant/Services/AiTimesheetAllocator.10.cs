@@ -109,8 +109,8 @@ public partial class AiTimesheetAllocator
         var decisions = new List<Decision>();
         if (askedSlots.Count > 0 || describeOnly.Count > 0)
         {
-            bool useKnowledge = askedSlots.All(s => UsesKnowledgePrompt(date, s.Slot))
-                && describeOnly.All(i => UsesKnowledgePrompt(date, i));
+            bool useKnowledge = askedSlots.All(s => NewReviewRules(s.Slot.BlockStart))
+                && describeOnly.All(i => NewReviewRules(i.BlockStart));
             string systemPrompt = useKnowledge
                 ? BuildSystemPrompt(projectNames, ReadCompanyKnowledge(KnowledgeDirectory, MaxKnowledgeChars), ProjectDescriptions(), true)
                 : BuildSystemPrompt(projectNames, ReadLegacyCompanyKnowledge(KnowledgeDirectory), null, false);
@@ -157,7 +157,7 @@ public partial class AiTimesheetAllocator
                     slot.AiCalls += 1;
                 // Strict parsing needs at least one asked slot, and every asked slot must allow
                 // it.
-                bool strict = askedSlots.Count > 0 && askedSlots.All(s => StrictReplies(date, s.Slot));
+                bool strict = askedSlots.Count > 0 && askedSlots.All(s => ReviewFixes(s.Slot.BlockStart));
                 int replyTokens = ReplyTokenBudget(askedSlots.Sum(s => s.AskedGroups.Count) + describedAsked.Count, true);
 
                 var result = await CompleteAsync("allocate", systemPrompt, request.ToString(), replyTokens, ct).ConfigureAwait(false);
@@ -334,4 +334,21 @@ public partial class AiTimesheetAllocator
 
         return eval;
     }
+
+    /// <summary>
+    /// A group the AI should be asked about: it may be asked, still has unplaced time, has no
+    /// suggestion or contradiction, and no answer with a project stands for it.
+    /// </summary>
+    private bool NeedsProject(string date, ReviewItem g)
+        => g.AiEligible && g.SiblingSuggestion == null && g.UnresolvedMinutes > 0
+           && !Cache.IsContradicted(date, g.Identity)
+           && EntryOf(date, g)?.Project == null;
+
+    /// <summary>
+    /// A group that is not asked again but whose answer is still open (proposed or cannot tell),
+    /// so its unplaced time may yet join the winner once checked.
+    /// </summary>
+    private bool CouldJoinWinner(string date, ReviewItem g)
+        => g.AiEligible && g.UnresolvedMinutes > 0 && !NeedsProject(date, g)
+           && EntryOf(date, g) is { Project: not null, State: AiActivityState.Proposed or AiActivityState.CannotTell };
 }

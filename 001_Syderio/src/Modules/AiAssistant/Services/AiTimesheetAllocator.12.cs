@@ -152,7 +152,7 @@ namespace Syderio.Modules.AiAssistant.Services
                         (text, error, _) = await ai.SendAsync(system,
                             new List<Syderio.Modules.AiAssistant.Models.AssistantChatMessage>
                             { new("user", user) }, "claude-sonnet-5-5", maxTokens,
-                            cancellationToken: timeout.Token).ConfigureAwait(false);
+                            ct: timeout.Token).ConfigureAwait(false);
                         // A service that is down or out of credit counts as a service failure,
                         // unlike an ordinary error reply. The out-of-credit time is kept only in
                         // the out-of-credit case.
@@ -300,7 +300,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 {
                     ClaudeProjectHistory = LoadClaudeProjectHistory(runDay.Date);
                 }
-                var proposal = await ReviewSlotsAsync(items, projectNames, DateTime.Now, date, ct, activities).ConfigureAwait(false);
+                var proposal = await EvaluateDayAsync(date, items, projectNames.ToList(), DateTime.Now, activities, ct).ConfigureAwait(false);
                 var updates = proposal.Updates.SelectMany(u => u.Updates).ToList();
                 var outcomes = proposal.Outcomes.Select(o => o.Outcome).ToList();
                 // The database returns the activity Ids it actually changed. Ids that are missing
@@ -436,8 +436,8 @@ namespace Syderio.Modules.AiAssistant.Services
                         AppSignal.Parse(activity.Detail) is not { } signal) continue;
                     // A signal the learned rules already resolve never reaches the model.
                     if (!string.IsNullOrEmpty(ProjectResolver.Learned?.Lookup(
-                        signal.App, signal.Description, activity.Date))) continue;
-                    var key = signal.App + "\u0001" + signal.Description;
+                        signal.Tag, signal.Signal, activity.Date))) continue;
+                    var key = signal.Tag + "\u0001" + signal.Signal;
                     if (groups.TryGetValue(key, out var existing))
                     {
                         // Ids of 0 or less, and duplicate Ids, are not added to the group.
@@ -450,7 +450,7 @@ namespace Syderio.Modules.AiAssistant.Services
                     var projectName = unbookedSuggestion
                         ? string.IsNullOrWhiteSpace(activity.ProjectName) ? block.ProjectName : activity.ProjectName
                         : null;
-                    var item = new ReviewItem(signal.App, signal.Description, projectName, activity.Id,
+                    var item = new ReviewItem(signal.Tag, signal.Signal, projectName, activity.Id,
                         "", "", null, null, 0, "", "", false);
                     groups[key] = item;
                     items.Add(item);

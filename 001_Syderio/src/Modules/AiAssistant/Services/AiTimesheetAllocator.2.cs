@@ -77,8 +77,8 @@ public partial class AiTimesheetAllocator
             // dominant row, so chats from other windows or other times stay out.
             var nearest = scoped.OrderBy(activity => Math.Abs((activity.Timestamp - row.Timestamp).TotalSeconds)).FirstOrDefault();
             if (nearest != null && Math.Abs((nearest.Timestamp - row.Timestamp).TotalSeconds) <= 5 &&
-                dominantRows.Any(dominant => ActivityContextKey(dominant)
-                    .Equals(ActivityContextKey(nearest), StringComparison.OrdinalIgnoreCase)))
+                dominantRows.Any(dominant => ActivityIdentity(dominant)
+                    .Equals(ActivityIdentity(nearest), StringComparison.OrdinalIgnoreCase)))
             {
                 var parts = new List<string>();
                 if (!string.IsNullOrWhiteSpace(row.ChatTitle)) parts.Add("chat=" + row.ChatTitle);
@@ -120,20 +120,20 @@ public partial class AiTimesheetAllocator
         // text keeps its opening and closing state even when the middle is dropped.
         if (gatedDocument >= 0) { selected.Add(gatedDocument); selected.Add(ordered.FindLastIndex(e => e.Evidence.StartsWith("[ACTIVE WORK CAPTURE] ", StringComparison.OrdinalIgnoreCase))); }
         var chosen = selected.OrderBy(i => i).ToList();
-        var used = chosen.Sum(i => SequenceLine(ordered[i]).Length);
+        var used = chosen.Sum(i => FormatEvidenceLine(ordered[i]).Length);
         // Greedy fill in time order: a line that does not fit is skipped rather than ending the
         // loop, so a later, shorter line can still use the room left. Pinned lines are counted
         // first and may alone exceed the budget.
         for (var i = 0; i < ordered.Count && used < remaining; i++)
         {
             if (selected.Contains(i)) continue;
-            var length = SequenceLine(ordered[i]).Length;
+            var length = FormatEvidenceLine(ordered[i]).Length;
             if (used + length > remaining) continue;
             chosen.Add(i);
             used += length;
         }
         var sb = new StringBuilder(header);
-        foreach (var i in chosen.OrderBy(i => i)) sb.Append(SequenceLine(ordered[i]));
+        foreach (var i in chosen.OrderBy(i => i)) sb.Append(FormatEvidenceLine(ordered[i]));
         return sb.ToString();
     }
 
@@ -260,6 +260,14 @@ public partial class AiTimesheetAllocator
         }
         return true;
     }
+
+    /// <summary>True when the process or the app tag is exactly one of the names.</summary>
+    static bool EvidenceIs(string process, string label, params string[] names)
+        => names.Contains(process) || names.Contains(label);
+
+    /// <summary>True when the process or the app tag contains one of the names.</summary>
+    static bool EvidenceContains(string process, string label, params string[] names)
+        => names.Any(name => process.Contains(name) || label.Contains(name));
 
     internal static string StripEvidenceScaffolding(string? evidence)
     {

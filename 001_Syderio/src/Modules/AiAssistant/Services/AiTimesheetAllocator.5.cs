@@ -72,15 +72,17 @@ public partial class AiTimesheetAllocator
             }
 
             var entry = EntryOf(date, g);
+            g.ResolvedProject = entry?.Project != null && entry.State is AiActivityState.Verified
+                or AiActivityState.Proposed or AiActivityState.CannotTell ? entry.Project : null;
             // Only what the model could actually see may be counted. Entries written
             // before this change carry the old broad gate, so AiEligible filters them too.
             var eligible = entry?.Project != null && g.AiEligible;
-            // The mode widens what counts as grounds: VerifiedOnly takes Verified alone, the
+            // The mode widens what counts as grounds: Verified takes Verified alone, the
             // default mode adds Proposed, and Proposals also admits a CannotTell answer that
             // carries a project.
             var grounds = eligible && (
                 entry!.State == AiActivityState.Verified
-                || (mode != BucketMode.VerifiedOnly && entry.State == AiActivityState.Proposed)
+                || (mode != BucketMode.Verified && entry.State == AiActivityState.Proposed)
                 || (mode == BucketMode.Proposals && entry.State == AiActivityState.CannotTell));
             if (grounds)
                 counted.Add(new SlotCountedActivity($"{g.GroupIndex}:cand", entry!.Project!, false, unresolved));
@@ -422,8 +424,8 @@ public partial class AiTimesheetAllocator
             return;
 
         var dominant = scope
-            .Where(g => !g.Ambiguous && GroupProject(g) != null)
-            .GroupBy(g => GroupProject(g)!, StringComparer.OrdinalIgnoreCase)
+            .Where(g => !g.Ambiguous && ClaudeProjectOf(g) != null)
+            .GroupBy(g => ClaudeProjectOf(g)!, StringComparer.OrdinalIgnoreCase)
             .Select(x => (project: x.Key, minutes: x.Sum(g => g.UnresolvedMinutes)))
             .OrderByDescending(x => x.minutes)
             .FirstOrDefault();
@@ -444,7 +446,7 @@ public partial class AiTimesheetAllocator
         var candidates = new List<ReviewItem>();
         foreach (var g in scope)
         {
-            if (!string.Equals(GroupProject(g), dominant.project, StringComparison.OrdinalIgnoreCase)
+            if (!string.Equals(ClaudeProjectOf(g), dominant.project, StringComparison.OrdinalIgnoreCase)
                 || !g.EvidenceBuilt || !g.AiEligible || g.Ambiguous || g.SiblingSuggestion != null
                 || g.UnresolvedMinutes <= 0 || g.ActivityIds.Count == 0 || Cache.IsContradicted(date, g.Identity))
                 continue;
@@ -590,4 +592,7 @@ public partial class AiTimesheetAllocator
         }
         return discriminating;
     }
+
+    private static bool SameProject(string? a, string? b)
+        => string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
 }

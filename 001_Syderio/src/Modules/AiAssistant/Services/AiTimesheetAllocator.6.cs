@@ -98,20 +98,20 @@ async Task VerifyAsync(string date, List<(SlotState st, ReviewItem g, string win
                 // and the item is recorded as "cannot tell".
                 string answer = (v.project ?? v.answer ?? "").Trim();
                 bool agrees = answer.Equals(winner, StringComparison.OrdinalIgnoreCase);
-                // Work needs both agreement and a quote that is discriminating and appears in the
+                // Verified needs both agreement and a quote that is discriminating and appears in the
                 // evidence sent for this item; an agreeing answer with a made-up or generic quote
                 // still ends as CannotTell.
                 bool quoteRealAndDiscriminating = quote.Length > 0 && ContainsDiscriminatingEvidence(quote) && QuoteIn(evidence, quote);
                 if (Cache.TryGet(date, g.Identity, out var e))
                 {
                     e.VerifierQuote = quoteRealAndDiscriminating ? quote : null;
-                    e.State = agrees && quoteRealAndDiscriminating ? AiActivityState.Work : AiActivityState.CannotTell;
+                    e.State = agrees && quoteRealAndDiscriminating ? AiActivityState.Verified : AiActivityState.CannotTell;
                     if (!(agrees && quoteRealAndDiscriminating)) e.Reason = e.Reason + " Second check: " + (agrees ? "answered without an on-screen quote." : (string.IsNullOrWhiteSpace(answer) ? "cannot tell." : "identified " + answer + "."));
                 }
             }
             // An item the reply left out is treated as cannot tell when it is still undecided.
             for (int j = 0; j < batch.Count; j++)
-                if (!covered.Contains(j) && Cache.TryGet(date, batch[j].g.Identity, out var uncovered) && uncovered.State == AiActivityState.Unknown)
+                if (!covered.Contains(j) && Cache.TryGet(date, batch[j].g.Identity, out var uncovered) && uncovered.State == AiActivityState.Proposed)
                     uncovered.State = AiActivityState.CannotTell;
             foreach (var item in batch) item.st.VerifyAttempted = true;
         }

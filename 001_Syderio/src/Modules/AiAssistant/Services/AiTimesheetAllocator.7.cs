@@ -321,4 +321,49 @@ public partial class AiTimesheetAllocator
             return title.Substring(0, 39).TrimEnd() + "…";
         return title;
     }
+
+    /// <summary>The two kinds of minutes a group can give a project in a split: rule minutes and AI minutes.</summary>
+    private enum SplitBucket { HardQuoted, SoftQuoted }
+
+    /// <summary>
+    /// Minutes the group gives the project from one bucket: its rule minutes, or its AI minutes plus
+    /// the unresolved minutes its AI answer puts on that project.
+    /// </summary>
+    private static double EvidenceAmount(ReviewItem group, string project, SplitBucket bucket)
+        => bucket == SplitBucket.HardQuoted
+            ? group.HardMinutes.GetValueOrDefault(project)
+            : group.SoftMinutes.GetValueOrDefault(project)
+              + (string.Equals(group.ResolvedProject, project, StringComparison.OrdinalIgnoreCase) ? group.UnresolvedMinutes : 0);
+
+    /// <summary>The slot's groups that give time to the project, each with its title and minutes, for the split note.</summary>
+    private IReadOnlyList<SplitEvidence> SplitEvidenceFor(string date, SlotState st, string project)
+        => st.Groups
+            .Select(g => new SplitEvidence(ShortTitle(g.Signal),
+                EvidenceAmount(g, project, SplitBucket.HardQuoted) + EvidenceAmount(g, project, SplitBucket.SoftQuoted)))
+            .Where(e => e.Minutes > Eps)
+            .ToList();
+
+    /// <summary>One group's line of the slot's audit: how it was placed and whether it counted for the winner.</summary>
+    private AiGroupDetail GroupDetail(string date, ReviewItem g, string? winner, bool allocating)
+    {
+        var entry = EntryOf(date, g);
+        var method = g.RemoteDesktopNeutral ? RemoteDesktopSlotPolicy.MethodNeutral
+            : g.RemoteDesktopReplaced ? RemoteSessionEvidencePolicy.MethodReplaced
+            : g.RemoteSessionHost != null ? RemoteSessionEvidencePolicy.MethodEvidence
+            : g.NeverCounts ? "NOT_COUNTED"
+            : g.Ambiguous ? "AMBIGUOUS"
+            : Cache.IsContradicted(date, g.Identity) ? "CONTRADICTED"
+            : g.CarriedForward ? "AI_CARRIED"
+            : entry?.Project != null ? "AI"
+            : g.HardMinutes.Count > 0 ? "RULE"
+            : "NONE";
+        return new AiGroupDetail(g.GroupIndex, g.Tag, ShortTitle(g.Signal), Math.Round(g.Minutes, 2),
+            g.ResolvedProject ?? g.HardMinutes.Keys.FirstOrDefault(), g.NonDiscriminating, entry?.Project,
+            entry?.Quotes ?? new List<string>(), entry?.Reason,
+            entry?.Project == null ? null : entry.Quotes.Any(q => q.Contains(entry.Project, StringComparison.OrdinalIgnoreCase)),
+            entry == null ? null : entry.State == AiActivityState.Verified, entry?.VerifierQuote, null,
+            g.Rank, g.Identity, g.HardMinutes.Count > 0 ? "HARD" : g.SoftMinutes.Count > 0 ? "SOFT" : null, method,
+            entry?.Project == null ? null : QuotesAreGrounded(g, entry.Quotes),
+            allocating && winner != null && g.Selectable && g.IdentityScoped(winner), g.RemoteSessionHost);
+    }
 }

@@ -141,6 +141,9 @@ namespace Syderio.Modules.AiAssistant.Services
         /// null when no segment has it. A label that is a prefix of another can match the longer
         /// one.
         /// </summary>
+        /// <summary>The " || " segments of one evidence text.</summary>
+        private record struct EvidenceAnalysis(List<string> segments);
+
         private static string? SegmentValue(string label, ref EvidenceAnalysis analysis)
         {
             string? segment = analysis.segments.FirstOrDefault(s => s.StartsWith(label, StringComparison.OrdinalIgnoreCase));
@@ -232,6 +235,20 @@ namespace Syderio.Modules.AiAssistant.Services
             public bool RemoteDesktopReplaced { get; set; }
             public string? RemoteSessionHost { get; set; }
             public double RemoteSessionMinutes { get; set; }
+
+            /// <summary>A group whose activities may be booked: it counts, tells projects apart and is not ambiguous.</summary>
+            public bool Selectable => !NeverCounts && !NonDiscriminating && !Ambiguous && !RemoteDesktopNeutral;
+
+            /// <summary>True when the group's time stands on the project: by rule, by an earlier AI booking or by its AI answer.</summary>
+            public bool IdentityScoped(string project)
+                => HardMinutes.ContainsKey(project) || SoftMinutes.ContainsKey(project)
+                   || string.Equals(ResolvedProject, project, StringComparison.OrdinalIgnoreCase);
+
+            /// <summary>The group's minutes on projects other than the winner that also compete in the slot.</summary>
+            public double ExtraCompetitionMinutes(string winner, IReadOnlyDictionary<string, double> totals)
+                => HardMinutes.Concat(SoftMinutes)
+                    .Where(kv => !kv.Key.Equals(winner, StringComparison.OrdinalIgnoreCase) && totals.ContainsKey(kv.Key))
+                    .Sum(kv => kv.Value);
         }
 
         /// <summary>
@@ -247,6 +264,6 @@ namespace Syderio.Modules.AiAssistant.Services
             }
         }
 
-        private sealed record RequestPart(SlotState Slot, ReviewItem Item, int Global);
+        private sealed partial record RequestPart(SlotState Slot, ReviewItem Item, int Global);
     }
 }

@@ -10,10 +10,6 @@ namespace Syderio.Modules.AiAssistant.Services
 {
     public sealed partial class FloToolRegistry
     {
-        private readonly FloIndexRepository _index;
-        private readonly FloProjectSummaryService _summary;
-        private readonly Syderio.Modules.Planner.Services.PlannerSync _plannerSync;
-
         /// <summary>READONLY — where does X belong? Uses the admin's live
         /// <c>FolderTemplateService</c> mapping when it is available. Only
         /// when that service is missing does it fall back to a best-effort

@@ -638,14 +638,6 @@ public sealed partial class FloToolRegistry
 
     // Matching is deterministic and trimmed: an exact (case-insensitive)
     // staff name wins; otherwise a unique case-insensitive substring wins.
-    internal enum NamedStaffResolutionKind
-    {
-        Matched,
-        Ambiguous,
-        NotFound,
-        SourceUnavailable
-    }
-
     internal sealed record NamedStaffResolution(
         NamedStaffResolutionKind Kind,
         string? MatchedName,
@@ -702,14 +694,6 @@ public sealed partial class FloToolRegistry
     // Batch writes arrive as typed sections. A failing section stops the run
     // and reports what already changed, rather than implying the whole batch
     // was all-or-nothing.
-    internal sealed record PlannerChangeStep(
-        Action Apply,
-        IReadOnlyList<string> SuccessDescriptions);
-
-    internal sealed record PlannerChangeExecutionResult(
-        IReadOnlyList<string> SuccessDescriptions,
-        string? Error);
-
     /// <summary>
     /// Steps run in order and stop at the first exception; the result lists only steps that fully
     /// applied, and Error carries that exception's message.

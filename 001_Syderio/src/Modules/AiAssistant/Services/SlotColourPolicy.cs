@@ -25,7 +25,7 @@ namespace Syderio.Modules.AiAssistant.Services
             var result = EvaluateCore(b);
             // The static AiGreenTrial property is not read here; only the flag on the buckets
             // downgrades a result.
-            if (b.AiGreenTrial && result.Reason == SlotColourReason.Green)
+            if (b.AiGreenTrial && result.Reason == SlotColourReason.GreenOk)
             {
                 return result with
                 {
@@ -101,10 +101,10 @@ namespace Syderio.Modules.AiAssistant.Services
             if (runnerMinutes + Eps >= DropOneShare * slot && winnerMinutes - maxSoft <= runnerMinutes + Eps)
                 return make(SlotColourReason.AmberSoft, winnerName, winnerMinutes, runnerName, runnerMinutes);
 
-            // This is the winner's soft minutes, despite its name; Green needs some soft time and
-            // GreenOk means the winner is all hard.
+            // This is the winner's soft minutes, despite its name; GreenOk needs some soft time and
+            // GreenRulesOnly means the winner is all hard.
             double winnerHard = winnerMinutes - hard.GetValueOrDefault(winnerName);
-            return make(winnerHard > Eps ? SlotColourReason.Green : SlotColourReason.GreenOk,
+            return make(winnerHard > Eps ? SlotColourReason.GreenOk : SlotColourReason.GreenRulesOnly,
                         winnerName, winnerMinutes, runnerName, runnerMinutes);
         }
     }

@@ -18,5 +18,10 @@ namespace Syderio.Modules.AiAssistant.Services
         AmberTrialAi,
         RedNone,
         AmberRemoteDesktopBetween,
+        AmberTrialRule,
+        AmberTrialCorrection,
+        AmberTrialMemory,
+        AmberNoAttempt,
+        RedAttemptFailed,
     }
 }

@@ -23,6 +23,8 @@ public static class SlotColourReasonNames
         SlotColourReason.AmberAiUnavailable => "AMBER_AI_UNAVAILABLE",
         SlotColourReason.AmberAmbiguous => "AMBER_AMBIGUOUS",
         SlotColourReason.AmberRemoteDesktopBetween => "AMBER_RDP_BETWEEN",
+        SlotColourReason.AmberNoAttempt => "AMBER_NO_ATTEMPT",
+        SlotColourReason.RedAttemptFailed => "RED_ATTEMPT_FAILED",
         _ => "RED_NONE"
     };
 
