@@ -25,7 +25,8 @@ namespace Syderio.Modules.AiAssistant.Services
         None,
         Rejected,
         Failed,
-        Suggested
+        Suggested,
+        ResolvedAi
     }
 
     public enum AiTimesheetAllocationStatus

@@ -462,6 +462,168 @@ namespace Syderio.Modules.AiAssistant.Services
             return items;
         }
 
+        /// <summary>
+        /// One review item per block under review: the block as a slot, with its activity groups
+        /// largest first. Every group's minutes are classified; the groups that together cover
+        /// most of the slot (at most MaxGroupsPerSlot) also get their evidence built, which is
+        /// what lets the AI be asked about them. Stops at MaxSignalsPerRun items.
+        /// </summary>
+        internal static List<ReviewItem> CollectBlockReviewItems(
+            IReadOnlyList<TimeBlock> reviewBlocks,
+            IReadOnlyList<ActivityRecord> activities,
+            string catalogPath,
+            string sidebarStatePath,
+            IReadOnlyList<ConversationEvidenceRecord>? conversations,
+            Func<string, string, string?>? documentLookup,
+            IReadOnlySet<TimeBlock> descriptionOnlyBlocks,
+            Func<DateTime, DateTime, string>? workflowContextReader,
+            DateTime? weakGuessRuleFrom,
+            DateTime? slotReviewFixesFrom,
+            DateTime? remoteDesktopNeutralFrom,
+            DateTime? remoteSessionEvidenceFrom)
+        {
+            var items = new List<ReviewItem>();
+            // Document reads are the slow part, so the whole run shares one budget.
+            int documentReads = 0;
+            Func<string, string, string?>? lookup = documentLookup == null ? null
+                : (path, name) => ++documentReads > MaxDocumentReadsPerRun ? null : documentLookup(path, name);
+            foreach (var block in reviewBlocks.OrderBy(b => b.StartTime))
+            {
+                var span = block.EndTime - block.StartTime;
+                if (span <= TimeSpan.Zero) continue;
+                var inBlock = activities.Where(a => a.Timestamp >= block.StartTime && a.Timestamp < block.EndTime).ToList();
+                if (inBlock.Count == 0) continue;
+                // Every capture in the window is one sample of the slot, idle ones included, as
+                // the timesheet's own slot rule counts them.
+                double perSample = span.TotalMinutes / inBlock.Count;
+                var shellNoiseNeutral = TimeBlockPolicy.SlotReviewFixesApply(block.StartTime, slotReviewFixesFrom);
+                var descriptionOnly = descriptionOnlyBlocks.Contains(block);
+                var working = inBlock.Where(a => !a.IsIdle
+                    && !AppSignal.IsShellChrome(a.ProcessName, a.Detail)
+                    && (!shellNoiseNeutral || !AppSignal.IsShellNoiseWindow(a.ProcessName, a.WindowTitle, a.Detail))
+                    && (!descriptionOnly || IsDescriptionOnlyActivity(a, block.ProjectName))).ToList();
+                if (working.Count == 0) continue;
+
+                var groups = working.GroupBy(ActivityIdentity, StringComparer.OrdinalIgnoreCase)
+                    .Select(g => g.OrderBy(a => a.Timestamp).ToList())
+                    .OrderByDescending(rows => rows.Count)
+                    .ThenBy(rows => rows[0].Timestamp)
+                    .ToList();
+                var dominantRows = groups[0];
+                var currentSuggestion = TimeBlockPolicy.IsUnbookedSuggestion(block) || descriptionOnly ? block.ProjectName : null;
+                var first = dominantRows[0];
+                var dominantTag = AppSignal.Parse(first.Detail)?.Tag ?? FriendlyAppTag(first.ProcessName);
+                var dominantSignal = AppSignal.Parse(first.Detail)?.Signal
+                                     ?? (string.IsNullOrWhiteSpace(first.Detail) ? first.WindowTitle : first.Detail);
+                var slot = new ReviewItem(dominantTag, dominantSignal, currentSuggestion!, first.Id,
+                    "", "", block.StartTime, block.EndTime, dominantRows.Count, first.ProcessName,
+                    BuildDescriptionSequence(dominantRows, inBlock, block, conversations, catalogPath, sidebarStatePath, workflowContextReader),
+                    descriptionOnly)
+                {
+                    SlotMinutes = span.TotalMinutes,
+                    IdleMinutes = inBlock.Count(a => a.IsIdle) * perSample,
+                    NonIdleMinutes = working.Count * perSample,
+                };
+
+                // Remote Desktop: neutral when other work fills enough of the slot, and replaced by
+                // what was captured on the remote computer when that evidence is there.
+                var remoteRows = working.Where(a => RemoteDesktopSlotPolicy.IsRemoteDesktop(a.ProcessName, a.WindowTitle, a.Detail)
+                    && (string.IsNullOrWhiteSpace(a.ProjectName) || !IsBookableConfidence(a.Confidence))).ToHashSet();
+                var evidenceRows = working.Where(RemoteSessionEvidencePolicy.IsEvidence).ToList();
+                double remoteMinutes = remoteRows.Count * perSample;
+                bool remoteEvidence = evidenceRows.Count > 0
+                    && TimeBlockPolicy.RemoteSessionWritebackApplies(block.StartTime, remoteSessionEvidenceFrom);
+                bool remoteNeutral = TimeBlockPolicy.RemoteDesktopNeutralApplies(block.StartTime, remoteDesktopNeutralFrom)
+                    && RemoteDesktopSlotPolicy.IsNeutral(remoteMinutes, slot.NonIdleMinutes - remoteMinutes, slot.SlotMinutes);
+                if (remoteNeutral || remoteEvidence) slot.RemoteDesktopMinutes = remoteMinutes;
+                if (remoteEvidence) slot.RemoteSessionMinutes = evidenceRows.Count * perSample;
+
+                double covered = 0;
+                for (int index = 0; index < groups.Count; index++)
+                {
+                    var rows = groups[index];
+                    var lead = rows[0];
+                    var parsed = AppSignal.Parse(lead.Detail);
+                    var tag = parsed?.Tag ?? FriendlyAppTag(lead.ProcessName);
+                    var signal = parsed?.Signal ?? (string.IsNullOrWhiteSpace(lead.Detail) ? lead.WindowTitle : lead.Detail);
+                    // The groups that make up most of the slot are the ones worth reading closely.
+                    bool buildEvidence = index < MaxGroupsPerSlot
+                        && (index == 0 || covered + Eps < GroupCoverageShare * slot.NonIdleMinutes);
+                    covered += rows.Count * perSample;
+                    string evidence = "", dominantEvidence = "";
+                    if (buildEvidence)
+                    {
+                        evidence = BuildScreenEvidence(rows, tag, conversations);
+                        var deep = rows.Select(r => EnrichChatGptProjectEvidence(r.DeepContext, catalogPath, sidebarStatePath))
+                            .Where(e => e.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                        var document = BuildDocumentEvidence(rows, lookup);
+                        if (document.Length > 0) deep.Add(document);
+                        dominantEvidence = BuildDominantEvidence(signal, deep);
+                    }
+                    var group = new ReviewItem(tag, signal, currentSuggestion!, lead.Id, evidence, dominantEvidence,
+                        block.StartTime, block.EndTime, rows.Count, lead.ProcessName, "", descriptionOnly)
+                    {
+                        GroupIndex = index,
+                        Rank = index + 1,
+                        EvidenceBuilt = buildEvidence,
+                        NeverCounts = rows.All(r => PrivateWork.IsName(r.ProjectName)),
+                        NonDiscriminating = IsNonDiscriminatingActivity(lead.ProcessName, lead.WindowTitle, lead.Detail),
+                        SlotMinutes = slot.SlotMinutes,
+                    };
+                    foreach (var r in rows.Skip(1))
+                        if (r.Id > 0 && !group.ActivityIds.Contains(r.Id)) group.ActivityIds.Add(r.Id);
+                    ClassifyGroup(group, rows, perSample, span);
+                    if (rows.Any(remoteRows.Contains))
+                    {
+                        group.RemoteDesktopNeutral = remoteNeutral || remoteEvidence;
+                        group.RemoteDesktopReplaced = remoteEvidence;
+                    }
+                    if (remoteEvidence && rows.Any(RemoteSessionEvidencePolicy.IsEvidence))
+                        group.RemoteSessionHost = rows.Select(r => r.RemoteSource).FirstOrDefault(h => !string.IsNullOrWhiteSpace(h));
+                    slot.Groups.Add(group);
+                }
+                foreach (var id in slot.Groups.SelectMany(g => g.ActivityIds))
+                    if (!slot.ActivityIds.Contains(id)) slot.ActivityIds.Add(id);
+                items.Add(slot);
+                if (items.Count >= MaxSignalsPerRun) break;
+            }
+            return items;
+        }
+
+        /// <summary>
+        /// The group's screen evidence as the model reads it: its distinct capture titles in time
+        /// order (at most MaxScreenTitles, each cut to MaxScreenEvidenceChars), then what the chat
+        /// window showed for an AI chat group, the whole cut to MaxBlockEvidenceChars.
+        /// </summary>
+        private static string BuildScreenEvidence(IReadOnlyList<ActivityRecord> rows, string tag,
+            IReadOnlyList<ConversationEvidenceRecord>? conversations)
+        {
+            var sb = new System.Text.StringBuilder();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var row in rows)
+            {
+                var captured = string.IsNullOrWhiteSpace(row.Detail) ? row.WindowTitle : row.Detail;
+                if (string.IsNullOrWhiteSpace(captured) || !seen.Add(CollapseWhitespace(captured))) continue;
+                sb.Append(FormatEvidenceLine((row.Timestamp, LimitEvidence(captured, MaxScreenEvidenceChars))));
+                if (seen.Count >= MaxScreenTitles) break;
+            }
+            if (conversations != null && rows.Count > 0)
+            {
+                var from = rows[0].Timestamp;
+                var to = rows[^1].Timestamp;
+                var process = rows[0].ProcessName;
+                foreach (var c in conversations.Where(c => c.Timestamp >= from && c.Timestamp <= to
+                             && MatchesBlockApp(c, process, tag) && !IsGenericChatTitle(c.ChatTitle, tag)))
+                {
+                    var line = "conversation=" + c.ChatTitle
+                               + (string.IsNullOrWhiteSpace(c.ProjectChip) ? "" : " | project_chip=" + c.ProjectChip)
+                               + string.Concat((c.UserMessages ?? Array.Empty<string>()).Select(m => " | message=" + m.Trim()));
+                    sb.Append(FormatEvidenceLine((c.Timestamp, LimitEvidence(line, MaxConversationEvidenceChars))));
+                }
+            }
+            return LimitEvidence(sb.ToString(), MaxBlockEvidenceChars);
+        }
+
         private Func<string, string, string?>? BuildDocumentTextLookup()
         {
             // Null means no document lookup. The locator is captured once, so a later change to

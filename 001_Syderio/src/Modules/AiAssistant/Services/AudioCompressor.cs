@@ -600,7 +600,7 @@ public static class AudioCompressor
             // Reads never exceed maximumSamples, so a section stops at its end even though the
             // reader continues into the next section.
             var count = (int)Math.Min(floatBuffer.Length, maximumSamples - written);
-            var read = samples.Read(floatBuffer, 0, count);
+            var read = samples.Read(floatBuffer.AsSpan(0, count));
             if (read <= 0)
                 break;
 
@@ -680,8 +680,9 @@ public static class AudioCompressor
 
         public WaveFormat WaveFormat { get; }
 
-        public int Read(float[] buffer, int offset, int count)
+        public int Read(Span<float> buffer)
         {
+            var count = buffer.Length;
             // count is in mono frames, so the source read needs count × channels samples. The
             // buffer grows only and is reused across reads.
             var required = checked(count * _channels);
@@ -690,7 +691,7 @@ public static class AudioCompressor
 
             // Integer division drops a trailing partial frame rather than mixing incomplete
             // channels.
-            var framesRead = _source.Read(_sourceBuffer, 0, required) / _channels;
+            var framesRead = _source.Read(_sourceBuffer.AsSpan(0, required)) / _channels;
             for (var i = 0; i < framesRead; i++)
             {
                 double sum = 0;
@@ -698,7 +699,7 @@ public static class AudioCompressor
                 for (var channel = 0; channel < _channels; channel++)
                     sum += _sourceBuffer[baseIndex + channel];
 
-                buffer[offset + i] = (float)(sum / _channels);
+                buffer[i] = (float)(sum / _channels);
             }
 
             return framesRead;

@@ -53,7 +53,7 @@ public sealed class EmailTaskService
             email = await Task.Run(() =>
             {
                 using var arc = new Syderio.Services.OutlookArchiver(_db);
-                arc.Connect(purpose: 2, requireFolderMappings: false);
+                arc.Connect();
                 return arc.ReadActiveEmail();
             });
         }

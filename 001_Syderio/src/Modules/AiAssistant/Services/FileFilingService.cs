@@ -79,7 +79,7 @@ public sealed class FileFilingService
         // The selected folder is re-resolved through the registry against the root, so a relative
         // path climbing out with ".." or pointing elsewhere is rejected rather than trusted as
         // given.
-        if (!FloToolRegistry.TryResolveProjectPath(projectRoot, relative, createMissing: true,
+        if (!FloToolRegistry.TryResolveProjectPath(projectRoot, relative, allowProjectRoot: true,
                 out safeFolder, out _))
             return false;
 

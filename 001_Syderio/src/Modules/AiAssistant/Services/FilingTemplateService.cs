@@ -124,15 +124,11 @@ public sealed class FilingTemplateService
         if (tree == null) return (null, "Couldn't read that folder.");
         var systemPrompt = SystemPromptBuilder.Build(
             userName: userName,
-            userDesignation: null,
+            userEmail: "",
             companyName: companyName,
-            canSendWhatsApp: false,
-            canManageTeams: false,
-            moduleHint: "Filing structure proposer",
-            currentLayoutContext: null,
-            notesContext: null,
-            workflowContext: null,
-            workflowExecutionMode: false);
+            isOwner: false,
+            isManager: false,
+            currentScreen: "Filing structure proposer");
 
         var prompt = $"I'd like a per-project filing template for **{companyName ?? "this company"}**, " +
                      $"based on this sample project's folder structure " +

@@ -106,7 +106,7 @@ internal static class FloProjectTurnBinding
             // call.
             if (System.Windows.Application.Current is App app
                 && app.TimesheetSync != null
-                && app.TimesheetSync.TryGetSharedProjectNames(out var names, out _, allowNetwork: false))
+                && app.TimesheetSync.TryGetSharedProjectNames(out var names, out _))
                 return names;
         }
         catch

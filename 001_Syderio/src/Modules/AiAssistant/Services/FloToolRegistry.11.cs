@@ -76,8 +76,7 @@ public sealed partial class FloToolRegistry
                 // nothing.
                 if (!sync.TryGetSharedProjectNames(
                         out var projectNames,
-                        out var projectLoadError,
-                        includeLocalFallback: true))
+                        out var projectLoadError))
                 {
                     return "I couldn't read the timesheet project list, so I did not guess which project you meant. "
                            + projectLoadError;

@@ -316,7 +316,7 @@ public sealed partial class FloToolRegistry
             return rootResolution.Error ?? $"Project folder for '{project}' isn't on this PC.";
         // The relative path is resolved inside the project root, and the root itself is rejected.
         // Checks below use the resolved full path, not the raw input.
-        if (!TryResolveProjectPath(rootResolution.Path!, rel, allowRootItself: false,
+        if (!TryResolveProjectPath(rootResolution.Path!, rel, allowProjectRoot: false,
                                     out var full, out var pathErr))
             return "Blocked - " + pathErr;
         // This runs on the resolved path so that "..\" style input cannot reach the HR area by a
@@ -363,7 +363,7 @@ public sealed partial class FloToolRegistry
         ProjectRootPathResolution rootResolution = await ResolveProjectRootPathForReadAsync(project);
         if (string.IsNullOrWhiteSpace(rootResolution.Path))
             return rootResolution.Error ?? $"Project folder for '{project}' isn't on this PC.";
-        if (!TryResolveProjectPath(rootResolution.Path!, rel, allowRootItself: false,
+        if (!TryResolveProjectPath(rootResolution.Path!, rel, allowProjectRoot: false,
                                     out var target, out var pathErr))
             return "Blocked - " + pathErr;
         if (IsSensitivePath(target))

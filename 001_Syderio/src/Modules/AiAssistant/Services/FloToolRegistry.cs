@@ -325,7 +325,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 var shared = new List<string>();
                 // A portal-only name counts only on an exact match whose folder exists here, so a
                 // project that is not synced cannot resolve.
-                var portalMatch = app.TimesheetSync?.TryGetSharedProjectNames(out shared, out _, normalizeManagedRoots: false) == true
+                var portalMatch = app.TimesheetSync?.TryGetSharedProjectNames(out shared, out _) == true
                     ? shared.FirstOrDefault(p => string.Equals(p, queryOrName, StringComparison.OrdinalIgnoreCase))
                     : null;
                 if (portalMatch is not null)
@@ -413,7 +413,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 {
                     var shared = new List<string>();
                     var sharedSucceeded = app.TimesheetSync.TryGetSharedProjectNames(
-                        out shared, out string sharedFailure, normalizeManagedRoots: false);
+                        out shared, out string? sharedFailure);
                     names.AddRange(shared);
                     if (!sharedSucceeded)
                         sourceIssues.Add(string.IsNullOrWhiteSpace(sharedFailure)
@@ -501,8 +501,7 @@ namespace Syderio.Modules.AiAssistant.Services
                     {
                         var portal = new List<string>();
                         if (app.TimesheetSync != null)
-                            notSyncedReadSucceeded = app.TimesheetSync.TryGetSharedProjectNames(out portal, out _,
-                                normalizeManagedRoots: false);
+                            notSyncedReadSucceeded = app.TimesheetSync.TryGetSharedProjectNames(out portal, out _);
                         if (portal.Count > 0)
                         {
                             var exactInPortal = portal.FirstOrDefault(p =>

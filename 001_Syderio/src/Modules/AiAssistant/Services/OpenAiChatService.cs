@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using Syderio.Modules.AiAssistant.Models;
@@ -45,6 +46,154 @@ internal sealed class OpenAiChatService
     public OpenAiChatService(SyderioApiClient api)
     {
         _api = api ?? throw new ArgumentNullException(nameof(api));
+    }
+
+    /// <summary>
+    /// One chat turn through GPT with optional device-side tools: the reply is read from the
+    /// stream, any function calls are run here and their outputs fed back, up to
+    /// <paramref name="maxToolRounds"/> rounds. Returns (FinalText, ErrorMessage, ToolCalls);
+    /// FinalText null means failure.
+    /// </summary>
+    public async Task<(string? FinalText, string? ErrorMessage, List<FloToolCall> ToolCalls)> SendAsync(
+        string? cachedSystem,
+        string? liveSystem,
+        IReadOnlyList<AssistantChatMessage> messages,
+        string model,
+        int maxTokens,
+        IReadOnlyList<FloTool>? tools,
+        int maxToolRounds,
+        CancellationToken ct,
+        string? forceToolFirstRound = null,
+        AiStructuredOutputFormat? structuredOutput = null)
+    {
+        LastFailureIsAccountWide = false;
+        LastFailureIsOutOfCredit = false;
+        LastFailureBody = null;
+        var toolCalls = new List<FloToolCall>();
+        // The stable part leads so the provider's prompt cache sees the same prefix every turn.
+        var instructions = string.IsNullOrWhiteSpace(liveSystem)
+            ? cachedSystem ?? ""
+            : (cachedSystem ?? "") + "\n\n" + liveSystem;
+        var input = new List<object>(messages.Select(m => new { role = m.Role, content = m.Content }));
+        var timeout = RequestTimeout ?? TimeSpan.FromMinutes(5);
+        // Text the model wrote in tool rounds stands in when the last round has none.
+        var roundTexts = new List<string>();
+        try
+        {
+            for (int round = 0; round <= maxToolRounds; round++)
+            {
+                ct.ThrowIfCancellationRequested();
+                var json = JsonSerializer.Serialize(BuildPayload(model, maxTokens, instructions, input, tools,
+                    round == 0 ? forceToolFirstRound : null, structuredOutput));
+                string body;
+                int retries = 0;
+                while (true)
+                {
+                    try
+                    {
+                        var stream = await _api.PostOpenAiChatStreamAsync(json, timeout, ct);
+                        body = await ReadResponsesStreamAsync(stream, ct);
+                        break;
+                    }
+                    catch (SyderioApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.TooManyRequests
+                        && retries < MaxRateLimitRetries && ex.Kind != SyderioApiErrorKind.LimitReached
+                        && !AiCreditState.IsOutOfCredit(ex)
+                        && (ex.RetryAfterSeconds ?? 30) <= MaxRateLimitWaitSeconds)
+                    {
+                        // A capacity wait never spends a tool round.
+                        var wait = ex.RetryAfterSeconds ?? 30;
+                        OnRateLimitWait?.Invoke($"⏳ Pausing ~{wait}s (GPT rate limit) — I'll carry on…");
+                        await Task.Delay(TimeSpan.FromSeconds(wait), ct);
+                        retries++;
+                    }
+                }
+
+                using var doc = JsonDocument.Parse(body);
+                var root = doc.RootElement;
+                RecordUsage(model, root);
+                if (GetIncompleteResponseError(root) is { } incomplete)
+                {
+                    LastFailureBody = body;
+                    return (null, TryExtractError(body) ?? incomplete, toolCalls);
+                }
+
+                var output = root.TryGetProperty("output", out var outputEl) ? outputEl : default;
+                var text = new StringBuilder();
+                var calls = new List<(string CallId, string Name, string Arguments)>();
+                if (output.ValueKind == JsonValueKind.Array)
+                {
+                    foreach (var item in output.EnumerateArray())
+                    {
+                        var type = item.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : "";
+                        if (type == "message" && item.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.Array)
+                        {
+                            foreach (var part in content.EnumerateArray())
+                                if (part.TryGetProperty("type", out var pt) && pt.GetString() == "output_text"
+                                    && part.TryGetProperty("text", out var pText))
+                                    text.Append(pText.GetString());
+                        }
+                        else if (type == "function_call")
+                        {
+                            calls.Add((item.TryGetProperty("call_id", out var id) ? id.GetString() ?? "" : "",
+                                item.TryGetProperty("name", out var name) ? name.GetString() ?? "" : "",
+                                item.TryGetProperty("arguments", out var args) ? args.GetString() ?? "" : ""));
+                        }
+                    }
+                }
+
+                if (calls.Count == 0)
+                {
+                    var final = text.Length > 0 ? text.ToString() : string.Join("\n\n", roundTexts);
+                    if (string.IsNullOrWhiteSpace(final))
+                        return (null, "GPT returned an empty reply.", toolCalls);
+                    try { OnTextDelta?.Invoke(final); } catch { /* a UI hook never breaks a turn */ }
+                    return (final, null, toolCalls);
+                }
+
+                if (text.Length > 0) roundTexts.Add(text.ToString());
+                var results = new List<(string CallId, string Result)>();
+                foreach (var (callId, name, arguments) in calls)
+                {
+                    var tool = tools?.FirstOrDefault(x => x.Name == name);
+                    string result;
+                    if (tool is null)
+                        result = $"Tool \"{name}\" is not available.";
+                    else
+                    {
+                        try { OnToolActivity?.Invoke(name); } catch { }
+                        try { result = await tool.Execute(ParseArguments(arguments)); }
+                        catch (Exception ex) { result = "Tool error: " + ex.Message; }
+                    }
+                    toolCalls.Add(new FloToolCall(name, string.IsNullOrWhiteSpace(arguments) ? "{}" : arguments, Truncate(result, 200)));
+                    results.Add((callId, result));
+                }
+                input.AddRange(ToolRoundInputItems(output, results));
+                // On the last permitted round, drop tools so the model answers in text.
+                if (round + 1 >= maxToolRounds) tools = null;
+            }
+            return roundTexts.Count > 0
+                ? (string.Join("\n\n", roundTexts), null, toolCalls)
+                : (null, "GPT did not finish within the allowed tool rounds.", toolCalls);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            return (null, "Stopped.", toolCalls);
+        }
+        catch (SyderioApiException ex)
+        {
+            LastFailureIsOutOfCredit = AiCreditState.IsOutOfCredit(ex);
+            LastFailureIsAccountWide = ex.Kind == SyderioApiErrorKind.LimitReached;
+            LastFailureBody = ex.ResponseBody;
+            return (null, ClaudeService.FriendlyError(ex), toolCalls);
+        }
+        catch (TaskCanceledException)
+        {
+            return (null, "GPT took too long to reply (timeout). Try again or shorten the question.", toolCalls);
+        }
+        catch (HttpRequestException)
+        {
+            return (null, "No internet connection — the assistant needs to be online.", toolCalls);
+        }
     }
 
     /// <summary>

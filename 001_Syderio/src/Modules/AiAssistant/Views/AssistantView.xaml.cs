@@ -434,10 +434,10 @@ namespace Syderio.Modules.AiAssistant.Views
 
                 var (cachedSystem, liveSystem) = SystemPromptBuilder.BuildSplit(
                     _userName, _userEmail, _companyName, _isOwner, _isManager, CurrentScreen,
-                    companyMemory: _companyBrief,
+                    companyBrief: _companyBrief,
                     personalBrief: _personalBrief,
-                    currentProject: memoryProject,
-                    isProjectThread: false,             // Flo doesn't pin to a project
+                    pinnedProject: memoryProject,
+                    sharedChat: false,             // Flo doesn't pin to a project
                     tools: liveTools);
 
                 AssistantMessage? draft = null;
@@ -480,8 +480,8 @@ namespace Syderio.Modules.AiAssistant.Views
                     cachedSystem, liveSystem, wire, modelForTurn,
                     maxTokens: 2048,
                     tools: liveTools,
-                    cancellationToken: cts.Token,
-                    forcedToolName: forcedTool);
+                    ct: cts.Token,
+                    forceToolFirstRound: forcedTool);
 
                 // This runs only when the first call finished with no error and no tool call, yet
                 // the text reads as an email backup request. The same turn is then retried with
@@ -496,8 +496,8 @@ namespace Syderio.Modules.AiAssistant.Views
                         cachedSystem, liveSystem, wire, modelForTurn,
                         maxTokens: 2048,
                         tools: liveTools,
-                        cancellationToken: cts.Token,
-                        forcedToolName: "run_email_archive");
+                        ct: cts.Token,
+                        forceToolFirstRound: "run_email_archive");
                     // The retry only replaces the first result when it succeeded and actually
                     // called a tool. Otherwise the original reply and error are kept.
                     if (retryError == null && retryCalls.Count > 0)
@@ -809,8 +809,7 @@ namespace Syderio.Modules.AiAssistant.Views
                                     "tekening, faktuur, kontrak, instruksie, oudit, eis, opmeting, lêer, vouer. " +
                                     "Prilebex, Syderio, Flo, NCR, SI, RFI, Cemetery, Kouga, Boerdery, Lanvero, " +
                                     "Tarka, Knysna, Sedgefield.",
-                            model: chosenModel,
-                            allowDirectFallback: true);
+                            model: chosenModel);
                         // A null transcript with no LastError shows no message. The attachment
                         // then goes out without a transcript.
                         if (transcript is null && ws.LastError is not null)

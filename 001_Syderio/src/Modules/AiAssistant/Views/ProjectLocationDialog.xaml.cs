@@ -404,7 +404,7 @@ public partial class ProjectLocationDialog : Window
         if (string.IsNullOrEmpty(_pickedRoot)) return false;
 
         var step = new Step4MapPurposes();
-        step.Load(working, _isOwner, projectRoot: _pickedRoot);
+        step.Load(working, _isOwner, projectRootOnDisk: _pickedRoot);
 
         var win = BuildMappingHostWindow(step, validateOnSave: () =>
         {

@@ -111,7 +111,7 @@ public partial class Step2PickStarter : UserControl
         TxtScanStatus.Text = "Flo AI is reading the folder names — this can take 10–20 seconds…";
 
         var (proseAnswer, structuredJson) = await _filing.ProposeTemplateAsync(
-            _aiCustomScan, _aiCustomProjectName, _companyName, onStatus: null);
+            _aiCustomScan, _aiCustomProjectName, _companyName, userName: "");
 
         // A null prose answer means failure; in that case the second value is shown as the error
         // text, not as JSON.
