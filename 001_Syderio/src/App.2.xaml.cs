@@ -280,7 +280,7 @@ public partial class App : System.Windows.Application
 
             // The setting is written only when the owner comes from a new source, so an owner that
             // was already saved is never rewritten.
-            if (source != TimesheetOwner.Source.SavedSetting)
+            if (source != TimesheetOwner.Source.Stored)
             {
                 _db.SetSetting("TimesheetOwnerUserId", ownerUserId);
                 Logger.Info("Timesheet owner set from the " +
@@ -325,9 +325,9 @@ public partial class App : System.Windows.Application
                 queueFolderOwner,
                 userId, login,
                 _db.GetSetting("TimesheetSessionUserId"),
-                hasRememberedSession: !string.IsNullOrWhiteSpace(_db.GetSetting("Supabase.RefreshToken")),
+                hasStoredSession: !string.IsNullOrWhiteSpace(_db.GetSetting("Supabase.RefreshToken")),
                 signedOutByUser: _supabase?.WasSignedOutByUser == true,
-                loginEmail: _db.GetSetting("Email"));
+                machineEmail: _db.GetSetting("Email"));
 
             if (decision.SaveOwner && decision.OwnerId != null)
                 _db.SetSetting("TimesheetOwnerUserId", decision.OwnerId);
@@ -491,7 +491,7 @@ public partial class App : System.Windows.Application
                         TimesheetPerson.PeopleRoot, person, _db, asEntered?.PersonName, asEntered?.PersonEmail);
                 },
                 reviewFolder,
-                currentRunId: _sessionLedger.Current?.Id);
+                currentSessionId: _sessionLedger.Current?.Id);
             VisitorTimeMigration.AddReviewDays(reviewFolder, result.Flagged);
 
             // Bring every owner day the move touched up to date in the CSV.
@@ -577,74 +577,11 @@ public partial class App : System.Windows.Application
     private void StartTimesheetRecovery()
     {
         if (_farmOnly || _sync == null || _db == null) return;
-        var sync = _sync;
-        var db = _db;
-        var mirror = _timeEntriesCloudMirror;
         try
         {
-            const string flag1 = "TimesheetRecovery_20261006_Done";
-            const string flag2 = "TimesheetRecovery_20261006b_Done";
-            const string flag3 = "TimesheetRecovery_20261006c_Done";
-            var f1 = Dispatcher.Invoke(() => db.GetSetting(flag1));
-            var f2 = Dispatcher.Invoke(() => db.GetSetting(flag2));
-            var held = mirror?.LoadHeldDays() ?? Array.Empty<string>();
-            var done1 = string.Equals(f1, "true", StringComparison.OrdinalIgnoreCase);
-            var done2 = string.Equals(f2, "true", StringComparison.OrdinalIgnoreCase);
-            // Recovery counts as needed when either of the first two passes has not finished or
-            // the mirror still holds days; when false, the nested-project pass is skipped
-            // altogether.
-            var recoveryNeeded = !(done1 && done2) || held.Count != 0;
-            // Snapshotted on the dispatcher before the background thread runs.
-            var snapshotAll = Dispatcher.Invoke(() =>
-                db.GetAllTimeblocks().ToDictionary(kv => kv.Key, kv => kv.Value.Where(b => !b.IsIdle).ToList(), StringComparer.Ordinal));
-            // Blocks only, idle excluded: the same rule every block put applies before
-            // writing.
-            var snapshot = snapshotAll.ToDictionary(kv => kv.Key, kv => kv.Value.Where(b => !b.IsIdle).ToList(), StringComparer.Ordinal);
-            var projectLookup = _projectNameLookup;
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    // Own completion flags: each pass re-runs on later starts until it
-                    // has run to the end.
-                    if (!done1)
-                    {
-                        var recovery = new TimesheetRecovery(sync, TimesheetRecovery.DefaultBackupFolder());
-                        // The pass receives the flag value read at startup rather than a live
-                        // read, so it sees the state from before this run began.
-                        var result = recovery.RunAsync(db.DatabasePath, projectLookup, snapshot, () => f1, v =>
-                        {
-                            Dispatcher.Invoke(() => db.SetSetting(flag1, v));
-                        }).GetAwaiter().GetResult();
-                        Logger.Info($"[Recovery] finished: {result.Status}, {result.FilesReingested} file(s) reprocessed.");
-                    }
-                    if (!done2)
-                    {
-                        var recovery = new TimesheetRecovery(sync, TimesheetRecovery.DefaultBackupFolder());
-                        var result = recovery.RunCsvArchiveRecoveryAsync(db.DatabasePath, projectLookup, snapshot, () => f2, v =>
-                        {
-                            Dispatcher.Invoke(() => db.SetSetting(flag2, v));
-                        }).GetAwaiter().GetResult();
-                        Logger.Info($"[Recovery] csv archive: {result.Status}, {result.FilesReingested} date(s) rebuilt.");
-                    }
-                }
-                catch (Exception ex) { Logger.Warn("[Recovery] " + ex.Message); }
-
-                if (!recoveryNeeded)
-                    return;
-                try
-                {
-                    var recovery = new TimesheetRecovery(sync, TimesheetRecovery.DefaultBackupFolder());
-                    // Unlike the first two passes, this pass reads and writes its flag through the
-                    // dispatcher on every call, so it always sees the current value.
-                    var result = await recovery.RunNestedProjectRecoveryAsync(
-                        db.DatabasePath, held, projectLookup,
-                        () => Dispatcher.Invoke(() => db.GetSetting(flag3)),
-                        v => Dispatcher.Invoke(() => db.SetSetting(flag3, v)));
-                    Logger.Info($"[Recovery] nested projects: {result.Status}, {result.FilesReingested} file(s) reprocessed.");
-                }
-                catch (Exception ex) { Logger.Warn("[Recovery] nested projects: " + ex.Message); }
-            });
+            // Every pass keeps its own done flag in the settings, so the passes run here and
+            // each one that is already recorded done is skipped.
+            RecoverTimesheetIfRequired(_db, _sync, _timeEntriesCloudMirror, recoveryNeeded: true);
         }
         catch (Exception ex)
         {

@@ -86,12 +86,12 @@ public partial class App : Application
     {
         var user = _supabase?.CurrentUser;
         return new FloSyncActor(
-            CompanyUser: _sync?.UserName ?? "",
-            CompanyEmail: string.IsNullOrWhiteSpace(user?.Email) ? (user?.Phone ?? "") : user.Email!,
-            CompanyUserId: user?.Id ?? "",
+            PersonName: _sync?.UserName ?? "",
+            Login: string.IsNullOrWhiteSpace(user?.Email) ? (_supabase?.CurrentPhone ?? "") : user.Email!,
+            UserId: user?.Id ?? "",
             WindowsUser: Environment.UserName,
-            Computer: Environment.MachineName,
-            OfficeManagerRole: "",
+            Machine: Environment.MachineName,
+            DeviceId: "",
             false);
     }
 
@@ -150,9 +150,9 @@ public partial class App : Application
             // Any step other than these two falls through to the Try again question, and the loop
             // asks the cloud again.
             switch (FarmOnlyPolicy.NextStartStep(
-                offline: false,
-                cloudAnswered: check.Answered,
-                cloudSaysFarmOnly: check.FarmOnly))
+                remembered: false,
+                answered: check.Answered,
+                farmOnly: check.FarmOnly))
             {
                 case FarmOnlyStartStep.OpenFarmOnly:
                     StartFarmOnly(checkInBackground: false);
@@ -227,7 +227,7 @@ public partial class App : Application
             // session is being restored.
             bool tokenOnFile = !string.IsNullOrWhiteSpace(_db!.GetSetting("Supabase.RefreshToken"));
             SupabaseClient.SessionRestoreResult restore;
-            using (LoginCheckDialog.ShowChecking(accountRemembered: tokenOnFile))
+            using (LoginCheckDialog.ShowChecking(show: tokenOnFile))
             {
                 restore = await _supabase.RestoreSessionDetailedAsync();
             }
@@ -240,14 +240,14 @@ public partial class App : Application
                 return new FarmOnlyStartCheck(false, false, false, FarmOnlyDecision.Unknown);
             }
 
-            if (restore is SupabaseClient.SessionRestoreResult.NotSignedIn
-                or SupabaseClient.SessionRestoreResult.Expired)
+            if (restore is SupabaseClient.SessionRestoreResult.NoToken
+                or SupabaseClient.SessionRestoreResult.Invalid)
             {
                 _farmCheckSignInAsked = true;
                 // Whether this is a first sign-in is read after the failed restore, from the token
                 // that is still on file.
                 bool first = string.IsNullOrWhiteSpace(_db.GetSetting("Supabase.RefreshToken"));
-                if (new SignInDialog(_supabase, first, fromFarmCheck: true).ShowDialog() != true
+                if (new SignInDialog(_supabase, first, neutral: true).ShowDialog() != true
                     || !_supabase.IsSignedIn)
                 {
                     Logger.Info("[FarmOnly] the sign-in box was closed during the login check.");
@@ -256,7 +256,7 @@ public partial class App : Application
             }
         }
 
-        using (LoginCheckDialog.ShowChecking(accountRemembered: true))
+        using (LoginCheckDialog.ShowChecking(show: true))
         {
             int attempt = 1;
             while (true)
@@ -425,10 +425,10 @@ public partial class App : Application
         // A farm-only computer checks for a new release in the cloud or on the website.
         _cloudUpdater = new CloudReleaseUpdater(
             sources: OnlineReleaseSources(() => (_farmOnly && !_shuttingDown && _supabase?.IsSignedIn == true) ? _supabase : null),
-            applyCandidate: HandOffCloudInstallerAsync,
-            root: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Syderio", "Updates"),
-            currentVersion: typeof(App).Assembly.GetName().Version?.ToString() ?? AppVersion,
-            isUsable: from => from.Kind == UpdateSource.Website && SilentUpdateServiceHandles("online check"));
+            handOff: HandOffCloudInstallerAsync,
+            updatesFolder: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Syderio", "Updates"),
+            runningVersion: typeof(App).Assembly.GetName().Version?.ToString() ?? AppVersion,
+            installedByService: from => from.Kind == UpdateSource.Website && SilentUpdateServiceHandles("online check"));
         _cloudUpdater.Start();
 
         // Bring the window forward once it is loaded.
@@ -558,8 +558,8 @@ public partial class App : Application
                 return FarmOnlyConnectState.Offline;
             }
 
-            if (restore is SupabaseClient.SessionRestoreResult.NotSignedIn
-                or SupabaseClient.SessionRestoreResult.Expired)
+            if (restore is SupabaseClient.SessionRestoreResult.NoToken
+                or SupabaseClient.SessionRestoreResult.Invalid)
             {
                 if (!showSignIn)
                 {
@@ -568,7 +568,7 @@ public partial class App : Application
                 }
 
                 bool first = string.IsNullOrWhiteSpace(_db!.GetSetting("Supabase.RefreshToken"));
-                var dialog = new SignInDialog(_supabase, first, fromFarmCheck: true);
+                var dialog = new SignInDialog(_supabase, first, neutral: true);
 
                 // The sign-in box is owned by the shell window when that is showing.
                 if (_shellWindow?.IsVisible ?? false)
@@ -592,7 +592,7 @@ public partial class App : Application
             FarmOnlyDecision.Company => FarmOnlyConnectState.CompanyLogin,
             FarmOnlyDecision.NoAccess => FarmOnlyConnectState.NoFarmAccess,
             _ => answered && FarmMembership is not null
-                ? FarmOnlyConnectState.FarmLogin
+                ? FarmOnlyConnectState.Ready
                 : FarmOnlyConnectState.Offline,
         };
     }
@@ -625,7 +625,7 @@ public partial class App : Application
             return;
         }
 
-        if (state == FarmOnlyConnectState.FarmLogin)
+        if (state == FarmOnlyConnectState.Ready)
         {
             StopFarmOnlyReconnect();
         }
@@ -693,7 +693,7 @@ public partial class App : Application
                 return;
             }
 
-            var dialog = new SignInDialog(_supabase);
+            var dialog = new SignInDialog(_supabase, false);
             if (owner?.IsVisible ?? false)
             {
                 dialog.Owner = owner;
@@ -846,7 +846,7 @@ public partial class App : Application
 
             // Internal updates need nothing here, a farm-only computer has its own checker,
             // and a checker that is already running is not started twice.
-            if (chosen == UpdateSource.Internal || _farmOnly || _cloudUpdater != null)
+            if (chosen == UpdateSource.Folder || _farmOnly || _cloudUpdater != null)
             {
                 return;
             }
@@ -857,12 +857,12 @@ public partial class App : Application
 
             _cloudUpdater = new CloudReleaseUpdater(
                 sources: OnlineReleaseSources(() => _shuttingDown || _supabase?.IsSignedIn != true ? null : _supabase),
-                applyCandidate: HandOffCloudInstallerAsync,
-                root: Path.Combine(
+                handOff: HandOffCloudInstallerAsync,
+                updatesFolder: Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Syderio", "Updates"),
-                currentVersion: typeof(App).Assembly.GetName().Version?.ToString() ?? AppVersion,
-                isUsable: from => from.Kind == UpdateSource.Website && SilentUpdateServiceHandles("online check"));
+                runningVersion: typeof(App).Assembly.GetName().Version?.ToString() ?? AppVersion,
+                installedByService: from => from.Kind == UpdateSource.Website && SilentUpdateServiceHandles("online check"));
             _cloudUpdater.Start();
         }
         catch (Exception ex)

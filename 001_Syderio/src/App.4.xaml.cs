@@ -257,9 +257,9 @@ public partial class App : Application
 
         // Build the in-memory resolver index. Deferred to here so project-name
         // resolution sees the cloud mirror (not just the local seed), and
-        // forceLocalSeed:true so the index also covers any row that pre-dates
-        // the mirror's first pass (e.g. mid-day sign-in).
-        RebuildResolverIndex(forceLocalSeed: true);
+        // runHistoricCleanup:true so the start-up build also runs the pending
+        // historic allocation cleanup once the index is in place.
+        RebuildResolverIndex(runHistoricCleanup: true);
 
         // Email Archive: run the one-off migration if needed, then rebuild the cache.
         if (_db != null && FolderTemplates != null && _projectNameLookup != null)
@@ -279,7 +279,7 @@ public partial class App : Application
                         await Modules.EmailArchive.Services.EmailArchiveCacheRebuilder.RunMigrationIfNeededAsync(
                             _db, _supabase, FolderTemplates, _projectNameLookup, archiveTenantId, IsTenantOwner).ConfigureAwait(false);
                         await Modules.EmailArchive.Services.EmailArchiveCacheRebuilder.RebuildAsync(
-                            _db, _supabase, FolderTemplates, _projectNameLookup, log: null, tenantId: archiveTenantId).ConfigureAwait(false);
+                            _db, _supabase, FolderTemplates, _projectNameLookup, archiver: null, tenantId: archiveTenantId).ConfigureAwait(false);
                     }
                     catch (Exception ex) { Logger.Warn("EmailArchive cache bootstrap failed: " + ex.Message); }
                 });
@@ -680,8 +680,8 @@ public partial class App : Application
             else
             {
                 var waited = WaitForGeneralFolderToSync();
-                whatNow = waited.step;
-                resolvedFolder = waited.folder;
+                whatNow = waited.Step;
+                resolvedFolder = waited.Path;
             }
 
             switch (whatNow)

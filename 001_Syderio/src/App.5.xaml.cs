@@ -31,7 +31,7 @@ namespace Syderio
 
         public App()
         {
-            Startup += Application_Startup;
+            Startup += async (sender, e) => await OnStartupAsync(sender, e);
         }
 
         [STAThread]
@@ -562,7 +562,7 @@ namespace Syderio
             {
                 // Q: drive locks are released first, before the services they protect are torn
                 // down.
-                QDriveLock.QDriveLockEntry.OnSyderioExiting();
+                Modules.FloDrive.Services.QDriveLock.QDriveLockEntry.OnSyderioExiting();
             }
             catch
             {
@@ -674,7 +674,7 @@ namespace Syderio
 
         private sealed class DesktopUpdateState
         {
-            public DesktopUpdate.DesktopUpdateCloseWatcher Watcher;
+            public Services.DesktopUpdate.DesktopUpdateCloseWatcher Watcher;
             public DateTime LastCheckAskUtc = DateTime.MinValue;
         }
     }

@@ -26,8 +26,8 @@ public partial class App : Application
         {
             if (ex.Cancel) return;
             AppExitReason reason = ex.ReasonSessionEnding == System.Windows.ReasonSessionEnding.Logoff
-                ? AppExitReason.UserLogoff
-                : AppExitReason.Shutdown;
+                ? AppExitReason.WindowsLogoff
+                : AppExitReason.WindowsShutdown;
             var store = new QuietMarkerStore(QuietMarkerStore.DefaultFolder());
             QuietMarkerRecorder.RecordExit(store, reason, DateTime.Now);
         }
@@ -55,7 +55,7 @@ public partial class App : Application
         TimeEntriesCloudMirror? mirror,
         bool recoveryNeeded)
     {
-        ProjectNameLookup? projectLookup = _bootstrapProjectLookup;
+        ProjectNameLookup? projectLookup = _projectNameLookup;
         System.Windows.Threading.Dispatcher dispatcher = Dispatcher;
         Func<Dictionary<string, List<Syderio.Models.TimeBlock>>> readSnapshot = () =>
         {
@@ -74,7 +74,7 @@ public partial class App : Application
         // The snapshot is read once, before the background task starts, so the recovery passes
         // work on a fixed copy of the blocks even if new blocks are written meanwhile.
         Dictionary<string, List<Syderio.Models.TimeBlock>> snapshot = dispatcher.Invoke(readSnapshot);
-        IReadOnlyList<string> held = HeldDaysForReconcile;
+        IReadOnlyList<string> held = mirror?.LoadHeldDays() ?? Array.Empty<string>();
         // A second read through the same delegate gives the resend passes their own dictionary,
         // separate from the one the recovery passes use.
         Dictionary<string, List<Syderio.Models.TimeBlock>> snapshotAll = dispatcher.Invoke(readSnapshot);
@@ -112,19 +112,19 @@ public partial class App : Application
                 }
 
                 // The recovery pass runs only when recovery is requested and its flag was not
-                // already "true". readFlag returns the value captured before the task started, not
+                // already "true". getFlag returns the value captured before the task started, not
                 // a fresh read.
                 if (recoveryNeeded && !done1)
                 {
                     TimesheetRecoveryResult result = await recovery.RunAsync(
                         snapshot.Keys,
-                        blocksForDay: d => snapshot[d],
-                        mirror: mirror,
-                        readFlag: () => flag1,
-                        writeFlag: v => dispatcher.Invoke(
+                        blocksForDate: d => snapshot[d],
+                        cloud: mirror,
+                        getFlag: () => flag1,
+                        setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("TimesheetRecovery_20261006_Done", v)),
-                        auditDecision: auditDecision,
-                        auditMonths: auditMonths).ConfigureAwait(false);
+                        audit: auditDecision,
+                        cloudMonthsAudit: auditMonths).ConfigureAwait(false);
 
                     Logger.Info($"[TimesheetRecovery] finished: {result.Status}, " +
                                 $"+{result.HoursAdded:F2} h.");
@@ -135,13 +135,13 @@ public partial class App : Application
                 {
                     TimesheetRecoveryResult result = await recovery.RunCloudRetryAsync(
                         snapshot.Keys,
-                        blocksForDay: d => snapshot[d],
-                        mirror: mirror,
-                        readFlag: () => flag2,
-                        writeFlag: v => dispatcher.Invoke(
+                        blocksForDate: d => snapshot[d],
+                        cloud: mirror,
+                        getFlag: () => flag2,
+                        setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("TimesheetRecovery_20261009_CloudDone", v)),
-                        auditDecision: auditDecision,
-                        auditMonths: auditMonths).ConfigureAwait(false);
+                        audit: auditDecision,
+                        cloudMonthsAudit: auditMonths).ConfigureAwait(false);
 
                     Logger.Info($"[TimesheetRecovery] cloud-retry finished: {result.Status}, " +
                                 $"+{result.HoursAdded:F2} h, rejected {result.CloudRowsRejected}.");
@@ -153,7 +153,7 @@ public partial class App : Application
                     IReadOnlyList<TimesheetRecovery.HeldDayResult> heldOutcome =
                         await recovery.RunHeldDaysAsync(
                             held,
-                            blocksForDay: d => snapshot.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
+                            blocksForDate: d => snapshot.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
                             d => DateTime.TryParse(d, out DateTime day)
                                 ? sync.GetTimeEntries(sync.UserName, day, day).Sum(e => e.Hours)
                                 : 0d,
@@ -170,7 +170,7 @@ public partial class App : Application
                 // null.
                 await resend.RunShortDaysAsync(
                     snapshotAll.Keys,
-                    blocksForDay: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
+                    blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
                     mirror).ConfigureAwait(false);
 
                 // The passes in this block need the cloud mirror. Without a mirror they are
@@ -181,9 +181,9 @@ public partial class App : Application
                         () => db.GetSetting("UnallocatedBackfill_20261009_Done"));
                     resend.RunUnallocatedBackfill(
                         snapshotAll.Keys,
-                        blocksForDay: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                        readFlag: () => flag3,
-                        writeFlag: v => dispatcher.Invoke(
+                        blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
+                        getFlag: () => flag3,
+                        setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("UnallocatedBackfill_20261009_Done", v)),
                         queuedDates: () => mirror.QueuedDates().ToList());
 
@@ -192,12 +192,12 @@ public partial class App : Application
                     var redResend = new RedOnBookedResend(
                         sync,
                         RedOnBookedResend.DefaultBackupRoot(),
-                        correctnessDecisionLabel: "RedOnBookedResend",
-                        backupTag: "red-resend");
+                        tag: "RedOnBookedResend",
+                        prefix: "red-resend");
                     RedOnBookedResendResult rr = redResend.Run(
-                        blocksForDay: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                        readFlag: () => flag4,
-                        writeFlag: v => dispatcher.Invoke(
+                        blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
+                        getFlag: () => flag4,
+                        setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("RedOnBookedResend_20261009_Done", v)));
                     Logger.Info($"[RedOnBookedResend] {rr.Status}: {rr.DaysResent} resent, " +
                                 $"{rr.DaysLeft} left, {rr.DaysFailed} failed.");
@@ -232,13 +232,13 @@ public partial class App : Application
                         var meetingResend = new RedOnBookedResend(
                             sync,
                             RedOnBookedResend.DefaultBackupRoot(),
-                            correctnessDecisionLabel: "MeetingLaneResend",
-                            backupTag: "meeting-resend",
-                            meetingLaneDays: () => meetingDays);
+                            tag: "MeetingLaneResend",
+                            prefix: "meeting-resend",
+                            days: () => meetingDays);
                         RedOnBookedResendResult ml = meetingResend.Run(
-                            blocksForDay: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                            readFlag: () => flag5,
-                            writeFlag: v => dispatcher.Invoke(
+                            blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
+                            getFlag: () => flag5,
+                            setFlagDone: v => dispatcher.Invoke(
                                 () => db.SetSetting("MeetingLaneResend_20261009_Done", v)));
                         // The "NotListed" status also sets the done marker, so this pass is not
                         // attempted again on the next start.
@@ -303,11 +303,11 @@ public partial class App : Application
             try
             {
                 SupabaseClient.SessionRestoreResult outcome = await _supabase!.RestoreSessionDetailedAsync();
-                // Restored, NoSession and Disabled stop retrying. Any other outcome retries every
+                // Restored, NoToken and Invalid stop retrying. Any other outcome retries every
                 // 20 s until attempt 20, so about 6 1/3 minutes after the first call.
                 bool terminal = outcome is SupabaseClient.SessionRestoreResult.Restored or
-                    SupabaseClient.SessionRestoreResult.NoSession or
-                    SupabaseClient.SessionRestoreResult.Disabled;
+                    SupabaseClient.SessionRestoreResult.NoToken or
+                    SupabaseClient.SessionRestoreResult.Invalid;
                 // After the timer is disposed, a callback already in flight can still run. The
                 // null-conditional handles the timer field being already cleared.
                 if (terminal || attempt >= 20)

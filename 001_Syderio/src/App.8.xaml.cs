@@ -17,6 +17,7 @@ using Syderio.Modules.FarmGent.Services;
 using Syderio.Modules.FloDrive.Services;
 using Syderio.Modules.FloDrive.Services.QDriveLock;
 using Syderio.Modules.FloSync.Services;
+using Syderio.Modules.Planner;
 using Syderio.Modules.Planner.Models;
 using Syderio.Modules.Planner.Services;
 using Syderio.Modules.TimeTracker.Services;
@@ -58,7 +59,7 @@ namespace Syderio
             }
             if (e.Args.Any(a => string.Equals(a, "--desktop-update", StringComparison.OrdinalIgnoreCase)))
             {
-                Environment.ExitCode = DesktopUpdate.DesktopUpdater.Run(e.Args, null, null);
+                Environment.ExitCode = Services.DesktopUpdate.DesktopUpdater.Run(e.Args, null, null);
                 Shutdown(Environment.ExitCode);
                 return;
             }
@@ -157,7 +158,7 @@ namespace Syderio
             {
                 Logger.Warn("FloDrive recovery companion could not start: " + companionEx.Message);
             }
-            SessionEnding += OnSessionEnding;
+            SessionEnding += OnAppSessionEnding;
             // A cancelled session end records nothing. Otherwise a logoff is recorded as Logoff
             // and every other reason as Shutdown. Any error is swallowed so the session can still
             // end.
@@ -168,8 +169,8 @@ namespace Syderio
                     if (args.Cancel)
                         return;
                     AppExitReason reason = args.ReasonSessionEnding == ReasonSessionEnding.Logoff
-                        ? AppExitReason.Logoff
-                        : AppExitReason.Shutdown;
+                        ? AppExitReason.WindowsLogoff
+                        : AppExitReason.WindowsShutdown;
                     QuietMarkerRecorder.RecordExit(new QuietMarkerStore(QuietMarkerStore.DefaultFolder()), reason, DateTime.Now);
                 }
                 catch
@@ -222,7 +223,7 @@ namespace Syderio
                 {
                     Logger.Warn("Q: drive lock start request failed: " + lockEx.Message);
                 }
-                await StartFloDriveHealthMonitorAsync();
+                await MonitorFloDriveStartupHealthAsync();
                 // The health monitor can begin application shutdown, so start-up stops here if
                 // cancellation was requested.
                 if (_applicationLifetime.IsCancellationRequested)
@@ -423,7 +424,7 @@ namespace Syderio
                     : await _supabase.RestoreSessionDetailedAsync();
                 // The sign-in dialog appears at most once per launch. If the bootstrap or the
                 // farm-only check already asked, it is skipped and the app continues signed out.
-                if (restore is SupabaseClient.SessionRestoreResult.NoSession or SupabaseClient.SessionRestoreResult.Expired)
+                if (restore is SupabaseClient.SessionRestoreResult.NoToken or SupabaseClient.SessionRestoreResult.Invalid)
                 {
                     if (_bootstrapSignInPrompted || _farmCheckSignInAsked)
                     {
@@ -440,11 +441,9 @@ namespace Syderio
                 else if (restore == SupabaseClient.SessionRestoreResult.TransientFailure)
                 {
                     Logger.Warn("Session restore transient-failed — keeping saved session, retrying in background.");
-                    int attempt = 0;
-                    // A transient restore failure keeps the saved session and tries again every 2
-                    // minutes. The attempt counter is captured by reference, so
-                    // RetrySessionRestore can update the same variable on every tick.
-                    _sessionRestoreRetryTimer = new System.Threading.Timer(_ => RetrySessionRestore(ref attempt), null, TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(2));
+                    // A transient restore failure keeps the saved session and tries again in the
+                    // background.
+                    StartSessionRestoreRetry();
                 }
                 if (FaceCapturesTime)
                     DecideTimesheetStore(dataFolder);

@@ -48,7 +48,7 @@ namespace Syderio
                     if (InstallerSignature.RequiredFor(_farmOnly, from.Kind))
                     {
                         InstallerSignatureResult signature = InstallerSignature.Check(installerPath);
-                        if (signature != InstallerSignatureResult.Valid)
+                        if (signature != InstallerSignatureResult.Trusted)
                         {
                             Logger.Warn("Online update refused: " + InstallerSignature.Describe(signature) + ".");
                             // A bad signature gives Rejected rather than Unverified, which keeps
@@ -562,7 +562,7 @@ namespace Syderio
                 if (sync == null) return;
                 // Reloading is held back while a block edit is open, so the lists cannot change
                 // under that editor. The next tick tries again.
-                if (Syderio.MainWindow.IsBlockEditOpen) return;
+                if (Syderio.Modules.TimeTracker.Views.MainWindow.IsBlockEditOpen) return;
 
                 WarnOnceIfSharedDataIsStale(sync);
                 // While the self-heal loop is running, reloads are left to it. Only the stale

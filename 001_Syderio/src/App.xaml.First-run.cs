@@ -82,8 +82,8 @@ namespace Syderio
                 else if (!_supabase.IsSignedIn)
                 {
                     var restore = await _supabase.RestoreSessionDetailedAsync();
-                    var transientRestoreFailure = restore == SupabaseClient.SessionRestoreResult.NotConfigured
-                                                 || restore == SupabaseClient.SessionRestoreResult.Failed;
+                    var transientRestoreFailure = restore == SupabaseClient.SessionRestoreResult.NoToken
+                                                 || restore == SupabaseClient.SessionRestoreResult.Invalid;
                     if (transientRestoreFailure)
                     {
                         var firstEverInstall = string.IsNullOrWhiteSpace(
@@ -277,7 +277,7 @@ namespace Syderio
         private async Task<(App.FirstRunBootstrapOutcome Outcome, string DataPath)> RunCloudJoinFirstRunAsync(bool askFirst)
         {
             Logger.Info("[CloudJoin] this company joins through the cloud: no Resilio, no wait for the General folder.");
-            if (!await EnsureCompanyDriveLetterAsync())
+            if (!await RunCompanyDriveLetterStepAsync())
                 return (App.FirstRunBootstrapOutcome.Exit, null);
             if (askFirst && !System.IO.Directory.Exists(CompanyDrive.Current.RootWithSlash))
             {
@@ -536,7 +536,7 @@ namespace Syderio
                     DesktopUpdateRouting.ReadLastRunUtc(paths),
                     DateTime.UtcNow);
 
-                if (decision.Route != DesktopUpdateRoute.SilentService)
+                if (decision.Route != DesktopUpdateRoute.WaitForService)
                 {
                     Logger.Info($"[DesktopUpdate] {when}: no silent update service on this PC ({decision.Health}), the Windows prompt is used.");
                     return false;

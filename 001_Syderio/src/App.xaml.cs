@@ -485,14 +485,14 @@ public partial class App : Application
     /// <summary>
     /// Keeps the SydeRio shortcut names in step with a plan change that happens
     /// after the window is open, since the start-up pass only sees the first
-    /// answer. 'Unavailable' never renames. The pass runs once per change in the
+    /// answer. 'Unknown' never renames. The pass runs once per change in the
     /// background, and a run that failed is asked again on the next cloud
     /// answer, not only at the next restart.
     /// </summary>
     private void RenameShortcutsForPlan(PlanProduct plan)
     {
-        // Unavailable means the cloud gave no usable answer, so the names are left as they are.
-        if (plan == PlanProduct.Unavailable) return;
+        // Unknown means the cloud gave no usable answer, so the names are left as they are.
+        if (plan == PlanProduct.Unknown) return;
         try
         {
             // The database and the setting are read on the UI thread; the background pass only

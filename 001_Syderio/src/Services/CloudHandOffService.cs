@@ -13,11 +13,6 @@ namespace Syderio.Services
     public enum CloudHandOffResult { Started, Declined, Unverified, Postponed, PostponedForUnsavedEntry, Rejected }
 
     /// <summary>
-    /// Ready alone lets the drive letter be used.
-    /// </summary>
-    internal enum CompanyDriveLetterOutcome { Ready, WaitForOwner, Declined, SaveFailed, NoFreeLetter }
-
-    /// <summary>
     /// Which first-run path the app takes.
     /// </summary>
     internal enum FirstRunRoute { Legacy, CloudJoin, WaitForCloud }

@@ -169,9 +169,9 @@ public sealed class CloudReleaseUpdater : IDisposable
             if (i == 0)
             {
                 // What the first reader had to say, whether or not it offered anything.
-                _primaryVersion = read.Outcome == ManifestReadOutcome.Available ? read.Manifest!.Version : null;
+                _primaryVersion = read.Outcome == ManifestReadOutcome.Read ? read.Manifest!.Version : null;
             }
-            if (read.Outcome == ManifestReadOutcome.Available)
+            if (read.Outcome == ManifestReadOutcome.Read)
             {
                 manifest = read.Manifest;
                 source = candidate;

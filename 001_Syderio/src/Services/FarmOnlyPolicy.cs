@@ -176,6 +176,8 @@ public enum FarmOnlyStartStep
 /// <summary>What the start-up screen shows while it waits on the cloud, for <see cref="FarmOnlyPolicy.WaitingState"/> and <see cref="FarmOnlyPolicy.WaitingMessage"/>.</summary>
 public enum FarmOnlyConnectState
 {
+    /// <summary>Connected: the farm login and its membership are in hand.</summary>
+    Ready,
     /// <summary>There is no stored or signed-in session, so the user has to sign in.</summary>
     NeedsSignIn,
     /// <summary>The login has no farm access.</summary>
@@ -183,5 +185,9 @@ public enum FarmOnlyConnectState
     /// <summary>A connection to the cloud is being made.</summary>
     Connecting,
     /// <summary>The cloud cannot be reached yet; the diary opens as soon as it connects.</summary>
-    Offline
+    Offline,
+    /// <summary>The login belongs to a company, so the full programme starts instead.</summary>
+    CompanyLogin,
+    /// <summary>Another connect is running, or the app is not farm-only or is closing; the screen ignores it.</summary>
+    Busy
 }

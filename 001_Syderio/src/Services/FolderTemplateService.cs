@@ -215,7 +215,7 @@ public sealed class FolderTemplateService
             using var http = _supabase.CreateAuthenticatedHttp();
             // Intentionally NO user_id filter — RLS scopes this to the caller's
             // own rows.
-            var resp = await http.GetAsync($"{SupabaseClient.Url}/rest/v1/project_user_paths?select=project_id,root_path").ConfigureAwait(false);
+            var resp = await http.GetAsync($"{SupabaseClient.SupabaseUrl}/rest/v1/project_user_paths?select=project_id,root_path").ConfigureAwait(false);
             // An HTTP failure returns false, so no local file is written and seeding is retried on
             // the next launch.
             if (!resp.IsSuccessStatusCode) return false;
@@ -577,7 +577,7 @@ public sealed class FolderTemplateService
         {
             using var http = _supabase.CreateAuthenticatedHttp();
             var resp = await http.GetAsync(
-                $"{SupabaseClient.Url}/rest/v1/tenant_settings" +
+                $"{SupabaseClient.SupabaseUrl}/rest/v1/tenant_settings" +
                 $"?tenant_id=eq.{_tenantId}&select=project_template").ConfigureAwait(false);
             // A failed request or empty result keeps the previously loaded tenant template, so
             // going offline does not erase it.
@@ -1202,7 +1202,7 @@ public sealed class FolderTemplateService
         {
             using var http = _supabase.CreateAuthenticatedHttp();
             var resp = await http.GetAsync(
-                $"{SupabaseClient.Url}/rest/v1/project_meta" +
+                $"{SupabaseClient.SupabaseUrl}/rest/v1/project_meta" +
                 $"?select=project_id,folder_template_override&tenant_id=eq.{_tenantId}").ConfigureAwait(false);
 
             if (!resp.IsSuccessStatusCode) return;
@@ -1357,7 +1357,7 @@ public sealed class FolderTemplateService
         {
             using var http = _supabase.CreateAuthenticatedHttp();
             var resp = await http.GetAsync(
-                $"{SupabaseClient.Url}/rest/v1/project_meta" +
+                $"{SupabaseClient.SupabaseUrl}/rest/v1/project_meta" +
                 $"?project_id=eq.{projectId}&select=folder_template_override").ConfigureAwait(false);
 
             if (!resp.IsSuccessStatusCode)

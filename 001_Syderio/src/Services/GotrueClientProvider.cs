@@ -9,16 +9,11 @@ namespace Syderio.Services
     public enum PlanProduct { Unknown, FloDrive, SydeRio }
 
     /// <summary>
-    /// Which proof came with a password reset.
-    /// </summary>
-    public enum ResetProofKind { Code, TokenHash, Session }
-
-    /// <summary>
     /// The machine-saved sign-in credential, as one seam.
     /// </summary>
     internal interface ISavedPasswordStore
     {
-        (string, string)? Read();
+        (string ClientName, string Password)? Read();
         /// <summary>
         /// Replaces whatever was saved before.
         /// </summary>

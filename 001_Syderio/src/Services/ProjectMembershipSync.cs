@@ -675,7 +675,7 @@ namespace Syderio.Services
                 // The full URL is used here while the GET helpers pass relative paths to the same
                 // client.
                 using var req = new HttpRequestMessage(HttpMethod.Post,
-                    $"{SupabaseClient.Url}/rest/v1/project_memberships" +
+                    $"{SupabaseClient.SupabaseUrl}/rest/v1/project_memberships" +
                     "?on_conflict=user_id,project_id")
                 {
                     Content = new StringContent(
@@ -710,7 +710,7 @@ namespace Syderio.Services
                 using var http = _supabase.CreateAuthenticatedHttp();
                 // The role=eq.User filter keeps a manager row at the same project and user from
                 // being deleted even if it was planned.
-                var path = $"{SupabaseClient.Url}/rest/v1/project_memberships" +
+                var path = $"{SupabaseClient.SupabaseUrl}/rest/v1/project_memberships" +
                            $"?project_id=eq.{pair.ProjectId}&user_id=eq.{pair.UserId}" +
                            "&role=eq.User";
                 using var req = new HttpRequestMessage(HttpMethod.Delete, path);

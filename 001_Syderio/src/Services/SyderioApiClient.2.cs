@@ -310,7 +310,7 @@ public sealed class SyderioApiClient
             }
             catch (Exception ex) when (ex is HttpRequestException or IOException)
             {
-                throw new SyderioApiException(SyderioApiErrorKind.Network, innerException: ex);
+                throw new SyderioApiException(SyderioApiErrorKind.ServiceFailed, innerException: ex);
             }
 
             if (response.IsSuccessStatusCode)

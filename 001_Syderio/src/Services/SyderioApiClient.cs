@@ -4,31 +4,6 @@ using System.Net.Http;
 namespace Syderio.Services;
 
 /// <summary>
-/// Why a Syderio request failed.
-/// </summary>
-public enum SyderioApiErrorKind
-{
-    /// <summary>No answer came in time.</summary>
-    Timeout,
-    /// <summary>No server answered at the other end.</summary>
-    Unreachable,
-    /// <summary>The request arrived and was refused.</summary>
-    Unauthorized,
-    /// <summary>The server understood and said no.</summary>
-    ServerError,
-    /// <summary>
-    /// Failed on this machine before a request was answered.
-    /// </summary>
-    Local,
-    /// <summary>The answer could not be read.</summary>
-    InvalidResponse,
-    /// <summary>
-    /// The request was stopped instead of being sent or retried.
-    /// </summary>
-    Halted,
-}
-
-/// <summary>
 /// A failed Syderio request. Its message is either the server's own or a
 /// friendly one for the kind of failure, never the bare .NET text.
 /// </summary>
@@ -43,14 +18,14 @@ public sealed class SyderioApiException : HttpRequestException
         HttpStatusCode? statusCode = null,
         string? responseBody = null,
         int? retryAfterSeconds = null,
-        Exception? inner = null,
-        string? serverMessage = null,
+        Exception? innerException = null,
+        string? friendly = null,
         bool fromSyderio = false)
         : base(
-            string.IsNullOrWhiteSpace(serverMessage)
+            string.IsNullOrWhiteSpace(friendly)
                 ? SyderioApiClient.FriendlyMessage(kind)
-                : serverMessage.Trim(),
-            inner,
+                : friendly.Trim(),
+            innerException,
             statusCode)
     {
         Kind = kind;

@@ -1014,7 +1014,7 @@ namespace Syderio.Shell
                 // LoadAsync is called only when reopening. On the first open the view is created
                 // here and no load is awaited. Any exception is reported as FloBooks being
                 // unreachable.
-                if (!firstOpen) await _floBooksView.LoadAsync();
+                if (!firstOpen) await _floBooksView.LoadAsync(force: false);
             }
             catch (Exception ex)
             {
@@ -1071,8 +1071,8 @@ namespace Syderio.Shell
                 if (string.IsNullOrWhiteSpace(name))
                     name = _db.GetSetting("FirstName") ?? "";
                 // The view is built once and keeps the membership and user it was first given.
-                // Outside farm-only, field people clock as the user.
-                _farmGentView = new FarmGentView(farmGent, membership, userId, name, clockFieldPeopleAsSelf: !_farmOnly);
+                // Outside farm-only the company's Q folder tab is shown.
+                _farmGentView = new FarmGentView(farmGent, membership, userId, name, showQFolder: !_farmOnly);
             }
 
             ContentArea.Content = _farmGentView;

@@ -72,10 +72,10 @@ namespace Syderio.Views
                 TxtStatus.Text = JoinText.CheckedAt(DateTime.Now);
                 // Only these four states end the wait. Any other state, the still-waiting one
                 // included, only refreshes the status line and keeps polling.
-                if (evaluation.State == WaitingState.ApprovedPending ||
-                    evaluation.State == WaitingState.AssignedCompany ||
+                if (evaluation.State == WaitingState.Accepted ||
+                    evaluation.State == WaitingState.Expired ||
                     evaluation.State == WaitingState.Declined ||
-                    evaluation.State == WaitingState.CancelledByAdmin)
+                    evaluation.State == WaitingState.Cancelled)
                 {
                     Finish(new WaitingAnswer(WaitingEnd.StateChanged, evaluation));
                 }

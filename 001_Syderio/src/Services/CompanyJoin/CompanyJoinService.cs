@@ -10,7 +10,7 @@ namespace Syderio.Services.CompanyJoin
     /// Created separates a newly made company from an existing one returned with Ok true; TenantId
     /// and CompanyId are nullable, so readers must check Ok before using them.
     /// </summary>
-    public sealed record CreateCompanyResult(bool Ok, string? Reason, Guid? TenantId, Guid? CompanyId, bool Created);
+    public sealed record CreateCompanyResult(bool Ok, string? Reason, Guid? TenantId = null, Guid? CompanyId = null, bool Created = false);
     public sealed record SimpleResult(bool Ok, string? Reason);
     /// <summary>
     /// Known false means manager status could not be determined, so IsManager then carries no

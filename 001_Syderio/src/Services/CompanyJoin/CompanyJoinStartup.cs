@@ -294,7 +294,7 @@ internal static class CompanyJoinStartup
             // meantime, PublishWatcher returns false and this started watcher is never published.
             var watcher = new JoinRequestWatcher(client, store,
                 companyName: () => app.CompanyName,
-                onAnswered: (title, text) => app.Dispatcher.BeginInvoke(() =>
+                balloon: (title, text) => app.Dispatcher.BeginInvoke(() =>
                     app.TrayIcon?.ShowBalloonTip(10000, title, text,
                         System.Windows.Forms.ToolTipIcon.Info)),
                 () => supabase.IsSignedIn && app.CurrentTenantId.HasValue,
@@ -353,7 +353,7 @@ internal static class CompanyJoinStartup
                 "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             string key = EnsureOwnerDayKey(tenantId);
             if (!CompanyJoinPolicy.ShouldEnsureOwnerMembership(
-                    ownerApplies: true, store.Get(key), today)) return false;
+                    isOwner: true, store.Get(key), today)) return false;
             var r = await client.EnsureMyOwnerMembershipAsync().ConfigureAwait(false);
             // A successful check is stamped, so a second start on the same day makes no call.
             if (r.Ok)
@@ -416,7 +416,7 @@ internal static class CompanyJoinStartup
                 : (bool?)null;
             var decision = await DecideExistingOwnerSetupAsync(
                 client, new SupabaseMembersProbe(supabase), store, tenant, app.IsTenantOwner, hasProjects).ConfigureAwait(false);
-            if (decision.Step is not FirstSetupStep.First) return;
+            if (decision.Step is not FirstSetupStep.Show) return;
 
             // The local company name is preferred. The name reported by the invites call is the
             // fallback, then the generic text.
@@ -471,7 +471,7 @@ internal static class CompanyJoinStartup
         // The seen stamp is written before the screen is shown. A crash or a cancelled screen
         // after this point still counts as seen, and the first setup is not offered again for this
         // tenant.
-        if (step is FirstSetupStep.First or FirstSetupStep.MarkSeen) store.Set(key, "1");
+        if (step is FirstSetupStep.Show or FirstSetupStep.MarkSeen) store.Set(key, "1");
         return new ExistingSetupDecision(step, invites.CompanyName);
     }
 
@@ -528,7 +528,7 @@ internal static class CompanyJoinStartup
         // The once-only rule covers only steps that need the data folder, and only after the
         // People step is no longer pending. Any other next step instead needs some real step of
         // the plan to be done already.
-        if (progress.StateOf(OwnerSetupStep.People) != StepState.Pending
+        if (progress.StateOf(OwnerSetupStep.People) != StepState.Open
             && OwnerSetupPlan.NeedsDataFolder(step))
         {
             if (progress.TimeStepsOffered) return null; // offered once

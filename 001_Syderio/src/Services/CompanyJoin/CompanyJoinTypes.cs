@@ -9,8 +9,8 @@ namespace Syderio.Services.CompanyJoin;
 public sealed record ClaimDomainResult(
     bool Ok,
     string? Reason,
-    string? Domain,
-    bool Already);
+    string? Domain = null,
+    bool Already = false);
 
 /// <summary>
 /// Информация о компании для шага 6 (owner, public flag).
@@ -48,4 +48,4 @@ public sealed record TenantJoinRequestsResult(
 /// Outcome of deciding on a join request; Status is a plain string, matching the string-typed
 /// Status of TenantJoinRequest.
 /// </summary>
-public sealed record DecideResult(bool Ok, string? Reason, string? Status);
+public sealed record DecideResult(bool Ok, string? Reason, string? Status = null);

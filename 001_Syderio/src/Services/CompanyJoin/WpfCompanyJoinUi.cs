@@ -96,12 +96,12 @@ namespace Syderio.Services.CompanyJoin
             => RunOwnerSetupAsync(request, null, null);
 
         /// <summary>
-        /// Runs the owner setup. <paramref name="startAt"/> resumes at a given step
+        /// Runs the owner setup. <paramref name="continueFrom"/> resumes at a given step
         /// rather than the beginning, <paramref name="owner"/> overrides the main window
         /// the dialogs sit over.
         /// </summary>
         internal async Task RunOwnerSetupAsync(OwnerSetupRequest request,
-                                               OwnerSetupStep? startAt, Window? owner)
+                                               OwnerSetupStep? continueFrom, Window? owner = null)
         {
             try
             {
@@ -122,7 +122,7 @@ namespace Syderio.Services.CompanyJoin
             await OnUi(() =>
             {
                 OwnerSetupHost.Show(_app, _supabase, _client, _notifier, request,
-                                    startAt, owner ?? VisibleOwner());
+                                    continueFrom, owner ?? VisibleOwner());
                 return true;
             }).ConfigureAwait(false);
         }

@@ -364,7 +364,7 @@ public sealed class DesktopUpdater
         try { read = Task.Run(() => website.ReadManifestAsync(CloudReleasePolicy.ManifestTimeout, CancellationToken.None)).GetAwaiter().GetResult(); }
         catch (Exception ex) { Log("The website could not be read: " + ex.Message); return null; }
 
-        if (read.Outcome != ManifestOutcome.Found)
+        if (read.Outcome != ManifestReadOutcome.Read)
         {
             Log(read.Detail + " The installer folders are used.");
             return null;
@@ -416,7 +416,7 @@ public sealed class DesktopUpdater
             Log("The website download failed: " + ex.Message);
             return null;
         }
-        if (result.Outcome != CloudDownloadOutcome.Found)
+        if (result.Outcome != CloudDownloadOutcome.Verified)
         {
             TryDelete(partialPath);
             Log("The website installer was not kept: " + result.Detail);
@@ -735,9 +735,7 @@ public sealed class DesktopUpdater
 
         var updater = new DesktopUpdater(options ?? new DesktopUpdateOptions
         {
-            Website = new ReleaseSource(
-                CloudReleaseConfig.ReleaseBase.TrimEnd('/'),
-                CloudReleaseConfig.BuildLatestJsonAddress(CloudReleasePolicy.ManifestFileName)),
+            Website = ReleaseSource.Website(),
         });
         switch (mode)
         {

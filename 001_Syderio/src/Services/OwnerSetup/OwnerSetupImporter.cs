@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Runtime.CompilerServices;
 
 namespace Syderio.Services.OwnerSetup;
