@@ -1,3 +1,4 @@
+using Syderio.Models;
 using Syderio.Modules.EmailArchive.Services;
 using Xunit;
 

@@ -1,3 +1,5 @@
+using Syderio.Models;
+
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
