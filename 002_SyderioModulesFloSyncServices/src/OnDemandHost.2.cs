@@ -696,7 +696,7 @@ public sealed class OnDemandHost : IDisposable
             // The view must be registered as a sync root before Connect can attach the engine's
             // source to it.
             CloudFilesRoot.Register(_p.ViewFolder, _o.ProviderName, _o.ProviderId, "1.0");
-            root = CloudFilesRoot.Connect(_p.ViewFolder, engine.Source, _o.FetchTimeout, forcePopulate: false);
+            root = CloudFilesRoot.Connect(_p.ViewFolder, engine.Source, _o.FetchTimeout);
             engine.Attach(root);
             engine.Start();
             // Fields are set only after Start succeeded, so a failure leaves no half-built engine
@@ -811,7 +811,7 @@ public sealed class OnDemandHost : IDisposable
         public async Task<StoreStatus> GetStoreStatusAsync(CancellationToken ct)
         {
             var lines = await _api.GetIgnoreLinesAsync(_p.FolderId, ct).ConfigureAwait(false);
-            var s = await _api.GetFolderStatusAsync(_p.FolderId, ct, skipCache: false).ConfigureAwait(false);
+            var s = await _api.GetFolderStatusAsync(_p.FolderId, ct).ConfigureAwait(false);
             if (s is null)
             {
                 return new StoreStatus(false, "Syncthing did not report the folder", 0, 0);
@@ -869,7 +869,7 @@ public sealed class OnDemandHost : IDisposable
                 var requested = DateTime.UtcNow;
                 try
                 {
-                    await _api.ScanAsync(_p.FolderId, path: null, ct).ConfigureAwait(false);
+                    await _api.ScanAsync(_p.FolderId, sub: null, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                 {
@@ -883,7 +883,7 @@ public sealed class OnDemandHost : IDisposable
                 }
                 requestedUtc = requested;
             }
-            var s = await _api.GetFolderStatusAsync(_p.FolderId, ct, skipCache: false).ConfigureAwait(false);
+            var s = await _api.GetFolderStatusAsync(_p.FolderId, ct).ConfigureAwait(false);
             if (s is null)
             {
                 return new RescanStatus(false, false, "Syncthing did not report the folder", null);
@@ -948,7 +948,7 @@ public sealed class OnDemandHost : IDisposable
                 string state = "";
                 try
                 {
-                    var s = await _api.GetFolderStatusAsync(_p.FolderId, ct, skipCache: false).ConfigureAwait(false);
+                    var s = await _api.GetFolderStatusAsync(_p.FolderId, ct).ConfigureAwait(false);
                     state = s?["state"]?.GetValue<string>() ?? "";
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
