@@ -139,8 +139,8 @@ public sealed class AccessWorld
             // loses it below.
             if (seen.Contains(id)) { skipped.Add($"{path}: the folder id {id} is already in use"); continue; }
             seen.Add(id);
-            var entry = new FloSyncFolder(id, AccessApply.SubName(path), path, "access", null, self, Paused: false,
-                DecidedBy: null, LevelText: "full");
+            var entry = new FloSyncFolder(id, AccessApply.SubName(path), path, "access", null, self,
+                ServerCopy: "full");
             wholeSubs.Add(entry);
             entryByPath[path] = entry;
         }

@@ -22,5 +22,5 @@ public sealed class BringInProbe
 
     /// <summary>The space problem for <paramref name="path"/>, or null when copying fits on the drive.</summary>
     public Func<string, long, string?> SpaceProblem { get; init; }
-        = (path, bytes) => new FolderMover().SpaceProblem(path, bytes);
+        = (path, bytes) => new FolderMover().SpaceProblem(path, bytes, 0L);
 }

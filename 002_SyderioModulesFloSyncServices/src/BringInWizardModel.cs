@@ -37,7 +37,7 @@ public sealed class BringInWizardModel
         IReadOnlyList<WhoSameAsOption> sameAs;
         try { sameAs = ctx.SameAs?.Invoke() ?? Array.Empty<WhoSameAsOption>(); }
         catch { sameAs = Array.Empty<WhoSameAsOption>(); }
-        _who = new WhoGetsChoice(targets, null, sameAs, scanReaches: true);
+        _who = new WhoGetsChoice(targets, null, sameAs, sourceIsThisPc: true);
 
         // The gate first. A caller that builds the model directly must not get a
         // presenter that pretends the bring-in is allowed when it is not.

@@ -2141,13 +2141,13 @@ public sealed class CloudCopyService : IDisposable, ICloudDeleter
                 var next = own with
                 {
                     UpdatedUtc = now, LastRunUtc = now, LastResult = result,
-                    RunningUtc = null, Progress = null, CurrentFolder = null
+                    RunningUtc = null, Progress = null, CurrentFolder = null,
+                    // A failed run keeps the last successful counts; the folder list is replaced
+                    // only when one is given.
+                    Files = ok ? files : own.Files,
+                    Bytes = ok ? bytes : own.Bytes,
+                    Folders = folders ?? own.Folders
                 };
-                // A failed run keeps the last successful counts; the folder list is replaced only
-                // when one is given.
-                next.Files = ok ? files : own.Files;
-                next.Bytes = ok ? bytes : own.Bytes;
-                next.Folders = folders ?? own.Folders;
                 TryWriteMember(next);
             }
         }

@@ -3,4 +3,4 @@ namespace Syderio.Modules.FloSync.Services;
 /// <summary>
 /// Result of one cloud delete attempt.
 /// </summary>
-public enum CloudDeleteStep { Done, NotHere, Busy, Failed }
+public enum CloudDeleteStep { Done, NotHere, Busy, Failed, AccountAway }

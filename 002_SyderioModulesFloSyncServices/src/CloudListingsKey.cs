@@ -33,7 +33,7 @@ public static class CloudListingsKey
     {
         // Only Google's token names its client, so every other provider records an empty app.
         // Because of that, two sign-ins there never count as a change of app.
-        if (p != CloudProvider.Google) { return null; }
+        if (p != CloudProvider.GoogleDrive) { return null; }
         return RcloneCommands.ClientOf(tokenJson)?.ClientId;
     }
 

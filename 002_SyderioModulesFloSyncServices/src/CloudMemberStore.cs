@@ -76,4 +76,8 @@ public sealed record CloudFolderResult(string FolderId, string Name, string Resu
     public string Reason => IsError || IsWaiting ? CloudRefusals.ReasonOf(Result) : "";
 }
 
-public sealed record CloudPeerInfo(string MyDeviceId, IReadOnlySet<string> ConnectedDeviceIds);
+public sealed record CloudPeerInfo(string MyDeviceId, IReadOnlySet<string> ConnectedDeviceIds)
+{
+    /// <summary>No device id known and no peer connected.</summary>
+    public static CloudPeerInfo Unknown { get; } = new("", new HashSet<string>());
+}

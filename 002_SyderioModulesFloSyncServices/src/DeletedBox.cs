@@ -353,23 +353,23 @@ public sealed partial class DeletedBox
             var state = Enum.TryParse<DeletedBoxState>(S("state"), true, out var parsed) ? parsed : DeletedBoxState.Boxed;
             // A missing deletion date becomes the Unix epoch, so that entry is due for purging at
             // once.
+            var acl = S("originalAcl");
+            var request = S("restoreRequest");
+            var by = S("restoreBy");
             var entry = new DeletedBoxEntry(id, S("folderId"), S("name"), S("path"), boxName, D("deletedUtc") ?? DateTime.UnixEpoch, S("deletedBy"))
             {
                 State = state,
                 Bytes = L("bytes"),
                 Files = L("files"),
                 RemovedUtc = D("removedUtc"),
-                Locked = B("locked")
+                Locked = B("locked"),
+                OriginalAcl = acl.Length > 0 ? acl : null,
+                PlaceholdersOnly = B("placeholdersOnly"),
+                Takeover = B("takeover"),
+                RestoreRequestId = request.Length > 0 ? request : null,
+                RestoreBy = by.Length > 0 ? by : null,
+                IsFile = B("isFile")
             };
-            var acl = S("originalAcl");
-            entry.OriginalAcl = acl.Length > 0 ? acl : null;
-            entry.PlaceholdersOnly = B("placeholdersOnly");
-            entry.Takeover = B("takeover");
-            var request = S("restoreRequest");
-            entry.RestoreRequestId = request.Length > 0 ? request : null;
-            var by = S("restoreBy");
-            entry.RestoreBy = by.Length > 0 ? by : null;
-            entry.IsFile = B("isFile");
             return entry;
         }
         catch

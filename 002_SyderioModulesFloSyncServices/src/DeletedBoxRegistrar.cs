@@ -79,7 +79,7 @@ public sealed class DeletedBoxRegistrar
             return $"“{going.Name}”, the folder around it, is still being deleted for everyone. Restore it once that is done.";
 
         var company = FloSyncFolders.CompanyFolders(list.Folders);
-        var store = new FileAccessStore(_sharedFolder, senior: true, foldersNow: () => listNow);
+        var store = new FileAccessStore(_sharedFolder, isWriter: true, folders: () => listNow);
         var before = store.Read();
         if (before.Status == AccessStatus.Unreadable)
             return "The access list could not be read right now, so nothing was restored. Try again in a minute.";
@@ -110,7 +110,7 @@ public sealed class DeletedBoxRegistrar
         // Nothing to write, and saved stays null so the caller knows there is nothing to undo.
         if (changes.Count == 0) return null;
 
-        var result = store.Save(changes, changedBy, _now(), echo: true);
+        var result = store.Save(changes, changedBy, _now(), isOwner: true);
         if (!result.Ok || result.Saved == null)
             return $"The access list could not be saved: {result.Message}";
         // Before and after are both returned so the caller can roll the access back if Register

@@ -255,7 +255,7 @@ public sealed class DeletedBoxWorker
             var listing = DeletedBoxShared.ListingOf(_box, _problems(), Results(), now);
             // What is remembered here is what is written, so what a computer will say is what was worked out here.
             _results = listing.Results.ToList();
-            var s = DeletedBoxShared.Serialize(listing, indented: false);
+            var s = DeletedBoxShared.Serialize(listing, withTime: false);
             // Both must hold to skip: an unchanged listing is still written again when the
             // published file has gone missing, so a deleted file is always brought back.
             if (s == _lastPublished && File.Exists(DeletedBoxShared.ListingFile(_sharedFolder)))

@@ -69,7 +69,7 @@ public static class DriveFolderRows
                     try { res = isResilio(name); }
                     catch { res = false; }
                 }
-                kind = res ? DriveFolderKind.Resilio : DriveFolderKind.Other;
+                kind = res ? DriveFolderKind.Resilio : DriveFolderKind.Plain;
             }
 
             rows.Add(new DriveFolderRow(name, name, kind, home?.Id, onDisk) { FloSyncInside = inside });

@@ -182,7 +182,7 @@ public sealed class FloSyncCardCache
                 string dir = Path.GetDirectoryName(_file);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 DurableFile.WriteAllTextAtomic(_file, document.ToJsonString(new JsonSerializerOptions { WriteIndented = true }),
-                    fsync: null, legacyTempPath: _file + ".tmp");
+                    encoding: null, tmpPath: _file + ".tmp");
                 _dirty = false;
             }
         }

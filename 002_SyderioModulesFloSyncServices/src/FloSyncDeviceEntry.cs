@@ -35,6 +35,9 @@ public sealed record FloSyncDeviceEntry(
     // Schutzmarkierung eines Geräts.
     FloSyncHoldMark? Hold = null)
 {
+    /// <summary>Rebuilt from the computer's link file because its card could not be read.</summary>
+    public bool FromLinksFallback { get; init; }
+
     /// <summary>Hält dieses Gerät den vollständigen Ordner bewusst als Sicherung?</summary>
     public bool KeepsAllOf(string folderId)
         => KeepAll || KeepAllFolders is not null

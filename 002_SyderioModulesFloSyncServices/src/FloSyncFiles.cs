@@ -58,7 +58,7 @@ public sealed record FloSyncFilesInput
     /// </summary>
     public Func<string, bool>? OnThisDisk { get; init; }
     public IReadOnlyList<FloSyncStop> Stops { get; init; } = Array.Empty<FloSyncStop>();
-    public FloSyncLatestVersions Latest { get; init; } = FloSyncLatestVersions.None;
+    public FloSyncLatestVersions Latest { get; init; } = FloSyncLatestVersions.Unknown;
     /// <summary>
     /// The computers the file list was told to leave out — the registry records that name
     /// the removed pc.

@@ -369,7 +369,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
         foreach (var stop in plan.Unstop.Where(s => s.IsForEveryone))
             foreach (var (computer, names) in changed)
                 if ((names ?? Array.Empty<string>()).Any(n => FloSyncAccess.Covers(FloSyncAccess.CanonPath(n), stop.Path)))
-                    _history.StoppedOn(FloSyncAccess.NormalizeDevice(computer), new[] { stop.Path }, syncsAgain: true);
+                    _history.StoppedOn(FloSyncAccess.NormalizeDevice(computer), new[] { stop.Path }, again: true);
     }
     
     /// <summary>Whether a stop is still needed: when the rules could not be read it is kept; otherwise only while some rule or company folder still touches its path.</summary>
@@ -429,7 +429,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
 
             var now = _now();
             AccessStops.Apply(_folder, targets.Select(p => new FloSyncStop(dev, p, now, ChangedBy())), Array.Empty<FloSyncStop>(), now, s => StopStillNeeded(s, before, company));
-            _history.StoppedOn(dev, targets, syncsAgain: false);
+            _history.StoppedOn(dev, targets, again: false);
             // Only the first seven characters of the device id go into the log, or fewer when the
             // id is shorter.
             FloSyncLog.WriteInfo($"[FloSync] stop syncing on {dev[..Math.Min(7, dev.Length)]} from the server window (its files stay there): {string.Join(", ", targets)}.");
@@ -467,7 +467,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
         string id = FloSyncAccess.NormalizeDevice(deviceId);
         if (!FloSyncRegistry.IsValidDeviceId(id)) return "That is not a computer FloSync knows.";
         if (!FolderReady()) return NotAvailable;
-        try { FloSyncKeepAll.Set(_folder, id, on, ChangedBy(), _now(), isWriter: true); _history.KeepAllChanged(id, on); return null; }
+        try { FloSyncKeepAll.Set(_folder, id, on, ChangedBy(), _now(), isOwner: true); _history.KeepAllChanged(id, on); return null; }
         catch (Exception exc) { return $"Could not save: {exc.Message}"; }
     }
     
@@ -520,7 +520,7 @@ public sealed class FloSyncFilesPage : IFloSyncPageSource
         var plan = PlanDelete(relativePath);
         if (!plan.CanDelete) return new FolderAddResult(false, plan.Refusal, null);
         // A company folder goes through the remove path instead, which checks the owner again.
-        if (plan.Kind == FloSyncDeleteKind.FloSyncFolder) return RemoveFolderForEveryone(plan.Folder.Id, isOwner);
+        if (plan.Kind == FloSyncDeleteKind.RegisteredFolder) return RemoveFolderForEveryone(plan.Folder.Id, isOwner);
         var tombstone = FloSyncDelete.TombstoneFor(plan.Path, ChangedBy());
         var store = new FileFolderListStore(SharedFile("folders.json"), isWriter: true, now: _now);
         var marked = store.MarkRemoved(tombstone, isOwner: true);

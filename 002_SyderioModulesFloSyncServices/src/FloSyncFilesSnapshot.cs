@@ -109,16 +109,16 @@ public static class FloSyncFilesSnapshot
                 e.UserName,
                 online ? now : seen,
                 true,
-                NameNow: nameNow,
+                CustomName: nameNow,
                 KeepAll: e.KeepAll || FloSyncKeepAll.IsMarked(i.KeepMarks, id),
-                Version: e.AppVersion,
-                Kind: e.AppKind,
-                VersionSinceUtc: e.AppVersionSinceUtc,
+                AppVersion: e.AppVersion,
+                AppKind: e.AppKind,
+                AppVersionSinceUtc: e.AppVersionSinceUtc,
                 Locks: e.Locks,
                 DriveEncryption: e.DriveEncryption,
                 Load: e.Load,
                 Problems: e.Problems,
-                HoldReason: FloSyncHoldMark.Latest(
+                Hold: FloSyncHoldMark.Latest(
                     e.UpdatedUtc, e.Hold,
                     lastLink?.UpdatedUtc, lastLink?.Hold,
                     now)));
@@ -215,7 +215,7 @@ public static class FloSyncFilesSnapshot
 
             var onServerOnly = world?.DevicesFor(f.Id, declined);
             var view = new FloSyncFolderView(f.Id, f.Name, f.RelativePath, full, status, 0, 0,
-                        0, 0, 0, 0, null, onServerOnly, null, ServerPlaceholders: f.ServerKeepsPlaceholdersOnly);
+                        0, 0, 0, 0, null, onServerOnly, null, ServerPlaceholdersOnly: f.ServerKeepsPlaceholdersOnly);
 
             views.Add(view);
         }
@@ -239,7 +239,7 @@ public static class FloSyncFilesSnapshot
                 copies.Add(view);
                 // A provider counts as in use only if it is set and is allocated, has members, or
                 // is connected.
-                if (view.State != CloudCopyState.NotSet && (view.Allocated || view.Members > 0 || view.Connected))
+                if (view.State != CloudCopyState.NotInstalled && (view.Allocated || view.Members > 0 || view.Connected))
                     providers.Add(AccessTargets.ForProvider(c.Provider));
             }
             catch { }

@@ -44,7 +44,7 @@ public static class FloSyncJunction
             var a = File.GetAttributes(path);
             if ((a & FileAttributes.ReparsePoint) != 0)
                 return ReadTarget(path) is not null ? LinkKind.Junction : LinkKind.OtherLink;
-            return (a & FileAttributes.Directory) != 0 ? LinkKind.Folder : LinkKind.Plain;
+            return (a & FileAttributes.Directory) != 0 ? LinkKind.Folder : LinkKind.File;
         }
         catch (FileNotFoundException) { return LinkKind.Missing; }
         catch (DirectoryNotFoundException) { return LinkKind.Missing; }

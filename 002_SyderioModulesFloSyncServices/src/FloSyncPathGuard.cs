@@ -113,7 +113,7 @@ public static class FloSyncPathGuard
         var want = FloSyncSite.Normalize(path);
         var have = FloSyncSite.Normalize(site.StoreFolderPath);
         // Only desktop sites have an allowed store; any other kind is refused.
-        if (want is null || have is null || site.Kind != FloSyncSite.KindDesktop) return false;
+        if (want is null || have is null || site.Kind != FloSyncSiteKind.Desktop) return false;
         // The site's store must also be the layout's desktop store, so a site naming a different
         // store is refused even for that store.
         if (!string.Equals(have, CompanyDrive.Current.DesktopStorePath, StringComparison.OrdinalIgnoreCase))
@@ -129,7 +129,7 @@ public static class FloSyncPathGuard
     {
         var want = FloSyncSite.Normalize(path);
         var have = FloSyncSite.Normalize(site.RecycleFolder);
-        if (want is null || have is null || site.Kind != FloSyncSite.KindDesktop) return false;
+        if (want is null || have is null || site.Kind != FloSyncSiteKind.Desktop) return false;
         if (!string.Equals(have, CompanyDrive.Current.DesktopRecycleRoot, StringComparison.OrdinalIgnoreCase))
             return false;
         return string.Equals(want, have, StringComparison.OrdinalIgnoreCase);
@@ -141,7 +141,7 @@ public static class FloSyncPathGuard
     {
         var want = FloSyncSite.Normalize(path);
         var have = FloSyncSite.Normalize(site.StoreFolderPath);
-        if (want is null || have is null || site.Kind != FloSyncSite.KindDesktop) return false;
+        if (want is null || have is null || site.Kind != FloSyncSiteKind.Desktop) return false;
         if (!string.Equals(have, CompanyDrive.Current.DesktopStorePath, StringComparison.OrdinalIgnoreCase))
             return false;
         // The store check only qualifies the site. The path itself is compared with the legacy

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Syderio.Modules.FloSync.Services;
 
@@ -190,6 +192,66 @@ public sealed class FloSyncPauseKeeper
             if (changed) _needsCatchUp = false;
         }
         if (changed) RaiseChanged();
+    }
+
+    // One step: the shared file's pause is put to the engine, and what the engine then holds is kept.
+    public async Task<FloSyncPauseStepResult> StepAsync(IFloSyncHoldEngine engine, CancellationToken ct)
+    {
+        if (_path is null) return StaleResult();
+        FloSyncPause wanted;
+        long version;
+        lock (_gate)
+        {
+            // The file is read again each step, so a pause put up or ended elsewhere on this
+            // machine is carried to the engine too.
+            _last = FloSyncPauseRules.Effective(FloSyncPauseStore.Read(_path), _clock());
+            wanted = _last;
+            version = _version;
+        }
+        FloSyncEngineHold hold;
+        var step = FloSyncEngineStep.Nothing;
+        try
+        {
+            hold = await engine.GetHoldAsync(ct).ConfigureAwait(false);
+            step = FloSyncPauseRules.EngineStep(wanted, hold);
+            if (step == FloSyncEngineStep.Set) hold = await engine.SetHoldAsync(wanted.UntilUtc, ct).ConfigureAwait(false);
+            else if (step == FloSyncEngineStep.End) hold = await engine.EndHoldAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            int failures;
+            lock (_gate) failures = step == FloSyncEngineStep.Set ? ++_setFailures : _setFailures;
+            var problem = failures >= SetFailuresBeforeGivingUp
+                ? "the engine did not take the pause after " + failures + " tries: " + ex.Message
+                : "the engine's pause could not be checked: " + ex.Message;
+            return StaleResult() with { Problem = problem };
+        }
+        bool resumed, changed;
+        lock (_gate)
+        {
+            // A pause put up or ended while the engine was asked is carried over at the next step.
+            if (version != _version) return StaleResult();
+            DateTime? until = hold.Active ? hold.UntilUtc : null;
+            changed = !_engineChecked || _engineCannotHold != !hold.Supported || _engineUntil != until;
+            _engineChecked = true;
+            _engineCannotHold = !hold.Supported;
+            _engineUntil = until;
+            if (step == FloSyncEngineStep.Set) _setFailures = 0;
+            var active = wanted is not null && hold.Active;
+            resumed = _wasActive && !active;
+            _wasActive = active;
+            // The engine lets go of the last own pause: a new round starts, and the catch-up is
+            // owed from here.
+            if (wanted is null && !hold.Active && !_holdOver)
+            {
+                _holdOver = true;
+                _holdOverEpoch++;
+                changed = true;
+            }
+        }
+        if (changed || resumed) RaiseChanged();
+        return new FloSyncPauseStepResult(wanted, EngineUntilUtc, _engineCannotHold, resumed, null);
     }
 
     private FloSyncPauseStepResult StaleResult() =>

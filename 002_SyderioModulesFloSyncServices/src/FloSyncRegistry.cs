@@ -232,7 +232,7 @@ public static class FloSyncRegistry
             if (!string.Equals(Path.GetFileName(cardPath), OwnFileName(header.Machine, header.UserName), StringComparison.OrdinalIgnoreCase)) return null;
             // A rebuilt entry carries no key, keep-all, version, locks or folder count; it only
             // keeps the computer listed until a readable card arrives.
-            return new FloSyncDeviceEntry(header.DeviceId, header.Machine, header.UserName, header.UpdatedUtc, null, null, false, false, null, null, null, null, null, null, null, null, 0, false, header.Hold);
+            return new FloSyncDeviceEntry(header.DeviceId, header.Machine, header.UserName, header.UpdatedUtc, null, null, false, false, null, null, null, null, null, null, null, null, 0, false, header.Hold) { FromLinksFallback = true };
         }
         catch { return null; }
     }

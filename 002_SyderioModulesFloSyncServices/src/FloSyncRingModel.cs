@@ -115,7 +115,7 @@ public static class FloSyncRingModel
                 // up or shows problems.
                 return new RingPc(
                     d.DeviceId.ToUpperInvariant(), label, state, false, false, false,
-                    string.Join("\n", lines), Health: 0, HealthSummary: null, IsRemoved: true);
+                    string.Join("\n", lines), IssueCount: 0, IssueTip: null, Removed: true);
             }
 
             lines.Add(online
@@ -194,9 +194,9 @@ public static class FloSyncRingModel
                 server,
                 online,
                 string.Join("\n", lines),
-                Health: report?.Issues.Count ?? 0,
-                HealthSummary: healthSummary,
-                IsRemoved: false,
+                IssueCount: report?.Issues.Count ?? 0,
+                IssueTip: healthSummary,
+                Removed: false,
                 PausedUntilUtc: pausedUntil);
         }
 
@@ -329,8 +329,8 @@ public static class FloSyncRingModel
 
         foreach (var copy in s.Cloud)
         {
-            // Copies in the AskedHere state are skipped entirely, with no cloud box.
-            if (copy.State == CloudCopyState.AskedHere)
+            // Copies in the NotInstalled state are skipped entirely, with no cloud box.
+            if (copy.State == CloudCopyState.NotInstalled)
             {
                 continue;
             }

@@ -156,7 +156,7 @@ namespace Syderio.Modules.FloSync.Services
             FloSyncLog.WriteInfo("[FloSync] nightly full scan: " + folders.Count + " folder(s), one at a time.");
             // A client of its own with the long nightly limit, so a slow scan is not cut off by
             // the shorter limit of the usual client; the finally disposes it.
-            var api = new SyncthingApiClient(baseUrl, apiKey, requestTimeout: NightlyScanCallLimit);
+            var api = new SyncthingApiClient(baseUrl, apiKey, timeout: NightlyScanCallLimit);
             try
             {
                 var all = Stopwatch.StartNew();
@@ -190,7 +190,7 @@ namespace Syderio.Modules.FloSync.Services
                     var one = Stopwatch.StartNew();
                     try
                     {
-                        await api.ScanAsync(id, cancellationToken: ct).ConfigureAwait(false);
+                        await api.ScanAsync(id, null, ct).ConfigureAwait(false);
                         done++;
                         FloSyncLog.WriteInfo("[FloSync] nightly full scan of " + name + " (" + id + ") took " + FormatDuration(one.Elapsed) + ".");
                     }
@@ -379,9 +379,9 @@ namespace Syderio.Modules.FloSync.Services
         {
             return FloSyncPauseRules.CannotPauseReason(
                 isServer: _site.Kind == FloSyncSiteKind.Server,
-                pcKeepAllNow: PcKeepAllNow(),
-                phase3Available: false,
-                canPersist: true);
+                keepsEveryFile: PcKeepAllNow(),
+                engineCannotHold: false,
+                available: true);
         }
 
         private string? PauseBy() => _site.ActorLabel;

@@ -133,7 +133,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
 
             // The own location: where FloSync's registry actually is right now.
             places[SyderioArea.FloSync] = SyderioSystemLayout.IsUnderSystemRoot(_registryFolder)
-                ? SyderioAreaPlace.System : SyderioAreaPlace.GeneralFolder;
+                ? SyderioAreaPlace.System : SyderioAreaPlace.General;
 
             // A mismatch means the data locations already point elsewhere while this process still
             // uses the old registry; it only switches on the next start.

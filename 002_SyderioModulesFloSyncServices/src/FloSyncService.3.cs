@@ -177,7 +177,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     private IReadOnlyList<(string Id, string Name, bool Cloud, bool OnThisPc)> _takeoverDevices =
         Array.Empty<(string, string, bool, bool)>();
 
-    private readonly Dictionary<string, (DateTime At, DateTime FolderWrite, TakeoverReservedNames.ScanResult Result)> _reservedScans =
+    private readonly Dictionary<string, (DateTime Asked, DateTime FolderChanged, TakeoverReservedNames.ScanResult Result)> _reservedScans =
         new(StringComparer.OrdinalIgnoreCase);
 
     private readonly Dictionary<string, Task<TakeoverReservedNames.ScanResult>> _reservedRunning =

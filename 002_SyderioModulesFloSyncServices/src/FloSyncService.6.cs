@@ -355,7 +355,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
     }
 
     private static bool CloudIsSetUp(CloudCopySnapshot s) =>
-        s.State != CloudCopyState.Unavailable && (s.Allocated || s.Members > 0 || s.Connected);
+        s.State != CloudCopyState.NotInstalled && (s.Allocated || s.Members > 0 || s.Connected);
 
     /// <summary>The access list as the Access tab shows it: upgraded to the
     /// current folder list, with stopped and declined folders shown unticked.</summary>

@@ -285,7 +285,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
             linkSeen = reg.UpdatedUtc;
         }
         string? custom = FloSyncNames.CustomName(_names, id);
-        return new FloSyncDeviceView(id, custom ?? fallbackName, Suspended: false, connected, rin, rout, reg?.Machine ?? link?.Machine ?? "", reg?.UserName ?? link?.UserName ?? "", connected ? DateTime.UtcNow : linkSeen, inRegistry, custom, (reg?.KeepAll == true || FloSyncKeepAll.IsMarked(_keepMarks, id)), reg?.AppVersion, reg?.AppKind, reg?.AppVersionSinceUtc, reg?.Locks, reg?.DriveEncryption, reg?.Load, reg?.Problems, FloSyncHoldMark.Latest(reg?.UpdatedUtc, reg?.Hold, link?.UpdatedUtc, link?.Hold, DateTime.UtcNow));
+        return new FloSyncDeviceView(id, custom ?? fallbackName, IsThisPc: false, connected, rin, rout, reg?.Machine ?? link?.Machine ?? "", reg?.UserName ?? link?.UserName ?? "", connected ? DateTime.UtcNow : linkSeen, inRegistry, custom, (reg?.KeepAll == true || FloSyncKeepAll.IsMarked(_keepMarks, id)), reg?.AppVersion, reg?.AppKind, reg?.AppVersionSinceUtc, reg?.Locks, reg?.DriveEncryption, reg?.Load, reg?.Problems, FloSyncHoldMark.Latest(reg?.UpdatedUtc, reg?.Hold, link?.UpdatedUtc, link?.Hold, DateTime.UtcNow));
     }
 
     private OnDemandSnapshot? BuildOnDemandSnapshot(JsonObject? st)

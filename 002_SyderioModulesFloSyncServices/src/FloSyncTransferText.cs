@@ -21,7 +21,7 @@ namespace Syderio.Modules.FloSync.Services
             var lines = new List<string>();
             foreach (CloudCopySnapshot c in s.Cloud)
             {
-                if (!c.Transferring || c.State == CloudCopyState.Idle)
+                if (!c.Transferring || c.State == CloudCopyState.ConnectedHere)
                 {
                     continue;
                 }

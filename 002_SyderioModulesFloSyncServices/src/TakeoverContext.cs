@@ -94,6 +94,15 @@ public sealed class TakeoverOptions
 
     /// <summary>Looks through a folder's names instead of the disk walk.</summary>
     public Func<string, TakeoverReservedNames.ScanResult>? NameScan { get; init; }
+
+    /// <summary>This PC's device id while Syncthing has not said it yet.</summary>
+    public string? DeviceId { get; init; }
+
+    /// <summary>Where the old sync program's removal requests, their state, reports and logs are read; null uses their usual places.</summary>
+    public string? ResilioRemoveFolder { get; init; }
+    public string? ResilioRemoveStateFile { get; init; }
+    public string? ResilioReportFolder { get; init; }
+    public string? ResilioLogFolder { get; init; }
 }
 
 /// <summary>A clash the join renamed away: the file's place, the copy's place, and whether the newer version is swapped back.</summary>

@@ -145,7 +145,7 @@ public sealed partial class TakeoverEngine
     private readonly Dictionary<string, int> _lastPending = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTime> _buildBusySince = new(StringComparer.Ordinal);
     // the card last written for a folder and when
-    private readonly Dictionary<string, (string Key, DateTime Utc)> _statusWritten = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Text, DateTime AtUtc)> _statusWritten = new(StringComparer.Ordinal);
     private DateTime _sharesReadUtc = DateTime.MinValue;
     private List<string> _shares = new();
     private DateTime _resilioSettingsReadUtc = DateTime.MinValue;

@@ -288,7 +288,7 @@ namespace Syderio.Modules.FloSync.Services
             _icon = new NotifyIcon
             {
                 // Starts out showing the healthy state.
-                Icon = IconFor(FloSyncTrayState.Healthy) ?? System.Drawing.SystemIcons.Application,
+                Icon = IconFor(FloSyncTrayState.Synced) ?? System.Drawing.SystemIcons.Application,
                 Text = _branding.Apply("FloSync: starting"),
                 ContextMenuStrip = menu,
             };
