@@ -109,7 +109,7 @@ namespace Syderio.Modules.FloSync.Services
 
             var everywhere = round.Wanted.All.Where(folder => folder.Id.StartsWith("FloSync-", StringComparison.Ordinal)).ToList();
 
-            var deleted = AccessDeclines.Deleted(everywhere, folder => !AdminPanelServer.IsLocalOnlyFolder(folder, _myCompanyFolderId));
+            var deleted = AccessDeclines.Deleted(everywhere, folder => Directory.Exists(_site.FolderPathFor(folder)));
             var changed = false;
             foreach (var folder in deleted)
             {
@@ -153,7 +153,7 @@ namespace Syderio.Modules.FloSync.Services
 
             // Needs more than one folder so a single missing folder is not logged as a drive
             // problem; this branch only logs and changes nothing.
-            if (deleted.Count == 0 && everywhere.Count > 1 && everywhere.All(folder => !Directory.Exists(drive + WorkFolder.NonPacket(folder))))
+            if (deleted.Count == 0 && everywhere.Count > 1 && everywhere.All(folder => !Directory.Exists(_site.FolderPathFor(folder))))
             {
                 LogOnce("every FloSync folder is missing on this PC: taken for a drive problem, nothing is treated as deleted.");
             }

@@ -129,7 +129,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
             {
                 // The version lookup runs off the calling thread, and only when the cached value
                 // is missing for this moment.
-                latest = await Task.Run(() => LatestVersionsFor(pollNow)).ConfigureAwait(continueOnCapturedContext: false);
+                latest = await Task.Run(() => LatestVersions(pollNow)).ConfigureAwait(continueOnCapturedContext: false);
             }
             DateTime? appVersionSince = AppVersionSince();
             lock (_pollLock)

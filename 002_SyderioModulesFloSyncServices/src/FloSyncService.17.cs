@@ -220,7 +220,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         pass.round = _access.Begin(companyFolders, _myId, others, _keeper.LastReadWasOk, removedIds);
         // When declining deleted folders changed the engine, the access round is rebuilt so the
         // plans below see the new state.
-        if (await DeclineDeletedFoldersAsync(api, pass.round, pass.folders, ct).ConfigureAwait(false))
+        if (await HonorDeletedFoldersAsync(pass.folders, pass.round, api, ct).ConfigureAwait(false))
             pass.round = _access.Begin(companyFolders, _myId, others, _keeper.LastReadWasOk, removedIds);
 
         _round = pass.round;

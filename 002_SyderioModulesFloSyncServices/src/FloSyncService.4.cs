@@ -354,8 +354,8 @@ namespace Syderio.Modules.FloSync.Services
 
             // Blank error paths are dropped and both sides are normalized and compared without
             // case, so every needed name must match some remembered pull error.
-            HashSet<string> errs = new HashSet<string>(errorPaths.Where(p => !string.IsNullOrEmpty(p)).Select(NormalizeName), StringComparer.OrdinalIgnoreCase);
-            return needNames.All(n => !string.IsNullOrEmpty(n) && errs.Contains(NormalizeName(n)));
+            HashSet<string> errs = new HashSet<string>(errorPaths.Where(p => !string.IsNullOrEmpty(p)).Select(Normalize), StringComparer.OrdinalIgnoreCase);
+            return needNames.All(n => !string.IsNullOrEmpty(n) && errs.Contains(Normalize(n)));
         }
 
         /// <summary>Whether any company folder is idle right now.</summary>
@@ -505,7 +505,7 @@ namespace Syderio.Modules.FloSync.Services
                     // stopped rather than left running while the check cannot be made.
                     if (!SafeHealthy())
                     {
-                        if (_running) await PauseAndStopAsync().ConfigureAwait(false);
+                        if (_running) await DisableFloSyncFoldersAsync().ConfigureAwait(false);
                         StatusText = _site.Kind == FloSyncSiteKind.Server
                             ? "Waiting for " + _site.HealthLabel + " to be healthy."
                             : FloSyncDriveText.WaitingForHealthy;

@@ -588,7 +588,7 @@ namespace Syderio.Modules.FloSync.Services
             if (!plan.CanDelete) return new FolderAddResult(false, plan.Refusal);
             // A company folder is handed to RemoveFolderForEveryone, which repeats the permission
             // and health checks.
-            if (plan.Kind == DeleteKind.CompanyFolder)
+            if (plan.Kind == FloSyncDeleteKind.RegisteredFolder)
                 return RemoveFolderForEveryone(plan.Folder.Id, isOwner);
             FloSyncFolder record = FloSyncDelete.TombstoneFor(plan.Path, _site.ActorLabel);
             FolderAddResult result = _folderStore.MarkRemoved(record, isOwner);

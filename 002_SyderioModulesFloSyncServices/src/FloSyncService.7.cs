@@ -368,7 +368,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
 
     public async Task<FloSyncSnapshot> PollAsync(CancellationToken ct)
     {
-        var snap = await PollCoreAsync(ct).ConfigureAwait(false);
+        var snap = await GetSnapshotAsync(ct).ConfigureAwait(false);
         // The reading and its time are set together under the lock, so FreshSnapshot never pairs a
         // new reading with an old time.
         lock (_pollLock) { _lastSnapshot = snap; _lastSnapshotUtc = DateTime.UtcNow; }

@@ -489,7 +489,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         return null;
     }
 
-    public IReadOnlyList<(string Path, int Attempts, string Problem)> PlaceholderRepairProblems(string folderId)
+    public IReadOnlyList<(string Path, int Retries, string Reason)> PlaceholderRepairProblems(string folderId)
     {
         try
         {
@@ -573,15 +573,15 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         return null;
     }
 
-    public (IReadOnlyList<(DeleteEverywhereRequest Request, DeleteEverywhereResult Result)> Requests, IReadOnlyList<TombstoneKept> Kept) DeleteEverywhereStatus()
+    public (IReadOnlyList<(DeleteEverywhereRequest Request, DeleteEverywhereResult Result)> Results, IReadOnlyList<TombstoneKept> Kept) DeleteEverywhereStatus()
     {
         try
         {
-            return (Requests: DeleteEverywhereStore.ReadAll(SharedFolder), Kept: DeleteEverywhereStore.ReadReports(SharedFolder));
+            return (Results: DeleteEverywhereStore.ReadAll(SharedFolder), Kept: DeleteEverywhereStore.ReadReports(SharedFolder));
         }
         catch
         {
-            return (Requests: Array.Empty<(DeleteEverywhereRequest, DeleteEverywhereResult)>(), Kept: Array.Empty<TombstoneKept>());
+            return (Results: Array.Empty<(DeleteEverywhereRequest, DeleteEverywhereResult)>(), Kept: Array.Empty<TombstoneKept>());
         }
     }
 

@@ -40,6 +40,7 @@ public sealed class CloudRemovalWatch
     private readonly object _gate = new();
     private Dictionary<string, string>? _known;
     private List<(string Id, string Name)> _gone = new();
+    private List<(string Id, string Name)> _listedAgain = new();
 
     public CloudRemovalWatch(string? file) => _file = file;
 
@@ -76,6 +77,8 @@ public sealed class CloudRemovalWatch
                 .ToDictionary(g => g.Key, g => g.First().DisplayName, StringComparer.Ordinal);
             var me = FloSyncAccess.NormalizeDevice(myId);
             _gone = known.Where(k => k.Key != me && !now.ContainsKey(k.Key)).Select(k => (k.Key, k.Value)).ToList();
+            // Computers listed now that the last read did not list: they may have been removed before.
+            _listedAgain.AddRange(now.Where(k => k.Key != me && !known.ContainsKey(k.Key)).Select(k => (k.Key, k.Value)));
             _known = now;
             try
             {
@@ -98,6 +101,17 @@ public sealed class CloudRemovalWatch
     public IReadOnlyList<(string Id, string Name)> Gone()
     {
         lock (_gate) return _gone.ToList();
+    }
+
+    /// <summary>The computers the cloud lists again since they were last taken, with their names; each is handed out once.</summary>
+    public IReadOnlyList<(string Id, string Name)> TakeListedAgain()
+    {
+        lock (_gate)
+        {
+            var again = _listedAgain.ToList();
+            _listedAgain.Clear();
+            return again;
+        }
     }
 }
 

@@ -89,7 +89,7 @@ public interface IFloSyncPageSource
     /// <summary>
     /// Measures what a delete everywhere would take; nothing by default.
     /// </summary>
-    (long bytes, long folders) MeasureDeleteEverywhere(IReadOnlyList<string> drivePaths) => (0L, 0L);
+    (long Files, long Bytes) MeasureDeleteEverywhere(IReadOnlyList<string> drivePaths) => (0L, 0L);
 
     /// <summary>
     /// Why a delete everywhere is refused for a path.

@@ -193,6 +193,22 @@ public sealed class SyncthingApiClient : IDisposable
     public async Task<JsonObject?> GetConfigAsync(CancellationToken ct)
         => await GetAsync("rest/config", ct).ConfigureAwait(false) as JsonObject;
 
+    // GET /config/folders — the folders configured on this PC, with their path and type.
+    public async Task<IReadOnlyList<SyncthingFolderInfo>> GetFoldersAsync(CancellationToken ct)
+    {
+        var list = new List<SyncthingFolderInfo>();
+        if (await GetAsync("rest/config/folders", ct).ConfigureAwait(false) is JsonArray folders)
+        {
+            foreach (var f in folders.OfType<JsonObject>())
+            {
+                var id = f["id"]?.GetValue<string>();
+                if (string.IsNullOrEmpty(id)) continue;
+                list.Add(new SyncthingFolderInfo(id, f["path"]?.GetValue<string>() ?? "", f["type"]?.GetValue<string>() ?? ""));
+            }
+        }
+        return list;
+    }
+
     public Task PutDeviceAsync(string id, JsonObject device, CancellationToken ct)
         => SendJsonLongAsync(HttpMethod.Put, "rest/config/devices/" + Uri.EscapeDataString(id), device,
             what: "changing computer " + id, ct);
@@ -853,4 +869,11 @@ public sealed class SyncthingApiClient : IDisposable
             // caller verifies by its own call afterwards.
         }
     }
+}
+
+/// <summary>One folder of Syncthing's configuration: its id, its path on this PC and its type.</summary>
+public sealed record SyncthingFolderInfo(string Id, string Path, string Type)
+{
+    /// <summary>The folder sends this PC's changes (send and receive, or send only).</summary>
+    public bool TypeIsSending => Type is "sendreceive" or "sendonly";
 }
