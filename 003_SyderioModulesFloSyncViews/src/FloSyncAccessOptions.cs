@@ -18,7 +18,7 @@ internal sealed record FloSyncAccessOptions(
     string? Note = null,
     Func<IReadOnlyList<string>>? NoEntryRoots = null,
     bool Compact = false,                                  // the small panel on the computer page
-    AccessTargetKind Kind = AccessTargetKind.FloResync,    // which object is managed
+    AccessTargetKind Kind = AccessTargetKind.Pc,    // which object is managed
     CloudProvider? Provider = null,                        // when Kind == CloudServer
     bool CanRename = false,                                // show the verify/rename button
     Func<IReadOnlyList<string>, IReadOnlyList<string>, IReadOnlyList<string>>? CopiesCheck = null,

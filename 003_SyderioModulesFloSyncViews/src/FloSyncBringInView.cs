@@ -226,7 +226,7 @@ public sealed class FloSyncBringInView : UserControl
         if (_pickNote == null) return;
 
         _pickNote.Text = _m.Source == null ? ""
-            : _m.Source.Mode == BringInMode.Adopt ? "This folder is already on Q:, so it stays where it is."
+            : _m.Source.Mode == BringInMode.AlreadyOnQ ? "This folder is already on Q:, so it stays where it is."
             : "This folder is on this PC, outside Q:.";
     }
 
@@ -245,7 +245,7 @@ public sealed class FloSyncBringInView : UserControl
         void RefreshWhere()
         {
             where.Text = _m.Source == null ? ""
-                : _m.Mode == BringInMode.Adopt ? "The folder stays at " + _m.Source!.Path + "."
+                : _m.Mode == BringInMode.AlreadyOnQ ? "The folder stays at " + _m.Source!.Path + "."
                 : _m.TargetPath != null ? "The folder will be at " + _m.TargetPath + "." : "";
         }
         box.TextChanged += (_, _) => { _m.SetName(box.Text); ShowError(_m.Error); RefreshWhere(); };
@@ -262,22 +262,22 @@ public sealed class FloSyncBringInView : UserControl
 
     private void BuildWhere()
     {
-        if (_m.Source != null && _m.Source.Mode == BringInMode.Adopt)
+        if (_m.Source != null && _m.Source.Mode == BringInMode.AlreadyOnQ)
         {
             _content.Children.Add(Text("This folder is already on Q:, so it stays where it is.", 13));
             _content.Children.Add(Text("Nothing is moved. The folder is only added to FloSync.", 12, Grey));
         }
         else
         {
-            var move = new RadioButton { GroupName = "bring-in-where", IsChecked = _m.Mode == BringInMode.Move,
+            var move = new RadioButton { GroupName = "bring-in-where", IsChecked = _m.Mode == BringInMode.MoveIntoQ,
                 Tag = "wizard-mode-move", Margin = new Thickness(0, 0, 0, 2),
                 Content = new TextBlock { Text = "Move into Q:", FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Ink } };
-            var link = new RadioButton { GroupName = "bring-in-where", IsChecked = _m.Mode == BringInMode.Link,
+            var link = new RadioButton { GroupName = "bring-in-where", IsChecked = _m.Mode == BringInMode.LinkInPlace,
                 Tag = "wizard-mode-link", Margin = new Thickness(0, 12, 0, 2),
                 Content = new TextBlock { Text = "Advanced: link it where it is", FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Ink } };
 
-            move.Checked += (_, _) => ChooseMode(BringInMode.Move);
-            link.Checked += (_, _) => ChooseMode(BringInMode.Link);
+            move.Checked += (_, _) => ChooseMode(BringInMode.MoveIntoQ);
+            link.Checked += (_, _) => ChooseMode(BringInMode.LinkInPlace);
 
             _content.Children.Add(move);
             // The description shows the trimmed name the user typed, in place of <name>.
@@ -317,7 +317,7 @@ public sealed class FloSyncBringInView : UserControl
                    + (_m.Scan.Files.Count == 1 ? " file, " : " files, ")
                    + FolderMover.Size(_m.Scan.Bytes) + ".";
         // A link never copies anything, so the check results do not apply.
-        if (_m.Mode != BringInMode.Move || _m.Error != null) return size;
+        if (_m.Mode != BringInMode.MoveIntoQ || _m.Error != null) return size;
         return size + " Every file is checked in the new place before the old folder is removed.";
     }
 
@@ -491,7 +491,7 @@ public sealed class FloSyncBringInView : UserControl
             // Undo and resume are offered only when a journal id exists, a resume hook is wired,
             // and the move stopped partway through an error or an abort.
             var halfway = id != null && _h.Resume != null
-                          && _result.Move?.Outcome is MoveOutcome.HaltedByError or MoveOutcome.Aborted;
+                          && _result.Move?.Outcome is MoveOutcome.Stopped or MoveOutcome.Cancelled;
             if (halfway)
             {
                 AddButton("Undo the move", () => UndoMove(id!));

@@ -77,7 +77,7 @@ namespace Syderio.Modules.FloSync.Views
                     Margin = new Thickness(15, 1, 0, 2), Tag = "health-issue"
                 };
                 // Failed issues render in white, every other severity in amber.
-                tb.Inlines.Add(new Run(issue.Text) { Foreground = issue.Severity == HealthSeverity.Failed ? Ink : Amber });
+                tb.Inlines.Add(new Run(issue.Text) { Foreground = issue.Severity == HealthSeverity.Error ? Ink : Amber });
                 // Skips the timestamp suffix when the issue text already contains the same
                 // formatted time, so it never appears twice.
                 if (issue.SinceUtc is { } since && !issue.Text.Contains(FloSyncText.When(since), StringComparison.Ordinal))

@@ -113,10 +113,10 @@ namespace Syderio.Modules.FloSync.Views
                 case MyCopyStep.Folder:
                     BuildFolder();
                     break;
-                case MyCopyStep.OldFolder:
+                case MyCopyStep.Copy:
                     BuildCopy();
                     break;
-                case MyCopyStep.OldTool:
+                case MyCopyStep.Tool:
                     BuildTool();
                     break;
                 case MyCopyStep.Check:
@@ -343,7 +343,7 @@ namespace Syderio.Modules.FloSync.Views
                     AddButton("See list", () => _h.Open(list), tag: "wizard-see-list");
                 }
                 // Try again goes back to the check step, keeping the chosen folders.
-                if (res.State is MyCopyState.Done or MyCopyState.Stopped or MyCopyState.Problem)
+                if (res.State is MyCopyState.Done or MyCopyState.Stopped or MyCopyState.Partial)
                     AddButton("Try again", () => { _m.BackToCheck(); Rebuild(); }, primary: true, tag: "wizard-try-again");
             }
             AddButton("Close", () => CloseRequested?.Invoke(), primary: ok, enabled: true);
@@ -378,7 +378,7 @@ namespace Syderio.Modules.FloSync.Views
                         msg += " Your old folder was not touched. Use Clean up my old copy once your old sync tool no longer covers it.";
                     }
                     return msg;
-                case MyCopyState.Problem:
+                case MyCopyState.Partial:
                     // A Problem with no message of its own gets a general one that asks to run it
                     // again.
                     return string.IsNullOrEmpty(res.Message) ? "Some files are not done yet. What was done stays done. Run it again to finish." : res.Message;

@@ -73,7 +73,7 @@ internal static class FloSyncStorageIcons
         {
             StorageKind.OneDrive => FloSyncLogos.Drawing(CloudProvider.OneDrive),
             StorageKind.GoogleDrive => FloSyncLogos.Drawing(CloudProvider.GoogleDrive),
-            StorageKind.NetworkDrive => Nas(),
+            StorageKind.NetworkStorage => Nas(),
             _ => GenericCloud()
         };
         var image = new Image
@@ -95,7 +95,7 @@ internal static class FloSyncStorageIcons
         {
             CloudProvider.OneDrive => StorageKind.OneDrive,
             CloudProvider.GoogleDrive => StorageKind.GoogleDrive,
-            _ => StorageKind.NetworkDrive
+            _ => StorageKind.NetworkStorage
         };
         return Create(kind, width, height);
     }

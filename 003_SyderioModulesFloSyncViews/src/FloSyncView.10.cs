@@ -249,13 +249,13 @@ namespace Syderio.Modules.FloSync.Views
             StorageDecision step = StoragePicker.Decide(option, scope, IsManager());
             switch (step.Step)
             {
-                case StorageStep.ConnectCloudAccount:
+                case StorageStep.ConnectCompanyCloud:
                     ShowStorageMessage("", false);
                     return ConnectCloudAsync(step.Provider!.Value);
-                case StorageStep.ConnectNetworkStorage:
+                case StorageStep.ConnectCompanyNas:
                     ShowStorageMessage("", false);
                     return ConnectNasAsync();
-                case StorageStep.LinkPersonalCloud:
+                case StorageStep.LinkPersonal:
                     ShowStorageMessage("", false);
                     return LinkPersonalAsync(step.Provider!.Value);
                 default:
@@ -366,14 +366,20 @@ namespace Syderio.Modules.FloSync.Views
         {
             string? chosen = PersonalFolderOverride != null ? PersonalFolderOverride() : PickPersonalFolder(p);
             if (chosen == null) return;
+            var personal = _service?.Personal;
+            if (personal is null) { Say("Personal storage is not available on this PC."); return; }
             SetBusy(true);
             try
             {
-                (string dir, string? why) = await _service.AcquirePersonalFolderAsync(p, chosen);
-                if (why != null) { Say(why); return; }
+                // The storage is signed in to first (a PC already signed in is left as it is), so
+                // the link below is never refused for a missing sign-in.
+                var signIn = await personal.SignInAsync(p);
+                if (!signIn.Ok) { Say(signIn.Message); return; }
+                string dir = System.IO.Path.GetFullPath(chosen).TrimEnd('\\', '/');
                 // If the company shared this folder before, it still has a link here. The new one
                 // would give it a second identity; it must be removed first.
-                if (_service.FindPersonalLink(dir) is { } existing)
+                if (personal.Links.FirstOrDefault(l => string.Equals(
+                        System.IO.Path.GetFullPath(l.LocalPath).TrimEnd('\\', '/'), dir, StringComparison.OrdinalIgnoreCase)) is { } existing)
                 {
                     Say("");
                     if (!ConfirmUnlink(p, existing,
@@ -382,21 +388,22 @@ namespace Syderio.Modules.FloSync.Views
                     // Busy is set again before each service call, since a dialog may have run in
                     // between.
                     SetBusy(true);
-                    (_, string? unlinkError) = await _service.UnlinkPersonalAsync(existing.Id);
-                    if (unlinkError != null) { Say(unlinkError); return; }
+                    var unlinked = personal.Unlink(existing.Id);
+                    if (!unlinked.Ok) { Say(unlinked.Message); return; }
                 }
                 string? name = PersonalNameOverride != null
                     ? PersonalNameOverride(PersonalFolderName.Suggest(dir))
                     : PromptPersonalName(PersonalFolderName.Suggest(dir), p);
                 if (name == null) return;
                 SetBusy(true);
-                (PersonalLink? link, string? error) = await _service.LinkPersonalAsync(p, dir, name);
+                var result = personal.Link(p, dir, name);
                 // A made link ends here; refreshing in finally shows the new row.
-                if (link != null) return;
-                Say(error ?? "The storage didn't give permission for the folder.");
+                if (result.Link != null) return;
+                string? error = result.Message;
+                Say(string.IsNullOrEmpty(error) ? "The storage didn't give permission for the folder." : error);
                 // When only the name is taken, the user is asked once more for a name and one more
                 // attempt is made; other errors only show their message.
-                if (error != null && error.StartsWith("The folder already has the name", StringComparison.Ordinal))
+                if (!string.IsNullOrEmpty(error) && error.Contains(" is already used in your ", StringComparison.Ordinal))
                 {
                     string? other = PersonalNameOverride != null
                         ? PersonalNameOverride(PersonalFolderName.Suggest(dir))
@@ -404,8 +411,8 @@ namespace Syderio.Modules.FloSync.Views
                     if (other != null)
                     {
                         SetBusy(true);
-                        (PersonalLink? linked, string? retry) = await _service.LinkPersonalAsync(p, dir, other);
-                        Say(linked != null ? "" : retry ?? "The storage didn't give permission for the folder.");
+                        var retry = personal.Link(p, dir, other);
+                        Say(retry.Link != null ? "" : string.IsNullOrEmpty(retry.Message) ? "The storage didn't give permission for the folder." : retry.Message);
                     }
                 }
             }

@@ -75,9 +75,9 @@ namespace Syderio.Modules.FloSync.Views
             string what = s.Area switch
             {
                 SyderioArea.Reports => "Reports",
-                SyderioArea.Shared => "Projects, staff and assignment lists",
-                SyderioArea.Users => "Each person's planner and capture settings",
-                SyderioArea.System => "FloSync's own instructions",
+                SyderioArea.Lists => "Projects, staff and assignment lists",
+                SyderioArea.People => "Each person's planner and capture settings",
+                SyderioArea.FloSync => "FloSync's own instructions",
                 _ => s.Area.ToString(),
             };
             string state = s.Stage switch

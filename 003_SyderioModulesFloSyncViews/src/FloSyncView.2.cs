@@ -95,7 +95,7 @@ namespace Syderio.Modules.FloSync.Views
             var device = _last?.Devices.FirstOrDefault(x =>
                 string.Equals(x.DeviceId, id, StringComparison.OrdinalIgnoreCase));
             bool machine = device != null
-                && (kind == AccessTargetKind.Machine || kind == AccessTargetKind.Server);
+                && (kind == AccessTargetKind.Pc || kind == AccessTargetKind.Server);
             view.SetMachineInfo(machine, device?.IsThisPc ?? false, device?.DriveEncryption, device?.Load);
         }
 
@@ -497,8 +497,8 @@ namespace Syderio.Modules.FloSync.Views
                 string rel = FloSyncAccess.CanonPath(f.RelativePath);
                 // Only folders that are ticked in the saved list and unticked in the working list
                 // are checked, which means only folders being taken away.
-                if (FloSyncAccess.StateOf(saved, rel) != AccessState.On
-                    || FloSyncAccess.StateOf(work, rel) == AccessState.On)
+                if (FloSyncAccess.StateOf(saved, rel) != AccessState.Ticked
+                    || FloSyncAccess.StateOf(work, rel) == AccessState.Ticked)
                 {
                     continue;
                 }
@@ -531,7 +531,7 @@ namespace Syderio.Modules.FloSync.Views
             => string.Join("\n", lines.Take(12).Select(l => root + "\\" + l))
                + (lines.Count > 12 ? "\nand " + (lines.Count - 12) + " more" : "");
 
-        private bool ConfirmRemovals(AccessTargetKind kind, string computer, IReadOnlyList<string> lines)
+        private bool ConfirmRemovals(AccessTargetKind? kind, string computer, IReadOnlyList<string> lines)
         {
             if (ConfirmRemovalsOverride != null)
             {
@@ -539,7 +539,7 @@ namespace Syderio.Modules.FloSync.Views
             }
             // Computers get the danger dialog because their copies are deleted. A single folder is
             // named, and more than one is counted and listed.
-            if (kind == AccessTargetKind.Machine)
+            if (kind == AccessTargetKind.Pc)
             {
                 return ConfirmDanger("Delete from " + computer,
                     FloSyncDeleteDialogs.OneComputerQuestion(lines.Count == 1 ? lines[0] : lines.Count + " folders", computer),
@@ -571,7 +571,7 @@ namespace Syderio.Modules.FloSync.Views
 
         /// <summary>What is asked when unticking folders takes them off a phone, the server,
         /// the cloud or a computer.</summary>
-        internal static string RemovalQuestion(AccessTargetKind kind, string computer, string folderLines)
+        internal static string RemovalQuestion(AccessTargetKind? kind, string computer, string folderLines)
         {
             switch (kind)
             {

@@ -17,9 +17,9 @@ public sealed partial class FloSyncView : UserControl
     /// happened to a copy. It is read without asking the server, so it never makes a popup wait.
     /// Latest first, at most <see cref="PopupHistoryLines"/>.</summary>
     internal IReadOnlyList<FloSyncHistoryEntry> HistoryOf(
-        string targetId, AccessTargetKind kind) =>
+        string targetId, AccessTargetKind? kind) =>
         FloSyncHistory.ForTarget(HistoryFresh(), targetId,
-            kind == AccessTargetKind.Folder).Take(PopupHistoryLines).ToList();
+            kind is null).Take(PopupHistoryLines).ToList();
 
     /// <summary>
     /// This builds the change-history card, with an empty-state line when nothing has been
@@ -367,7 +367,7 @@ public sealed partial class FloSyncView : UserControl
                 ? RestoreOverride(entryId)
                 : _source == null
                     ? "FloSync is not running on this PC."
-                    : _source.RequestRestore(entryId, mayUsePersonalAccount: true);
+                    : _source.RequestRestore(entryId, isOwner: true);
         // A null answer means the restore was asked for. Any other string is the refusal to show.
         _boxMessage = message ?? DeletedBoxText.RestoreAsked(name);
         _boxMessageProblem = message != null;
@@ -413,7 +413,7 @@ public sealed partial class FloSyncView : UserControl
         {
             message ??= SetKeepDaysOverride != null ? SetKeepDaysOverride(days)
                 : _source == null ? "FloSync is not running on this PC."
-                : _source.SetDeletedKeepDays(days, mayUsePersonalAccount: true);
+                : _source.SetDeletedKeepDays(days, isOwner: true);
         }
         // The saved line repeats the trimmed text the user typed, not the parsed number.
         _boxMessage = message ?? "Saved. FloDrive Deleted Items keeps deleted folders "
@@ -514,7 +514,7 @@ public sealed partial class FloSyncView : UserControl
         try
         {
             var box = _source.DeletedFolders();
-            if (box.Status == DeletedBoxListingStatus.Listed && box.KeepDays > 0)
+            if (box.Status == DeletedBoxListingStatus.Ok && box.KeepDays > 0)
             {
                 keepDays = box.KeepDays;
             }
@@ -552,7 +552,7 @@ public sealed partial class FloSyncView : UserControl
             return Done("", problem: false);
         }
         // The manager check is made again here and passed along with the request.
-        var asked = _source.RequestDeleteEverywhere(drivePaths, actorEntitled: IsManager());
+        var asked = _source.RequestDeleteEverywhere(drivePaths, isManager: IsManager());
         // A non-null answer is the server's refusal, and the selection is left as it was.
         if (asked != null)
         {

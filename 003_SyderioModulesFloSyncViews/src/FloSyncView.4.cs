@@ -213,9 +213,9 @@ namespace Syderio.Modules.FloSync.Views
         {
             var lines = new List<(FloSyncFileEntry Entry, string Path, int Level, string Note)>();
             AddLevel(lines, rel, 0);
-            // Cloud state, verification and job are part of each row's signature, so a file going
+            // Whether the file is on this PC is part of each row's signature, so a file going
             // cloud-only redraws even when its name is unchanged.
-            var rows = string.Join("\n", lines.Select(l => (l.Entry?.Name ?? l.Note) + "|" + l.Level + "|" + l.Entry?.NotOnThisPc + "|" + l.Entry?.Verified + "|" + l.Entry?.Job));
+            var rows = string.Join("\n", lines.Select(l => (l.Entry?.Name ?? l.Note) + "|" + l.Level + "|" + l.Entry?.NotOnThisPc));
             var repairSig = string.Join(";", RepairSig(rel));
             var ticks = TickViewsFor(lines.Where(l => l.Entry?.IsFolder == true).Select(l => l.Path));
             var tickSig = TickSig(ticks);

@@ -57,14 +57,14 @@ public sealed partial class FloSyncView : UserControl
         var cloud = s.Cloud.Where(StorageRowVisible)
             .OrderBy(c => c.Provider == CloudProvider.OneDrive ? 0 : c.Provider == CloudProvider.GoogleDrive ? 1 : 2)
             .ThenBy(c => c.Name).ToList();
-        // Only cloud copies that have a status line for this folder become red problem lines.
-        var me = cloud.Select(c => (c, st: CloudCopyText.FolderStatusLine(c, folder.Id))).Where(x => x.st.HasLine).ToList();
+        // Only cloud copies whose line for this folder reads as an error become red problem lines.
+        var me = cloud.Select(c => (c, st: CloudCopyText.FolderStatusLine(c, folder.Id))).Where(x => x.st.Error && x.st.Line.Length > 0).ToList();
 
         // The signature holds everything the top block draws, including the manager check, because
         // the cloud rows and server menus depend on it; if any of these changes, the whole block
         // is rebuilt.
         var top = slice.Summary + "\n" + string.Join("\n", slice.Problems.Select(p => p.Name + ":" + p.Problem))
-                + "\n" + string.Join("\n", me.Select(x => x.c.Name + x.st.Text))
+                + "\n" + string.Join("\n", me.Select(x => x.c.Name + x.st.Line))
                 + "\n" + string.Join("\n", cloud.Select(c => c.Provider + "|" + c.Name + "|" + CloudCopyText.FolderStatusLine(c, folder.Id) + "|" + c.State + "|" + c.Linked + c.Allocated + "|" + c.Text + "|" + IsManager()))
                 + "\n" + string.Join("\n", slice.Servers.Select(PersonSig));
         if (top != _peopleTopSig)
@@ -76,7 +76,7 @@ public sealed partial class FloSyncView : UserControl
             foreach (var p in slice.Problems)
                 _peopleTop.Children.Add(ProblemLine(p.Name, p.Problem, p.Status.Holding || p.Problem.StartsWith("Removing", StringComparison.Ordinal) ? DAmber : DRed));
             foreach (var x in me)
-                _peopleTop.Children.Add(ProblemLine(x.c.Name, x.st.Text, DRed));
+                _peopleTop.Children.Add(ProblemLine(x.c.Name, x.st.Line, DRed));
             // With no cloud copies, desktop PCs see a greyed row saying the cloud is not available
             // here; the server's window shows nothing.
             if (cloud.Count > 0)
@@ -95,7 +95,7 @@ public sealed partial class FloSyncView : UserControl
         {
             _peopleChipsSig = chipKey;
             _peopleChips.Children.Clear();
-            foreach (var f in new[] { PeopleFilter.All, PeopleFilter.HaveFiles, PeopleFilter.PartialFiles, PeopleFilter.RemovingFiles })
+            foreach (var f in new[] { PeopleFilter.All, PeopleFilter.HasIt, PeopleFilter.DoesNotHaveIt, PeopleFilter.Offline })
             {
                 var face = FloSyncFolderPeople.FilterText(f);
                 // Copy the loop value so each click handler holds its own filter.
@@ -199,7 +199,7 @@ public sealed partial class FloSyncView : UserControl
         left.Children.Add(new TextBlock
         {
             Text = StatusLine(s, folder),
-            Foreground = row.Health == FolderHealth.Other ? DRed : DGrey,
+            Foreground = row.Health == FolderHealth.Problem ? DRed : DGrey,
             FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis,
             ToolTip = folder.Status,
         });
@@ -213,7 +213,7 @@ public sealed partial class FloSyncView : UserControl
                 ToolTip = row.SourceText, Tag = "folder-source",
             });
         // A trial folder shows the on-demand line.
-        if (folder.IsTrial && s?.OnDemand is { Mode: not OnDemandMode.Remote })
+        if (folder.IsTrial && s?.OnDemand is { Mode: not OnDemandMode.Off })
             left.Children.Add(new TextBlock
             {
                 Text = OnDemandLine(s.OnDemand),
@@ -273,9 +273,11 @@ public sealed partial class FloSyncView : UserControl
         : _serverWindow ? CompanyDrive.Current.ServerRoot : CompanyDrive.Current.Root;
     private IFolderTree? ListTree() => AccessTreeOverride ?? _source?.DriveTree;
 
-    /// <summary>The rows the folder list shows: the override's, else the
-    /// drive tree's folders.</summary>
+    /// <summary>The rows the folder list shows: the override's, else the first-level folders of
+    /// the tree a test handed in, else the source's own drive rows; with none of these, no rows.</summary>
     private IReadOnlyList<DriveFolderRow> DriveFolders()
         => DriveFoldersOverride?.Invoke()
-            ?? (ListTree() is { } t ? DriveFolderTree.Folders(t) : FolderAccessTick.VisibleFolders(Array.Empty<string>(), Array.Empty<string>()));
+            ?? (AccessTreeOverride is { } t
+                ? DriveFolderRows.Build(t.Children(""), _ => false, AccessFolderList())
+                : _source?.DriveFolders() ?? Array.Empty<DriveFolderRow>());
 }

@@ -184,7 +184,7 @@ namespace Syderio.Modules.FloSync.Views
 
                 // A synced mark with no folder of its own that sits inside a synced folder is
                 // shown as a plain folder.
-                if (r.Kind == DriveFolderKind.Flo && folder is null
+                if (r.Kind == DriveFolderKind.FloSync && folder is null
                     && s.Folders.Any(x => FloSyncAccess.StrictlyInside(
                         FloSyncAccess.CanonPath(r.RelativePath), FloSyncAccess.CanonPath(x.RelativePath))))
                 {
@@ -193,7 +193,7 @@ namespace Syderio.Modules.FloSync.Views
                     continue;
                 }
 
-                if (r.Kind == DriveFolderKind.Flo && folder is null)
+                if (r.Kind == DriveFolderKind.FloSync && folder is null)
                 {
                     // A synced mark whose folder is not in the snapshot still shows as a synced
                     // row, with a placeholder folder and zero counts.
@@ -201,7 +201,7 @@ namespace Syderio.Modules.FloSync.Views
                         "Not configured yet", 0, 0, 0, 0, 0, 0, null, null, null, false, null, null, null);
                 }
                 rows[FloSyncAccess.CanonPath(r.RelativePath)] = new DriveListRow(r.Name, r.RelativePath,
-                    folder is not null ? DriveFolderKind.Flo : r.Kind, folder, 0, false);
+                    folder is not null ? DriveFolderKind.FloSync : r.Kind, folder, 0, false);
             }
 
             // Snapshot folders come after the drive rows and overwrite them, so the snapshot has
@@ -215,20 +215,20 @@ namespace Syderio.Modules.FloSync.Views
                 var parts = path.Split('\\');
                 if (parts.Length == 1)
                 {
-                    rows[path] = new DriveListRow(parts[0], parts[0], DriveFolderKind.Flo, f, 0, false);
+                    rows[path] = new DriveListRow(parts[0], parts[0], DriveFolderKind.FloSync, f, 0, false);
                 }
                 else
                 {
                     if (!rows.ContainsKey(parts[0]))
                         rows[parts[0]] = new DriveListRow(parts[0], parts[0], DriveFolderKind.Plain, null, 0, false);
-                    rows[path] = new DriveListRow(f.Name, path, DriveFolderKind.Flo, f, 1, false);
+                    rows[path] = new DriveListRow(f.Name, path, DriveFolderKind.FloSync, f, 1, false);
                 }
             }
 
             foreach (var share in s.Takeover?.ResilioShares ?? Array.Empty<ResilioShareView>())
             {
                 // A Resilio share replaces any row of the same name except a synced one.
-                if (!rows.TryGetValue(share.Name, out var existing) || existing.Kind != DriveFolderKind.Flo)
+                if (!rows.TryGetValue(share.Name, out var existing) || existing.Kind != DriveFolderKind.FloSync)
                     rows[share.Name] = new DriveListRow(share.Name, share.Name, DriveFolderKind.Resilio, null, 0, false);
             }
 

@@ -105,10 +105,10 @@ public sealed partial class FloSyncView : UserControl
     /// </summary>
     private static Brush HealthColor(FolderHealth h) => h switch
     {
-        FolderHealth.Healthy => DGreen,
+        FolderHealth.UpToDate => DGreen,
         FolderHealth.Syncing => DPurpleLight,
-        FolderHealth.Warning => DAmber,
-        FolderHealth.Unknown => DimTextBrush,
+        FolderHealth.Paused => DAmber,
+        FolderHealth.NotChecked => DimTextBrush,
         _ => DRed
     };
 
@@ -118,9 +118,9 @@ public sealed partial class FloSyncView : UserControl
     /// </summary>
     internal static string RowShortStatus(FolderRow fr) => fr.Health switch
     {
-        FolderHealth.Healthy => "Up to date",
+        FolderHealth.UpToDate => "Up to date",
         // The health could not be confirmed on this PC, so the row says so instead of claiming it is fine.
-        FolderHealth.Unknown => "Not checked here",
+        FolderHealth.NotChecked => "Not checked here",
         _ => RowStatusWord(fr)
     };
 
@@ -138,8 +138,8 @@ public sealed partial class FloSyncView : UserControl
             MinHeight = row.Depth == 0 ? PopupHistoryLines : 34,
             Background = open ? RowOpen : Brushes.Transparent,
             Cursor = Cursors.Hand,
-            Tag = row.Kind == DriveFolderKind.Shared && row.FolderId is not null ? "folder-row:" + row.FolderId
-                : row.Kind == DriveFolderKind.ResilioOnly ? "resilio-share:" + row.Name
+            Tag = row.Kind == DriveFolderKind.FloSync && row.FolderId is not null ? "folder-row:" + row.FolderId
+                : row.Kind == DriveFolderKind.Resilio ? "resilio-share:" + row.Name
                 : "drive-row:" + row.RelativePath
         };
         // Indent grows 18 per level after a base of 10. For example, depth 0 gives 10 and depth 2
@@ -194,7 +194,7 @@ public sealed partial class FloSyncView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(2, 0, 0, 0),
-            Opacity = row.Kind == DriveFolderKind.Shared || row.Depth > 0 ? 1.0 : 0.7
+            Opacity = row.Kind == DriveFolderKind.FloSync || row.Depth > 0 ? 1.0 : 0.7
         };
         Grid.SetColumn(iconSegoe, 2); grid.Children.Add(iconSegoe);
 
@@ -233,7 +233,7 @@ public sealed partial class FloSyncView : UserControl
             status.Children.Add(new Ellipse { Width = 9, Height = 9, Fill = HealthColor(fr.Health),
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
             // Red text only for Unhealthy. Other states stay grey and rely on the dot color.
-            status.Children.Add(new TextBlock { Text = RowShortStatus(fr), Foreground = fr.Health == FolderHealth.Unhealthy ? DRed : DGrey,
+            status.Children.Add(new TextBlock { Text = RowShortStatus(fr), Foreground = fr.Health == FolderHealth.Problem ? DRed : DGrey,
                                                 FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Tag = "row-status", MaxWidth = 130, TextTrimming = TextTrimming.CharacterEllipsis });
             // The folder's own total, from the catalog.
             var total = FloSyncFileListing.FileCountText(fr.Folder.GlobalFiles);
@@ -242,7 +242,7 @@ public sealed partial class FloSyncView : UserControl
                 status.Children.Add(new TextBlock { Text = total, Foreground = DimTextBrush, FontSize = 11.5,
                                                     Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Tag = "row-files" });
         }
-        else if (row.Kind == DriveFolderKind.ResilioOnly)
+        else if (row.Kind == DriveFolderKind.Resilio)
         {
             status.Children.Add(new TextBlock { Text = "Synced by Resilio", Foreground = DimTextBrush, FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Tag = "row-status" });
         }
@@ -254,7 +254,7 @@ public sealed partial class FloSyncView : UserControl
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
         // Only the owner can move a top-level Resilio share. Nested rows never get the button.
-        if (row.Kind == DriveFolderKind.ResilioOnly && owner && row.Depth == 0)
+        if (row.Kind == DriveFolderKind.Resilio && owner && row.Depth == 0)
         {
             // What it does is spelled out in the tooltip.
             var move = DarkButton("Move to FloSync", false, 26);
@@ -317,7 +317,7 @@ public sealed partial class FloSyncView : UserControl
         grid.ToolTip = fr is not null
             ? fr.Folder.LocalPath + "  ·  " + fr.StatusText + "  ·  " + fr.ComputersText
               + (string.IsNullOrEmpty(fr.SourceText) ? "" : "  ·  " + fr.SourceText)
-            : row.Kind == DriveFolderKind.ResilioOnly
+            : row.Kind == DriveFolderKind.Resilio
               ? "Resilio still syncs this folder. Who gets it can be chosen once it is on FloSync."
               : row.Depth == 0
                 ? (_serverWindow ? "Not shared by FloSync." : "Not shared by FloSync. Add it with “+ Add folder”.")

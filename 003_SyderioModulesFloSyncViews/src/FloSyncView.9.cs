@@ -31,7 +31,7 @@ public sealed partial class FloSyncView : UserControl
         var hasComputers = phoneRecord is not null && PhoneAccess.HasComputers(read, phoneRecord);
         // When the store has no record for the phone, the folder list comes from the local access
         // list instead of the empty read.
-        var folderList = read.Status == PhoneReadStatus.Missing
+        var folderList = read.Status == PhoneReadStatus.NotSetUp
             ? AccessFolderList()
             : read.Folders;
         var isOwner = IsOwner();
@@ -65,7 +65,7 @@ public sealed partial class FloSyncView : UserControl
             null,
             () => scope,
             Compact: true,
-            Kind: AccessTargetKind.PhoneAndComputers,
+            Kind: AccessTargetKind.Phone,
             null,
             false,
             null,
@@ -75,7 +75,7 @@ public sealed partial class FloSyncView : UserControl
             Scope: tickScope,
             ExtraLine: PhoneAccess.KeptText(phone.KeptFiles, phone.KeptBytes),
             Actions: actions));
-        view.ConfirmRemovals = (name, lines) => ConfirmRemovals(AccessTargetKind.PhoneAndComputers, name, lines);
+        view.ConfirmRemovals = (name, lines) => ConfirmRemovals(AccessTargetKind.Phone, name, lines);
         view.CloseRequested += HidePopup;
         // Keeps a reference to this view for the Saved handler to compare against OpenAccessView.
         var shown = view;
@@ -204,8 +204,8 @@ public sealed partial class FloSyncView : UserControl
         var answer = r.Current;
         stack.Children.Add(Line(ResilioStatusLine(r, DateTime.UtcNow), answer?.State switch
         {
-            ResilioRemoveState.Done => DGreen,
-            ResilioRemoveState.Failed or ResilioRemoveState.Error => DRed,
+            ResilioRemoveState.Removed => DGreen,
+            ResilioRemoveState.Problem => DRed,
             ResilioRemoveState.Refused => DAmber,
             ResilioRemoveState.Looked when !ResilioShareRemoval.MayRemove(answer.Verdict) => DAmber,
             _ => DGrey
@@ -238,7 +238,7 @@ public sealed partial class FloSyncView : UserControl
         }
         if (buttons.Children.Count > 0) { stack.Children.Add(buttons); }
         // A finished removal shows no file list, because the folder has gone to the Recycle Bin.
-        if (answer is not null && answer.Files.Count > 0 && answer.State != ResilioRemoveState.Done)
+        if (answer is not null && answer.Files.Count > 0 && answer.State != ResilioRemoveState.Removed)
         {
             // Folders are left out of the list. Only files and links are shown, at most 30.
             var files = answer.Files.Where(f => f.Kind != ShareEntryKind.Folder).ToList();

@@ -376,6 +376,14 @@ public sealed partial class FloSyncView
         _ = RefreshAsync();
     }
 
+    /// <summary>"Delete for everyone..." on a folder line: the folder goes the way of every delete
+    /// everywhere - from the cloud first, then from every computer - after the same question.</summary>
+    private void DeleteRow(string path, string name)
+    {
+        if (string.IsNullOrWhiteSpace(path)) { ShowAddMessage("\"" + name + "\" has no place on the drive to delete.", true); return; }
+        DeleteEverywhere(new[] { path });
+    }
+
     /// <summary>Whether a device can be renamed here: by a manager, or this PC by its own user.</summary>
     private bool CanRenameId(string id)
         => _source is not null

@@ -291,7 +291,7 @@ namespace Syderio.Modules.FloSync.Views
             var url = tokens.TryGetValue(link.Id, out var t) && t != null ? ShareToken.LinkFor(host, t) : null;
             // Copy and Stop are offered only for an active link; expired or stopped rows keep just
             // the Events button.
-            if (status == ShareLinkStatus.Active)
+            if (status == ShareLinkStatus.Live)
             {
                 if (url != null)
                 {
@@ -351,7 +351,7 @@ namespace Syderio.Modules.FloSync.Views
             // Any status other than Active or Expired, including Stopped, falls back to grey.
             var colour = s switch
             {
-                ShareLinkStatus.Active => DGreen,
+                ShareLinkStatus.Live => DGreen,
                 ShareLinkStatus.Expired => DAmber,
                 _ => DGrey,
             };

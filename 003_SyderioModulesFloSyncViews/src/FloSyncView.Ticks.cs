@@ -274,8 +274,8 @@ public sealed partial class FloSyncView
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var own = person.State == AccessState.Tick;
-        var part = person.State == AccessState.Parts;
+        var own = person.State == AccessState.Ticked;
+        var part = person.State == AccessState.Partly;
         var box = new Border
         {
             Width = 18,
@@ -410,7 +410,7 @@ public sealed partial class FloSyncView
             // question. Either refusal saves nothing.
             if (few.Count > 0
                     ? !ConfirmFewCopies(personName, few, plan.Removals)
-                    : !ConfirmRemovals(AccessTargetKind.Folder, personName, plan.Removals))
+                    : !ConfirmRemovals(null, personName, plan.Removals))
             {
                 return false;
             }
@@ -462,7 +462,7 @@ public sealed partial class FloSyncView
         }
         // The roots that are not parts of this folder are the ones kept and saved.
         var ask = roots.Where(r => !before.Any(x => string.Equals(x, r, StringComparison.OrdinalIgnoreCase))).ToList();
-        if (!ConfirmRemovals(AccessTargetKind.Folder, personName, before))
+        if (!ConfirmRemovals(null, personName, before))
         {
             return false;
         }

@@ -212,7 +212,7 @@ public sealed partial class FloSyncView
 			// A shortcut whose original moved is paused because of it, which is
 			// a different thing from a user who paused the folder.
 			Services.FolderHealth.Paused => Services.LinkedFolderWatch.IsMissingWarning(row.Folder.Warning) ? "Original missing" : "Paused",
-			Services.FolderHealth.Running => Services.FloSyncFolderRows.IsSettingUp(row.StatusText) ? "Setting up"
+			Services.FolderHealth.Syncing => Services.FloSyncFolderRows.IsSettingUp(row.StatusText) ? "Setting up"
 				: row.StatusText.StartsWith("Syncing", StringComparison.OrdinalIgnoreCase) ? row.StatusText
 				: "Syncing",
 			_ => "",
@@ -436,7 +436,7 @@ public sealed partial class FloSyncView
 		bool manager = IsManager();
 		// No actions are offered in the server window, for a copy that is off, or while a
 		// connection is being made.
-		if (!_serverWindow && c.State != CloudCopyState.Off && !c.Connecting)
+		if (!_serverWindow && c.State != CloudCopyState.NotInstalled && !c.Connecting)
 		{
 			if (c.Allocated)
 			{
@@ -448,9 +448,9 @@ public sealed partial class FloSyncView
 			}
 			else
 			{
-				// Connect is not offered when the suggested action is Reconnect. Unlinking this PC
-				// does not need manager rights.
-				if (manager && c.Action != CloudAction.Reconnect)
+				// Connect needs manager rights; unlinking this PC does not. (The copy's suggested
+				// actions are None, Connect and Disconnect, so Connect is never held back here.)
+				if (manager)
 					items.Add(("Connect...", () => ConnectCloudAsync(c.Provider, false)));
 				if (c.Action == CloudAction.Disconnect)
 					items.Add(("Unlink this PC...", () => DisconnectCloud(c.Provider)));
@@ -466,7 +466,7 @@ public sealed partial class FloSyncView
 		// sets it here.
 		var statusWord = folderId != null ? Services.CloudCopyText.FolderStatusLine(c, folderId) : (Services.CloudCopyText.StatusLine(c), false);
 		// Only a linked copy that has no problem raises the normal alert colour on the row.
-		bool copyAlert = linked && c.State != CloudCopyState.Problem && !statusWord.Item2;
+		bool copyAlert = linked && c.State != CloudCopyState.Error && !statusWord.Item2;
 		var copyDetail = c.Allocated
 			? "The company shares this folder with " + c.Name + ", synced by " + (c.Allocation?.RunnerName ?? "one computer")
 			: linked ? "This PC shares this folder with " + c.Name : "This PC is not linked to " + c.Name;
@@ -477,6 +477,6 @@ public sealed partial class FloSyncView
 		return ComputerRow(linked, copyDetail, rowIcon,
 			c.Name, copyAlert, statusWord.Item1,
 			null, false, menu, (linked || c.SpeedLimit?.IsLimited == true ? c.Text + Environment.NewLine + CloudSpeedLimitText.Line(c) : c.Text),
-			folderId == null ? c.State == CloudCopyState.Problem : statusWord.Item2);
+			folderId == null ? c.State == CloudCopyState.Error : statusWord.Item2);
 	}
 }

@@ -236,7 +236,7 @@ public sealed partial class FloSyncView : UserControl
         // A device is shown as a server only when its label is "Server" (any case) and it is not
         // this PC. This PC always shows as a computer.
         var server = !device.IsThisPc && string.Equals(device.UserLabel, "Server", StringComparison.OrdinalIgnoreCase);
-        return (device.Name, server ? AccessTargetKind.Server : AccessTargetKind.Computer, null);
+        return (device.Name, server ? AccessTargetKind.Server : AccessTargetKind.Pc, null);
     }
 
     private string TargetName(string id) => TargetInfo(id)?.Name ?? id;
@@ -285,7 +285,7 @@ public sealed partial class FloSyncView : UserControl
         var kind = info.Value.Kind;
         // Only plain computers can be in the removed list. Servers, cloud copies and phones always
         // get null here.
-        var removed = kind == AccessTargetKind.Computer ? RemovedPcs.Find(_last?.RemovedPcs, id) : null;
+        var removed = kind == AccessTargetKind.Pc ? RemovedPcs.Find(_last?.RemovedPcs, id) : null;
         // The action lambdas capture `shown`, which is set only after the view is built. This
         // works because the actions run later, from a click.
         FloSyncAccessView? shown = null;
@@ -294,7 +294,7 @@ public sealed partial class FloSyncView : UserControl
 
         // Removing a PC, or adding it back, is offered only to a manager. It is never offered for
         // this PC, and needs either a running source or a test override.
-        if (manager && kind == AccessTargetKind.Computer && !isThisPc && (_source is not null || RemovePcOverride is not null))
+        if (manager && kind == AccessTargetKind.Pc && !isThisPc && (_source is not null || RemovePcOverride is not null))
         {
             if (removed is not null)
                 actions.Add(new AccessViewAction("Add PC back", "access-add-pc-back",
@@ -347,7 +347,7 @@ public sealed partial class FloSyncView : UserControl
 
         // Removal choices and stopping folders on a computer apply only to plain computers. A test
         // override takes precedence over the running source.
-        if (kind == AccessTargetKind.Computer && (ChooseRemovalOverride is not null || CanShowDialogs))
+        if (kind == AccessTargetKind.Pc && (ChooseRemovalOverride is not null || CanShowDialogs))
         {
             view.ChooseRemoval = (folderName, lines, why) => ChooseRemoval(folderName, lines, why);
             var source = _source;

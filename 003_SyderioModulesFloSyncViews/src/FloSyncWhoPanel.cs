@@ -108,7 +108,7 @@ internal sealed class FloSyncWhoPanel : StackPanel
         StackPanel devices = new();
         // Groups always appear in this order: computers, server, clouds. A kind with no targets
         // gets no heading.
-        foreach ((AccessTargetKind kind, string label) in new[] { (AccessTargetKind.Computer, "Computers"), (AccessTargetKind.ServerPc, "Server"), (AccessTargetKind.Cloud, "Clouds") })
+        foreach ((AccessTargetKind kind, string label) in new[] { (AccessTargetKind.Pc, "Computers"), (AccessTargetKind.Server, "Server"), (AccessTargetKind.Cloud, "Clouds") })
         {
             List<BringInTarget> group = who.Targets.Where(t => t.Kind == kind).ToList();
             if (group.Count == 0) continue;
@@ -181,7 +181,7 @@ internal sealed class FloSyncWhoPanel : StackPanel
 
         FrameworkElement icon = target.Kind switch
         {
-            AccessTargetKind.ServerPc => FloSyncView.Icon("device-server-48.png", 22, PurpleSoft, 5),
+            AccessTargetKind.Server => FloSyncView.Icon("device-server-48.png", 22, PurpleSoft, 5),
             AccessTargetKind.Cloud when AccessTargets.ProviderOf(target.Id) is { } provider =>
                 FloSyncStorageIcons.Create(provider, 22, 18),
             _ => FloSyncView.Icon("device-pc-48.png", 22, PurpleSoft, 5),
@@ -213,7 +213,7 @@ internal sealed class FloSyncWhoPanel : StackPanel
 
         if (fixedOn)
         {
-            row.ToolTip = target.Kind == AccessTargetKind.ServerPc
+            row.ToolTip = target.Kind == AccessTargetKind.Server
                 ? "The server always gets every company folder."
                 : "The files come from this PC, so it always gets the folder.";
         }

@@ -118,7 +118,7 @@ public sealed class ShareCardView : UserControl
         {
             // A closed card is never rendered again, and no link is copied for it, whatever the
             // state.
-            if (_session.State == ShareCardState.Linked)
+            if (_session.State == ShareCardState.Ready)
             {
                 _ctx.Log("[Share] the link was made after its card was closed. It shows in Shared links.");
             }
@@ -128,7 +128,7 @@ public sealed class ShareCardView : UserControl
 
         // The link is copied only when a usable address came back. CopyLink then renders, and the
         // Render below draws the same state again.
-        if (_session.State == ShareCardState.Linked && _session.LinkUrl != null)
+        if (_session.State == ShareCardState.Ready && _session.LinkUrl != null)
         {
             CopyLink();
         }
@@ -342,7 +342,7 @@ public sealed class ShareCardView : UserControl
 
         // The working screen replaces the card only while the first link is being made. During a
         // change on a made link, the card falls through and is drawn with its controls disabled.
-        if (_busy && _session.State == ShareCardState.Making)
+        if (_busy && _session.State == ShareCardState.Working)
         {
             _body.Children.Add(Note("Making the link...", Grey, "share-working"));
             return;
@@ -379,7 +379,7 @@ public sealed class ShareCardView : UserControl
                 _body.Children.Add(Note("Making the link...", Grey, "share-working"));
                 return;
 
-            case ShareCardState.Linked:
+            case ShareCardState.Ready:
                 break;
         }
 
@@ -750,7 +750,7 @@ public sealed class ShareCardView : UserControl
         // Done is greyed out only while a change of a made link is running. On the refused, not
         // set up, failed and stopped screens it stays usable, so the card can always be closed
         // there.
-        done.IsEnabled = !_busy || _session.State != ShareCardState.Linked;
+        done.IsEnabled = !_busy || _session.State != ShareCardState.Ready;
         done.Click += (_, _) => Done?.Invoke();
         Grid.SetColumn(done, 2);
         row.Children.Add(done);
