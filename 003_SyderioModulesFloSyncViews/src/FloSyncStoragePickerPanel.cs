@@ -33,6 +33,10 @@ internal sealed class FloSyncStoragePickerPanel : UserControl
     public FloSyncStoragePickerPanel()
     {
         _stack = new StackPanel();
+        // The card's two theme keys live in the panel's own resources, in its own light palette,
+        // so the look-ups below find them before the panel has a parent.
+        Resources["Sync.Card"] = Card;
+        Resources["Sync.Line"] = LineBrush;
         var box = new Border
         {
             Background = (Brush)FindResource("Sync.Card"),
