@@ -12,7 +12,8 @@ namespace Syderio.Modules.AiAssistant.Services
         None,
         Rejected,
         Ambiguous,
-        Contradicted
+        Contradicted,
+        Confirmed
     }
 
     /// <summary>
@@ -24,7 +25,8 @@ namespace Syderio.Modules.AiAssistant.Services
         None,
         Rejected,
         Failed,
-        Suggested
+        Suggested,
+        ResolvedAi
     }
 
     public enum AiTimesheetAllocationStatus
