@@ -536,9 +536,9 @@ public sealed class ProjectStageService
                 // lookup fails all get "Unassigned".
                 _plannerSync.CreateTask(
                     title: title,
-                    subject: projectName,
-                    assignee: assignee,
-                    deadline: DateOnly.FromDateTime(DateTime.Today),
+                    projectName: projectName,
+                    assignedTo: assignee,
+                    dueDate: DateOnly.FromDateTime(DateTime.Today),
                     notes: notes);
             }
             catch (Exception ex)
