@@ -47,7 +47,7 @@ public static class ChatGptPastCaptures
                         "ChatGPT", session.Title, title, session.Cwd);
                     var hit = resolver.Resolve(activity.ProcessName ?? "ChatGPT",
                         activity.WindowTitle ?? "ChatGPT", detail, activity.Date);
-                    if (!string.IsNullOrWhiteSpace(hit.Id)) resolved = (hit.Id, hit.Name);
+                    if (!string.IsNullOrWhiteSpace(hit.Project)) resolved = (hit.Project, hit.Confidence);
                 }
                 memo[memoKey] = resolved;
             }

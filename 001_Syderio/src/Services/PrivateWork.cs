@@ -186,7 +186,7 @@ public static class PrivateWork
         var path = PathOf(windowTitle, detail);
         if (path is not null) return path;
         var app = AppSignal.Parse(detail);
-        if (app is not null) return AppSignalKey(app.Value.Tag, app.Value.Title);
+        if (app is not null) return AppSignalKey(app.Value.Tag, app.Value.Signal);
         var title = (windowTitle ?? "").Trim();
         // Titles shorter than three characters or starting with "(" carry no usable content and
         // give no signal.
@@ -214,7 +214,7 @@ public static class PrivateWork
             return string.Equals((windowTitle ?? "").Trim(), value[TitlePrefix.Length..].Trim(), System.StringComparison.OrdinalIgnoreCase);
         var app = AppSignal.Parse(detail);
         return app is not null
-               && string.Equals(AppSignalKey(app.Value.Tag, app.Value.Title), value, System.StringComparison.OrdinalIgnoreCase);
+               && string.Equals(AppSignalKey(app.Value.Tag, app.Value.Signal), value, System.StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool Covers(string? signal, ActivityRecord? row) =>

@@ -73,6 +73,9 @@ public static class PlannerProjectMap
         return null;
     }
 
+    /// <summary>The reviewed renames: each old name with the planner-set name it became.</summary>
+    public static IEnumerable<(string From, string To)> Renames() => _renamed.Select(kv => (kv.Key, kv.Value));
+
     /// <summary>Every planner-set name this map can produce.</summary>
     public static IEnumerable<string> AllMappedSyderioNames() => _direct.Concat(_renamed.Values).Distinct();
 }

@@ -61,7 +61,7 @@ public static class InPersonMeetingFill
     public static List<(DateTime S, DateTime E)> QuietRuns(IEnumerable<ActivityRecord> activities,
         IEnumerable<TimeBlock> dayBlocks, DateTime dayStart, DateTime horizon, IReadOnlyList<QuietMarker>? markers)
     {
-        var paused = QuietMarkers.Intervals(markers ?? [], horizon);
+        List<(DateTime S, DateTime E)> paused = QuietMarkers.Intervals(markers ?? [], horizon);
         // Each real activity is a zero-length barrier at its timestamp; barrier blocks span their
         // whole time. Sorting by start lets one cursor sweep find the gaps.
         var barriers = activities.Where(IsRealActivity).Select(a => (a.Timestamp, a.Timestamp))

@@ -3,9 +3,6 @@ using Syderio.Services;
 
 namespace Syderio.Modules.TimeTracker.Services;
 
-/// <summary>A meeting opening or closing, for direct lane writers.</summary>
-public enum MeetingLaneEventKind { Started, Continued, Ended }
-
 /// <summary>
 /// For Ended, End is the last time the meeting was seen, not the time the close was observed.
 /// </summary>

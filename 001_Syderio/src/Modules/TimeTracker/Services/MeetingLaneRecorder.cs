@@ -243,8 +243,8 @@ public sealed class MeetingLaneRecorder
     public TimeBlock? Apply(MeetingLaneEvent ev)
     {
         if (!TimeBlockPolicy.ParallelLaneOpen(ev.End)) return null;
-        // An observed event clears any cap from an earlier call before the end is worked out.
-        if (ev.Kind == MeetingLaneEventKind.Observed) _calendarCap = null;
+        // A started call clears any cap from an earlier call before the end is worked out.
+        if (ev.Kind == MeetingLaneEventKind.Started) _calendarCap = null;
 
         var laneStart = ev.Start < TimeBlockPolicy.ParallelLaneFrom
             ? TimeBlockPolicy.ParallelLaneFrom : ev.Start;
@@ -314,7 +314,7 @@ public sealed class MeetingLaneRecorder
         // stays as it was.
         if (newEnd <= start) return null; // swallowed completely
 
-        var description = MeetingDescription.Build(ev.Session.Title, ev.Session.App);
+        var description = MeetingDescription.Build(ev.Session.Title, ev.Session.App, null);
         try
         {
             if (mine is null)

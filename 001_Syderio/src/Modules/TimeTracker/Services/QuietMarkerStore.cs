@@ -167,9 +167,9 @@ namespace Syderio.Modules.TimeTracker.Services
             if (now - _lastIdleWrite >= IdleEvery) { _store.Append(now, "idle"); _lastIdleWrite = now; }
         }
 
-        /// <summary>A clean exit and a Windows logoff both leave a shutdown marker.</summary>
+        /// <summary>A Windows shutdown and a Windows logoff both leave a shutdown marker.</summary>
         public static bool ShutdownMarkerFor(AppExitReason reason) =>
-            reason == AppExitReason.Clean || reason == AppExitReason.WindowsLogoff;
+            reason == AppExitReason.WindowsShutdown || reason == AppExitReason.WindowsLogoff;
 
         /// <summary>Records a shutdown marker for exits that announce a stop.
         /// Returns whether the mark was added.</summary>

@@ -170,9 +170,9 @@ namespace Syderio.Modules.TimeTracker.Views
             string originalProject = block.ProjectName;
             string originalConfidence = block.Confidence;
             var dialog = new BlockEditDialog(block, allProjects, activities, _captureIntervalSeconds, _sync,
-                hasInactiveChoices: hasInactiveChoices, blockManager: _db,
-                databaseEmpty: databaseEmpty,
-                sharedDataFileNotice: sharedFileNotice);
+                hasOldProjects: hasInactiveChoices, db: _db,
+                projectListUnavailable: databaseEmpty,
+                staleSharedDataNotice: sharedFileNotice);
             dialog.Owner = DialogOwner;
             dialog.OpenProjectDropdownOnLoad = amber != null;
 
@@ -381,7 +381,7 @@ namespace Syderio.Modules.TimeTracker.Views
                 string today = DateTime.Today.ToString("yyyy-MM-dd");
                 // The rebuild runs without force, so existing blocks are kept while the latest
                 // activity is turned into blocks before the write.
-                _blockManager.RebuildBlocks(today, forceRebuild: false);
+                _blockManager.RebuildBlocks(today, userInitiated: false);
                 var blocks = _db.GetBlocksForDate(today).Where(b => !b.IsIdle).ToList();
                 if (blocks.Count > 0)
                     _sync?.SyncDayToCsv(today, blocks);

@@ -373,7 +373,7 @@ public partial class MainWindow : Window
                 continue;
 
             var (proj, conf) = _tracker.Resolver.Resolve(a.ProcessName, a.WindowTitle,
-                a.Detail, activityDate: a.Date);
+                a.Detail, allocationDate: a.Date);
             // Only Auto, Learned or Manual results are written. Any other confidence, or a null
             // project, leaves the capture as it was.
             if (proj != null && (conf == "Auto" || conf == "Learned" || conf == "Manual"))

@@ -77,13 +77,13 @@ public partial class MainWindow
             // excluded.
             long live = IsMeetingLaneCallActive ? _meetingRecorder?.CurrentBlockId ?? 0 : 0;
             var meetingBlocks = _db.GetBlocksForDate(today)
-                .Where(b => MeetingLaneRecorder.IsMeetingLane(b.ProjectSuggestion) && b.Id != live).ToList();
+                .Where(b => MeetingLaneRecorder.HasAutoDescription(b) && b.Id != live).ToList();
             if (meetingBlocks.Count == 0) return;
             // The fetch window is the union of each block's read window, so a single calendar read
             // serves every block of the day.
             var from = meetingBlocks.Min(b => MeetingCalendarMatch.ReadWindow(b.StartTime, b.EndTime).Item1);
             var to = meetingBlocks.Max(b => MeetingCalendarMatch.ReadWindow(b.StartTime, b.EndTime).Item2);
-            var calendar = await Task.Run(() => CalendarService.FetchMeetingEvents(from, to)).ConfigureAwait(true);
+            var calendar = await Task.Run(() => ReadCalendarRange(from, to, 100)).ConfigureAwait(true);
             if (calendar.Count == 0) return;
             foreach (var block in meetingBlocks)
             {
@@ -119,7 +119,7 @@ public partial class MainWindow
             Syderio.Services.TimeBlockPolicy.InPersonMeetingFillApplies(d.AddDays(1).AddTicks(-1))).ToList();
         if (days.Count == 0) return;
         // File I/O: one read covering both days — must not touch the DB connection.
-        var calendar = await Task.Run(() => CalendarService.FetchMeetingEvents(days[0], days[^1].AddDays(1))).ConfigureAwait(true);
+        var calendar = await Task.Run(() => ReadCalendarRange(days[0], days[^1].AddDays(1), 100)).ConfigureAwait(true);
         // This skips the DB reads and planning entirely when no event could ever be filled from,
         // which keeps the periodic tick cheap.
         if (!calendar.Any(InPersonMeetingFill.IsCandidate) && !calendar.Any(InPersonMeetingFill.IsOnlineAwayCandidate)) return;
@@ -198,8 +198,8 @@ public partial class MainWindow
             // A failure comes back as a Failed result carrying the message, so callers never need
             // to catch.
             return new AiTimesheetAllocationResult(
-                AiTimesheetAllocationStatus.Failed,
-                ErrorMessage: ex.Message);
+                AiTimesheetAllocationStatus.Failed, 0, 0,
+                ex.Message);
         }
     }
 }

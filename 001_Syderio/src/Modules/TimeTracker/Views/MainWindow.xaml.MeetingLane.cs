@@ -367,8 +367,8 @@ public partial class MainWindow
             using var archiver = new OutlookArchiver(_db);
             archiver.Connect(1, false);
             return archiver.ReadCalendarItems(from, to, maxItems)
-                .Select(i => new MeetingCalendarEvent(i.Item1, i.Item2, i.Item3, i.Item4, i.Item5,
-                    i.Item6, i.Item7, i.Item8, i.Item9, i.Item10, i.Item11, i.Item12))
+                .Select(i => new MeetingCalendarEvent(i.Subject, i.Start, i.End, i.Organizer, i.Attendees,
+                    i.Location, i.Body, i.Item8.IsMeeting, i.Item8.IsAllDay, i.Item8.BusyStatus, i.Item8.ResponseStatus, i.Item8.Categories))
                 .ToList();
         }
         catch (Exception ex)
@@ -392,7 +392,7 @@ public partial class MainWindow
             return;
         }
         _meetingRecheckAt = now;
-        _ = RecheckFinishedMeetingBlocksAsync(now);
+        _ = RecheckMeetingDescriptionsAsync(now);
     }
 
     /// <summary>
@@ -410,7 +410,7 @@ public partial class MainWindow
         // The time is stamped before the async pass starts, so the next poll within
         // InPersonFillInterval skips.
         _inPersonFillAt = now;
-        _ = RunInPersonFillAsync(now);
+        _ = FillInPersonMeetingGapsAsync(now);
     }
 
     /// <summary>The area a block is drawn and placed in: main lanes, or the meeting lane for a meeting.</summary>

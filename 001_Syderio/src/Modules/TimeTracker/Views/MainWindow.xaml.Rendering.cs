@@ -398,7 +398,7 @@ namespace Syderio.Modules.TimeTracker.Views
                 if (!Equals(TimelineCanvas.ToolTip, desc))
                     TimelineCanvas.ToolTip = desc;
 
-                if (hitBlock != null && AmberButtonAt(hitBlock, pos.X, pos.Y) != AmberKind.None)
+                if (hitBlock != null && AmberButtonAt(hitBlock, pos.X, pos.Y) != AmberButton.None)
                 {
                     TimelineCanvas.Cursor = Cursors.Hand;
                     return;

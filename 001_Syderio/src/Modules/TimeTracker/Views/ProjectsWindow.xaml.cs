@@ -843,9 +843,9 @@ public partial class ProjectsWindow : Window
 
     private bool CanManageAllProjects()
         => ProjectTeamAccess.CanEditProjectDetails(
-            IsTenantOwner: (Syderio.App.Current as Syderio.App)?.IsTenantOwner == true || _sync.IsOwner,
-            IsManager: _sync.IsManager,
-            IsAdmin: _sync.IsAdmin);
+            isOwner: (Syderio.App.Current as Syderio.App)?.IsTenantOwner == true || _sync.IsOwner,
+            isManager: _sync.IsManager,
+            isAdmin: _sync.IsAdmin);
 
     /// <summary>
     /// Grants from the project's own PM only count once a refresh has loaded them and the row has
@@ -853,10 +853,10 @@ public partial class ProjectsWindow : Window
     /// </summary>
     private bool CanManageProjectTeam(ProjectDisplayItem project)
         => ProjectTeamAccess.CanManageTeam(
-            IsTenantOwner: (Syderio.App.Current as Syderio.App)?.IsTenantOwner == true || _sync.IsOwner,
-            IsManager: _sync.IsManager,
-            IsAdmin: _sync.IsAdmin,
-            IsPmForProject: _cloudProjectAccessLoaded &&
+            isOwner: (Syderio.App.Current as Syderio.App)?.IsTenantOwner == true || _sync.IsOwner,
+            isManager: _sync.IsManager,
+            isAdmin: _sync.IsAdmin,
+            isExactCloudProjectManager: _cloudProjectAccessLoaded &&
                             project.CloudId is { } id &&
                             _cloudPmProjectIds.Contains(id));
 
@@ -1138,7 +1138,7 @@ public partial class ProjectsWindow : Window
             try
             {
                 // A failure is shown, never a silent "created but hidden" state.
-                _sync.AddProjectStrict(name, dept, company);
+                _sync.AddProjectStrict(name, dept, company, "");
             }
             catch (Exception ex)
             {
@@ -1485,7 +1485,7 @@ public partial class ProjectsWindow : Window
             if (tenantId is null) return;
             await Modules.EmailArchive.Services.EmailArchiveCacheRebuilder.RebuildAsync(
                 _db, supabase, app.FolderTemplates, app.ProjectNameLookup,
-                tenantSettings: null, tenantId: tenantId.Value);
+                archiver: null, tenantId: tenantId.Value);
         }
         catch (Exception ex)
         {

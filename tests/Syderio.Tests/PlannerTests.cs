@@ -1,0 +1,72 @@
+using System.Text.Json;
+using Syderio.Modules.Planner.Models;
+using Syderio.Modules.Planner.Services;
+using Xunit;
+
+namespace Syderio.Tests;
+
+public class PlannerTests
+{
+    private static readonly Guid TaskId = Guid.Parse("11111111-1111-1111-1111-111111111111");
+    private static readonly DateTime Monday = new(2026, 3, 2, 8, 0, 0, DateTimeKind.Utc);
+
+    // One event as it travels in a person's planner.jsonl: written as a line and read back.
+    private static PlannerEvent Line(PlannerEventKind kind, DateTime at, object payload, string by = "anna")
+        => PlannerEvent.FromJsonLine(new PlannerEvent
+        {
+            Id = Guid.NewGuid(), TaskId = TaskId, Kind = kind, At = at, By = by,
+            Payload = JsonSerializer.SerializeToElement(payload, PlannerEvent.JsonOptions),
+        }.ToJsonLine());
+
+    private static PlannerEvent Created(DateTime at) => Line(PlannerEventKind.Create, at, new PlannerTask
+    {
+        Id = TaskId, Title = "Send the Velddrif drawings", ProjectName = "Bergrivier - Velddrif",
+        AssignedTo = "Ben", StartBy = new DateOnly(2026, 3, 6), CreatedBy = "anna",
+    });
+
+    [Fact]
+    public void AddedTaskReadsBackWithItsNotesAndCompletion()
+    {
+        var state = PlannerFolder.Fold(new[]
+        {
+            Line(PlannerEventKind.AddNote, Monday.AddHours(2), new PlannerNote("02-Mar", "Called the client", Monday.AddHours(2), "ben")),
+            Created(Monday),
+            Line(PlannerEventKind.Update, Monday.AddHours(3), new Dictionary<string, object?> { ["status"] = "Completed" }, "ben"),
+        });
+
+        var task = state[TaskId];
+        Assert.Equal("Send the Velddrif drawings", task.Title);
+        Assert.Equal("Bergrivier - Velddrif", task.ProjectName);
+        Assert.Equal(new DateOnly(2026, 3, 6), task.StartBy);
+        Assert.Equal("Called the client", Assert.Single(task.Notes).Text);
+        Assert.Equal(PlannerStatus.Completed, task.Status);
+        Assert.Equal(Monday.AddHours(3), task.CompletionDate);
+        Assert.Equal("ben", task.MarkedDoneBy);
+    }
+
+    [Fact]
+    public void DeleteRestoreAndReopenClearTheTerminalStampsAndAnOrphanChangesNothing()
+    {
+        var restored = PlannerFolder.Fold(new[]
+        {
+            Created(Monday),
+            Line(PlannerEventKind.Delete, Monday.AddHours(1), new { }),
+            Line(PlannerEventKind.Restore, Monday.AddHours(2), new { }),
+        })[TaskId];
+        Assert.Equal(PlannerStatus.New, restored.Status);
+        Assert.Null(restored.DeletedAt);
+
+        var reopened = PlannerFolder.Fold(new[]
+        {
+            Created(Monday),
+            Line(PlannerEventKind.Update, Monday.AddHours(1), new Dictionary<string, object?> { ["status"] = "Completed" }),
+            Line(PlannerEventKind.Update, Monday.AddHours(2), new Dictionary<string, object?> { ["status"] = "Waiting", ["start_by"] = null }),
+        })[TaskId];
+        Assert.Equal(PlannerStatus.Waiting, reopened.Status);
+        Assert.Null(reopened.CompletionDate);
+        Assert.Null(reopened.StartBy);
+
+        // An update for a task no file created is dropped, not queued.
+        Assert.Empty(PlannerFolder.Fold(new[] { Line(PlannerEventKind.Update, Monday, new Dictionary<string, object?> { ["title"] = "x" }) }));
+    }
+}
