@@ -5,7 +5,6 @@ using WpfClipboard = System.Windows.Clipboard;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using Forms = System.Windows.Forms;
-using Syderio.Infrastructure;
 using Syderio.Modules.FloSync.Services;
 using IOPath = System.IO.Path;
 
@@ -52,7 +51,7 @@ public sealed partial class FloSyncView : UserControl
         {
             box.Children.Add(new TextBlock
             {
-                Text = FloSyncHistory.Line(entry, useLocalTime: true, now: now),
+                Text = FloSyncHistory.Line(entry, withTarget: true, nowUtc: now),
                 Foreground = DText,
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,
