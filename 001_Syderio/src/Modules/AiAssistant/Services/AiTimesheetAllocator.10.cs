@@ -73,7 +73,7 @@ public partial class AiTimesheetAllocator
         var askedIdentities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var slot in slots)
         {
-            if (!slot.Closed)
+            if (!slot.Closed || !_aiCallsAllowed)
                 continue;
             // Automatic runs skip slots whose key and fingerprint the ledger says were already
             // handled; a run started by the user ignores the ledger.
@@ -107,7 +107,7 @@ public partial class AiTimesheetAllocator
         var askedSlots = slots.Where(s => s.Asked).ToList();
         string? failure = null;
         var decisions = new List<Decision>();
-        if (askedSlots.Count > 0 || describeOnly.Count > 0)
+        if ((askedSlots.Count > 0 || describeOnly.Count > 0) && _aiCallsAllowed)
         {
             bool useKnowledge = askedSlots.All(s => NewReviewRules(s.Slot.BlockStart))
                 && describeOnly.All(i => NewReviewRules(i.BlockStart));
@@ -308,7 +308,7 @@ public partial class AiTimesheetAllocator
                 }
             }
         }
-        if (toVerify.Count > 0)
+        if (toVerify.Count > 0 && _aiCallsAllowed)
             await VerifyAsync(date, toVerify, canonicalProjects, eval, slots, ct).ConfigureAwait(false);
 
         foreach (var slot in slots)

@@ -211,6 +211,8 @@ namespace Syderio.Modules.AiAssistant.Services
             _db = db;
         }
 
+        private bool _aiCallsAllowed = true;
+
         /// <summary>True when a person explicitly started this pass.</summary>
         public bool UserInitiated { get; set; }
 
@@ -228,8 +230,12 @@ namespace Syderio.Modules.AiAssistant.Services
             IReadOnlyList<string> projectNames,
             IReadOnlyList<TimeBlock>? reviewBlocksOverride = null,
             CancellationToken ct = default,
-            bool allowDescriptionOnlyReview = false)
+            bool allowDescriptionOnlyReview = false,
+            bool allowAiCalls = true)
         {
+            // Without AI calls the pass still weighs the cached and carried answers, so the slots'
+            // outcomes and descriptions come back; nothing new is asked or checked.
+            _aiCallsAllowed = allowAiCalls;
             try
             {
                 // With no projects there is nothing to allocate to, so the run fails at once,

@@ -183,7 +183,7 @@ public sealed partial class FloToolRegistry
             if (resolution.Kind == NamedStaffResolutionKind.Ambiguous)
             {
                 var names = string.Join(", ",
-                    resolution.Matches.Distinct(StringComparer.OrdinalIgnoreCase)
+                    resolution.Candidates.Distinct(StringComparer.OrdinalIgnoreCase)
                         .Take(8)
                         .Select(name => "\"" + name + "\""));
                 return $"\"{personFilter}\" matches more than one active staff record. "
@@ -193,7 +193,7 @@ public sealed partial class FloToolRegistry
                 return $"I don't see one active staff member matching \"{personFilter}\". Check the name and try again.";
             // From here on personFilter holds the canonical staff name, which is what the cloud
             // and legacy entry rows are compared against.
-            personFilter = resolution.Name;
+            personFilter = resolution.MatchedName;
         }
 
         string? queryName;

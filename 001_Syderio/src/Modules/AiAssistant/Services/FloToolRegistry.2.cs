@@ -136,12 +136,19 @@ public sealed partial class FloToolRegistry
                     return "Outlook isn't open — open Outlook and select (or open) the email, then ask me again.";
 
                 // Read the focused/selected email, with a brief retry.
-                Syderio.Services.OutlookArchiverInit.DroppedEmail? email = null;
+                if (Application.Current is not App eapp || eapp.Database is not { } edb)
+                    return "I can't read Outlook right now — the app isn't fully started in this session.";
+                Syderio.Services.OutlookArchiver.ActiveEmail? email = null;
                 // This tries up to three reads, with 300 ms between failures, so the wait is at
                 // most about 600 ms before giving up.
                 for (int attempt = 0; attempt < 3 && email == null; attempt++)
                 {
-                    email = Syderio.Services.OutlookArchiverInit.GetCurrentlyOpenEmail();
+                    email = await Task.Run(() =>
+                    {
+                        using var reader = new Syderio.Services.OutlookArchiver(edb);
+                        reader.Connect(launchIfNotRunning: false);
+                        return reader.ReadActiveEmail();
+                    });
                     if (email == null) await System.Threading.Tasks.Task.Delay(300);
                 }
                 if (email == null)
@@ -156,7 +163,7 @@ public sealed partial class FloToolRegistry
 
                 // ── Project + confidence ────────────────────────────────────
                 var decision = Syderio.Services.ArchivePredictor
-                    .Default.DecisionForAll(email.Recipients, email.Subject, email.Body);
+                    .Default.DecisionForAll(email.To + ";" + email.Cc, email.Subject, email.Body);
                 var projectName = decision.TopProject;
                 var projectConf = decision.Confidence;
                 var projectMatched = !string.IsNullOrWhiteSpace(projectName);
@@ -318,7 +325,7 @@ public sealed partial class FloToolRegistry
                     var outcome = await Task.Run(() =>
                     {
                         using var archiver = new Syderio.Services.OutlookArchiver(cdb);
-                        archiver.Connect(Syderio.Services.OutlookArchiver.ConnectMode.Silent, false);
+                        archiver.Connect(launchIfNotRunning: false);
                         return archiver.SendMail(
                             finalTo, string.IsNullOrWhiteSpace(finalCc) ? null : finalCc,
                             finalSubject, finalBody);
@@ -445,11 +452,9 @@ public sealed partial class FloToolRegistry
                 {
                     var outcome = await Task.Run(() =>
                     {
-                        var archiver = Syderio.Services.OutlookArchiver.Instance;
-                        // The archiver here is a shared instance, so the actor is set just before
-                        // each send. This is unlike send_email, which creates and disposes its own
-                        // archiver.
-                        archiver.SetActor(cdb.ActiveStaffCode);
+                        // Like send_email, the send creates and disposes its own archiver.
+                        using var archiver = new Syderio.Services.OutlookArchiver(cdb);
+                        archiver.Connect(launchIfNotRunning: false);
                         return archiver.SendMeetingInvite(
                             finalSubject, finalStart, people, finalDurMin, finalBody,
                             online ?? Syderio.Services.OutlookArchiver.ShouldBeOnlineMeeting(location, 0),

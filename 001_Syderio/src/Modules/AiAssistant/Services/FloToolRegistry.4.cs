@@ -651,6 +651,14 @@ public sealed partial class FloToolRegistry
         };
     }
 
+    /// <summary>How many of the query's words (three letters or digits or more) appear in the text; 0 when none do.</summary>
+    private static int Score(string query, string text)
+    {
+        var haystack = (text ?? "").ToLowerInvariant();
+        return System.Text.RegularExpressions.Regex.Matches((query ?? "").ToLowerInvariant(), @"[\p{L}\p{N}]{3,}")
+            .Select(m => m.Value).Distinct().Count(haystack.Contains);
+    }
+
     internal static bool TryNormalizeCompanyReviewAction(
         string? value,
         out string action,

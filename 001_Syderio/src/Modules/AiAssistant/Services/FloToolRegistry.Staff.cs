@@ -42,7 +42,7 @@ public sealed partial class FloToolRegistry
         if (requestedProject is not null)
         {
             var resolution = ResolvePlannerProjectFilterAgainstLiveSources(requestedProject, all);
-            if (resolution.Kind != PlannerProjectResolutionKind.Resolved)
+            if (resolution.Kind != PlannerProjectResolutionKind.Matched)
                 return PlannerProjectResolutionError(requestedProject, resolution);
             projectFilter = resolution.Name;
         }
@@ -156,7 +156,7 @@ public sealed partial class FloToolRegistry
         if (requestedProject is not null)
         {
             var resolution = ResolvePlannerProjectFilterAgainstLiveSources(requestedProject, all);
-            if (resolution.Kind != PlannerProjectResolutionKind.Resolved)
+            if (resolution.Kind != PlannerProjectResolutionKind.Matched)
                 return PlannerProjectResolutionError(requestedProject, resolution);
             projectFilter = resolution.Name;
         }
@@ -215,11 +215,11 @@ public sealed partial class FloToolRegistry
                 return $"I could not verify who \"{assignTo}\" is because {reason}. I did not reassign the task.";
             }
             if (resolution.Kind == NamedStaffResolutionKind.Ambiguous)
-                return $"\"{assignTo}\" matches several active staff: {string.Join(", ", resolution.Matches.Take(5))}. Which one?";
+                return $"\"{assignTo}\" matches several active staff: {string.Join(", ", resolution.Candidates.Take(5))}. Which one?";
             if (resolution.Kind == NamedStaffResolutionKind.NotFound)
                 return $"I checked the active staff list and could not find a staff member called \"{assignTo}\". Give me the name as it appears in Syderio.";
 
-            finalAssignee = resolution.Name;
+            finalAssignee = resolution.MatchedName;
         }
 
         DateOnly? newDue = null;

@@ -142,6 +142,38 @@ public sealed partial class MeetingRecordingProtectionService
     }
 
     /// <summary>
+    /// Checks what a save needs before anything is planned: a recording, a file name stem that is
+    /// a plain name, and a meetings folder that exists and is regular. Returns the reason it cannot
+    /// go ahead, or null with the folder's full path.
+    /// </summary>
+    private static string? ValidateInputs(
+        DesktopMeetingRecordingResult? recording,
+        string? meetingsFolder,
+        string? safeFileNameStem,
+        out string fullFolder)
+    {
+        fullFolder = "";
+        if (recording is null)
+            return "There is no completed meeting recording to protect.";
+        if (string.IsNullOrWhiteSpace(meetingsFolder))
+            return "The project Meetings folder is not known.";
+        if (string.IsNullOrWhiteSpace(safeFileNameStem)
+            || safeFileNameStem.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+            || safeFileNameStem.Contains("..", StringComparison.Ordinal))
+            return "The meeting file name is not a safe file name.";
+        try
+        {
+            fullFolder = Path.GetFullPath(meetingsFolder);
+            MeetingAudioFileSafety.EnsureRegularDirectoryPath(fullFolder, "project Meetings");
+            return null;
+        }
+        catch (Exception ex) when (IsFileProtectionException(ex))
+        {
+            return "The project Meetings folder cannot be used: " + ex.Message;
+        }
+    }
+
+    /// <summary>
     /// Determines whether protected recording files are the complete, immediate
     /// payload of their destination folder.
     /// </summary>

@@ -994,6 +994,133 @@ public sealed partial class MeetingRecordingSessionStore
         return false;
     }
 
+    /// <summary>
+    /// Reads one pending session: its audio and its saved details. The audio is read from the
+    /// trusted mirror folder when one is given, else from the session folder. A missing or short
+    /// transcription copy is rebuilt from the original lanes (unfinished WAVs repaired into a
+    /// separate copy) in the session's recovery folder. Details missing locally are imported from
+    /// the mirror, else made from the audio for a folder that predates them. A session with
+    /// details but no usable audio is still listed, marked as not reviewable. False when the
+    /// folder holds neither.
+    /// </summary>
+    private bool TryInspectPendingSession(
+        string sessionDirectory,
+        out MeetingRecordingSession session,
+        out string? issue,
+        string? trustedMirrorSessionDirectory)
+    {
+        session = null!;
+        issue = null;
+        string fullFolder = ResolveSessionDirectory(sessionDirectory);
+        string audioFolder = trustedMirrorSessionDirectory ?? fullFolder;
+        if (!Directory.Exists(audioFolder))
+        {
+            issue = "The meeting recording folder no longer exists.";
+            return false;
+        }
+
+        var problems = new List<string>();
+        string note = "";
+        string microphonePath = Path.Combine(audioFolder, MicrophoneFileName);
+        string systemAudioPath = Path.Combine(audioFolder, SystemAudioFileName);
+        DesktopMeetingRecordingResult? recording = null;
+        if (DesktopMeetingRecorder.TryGetOrderedCaptureSegmentPaths(audioFolder, MicrophoneFileName, out var microphoneSegments, out var laneIssue)
+            && DesktopMeetingRecorder.TryGetOrderedCaptureSegmentPaths(audioFolder, SystemAudioFileName, out var systemSegments, out laneIssue))
+        {
+            TimeSpan microphoneDuration = TimeSpan.Zero, systemDuration = TimeSpan.Zero;
+            bool lanesReadable = microphoneSegments.Count > 0 && systemSegments.Count > 0
+                && TryReadTotalWavDuration(microphoneSegments, out microphoneDuration, out laneIssue)
+                && TryReadTotalWavDuration(systemSegments, out systemDuration, out laneIssue);
+            TimeSpan expected = microphoneDuration > systemDuration ? microphoneDuration : systemDuration;
+            string mixedPath = Path.Combine(audioFolder, MixedAudioFileName);
+            if (lanesReadable && TryReadWavDuration(mixedPath, out TimeSpan mixedDuration, out var mixIssue)
+                && DurationCovers(mixedDuration, expected))
+            {
+                recording = new DesktopMeetingRecordingResult(fullFolder, microphonePath, systemAudioPath, mixedPath,
+                    new[] { microphoneDuration, systemDuration, mixedDuration }.Max(), trustedMirrorSessionDirectory);
+            }
+            else
+            {
+                if (laneIssue != null) problems.Add(laneIssue);
+                // Every lane segment that is readable, or can be repaired, goes into the rebuilt copy.
+                string recoveryDirectory = Path.Combine(fullFolder, "recovery");
+                List<ReadablePendingAudio> Usable(IReadOnlyList<string> segments)
+                {
+                    var usable = new List<ReadablePendingAudio>();
+                    foreach (string segment in segments)
+                    {
+                        if (TryReadWavDuration(segment, out TimeSpan duration, out var segmentIssue))
+                            usable.Add(new ReadablePendingAudio(segment, duration, 0));
+                        else if (TryRecoverUnfinalizedWav(segment, recoveryDirectory, 1, out var repaired, out _) && repaired != null)
+                            usable.Add(repaired);
+                        else if (segmentIssue != null)
+                            problems.Add(segmentIssue);
+                    }
+                    return usable;
+                }
+                if (TryBuildRecoveredMixedWav(recoveryDirectory, Usable(microphoneSegments), Usable(systemSegments),
+                        out var recovered, out var recoveryNote) && recovered != null)
+                {
+                    recording = new DesktopMeetingRecordingResult(fullFolder, microphonePath, systemAudioPath, recovered.Path,
+                        recovered.Duration, trustedMirrorSessionDirectory);
+                    note = recoveryNote ?? "";
+                }
+            }
+        }
+        else if (laneIssue != null)
+        {
+            problems.Add(laneIssue);
+        }
+
+        MeetingRecordingSessionMetadata? metadata = Directory.Exists(fullFolder) ? LoadMetadata(fullFolder) : null;
+        if (metadata is null && recording is not null && trustedMirrorSessionDirectory is not null
+            && !TryImportMirroredMetadata(fullFolder, trustedMirrorSessionDirectory,
+                TryBuildRecordingAudioIdentity(recording), out metadata, out var importIssue)
+            && importIssue != null)
+        {
+            problems.Add(importIssue);
+        }
+        bool isLegacy = metadata is null;
+        if (recording is null)
+        {
+            // Details without audio still list the meeting so it is not silently lost.
+            if (metadata is null)
+            {
+                issue = problems.FirstOrDefault() ?? "The folder holds no meeting recording.";
+                return false;
+            }
+            issue = problems.FirstOrDefault() ?? "No usable recording audio was found.";
+            session = new MeetingRecordingSession(fullFolder,
+                new DesktopMeetingRecordingResult(fullFolder, microphonePath, systemAudioPath,
+                    Path.Combine(audioFolder, MixedAudioFileName), TimeSpan.FromSeconds(metadata.DurationSeconds),
+                    trustedMirrorSessionDirectory),
+                metadata, false, issue)
+            {
+                IsComplete = false,
+                CanReview = false,
+                AudioDirectory = audioFolder,
+                IsMirrorBacked = trustedMirrorSessionDirectory is not null,
+                AudioProblems = problems,
+            };
+            return true;
+        }
+
+        metadata ??= CreateMetadata(recording, "Recovered recording");
+        if (trustedMirrorSessionDirectory is not null
+            && ImportMirroredTranscriptIfMissing(fullFolder, trustedMirrorSessionDirectory, recording, metadata.Language) is { } transcriptIssue)
+        {
+            problems.Add(transcriptIssue);
+        }
+        session = new MeetingRecordingSession(fullFolder, recording, metadata, isLegacy, note)
+        {
+            BestAvailableAudioPath = recording.TranscriptionWavPath,
+            AudioDirectory = audioFolder,
+            IsMirrorBacked = trustedMirrorSessionDirectory is not null,
+            AudioProblems = problems,
+        };
+        return true;
+    }
+
     private bool TryImportMirroredMetadata(
         string localSessionDirectory,
         string? mirrorSessionDirectory,
@@ -1451,7 +1578,7 @@ public sealed partial class MeetingRecordingSessionStore
             throw new ArgumentException("A recording folder is required.", nameof(sessionDirectory));
 
         return MeetingRecordingPathSafety.ResolveDirectChildDirectory(
-            _rootDirectory, sessionDirectory, IsSafeSessionId, requireExisting: false);
+            _rootDirectory, sessionDirectory, IsSafeSessionId, requireExists: false);
     }
 
     private string CreateSessionDirectory(string sessionDirectory)
