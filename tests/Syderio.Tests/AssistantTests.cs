@@ -87,4 +87,36 @@ public class AssistantTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void MeetingLanesAreReadInSegmentOrderAndMixedIntoOneTranscriptionCopy()
+    {
+        var dir = Directory.CreateTempSubdirectory("meeting").FullName;
+        try
+        {
+            void Wav(string name, int rate, int channels, double seconds)
+            {
+                using var writer = new NAudio.Wave.WaveFileWriter(Path.Combine(dir, name), new NAudio.Wave.WaveFormat(rate, 16, channels));
+                var bytes = new byte[(int)(rate * seconds) * channels * 2];
+                for (int i = 0; i < bytes.Length; i += 2) bytes[i + 1] = (byte)(i % 64);
+                writer.Write(bytes, 0, bytes.Length);
+            }
+            Wav("microphone.wav", 16000, 1, 1.0);
+            Wav("microphone-2.wav", 44100, 2, 1.0);
+            Wav("system-audio.wav", 48000, 2, 2.5);
+            Wav("system-audio-3.wav", 48000, 2, 0.5);
+
+            Assert.True(DesktopMeetingRecorder.TryGetOrderedCaptureSegmentPaths(dir, "microphone.wav", out var mic, out _));
+            Assert.Equal(new[] { "microphone.wav", "microphone-2.wav" }, mic.Select(Path.GetFileName));
+            Assert.False(DesktopMeetingRecorder.TryGetOrderedCaptureSegmentPaths(dir, "system-audio.wav", out _, out var gap));
+            Assert.Equal("Segment 2 of system-audio.wav is missing.", gap);
+
+            var output = Path.Combine(dir, "transcription-16khz-mono.wav");
+            var mixed = DesktopMeetingRecorder.CreateAndCommitCombinedMix(mic, new[] { Path.Combine(dir, "system-audio.wav") }, output);
+            Assert.InRange(mixed.TotalSeconds, 2.45, 2.55);
+            Assert.Equal(mixed, DesktopMeetingRecorder.ValidateCombinedMix(output, TimeSpan.FromSeconds(2.5)));
+            Assert.Throws<InvalidDataException>(() => DesktopMeetingRecorder.ValidateCombinedMix(output, TimeSpan.FromSeconds(4)));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }

@@ -16,7 +16,7 @@ public static class MeetingTranscriptionService
     public sealed record MeetingTranscript(IReadOnlyList<TranscriptSegment> Segments, string FormattedTranscript, string RawText);
 
     /// <summary>A known person's name with a short sample of their voice (a data URL), sent so the service can name them.</summary>
-    public sealed record KnownSpeakerReference(string Name, string ReferenceAudio);
+    public sealed record KnownSpeakerReference(string Name, string DataUrl);
 
     /// <summary>
     /// One line per segment, "[mm:ss] Speaker: text" (hours are added past the first hour), in

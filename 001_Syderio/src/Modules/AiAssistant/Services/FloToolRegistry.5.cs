@@ -260,6 +260,32 @@ public sealed partial class FloToolRegistry
         }
     }
 
+    /// <summary>
+    /// Reads the server's reply: a JSON array of at most four rows, each with a known file name
+    /// and no name twice. Anything else is rejected rather than half used.
+    /// </summary>
+    internal static ServerProjectMemoryParseResult ParseServerProjectMemoryResponse(string body)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(body ?? "");
+            if (doc.RootElement.ValueKind != JsonValueKind.Array)
+                return new(false, Array.Empty<ServerProjectMemoryRow>(), "the reply is not a list of records");
+            var rows = doc.RootElement.Deserialize<List<ServerProjectMemoryRow>>() ?? [];
+            if (rows.Count > ServerProjectMemoryFileNames.Length)
+                return new(false, Array.Empty<ServerProjectMemoryRow>(), "the reply has more records than were asked for");
+            if (rows.Any(r => r is null || !ServerProjectMemoryFileNames.Contains(r.FileName, StringComparer.OrdinalIgnoreCase)))
+                return new(false, Array.Empty<ServerProjectMemoryRow>(), "the reply has a record that was not asked for");
+            if (rows.Select(r => r.FileName).Distinct(StringComparer.OrdinalIgnoreCase).Count() != rows.Count)
+                return new(false, Array.Empty<ServerProjectMemoryRow>(), "the reply has the same record twice");
+            return new(true, rows, null);
+        }
+        catch (JsonException ex)
+        {
+            return new(false, Array.Empty<ServerProjectMemoryRow>(), "the reply is not valid JSON (" + ex.Message + ")");
+        }
+    }
+
     internal static string BuildServerProjectMemorySection(
         IEnumerable<ServerProjectMemoryRow> sourceRows, DateTimeOffset now,
         int totalLimit = 70_000)

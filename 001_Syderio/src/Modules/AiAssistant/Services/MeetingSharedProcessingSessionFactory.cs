@@ -92,13 +92,14 @@ public static class MeetingSharedProcessingSessionFactory
 
         // A negative duration from the metadata is clamped to zero.
         var duration = TimeSpan.FromSeconds(Math.Max(0d, shareMetadata.DurationSeconds));
+        // A shared recording is one combined audio file, so it has no separate microphone or
+        // computer-audio lane.
         var result = new DesktopMeetingRecordingResult(
             SessionDirectory: workspace,
-            CombinedAudioOggPath: localAudio,
-            FinalMixedOggPath: localAudio,
-            OriginalMixedOggPath: localAudio,
-            Duration: duration,
-            Error: null);
+            MicrophoneWavPath: "",
+            SystemAudioWavPath: "",
+            TranscriptionWavPath: localAudio,
+            Duration: duration);
 
         // An adopted session's metadata wins, then metadata already saved in the workspace; fresh
         // metadata is built only when neither exists.
@@ -149,7 +150,7 @@ public static class MeetingSharedProcessingSessionFactory
             UpdatedUtc = DateTimeOffset.UtcNow
         };
         store.SaveMetadata(result, metadata);
-        return new MeetingRecordingSession(workspace, result, metadata, false)
+        return new MeetingRecordingSession(workspace, result, metadata, false, "")
         {
             BestAvailableAudioPath = localAudio,
             AudioDirectory = workspace

@@ -226,7 +226,7 @@ public partial class MeetingRecordingPlanWindow : Window
             // Processing continues from the durable playback file that was uploaded, not from the
             // original transcription WAV.
             var processingRecording = _recording with { TranscriptionWavPath = durablePlayback.Path };
-            var sharedContext = new MeetingSharedProcessingContext(sharedRecording, claim, _sharedService, ownsClaim: true);
+            var sharedContext = new MeetingSharedProcessingContext(sharedRecording, claim, _sharedService, LocalRecorderOwnsSession: true);
             Result = new MeetingRecordingPlanResult(processingRecording, _metadata, sharedContext);
             _closingAfterSuccess = true;
             DialogResult = true;

@@ -634,6 +634,11 @@ namespace Syderio.Modules.AiAssistant.Views
                     ? IsAbandonedUpload || (SharedMeeting.UploadedAt is not null && !IsActiveClaim)
                     : Local.CanReview);
 
+            /// <summary>A local row whose review audio is on this computer can be played here.</summary>
+            public bool CanPlay =>
+                !IsShared && !string.IsNullOrWhiteSpace(Local.BestAvailableAudioPath)
+                && File.Exists(Local.BestAvailableAudioPath);
+
             public string PrimaryButtonText =>
                 IsShared
                     ? IsAbandonedUpload ? "Remove failed upload" : "Process"
