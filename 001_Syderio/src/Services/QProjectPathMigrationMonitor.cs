@@ -193,7 +193,7 @@ public sealed class QProjectPathMigrationMonitor : IDisposable
             report.OutlookSourcesBefore = sourcesBefore.Count;
             if (ready.Any(plan => sourcesBefore.ContainsKey(plan.ProjectId)) && OutlookArchiver.IsOutlookRunning())
             {
-                try { outlook = new OutlookArchiver(_db); outlook.Connect(3, showMissing: false); report.OutlookAvailable = true; }
+                try { outlook = new OutlookArchiver(_db); outlook.Connect(3, launchIfNotRunning: false); report.OutlookAvailable = true; }
                 catch (Exception ex) { outlook?.Dispose(); outlook = null; Logger.Info("[QPathMigration] Outlook validation deferred: " + ex.Message); }
             }
 

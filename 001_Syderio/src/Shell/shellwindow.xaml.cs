@@ -743,7 +743,7 @@ namespace Syderio.Shell
                 return;
             }
 
-            new Syderio.Modules.Personnel.Views.MyProfileWindow(_supabase, manageOnly: false)
+            new Syderio.Modules.Personnel.Views.MyProfileWindow(_supabase)
             {
                 Owner = this
             }.ShowDialog();
@@ -770,7 +770,7 @@ namespace Syderio.Shell
 
             if (dialog.Action == Syderio.Views.AccountAction.OpenProfile && supabase != null)
             {
-                new Syderio.Modules.Personnel.Views.MyProfileWindow(supabase, manageOnly: true)
+                new Syderio.Modules.Personnel.Views.MyProfileWindow(supabase)
                 {
                     Owner = this
                 }.ShowDialog();

@@ -44,12 +44,12 @@ public sealed class FloSyncBringInLauncher : IBringInLauncher
                     "To move a folder into the drive, open FloDrive in the left menu and choose Add folder."));
             }
             // A blank folder passes null, so the wizard opens with no source folder chosen.
-            var model = svc.NewBringInWizard(forceApply: true, seedSourceFolder: string.IsNullOrWhiteSpace(folder) ? null : folder);
+            var model = svc.NewBringInWizard(isOwner: true, droppedPath: string.IsNullOrWhiteSpace(folder) ? null : folder);
             var hooks = new Syderio.Modules.FloSync.Views.FloSyncBringInHooks
             {
-                Run = (req, progress, ct) => svc.BringInAsync(req, forceApply: true, progress: progress, ct: ct),
-                Resume = (id, progress, ct) => svc.ResumeBringInAsync(id, forceApply: true, progress: progress, ct: ct),
-                Undo = id => svc.CancelBringIn(id, forceApply: true),
+                Run = (req, progress, ct) => svc.BringInAsync(req, isOwner: true, progress: progress, ct: ct),
+                Resume = (id, progress, ct) => svc.ResumeBringInAsync(id, isOwner: true, progress: progress, ct: ct),
+                Undo = id => svc.CancelBringIn(id, isOwner: true),
                 PickFolder = PickFolder,
             };
             var wizard = new Syderio.Modules.FloSync.Views.FloSyncBringInView(model, hooks);

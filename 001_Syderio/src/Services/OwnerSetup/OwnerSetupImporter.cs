@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Runtime.CompilerServices;
+using Syderio.Helpers;
 
 namespace Syderio.Services.OwnerSetup;
 
@@ -82,6 +83,108 @@ public sealed class OwnerSetupImporter
         _machine = string.IsNullOrWhiteSpace(machineName) ? "this computer" : machineName.Trim();
         // Tests can pass a fake folder check; without one the real file system is asked.
         _folderExists = folderExists ?? System.IO.Directory.Exists;
+    }
+
+    /// <summary>
+    /// Imports the rows: each is added on this computer and created in the cloud under the same
+    /// setup request id on every run, so a re-run finds its row rather than writing a second one.
+    /// A booking run also makes sure of the cloud-only reserved row. The company is checked
+    /// before anything is written and again before each row; a change of company stops the run
+    /// with <see cref="OwnerSetupWrongCompanyException"/>.
+    /// </summary>
+    public async Task<ImportReport> ImportAsync(
+        IReadOnlyList<ImportItem> items,
+        IReadOnlyList<string>? projectRootFolders = null,
+        CancellationToken ct = default)
+    {
+        EnsureRightCompany();
+        var results = new ImportItemResult?[items.Count];
+        bool anyBooking = items.Any(i => i.Kind == ImportKind.Booking);
+
+        CloudCompany? company = await _cloud.ResolveCompanyAsync(_tenant, _companyName, ct).ConfigureAwait(false);
+        if (company is null)
+        {
+            for (var i = 0; i < items.Count; i++)
+                results[i] = new ImportItemResult(items[i].Name.Trim(), items[i].Kind, ImportStatus.Failed, CompanyNotFoundText);
+            return Finish(items, results, !anyBooking);
+        }
+
+        IReadOnlyList<LocalAddOutcome> local;
+        try
+        {
+            EnsureRightCompany();
+            _local.EnsureCompanyDepartments(_companyName, items.Select(i => DepartmentFor(i.Kind)).Distinct());
+            local = _local.AddProjects(items
+                .Select(i => new LocalProjectRow(i.Name.Trim(), DepartmentFor(i.Kind), _companyName, _ownerName))
+                .ToList());
+            if (projectRootFolders is { Count: > 0 })
+                _local.EnsureProjectRoots(projectRootFolders);
+        }
+        catch (OwnerSetupWrongCompanyException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            Logger.Info("[OwnerSetup] The local project list refused the rows (" + ex.GetType().Name + ").");
+            for (var i = 0; i < items.Count; i++)
+                results[i] = new ImportItemResult(items[i].Name.Trim(), items[i].Kind, ImportStatus.Failed, LocalFailedText);
+            return Finish(items, results, !anyBooking);
+        }
+
+        for (var i = 0; i < items.Count && i < local.Count; i++)
+        {
+            EnsureRightCompany();
+            string name = items[i].Name.Trim();
+            Guid requestId = OwnerSetupIds.RequestId(_tenant, name);
+            CloudCreateResult made = await _cloud.CreateProjectAsync(requestId, name, company, ct).ConfigureAwait(false);
+            switch (made.Kind)
+            {
+                case CloudCreateKind.Created:
+                case CloudCreateKind.Replayed:
+                    if (made.SetupRequestId is not null)
+                        await TryCompleteAsync(requestId, ct).ConfigureAwait(false);
+                    string? note = null;
+                    if (!string.IsNullOrWhiteSpace(items[i].FolderLink) && made.ProjectId is Guid projectId)
+                    {
+                        string folder = items[i].FolderLink!.Trim();
+                        note = !_folderExists(folder) ? "The linked folder is not there, so no link was kept."
+                            : await TryLinkAsync(projectId, folder, ct).ConfigureAwait(false) ? null
+                            : "The folder link could not be saved to your company.";
+                    }
+                    results[i] = new ImportItemResult(name, items[i].Kind,
+                        local[i].Existed && made.Kind == CloudCreateKind.Replayed ? ImportStatus.AlreadyThere : ImportStatus.Created, note);
+                    break;
+                case CloudCreateKind.AlreadyExists:
+                    results[i] = new ImportItemResult(name, items[i].Kind, ImportStatus.AlreadyThere);
+                    break;
+                case CloudCreateKind.Refused:
+                    // A row the cloud refused is taken off this computer again when this run added
+                    // it, so the two lists do not drift apart.
+                    if (!local[i].Existed)
+                    {
+                        try { _local.RemoveProject(local[i].Id, local[i].Name); }
+                        catch (Exception ex) { Logger.Info("[OwnerSetup] A refused row could not be taken back (" + ex.GetType().Name + ")."); }
+                    }
+                    results[i] = new ImportItemResult(name, items[i].Kind, ImportStatus.Failed, CloudRefusedText);
+                    break;
+                default:
+                    // No answer: the row stays on this computer, and a re-run replays the same id.
+                    results[i] = new ImportItemResult(name, items[i].Kind, ImportStatus.Failed, CloudUnknownText);
+                    break;
+            }
+        }
+
+        bool reservedOk = true;
+        if (anyBooking)
+        {
+            EnsureRightCompany();
+            CloudCreateResult reserved = await _cloud.CreateProjectAsync(
+                OwnerSetupIds.RequestId(_tenant, BookingDefaults.UnallocatedCloudOnly),
+                BookingDefaults.UnallocatedCloudOnly, company, ct).ConfigureAwait(false);
+            reservedOk = reserved.Kind is CloudCreateKind.Created or CloudCreateKind.Replayed or CloudCreateKind.AlreadyExists;
+        }
+        return Finish(items, results, reservedOk);
     }
 
     // -- the guard -----------------------------------------------------------

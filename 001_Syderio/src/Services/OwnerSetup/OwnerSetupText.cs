@@ -117,8 +117,8 @@ public static class OwnerSetupText
         int already = mine.Count(i => i.Status == ImportStatus.AlreadyThere);
         List<ImportItemResult> failed = mine.Where(i => i.Status == ImportStatus.Failed).ToList();
 
-        // Client results are worded as projects. Every other kind is worded as bookings.
-        lines.Add(kind == ImportKind.Client ? AddedProjects(created) : AddedBookings(created));
+        // Project results are worded as projects. Every other kind is worded as bookings.
+        lines.Add(kind == ImportKind.Project ? AddedProjects(created) : AddedBookings(created));
         if (already > 0)
         {
             lines.Add(AlreadyThere(already));

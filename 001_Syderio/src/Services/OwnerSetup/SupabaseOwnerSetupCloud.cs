@@ -232,7 +232,7 @@ namespace Syderio.Services.OwnerSetup
                 // No signed-in user: reported as refused.
                 return new CloudCreateResult(
                     CloudCreateKind.Refused,
-                    CreatedId: null, CallerSetupRequestId: null, Detail: "not signed in");
+                    ProjectId: null, SetupRequestId: null, Detail: "not signed in");
             }
 
             // Built once outside the loop, so a retry sends byte-for-byte the same request id and
@@ -273,21 +273,21 @@ namespace Syderio.Services.OwnerSetup
                             continue;
                         }
                         return new CloudCreateResult(
-                            CloudCreateKind.NoAnswer,
-                            CreatedId: null, CallerSetupRequestId: null, Detail: $"HTTP {status}");
+                            CloudCreateKind.Unknown,
+                            ProjectId: null, SetupRequestId: null, Detail: $"HTTP {status}");
                     }
                     // Checked only for non-5xx, non-408 replies; a 409 or 400 whose body names the
-                    // unique index becomes NameTaken rather than Refused.
+                    // unique index becomes AlreadyExists rather than Refused.
                     if (IsNameTaken(body))
                     {
                         return new CloudCreateResult(
-                            CloudCreateKind.NameTaken,
-                            CreatedId: null, CallerSetupRequestId: null, Detail: null);
+                            CloudCreateKind.AlreadyExists,
+                            ProjectId: null, SetupRequestId: null, Detail: null);
                     }
                     Logger.Info($"[OwnerSetup] create_project_with_team was refused (HTTP {status}).");
                     return new CloudCreateResult(
                         CloudCreateKind.Refused,
-                        CreatedId: null, CallerSetupRequestId: null, Detail: $"HTTP {status}");
+                        ProjectId: null, SetupRequestId: null, Detail: $"HTTP {status}");
                 }
                 catch (Exception ex) when (ex is HttpRequestException
                     || ex is TaskCanceledException
@@ -300,8 +300,8 @@ namespace Syderio.Services.OwnerSetup
                         // CANCELLED is no answer at all - it is rethrown, not reported.
                         ct.ThrowIfCancellationRequested();
                         return new CloudCreateResult(
-                            CloudCreateKind.NoAnswer,
-                            CreatedId: null, CallerSetupRequestId: null, Detail: ex.GetType().Name);
+                            CloudCreateKind.Unknown,
+                            ProjectId: null, SetupRequestId: null, Detail: ex.GetType().Name);
                     }
                 }
             }
@@ -309,8 +309,8 @@ namespace Syderio.Services.OwnerSetup
             // Unreachable - the loop above returns on its second pass - but a
             // method that can fall off the end is not allowed to be ill-defined.
             return new CloudCreateResult(
-                CloudCreateKind.NoAnswer,
-                CreatedId: null, CallerSetupRequestId: null, Detail: "no answer");
+                CloudCreateKind.Unknown,
+                ProjectId: null, SetupRequestId: null, Detail: "no answer");
         }
 
         /// <summary>
@@ -367,14 +367,14 @@ namespace Syderio.Services.OwnerSetup
                 }
                 return new CloudCreateResult(
                     CloudCreateKind.Refused,
-                    CreatedId: null, CallerSetupRequestId: null,
+                    ProjectId: null, SetupRequestId: null,
                     Detail: "no project id in the answer");
             }
             catch (JsonException)
             {
                 return new CloudCreateResult(
                     CloudCreateKind.Refused,
-                    CreatedId: null, CallerSetupRequestId: null, Detail: "unreadable answer");
+                    ProjectId: null, SetupRequestId: null, Detail: "unreadable answer");
             }
         }
 

@@ -78,7 +78,7 @@ internal sealed class CompanyPage : IOwnerSetupPage
         _driveActions.Children.Add(_letters);
         _createDrive = UiKit.MakeButton("Create the drive", async (_, _) => await CreateDriveAsync());
         _driveActions.Children.Add(_createDrive);
-        _restart = UiKit.MakeButton("Restart now", (_, _) => RestartNow(), accent: true);
+        _restart = UiKit.MakeButton("Restart now", (_, _) => RestartNow(), primary: true);
         _restart.Visibility = Visibility.Collapsed;
         _driveActions.Children.Add(_restart);
         _root.Children.Add(_driveActions);

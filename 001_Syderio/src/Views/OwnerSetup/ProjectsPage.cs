@@ -340,7 +340,7 @@ internal sealed class ProjectsPage : IOwnerSetupPage
             return true;
         }
         // Some rows failed: the buttons become Try again and Carry on anyway, and carrying on
-        // reports Error rather than Skipped.
+        // counts the step as done rather than skipped.
         _importedWithProblems = true;
         _nextLabel = "Try again";
         _secondaryLabel = "Carry on anyway";
@@ -350,8 +350,8 @@ internal sealed class ProjectsPage : IOwnerSetupPage
 
     public Task<bool> SecondaryAsync()
     {
-        // Skipped when nothing was imported yet, Error after an import that had failures.
-        _result = _importedWithProblems ? StepState.Error : StepState.Skipped;
+        // Skipped when nothing was imported yet, done after an import that had failures.
+        _result = _importedWithProblems ? StepState.Done : StepState.Skipped;
         return Task.FromResult(true);
     }
 }
