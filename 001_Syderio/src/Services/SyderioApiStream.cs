@@ -1,15 +1,9 @@
-using System;
-using System.IO;
 using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Syderio.Services;
 
 /// <summary>
-/// The body of a streamed Syderio answer, read as it arrives. It owns the response, the client
-/// that made it and the body timer, and releases all three when it is disposed. A read that runs
-/// past the timer is cancelled.
+/// The body of a streamed Syderio API reply. It owns the response, the client and the body timer
+/// the request used, and disposes them with the stream.
 /// </summary>
 public sealed class SyderioApiStream : Stream
 {
@@ -18,7 +12,7 @@ public sealed class SyderioApiStream : Stream
     private readonly HttpClient _http;
     private readonly CancellationTokenSource _bodyTimer;
 
-    internal SyderioApiStream(Stream body, HttpResponseMessage response, HttpClient http, CancellationTokenSource bodyTimer)
+    public SyderioApiStream(Stream body, HttpResponseMessage response, HttpClient http, CancellationTokenSource bodyTimer)
     {
         _body = body;
         _response = response;
@@ -34,14 +28,15 @@ public sealed class SyderioApiStream : Stream
 
     public override int Read(byte[] buffer, int offset, int count) => _body.Read(buffer, offset, count);
 
-    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
-        ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-
+    // Every read also honours the body timer, so a stream that stalls past its timeout ends.
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _bodyTimer.Token);
         return await _body.ReadAsync(buffer, linked.Token).ConfigureAwait(false);
     }
+
+    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 
     public override void Flush() { }
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
