@@ -16,7 +16,7 @@ public static class CloudSpeedLimitText
     /// </summary>
     public static IReadOnlyList<string> Lines(IEnumerable<CloudCopySnapshot> clouds) =>
         (clouds ?? Enumerable.Empty<CloudCopySnapshot>())
-        .Where(c => c.State != CloudLinkState.NotUsed
+        .Where(c => c.State != CloudCopyState.NotInstalled
                  && (c.Connected || c.Members > 0 || c.Allocated || (c.SpeedLimit?.IsLimited ?? false)))
         .Select(Line)
         .ToList();

@@ -168,7 +168,7 @@ public static class ComputerHealthRules
         {
             // A mirror with no allocation, a hand-over in progress or a run going now is not
             // judged as stalled.
-            if (cloud.State == CloudMirrorState.NotAllocated
+            if (cloud.State == CloudCopyState.NotInstalled
                 || cloud.Allocation is not { } alloc
                 || alloc.HandoverPending
                 || cloud.RunInProgress)

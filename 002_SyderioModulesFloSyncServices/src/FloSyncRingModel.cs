@@ -422,7 +422,7 @@ public static class FloSyncRingModel
             var plan = idle ? CloudLinkPlan.None
                 : CloudLinkPlan.Decide(whoDevice, serverId, ringIds);
             // The cloud line is lit only while data is moving.
-            var wired = plan.Kind != CloudLinkPlanKind.None && moving;
+            var wired = plan.Kind != CloudLinkKind.None && moving;
             // A wired cloud line weighs at least 4096, so a slow transfer still gets a visible
             // line.
             var weight = wired ? Math.Max(copy.BytesPerSec, 4096) : 0;

@@ -25,6 +25,11 @@ public static class FloSyncSkipList
     private static readonly string[] CodeFiles =
         { "package.json", "pom.xml", "build.gradle", "Cargo.toml", "go.mod", "CMakeLists.txt", "pyproject.toml" };
 
+    /// <summary>A file name that marks the folder it is in as a code project.</summary>
+    public static bool IsCodeMarker(string name) =>
+        CodeFiles.Contains(name, StringComparer.OrdinalIgnoreCase)
+        || CodeMarkers.Any(m => name.EndsWith(m, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>The ignore line that names exactly one place, from the folder's top.</summary>
     public static string PathLine(string? rel)
     {
@@ -132,8 +137,7 @@ public static class FloSyncSkipList
             {
                 if (++seen > maxEntries) return false;
                 var name = Path.GetFileName(e);
-                if (name == ".git" || CodeFiles.Contains(name, StringComparer.OrdinalIgnoreCase)
-                    || CodeMarkers.Any(m => name.EndsWith(m, StringComparison.OrdinalIgnoreCase)))
+                if (name == ".git" || IsCodeMarker(name))
                     return true;
                 try
                 {

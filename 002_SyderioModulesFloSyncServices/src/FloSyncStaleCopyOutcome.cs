@@ -44,7 +44,7 @@ public static class TakeoverStaleListGuard
             string sigFile = FloSyncControlSignature.SigFileOf(accessFile);
             // A signature file over 64 KiB is not read and is passed on as null.
             string sig = File.Exists(sigFile) && new FileInfo(sigFile).Length <= 64 * 1024 ? File.ReadAllText(sigFile) : null;
-            FloSyncSite[] sites = FloSyncRegistry.ReadAll(registryFolder, null, nowUtc);
+            var sites = FloSyncRegistry.ReadAll(registryFolder, null, nowUtc);
             string serverKey = FloSyncControlSignature.ServerPublicKey(sites, pinnedKeyHashes);
             return FloSyncControlSignature.Verify(bytes, sig, "access", serverKey, pinnedKeyHashes);
         }

@@ -311,7 +311,7 @@ public sealed class FolderMover
     {
         var refused = CheckSpec(spec);
         if (refused is not null)
-            return new MoveResult(MoveOutcome.Refused, refused);
+            return new MoveResult(MoveOutcome.Refused, refused, []);
         var source = Path.GetFullPath(spec.Source).TrimEnd('\\');
         var destination = Path.GetFullPath(spec.Destination).TrimEnd('\\');
         // The id is 12 hex characters. It names the journal and manifest files, and its first 8
@@ -343,7 +343,7 @@ public sealed class FolderMover
                 }
                 catch (OperationCanceledException)
                 {
-                    return new MoveResult(MoveOutcome.Cancelled, "Cancelled. Nothing was changed.");
+                    return new MoveResult(MoveOutcome.Cancelled, "Cancelled. Nothing was changed.", []);
                 }
                 if (scan.Problems.Count > 0)
                     return Stopped(null, scan.Problems);
@@ -351,10 +351,10 @@ public sealed class FolderMover
                 // resumed move reuses one.
                 if (Directory.Exists(j.Staging))
                     return new MoveResult(MoveOutcome.Refused,
-                        "A leftover folder " + j.Staging + " is in the way. Delete it first.");
+                        "A leftover folder " + j.Staging + " is in the way. Delete it first.", []);
                 var spaceProblem = SpaceProblem(destination, scan.Bytes, 0L);
                 if (spaceProblem is not null)
-                    return new MoveResult(MoveOutcome.Refused, spaceProblem);
+                    return new MoveResult(MoveOutcome.Refused, spaceProblem, []);
                 j.Files = scan.Files.Count;
                 j.Bytes = scan.Bytes;
             }
@@ -363,7 +363,7 @@ public sealed class FolderMover
         }
         catch (Exception ex)
         {
-            return new MoveResult(MoveOutcome.Refused, "The record of the move could not be saved: " + ex.Message);
+            return new MoveResult(MoveOutcome.Refused, "The record of the move could not be saved: " + ex.Message, []);
         }
 
         return Run(j, progress, ct);
@@ -415,7 +415,7 @@ public sealed class FolderMover
     {
         var j = Load(id);
         if (j is null)
-            return new MoveResult(MoveOutcome.Refused, "That move is not known any more.");
+            return new MoveResult(MoveOutcome.Refused, "That move is not known any more.", []);
         if (j.Phase == MovePhase.RolledBack)
             return new MoveResult(MoveOutcome.Cancelled, "That move was undone.", null, id);
         return Run(j, progress, ct);
@@ -427,7 +427,7 @@ public sealed class FolderMover
     {
         var j = Load(id);
         if (j is null)
-            return new MoveResult(MoveOutcome.Refused, "That move is not known any more.");
+            return new MoveResult(MoveOutcome.Refused, "That move is not known any more.", []);
         // After the switch the copy is already at the destination and the original may be partly
         // removed, so an undo would have nothing whole to return to.
         if (j.Phase >= MovePhase.Switched && j.Phase != MovePhase.RolledBack)

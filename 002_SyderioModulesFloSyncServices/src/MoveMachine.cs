@@ -25,7 +25,7 @@ public sealed class MoveJournal
     /// change how saved journals read back.
     /// </summary>
     [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
-    public MovePhase Phase { get; set; } = MovePhase.Scanning;
+    public MovePhase Phase { get; set; } = MovePhase.Planned;
 
     public string Id { get; set; } = "";
 
@@ -99,12 +99,12 @@ public sealed class MoveScan
     /// <summary>
     /// Each entry holds the path, the size in bytes and the last-modified time in ticks.
     /// </summary>
-    public List<(string path, long size, long modifiedTicks)> Files { get; } = [];
+    public List<(string Rel, long Size, long Ticks)> Files { get; } = [];
     public List<string> Dirs { get; } = [];
     public List<MoveProblem> Problems { get; } = [];
     /// <summary>
     /// Total is recomputed from Files on every read; it is zero for an empty scan and counts only
     /// accepted files, not those listed in Problems.
     /// </summary>
-    public long Bytes => Files.Sum(f => f.size);
+    public long Bytes => Files.Sum(f => f.Size);
 }

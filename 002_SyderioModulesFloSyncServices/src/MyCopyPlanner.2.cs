@@ -199,7 +199,7 @@ public static class MyCopyPlanner
                 {
                     // A code-folder file goes up under its own name only when nothing of that
                     // name, file or folder, is on the server.
-                    if (input.CodeRule == CodeFolderRule.Forward && !already && !sameFolderHere)
+                    if (input.CodeRule == CodeFolderRule.Rule5c && !already && !sameFolderHere)
                     { items.Add(new MyCopyItem(MyCopyKind.CopyUp, o.Rel, false, o.Size, o.ModifiedUtc, o.Rel, 1, Math.Max(0, o.Size))); planned.Add(o.Rel); bytesToDrive += Math.Max(0, o.Size); }
                     else items.Add(new MyCopyItem(MyCopyKind.UserToHolding, o.Rel, false, o.Size, o.ModifiedUtc, null, 1, Math.Max(0, o.Size)));
                 }
@@ -208,14 +208,14 @@ public static class MyCopyPlanner
             }
 
             // Already there: same size and (when compared) same content.
-            if (o.Size == sameServer.Size && (o.Size == 0 || input.Compare(o.Rel, sameServer.Rel) == CompareContents.Same))
+            if (o.Size == sameServer.Size && (o.Size == 0 || input.Compare(o.Rel, sameServer.Rel) == MyCopyContent.Same))
             { items.Add(new MyCopyItem(MyCopyKind.Same, o.Rel, false, o.Size, o.ModifiedUtc, o.Rel, 1, Math.Max(0, o.Size))); if (!sameServer.Held) bytesToDrive += Math.Max(0, o.Size); continue; }
 
             if (userRootFile)
             {
                 // A drive copy newer than the server's by more than the allowance replaces it;
                 // otherwise the drive's copy goes to holding.
-                if (input.CodeRule == CodeFolderRule.Forward && o.ModifiedUtc > sameServer.ModifiedUtc + input.NewerBy)
+                if (input.CodeRule == CodeFolderRule.Rule5c && o.ModifiedUtc > sameServer.ModifiedUtc + input.NewerBy)
                 {
                     items.Add(new MyCopyItem(MyCopyKind.UserReplaces, o.Rel, false, o.Size, o.ModifiedUtc, o.Rel, 1, Math.Max(0, o.Size)));
                     // Example: 10 bytes up over a 7-byte server copy counts 17, as room for both
@@ -264,7 +264,7 @@ public static class MyCopyPlanner
                 if (!server.TryGetValue(pair, out var s) || s.IsDirectory || s.Size != o.Size) return false;
                 // Content is compared only for files with bytes; size alone decides for empty
                 // files.
-                if (o.Size > 0 && input.Compare(o.Rel, pair) != CompareContents.Same) return false;
+                if (o.Size > 0 && input.Compare(o.Rel, pair) != MyCopyContent.Same) return false;
             }
             return true;
         }
@@ -303,7 +303,7 @@ public static class MyCopyPlanner
             // Reuse an earlier bring-in at the same place only when it really is this file — the
             // same size and the same bytes: a different file under a name that already exists must
             // still get its own copy.
-            if (!t.IsDirectory && t.Size == old.Size && old.Size >= 0 && input.Compare(old.Rel, target) == CompareContents.Same)
+            if (!t.IsDirectory && t.Size == old.Size && old.Size >= 0 && input.Compare(old.Rel, target) == MyCopyContent.Same)
             { reuse = target; return false; }
             return true;                                                  // different content: keep looking for a free name
         }
