@@ -9,7 +9,7 @@ namespace Syderio.Modules.FloSync.Services;
 public sealed record FloSyncPhoneView(
     string TargetId, string PhoneId, string UserId, string PersonName, string? Label, string? Platform,
     bool Online, DateTime? LastSeenUtc, bool Transferring, int KeptFiles, long KeptBytes,
-    IReadOnlyList<string> Pcs);
+    IReadOnlyList<string> PcIds);
 
 /// <summary>A Resilio share on the drive that may be moved to FloSync: its name and where it is.</summary>
 public sealed record ResilioShareView(string Name, string Path);

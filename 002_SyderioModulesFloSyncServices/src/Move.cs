@@ -81,6 +81,9 @@ namespace Syderio.Modules.FloSync.Services
         Switched = 4,
         Done = 5,
         Failed = 6,
-        Blocked = 7
+        Blocked = 7,
+        /// <summary>The plain folder, or the old one, was held open by another program.</summary>
+        ViewInUse = 8,
+        OldInUse = 9
     }
 }

@@ -12,7 +12,7 @@ namespace Syderio.Modules.FloSync.Services
         /// <summary>
         /// The tuple's bool and string are unnamed, so read them by position.
         /// </summary>
-        Task<(bool, string)> MakeHeldAsync(string rel, CancellationToken ct);
+        Task<(bool Ok, string Reason)> MakeHeldAsync(string rel, CancellationToken ct);
         bool IsPlaceholder(string rel);
     }
 

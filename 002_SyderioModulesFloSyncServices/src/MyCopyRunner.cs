@@ -30,7 +30,7 @@ public sealed class MyCopyRunner
     public async Task<(MyCopyScan Scan, MyCopyPlan Plan, IReadOnlyList<string> Unknown)> PreviewAsync(
         IProgress<MyCopyProgress>? progress, CancellationToken ct)
     {
-        progress?.Report(new MyCopyProgress("Looking at your folder"));
+        progress?.Report(new MyCopyProgress("Looking at your folder", 0, 0));
         var scan = await Task.Run(() => _o.Scanner is not null ? _o.Scanner(_o.OldRoot, ct) : MyCopyScanner.Scan(_o.OldRoot, ct)).ConfigureAwait(false);
         Step("scanned");
         var server = await _drive.ListAsync(ct).ConfigureAwait(false);
@@ -384,7 +384,7 @@ public sealed class MyCopyRunner
                     if (!adopted.Ok && !adopted.AlreadyHeld) { pending.Add(rel + " waits, " + adopted.Reason); return false; }
                 }
                 Step("same-adopted:" + rel);
-                journal.AddFile("same", rel, sf.Size, sha256: sf.BlocksHash);
+                journal.AddFile("same", rel, sf.Size, hash: sf.BlocksHash);
                 return true;
             }
         }
@@ -664,7 +664,7 @@ public sealed class MyCopyRunner
         catch (IOException e) { try { File.Delete(temp); } catch { } pending.Add(rel + " waits, the name is in use (" + e.Message + ")"); return false; }
         Step("replace-done:" + rel);
         // The journal points the name at itself, with the held copy noted as the aside.
-        journal.AddFile("replaced", rel, item.Size, rel, back.Sha256, aside: heldAt);
+        journal.AddFile("replaced", rel, item.Size, rel, back.Sha256, held: heldAt);
         return true;
     }
 

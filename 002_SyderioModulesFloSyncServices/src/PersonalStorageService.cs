@@ -311,11 +311,11 @@ public sealed class PersonalStorageService : IDisposable
     public PersonalLinkResult Link(CloudProvider provider, string? path, string? name)
     {
         if (provider is not (CloudProvider.OneDrive or CloudProvider.GoogleDrive))
-            return new PersonalLinkResult(false, CloudProviderInfo.DisplayName(provider) + " cannot be used as personal storage yet.");
+            return new PersonalLinkResult(false, CloudProviderInfo.DisplayName(provider) + " cannot be used as personal storage yet.", null);
 
         if (!_tokens.HasToken(provider))
             return new PersonalLinkResult(false,
-                "This PC is not signed in to " + CloudProviderInfo.DisplayName(provider) + ".");
+                "This PC is not signed in to " + CloudProviderInfo.DisplayName(provider) + ".", null);
 
         lock (_lock)
         {
@@ -325,13 +325,13 @@ public sealed class PersonalStorageService : IDisposable
             // When the file could not be read, nothing is written, so a list that is there but
             // unreadable is never replaced by a shorter one.
             if (!_linksOk)
-                return new PersonalLinkResult(false, "The list of your personal storage could not be read, so nothing was changed.");
+                return new PersonalLinkResult(false, "The list of your personal storage could not be read, so nothing was changed.", null);
 
             var r1 = _rules.CheckFolder(path, _links, out var full);
-            if (r1 != null) return new PersonalLinkResult(false, r1);
+            if (r1 != null) return new PersonalLinkResult(false, r1, null);
 
             var cloudName = PersonalRules.CheckName(name, provider, _links, out var r2);
-            if (cloudName == null) return new PersonalLinkResult(false, r2!);
+            if (cloudName == null) return new PersonalLinkResult(false, r2!, null);
 
             var link = new PersonalLink(PersonalRules.NewId(), provider, cloudName, full!, DateTime.UtcNow);
             var next = _links.Append(link).ToList();
@@ -341,7 +341,7 @@ public sealed class PersonalStorageService : IDisposable
             try { PersonalLinkStore.Write(_linksFile, next); }
             catch (Exception ex)
             {
-                return new PersonalLinkResult(false, "Could not save the link: " + ex.Message);
+                return new PersonalLinkResult(false, "Could not save the link: " + ex.Message, null);
             }
             _links = next;
             // A new link is due at once.
@@ -581,9 +581,9 @@ public sealed class PersonalStorageService : IDisposable
             // minutes, which ResultText compares with WaitingGrace.
             text = CloudRefusals.ResultText(res, waited, _opt.WaitingGrace);
             rt.NextDueUtc = now + CloudRefusals.NextInterval(
-                laterToTry: !res.Ok,
+                lastRunRefused: !res.Ok,
                 interval: _opt.Interval,
-                refusalRetry: _opt.RefusalRetry);
+                retry: _opt.RefusalRetry);
             // A failed run keeps the file count of the last recorded state, or 0 when there is
             // none, so a failure never shows a count of zero files over a known good count.
             _states[link.Id] = new PersonalRunState(now, text, res.Ok ? res.Files :

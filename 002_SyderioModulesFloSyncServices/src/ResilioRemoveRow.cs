@@ -20,7 +20,7 @@ public sealed record ResilioRemoveRow(
 
 	/// <summary>THIS request, a look, came back finished with a verdict that makes removal safe, and no longer ago than
 	/// the removal's maximum age.</summary>
-	public bool CanRemove => Current is { State: ResilioRemoveState.Done } c && ResilioShareRemoval.MayRemove(c.Verdict)
+	public bool CanRemove => Current is { State: ResilioRemoveState.Looked } c && ResilioShareRemoval.MayRemove(c.Verdict)
 		&& Request?.Kind == ResilioRemoveKind.Look
 		&& DateTime.UtcNow - c.AnsweredUtc <= ResilioShareRemoval.MaxAge;
 

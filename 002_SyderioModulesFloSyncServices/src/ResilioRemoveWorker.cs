@@ -134,7 +134,7 @@ public sealed class ResilioRemoveWorker
         var refusal = Guard(req, c, out shareFolder);
         if (refusal is not null)
             answer = Answer(req, c, ResilioRemoveState.Refused, null, null, refusal);
-        else if (req.Kind == ResilioRemoveKind.LookAlone)
+        else if (req.Kind == ResilioRemoveKind.Look)
             answer = Look(req, c, shareFolder!, ref state);
         else
             answer = Remove(req, c, shareFolder!, state);

@@ -136,9 +136,9 @@ public sealed class ShareCloudRest : IShareCloud
         var tenant = Tenant();
         if (tenant is null) return ShareRead<ShareLink>.Failed("The company is not known yet. Try again in a minute.", false, false);
 
-        // Fail means a clash is reported, never merged into an existing link. returnRow asks for
+        // Fail means a clash is reported, never merged into an existing link. returnRows asks for
         // the stored row, which carries the fields the cloud filled in.
-        var r = _rest.Insert(LinksTable, ShareJson.DraftBody(draft, tenant), SupabaseConflict.Fail, returnRow: true);
+        var r = _rest.Insert(LinksTable, ShareJson.DraftBody(draft, tenant), SupabaseConflict.Fail, returnRows: true);
         if (!r.Ok) return Fail<ShareLink>(r);
 
         var rows = r.Rows();
@@ -199,12 +199,12 @@ public sealed class ShareCloudRest : IShareCloud
         // Every page, not the first: the Shares tab reconciles its rows against this list, so a
         // company with more links than one page's worth would otherwise have its later links left
         // off screen and treated as deleted, and an event poll that then asks which of those
-        // links it has never seen would find them over and over. GetAll follows the pages, up to
-        // the cap, until it has them all.
+        // links it has never seen would find them over and over. GetAll follows the pages, Cap
+        // rows at a time, until it has them all.
         const int Cap = 1000;
         // id breaks ties between links created at the same moment, which keeps the order stable
         // across pages so no link is skipped or repeated at a page edge.
-        var all = _rest.GetAll(LinksTable, filter, order: "created_at.desc,id.desc", cap: Cap);
+        var all = _rest.GetAll(LinksTable, filter, order: "created_at.desc,id.desc", pageSize: Cap);
         if (!all.Ok)
         {
             // GetAll carries the same missing-table signal as a single read, in its error text.

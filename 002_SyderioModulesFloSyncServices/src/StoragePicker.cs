@@ -47,12 +47,12 @@ public static class StoragePicker
         // Checked first, so an unavailable option never reaches the owner check, whatever the
         // scope.
         if (!option.Available || option.Provider is null)
-            return new StorageDecision(StorageStep.StartIncomplete,
+            return new StorageDecision(StorageStep.NotAvailable,
                 $"{option.Name} is not available yet.", null);
 
         // Company-wide needs the owner before the provider matters; a non-owner is refused even
         // for network storage.
-        if (scope == StorageScope.CompanyWide)
+        if (scope == StorageScope.Company)
         {
             if (!isOwner)
                 return new StorageDecision(StorageStep.NotOwner, OwnerOnlyMessage, option.Provider);

@@ -125,7 +125,7 @@ public sealed class SupabaseCloudDevices : SupabaseTableStore, ICloudDeviceSourc
     {
         var copy = Cache.Load(CacheName, tenant);
         LogQuiet("cloud-devices", $"[FloSync] the cloud list of computers could not be read ({why}): " +
-                                  (copy is null ? "no copy on this computer yet" : $"going on with this computer's copy of {copy.Value.Saved:d MMM HH:mm} UTC") +
+                                  (copy is null ? "no copy on this computer yet" : $"going on with this computer's copy of {copy.Value.ReadUtc:d MMM HH:mm} UTC") +
                                   ", no computer is removed.");
         // FromCache is true only when a local copy existed; otherwise the list is empty but still
         // marked Unreadable, not Ok.

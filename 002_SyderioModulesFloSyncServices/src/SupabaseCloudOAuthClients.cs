@@ -62,7 +62,7 @@ public sealed class SupabaseCloudOAuthClients : SupabaseTableStore
         string tenantFilter = tenant is null ? "tenant_id=is.null" : "or=(tenant_id.is.null,tenant_id.eq." + tenant.Value + ")";
         // The local copy of the rows with no company is filed under the empty Guid.
         Guid key = tenant ?? Guid.Empty;
-        SupabaseRows r = Rest.GetAll("cloud_oauth_clients", tenantFilter);
+        SupabaseRows r = Rest.GetAll("cloud_oauth_clients", tenantFilter, "provider.asc,client_id.asc");
         if (r.Ok)
         {
             // Only a complete read replaces the local copy, so a failed read never wipes it.

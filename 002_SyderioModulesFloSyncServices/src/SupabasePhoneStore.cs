@@ -484,7 +484,7 @@ public sealed class SupabasePhoneStore : SupabaseTableStore, IPhoneStore
         if (!Guid.TryParse(userId, out Guid user)) return new PhoneWriteResult(false, "That person is not known.");
 
         SupabaseReply reply = Rest.Insert(SignOutFunction,
-            new JsonObject { ["p_user_id"] = user.ToString() }, SupabaseConflict.Fail, null, expectBody: true);
+            new JsonObject { ["p_user_id"] = user.ToString() }, SupabaseConflict.Fail, null, returnRows: true);
         if (reply.Ok)
             return new PhoneWriteResult(true,
                 "Signed out on every phone and computer. An app that is open already may take up to an hour to notice.");

@@ -96,12 +96,12 @@ public abstract class SupabaseTableStore
         // wrote out is the list this computer has.
         var c = Cache.Load(table, t.Value);
         LogQuiet("read-" + table, "[FloSync] the cloud list " + table + " could not be read ("
-            + r.Error + "): " + (c == null ? "no copy on this computer yet" : "going on with this computer's copy of " + c.Value.savedUtc.ToString("d MMM HH:mm") + " UTC") + ", nothing is removed.");
+            + r.Error + "): " + (c == null ? "no copy on this computer yet" : "going on with this computer's copy of " + c.Value.ReadUtc.ToString("d MMM HH:mm") + " UTC") + ", nothing is removed.");
         // With no copy, the result is (null, false), the same shape as an unknown company. Callers
         // tell the two apart by LastError and LastReadFromCache.
         LastReadFromCache = c != null;
-        LastCacheReadUtc = c?.savedUtc;
-        return (c?.rows, false);
+        LastCacheReadUtc = c?.ReadUtc;
+        return (c?.Rows, false);
     }
 
     /// <summary> Adds a line to the main sync log, at most once an hour per key. Warnings only. </summary>

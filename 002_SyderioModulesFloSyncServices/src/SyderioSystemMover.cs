@@ -347,7 +347,7 @@ public sealed class SyderioSystemMover
         // central company settings (written only on save) and the word-mining stamps
         // (per-machine slot files).
         if (SyderioSystemLayout.TryMap(rel, out var map, out _) &&
-            (map == SyderioArea.Reports || map == SyderioArea.Stats)) return SyderioCatchUpKind.SingleWriter;
+            (map == SyderioArea.Reports || map == SyderioArea.Lists)) return SyderioCatchUpKind.SingleWriter;
         // Matches a capture-settings.json anywhere under personel\, at any depth.
         if (rel.StartsWith("personel\\", StringComparison.Ordinal) &&
             rel.EndsWith("\\capture-settings.json", StringComparison.Ordinal)) return SyderioCatchUpKind.SingleWriter;

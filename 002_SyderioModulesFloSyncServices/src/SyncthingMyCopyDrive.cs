@@ -122,7 +122,7 @@ public sealed class SyncthingMyCopyDrive : IMyCopyDrive
             : Task.FromResult(AdoptResult.No(NoPlaceholders));
 
     /// Makes sure the file's data is on this PC, then waits (bounded) until Syncthing lists the local copy at the global version.
-    public async Task<(bool Ok, string Detail)> MakeHeldAsync(string rel, CancellationToken ct)
+    public async Task<(bool Ok, string Reason)> MakeHeldAsync(string rel, CancellationToken ct)
     {
         // A non-placeholder is already held if present; no index check is done.
         if (!IsPlaceholder(rel))
