@@ -373,7 +373,7 @@ public sealed partial class TakeoverEngine
             return mark;
         }
         PublishStatus(e, new TakeoverFolderState { Phase = TakeoverPhase.NotHere }, null,
-            c, stillShared: ResilioLetGo.StillShared(mine, ResilioSettings()));
+            c, resilioShare: ResilioLetGo.StillShared(mine, ResilioSettings()));
         return mark;
     }
 

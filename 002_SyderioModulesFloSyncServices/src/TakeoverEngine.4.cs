@@ -78,7 +78,7 @@ public sealed partial class TakeoverEngine
                 {
                     if (d.Self ? ResilioStillHas(f) : (s?.ResilioShare == true))
                         devices.Add(new TakeoverPcRow(d.DeviceId, d.Name, d.Self, d.Self || d.Online, TakeoverPhase.NotHere,
-                            TakeoverText.Row(TakeoverPhase.NotHere, 0, 0, 0, null, null), false, s?.UpdatedUtc, Resilio: true, ResilioHint: ResilioHintFor(f.Name)));
+                            TakeoverText.Row(TakeoverPhase.NotHere, 0, 0, 0, null, null), false, s?.UpdatedUtc, NotMember: true, ResilioHint: ResilioHintFor(f.Name)));
                     continue; // never got the folder and has nothing of it
                 }
                 TakeoverPhase phase; bool problem; int clashes; DateTime? updated = null; string text; bool? resilio = null;
@@ -88,7 +88,7 @@ public sealed partial class TakeoverEngine
                     problem = !string.IsNullOrWhiteSpace(stored.Problem); clashes = stored.Clashes.Count;
                     text = TakeoverText.WithSetAside(TakeoverText.WithLocalOnly(
                         TakeoverText.Row(phase, stored.Checked, stored.Total, clashes, stored.Problem, sourceName, stored.Activity, stored.ScanPercent, stored.Reason), phase, stored.LocalOnlyFiles, stored.Problem),
-                        SetAsideNote.Of(stored.SetAside)?.Aside ?? 0);
+                        SetAsideNote.Of(stored.SetAside, "", "")?.Aside ?? 0);
                     foreach (var cl in stored.Clashes) clashViews.Add(new TakeoverClashView(KeptFrom(cl, d.Name, sourceName), cl.Original, cl.Renamed));
                 }
                 else if (s != null)
@@ -110,7 +110,7 @@ public sealed partial class TakeoverEngine
                 }
                 var hint = phase is TakeoverPhase.LettingGo or TakeoverPhase.NotHere
                     && resilio == true ? ResilioHintFor(f.Name) : null;
-                devices.Add(new TakeoverPcRow(d.DeviceId, d.Name, d.Self, d.Self || d.Online, phase, text, problem, updated, Resilio: false, ResilioHint: hint));
+                devices.Add(new TakeoverPcRow(d.DeviceId, d.Name, d.Self, d.Self || d.Online, phase, text, problem, updated, NotMember: false, ResilioHint: hint));
             }
             var path = PathOf(f);
             // a clash whose renamed copy is gone from disk no longer shows;
