@@ -9,8 +9,8 @@ namespace Syderio.Services;
 /// </summary>
 public static class ChatGptPastCaptures
 {
-    /// <summary>Returns (ActivityId, ProjectId, ProjectName) for every unattributed ChatGPT activity the log can prove.</summary>
-    public static List<(long Id, string? ProjectId, string ProjectName)> Restamps(
+    /// <summary>Returns (ActivityId, Project, Confidence) for every unattributed ChatGPT activity the log can prove.</summary>
+    public static List<(long Id, string? Project, string Confidence)> Restamps(
         IEnumerable<ActivityRecord> activities, ChatLookup lookup, ProjectResolver resolver)
     {
         var output = new List<(long, string?, string)>();

@@ -157,6 +157,22 @@ public partial class TimesheetSync
             b.EndTime.ToString("HH:mm"), TimeBlockPolicy.EffectiveLane(b));
     }
 
+    /// <summary>Whether the own month CSV holds any line for the date.</summary>
+    public bool HasCsvEntriesForDate(string date)
+    {
+        if (date.Length < 10) return false;
+        string monthFile = Path.Combine(GetPersonFolder(_userName), date[..7] + ".csv");
+        return File.Exists(monthFile)
+               && ReadCsvWithLock(monthFile).Any(l => l.StartsWith(date + ",", StringComparison.Ordinal));
+    }
+
+    /// <summary>Writes again each day whose CSV write failed; a day stays queued until it succeeds.</summary>
+    public void RetryPendingCsvWrites()
+    {
+        foreach (var (date, blocks) in _pendingCsvDays.ToArray())
+            SyncDayToCsv(date, blocks);
+    }
+
     /// <summary>The hours of every own month CSV, by yyyy-MM.</summary>
     public Dictionary<string, double> ReadOwnCsvHoursByMonth()
         => ReadOwnCsvBlocksByDate().Values.SelectMany(d => d)

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
             // 2. Folder rules: confirm the folder matches behind this block.
             var matchedPaths = activities
-                .Select(a => ProjectResolver.FolderRuleHit(a.WindowTitle, a.Detail)?.Path)
+                .Select(a => ProjectResolver.FolderRuleHit(a.WindowTitle, a.Detail)?.UiPath)
                 .Where(p => p != null).Select(p => p!).ToList();
             // Captures without a folder rule hit are dropped, so an empty list reaches
             // ConfirmFolderOverrides when nothing matched.
@@ -432,10 +432,10 @@ public partial class MainWindow : Window
         // returns up to five matches, with duplicate paths removed case-insensitively.
         var index = (App.Current as App)?.FloIndex;
         return new Syderio.Modules.AiAssistant.Services.DocumentTextEvidenceLocator(
-            nameResolver: name => index == null
+            findByName: name => index == null
                 ? Array.Empty<string>()
                 : index.FindFilesByName(name, 5).Select(f => f.FullPath).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
-            resolvePath: ResolvePathProject);
+            resolvePathProject: ResolvePathProject);
     }
 
     /// <summary>

@@ -530,7 +530,7 @@ namespace Syderio.Modules.TimeTracker.Views
                     // The "change" control is only offered when the block shares its time with
                     // other columns.
                     bool showChange = columns.TryGetValue(block, out var sInfo) && sInfo.TotalColumns > 1;
-                    double sw = BlockLeftAndWidth(block).width;
+                    double sw = BlockLeftAndWidth(block).Width;
                     // The width and height are reduced by 16 px and 4 px to match the block's
                     // padding and keep the content inside its rounded edge.
                     timeBlockRect.Child = SplitBlockVisual.Build(
@@ -539,7 +539,7 @@ namespace Syderio.Modules.TimeTracker.Views
                 }
                 else if (Syderio.Services.TimeBlockPolicy.IsAmberUnconfirmed(block) && !block.IsAdditionalTime && !TimeBlockPolicy.HasBookableConfidence(block))
                 {
-                    double amberWidth = BlockLeftAndWidth(block).width;
+                    double amberWidth = BlockLeftAndWidth(block).Width;
                     var buttons = AmberButtonLayout.Compute(amberWidth, displayHeight, block.DurationText);
                     timeBlockRect.Child = AmberBlockVisual.Build(
                         block.DisplayName, block.DurationText, amberWidth, displayHeight, txtBrush, buttons);
