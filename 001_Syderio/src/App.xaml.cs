@@ -720,12 +720,12 @@ public partial class App : Application
 
         return new Syderio.Modules.FloSync.Services.ShareActor(
             SignedIn: signedIn,
-            Tenant: CurrentTenantId,
+            TenantId: CurrentTenantId,
             UserId: userId,
             Name: name,
             IsOwner: IsTenantOwner,
             IsAdmin: _sync?.IsAdmin ?? false,
-            ComputerName: Environment.MachineName);
+            Machine: Environment.MachineName);
     }
 
     internal void OpenShareCard(string path)
