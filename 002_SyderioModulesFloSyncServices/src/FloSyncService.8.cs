@@ -285,7 +285,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
             linkSeen = reg.UpdatedUtc;
         }
         string? custom = FloSyncNames.CustomName(_names, id);
-        return new FloSyncDeviceView(id, custom ?? fallbackName, Suspended: false, connected, rin, rout, reg?.Machine ?? link?.Machine ?? "", reg?.UserName ?? link?.UserName ?? "", connected ? DateTime.UtcNow : linkSeen, inRegistry, custom, (reg?.KeepAll == true || FloSyncKeepAll.IsMarked(_keepMarks, id)), reg?.AppVersion, reg?.AppKind, reg?.AppVersionSinceUtc, reg?.Locks, reg?.DriveEncryption, reg?.Load, reg?.Problems, FloSyncHoldMark.Latest(reg?.UpdatedUtc, reg?.Hold, link?.UpdatedUtc, link?.Hold, DateTime.UtcNow));
+        return new FloSyncDeviceView(id, custom ?? fallbackName, IsThisPc: false, connected, rin, rout, reg?.Machine ?? link?.Machine ?? "", reg?.UserName ?? link?.UserName ?? "", connected ? DateTime.UtcNow : linkSeen, inRegistry, custom, (reg?.KeepAll == true || FloSyncKeepAll.IsMarked(_keepMarks, id)), reg?.AppVersion, reg?.AppKind, reg?.AppVersionSinceUtc, reg?.Locks, reg?.DriveEncryption, reg?.Load, reg?.Problems, FloSyncHoldMark.Latest(reg?.UpdatedUtc, reg?.Hold, link?.UpdatedUtc, link?.Hold, DateTime.UtcNow));
     }
 
     private OnDemandSnapshot? BuildOnDemandSnapshot(JsonObject? st)
@@ -489,7 +489,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         return null;
     }
 
-    public IReadOnlyList<(string Path, int Attempts, string Problem)> PlaceholderRepairProblems(string folderId)
+    public IReadOnlyList<(string Path, int Retries, string Reason)> PlaceholderRepairProblems(string folderId)
     {
         try
         {
@@ -573,15 +573,15 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         return null;
     }
 
-    public (IReadOnlyList<(DeleteEverywhereRequest Request, DeleteEverywhereResult Result)> Requests, IReadOnlyList<TombstoneKept> Kept) DeleteEverywhereStatus()
+    public (IReadOnlyList<(DeleteEverywhereRequest Request, DeleteEverywhereResult Result)> Results, IReadOnlyList<TombstoneKept> Kept) DeleteEverywhereStatus()
     {
         try
         {
-            return (Requests: DeleteEverywhereStore.ReadAll(SharedFolder), Kept: DeleteEverywhereStore.ReadReports(SharedFolder));
+            return (Results: DeleteEverywhereStore.ReadAll(SharedFolder), Kept: DeleteEverywhereStore.ReadReports(SharedFolder));
         }
         catch
         {
-            return (Requests: Array.Empty<(DeleteEverywhereRequest, DeleteEverywhereResult)>(), Kept: Array.Empty<TombstoneKept>());
+            return (Results: Array.Empty<(DeleteEverywhereRequest, DeleteEverywhereResult)>(), Kept: Array.Empty<TombstoneKept>());
         }
     }
 
