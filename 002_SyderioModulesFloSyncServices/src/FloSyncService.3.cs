@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Syderio.Licensing;
 
 using Microsoft.Win32;
 
