@@ -9,8 +9,8 @@ namespace Syderio.Services;
 /// </summary>
 public static class ChatGptPastCaptures
 {
-    /// <summary>Returns (ActivityId, ProjectId, ProjectName) for every unattributed ChatGPT activity the log can prove.</summary>
-    public static List<(long Id, string? ProjectId, string ProjectName)> Restamps(
+    /// <summary>Returns (ActivityId, Project, Confidence) for every unattributed ChatGPT activity the log can prove.</summary>
+    public static List<(long Id, string? Project, string Confidence)> Restamps(
         IEnumerable<ActivityRecord> activities, ChatLookup lookup, ProjectResolver resolver)
     {
         var output = new List<(long, string?, string)>();
@@ -47,7 +47,7 @@ public static class ChatGptPastCaptures
                         "ChatGPT", session.Title, title, session.Cwd);
                     var hit = resolver.Resolve(activity.ProcessName ?? "ChatGPT",
                         activity.WindowTitle ?? "ChatGPT", detail, activity.Date);
-                    if (!string.IsNullOrWhiteSpace(hit.Id)) resolved = (hit.Id, hit.Name);
+                    if (!string.IsNullOrWhiteSpace(hit.Project)) resolved = (hit.Project, hit.Confidence);
                 }
                 memo[memoKey] = resolved;
             }
