@@ -366,10 +366,8 @@ public sealed partial class FloToolRegistry
                     // page look identical downstream.
                     var rows = await teamCloud.GetTimeEntriesAsync(
                         from, to,
-                        employeeFilter: null,
-                        projectFilter: null,
-                        isManager: false,
-                        isAdmin: false);
+                        employeeName: null,
+                        projectName: null);
                     // A null result is turned into an exception so it takes the snapshot fallback
                     // instead of being read as a team with no hours.
                     if (rows == null)
@@ -520,10 +518,8 @@ public sealed partial class FloToolRegistry
                     // legacy snapshot because duplicate live/archive rows would double.
                     var cloudRows = await cloud.GetTimeEntriesAsync(
                         from, to,
-                        employeeFilter: null,
-                        projectFilter: null,
-                        isManager: false,
-                        isAdmin: false);
+                        employeeName: null,
+                        projectName: null);
                     if (cloudRows == null)
                         throw new InvalidOperationException("the live timesheet returned no reliable result");
                     // The live read returns every employee's rows, so this keeps only the target

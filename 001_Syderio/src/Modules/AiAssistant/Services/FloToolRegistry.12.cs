@@ -45,7 +45,7 @@ public sealed partial class FloToolRegistry
         }
         else
         {
-            var resolution = ResolvePlannerProjectFromCatalogue(requestedProj, catalogue.Confirmed, catalogue.Aliases);
+            var resolution = ResolvePlannerProjectFromCatalogue(requestedProj, catalogue.Names, catalogue.SourceIssues);
             // An unreachable source is reported separately from a missing project, so an
             // unverifiable name never creates a task.
             if (resolution.Kind == PlannerProjectResolutionKind.SourceUnavailable)
@@ -86,7 +86,7 @@ public sealed partial class FloToolRegistry
         // casing, so "admin" and "Admin" appear once.
         if (!string.IsNullOrWhiteSpace(proj)) projects.Add(proj);
         projects.Add("Admin");
-        projects.AddRange(catalogue.Confirmed);
+        projects.AddRange(catalogue.Names);
         projects = projects.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         var people = new List<string>();

@@ -257,7 +257,7 @@ public sealed partial class FloToolRegistry
                 // pickFolder is always passed as true, whatever the caller sent. Only temporary
                 // uploads are moved; other sources are copied and stay where they are.
                 var result = filing.File(att.SourcePath, resolved, projectId, purpose, desc, date,
-                    att.Transcript, pickFolder: true, owner: owner, moveSource: att.IsTempFile);
+                    att.Transcript, letUserPickFolder: true, ownerWindow: owner, deleteSource: att.IsTempFile);
 
                 if (!result.Success)
                 {

@@ -597,57 +597,7 @@ public sealed partial class FloToolRegistry
                 },
                 required = new[] { "action" }
             },
-            Execute = async input =>
-            {
-                var actionArg = input.TryGetProperty("action", out var ap) ? ap.GetString() ?? "list" : "list";
-                if (!TryNormalizeCompanyReviewAction(actionArg, out var action, out var actionFailure))
-                    return actionFailure;
-                var svc = FloMemoryService.Instance;
-
-                if (action == "list")
-                {
-                    var refresh = await svc.RefreshAsync();
-                    if (!refresh.Succeeded)
-                        return "I couldn't check company memory right now. " + refresh.Error;
-                    var pending = svc.PendingSnapshot();
-                    if (pending.Count == 0)
-                        return "No pending company-memory proposals" +
-                            (svc.IsCurator ? " — the queue is empty." : ".");
-
-                    var sb = new StringBuilder();
-                    sb.AppendLine($"## {pending.Count} pending company-memory proposal(s)");
-                    foreach (var p in pending)
-                    {
-                        var who = string.IsNullOrWhiteSpace(p.ProposedByName) ? "" : $" — proposed by {p.ProposedByName}";
-                        sb.AppendLine($"- id `{p.Id}` {(string.IsNullOrWhiteSpace(p.Title) ? "" : "**" + p.Title + "** — ")}{p.Content}{who}");
-                    }
-                    return sb.ToString() + "\nApprove or reject by calling review_company_memory with action and memory_id.";
-                }
-
-                // Listing is open to everyone, but approve and reject are stopped here for
-                // non-curators before the id is even read.
-                if (!svc.IsCurator)
-                    return "Only a curator (owner/admin/finance) can " + action + " company memory — "
-                         + "your account has the " + svc.RoleLabel + " role, so this is recorded as a "
-                         + "proposal for them. Tell the user approval rights belong to "
-                         + "owners/admins/finance.";
-
-                var idArg = input.TryGetProperty("memory_id", out var idp) ? idp.GetString() ?? "" : "";
-                if (string.IsNullOrWhiteSpace(idArg))
-                    return "memory_id is required for " + action + " — call review_company_memory "
-                         + "action='list' to get ids.";
-
-                // The action has been normalised to list, approve or reject, and list has
-                // returned, so anything that is not "approve" is "reject".
-                var st = action == "approve"
-                    ? await svc.ApproveCompanyAsync(idArg)
-                    : await svc.RejectCompanyAsync(idArg);
-                return st == "ok"
-                    ? action == "approve"
-                        ? "✓ Approved — the fact is now live in shared company memory for the whole team."
-                        : "✓ Rejected — the proposal is closed and won't reach anyone."
-                    : $"Couldn't {action} that proposal: " + st;
-            }
+            Execute = ReviewCompanyMemoryAsync
         };
     }
 

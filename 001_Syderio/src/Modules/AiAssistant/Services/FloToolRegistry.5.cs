@@ -51,7 +51,7 @@ public sealed partial class FloToolRegistry
             // breaks ties so the order is stable between reads.
             openTasks = db.GetAllPlannerTasks()
                 .Where(task => string.Equals(task.ProjectName, project, StringComparison.OrdinalIgnoreCase)
-                               && task.Status is not (PlannerStatus.Done or PlannerStatus.Cancelled))
+                               && task.Status is not (PlannerStatus.Completed or PlannerStatus.Deleted))
                 .OrderBy(task => task.StartBy.HasValue ? 0 : 1)
                 .ThenBy(task => task.StartBy ?? DateOnly.MaxValue)
                 .ThenBy(task => task.Title, StringComparer.OrdinalIgnoreCase)

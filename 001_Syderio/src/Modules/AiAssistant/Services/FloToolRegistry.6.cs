@@ -28,7 +28,7 @@ public sealed partial class FloToolRegistry
         {
             // A folder that cannot be resolved inside the project root is counted as a gap rather
             // than treated as absent, so the caller can tell "nothing there" from "couldn't look".
-            if (!TryResolveProjectPath(projectRoot, rel, mustExist: false, out var folder, out _))
+            if (!TryResolveProjectPath(projectRoot, rel, allowProjectRoot: false, out var folder, out _))
             {
                 supplementsIncomplete = true;
                 continue;
@@ -91,7 +91,7 @@ public sealed partial class FloToolRegistry
                     // project-relative path right before reading, so a file that sits under an
                     // allowed folder but resolves outside the root is skipped.
                     var safeRead = Path.GetRelativePath(projectRoot, f.FullName);
-                    if (!TryResolveProjectPath(projectRoot, safeRead, mustExist: false, out var safePath, out _))
+                    if (!TryResolveProjectPath(projectRoot, safeRead, allowProjectRoot: false, out var safePath, out _))
                     {
                         supplementsIncomplete = true;
                         continue;
@@ -147,7 +147,7 @@ public sealed partial class FloToolRegistry
             try
             {
                 var safeRead = Path.GetRelativePath(projectRoot, f.FullName);
-                if (!TryResolveProjectPath(projectRoot, safeRead, mustExist: false, out var safePath, out _))
+                if (!TryResolveProjectPath(projectRoot, safeRead, allowProjectRoot: false, out var safePath, out _))
                 {
                     supplementsIncomplete = true;
                     continue;
@@ -223,7 +223,7 @@ public sealed partial class FloToolRegistry
             var readable = new HashSet<string>(new[] { ".md", ".txt" }, StringComparer.OrdinalIgnoreCase);
             foreach (var (rel, label) in folders)
             {
-                if (!TryResolveProjectPath(projectRoot, rel, mustExist: false, out var folder, out _))
+                if (!TryResolveProjectPath(projectRoot, rel, allowProjectRoot: false, out var folder, out _))
                 {
                     localIncomplete = true;
                     continue;
@@ -295,7 +295,7 @@ public sealed partial class FloToolRegistry
                         try
                         {
                             var safeRead = Path.GetRelativePath(projectRoot, f.FullName);
-                            if (!TryResolveProjectPath(projectRoot, safeRead, mustExist: false, out var safePath, out _))
+                            if (!TryResolveProjectPath(projectRoot, safeRead, allowProjectRoot: false, out var safePath, out _))
                             {
                                 localIncomplete = true;
                                 // The heading is already written, so the skip reason is printed
@@ -374,7 +374,7 @@ public sealed partial class FloToolRegistry
                         try
                         {
                             var safeRead = Path.GetRelativePath(projectRoot, f.FullName);
-                            if (!TryResolveProjectPath(projectRoot, safeRead, mustExist: false, out var safePath, out _))
+                            if (!TryResolveProjectPath(projectRoot, safeRead, allowProjectRoot: false, out var safePath, out _))
                             {
                                 localIncomplete = true;
                                 sb.AppendLine($"*(skipped because this local file is linked outside the project)*\n");

@@ -200,7 +200,7 @@ public sealed partial class FloToolRegistry
 
             // Resolution inside the project folder happens first; every later check works on the
             // resolved candidate, never on the raw text the model sent.
-            if (!TryResolveProjectPath(projectRoot, relativePath, allowEmpty: false, out var candidate, out var reason))
+            if (!TryResolveProjectPath(projectRoot, relativePath, allowProjectRoot: false, out var candidate, out var reason))
             {
                 error = reason;
                 return false;
@@ -491,7 +491,7 @@ public sealed partial class FloToolRegistry
             return FormatAttentionDigest(
                 Array.Empty<Modules.AiAssistant.Services.Notices.FloCheckResult>(),
                 AttentionCheckNames.Select(c =>
-                    (c.name, c.label, "The timesheet service is not ready.")).ToList(),
+                    (c.Id, c.Label, "The timesheet service is not ready.")).ToList(),
                 AttentionCheckNames.Length);
         }
         var loginEmail = app?.Database?.GetSetting("Email") ?? "";
@@ -542,10 +542,10 @@ public sealed partial class FloToolRegistry
             // among the supplied checks is added as a failure.
             var available = checks.Select(c => c.Key).ToHashSet(StringComparer.Ordinal);
             foreach (var required in AttentionCheckNames)
-                if (!available.Contains(required.name))
+                if (!available.Contains(required.Id))
                     failures.Add((
-                        required.name,
-                        required.label,
+                        required.Id,
+                        required.Label,
                         "This required check was not available."));
             // The total becomes the required count, so a missing check lowers "completed" rather
             // than shrinking the denominator.

@@ -824,7 +824,7 @@ public sealed partial class FloToolRegistry
                 return $"You have no outstanding tasks{(projectFilter != null ? $" on \"{projectFilter}\"" : "")} to mark complete.";
 
             // Match: title contains all query words (case-insensitive).
-            var matches = FilterByAllWords(outstanding, query);
+            var matches = outstanding.Where(t => FilterByAllWords(new[] { t.Title }, query).Count > 0).ToList();
 
             // Fall back: title contains ANY query word — used to suggest candidates
             // when nothing strictly matches.
@@ -916,7 +916,7 @@ public sealed partial class FloToolRegistry
                                 && string.Equals(pid.GetString(), task.PlannerId,
                                                  StringComparison.OrdinalIgnoreCase)
                                 && el.TryGetProperty("status", out var st)
-                                && string.Equals(st.GetString(), PlannerStatus.Completed,
+                                && string.Equals(st.GetString(), PlannerStatus.Completed.ToString(),
                                                  StringComparison.OrdinalIgnoreCase))
                             { wrote = true; break; }
                 }
