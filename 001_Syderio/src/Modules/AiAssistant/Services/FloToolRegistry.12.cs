@@ -239,4 +239,10 @@ public sealed partial class FloToolRegistry
         string? LastPollError,
         string? LastSeenDate,
         string? LastImportedTitle);
+
+    /// <summary>Fireflies meetings waiting to be filed: on disk and in the chat's attachment queue.</summary>
+    internal sealed record FirefliesPendingState(
+        IReadOnlyCollection<string> MeetingIds,
+        bool IsComplete,
+        string? Error);
 }

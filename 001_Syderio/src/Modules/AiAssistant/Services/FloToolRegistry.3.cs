@@ -478,7 +478,7 @@ public sealed partial class FloToolRegistry
                 },
                 required = new[] { "project_name", "relative_path" }
             },
-            Execute = input => OpenFileAsync(input)
+            Execute = input => DoOpenFileInDefaultApp(input)
         };
     }
     private FloTool ReadFile()
@@ -503,7 +503,7 @@ public sealed partial class FloToolRegistry
                 },
                 required = new[] { "project_name", "relative_path" }
             },
-            Execute = input => ReadFileAsync(input)
+            Execute = input => DoReadFileContent(input)
         };
     }
     private FloTool ListFolder()
