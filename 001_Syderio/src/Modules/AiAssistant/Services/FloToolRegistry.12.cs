@@ -98,7 +98,7 @@ public sealed partial class FloToolRegistry
 
         // Let the user say "assign it to a colleague" — match the named people against
         // the real employees, falling back to the signed-in user.
-        string? requestedAssignees = input.TryGetProperty("assignees", out var asn) && asn.ValueKind == JsonValueKind.String
+        string? requestedAssignees = input.TryGetProperty("assignee", out var asn) && asn.ValueKind == JsonValueKind.String
             ? asn.GetString() : null;
         var assigneeGuess = ResolveAssignees(requestedAssignees, people, _userName);
 
@@ -179,7 +179,7 @@ public sealed partial class FloToolRegistry
         string projectIn = input.TryGetProperty("project_name", out var pp) ? pp.GetString() ?? "" : "";
         string dateStr = input.TryGetProperty("trigger_date", out var rd) ? rd.GetString() ?? "" : "";
         // A missing recurrence defaults to "once"; other values go to AddReminder unchecked here.
-        string recurStr = input.TryGetProperty("recurrence", out var rc) ? rc.GetString() ?? "once" : "once";
+        string recurStr = input.TryGetProperty("repeat", out var rc) ? rc.GetString() ?? "once" : "once";
         string text = input.TryGetProperty("text", out var rt) ? rt.GetString() ?? "" : "";
         if (string.IsNullOrWhiteSpace(projectIn) || string.IsNullOrWhiteSpace(dateStr) || string.IsNullOrWhiteSpace(text))
             return "Error: project_name, trigger_date and text are all required.";

@@ -635,7 +635,7 @@ public sealed partial class FloToolRegistry
             properties = new { project_name = new { type = "string", description = "The project's name as it appears in Syderio." } },
             required = new[] { "project_name" },
         },
-        Execute = async input => await ReadFloOpenItemsAsync(input),
+        Execute = Exec_GetOpenItemsAsync,
     };
 
     // ── read_flo_glance ───────────────────────────────────────────────────────

@@ -172,7 +172,7 @@ public sealed partial class FloToolRegistry
             },
             required = new[] { "project_name", "relative_path", "new_content" },
         },
-        Execute = UpdateExternalFileAsync,
+        Execute = Exec_UpdateFileContentAsync,
     };
 
     // Split out so other edit paths can share the same target rules.
