@@ -1,9 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using Syderio.Modules.AiAssistant.Models;
-using Syderio.Modules.Coordination.Services;
 using Syderio.Modules.Planner.Services;
-using Syderio.Modules.Settings.Services;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
@@ -46,98 +44,7 @@ public sealed partial class FloToolRegistry
                 },
                 required = new[] { "project_name", "query" }
             },
-            Execute = async input =>
-            {
-                var projectName = input.GetProperty("project_name").GetString() ?? "";
-                var query = input.GetProperty("query").GetString() ?? "";
-
-                if (string.IsNullOrWhiteSpace(query))
-                    return "Error: query is required.";
-                // A one-character query is rejected with the same range message as an over-long
-                // one; the whitespace check above has already caught empty input.
-                if (query.Trim().Length == 1)
-                    return "Search text must be 2–200 characters.";
-                if (string.IsNullOrWhiteSpace(projectName))
-                    return "Error: project_name is required.";
-
-                // The length limits are measured on the trimmed text, so "  ab  " passes as two
-                // characters.
-                if (query.Trim().Length > 200)
-                    return "Search text must be 2–200 characters.";
-                // The project must resolve exactly before any index search; the error text from
-                // the resolver is returned as is.
-                var (resolved, error) = await ResolveExactProjectForSearchAsync(projectName);
-                if (resolved is null)
-                    return error;
-
-                FloFileFindResult search;
-                try
-                {
-                    search = new ProjectBlobIndexService().SearchFiles(resolved, query, limit: 25);
-                }
-                catch (Exception ex)
-                {
-                    return $"Error searching files: {ex.Message}";
-                }
-                var results = search.Results;
-
-                if (results.Count == 0)
-                {
-                    // An empty scope is told apart from a search that scanned files and found
-                    // nothing, so the model does not report "no match" for a project with no
-                    // files.
-                    if (search.ScopeCount <= 0)
-                        return $"The current server Blob register for \"{resolved}\" has no " +
-                               $"active project files yet.";
-                    // When the scan hit its row cap, older matches may exist, so a no-result
-                    // answer must say the search was not exhaustive.
-                    var truncation = search.WasTruncated
-                        ? $" The match scan is capped at the newest {search.MaximumScanRows:N0} files; " +
-                          "older matches may exist beyond that recency cap."
-                        : "";
-                    return $"No results for \"{query}\" in \"{resolved}\". " +
-                           $"I searched {search.ScopeCount:N0} current server Blob files at {search.SourcePath}.{truncation}";
-                }
-
-                var sb = new StringBuilder();
-                sb.AppendLine(search.WasTruncated
-                    ? $"# Newest {results.Count} of {search.TotalCount:N0} file matches for \"{query}\" in \"{resolved}\""
-                    : $"# {results.Count} file matches for \"{query}\" in \"{resolved}\"");
-                sb.AppendLine();
-                sb.AppendLine($"**As at:** {search.AsAt} · **Source:** `{search.SourcePath}`");
-                foreach (var m in results)
-                {
-                    // LabelHint takes priority over AutoLabel when both are present.
-                    var label = m.LabelHint ?? m.AutoLabel;
-                    var subject = (m.ExtractedSubject ?? "").Trim();
-                    // The heading prefers a non-blank summary, then the extracted subject, then
-                    // the bare file name.
-                    var head = !string.IsNullOrWhiteSpace(m.Summary)
-                        ? m.Summary!
-                        : !string.IsNullOrEmpty(subject)
-                            ? subject
-                            : m.FileName;
-                    sb.Append($"- **{head}** _(label: {label}, {m.Extension}, {m.SizeBytes:N0} bytes)_\n  `{m.FullPath}`");
-                    // The subject line is added only when it would add something: extracted
-                    // content exists and the subject differs, case-insensitively, from both the
-                    // file name and the summary.
-                    if (m.HasExtractedContent
-                        && !string.Equals(subject, m.FileName, StringComparison.OrdinalIgnoreCase)
-                        && !string.Equals((m.Summary ?? "").Trim(), subject, StringComparison.OrdinalIgnoreCase))
-                        sb.Append($"\n  Subject: {subject}");
-                    if (!string.IsNullOrWhiteSpace(m.ActionItemsJson))
-                        sb.Append($"\n  Action items: {m.ActionItemsJson}");
-                    if (m.ExtractionStatus != Models.FloExtractionStatus.None)
-                        sb.Append($"\n  Server content assessment: {m.ExtractionStatus}");
-                    sb.AppendLine();
-                }
-                if (search.WasTruncated)
-                    sb.AppendLine(
-                        $"\n_More older matches exist beyond the newest {search.MaximumScanRows:N0} candidate rows. " +
-                        "Narrow the file name or run an exhaustive search job for complete coverage._");
-
-                return sb.ToString();
-            }
+            Execute = DoSearchFolder
         };
     }
 
@@ -174,96 +81,7 @@ public sealed partial class FloToolRegistry
                 },
                 required = new[] { "kind", "project_name" }
             },
-            Execute = async input =>
-            {
-                return await Task.Run(() =>
-                {
-                    try
-                    {
-                        var kind = input.GetProperty("kind").GetString() ?? "";
-                        var projectName = input.GetProperty("project_name").GetString() ?? "";
-
-                        // The project must be the one bound to the current turn; any other name
-                        // returns that error before the folder index is queried.
-                        var (project, turnProjectError) = RequireCurrentTurnProject(projectName, out _);
-                        if (project is null) return turnProjectError!;
-                        var structure = new FolderStructureIndexService();
-                        var hits = structure.QueryByPurpose(kind, project.Name);
-
-                        var canonical = FolderStructureIndexService.CanonicalPurposes
-                            .FirstOrDefault(p => string.Equals(p.Purpose, kind, StringComparison.OrdinalIgnoreCase));
-                        var pretty = canonical?.PrettyLabel ?? kind;
-
-                        var sb = new StringBuilder();
-                        sb.AppendLine($"## Filing guidance: '{pretty}' for project '{project.Name}'");
-                        sb.AppendLine();
-
-                        var resolution = Syderio.Modules.Projects.Services.ProjectRootPathResolver.ResolveExact(project);
-                        // The root counts only if it resolves and exists on this disk; there is no
-                        // fallback to another root.
-                        string? exactProjectRoot = !string.IsNullOrWhiteSpace(resolution.Path) && Directory.Exists(resolution.Path)
-                            ? resolution.Path
-                            : null;
-                        if (exactProjectRoot is null)
-                        {
-                            sb.AppendLine($"The project '{project.Name}' has no exact working folder on this machine. I did not fall back to its Blob/archive root or invent a destination.");
-                            return sb.ToString();
-                        }
-
-                        // Reached only once a working root exists, so the fallback advice always
-                        // refers to a real local folder.
-                        if (hits.Count == 0)
-                        {
-                            sb.AppendLine($"**No matching folder has been confirmed for '{pretty}' in the working root `{exactProjectRoot}`.**");
-                            if (canonical.HasValue)
-                                sb.AppendLine($"A matching folder may be named something like: {string.Join(", ", canonical.Value.Aliases.Take(6).Select(a => $"'{a}'"))}.");
-                            sb.AppendLine();
-                            sb.AppendLine($"Suggested fallback: file `{kind}` items under the project root path and tell the user. You can offer to work out how to file and if you need suggest a way to categorise files in the future and set up a folder in syderio to allow this.");
-                            return sb.ToString();
-                        }
-
-                        sb.AppendLine($"I know **{hits.Count}** known folder colAlection(s) for '{pretty}' on this project:");
-                        foreach (var h in hits)
-                        {
-                            var exists = Directory.Exists(h.FullPath);
-                            var marker = exists ? "✓" : "✗ (missing on this disk)";
-                            // Relative index paths are resolved against the working root and
-                            // normalised, so the containment check below sees the final absolute
-                            // path.
-                            var displayPath = Path.IsPathRooted(h.FullPath)
-                                ? Path.GetFullPath(h.FullPath)
-                                : Path.GetFullPath(Path.Combine(exactProjectRoot, h.FullPath));
-                            // A folder that is missing or lies outside the working root is listed
-                            // without a file count and never enumerated.
-                            if (!exists || !PathGuard.PathContains(exactProjectRoot, displayPath))
-                            {
-                                sb.AppendLine($"- {marker} `{displayPath}` — not accessible inside the confirmed working root");
-                                continue;
-                            }
-
-                            int fileCount = 0;
-                            try
-                            {
-                                // Only direct children are counted; an access failure leaves the
-                                // count at zero rather than failing the whole answer.
-                                fileCount = Directory.EnumerateFiles(displayPath, "*", SearchOption.TopDirectoryOnly).Count();
-                            }
-                            catch { /* directory inaccessible */ }
-
-                            sb.AppendLine($"- {marker} `{displayPath}` (matched folder name '{h.FolderName}', {fileCount} direct child item(s))");
-                        }
-                        sb.AppendLine();
-                        // The reply tells the model to use the first folder in index order,
-                        // including ones marked missing or outside the root.
-                        sb.AppendLine($"When saving or organising something of kind '{pretty}' for this project, use the first matching folder above.");
-                        return sb.ToString();
-                    }
-                    catch (Exception ex)
-                    {
-                        return $"Error querying folder structure: {ex.Message}";
-                    }
-                });
-            }
+            Execute = Exec_GetDestinationAsync
         };
     }
 
