@@ -45,7 +45,7 @@ public sealed partial class FloToolRegistry
         }
         else
         {
-            var resolution = ResolvePlannerProjectFromCatalogue(requestedProj, catalogue.Confirmed, catalogue.Aliases);
+            var resolution = ResolvePlannerProjectFromCatalogue(requestedProj, catalogue.Names, catalogue.SourceIssues);
             // An unreachable source is reported separately from a missing project, so an
             // unverifiable name never creates a task.
             if (resolution.Kind == PlannerProjectResolutionKind.SourceUnavailable)
@@ -86,7 +86,7 @@ public sealed partial class FloToolRegistry
         // casing, so "admin" and "Admin" appear once.
         if (!string.IsNullOrWhiteSpace(proj)) projects.Add(proj);
         projects.Add("Admin");
-        projects.AddRange(catalogue.Confirmed);
+        projects.AddRange(catalogue.Names);
         projects = projects.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         var people = new List<string>();
@@ -98,7 +98,7 @@ public sealed partial class FloToolRegistry
 
         // Let the user say "assign it to a colleague" — match the named people against
         // the real employees, falling back to the signed-in user.
-        string? requestedAssignees = input.TryGetProperty("assignees", out var asn) && asn.ValueKind == JsonValueKind.String
+        string? requestedAssignees = input.TryGetProperty("assignee", out var asn) && asn.ValueKind == JsonValueKind.String
             ? asn.GetString() : null;
         var assigneeGuess = ResolveAssignees(requestedAssignees, people, _userName);
 
@@ -179,7 +179,7 @@ public sealed partial class FloToolRegistry
         string projectIn = input.TryGetProperty("project_name", out var pp) ? pp.GetString() ?? "" : "";
         string dateStr = input.TryGetProperty("trigger_date", out var rd) ? rd.GetString() ?? "" : "";
         // A missing recurrence defaults to "once"; other values go to AddReminder unchecked here.
-        string recurStr = input.TryGetProperty("recurrence", out var rc) ? rc.GetString() ?? "once" : "once";
+        string recurStr = input.TryGetProperty("repeat", out var rc) ? rc.GetString() ?? "once" : "once";
         string text = input.TryGetProperty("text", out var rt) ? rt.GetString() ?? "" : "";
         if (string.IsNullOrWhiteSpace(projectIn) || string.IsNullOrWhiteSpace(dateStr) || string.IsNullOrWhiteSpace(text))
             return "Error: project_name, trigger_date and text are all required.";
@@ -239,4 +239,10 @@ public sealed partial class FloToolRegistry
         string? LastPollError,
         string? LastSeenDate,
         string? LastImportedTitle);
+
+    /// <summary>Fireflies meetings waiting to be filed: on disk and in the chat's attachment queue.</summary>
+    internal sealed record FirefliesPendingState(
+        IReadOnlyCollection<string> MeetingIds,
+        bool IsComplete,
+        string? Error);
 }
