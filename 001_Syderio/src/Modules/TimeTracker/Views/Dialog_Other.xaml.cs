@@ -179,7 +179,6 @@ namespace Syderio.Modules.TimeTracker.Views
             // map instead of one still accreting seconds mid-shutdown.
             _captureClosed = true;
             ConversationExclusions.Changed -= PurgePrivateWorkflowConversations;
-            StopRemoteSessionWriteback();
             _workflowRecorder.Dispose();
             _workflowAuditWorker.Dispose();
             _sharedWorkflowEvidence?.Dispose();
@@ -212,7 +211,6 @@ namespace Syderio.Modules.TimeTracker.Views
             _captureClosed = true;
             UnhookQuietMarkers();
             ConversationExclusions.Changed -= PurgePrivateWorkflowConversations;
-            StopRemoteSessionWriteback();
             _workflowRecorder.Dispose();
             _workflowAuditWorker.Dispose();
             _sharedWorkflowEvidence?.Dispose();
