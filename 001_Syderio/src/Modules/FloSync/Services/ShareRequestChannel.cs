@@ -16,8 +16,8 @@ namespace Syderio.Modules.FloSync.Services
     {
         public const string Switch = "--share-external";
 
-        public static string DefaultInbox { get; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Syderio", "share-requests");
+        /// <summary>This Windows profile's own request folder, one of FloSync's per-person items.</summary>
+        public static string DefaultInbox { get; } = Path.Combine(FloSyncMachineState.DefaultUserRoot, "share-requests");
 
         /// <summary>The path given after --share-external, or null when the switch or the path is missing.</summary>
         public static string? PathArgument(IReadOnlyList<string> args)

@@ -442,7 +442,7 @@ public partial class MainWindow : Window
     /// Resolves a project from a document path: a project folder match first,
     /// then a known folder override, then the project-name segment of the path.
     /// </summary>
-    private static string? ResolvePathProject(string path)
+    internal static string? ResolvePathProject(string path)
     {
         var viaRoot = ProjectResolver.MatchProjectFolder(path);
         if (viaRoot != null) return viaRoot;

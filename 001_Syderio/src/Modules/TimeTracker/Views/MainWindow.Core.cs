@@ -153,14 +153,25 @@ public partial class MainWindow : Window
         _nagTimer.Start();
         _teamOverviewTimer.Start();
 
-        Loaded += async (_, _) =>
-        {
-            BackfillCsvFromDatabase();
-            ResyncGapDaysOnStartup();
-            ReconcileRecentCapturedDays();
-            await CheckPendingProjectsAsync();
-            await CheckAdditionalTimeThresholdsAsync();
-        };
+        Loaded += async (_, _) => await RunStartupMaintenance();
+    }
+
+    private bool _startupMaintenanceStarted;
+
+    /// <summary>
+    /// The start-up passes over the stored days. The shell runs them once the first screen has
+    /// drawn, since its hidden Time window never loads; a window that does load runs them itself.
+    /// They run once per window.
+    /// </summary>
+    public async System.Threading.Tasks.Task RunStartupMaintenance()
+    {
+        if (_startupMaintenanceStarted) return;
+        _startupMaintenanceStarted = true;
+        BackfillCsvFromDatabase();
+        ResyncGapDaysOnStartup();
+        ReconcileRecentCapturedDays();
+        await CheckPendingProjectsAsync();
+        await CheckAdditionalTimeThresholdsAsync();
     }
 
     private int? LocalSetting(string key)
