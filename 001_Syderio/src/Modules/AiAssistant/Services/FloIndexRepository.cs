@@ -12,7 +12,7 @@ namespace Syderio.Modules.AiAssistant.Services
     /// Flo's local file index (flo-index.sqlite): the files of each project the indexing worker
     /// last walked completely, each project's run state, and the file decisions the user made.
     /// </summary>
-    public sealed class FloIndexRepository
+    public sealed class FloIndexRepository : IDisposable
     {
         private readonly string _dbPath;
 
@@ -71,6 +71,16 @@ namespace Syderio.Modules.AiAssistant.Services
                 pragma.ExecuteNonQuery();
             }
             return conn;
+        }
+
+        /// <summary>
+        /// Each call opens and closes its own connection, but the pool keeps the file open after;
+        /// clearing this file's pool lets the database be replaced or deleted at exit.
+        /// </summary>
+        public void Dispose()
+        {
+            using var conn = new SqliteConnection($"Data Source={_dbPath}");
+            SqliteConnection.ClearPool(conn);
         }
 
         private static string Stamp(DateTime utc) => utc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
