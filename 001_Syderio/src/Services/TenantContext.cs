@@ -36,11 +36,18 @@ public static class TenantContext
             // signed in" while the app has a tenant.
             var tenant = holder is not null
                 ? holder.Tenant
-                : (System.Windows.Application.Current as App)?.CurrentTenantId;
+                : AppTenant();
             // An empty GUID from either source reads as unknown, so Current is never Guid.Empty.
             return tenant is { } g && g != Guid.Empty ? g : null;
         }
     }
+
+    /// <summary>
+    /// The app's tenant, read in a method of its own so Current compiles without loading WPF when
+    /// a test override answers first.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static Guid? AppTenant() => (System.Windows.Application.Current as App)?.CurrentTenantId;
 
     /// <summary>Whether a partner is known yet — true iff <see cref="Current"/> is non-null.</summary>
     public static bool IsKnown => Current is not null;

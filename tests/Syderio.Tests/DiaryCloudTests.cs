@@ -1,0 +1,43 @@
+using Syderio.Data;
+using Syderio.Modules.Diary.Services;
+using Syderio.Services;
+using Xunit;
+
+namespace Syderio.Tests;
+
+public class DiaryCloudTests
+{
+    [Fact]
+    public async Task EntryAndNcrAreSavedAndReadBackThroughTheCloud()
+    {
+        var cloud = new CloudFake { Rpc = (name, _) => name == "diary_alloc_formal_ref" ? "NCR-007" : null };
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        Assert.True((await supabase.SignInAsync("site@test", "pw")).success);
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var read = new DiaryReadService(supabase, db, null!, "site@test");
+        var write = new DiaryWriteService(supabase, read);
+        var site = Guid.NewGuid();
+        var day = new DateTime(2026, 3, 5);
+
+        await write.UpsertEntryAsync(site, day, "Slab poured", new() { ["weather_note"] = "Dry" });
+        await write.UpsertEntryAsync(site, day, "Slab poured and cured", new() { ["weather_note"] = "Dry" });
+        var ncr = await write.CreateNcrAsync(site, day, "Honeycombing", "Column C3 honeycombed", "Grid C3");
+
+        var entry = await read.GetMyEntryAsync(site, day);
+        Assert.Equal("Slab poured and cured", entry!.Body);
+        Assert.Equal("Dry", entry.Fields["weather_note"]);
+        Assert.Single(cloud.Rows("diary_entries"));
+        Assert.Null(await read.GetMyEntryAsync(site, day.AddDays(1)));
+
+        var listed = Assert.Single(await read.ListNcrsAsync(site));
+        Assert.Equal(ncr.Id, listed.Id);
+        Assert.Equal(("Honeycombing", "Column C3 honeycombed", "raised"), (listed.Subject, listed.Description, listed.Status));
+
+        await write.RecordNcrContractorResponseAsync(ncr.Id, "Will break out and recast");
+        Assert.Equal("Will break out and recast", Assert.Single(await read.ListOpenNcrsForTargetAsync(site)).ContractorResponse);
+        await write.CloseAndVerifyNcrAsync(ncr.Id);
+        Assert.Empty(await read.ListOpenNcrsForTargetAsync(site));
+    }
+}
