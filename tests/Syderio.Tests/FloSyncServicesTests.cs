@@ -40,4 +40,38 @@ public class FloSyncServicesTests
         // The list FloSync itself left in the share is never taken for the user's rules.
         Assert.Empty(ResilioIgnoreImport.Convert(ResilioLetGo.LetGoText));
     }
+
+    [Fact]
+    public void AnAccessListIsKeptMinimalAndChangedOnlyByTheOwner()
+    {
+        var dir = Directory.CreateTempSubdirectory("flosync-access").FullName;
+        try
+        {
+            var pc = DeviceIdCheck.Build("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567ABCDEFGHIJKLMNOPQRST");
+            var now = new DateTime(2026, 5, 4, 9, 0, 0, DateTimeKind.Utc);
+            var store = new FileAccessStore(dir, isWriter: true);
+            Assert.False(store.Save(pc, new[] { "Projects" }, "anna", now, isOwner: false).Ok);
+            var saved = store.Save(pc, new[] { @"Projects\2024", "Projects", "Admin" }, "anna", now, isOwner: true);
+            Assert.True(saved.Ok, saved.Message);
+            var read = store.Read();
+            Assert.Equal(AccessStatus.Ok, read.Status);
+            Assert.Equal(new[] { "Admin", "Projects" }, read.List.Roots(pc).OrderBy(r => r));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void MyCopyKeepsWhatTheServerHasAndNamesWhatIsOnlyMine()
+    {
+        var t = new DateTime(2026, 1, 5, 8, 0, 0, DateTimeKind.Utc);
+        var plan = MyCopyPlanner.Plan(new MyCopyPlanInput
+        {
+            Old = new[] { new MyCopyOldEntry("a.txt", false, 5, t), new MyCopyOldEntry("b.txt", false, 3, t) },
+            Server = new[] { new MyCopyServerEntry("a.txt", false, 5, t) },
+            Compare = (mine, server) => MyCopyContent.Same,
+            UserName = "anna",
+        });
+        Assert.Equal(MyCopyKind.Same, plan.Items.Single(i => i.Rel == "a.txt").Kind);
+        Assert.Equal(MyCopyKind.OnlyMineNamed, plan.Items.Single(i => i.Rel == "b.txt").Kind);
+    }
 }
