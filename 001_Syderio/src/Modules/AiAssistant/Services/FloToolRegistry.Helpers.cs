@@ -1,11 +1,9 @@
 using System.IO;
 using System.Text;
-using System.Text.Json;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
-// Small helpers the tool handlers share: local project-note scanning, argument reading and text
-// shaping for replies and confirmation cards.
+// Helpers for the local project-note scan of the memory tools.
 public sealed partial class FloToolRegistry
 {
     /// <summary>
@@ -57,21 +55,4 @@ public sealed partial class FloToolRegistry
         var digits = new string((name ?? "").TakeWhile(char.IsDigit).ToArray());
         return int.TryParse(digits, out var n) ? n : int.MaxValue;
     }
-
-    /// <summary>Reads a string argument, trimmed; false when it is missing or not a string.</summary>
-    private static bool TryGetString(JsonElement input, string name, out string value)
-    {
-        value = "";
-        if (!input.TryGetProperty(name, out var element) || element.ValueKind != JsonValueKind.String)
-            return false;
-        value = (element.GetString() ?? "").Trim();
-        return true;
-    }
-
-    /// <summary>Cuts text to at most <paramref name="max"/> characters, ending in an ellipsis when cut.</summary>
-    private static string Truncate(string text, int max) =>
-        string.IsNullOrEmpty(text) ? "" : (text.Length <= max ? text : text[..max] + "…");
-
-    /// <summary>HTML-escapes text placed inside a confirmation card's markup.</summary>
-    private static string Escape(string? text) => System.Net.WebUtility.HtmlEncode(text ?? "");
 }
