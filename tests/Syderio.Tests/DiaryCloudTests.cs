@@ -1,4 +1,5 @@
 using Syderio.Data;
+using Syderio.Modules.Diary.Models;
 using Syderio.Modules.Diary.Services;
 using Syderio.Services;
 using Xunit;
@@ -34,10 +35,45 @@ public class DiaryCloudTests
         var listed = Assert.Single(await read.ListNcrsAsync(site));
         Assert.Equal(ncr.Id, listed.Id);
         Assert.Equal(("Honeycombing", "Column C3 honeycombed", "raised"), (listed.Subject, listed.Description, listed.Status));
+        Assert.Equal(("NCR-007", "NCR-007", day), (listed.LocalRef, listed.FormalRef, listed.RaisedAt.ToLocalTime().Date));
 
         await write.RecordNcrContractorResponseAsync(ncr.Id, "Will break out and recast");
         Assert.Equal("Will break out and recast", Assert.Single(await read.ListOpenNcrsForTargetAsync(site)).ContractorResponse);
         await write.CloseAndVerifyNcrAsync(ncr.Id);
         Assert.Empty(await read.ListOpenNcrsForTargetAsync(site));
+        Assert.NotNull(Assert.Single(await read.ListNcrsAsync(site)).ClosedVerifiedAt);
+    }
+
+    [Fact]
+    public async Task VisitApprovalAndActivityAreReadBackUnderTheColumnsTheyWereWritten()
+    {
+        var cloud = new CloudFake { Rpc = (name, _) => name == "diary_alloc_formal_ref" ? "APR-003" : null };
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var read = new DiaryReadService(supabase, db, null!, "site@test");
+        var write = new DiaryWriteService(supabase, read);
+        var site = Guid.NewGuid();
+
+        await write.CheckInAsync(site, 1200.5);
+        var open = await read.GetOpenVisitAsync(site);
+        Assert.Equal(1200.5, open!.StartKm);
+        Assert.NotEqual(default, open.CheckInAt);
+        await write.CheckOutAsync(open.Id, 1262);
+        Assert.Null(await read.GetOpenVisitAsync(site));
+        Assert.Equal(1262, (await supabase.Client.From<DiarySiteVisit>().Get()).Models.Single().EndKm);
+
+        var approval = await write.CreateApprovalAsync(site, new DateTime(2026, 3, 5), "Rebar", "Slab S2 rebar", "S2");
+        await write.DecideApprovalAsync(approval.Id, true, "Cover blocks at 1 m");
+        var listed = Assert.Single(await read.ListApprovalsAsync(site));
+        Assert.Equal((cloud.UserId, "APR-003", "APR-003", "approved", "Cover blocks at 1 m"),
+            (listed.AuthorId, listed.LocalRef, listed.FormalRef, listed.Status, listed.Conditions));
+        Assert.Equal(new DateTime(2026, 3, 5), listed.RequestedAt.ToLocalTime().Date);
+
+        var entry = Guid.NewGuid();
+        await write.UpsertActivityStatusAsync(new DiaryActivityStatus { DiaryEntryId = entry, Status = "done", PracticallyFinished = true });
+        Assert.NotNull(Assert.Single(await read.ListActivityStatusForEntryAsync(entry)).FinishedAt);
     }
 }

@@ -154,7 +154,7 @@ public sealed class ChatService
             $"/rest/v1/chat_messages?thread_id=eq.{threadId}&select=id,created_at"
             + "&order=created_at.desc,id.desc&limit=1");
 
-    /// <summary>notifyTo is deduplicated and written as mentioned_user_ids on the new message row.</summary>
+    /// <summary>notifyTo is deduplicated and written as notify_to on the new message row.</summary>
     public async Task<ChatMessage> SendMessageAsync(Guid threadId, string body,
         IEnumerable<Guid>? notifyTo = null, string? clientMsgId = null,
         bool fromFlo = false, Guid? replyToId = null)
@@ -166,7 +166,7 @@ public sealed class ChatService
         var row = await PostOneAsync<ChatMessage>("/rest/v1/chat_messages", new
         {
             tenant_id = Tenant, thread_id = threadId, author_id = CurrentUserId,
-            body, mentioned_user_ids = notify, client_msg_id = clientMsgId,
+            body, notify_to = notify, client_msg_id = clientMsgId,
             from_flo = fromFlo, reply_to_id = replyToId
         });
         // PostOneAsync returns null when the server sends back no row, and that is turned into an
@@ -285,8 +285,8 @@ public sealed class ChatService
             {
                 id = attachmentId, tenant_id = Tenant, thread_id = threadId,
                 message_id = messageId, kind = AttachmentKind(mime),
-                storage_path = storagePath, mime, size_bytes = fi.Length,
-                project_id = projectId, uploaded_by = CurrentUserId
+                storage_path = storagePath, mime_type = mime, bytes = fi.Length,
+                project_id = projectId, created_by = CurrentUserId
             }) ?? throw new InvalidOperationException("chat_attachments insert returned no row.");
         }
         catch

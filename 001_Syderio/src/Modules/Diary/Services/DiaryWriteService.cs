@@ -125,8 +125,8 @@ public sealed class DiaryWriteService
             tenant_id = WriteTenant,
             user_id = userId,
             target_id = targetId,
-            checked_in_at = now.ToString("o"),
-            start_sensor_reading_reason = startKm,
+            check_in_at = now.ToString("o"),
+            start_km = startKm,
             visit_date = now.ToLocalTime().ToString("yyyy-MM-dd"),
             created_at = now.ToString("o"),
             updated_at = now.ToString("o")
@@ -141,7 +141,7 @@ public sealed class DiaryWriteService
         var nowIso = DateTime.UtcNow.ToString("o");
         // The patch is not conditional, so checking out an already closed visit overwrites its
         // checkout time and reading.
-        var patch = new { checked_out_at = nowIso, end_sensor_reading_reason = endKm, updated_at = nowIso };
+        var patch = new { check_out_at = nowIso, end_km = endKm, updated_at = nowIso };
         return await PatchAsync<DiarySiteVisit>(
                    $"/rest/v1/diary_site_visits?id=eq.{visitId}", patch)
                ?? throw new InvalidOperationException("Update diary_site_visits returned no row.");
@@ -274,14 +274,14 @@ public sealed class DiaryWriteService
             id = Guid.NewGuid(),
             tenant_id = WriteTenant,
             target_id = targetId,
-            created_by = userId,
+            author_id = userId,
             status = "raised",
-            issued_on_date = issuedOnDate.ToUniversalTime().ToString("o"),
+            raised_at = issuedOnDate.ToUniversalTime().ToString("o"),
             subject,
             description,
             location,
-            ref_number = refNum,
-            original_ref_snapshot = refNum,
+            local_ref = refNum,
+            formal_ref = refNum,
             created_at = nowIso,
             updated_at = nowIso
         };
@@ -307,7 +307,7 @@ public sealed class DiaryWriteService
         var userId = await _read.GetCurrentUserIdAsync();
 
         // Only formal SIs consume a server-allocated reference. Verbal instructions and agreements
-        // get a locally built reference and leave original_ref_snapshot null.
+        // get a locally built reference and leave formal_ref null.
         string? refNum = kind == "si"
             ? await AllocateFormalRefAsync(targetId, "si")
             : null;
@@ -323,19 +323,19 @@ public sealed class DiaryWriteService
             id = Guid.NewGuid(),
             tenant_id = WriteTenant,
             target_id = targetId,
-            created_by = userId,
+            author_id = userId,
             type = kind,
             status = "recorded",
             verbal_origin_id = verbalOriginId,
-            received_at = DateTime.UtcNow.ToString("o"),
+            issued_at = DateTime.UtcNow.ToString("o"),
             issued_on_site_date = issuedOnDate.ToString("yyyy-MM-dd"),
             subject,
             body,
             location,
             contractor_recipient = contractorRecipient,
             re_recipient_email = reRecipientEmail,
-            ref_number = snapshot,
-            original_ref_snapshot = refNum,
+            local_ref = snapshot,
+            formal_ref = refNum,
             created_at = nowIso,
             updated_at = nowIso
         };
@@ -415,14 +415,14 @@ public sealed class DiaryWriteService
             id = Guid.NewGuid(),
             tenant_id = WriteTenant,
             target_id = targetId,
-            created_by = userId,
+            author_id = userId,
             status = "requested",
-            issued_on_date = issuedOnDate.ToUniversalTime().ToString("o"),
+            requested_at = issuedOnDate.ToUniversalTime().ToString("o"),
             subject,
             description,
             location,
-            ref_number = refNum,
-            original_ref_snapshot = refNum,
+            local_ref = refNum,
+            formal_ref = refNum,
             created_at = nowIso,
             updated_at = nowIso
         };
@@ -468,7 +468,7 @@ public sealed class DiaryWriteService
         var patch = new
         {
             status = "closed_verified",
-            verified_at = nowIso,
+            closed_verified_at = nowIso,
             verified_by = userId,
             updated_at = nowIso
         };
@@ -500,7 +500,7 @@ public sealed class DiaryWriteService
             status = approved ? "approved" : "rejected",
             decided_at = nowIso,
             decided_by = userId,
-            decision_conditions = conditions,
+            conditions = conditions,
             updated_at = nowIso
         };
         return await PatchOneAsync<DiaryApproval>(
@@ -843,7 +843,7 @@ public sealed class DiaryWriteService
         var isInsert = row.Id == Guid.Empty;
         if (isInsert) row.Id = Guid.NewGuid();
 
-        // Stamp / clear practically_finished_at based on the boolean.
+        // Stamp / clear finished_at based on the boolean.
         var practicallyFinishedAt = row.PracticallyFinished ? nowIso : null;
 
         if (isInsert)
@@ -858,7 +858,7 @@ public sealed class DiaryWriteService
                 scope_note = row.ScopeNote,
                 location = row.Location,
                 practically_finished = row.PracticallyFinished,
-                practically_finished_at = practicallyFinishedAt,
+                finished_at = practicallyFinishedAt,
                 created_at = nowIso,
                 updated_at = nowIso
             };
@@ -873,7 +873,7 @@ public sealed class DiaryWriteService
                 scope_note = row.ScopeNote,
                 location = row.Location,
                 practically_finished = row.PracticallyFinished,
-                practically_finished_at = practicallyFinishedAt,
+                finished_at = practicallyFinishedAt,
                 updated_at = nowIso
             };
             // On update, falling back to the caller's row means an unparsable response still
