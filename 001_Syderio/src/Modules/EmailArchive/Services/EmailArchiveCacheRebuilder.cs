@@ -300,7 +300,7 @@ namespace Syderio.Modules.EmailArchive.Services
             try
             {
                 using var http = supabase.CreateAuthenticatedHttp();
-                var url = "https://backend.example/rest/v1/project_meta" +
+                var url = "/rest/v1/project_meta" +
                           $"?tenant_id=eq.{tenantId}&folder_template_override=not.is.null" +
                           "&select=project_id,folder_template_override";
                 var resp = await http.GetAsync(url).ConfigureAwait(false);
@@ -351,7 +351,7 @@ namespace Syderio.Modules.EmailArchive.Services
             try
             {
                 using var http = supabase.CreateAuthenticatedHttp();
-                var url = "https://backend.example/rest/v1/project_meta" +
+                var url = "/rest/v1/project_meta" +
                           $"?project_id=eq.{projectId}&select=folder_template_override";
                 var resp = await http.GetAsync(url).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return null;
@@ -393,7 +393,7 @@ namespace Syderio.Modules.EmailArchive.Services
                 // overrideJson is embedded raw, so it must already be a valid JSON object.
                 var body = $"{{\"tenant_id\":\"{tenantId}\",\"project_id\":\"{projectId}\",\"folder_template_override\":{overrideJson}}}";
                 using var content = new StringContent(body, Encoding.UTF8, "application/json");
-                var url = "https://backend.example/rest/v1/project_meta?on_conflict=tenant_id,project_id";
+                var url = "/rest/v1/project_meta?on_conflict=tenant_id,project_id";
                 var resp = await http.PostAsync(url, content).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                 {

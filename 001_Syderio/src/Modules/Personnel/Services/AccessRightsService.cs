@@ -318,7 +318,7 @@ namespace Syderio.Modules.Personnel.Services
         {
             using var http = _supabase.CreateAuthenticatedHttp();
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                $"https://example-project.supabase.example/rest/v1/rpc/{rpcName}")
+                $"/rest/v1/rpc/{rpcName}")
             { Content = new StringContent(jsonBody, Encoding.UTF8, "application/json") };
             using var resp = await http.SendAsync(req);
             // Non-success replies throw with the RPC name, the status code and the response body,
