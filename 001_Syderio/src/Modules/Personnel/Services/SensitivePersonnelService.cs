@@ -294,7 +294,7 @@ public sealed class SensitivePersonnelService
             staff_id = row.StaffId.ToString(),
             effective_from = row.EffectiveFrom,
             chargeout_rate_per_hour = row.ChargeoutRatePerHour,
-            source_notes = row.SourceNotes,
+            notes = row.SourceNotes,
             changed_by = row.ChangedBy,
             changed_at = row.ChangedAt?.ToString("o"),
         };
@@ -317,7 +317,7 @@ public sealed class SensitivePersonnelService
         {
             effective_from = row.EffectiveFrom,
             chargeout_rate_per_hour = row.ChargeoutRatePerHour,
-            source_notes = row.SourceNotes,
+            notes = row.SourceNotes,
             changed_by = row.ChangedBy,
             changed_at = row.ChangedAt?.ToString("o"),
         };

@@ -1,13 +1,14 @@
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Syderio.Data;
+using Syderio.Modules.Personnel.Models;
 using Syderio.Modules.Personnel.Services;
 using Syderio.Services;
 using Xunit;
 
 namespace Syderio.Tests;
 
-public class PersonnelAccessTests
+public class PersonnelCloudTests
 {
     /// <summary>Answers only requests addressed to the app's backend; anything else is a bad gateway.</summary>
     private sealed class BackendOnly(HttpMessageHandler cloud) : DelegatingHandler(cloud)
@@ -51,5 +52,24 @@ public class PersonnelAccessTests
         var overrides = await access.ListOverridesAsync(staff);
         Assert.Equal("view", AccessRightsService.EffectiveLevel(defaults["planner"], overrides["planner"]));
         Assert.Equal("edit", AccessRightsService.EffectiveLevel(defaults["diary"], "inherit"));
+    }
+
+    [Fact]
+    public async Task ChargeOutRateIsReadBackWithItsNotes()
+    {
+        var cloud = new CloudFake();
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var people = new SensitivePersonnelService(supabase);
+        var staff = Guid.NewGuid();
+
+        await people.UpsertRateAsync(new StaffRateRow
+            { StaffId = staff, EffectiveFrom = "2026-03-01", ChargeoutRatePerHour = 990m, SourceNotes = "Board rate 2026" }, "Ann");
+
+        var rate = Assert.Single(await people.ListRatesAsync(staff));
+        Assert.Equal((990m, "Board rate 2026", "Ann"), (rate.ChargeoutRatePerHour, rate.SourceNotes, rate.ChangedBy));
     }
 }
