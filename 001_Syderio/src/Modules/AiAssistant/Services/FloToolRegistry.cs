@@ -319,6 +319,14 @@ namespace Syderio.Modules.AiAssistant.Services
             if (byWords.Count > 1) return null;                        // ambiguous
 
             // Not in FloIndex — check the live portal project list before giving up.
+            return ResolvePortalProjectName(queryOrName);
+        }
+
+        // The portal half of ResolveProjectName, in a method of its own so the index half runs
+        // without loading WPF.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static string? ResolvePortalProjectName(string queryOrName)
+        {
             try
             {
                 if (System.Windows.Application.Current is not App app) return null;
@@ -495,31 +503,8 @@ namespace Syderio.Modules.AiAssistant.Services
             if (localMatches.Count == 0)
             {
                 var notSyncedReadSucceeded = false;
-                try
-                {
-                    if (System.Windows.Application.Current is App app)
-                    {
-                        var portal = new List<string>();
-                        if (app.TimesheetSync != null)
-                            notSyncedReadSucceeded = app.TimesheetSync.TryGetSharedProjectNames(out portal, out _);
-                        if (portal.Count > 0)
-                        {
-                            var exactInPortal = portal.FirstOrDefault(p =>
-                                string.Equals(p, queryOrName, StringComparison.OrdinalIgnoreCase));
-                            if (exactInPortal != null)
-                                // The project IS in the company's project list but its folder isn't on this PC. Saying that plainly beats "no project matches" when the user can see it.
-                                return $"\"{exactInPortal}\" is in the company's project list but isn't synced to this PC yet — the folder isn't on disk so I can't read it. In OneDrive, right-click the project's folder and choose \"Always keep on this device\", or wait for sync to finish, then ask me again.";
-                            var portalMatches = FilterByAllWords(portal, queryOrName);
-                            if (portalMatches.Count == 1)
-                                return $"\"{portalMatches[0]}\" is in the company's project list but isn't synced to this PC yet. In OneDrive, right-click that project's folder and choose \"Always keep on this device\", then ask me again.";
-                            if (portalMatches.Count > 1)
-                                return $"\"{queryOrName}\" matches {portalMatches.Count} projects in the company list that aren't synced to this PC: " +
-                                       string.Join(", ", portalMatches.Take(5).Select(c => $"\"{c}\"")) +
-                                       ". In OneDrive, right-click the one you want and choose \"Always keep on this device\".";
-                        }
-                    }
-                }
-                catch { }
+                var portalReply = PortalNotSyncedReply(queryOrName, ref notSyncedReadSucceeded);
+                if (portalReply != null) return portalReply;
                 // When either source failed, the reply says the project could not be checked
                 // instead of saying it does not exist.
                 if (!indexRead.Success || !notSyncedReadSucceeded)
@@ -535,6 +520,39 @@ namespace Syderio.Modules.AiAssistant.Services
             // resolved above.
             var sample = string.Join(", ", localMatches.Select(c => $"\"{c}\""));
             return $"\"{queryOrName}\" matches {localMatches.Count} projects — be more specific: {sample}.";
+        }
+
+        // The company-list half of ResolveOrError, in a method of its own so the index half runs
+        // without loading WPF. Null when the company list gives no answer.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static string? PortalNotSyncedReply(string queryOrName, ref bool notSyncedReadSucceeded)
+        {
+            try
+            {
+                if (System.Windows.Application.Current is App app)
+                {
+                    var portal = new List<string>();
+                    if (app.TimesheetSync != null)
+                        notSyncedReadSucceeded = app.TimesheetSync.TryGetSharedProjectNames(out portal, out _);
+                    if (portal.Count > 0)
+                    {
+                        var exactInPortal = portal.FirstOrDefault(p =>
+                            string.Equals(p, queryOrName, StringComparison.OrdinalIgnoreCase));
+                        if (exactInPortal != null)
+                            // The project IS in the company's project list but its folder isn't on this PC. Saying that plainly beats "no project matches" when the user can see it.
+                            return $"\"{exactInPortal}\" is in the company's project list but isn't synced to this PC yet — the folder isn't on disk so I can't read it. In OneDrive, right-click the project's folder and choose \"Always keep on this device\", or wait for sync to finish, then ask me again.";
+                        var portalMatches = FilterByAllWords(portal, queryOrName);
+                        if (portalMatches.Count == 1)
+                            return $"\"{portalMatches[0]}\" is in the company's project list but isn't synced to this PC yet. In OneDrive, right-click that project's folder and choose \"Always keep on this device\", then ask me again.";
+                        if (portalMatches.Count > 1)
+                            return $"\"{queryOrName}\" matches {portalMatches.Count} projects in the company list that aren't synced to this PC: " +
+                                   string.Join(", ", portalMatches.Take(5).Select(c => $"\"{c}\"")) +
+                                   ". In OneDrive, right-click the one you want and choose \"Always keep on this device\".";
+                    }
+                }
+            }
+            catch { }
+            return null;
         }
 
         // Path-safety resolver: joins `relativePath` under `projectRoot` and proves the result stays
