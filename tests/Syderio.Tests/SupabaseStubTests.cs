@@ -1,6 +1,7 @@
 using System.Net;
 using System.Reflection;
 using Syderio.Data;
+using Syderio.Modules.Chat.Services;
 using Syderio.Modules.Diary.Services;
 using Syderio.Services;
 using Xunit;
@@ -67,5 +68,27 @@ public sealed class SupabaseStubTests : IDisposable
         // The lower display_order comes first; the open visit belongs to the harbour site.
         Assert.Equal(new[] { ("Dam 2", false), ("Harbour Wall", true) }, sites.Select(site => (site.DisplayName, site.IsCheckedIn)));
         Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc), sites[0].LastVisitedAt);
+    }
+
+    [Fact]
+    public async Task AReactionIsInsertedAsTheTenantsRowForTheSignedInUser()
+    {
+        Guid user = Guid.NewGuid(), tenant = Guid.NewGuid(), thread = Guid.NewGuid(), message = Guid.NewGuid();
+        var server = new Server(path => path == "/auth/v1/token"
+            ? $"{{\"access_token\":\"token-2\",\"refresh_token\":\"r\",\"user\":{{\"id\":\"{user}\"}}}}"
+            : "[]");
+        using var db = new SyderioDatabase(Path.Combine(_folder, "syderio.db"));
+        using var supabase = new SupabaseClient(db);
+        typeof(SupabaseClient).GetProperty("HttpHandlerOverride", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(supabase, server);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("ann@example.com", "secret");
+
+        using (CloudFake.Tenant(tenant))
+            await new ChatService(supabase).AddReactionAsync(message, thread, "👍");
+
+        var (insert, body) = server.Seen.Last();
+        Assert.Equal((HttpMethod.Post, "/rest/v1/chat_reactions", "Bearer token-2"),
+            (insert.Method, insert.RequestUri!.PathAndQuery, insert.Headers.Authorization!.ToString()));
+        Assert.Equal($"{{\"tenant_id\":\"{tenant}\",\"thread_id\":\"{thread}\",\"message_id\":\"{message}\",\"user_id\":\"{user}\",\"emoji\":\"\\uD83D\\uDC4D\"}}", body);
     }
 }
