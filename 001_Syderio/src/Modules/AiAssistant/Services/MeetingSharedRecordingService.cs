@@ -408,7 +408,7 @@ public sealed class MeetingSharedRecordingService
         AudioFileName = AudioCompressor.CombinedMeetingPlaybackFileName,
         AudioContentType = shared.AudioContentType,
         AudioBytes = shared.AudioBytes,
-        AudioSha256 = shared.AudioSha256.ToLowerInvariant(),
+        AudioSha256 = shared.AudioSha256?.ToLowerInvariant() ?? "",
         KeepRecording = shared.KeepRecording,
         KeepTranscript = shared.KeepTranscript,
         KeepMinutes = shared.KeepMinutes,
@@ -457,7 +457,7 @@ public sealed class MeetingSharedRecordingService
         var projects = await GetListAsync<SharedMeetingProject>(http,
             $"/rest/v1/projects?id=in.({string.Join(',', projectIds.Select(id => id.ToString("D")))})&select=id,name",
             "The project names", cancellationToken).ConfigureAwait(false);
-        var names = projects.GroupBy(project => project.Id).ToDictionary(group => group.Key, group => group.First().Name.Trim());
+        var names = projects.GroupBy(project => project.Id).ToDictionary(group => group.Key, group => group.First().Name?.Trim() ?? "");
         return rows
             .Select(row => names.TryGetValue(row.ProjectId, out var name) ? row with { ProjectName = name } : row)
             .ToList();
