@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Syderio.Data;
 using Syderio.Modules.Planner.Models;
 using Syderio.Modules.Planner.Services;
 using Xunit;
@@ -68,5 +69,39 @@ public class PlannerTests
 
         // An update for a task no file created is dropped, not queued.
         Assert.Empty(PlannerFolder.Fold(new[] { Line(PlannerEventKind.Update, Monday, new Dictionary<string, object?> { ["title"] = "x" }) }));
+    }
+
+    [Fact]
+    public void ATaskAddedOnOnePcReadsBackOnAnotherAndItsCompletionComesBack()
+    {
+        var shared = Path.Combine(Path.GetTempPath(), "syderio-planner-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(shared);
+        try
+        {
+            using var annaDb = new SyderioDatabase(Path.Combine(shared, "anna.db"));
+            using var benDb = new SyderioDatabase(Path.Combine(shared, "ben.db"));
+            using var anna = new PlannerSync(shared, "anna", annaDb);
+            using var ben = new PlannerSync(shared, "ben", benDb);
+
+            var added = anna.CreateTask(" Send the Velddrif drawings ", "Bergrivier - Velddrif", "ben",
+                new DateOnly(2026, 3, 6), "Call the client first", notifyAssignee: true);
+            ben.RefreshFromDisk();
+            ben.RefreshFromDisk();
+
+            var seen = Assert.Single(benDb.GetAllPlannerTasks());
+            Assert.Equal((added.Id, "Send the Velddrif drawings", "Bergrivier - Velddrif", "ben", "anna"),
+                (seen.Id, seen.Title, seen.ProjectName, seen.AssignedTo, seen.CreatedBy));
+            Assert.Equal((new DateOnly(2026, 3, 6), true, new DateOnly(2026, 3, 5)), (seen.StartBy, seen.ReminderRequested, seen.ReminderDate));
+            Assert.Equal("Call the client first", Assert.Single(seen.Notes).Text);
+
+            ben.UpdateStatus(seen.Id, PlannerStatus.Completed);
+            anna.RefreshFromDisk();
+            var done = annaDb.GetPlannerTask(added.Id)!;
+            Assert.Equal((PlannerStatus.Completed, "ben", true), (done.Status, done.MarkedDoneBy, done.CompletionDate is not null));
+        }
+        finally
+        {
+            Directory.Delete(shared, true);
+        }
     }
 }

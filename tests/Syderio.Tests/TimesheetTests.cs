@@ -1,0 +1,122 @@
+using System.Reflection;
+using Syderio.Data;
+using Syderio.Models;
+using Syderio.Modules.Tally.Services;
+using Syderio.Modules.TimeTracker.Services;
+using Syderio.Services;
+using Xunit;
+
+namespace Syderio.Tests;
+
+/// <summary>ProjectResolver keeps the known project list in statics, so these tests run alone.</summary>
+[CollectionDefinition(nameof(TimesheetTests), DisableParallelization = true)]
+public sealed class TimesheetCollection { }
+
+[Collection(nameof(TimesheetTests))]
+public sealed class TimesheetTests : IDisposable
+{
+    private const string Day = "2026-12-01";
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "syderio-timesheet-" + Guid.NewGuid().ToString("N"));
+    private readonly SyderioDatabase _db;
+
+    public TimesheetTests()
+    {
+        Directory.CreateDirectory(_folder);
+        _db = new SyderioDatabase(Path.Combine(_folder, "syderio.db"));
+        ProjectResolver.KnownProjects = new[] { "Alpha", "Beta" };
+    }
+
+    public void Dispose()
+    {
+        ProjectResolver.KnownProjects = null;
+        _db.Dispose();
+        Directory.Delete(_folder, true);
+    }
+
+    private static DateTime At(int hour, int minute, int second = 0) => new(2026, 12, 1, hour, minute, second);
+
+    /// <summary>The capture with the project root the timesheet window loads into its resolver.</summary>
+    private ActivityTracker Tracker()
+    {
+        _db.AddProjectRoot(@"C:\Projects", "Projects", null, "extract");
+        var tracker = new ActivityTracker(new ProjectResolver());
+        tracker.Resolver.LoadRoots(_db.GetProjectRoots());
+        return tracker;
+    }
+
+    /// <summary>Captures every <paramref name="stepSeconds"/> from <paramref name="from"/>, stored as the capture tick stores them.</summary>
+    private void Capture(ActivityTracker tracker, DateTime from, int count, int stepSeconds, string process, string title, string detail)
+    {
+        for (int i = 0; i < count; i++)
+            _db.InsertActivity(tracker.Resolve(from.AddSeconds(i * stepSeconds), process, title, detail));
+    }
+
+    /// <summary>The signed-in person's TimesheetSync with its local data under the test folder.</summary>
+    private TimesheetSync Sync() => (TimesheetSync)Activator.CreateInstance(typeof(TimesheetSync),
+        BindingFlags.NonPublic | BindingFlags.Instance, null,
+        new object[] { Path.Combine(_folder, "shared"), "Anna", "anna@test", Path.Combine(_folder, "cache"), Path.Combine(_folder, "local") },
+        null)!;
+
+    [Fact]
+    public void CapturedWindowsAndFilesBecomeTheDaysSlots()
+    {
+        var tracker = Tracker();
+        Capture(tracker, At(9, 0), 10, 30, "WINWORD", "Plan.docx - Word", @"C:\Projects\Alpha\Plan.docx");
+        Capture(tracker, At(9, 5), 10, 30, "EXCEL", "Costs.xlsx - Excel", @"C:\Projects\Beta\Costs.xlsx");
+        Capture(tracker, At(9, 10), 10, 30, "notepad", "notes.txt - Notepad", "notes.txt - Notepad");
+        _db.InsertActivity(ActivityTracker.IdleRecord(At(9, 20)));
+
+        var blocks = new BlockManager(_db).RebuildBlocks(Day);
+
+        Assert.Equal(new (string?, DateTime, DateTime, string)[]
+            {
+                ("Alpha", At(9, 0), At(9, 5), "Auto"),
+                ("Beta", At(9, 5), At(9, 10), "Auto"),
+                (null, At(9, 10), At(9, 15), "Unknown"),
+            },
+            blocks.Select(b => (b.ProjectName, b.StartTime, b.EndTime, b.Confidence)));
+    }
+
+    [Fact]
+    public void AllocatedBlocksAreTotalledInTheReport()
+    {
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(9, 0), EndTime = At(10, 0), ProjectName = "Alpha", Confidence = "Auto" });
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(10, 0), EndTime = At(10, 30), Confidence = "Unknown" });
+        _db.InsertBlock(new TimeBlock
+        {
+            Date = Day, StartTime = At(17, 0), EndTime = At(19, 0), ProjectName = "Beta", Confidence = "Manual",
+            IsConfirmed = true, IsAdditionalTime = true, AdditionalTimePercent = 50,
+        });
+        // The user puts the unallocated half hour on Beta, as the block editor saves it.
+        var open = _db.GetBlocksForDate(Day).Single(b => b.ProjectName == null);
+        long oldId = open.Id;
+        (open.Id, open.ProjectName, open.Confidence, open.IsConfirmed) = (0, "Beta", "Manual", true);
+        _db.ReplaceBlock(oldId, open, new TimeBlockMutationContext("manual_pick", "user", null, "manual_pick", Day));
+
+        var sync = Sync();
+        Assert.True(sync.SyncDayToCsv(Day, _db.GetBlocksForDate(Day).Where(b => !b.IsIdle).ToList()));
+        var entries = sync.GetTimeEntries("Anna", At(0, 0), At(0, 0));
+
+        Assert.Equal(new[] { ("Alpha", 1.0), ("Beta", 0.5), ("Beta", 2.0) }, entries.Select(e => (e.Project, e.Hours)));
+        Assert.Equal((2.5, 1.0, 3.5), ReportHours.Split(entries));
+    }
+
+    [Fact]
+    public void TallyTotalsTheDayByProjectWithTimesheetDecisionsWinning()
+    {
+        var tracker = Tracker();
+        Capture(tracker, At(9, 0), 6, 10, "WINWORD", "Plan.docx - Word", @"C:\Projects\Alpha\Plan.docx");
+        Capture(tracker, At(9, 1), 3, 10, "notepad", "notes.txt - Notepad", "notes.txt - Notepad");
+        for (int i = 0; i < 6; i++) _db.InsertActivity(ActivityTracker.IdleRecord(At(9, 1, 30).AddSeconds(i * 10)));
+        // Alpha work inside a block the user booked to Beta counts for Beta.
+        Capture(tracker, At(9, 3, 0), 6, 10, "WINWORD", "Plan.docx - Word", @"C:\Projects\Alpha\Plan.docx");
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(9, 3), EndTime = At(9, 4), ProjectName = "Beta", Confidence = "Manual", IsConfirmed = true });
+
+        var day = new TallyDataService(_db).Load(At(0, 0));
+
+        Assert.Equal(new[] { ("Alpha", 1.0), ("Idle", 1.0), ("Beta", 1.0), ("Unallocated", 0.5) },
+            day.Projects.Select(p => (p.Name, Math.Round(p.Hours * 60, 6))));
+        Assert.Equal((3.5, 2.0, 0.5, 1.0), (Math.Round(day.TotalHours * 60, 6), Math.Round(day.AllocatedHours * 60, 6),
+            Math.Round(day.UnallocatedHours * 60, 6), Math.Round(day.IdleHours * 60, 6)));
+    }
+}
