@@ -104,4 +104,34 @@ public class PlannerTests
             Directory.Delete(shared, true);
         }
     }
+
+    [Fact]
+    public void AnUnfinishedLineIsReadOnceItArrivesAndBlocksTheVerifiedRefoldMeanwhile()
+    {
+        var shared = Path.Combine(Path.GetTempPath(), "syderio-planner-" + Guid.NewGuid().ToString("N"));
+        var benFile = Path.Combine(shared, "Personel", "ben", "planner.jsonl");
+        Directory.CreateDirectory(Path.GetDirectoryName(benFile)!);
+        try
+        {
+            using var db = new SyderioDatabase(Path.Combine(shared, "anna.db"));
+            using var anna = new PlannerSync(shared, "anna", db);
+            var done = Line(PlannerEventKind.Update, Monday.AddHours(1), new Dictionary<string, object?> { ["status"] = "Completed" }, "ben").ToJsonLine();
+            File.WriteAllText(benFile, Created(Monday).ToJsonLine() + "\n" + done[..20]);
+
+            anna.RefreshFromDisk();
+            Assert.Equal(PlannerStatus.New, db.GetPlannerTask(TaskId)!.Status);
+            Assert.Equal(("Personel/ben/planner.jsonl", "the last line is unfinished"),
+                (Assert.Single(anna.SourceHealth.Issues).FileKey, anna.SourceHealth.Issues[0].Reason));
+            Assert.False(anna.TryFullRefoldFromVerifiedSources());
+
+            File.AppendAllText(benFile, done[20..] + "\n");
+            anna.RefreshFromDisk();
+            Assert.True(anna.SourceHealth.IsComplete);
+            Assert.Equal(PlannerStatus.Completed, db.GetPlannerTask(TaskId)!.Status);
+        }
+        finally
+        {
+            Directory.Delete(shared, true);
+        }
+    }
 }

@@ -119,4 +119,45 @@ public sealed class TimesheetTests : IDisposable
         Assert.Equal((3.5, 2.0, 0.5, 1.0), (Math.Round(day.TotalHours * 60, 6), Math.Round(day.AllocatedHours * 60, 6),
             Math.Round(day.UnallocatedHours * 60, 6), Math.Round(day.IdleHours * 60, 6)));
     }
+
+    [Fact]
+    public void ARebuildKeepsConfirmedBlocksAndClearsProjectsNoLongerInTheList()
+    {
+        Capture(Tracker(), At(9, 0), 10, 30, "WINWORD", "Plan.docx - Word", @"C:\Projects\Alpha\Plan.docx");
+        // Rows stored under a project that has since left the list.
+        for (int i = 0; i < 10; i++)
+            _db.InsertActivity(new ActivityRecord { Timestamp = At(9, 5).AddSeconds(i * 30), Date = Day, ProcessName = "EXCEL",
+                WindowTitle = "Old.xlsx - Excel", Detail = @"C:\Old\Old.xlsx", ProjectName = "Gamma", Confidence = "Auto" });
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(9, 2), EndTime = At(9, 3), ProjectName = "Beta", Confidence = "Manual", IsConfirmed = true });
+        var manager = new BlockManager(_db);
+        manager.SetValidProjects(new[] { "Alpha", "Beta" });
+
+        var blocks = manager.RebuildBlocks(Day);
+
+        Assert.Equal(new (string?, DateTime, DateTime, bool)[]
+            {
+                ("Alpha", At(9, 0), At(9, 2), false), ("Beta", At(9, 2), At(9, 3), true),
+                ("Alpha", At(9, 3), At(9, 5), false), (null, At(9, 5), At(9, 10), false),
+            },
+            blocks.Select(b => (b.ProjectName, b.StartTime, b.EndTime, b.IsConfirmed)));
+    }
+
+    [Fact]
+    public void UnallocatedTimeIsReadApartAndABadRowFailsTheWholeMonth()
+    {
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(9, 0), EndTime = At(10, 0), ProjectName = "Alpha", Confidence = "Auto" });
+        _db.InsertBlock(new TimeBlock { Date = Day, StartTime = At(10, 0), EndTime = At(10, 30), Confidence = "Unknown" });
+        var sync = Sync();
+        sync.SyncDayToCsv(Day, _db.GetBlocksForDate(Day));
+
+        var booked = Assert.Single(sync.GetTimeEntries("Anna", At(0, 0), At(0, 0)));
+        Assert.Equal(("Alpha", 1.0), (booked.Project, booked.Hours));
+        var open = Assert.Single(sync.GetUnallocatedEntries("Anna", At(0, 0), At(0, 0)));
+        Assert.Equal(("Unallocated", "10:00", "10:30"), (open.Project, open.Start, open.End));
+
+        File.AppendAllText(Path.Combine(_folder, "local", "Personel", "Anna", "2026-12.csv"), "2026-12-02,9h00,10:00,Alpha,,Auto\n");
+        Assert.False(sync.TryGetTimeEntries("Anna", At(0, 0), At(0, 0), out var entries, out var error));
+        Assert.Empty(entries);
+        Assert.Equal("The timesheet file 2026-12.csv has a malformed row 4: invalid start time '9h00'.", error);
+    }
 }
