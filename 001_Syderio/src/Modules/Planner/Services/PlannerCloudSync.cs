@@ -695,7 +695,7 @@ public sealed class PlannerCloudSync
         await _supabase.EnsureFreshTokenAsync().ConfigureAwait(false);
         using var http = _supabase.CreateAuthenticatedHttp();
 
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://planner-cloud.example/rest/v1/planner_tasks?on_conflict=id")
+        using var req = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/planner_tasks?on_conflict=id")
         {
             Content = new StringContent(JsonSerializer.Serialize(payloads, Json), Encoding.UTF8, "application/json"),
         };
