@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Syderio.Data;
@@ -138,44 +137,28 @@ public class PlannerTests
         }
     }
 
-    /// <summary>The cloud's sign-in, project and staff lookups, keeping the planner upsert it is sent.</summary>
-    private sealed class PlannerCloud(Guid alpha, Guid ben) : HttpMessageHandler
-    {
-        public readonly TaskCompletionSource<(Uri Uri, string Body)> Upsert = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var path = request.RequestUri!.AbsolutePath;
-            if (path == "/rest/v1/planner_tasks") Upsert.TrySetResult((request.RequestUri, await request.Content!.ReadAsStringAsync(ct)));
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(path switch
-            {
-                "/auth/v1/token" => $"{{\"access_token\":\"t\",\"refresh_token\":\"r\",\"user\":{{\"id\":\"{Guid.NewGuid()}\",\"email\":\"anna@test\"}}}}",
-                "/rest/v1/projects" => $"[{{\"id\":\"{alpha}\",\"name\":\"Alpha\"}}]",
-                "/rest/v1/staff" => $"[{{\"profile_id\":\"{ben}\",\"name\":\"Ben\"}}]",
-                _ => "[]",
-            }) };
-        }
-    }
-
     [Fact]
     public async Task AnAddedTaskIsUpsertedToTheCompanysCloudTable()
     {
         Guid alpha = Guid.NewGuid(), ben = Guid.NewGuid(), tenant = Guid.NewGuid();
         var shared = Directory.CreateTempSubdirectory("syderio-planner-").FullName;
-        var cloud = new PlannerCloud(alpha, ben);
+        var cloud = new CloudReplies(path => path switch
+        {
+            "/rest/v1/projects" => $"[{{\"id\":\"{alpha}\",\"name\":\"Alpha\"}}]",
+            "/rest/v1/staff" => $"[{{\"profile_id\":\"{ben}\",\"name\":\"Ben\"}}]",
+            _ => "[]",
+        });
         using var db = new SyderioDatabase(Path.Combine(shared, "anna.db"));
-        using var supabase = new SupabaseClient(db);
-        typeof(SupabaseClient).GetProperty("HttpHandlerOverride", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .SetValue(supabase, cloud);
-        await supabase.InitializeAsync();
-        Assert.True((await supabase.SignInAsync("anna@test", "pw")).success);
+        using var supabase = await cloud.SignedIn(db, Guid.NewGuid());
         using var _ = CloudFake.Tenant(tenant);
         using var planner = new PlannerSync(shared, "anna", db);
         planner.AttachCloudSync(new PlannerCloudSync(supabase), null);
 
         var task = planner.CreateTask("Send the drawings", "Alpha", "Ben", new DateOnly(2026, 3, 6), null, notifyAssignee: true);
 
-        var (uri, body) = await cloud.Upsert.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // The push runs in the background.
+        for (int i = 0; i < 500 && !cloud.Seen.Any(s => s.Uri.AbsolutePath == "/rest/v1/planner_tasks"); i++) await Task.Delay(20);
+        var (uri, body) = cloud.Seen.Single(s => s.Uri.AbsolutePath == "/rest/v1/planner_tasks");
         Assert.Equal(new Uri(SupabaseClient.SupabaseUrl).Host, uri.Host);
         var row = JsonNode.Parse(body)!.AsArray().Single()!;
         Assert.Equal(new[] { task.Id.ToString(), tenant.ToString(), alpha.ToString(), ben.ToString(), "New", "2026-03-06", "2026-03-05", ben.ToString() },

@@ -160,4 +160,28 @@ public sealed class TimesheetTests : IDisposable
         Assert.Empty(entries);
         Assert.Equal("The timesheet file 2026-12.csv has a malformed row 4: invalid start time '9h00'.", error);
     }
+
+    [Fact]
+    public async Task ANewPcSeedsItsTimesheetFromTheCloudsTimeEntries()
+    {
+        Guid user = Guid.NewGuid(), alpha = Guid.NewGuid();
+        var cloud = new CloudReplies(path => path switch
+        {
+            "/rest/v1/projects" => $"[{{\"id\":\"{alpha}\",\"name\":\"Alpha\"}}]",
+            "/rest/v1/time_entries" => $"[{{\"entry_date\":\"2026-11-30\",\"start_time\":\"08:00:00\",\"end_time\":\"12:00:00\",\"project_id\":\"{alpha}\","
+                + "\"description\":\"Design\",\"confidence\":\"Manual\",\"is_additional_work\":true,\"additional_pct\":50}]",
+            _ => "[]",
+        });
+        using var supabase = await cloud.SignedIn(_db, user);
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var projects = new Syderio.Modules.Invoice.Services.ProjectNameLookup(supabase);
+        await projects.PreloadAsync();
+        var sync = Sync();
+
+        await sync.SeedLocalFromCloudAsync(supabase, projects);
+
+        Assert.Equal(new Uri(SupabaseClient.SupabaseUrl).Host, cloud.Seen.Single(s => s.Uri.AbsolutePath == "/rest/v1/time_entries").Uri.Host);
+        var entry = Assert.Single(sync.GetTimeEntries("Anna", new DateTime(2026, 11, 1), new DateTime(2026, 11, 30)));
+        Assert.Equal(("Alpha", "08:00", "12:00", "Design", 4.0, 2.0), (entry.Project, entry.Start, entry.End, entry.Description, entry.Hours, ReportHours.Additional(entry)));
+    }
 }

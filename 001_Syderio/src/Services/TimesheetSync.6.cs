@@ -14,8 +14,8 @@ namespace Syderio.Services;
 
 public partial class TimesheetSync
 {
-    // Base address of the cloud time-entry table read by the seed.
-    private const string SeedTimeEntriesUrl = "https://your-project.supabase.example/rest/v1/time_entries";
+    // The cloud time-entry table read by the seed, below the signed-in client's base address.
+    private const string SeedTimeEntriesUrl = "/rest/v1/time_entries";
 
     /// <summary>
     /// Find the folder holding the newest Setup installer among the known
