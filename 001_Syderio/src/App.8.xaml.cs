@@ -724,7 +724,7 @@ namespace Syderio
                             PhoneStore = phoneSupabase is { } sb
                                 ? SupabasePhoneStore.ForDesktop(
                                     () => sb.CreateAuthenticatedHttp(),
-                                    "https://cloud-project.example",
+                                    SupabaseClient.SupabaseUrl,
                                     () => CurrentTenantId,
                                     site,
                                     () => sb.ForceRefreshTokenAsync())
@@ -732,7 +732,7 @@ namespace Syderio
                             ListMirror = phoneSupabase is { } mb
                                 ? SupabaseCloudListMirror.ForDesktop(
                                     () => mb.CreateAuthenticatedHttp(),
-                                    "https://cloud-project.example",
+                                    SupabaseClient.SupabaseUrl,
                                     () => CurrentTenantId,
                                     () => IsTenantOwner,
                                     () => mb.ForceRefreshTokenAsync())
@@ -740,7 +740,7 @@ namespace Syderio
                             CloudDevices = cloudCompany && _supabase is { } cb
                                 ? SupabaseCloudDevices.ForDesktop(
                                     () => cb.CreateAuthenticatedHttp(),
-                                    "https://cloud-project.example",
+                                    SupabaseClient.SupabaseUrl,
                                     () => CurrentTenantId,
                                     site,
                                     () => cb.ForceRefreshTokenAsync())
@@ -749,7 +749,7 @@ namespace Syderio
                             OAuthClient = _supabase is { } ob
                                 ? new Func<CloudProvider, CloudOAuthClient>(SupabaseCloudOAuthClients.ForDesktop(
                                     () => ob.CreateAuthenticatedHttp(),
-                                    "https://cloud-project.example",
+                                    SupabaseClient.SupabaseUrl,
                                     () => CurrentTenantId,
                                     site,
                                     () => ob.ForceRefreshTokenAsync()).For)

@@ -64,7 +64,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 using var http = sb.CreateAuthenticatedHttp();
                 // The tenant filter is added only when TenantContext.ReadFilter is non-empty.
                 // Otherwise the query returns PM rows for every tenant the token can read.
-                var qs = $"https://backend.example/rest/v1/project_meta" +
+                var qs = $"/rest/v1/project_meta" +
                          $"?flo_role=eq.pm&select=project_id" +
                          (tid != Guid.Empty ? $"&tenant_id=eq.{tid}" : "");
                 using var resp = await http.GetAsync(qs, ct).ConfigureAwait(false);
@@ -112,7 +112,7 @@ namespace Syderio.Modules.AiAssistant.Services
                     var unresolvedSet = unresolved.ToHashSet();
                     var returnedIds = new HashSet<Guid>();
                     var idList = string.Join(",", unresolved.Select(g => g.ToString()));
-                    var nameUrl = "https://backend.example/rest/v1/projects"
+                    var nameUrl = "/rest/v1/projects"
                                   + $"?id=in.({idList})&select=id,name";
                     using var nameResp = await http.GetAsync(nameUrl, ct).ConfigureAwait(false);
                     if (!nameResp.IsSuccessStatusCode)
@@ -233,7 +233,7 @@ namespace Syderio.Modules.AiAssistant.Services
             {
                 // Exact authoritative row for the confirmed tenant AND project.
                 // The caller must never substitute a name-only lookup here.
-                var url = "https://backend.example/rest/v1/project_meta" +
+                var url = "/rest/v1/project_meta" +
                           $"?tenant_id=eq.{tenantId}&project_id=eq.{projectId}&select=tenant_id,project_id,flo_role";
                 using var resp = await http.GetAsync(url, ct).ConfigureAwait(false);
                 string body = "";
@@ -367,7 +367,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 // reported as possibly completed on the server, because the request may already be
                 // in flight.
                 requestSent = true;
-                using var resp = await http.PostAsync("https://backend.example/rest/v1/project_meta?on_conflict=tenant_id,project_id&select=tenant_id,project_id,flo_role", content, ct).ConfigureAwait(false);
+                using var resp = await http.PostAsync("/rest/v1/project_meta?on_conflict=tenant_id,project_id&select=tenant_id,project_id,flo_role", content, ct).ConfigureAwait(false);
                 string detail = "";
                 try { detail = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false); } catch { }
                 return TryValidateFloRoleUpsertResponse((int)resp.StatusCode, detail, tenantId, projectId, floRole, out var confirmError)

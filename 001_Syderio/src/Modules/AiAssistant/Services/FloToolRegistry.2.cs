@@ -501,7 +501,7 @@ public sealed partial class FloToolRegistry
 
             using var http = supabase.CreateAuthenticatedHttp();
             var safeLimit = Math.Max(1, limit);
-            var url = "https://staff-directory.example/rest/v1/staff"
+            var url = "/rest/v1/staff"
                 + $"?select=name,email,job_title,department,phone,active&active=eq.true&order=name&limit={safeLimit}";
             // The characters , ( ) and * are replaced with spaces because they would break out of
             // the or=(...) filter and its ilike wildcards. For example, "a,b" becomes "a b". The
