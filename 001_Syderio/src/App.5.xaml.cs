@@ -386,6 +386,7 @@ namespace Syderio
             _diaryRegisterMirror?.Dispose();
             _invoiceMirror?.Dispose();
             _plannerToast?.Dispose();
+            _chatNotifications?.Dispose();
             _qProjectPathMigration?.Dispose();
             _sharedDataRetryTimer?.Dispose();
             _sharedDataFreshnessTimer?.Dispose();
@@ -607,6 +608,7 @@ namespace Syderio
             _diaryRegisterMirror?.Dispose();
             _invoiceMirror?.Dispose();
             _plannerToast?.Dispose();
+            _chatNotifications?.Dispose();
             _qProjectPathMigration?.Dispose();
             _sharedDataRetryTimer?.Dispose();
             _sharedDataFreshnessTimer?.Dispose();

@@ -471,6 +471,9 @@ namespace Syderio
                         }));
                     };
                     _diaryRegisterMirror.Start();
+                    Guid.TryParse(_supabase.CurrentUser?.Id, out Guid chatUserId);
+                    _chatNotifications = new Modules.Chat.Services.ChatNotificationWorker(_supabase, chatUserId, _trayIcon);
+                    _chatNotifications.Start();
                     try
                     {
                         string? documentsRoot = null;

@@ -74,6 +74,7 @@ public partial class App : Application
     private DiaryRegisterMirrorWorker? _diaryRegisterMirror;
     private InvoiceMirrorWorker? _invoiceMirror;
     private PlannerToastService? _plannerToast;
+    private Modules.Chat.Services.ChatNotificationWorker? _chatNotifications;
     private FloIndexRepository? _floIndexRepo;
     private FloIndexingWorker? _floIndexWorker;
     private FloProjectSummaryService? _floSummary;
