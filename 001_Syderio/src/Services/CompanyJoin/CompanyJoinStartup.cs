@@ -229,7 +229,7 @@ internal static class CompanyJoinStartup
         SyderioDatabase? db = app.Database;
         if (db is null) return null;
         string first = db.GetSetting("FirstName") ?? "";
-        string last = db.GetSetting("LastName") ?? "";
+        string last = db.GetSetting("Surname") ?? "";
         // With only a first name saved, the trailing space is trimmed off. With neither saved, the
         // empty result becomes null, so the flow gets no suggestion.
         string name = (first + " " + last).Trim();

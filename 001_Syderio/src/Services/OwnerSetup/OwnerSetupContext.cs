@@ -136,7 +136,7 @@ internal static class OwnerSetupHost
         // Falls back to first and last name from settings; when one is empty, Trim removes the
         // leftover space.
         var ownerName = app.TimesheetSync?.UserName
-            ?? ((db.GetSetting("FirstName") + " " + db.GetSetting("LastName")).Trim());
+            ?? ((db.GetSetting("FirstName") + " " + db.GetSetting("Surname")).Trim());
 
         // Read on each call, so a folder set during setup is seen by later steps.
         string DataFolder() => app.TimesheetSync?.TimesheetsFolder;
