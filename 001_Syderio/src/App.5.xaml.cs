@@ -319,7 +319,7 @@ namespace Syderio
                     // the sync, planner and diary services it does not have.
                     _shellWindow = _farmOnly
                         ? new ShellWindow(_db, null, null, _supabase, null, null, _farmGent, true)
-                        : new ShellWindow(_db, _sync, _plannerSync, _supabase, _diaryRead, null, _farmGent, false);
+                        : new ShellWindow(_db, _sync, _plannerSync, _supabase, _diaryRead, _diaryWrite, _farmGent, false);
                 }
 
                 _shellWindow.Show();
