@@ -668,7 +668,7 @@ public partial class App : Application
             Syderio.Services.SupabaseClient sb = _supabase;
             var cloud = Syderio.Modules.FloSync.Services.ShareCloudRest.ForDesktop(
                 () => sb.CreateAuthenticatedHttp(),
-                "https://YOUR_PROJECT_REF.supabase.co",
+                Syderio.Services.SupabaseClient.SupabaseUrl,
                 () => CurrentTenantId,
                 () => sb.ForceRefreshTokenAsync());
 
