@@ -1,3 +1,6 @@
+using Syderio.Data;
+using Syderio.Modules.Personnel.Models;
+using Syderio.Modules.Personnel.Services;
 using Syderio.Modules.Personnel.Services.Payroll;
 using Xunit;
 
@@ -64,5 +67,29 @@ public class PayrollTests
 
         var finding = Assert.Single(EasyFileValidator.Validate(file));
         Assert.Equal(new EasyFileValidator.Finding(3, 3060, "ID number fails the modulus 13 check."), finding);
+    }
+
+    [Fact]
+    public async Task DraftPayslipCarriesItsAllowanceAndMedicalCreditToTheIrp5AndThePdf()
+    {
+        var cloud = new CloudReplies(path => path switch
+        {
+            "/rest/v1/payroll_tax_year" => "[{\"tax_year\":2026,\"primary_rebate\":17235,\"uif_rate\":0.01,\"uif_monthly_ceiling\":17712,\"sdl_rate\":0.01,\"medical_credit_main\":364}]",
+            "/rest/v1/payroll_tax_bracket" => "[{\"income_from\":0,\"income_to\":999999999,\"base_tax\":0,\"marginal_rate\":0.18}]",
+            "/rest/v1/staff_pay_package" => "[{\"annual_gross_salary\":240000,\"nontax_allowance_monthly\":300,\"medical_aid_monthly\":2000,\"medical_main_beneficiaries\":1}]",
+            _ => "[]",
+        });
+        var supabase = await cloud.SignedIn(new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db")), Guid.NewGuid());
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+
+        var row = await new PayslipService(supabase).ComputeDraftAsync(Guid.NewGuid(), 2025, 4);
+
+        var month = PayslipMonth.FromBreakdown(row!.Period, row.Breakdown)!;
+        var irp5 = TaxCertificateBuilder.Build(new CertificateEmployee(), [month], 2026, 2, "7123456784");
+        Assert.Equal((300m, 364m), (irp5.Amount(3714), irp5.Amount(4116)));
+        var run = FloPayContext.ToRunEmployee(row, "ACME").Line!;
+        Assert.Equal((4, 300m), (run.CalendarMonth, run.NonTaxAllowance));
+        Assert.Contains("<td>CELL PHONE ALLOWANCE</td><td class='num'></td><td class='num'></td><td class='num'>R 300.00</td>",
+            PayslipPdf.BuildHtml("Acme", new StaffMember { Name = "Thabo" }, row, null));
     }
 }
