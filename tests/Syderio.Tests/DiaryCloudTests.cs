@@ -76,4 +76,45 @@ public class DiaryCloudTests
         await write.UpsertActivityStatusAsync(new DiaryActivityStatus { DiaryEntryId = entry, Status = "done", PracticallyFinished = true });
         Assert.NotNull(Assert.Single(await read.ListActivityStatusForEntryAsync(entry)).FinishedAt);
     }
+
+    [Fact]
+    public async Task EscalatedVerbalInstructionComesBackAsAnSiWithItsReference()
+    {
+        var cloud = new CloudFake { Rpc = (name, _) => name == "diary_alloc_formal_ref" ? "SI-004" : null };
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var read = new DiaryReadService(supabase, db, null!, "site@test");
+        var write = new DiaryWriteService(supabase, read);
+        var site = Guid.NewGuid();
+
+        await write.CreateInstructionAsync(site, new DateTime(2026, 3, 5), "verbal", "Move door", "Shift D4 300 mm", "Block B", "Builder Co", null);
+        var verbal = Assert.Single(await read.ListInstructionsAsync(site));
+        var si = await write.EscalateVerbalToSiAsync(verbal);
+
+        Assert.Equal(("si", "SI-004", "SI-004", site, "Builder Co"), (si.Type, si.FormalRef, si.LocalRef, si.TargetId, si.ContractorRecipient));
+        Assert.Equal(verbal.Id.ToString(), cloud.Rows("diary_instructions").Single(r => r["type"]!.ToString() == "si")["verbal_origin_id"]!.ToString());
+    }
+
+    [Fact]
+    public async Task RemovedSiteContactLeavesTheProjectList()
+    {
+        var cloud = new CloudFake();
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var read = new DiaryReadService(supabase, db, null!, "site@test");
+        var write = new DiaryWriteService(supabase, read);
+        var project = Guid.NewGuid();
+
+        var gone = await write.UpsertProjectPersonnelAsync(new ProjectPersonnel { ProjectId = project, Name = "Piet", Role = "Foreman" });
+        await write.UpsertProjectPersonnelAsync(new ProjectPersonnel { ProjectId = project, Name = "Anna", Role = "Engineer" });
+        await write.DeleteProjectPersonnelAsync(gone.Id);
+
+        Assert.Equal("Anna", Assert.Single(await read.ListProjectPersonnelAsync(project)).Name);
+    }
 }

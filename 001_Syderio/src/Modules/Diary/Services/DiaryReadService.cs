@@ -316,7 +316,7 @@ public sealed class DiaryReadService
         {
             var result = await _supabase.Client.From<ProjectPersonnel>()
                 .Filter("project_id", Operator.Equals, projectId.ToString())
-                .Filter("deleted_at", Operator.Is, "null")
+                .Filter("archived_at", Operator.Is, "null")
                 .Get();
             // Descending on a bool puts true first, so internal staff are listed before outside
             // contacts, and each group is sorted by name.

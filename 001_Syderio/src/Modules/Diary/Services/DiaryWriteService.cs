@@ -1067,8 +1067,9 @@ public sealed class DiaryWriteService
         try
         {
             var raw = await resp.Content.ReadAsStringAsync();
-            var jsonOpts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var list = JsonSerializer.Deserialize<List<T>>(raw, jsonOpts);
+            // Read under the models' [Column] names, as the typed Postgrest reads do.
+            var list = Newtonsoft.Json.JsonConvert.DeserializeObject<List<T>>(raw,
+                new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new Supabase.Postgrest.PostgrestContractResolver() });
             return list is { Count: > 0 } ? list[0] : null;
         }
         catch (Exception ex)
