@@ -132,12 +132,12 @@ public sealed partial class FloToolRegistry
         // 2.5). Only the JSON value kind is checked first.
         var extendBy = input.TryGetProperty("extend_by_days", out var eb) && eb.ValueKind == JsonValueKind.Number ? eb.GetInt32() : 0;
         string? note = input.TryGetProperty("note", out var no) && no.ValueKind == JsonValueKind.String ? no.GetString() : null;
-        string? assignTo = input.TryGetProperty("assign_to", out var at) && at.ValueKind == JsonValueKind.String ? at.GetString() : null;
-        var waitingDays = input.TryGetProperty("waiting_days", out var wd) && wd.ValueKind == JsonValueKind.Number ? wd.GetInt32() : 0;
+        string? assignTo = input.TryGetProperty("reassign_to", out var at) && at.ValueKind == JsonValueKind.String ? at.GetString() : null;
+        var waitingDays = input.TryGetProperty("hold_days", out var wd) && wd.ValueKind == JsonValueKind.Number ? wd.GetInt32() : 0;
         // Zero extend_by_days counts as "nothing requested" and so does zero or negative
-        // waiting_days. A negative extend_by_days still counts as a request.
+        // hold_days. A negative extend_by_days still counts as a request.
         if (string.IsNullOrWhiteSpace(newDueRaw) && extendBy == 0 && string.IsNullOrWhiteSpace(note) && string.IsNullOrWhiteSpace(assignTo) && waitingDays <= 0)
-            return "Tell me what to change — a new due date (or extend_by_days), a note to add, waiting_days to put it on hold, or assign_to.";
+            return "Tell me what to change — a new due date (or extend_by_days), a note to add, hold_days to put it on hold, or reassign_to.";
 
         var app = System.Windows.Application.Current as App;
         var db = app?.Database; var ps = _plannerSync;
@@ -223,7 +223,7 @@ public sealed partial class FloToolRegistry
         }
 
         DateOnly? newDue = null;
-        // A positive waiting_days takes precedence over any date change. newDue stays null here,
+        // A positive hold_days takes precedence over any date change. newDue stays null here,
         // so new_due_date and extend_by_days are silently ignored when a task is put on hold, and
         // an invalid date string is never checked in that case.
         if (waitingDays <= 0)
