@@ -1,4 +1,6 @@
 using System.Security.Cryptography;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Syderio.Modules.FloDrive.Services;
 using Syderio.Modules.FloDrive.Services.QDriveLock;
 using Syderio.Modules.FloSync.QDriveLock;
@@ -89,5 +91,22 @@ public class FloDriveTests
     {
         Assert.Equal("Plans", PersonalFolderName.Suggest(@"D:\Work\Plans\"));
         Assert.Equal("Drive E", PersonalFolderName.Suggest(@"e:\"));
+    }
+
+    [Theory]
+    [InlineData("Syderio.Recovery.MutexInterop.cs", "FloDriveMutexInterop")]
+    [InlineData("Syderio.Recovery.VirtDiskInterop.cs", "FloDriveDirectVolume FloDriveVirtDisk FloDriveVhdCompactor")]
+    public void TheSourcesTheMountScriptsAddTypeCompileAsCSharp5(string resource, string calledTypes)
+    {
+        // Windows PowerShell 5.1's Add-Type compiles C# 5 against .NET Framework's mscorlib and System.
+        using var reader = new StreamReader(typeof(FloDriveDriveMapper).Assembly.GetManifestResourceStream(resource)!);
+        var source = CSharpSyntaxTree.ParseText(reader.ReadToEnd(), new CSharpParseOptions(LanguageVersion.CSharp5));
+        var framework = new[] { "mscorlib.dll", "System.dll" }
+            .Select(dll => MetadataReference.CreateFromFile(Path.Combine(AppContext.BaseDirectory, "net48", dll)));
+        var compilation = CSharpCompilation.Create("AddType", new[] { source }, framework,
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
+
+        Assert.Empty(compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error).Select(d => d.ToString()));
+        Assert.All(calledTypes.Split(' '), type => Assert.NotNull(compilation.GetTypeByMetadataName("Syderio.Shared." + type)));
     }
 }

@@ -424,8 +424,9 @@ namespace Syderio.Shared
         {
             // The disk number is parsed from the text after \\.\PhysicalDrive. Any other form is
             // refused.
+            int diskNumber;
             if (devicePath == null || !devicePath.StartsWith(@"\\.\PhysicalDrive", StringComparison.OrdinalIgnoreCase)
-                || !int.TryParse(devicePath.Substring(@"\\.\PhysicalDrive".Length), out int diskNumber))
+                || !int.TryParse(devicePath.Substring(@"\\.\PhysicalDrive".Length), out diskNumber))
             {
                 return "the physical disk path could not be read: " + devicePath;
             }
