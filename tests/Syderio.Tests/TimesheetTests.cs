@@ -29,6 +29,7 @@ public sealed class TimesheetTests : IDisposable
     public void Dispose()
     {
         ProjectResolver.KnownProjects = null;
+        ProjectResolver.Learned = null;
         _db.Dispose();
         Directory.Delete(_folder, true);
     }
@@ -75,6 +76,57 @@ public sealed class TimesheetTests : IDisposable
                 (null, At(9, 10), At(9, 15), "Unknown"),
             },
             blocks.Select(b => (b.ProjectName, b.StartTime, b.EndTime, b.Confidence)));
+    }
+
+    [Fact]
+    public void AppWindowsAreStoredInTheFormsTheirReadersParseAndReachTheProjectsLearnedForThem()
+    {
+        var tracker = Tracker();
+        var learned = ProjectResolver.Learned = new AllocationMemory(_db);
+        learned.Learn("Teams", "Site walk", "Alpha");
+        learned.Learn("Outlook", "Tender 12", "Beta");
+        learned.Learn("Outlook", "subj:Levels check", "Alpha");
+        learned.LearnChatProject("ChatGPT", "Drainage", "Beta");
+        void Take(int minute, string process, string title, CaptureReading reading)
+            => _db.InsertActivity(tracker.Resolve(At(9, minute), process, title, reading));
+
+        Take(0, "ms-teams", "Chat | Site walk | Microsoft Teams", new CaptureReading());
+        Take(1, "OUTLOOK", "RE: Levels - Message (HTML)", new CaptureReading(
+            OutlookItem: "Outlook mode: read\nFolder: Tender 12\nSubject: RE: Levels\nFrom: Jo Smith\n\nSee the levels."));
+        Take(2, "olk", "Levels check - jo@contoso.com - Outlook", new CaptureReading());
+        Take(3, "ChatGPT", "ChatGPT", new CaptureReading(ChatHeader: new[] { "Project: Drainage", "Outfall levels", "Chat actions" }));
+        Take(4, "chrome", "Levels.xlsx - Google Chrome",
+            new CaptureReading(Address: "contoso.sharepoint.com/sites/Work/Shared%20Documents/Alpha/Levels.xlsx?web=1"));
+
+        Assert.Equal(new (string, string?, string)[]
+            {
+                ("[Teams] Chat | Site walk | Microsoft Teams", "Alpha", "Learned"),
+                ("[Outlook] Tender 12 — RE: Levels — Jo Smith", "Beta", "Learned"),
+                ("[olk] Levels check", "Alpha", "Learned"),
+                ("[ChatGPT] Drainage — Outfall levels", "Beta", "Learned"),
+                ("https://contoso.sharepoint.com/sites/Work/Shared Documents/Alpha/Levels.xlsx", "Alpha", "Auto"),
+            },
+            _db.GetActivitiesForDate(Day).Select(a => (a.Detail, a.ProjectName, a.Confidence)));
+    }
+
+    [Fact]
+    public void AChatsHeaderAndCleanedMessagesAreKeptForTheAllocatorExceptForAPrivateChat()
+    {
+        var tracker = Tracker();
+        ConversationExclusions.Add(_db, "Secret plan");
+        foreach (var (minute, title) in new[] { (0, "Outfall levels"), (1, "Secret plan") })
+        {
+            var reading = new CaptureReading(ChatHeader: new[] { "Project: Drainage", title, "Chat actions" },
+                ChatMessages: new[] { "Check https://example.com/levels please", "Ring 0821234567 or jo@contoso.com", "Check https://example.com/old please" });
+            var record = tracker.Resolve(At(9, minute), "ChatGPT", "ChatGPT", reading);
+            _db.InsertActivity(record);
+            ActivityTracker.KeepConversation(_db, record, reading);
+        }
+
+        var kept = Assert.Single(_db.GetConversationEvidenceForDate(Day));
+        Assert.Equal(("ChatGPT", "ChatGPT", "Drainage", "Outfall levels", At(9, 0)),
+            (kept.ProcessName, kept.AppTag, kept.ProjectChip, kept.ChatTitle, kept.Timestamp));
+        Assert.Equal(new[] { "Check [link] please", "Ring [number] or [email]" }, kept.UserMessages);
     }
 
     [Fact]

@@ -1148,7 +1148,7 @@ namespace Syderio.Services
         /// Subject part of an Outlook window title, without the Outlook and account suffixes.
         /// Null for standard folder names and for text that still holds an address.
         /// </summary>
-        private static string? ResolveFromOutlookTitle(string? title)
+        internal static string? ResolveFromOutlookTitle(string? title)
         {
             if (string.IsNullOrWhiteSpace(title)) return null;
             // Strip " - Outlook" suffix

@@ -50,6 +50,7 @@ public partial class MainWindow : Window
     private int _captureIntervalSeconds = 5;
     private bool _captureEnabled = true;
     private bool _documentTextEvidenceEnabled;
+    private bool _conversationCaptureEnabled;
     private bool _captureClosed;
     private bool _forceClose;
     private string? _loggingStoppedUntilText;
@@ -186,6 +187,7 @@ public partial class MainWindow : Window
         _captureIntervalSeconds = settings.CaptureIntervalSeconds;
         _captureEnabled = settings.CaptureEnabled;
         _documentTextEvidenceEnabled = settings.DocumentTextEvidenceEnabled;
+        _conversationCaptureEnabled = settings.ConversationCaptureEnabled;
     }
 
     // ---------- capture ----------
@@ -194,8 +196,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// One capture: the away time ends in the idle prompt, an idle moment is stored as idle, and
-    /// otherwise the foreground window is stored as activity. Only the holder of the capture lease
-    /// writes, so two windows on one database never capture twice.
+    /// otherwise the foreground window is stored as activity, and what a chat window showed as
+    /// conversation evidence. Only the holder of the capture lease writes, so two windows on one
+    /// database never capture twice.
     /// </summary>
     private void CaptureTimer_Tick(object? sender, EventArgs e)
     {
@@ -217,11 +220,14 @@ public partial class MainWindow : Window
         var away = _idleDetector.Observe(now, idleFor);
         try
         {
-            var record = idle ? ActivityTracker.IdleRecord(now) : _tracker.Capture(now);
+            var captured = idle ? null : _tracker.Capture(now, _documentTextEvidenceEnabled, _conversationCaptureEnabled);
+            var record = idle ? ActivityTracker.IdleRecord(now) : captured?.Record;
             if (record != null)
             {
                 record.Machine = Environment.MachineName;
                 _db.InsertActivity(record);
+                if (_conversationCaptureEnabled && captured?.Reading is { } reading)
+                    ActivityTracker.KeepConversation(_db, record, reading);
                 if (_viewDate.Date == now.Date) _isDirty = true;
             }
         }
