@@ -128,8 +128,12 @@ public sealed class SyderioApiClient
     /// </summary>
     private ISyderioTokenSource? Tokens =>
         _useAppSession
-            ? (System.Windows.Application.Current as App)?.Supabase
+            ? AppSession()
             : _tokens;
+
+    /// <summary>The app's session, read in a method of its own so a client given its tokens runs without WPF.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static ISyderioTokenSource? AppSession() => (System.Windows.Application.Current as App)?.Supabase;
 
     public Task<string> PostClaudeAsync(string json, TimeSpan timeout, CancellationToken ct = default) =>
         PostForStringAsync(ClaudeMessagesPath, () => JsonContent(json), timeout, ct);

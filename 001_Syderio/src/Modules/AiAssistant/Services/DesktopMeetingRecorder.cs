@@ -5,19 +5,204 @@ using NAudio.Wave.SampleProviders;
 namespace Syderio.Modules.AiAssistant.Services;
 
 /// <summary>
-/// The desktop meeting recorder's files: each lane (microphone, computer audio) is one WAV, or
-/// a run of segments "name.wav", "name-2.wav", "name-3.wav"… when capture restarted; the
+/// The desktop meeting recorder: it records the microphone and the computer's own audio (what the
+/// default output device plays) into a session folder, one lane file each. Each lane is one WAV,
+/// or a run of segments "name.wav", "name-2.wav", "name-3.wav"… when capture restarted; the
 /// transcription copy is one 16 kHz mono mix of both lanes. Listeners hear of a capture failure
-/// through <see cref="Faulted"/>.
+/// through <see cref="Faulted"/>. Capture runs on Windows only.
 /// </summary>
-public sealed class DesktopMeetingRecorder
+public sealed class DesktopMeetingRecorder : IDisposable
 {
     public const int TranscriptionSampleRate = 16000;
 
     // A mix may fall short of its inputs by rounding in the resampler, never by more.
     private static readonly TimeSpan MixTolerance = TimeSpan.FromMilliseconds(250);
 
+    private readonly object _gate = new();
+    private readonly List<CaptureLane> _lanes = new();
+    private RecorderState _state = RecorderState.Idle;
+    private string _sessionDirectory = "";
+
+    public event EventHandler<RecorderStateChangedEventArgs>? StateChanged;
+
     public event EventHandler<RecorderFaultEventArgs>? Faulted;
+
+    /// <summary>
+    /// Starts both lanes into the session folder: the default microphone as 44.1 kHz 16-bit mono
+    /// (as the diary's recorder takes it) and the default output device looped back in its own
+    /// format. A recorder records once; if either lane cannot start, nothing is left running.
+    /// </summary>
+    public void Start(string sessionDirectory)
+    {
+        lock (_gate)
+        {
+            if (_state != RecorderState.Idle)
+                throw new InvalidOperationException("This recorder has already recorded.");
+            _sessionDirectory = sessionDirectory;
+        }
+        try
+        {
+            if (WaveInEvent.DeviceCount == 0)
+                throw new InvalidOperationException("No microphone / audio input device was found on this PC.");
+            StartLane(new WaveInEvent { WaveFormat = new WaveFormat(44100, 16, 1) },
+                MeetingRecordingSessionStore.MicrophoneFileName);
+            StartLane(new WasapiLoopbackCapture(), MeetingRecordingSessionStore.SystemAudioFileName);
+        }
+        catch
+        {
+            Dispose();
+            SetState(RecorderState.Failed);
+            throw;
+        }
+        SetState(RecorderState.Recording);
+    }
+
+    private void StartLane(IWaveIn capture, string fileName)
+    {
+        CaptureLane lane;
+        try
+        {
+            lane = new CaptureLane(capture, new WaveFileWriter(Path.Combine(_sessionDirectory, fileName), capture.WaveFormat));
+        }
+        catch
+        {
+            capture.Dispose();
+            throw;
+        }
+        lock (_gate) _lanes.Add(lane);
+        capture.DataAvailable += (_, e) =>
+        {
+            try
+            {
+                lock (lane.Writer)
+                {
+                    if (lane.Failed) return;
+                    lane.Writer.Write(e.Buffer, 0, e.BytesRecorded);
+                }
+            }
+            catch (Exception ex)
+            {
+                // A lane whose file cannot take more audio is stopped and reported once; the
+                // other lane goes on.
+                lane.Failed = true;
+                try { capture.StopRecording(); } catch { }
+                Faulted?.Invoke(this, new RecorderFaultEventArgs(ex));
+            }
+        };
+        capture.RecordingStopped += (_, e) =>
+        {
+            // The capture's last audio has been written, so the file's header is finished here.
+            lock (lane.Writer) lane.Writer.Dispose();
+            lane.Stopped.TrySetResult();
+            // A capture that stops with an error has failed by itself, for example when its
+            // device was removed.
+            if (e.Exception is not null && !lane.Failed)
+            {
+                lane.Failed = true;
+                Faulted?.Invoke(this, new RecorderFaultEventArgs(e.Exception));
+            }
+        };
+        capture.StartRecording();
+    }
+
+    /// <summary>
+    /// Stops both lanes, waits until each lane's file is finished, then mixes the transcription
+    /// copy. The recorder ends Stopped with the recording, or Failed when the mix fails.
+    /// </summary>
+    public async Task<DesktopMeetingRecordingResult> StopAsync()
+    {
+        CaptureLane[] lanes;
+        lock (_gate)
+        {
+            if (_state != RecorderState.Recording)
+                throw new InvalidOperationException("The recorder is not recording.");
+            lanes = _lanes.ToArray();
+        }
+        SetState(RecorderState.Stopping);
+        foreach (var lane in lanes) lane.Capture.StopRecording();
+        await Task.WhenAll(lanes.Select(lane => lane.Stopped.Task)).ConfigureAwait(false);
+        SetState(RecorderState.Mixing);
+        try
+        {
+            var recording = await Task.Run(() => CommitSessionMix(_sessionDirectory)).ConfigureAwait(false);
+            SetState(RecorderState.Stopped);
+            return recording;
+        }
+        catch
+        {
+            SetState(RecorderState.Failed);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Ends any capture still running without mixing; each lane's file is finished and the session
+    /// folder stays as recorded.
+    /// </summary>
+    public void Dispose()
+    {
+        CaptureLane[] lanes;
+        lock (_gate)
+        {
+            lanes = _lanes.ToArray();
+            _lanes.Clear();
+        }
+        foreach (var lane in lanes)
+        {
+            // Marked first, so audio still arriving is dropped and the ending is not reported as
+            // a fault.
+            try
+            {
+                lock (lane.Writer)
+                {
+                    lane.Failed = true;
+                    lane.Writer.Dispose();
+                }
+            }
+            catch { }
+            try { lane.Capture.Dispose(); } catch { }
+        }
+    }
+
+    private void SetState(RecorderState state)
+    {
+        RecorderState previous;
+        lock (_gate)
+        {
+            previous = _state;
+            _state = state;
+        }
+        if (previous != state)
+            StateChanged?.Invoke(this, new RecorderStateChangedEventArgs(previous, state));
+    }
+
+    /// <summary>
+    /// Mixes the session folder's two lanes, each in segment order, into the folder's
+    /// transcription copy, and returns the recording. Throws when a lane's segments have a gap.
+    /// </summary>
+    public static DesktopMeetingRecordingResult CommitSessionMix(string sessionDirectory)
+    {
+        IReadOnlyList<string> Lane(string fileName) =>
+            TryGetOrderedCaptureSegmentPaths(sessionDirectory, fileName, out var paths, out var issue)
+                ? paths
+                : throw new InvalidDataException(issue);
+        var microphone = Lane(MeetingRecordingSessionStore.MicrophoneFileName);
+        var systemAudio = Lane(MeetingRecordingSessionStore.SystemAudioFileName);
+        var mixPath = Path.Combine(sessionDirectory, MeetingRecordingSessionStore.MixedAudioFileName);
+        var duration = CreateAndCommitCombinedMix(microphone, systemAudio, mixPath);
+        return new DesktopMeetingRecordingResult(sessionDirectory,
+            Path.Combine(sessionDirectory, MeetingRecordingSessionStore.MicrophoneFileName),
+            Path.Combine(sessionDirectory, MeetingRecordingSessionStore.SystemAudioFileName),
+            mixPath, duration);
+    }
+
+    private sealed class CaptureLane(IWaveIn capture, WaveFileWriter writer)
+    {
+        public IWaveIn Capture { get; } = capture;
+        public WaveFileWriter Writer { get; } = writer;
+        public TaskCompletionSource Stopped { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool Failed { get; set; }
+    }
 
     /// <summary>
     /// The lane's segment files in capture order: the base file, then "-2", "-3"… with no gap.
