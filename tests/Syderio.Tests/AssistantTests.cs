@@ -132,6 +132,13 @@ public class AssistantTests
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/claude"))
+                return new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = new StringContent("""
+                        {"stop_reason":"end_turn","content":[{"type":"text","text":"{\"title\":\"Harbour wall summary\",\"sections\":[{\"heading\":\"DECISIONS\",\"body\":\"- The slab is poured on Monday.\"}]}"}]}
+                        """),
+                };
             if (!request.RequestUri!.AbsolutePath.EndsWith("/transcribe"))
                 return await base.SendAsync(request, ct);
             Requests.Add(await request.Content!.ReadAsStringAsync(ct));
@@ -233,6 +240,7 @@ public class AssistantTests
                 .GetType("Syderio.Modules.AiAssistant.Services.IMeetingMinutesAiGateway")!, typeof(MinutesAi));
             var minutes = (MeetingMinutesService)Activator.CreateInstance(typeof(MeetingMinutesService),
                 BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { gateway }, null)!;
+            typeof(MeetingMinutesService).GetProperty("SummaryApi", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(minutes, api);
 
             var done = await MeetingRecordingProcessingService.ProcessAsync(store, plan, false,
                 Path.Combine(folder, "Meetings"), api, minutes, CancellationToken.None);
@@ -253,6 +261,22 @@ public class AssistantTests
             Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(draft.DraftPath))), draft.DraftSha256);
             File.Delete(draft.DraftPath);
             Assert.Equal(7, (long)Assert.Single(released)!["p_fencing_token"]!);
+
+            // With a speaker left unnamed the minutes stop, and the summary chosen beside them is still drafted.
+            var again = await MeetingRecordingProcessingService.ProcessAsync(store, plan with
+            {
+                Metadata = saved with
+                {
+                    OutputSelection = new MeetingOutputSelection(true, true, true, true),
+                    SpeakerNames = new(StringComparer.OrdinalIgnoreCase) { ["Speaker A"] = "Anna Smit" },
+                },
+            }, false, Path.Combine(folder, "Meetings"), api, minutes, CancellationToken.None);
+            Assert.Equal(MeetingRecordingSessionStatus.NeedsAttention, again.Status);
+            Assert.StartsWith("Name every speaker before Flo drafts formal minutes. Still unnamed: Speaker B", again.Error);
+            var summary = store.LoadMetadata(session)!.CurrentSummaryDraft;
+            Assert.NotNull(summary);
+            Assert.Equal("2026-03-14 - Progress meeting - Summary - Progress meeting.docx", summary.SuggestedFileName);
+            File.Delete(summary.DraftPath);
         }
         finally
         {

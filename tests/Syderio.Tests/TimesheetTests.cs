@@ -110,23 +110,34 @@ public sealed class TimesheetTests : IDisposable
     }
 
     [Fact]
-    public void AChatsHeaderAndCleanedMessagesAreKeptForTheAllocatorExceptForAPrivateChat()
+    public void AChatsHeaderAndCleanedMessagesAreKeptForTheAllocatorOnceEachTimeTheyChangeExceptForAPrivateChat()
     {
         var tracker = Tracker();
         ConversationExclusions.Add(_db, "Secret plan");
-        foreach (var (minute, title) in new[] { (0, "Outfall levels"), (1, "Secret plan") })
+        var said = new[] { "Check https://example.com/levels please", "Ring 0821234567 or jo@contoso.com", "Check https://example.com/old please" };
+        foreach (var (minute, title, messages) in new[]
+                 {
+                     (0, "Outfall levels", said), (1, "Secret plan", said), (2, "Outfall levels", said),
+                     (3, "Outfall levels", said.Append("Size the culvert").ToArray()),
+                 })
         {
-            var reading = new CaptureReading(ChatHeader: new[] { "Project: Drainage", title, "Chat actions" },
-                ChatMessages: new[] { "Check https://example.com/levels please", "Ring 0821234567 or jo@contoso.com", "Check https://example.com/old please" });
+            var reading = new CaptureReading(ChatHeader: new[] { "Project: Drainage", title, "Chat actions" }, ChatMessages: messages);
             var record = tracker.Resolve(At(9, minute), "ChatGPT", "ChatGPT", reading);
             _db.InsertActivity(record);
             ActivityTracker.KeepConversation(_db, record, reading);
         }
 
-        var kept = Assert.Single(_db.GetConversationEvidenceForDate(Day));
-        Assert.Equal(("ChatGPT", "ChatGPT", "Drainage", "Outfall levels", At(9, 0)),
-            (kept.ProcessName, kept.AppTag, kept.ProjectChip, kept.ChatTitle, kept.Timestamp));
-        Assert.Equal(new[] { "Check [link] please", "Ring [number] or [email]" }, kept.UserMessages);
+        var kept = _db.GetConversationEvidenceForDate(Day);
+        Assert.Equal(new[] { At(9, 0), At(9, 3) }, kept.Select(row => row.Timestamp));
+        Assert.Equal(("ChatGPT", "ChatGPT", "Drainage", "Drainage — Outfall levels"),
+            (kept[0].ProcessName, kept[0].AppTag, kept[0].ProjectChip, kept[0].ChatTitle));
+        Assert.Equal(new[] { "Check [link] please", "Ring [number] or [email]" }, kept[0].UserMessages);
+
+        // Marking the chat private lists it under the name its candidate gives, and the purge by
+        // that name clears everything kept of it.
+        var chat = PrivateWork.CandidatesOf(_db.GetActivitiesForDate(Day)).Select(c => c.ChatTitle).First(t => t != null)!;
+        Assert.True(ConversationExclusions.Add(_db, chat));
+        Assert.Equal(2, _db.DeleteConversationEvidenceForChat(chat));
     }
 
     [Fact]

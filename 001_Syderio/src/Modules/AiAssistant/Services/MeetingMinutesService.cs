@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Syderio.Modules.AiAssistant.Models;
+using Syderio.Services;
 
 namespace Syderio.Modules.AiAssistant.Services;
 
@@ -26,6 +27,9 @@ public sealed class MeetingMinutesService
         : this(new GptMeetingMinutesAiGateway())
     {
     }
+
+    /// <summary>The service the call and meeting summaries are asked through; null asks through the app's session.</summary>
+    internal SyderioApiClient? SummaryApi { get; init; }
 
     internal MeetingMinutesService(IMeetingMinutesAiGateway formalMinutesAi)
     {
@@ -430,7 +434,7 @@ public sealed class MeetingMinutesService
             throw new InvalidOperationException("The call transcript is empty.");
 
         var turn = "PROJECT: " + projectName + "\nCALL DATE: " + callDate.ToString("yyyy-MM-dd") + "\nDESCRIPTION: " + description + "\n\nSPEAKER-LABELLED TRANSCRIPT:\n" + labelledTranscript;
-        var (summary, error, _) = await new ClaudeService { Provider = AiProviderRegistry.Default() }.SendAsync(
+        var (summary, error, _) = await new ClaudeService(SummaryApi ?? new SyderioApiClient()) { Provider = AiProviderRegistry.Default() }.SendAsync(
             "You prepare concise engineering-project call records from a speaker-labelled transcript.\n" +
             "Return JSON only, with this exact shape:\n" +
             "{\"title\":\"...\",\"sections\":[{\"heading\":\"CALL DETAILS\",\"body\":\"...\"},{\"heading\":\"SUMMARY\",\"body\":\"...\"},{\"heading\":\"KEY POINTS\",\"body\":\"- ...\"},{\"heading\":\"DECISIONS\",\"body\":\"- ...\"},{\"heading\":\"ACTIONS\",\"body\":\"- Action - Owner - Due date\"}]}\n\n" +
@@ -493,7 +497,7 @@ public sealed class MeetingMinutesService
             $"DATE: {meetingDate:yyyy-MM-dd}\nVENUE: {(string.IsNullOrWhiteSpace(venue) ? "Not recorded" : venue)}\n" +
             $"DESCRIPTION: {description}\n\nSPEAKER-LABELLED TRANSCRIPT:\n{labelledTranscript}";
 
-        var (summary, error, _) = await new ClaudeService { Provider = AiProviderRegistry.Default() }.SendAsync(
+        var (summary, error, _) = await new ClaudeService(SummaryApi ?? new SyderioApiClient()) { Provider = AiProviderRegistry.Default() }.SendAsync(
             "You prepare concise engineering-project meeting summaries from a speaker-labelled transcript.\n" +
             "Return JSON only, with this exact shape:\n" +
             "{\"title\":\"...\",\"sections\":[{\"heading\":\"MEETING DETAILS\",\"body\":\"...\"},{\"heading\":\"SUMMARY\",\"body\":\"...\"},{\"heading\":\"KEY POINTS\",\"body\":\"- ...\"},{\"heading\":\"DECISIONS\",\"body\":\"- ...\"},{\"heading\":\"ACTIONS\",\"body\":\"- Action - Owner - Due date\"}]}\n\n" +

@@ -53,13 +53,23 @@ public static class MeetingRecordingProcessingService
             }
             else
             {
+                // Minutes that stop (unnamed speakers, say) leave the chosen summary to be drafted,
+                // then the session needs attention with their message.
+                Exception? minutesStop = null;
                 if (selection.Minutes)
                 {
-                    var draft = await minutes.BuildDraftAsync(metadata.Project, metadata.MeetingType,
-                        metadata.MeetingNumber ?? MeetingMinutesService.SuggestMeetingNumber(meetingsFolder), meetingDate,
-                        metadata.Venue, metadata.Description, labelled, meetingsFolder,
-                        metadata.UseHighestAssuranceModel, null, cancellationToken).ConfigureAwait(false);
-                    metadata = metadata with { CurrentDraft = Receipt(draft, labelled) };
+                    try
+                    {
+                        var draft = await minutes.BuildDraftAsync(metadata.Project, metadata.MeetingType,
+                            metadata.MeetingNumber ?? MeetingMinutesService.SuggestMeetingNumber(meetingsFolder), meetingDate,
+                            metadata.Venue, metadata.Description, labelled, meetingsFolder,
+                            metadata.UseHighestAssuranceModel, null, cancellationToken).ConfigureAwait(false);
+                        metadata = metadata with { CurrentDraft = Receipt(draft, labelled) };
+                    }
+                    catch (Exception ex) when (selection.Summary && ex is not OperationCanceledException)
+                    {
+                        minutesStop = ex;
+                    }
                 }
                 if (selection.Summary)
                 {
@@ -68,6 +78,7 @@ public static class MeetingRecordingProcessingService
                         cancellationToken).ConfigureAwait(false);
                     metadata = metadata with { CurrentSummaryDraft = Receipt(summary, labelled) };
                 }
+                if (minutesStop != null) throw minutesStop;
             }
             return Save(store, recording, metadata with { Status = MeetingRecordingSessionStatus.DraftReady });
         }

@@ -155,7 +155,9 @@ public sealed class ActivityTracker
     /// <summary>
     /// Keeps what a ChatGPT window showed beside its activity row, where the allocator reads it:
     /// the project chip, the chat title and the person's own messages, cleaned. Nothing is kept
-    /// of an untitled chat, a chat on the private chats list or a row resolved to private work.
+    /// of an untitled chat, a chat on the private chats list or a row resolved to private work,
+    /// and no row when the chat shows what the app's last row of the day kept. The row is named
+    /// by its activity signal, as the private chats list names the chat.
     /// </summary>
     public static void KeepConversation(SyderioDatabase db, ActivityRecord record, CaptureReading reading)
     {
@@ -165,6 +167,10 @@ public sealed class ActivityTracker
         if (ConversationExclusions.Load(db).Any(chat => chat.Trim().Equals(title, StringComparison.OrdinalIgnoreCase)
                                                         || chat.Trim().Equals(signal, StringComparison.OrdinalIgnoreCase)))
             return;
+        var (name, messages) = (signal ?? title, ConversationSanitiser.CleanAll(reading.ChatMessages));
+        var last = db.GetConversationEvidenceForDate(record.Date).LastOrDefault(row => row.AppTag == "ChatGPT");
+        if (last != null && last.ChatTitle == name && last.ProjectChip == chip && last.UserMessages.SequenceEqual(messages))
+            return;
         db.InsertConversationEvidence(new ConversationEvidenceRecord
         {
             Timestamp = record.Timestamp,
@@ -172,8 +178,8 @@ public sealed class ActivityTracker
             ProcessName = record.ProcessName,
             AppTag = "ChatGPT",
             ProjectChip = chip,
-            ChatTitle = title,
-            UserMessages = ConversationSanitiser.CleanAll(reading.ChatMessages),
+            ChatTitle = name,
+            UserMessages = messages,
             CapturedUtc = record.Timestamp.ToUniversalTime(),
             Machine = record.Machine,
         });
