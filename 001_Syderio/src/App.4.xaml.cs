@@ -86,10 +86,11 @@ public partial class App : Application
                 if (ftTenant.HasValue)
                 {
                     Guid ftTenantId = ftTenant.GetValueOrDefault();
-                    FolderTemplates = new FolderTemplateService(_supabase, _db, ftTenantId);
-                    await FolderTemplates.LoadAsync();
+                    var loadedTemplates = new FolderTemplateService(_supabase, _db, ftTenantId);
+                    await loadedTemplates.LoadAsync();
                     // My own overrides before the migration below reads them.
-                    await FolderTemplates.LoadMyProjectPathOverridesAsync();
+                    await loadedTemplates.LoadMyProjectPathOverridesAsync();
+                    FolderTemplates = loadedTemplates;
                 }
             }
             catch (Exception ftEx) { Logger.Warn("Folder templates could not be loaded: " + ftEx.Message); }
