@@ -343,6 +343,8 @@ public partial class App : System.Windows.Application
         {
             Syderio.Helpers.Logger.Info($"[ATTACH ROUTE] pending attachment reveal detected after fresh login");
             loginWindow.OpenEmailRevealModeNoLogout();
+            if (!isFirstLogin)
+                splash.Close();
             return;
         }
 
