@@ -285,10 +285,11 @@ namespace Syderio.Data
             // GetActivitiesForDate does not deadlock.
             lock (_gate)
             {
-                // Only the start's local calendar date is loaded. A range crossing midnight
-                // returns only rows from the start day.
-                var date = start.ToString("yyyy-MM-dd");
-                var all = GetActivitiesForDate(date);
+                // Every local calendar date from the start's to the end's is loaded, so a range
+                // crossing midnight includes rows from each day.
+                var all = new List<ActivityRecord>();
+                for (var day = start.Date; day <= end.Date; day = day.AddDays(1))
+                    all.AddRange(GetActivitiesForDate(day.ToString("yyyy-MM-dd")));
                 // The range is half-open. A row stamped exactly at end belongs to the next range.
                 return all.Where(a => a.Timestamp >= start && a.Timestamp < end).ToList();
             }
