@@ -251,8 +251,8 @@ public partial class AiTimesheetAllocator
         {
             var word = match.Value;
             if (NeutralDescriptionWords.Contains(word)) continue;
-            // All-digit words need an exact match: "20" fails against "2024".
-            if (word.All(char.IsDigit))
+            // Digit-led words need an exact match: "20" fails against "2024".
+            if (char.IsDigit(word[0]))
             {
                 if (!words.Contains(word)) return false;
             }
