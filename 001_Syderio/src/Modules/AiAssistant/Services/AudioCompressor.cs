@@ -725,9 +725,9 @@ public static class AudioCompressor
             if (sourceDuration <= TimeSpan.Zero)
                 throw new InvalidDataException("The source audio has no readable duration.");
 
-            // 16 kHz mono AAC matches Whisper's native rate
+            // Mono at 44.1 kHz, a sample rate the in-box AAC encoder accepts
             var resampler = new MediaFoundationResampler(reader,
-                new WaveFormat(16000, 16, 1))
+                new WaveFormat(44100, 16, 1))
             {
                 ResamplerQuality = 60 // max quality
             };
