@@ -19,7 +19,7 @@ public sealed class CallAudioDetector : IDisposable
 
     private readonly object _gate = new();
     private readonly CallFamilyLivenessTracker _liveness = new();
-    private readonly CancellationTokenSource _stop = new();
+    private CancellationTokenSource _stop = new();
     private Task? _pollTask;
     private bool _disposed;
 
@@ -38,6 +38,11 @@ public sealed class CallAudioDetector : IDisposable
         {
             if (_disposed) throw new ObjectDisposedException(nameof(CallAudioDetector));
             if (_pollTask is not null) return;
+            if (_stop.IsCancellationRequested)
+            {
+                _stop.Dispose();
+                _stop = new CancellationTokenSource();
+            }
             _pollTask = Task.Run(PollLoopAsync);
         }
     }
