@@ -15,9 +15,9 @@ public static class DocxReader
         var sb = new StringBuilder();
         try
         {
-            // FileShare.Read lets the file open while another process has it open for reading
-            // only.
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            // FileShare.ReadWrite lets the file open while another process has it open for reading
+            // or writing.
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var doc = WordprocessingDocument.Open(stream, false);
             var body = doc.MainDocumentPart?.Document?.Body;
             // This marker is filtered out by DocumentTextReader, so no evidence is produced.
