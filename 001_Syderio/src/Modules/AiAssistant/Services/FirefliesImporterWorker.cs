@@ -163,13 +163,13 @@ public sealed class FirefliesImporterWorker : IDisposable
         // stuck.
         _running = true;
 
-        // These settings are written before the try block, so a database error here escapes
-        // without recording an "error" result.
-        _db.SetSetting(SettingLastPollAt, DateTime.UtcNow.ToString("o"));
-        _db.SetSetting(SettingLastPollResult, "running");
-
         try
         {
+            // These settings are written inside the try block, so a database error here is
+            // handled as a failed poll and the running flag is still cleared.
+            _db.SetSetting(SettingLastPollAt, DateTime.UtcNow.ToString("o"));
+            _db.SetSetting(SettingLastPollResult, "running");
+
             var sinceUtc = ReadLastSeenDate();
 
             var service = _serviceFactory();
@@ -270,8 +270,12 @@ public sealed class FirefliesImporterWorker : IDisposable
         }
         catch (Exception ex)
         {
-            _db.SetSetting(SettingLastPollResult, "error");
-            _db.SetSetting(SettingLastPollError, ex.Message);
+            try
+            {
+                _db.SetSetting(SettingLastPollResult, "error");
+                _db.SetSetting(SettingLastPollError, ex.Message);
+            }
+            catch { /* the warning below still records the failure */ }
             Logger.Warn("[Fireflies] poll failed: " + ex.Message);
         }
         finally
