@@ -30,6 +30,8 @@ namespace Syderio.Modules.AiAssistant.Services
         private DispatcherTimer? _timer;
         private System.Threading.CancellationTokenSource? _cts;
         private bool _running;
+        private DateTime? _currentPassStartUtc;
+        private DateTime? _previousPassStartUtc;
 
         // Minimum delay between actual scans of the same project (we skip
         // projects that were indexed recently).
@@ -119,6 +121,8 @@ namespace Syderio.Modules.AiAssistant.Services
                     return;
                 }
 
+                _previousPassStartUtc = _currentPassStartUtc;
+                _currentPassStartUtc = DateTime.UtcNow;
                 Logger.Info($"[FloIndex] starting pass for {projectFolders.Count} project(s).");
                 foreach (var p in projectFolders)
                 {
@@ -183,9 +187,11 @@ namespace Syderio.Modules.AiAssistant.Services
                     return;
                 }
 
-                // Only the last successful run is compared with the current time. A recent failed
-                // attempt does not delay the next try.
+                // Only the last successful run is compared with the current time; a run finished
+                // during this worker's previous pass is due again, as passes are 24 h apart. A
+                // recent failed attempt does not delay the next try.
                 if (stateResult.LastSuccessfulRun != null &&
+                    (_previousPassStartUtc == null || stateResult.LastSuccessfulRun.Value < _previousPassStartUtc.Value) &&
                     (DateTime.UtcNow - stateResult.LastSuccessfulRun.Value) < MinTimeBetweenRuns)
                 {
                     // Skip — indexed recently enough.
