@@ -159,6 +159,7 @@ public sealed class FloNoticesWorker : IDisposable
                     ? DateTime.UtcNow
                     : lastTask.UpdatedAt) + FloNoticeKeys.CooldownAfterCompletion;
                 _db.SetSetting("Flo.Notice." + check.Key + ".MutedUntil", until.ToString("o"));
+                _db.SetSetting("Flo.Notice." + check.Key + ".LastTaskId", "");
                 Logger.Info($"[FloNotices] {check.Key} — last task completed; muted until {until:yyyy-MM-dd}.");
                 return;
             }
@@ -168,6 +169,7 @@ public sealed class FloNoticesWorker : IDisposable
                 // next six-hourly pass would recreate the same reminder.
                 _db.SetSetting("Flo.Notice." + check.Key + ".MutedUntil",
                     (DateTime.UtcNow + FloNoticeKeys.CooldownAfterCompletion).ToString("o"));
+                _db.SetSetting("Flo.Notice." + check.Key + ".LastTaskId", "");
                 Logger.Info($"[FloNotices] {check.Key} — last task was deleted; muted until further notice.");
                 return;
             }
