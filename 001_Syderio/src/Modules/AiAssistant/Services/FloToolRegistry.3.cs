@@ -406,9 +406,9 @@ public sealed partial class FloToolRegistry
                         $"From:  {full}\n" +
                         $"To:      {dest}\n\n" +
                         $"Reason: {reason}\n\n" +
-                        $"Yes        = move once\n" +
+                        $"Yes        = move (you'll be asked whether to allow further moves this session)\n" +
                         $"No         = don't move, and don't flag this file again\n" +
-                        $"Cancel  = move + allow further moves this session without re-asking";
+                        $"Cancel  = don't move";
                     var answer = System.Windows.MessageBox.Show(
                         System.Windows.Application.Current?.MainWindow,
                         question, "Move file — Flo",
@@ -419,16 +419,20 @@ public sealed partial class FloToolRegistry
                         _index.RecordFileDecision(resolved, full, "ignored", null, reason);
                         return $"Cancelled — won't move, won't flag {Path.GetFileName(full)} again for this project.";
                     }
-                    // Cancel is relabelled in the dialog text as "move and allow further moves".
-                    // It sets the flag and then falls through to the move. Closing the dialog any
-                    // other way returns the Cancelled reply below.
-                    if (answer == MessageBoxResult.Cancel)
-                    {
-                        _moveFileAllowedThisSession = true;
-                    }
-                    else if (answer != MessageBoxResult.Yes)
+                    // Only Yes moves the file. Cancel, or closing the dialog any other way,
+                    // returns the Cancelled reply below. After Yes, a second Yes/No prompt asks
+                    // whether to allow further moves this session without re-asking.
+                    if (answer != MessageBoxResult.Yes)
                     {
                         return "Cancelled — no move.";
+                    }
+                    var allowAll = System.Windows.MessageBox.Show(
+                        System.Windows.Application.Current?.MainWindow,
+                        "Allow further moves this session without re-asking?", "Move file — Flo",
+                        MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (allowAll == MessageBoxResult.Yes)
+                    {
+                        _moveFileAllowedThisSession = true;
                     }
                 }
 
