@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
@@ -117,7 +118,8 @@ namespace Syderio.Modules.AiAssistant.Services
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { return (false, ex.Message); }
 
-                using var doc = JsonDocument.Parse(json);
+                using var doc = TryParseJson(json);
+                if (doc == null) return (false, $"Microsoft sign-in error ({(int)resp.StatusCode}).");
                 var r = doc.RootElement;
                 if (resp.IsSuccessStatusCode)
                 {
@@ -200,8 +202,8 @@ namespace Syderio.Modules.AiAssistant.Services
             {
                 ["subject"] = subject,
                 ["body"] = new { contentType = "HTML", content = System.Net.WebUtility.HtmlEncode(bodyText ?? "").Replace("\n", "<br>") },
-                ["start"] = new { dateTime = startLocal.ToString("yyyy-MM-ddTHH:mm:ss"), timeZone = tz },
-                ["end"] = new { dateTime = end.ToString("yyyy-MM-ddTHH:mm:ss"), timeZone = tz },
+                ["start"] = new { dateTime = startLocal.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), timeZone = tz },
+                ["end"] = new { dateTime = end.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), timeZone = tz },
                 ["attendees"] = attendees,
                 ["isReminderOn"] = reminderMinutes > 0,
             };
@@ -227,6 +229,12 @@ namespace Syderio.Modules.AiAssistant.Services
                 return new MeetingResult(true, join, null);
             }
             catch (Exception ex) { return new MeetingResult(false, null, ex.Message); }
+        }
+
+        private static JsonDocument? TryParseJson(string json)
+        {
+            try { return JsonDocument.Parse(json); }
+            catch (JsonException) { return null; }
         }
 
         private static string? ExtractError(string json)
