@@ -822,8 +822,7 @@ public sealed class MeetingMinutesService
             .Where(static file => file is not null)
             .ToList();
 
-        // Mixed is always required. Microphone is required when requireAllPendingAudio is false,
-        // or when it is true and the file exists. Computer audio is required only when
+        // Mixed is always required. Microphone and computer audio are required only when
         // requireAllPendingAudio is true and the file exists. An optional stream that is missing
         // is skipped.
         var sources = new List<AudioSource>
@@ -833,8 +832,8 @@ public sealed class MeetingMinutesService
 
             new(MeetingRecordingStreamKind.Microphone, microphoneAudioPath,
                 stem + " - Recording - Microphone.wav",
-                !requireAllPendingAudio ||
-                    (!string.IsNullOrWhiteSpace(microphoneAudioPath) && File.Exists(microphoneAudioPath))),
+                requireAllPendingAudio &&
+                    !string.IsNullOrWhiteSpace(microphoneAudioPath) && File.Exists(microphoneAudioPath)),
             new(MeetingRecordingStreamKind.SystemAudio, systemAudioPath,
                 stem + " - Recording - Computer Audio.wav",
                 requireAllPendingAudio &&
