@@ -51,7 +51,7 @@ public static class MeetingSharedCompletionFileVerifier
 
         // The root is normalised once so the parent-directory comparison below compares full paths
         // on both sides.
-        var root = Path.GetFullPath(meetingsFolder);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(meetingsFolder));
         MeetingAudioFileSafety.EnsureRegularDirectoryPath(root, "project Meetings");
         var expected = selection.SelectedArtifacts.ToHashSet();
         var seenArtifacts = new HashSet<MeetingOutputArtifact>();
