@@ -437,6 +437,7 @@ public sealed class SpeakerProfileStore
                 if (audioFormat == 0xfffe && payloadEnd - stream.Position >= 24)
                 {
                     _ = reader.ReadUInt16();
+                    _ = reader.ReadUInt16();
                     _ = reader.ReadUInt32();
                     byte[] subFormat = reader.ReadBytes(16);
                     audioFormat = subFormat.Length >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(subFormat) : (ushort)0;
