@@ -306,9 +306,10 @@ namespace Syderio.Modules.AiAssistant.Views
             {
                 if (item is ComboBoxItem cbi && (cbi.Tag as string) == modelTag)
                 {
-                    // Setting SelectedItem raises SelectionChanged, which updates _selectedModel
-                    // from the item's Tag.
+                    // Setting SelectedItem raises SelectionChanged only when the item changes, so
+                    // _selectedModel is also set directly.
                     CboModel.SelectedItem = cbi;
+                    _selectedModel = modelTag;
                     return;
                 }
             }
