@@ -161,6 +161,8 @@ namespace Syderio.Modules.AiAssistant.Views
                 await CloseForAnotherRecorderAsync(generation);
             }
             catch (OperationCanceledException) { }
+            // A failed lookup is skipped; the next tick polls again.
+            catch (Exception) { }
             finally
             {
                 _state.EndPoll(generation);
