@@ -62,7 +62,7 @@ public partial class MeetingRecordingPlanWindow : Window
                 ? "Flo could not find an active project linked directly to your user account. You can keep this meeting unfinished, but it cannot be shared until you are linked to a project."
                 : "Choose what Flo may keep. Recording and Minutes require a project.";
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !_lifetimeCancellation.IsCancellationRequested)
         {
             TxtStatus.Text = "Flo could not check project access just now. Please keep this unfinished recording and try again when the connection is available.";
         }
@@ -233,11 +233,9 @@ public partial class MeetingRecordingPlanWindow : Window
             // The main window now owns and must renew or release this claim.
             ownedClaim = null;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
         {
             // The close path preserves the last durable state.
-            if (!_lifetimeCancellation.IsCancellationRequested)
-                throw;
         }
         catch (Exception ex)
         {
@@ -367,6 +365,7 @@ public partial class MeetingRecordingPlanWindow : Window
         MinutesNo.IsChecked = !selection.Minutes;
         SummaryYes.IsChecked = selection.Summary;
         SummaryNo.IsChecked = !selection.Summary;
+        CmbProject.SelectedItem = _projects.FirstOrDefault(candidate => candidate.Id == _metadata.ProjectId);
         LockChoices();
     }
 
