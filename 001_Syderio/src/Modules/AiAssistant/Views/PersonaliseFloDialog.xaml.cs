@@ -262,15 +262,22 @@ public partial class PersonaliseFloDialog : Window
             _notices.SetEnabled(k, cb.IsChecked == true);
         BtnRunNoticesNow.IsEnabled = false;
         BtnRunNoticesNow.Content = "Checking…";
-        // There is no catch here. An exception from RunOnceAsync escapes this async void handler
-        // after the finally block has already shown "Ran".
-        try { await _notices.RunOnceAsync(); }
+        // An exception from RunOnceAsync is shown in the status line instead of escaping this
+        // async void handler, and "Ran" is shown only when the run completes.
+        try
+        {
+            await _notices.RunOnceAsync();
+            TxtNoticesStatus.Text = "✔ Ran — any fired checks added a task to your Planner.";
+        }
+        catch (Exception ex)
+        {
+            TxtNoticesStatus.Text = "⚠ Couldn't run the checks: " + ex.Message;
+        }
         finally
         {
             BtnRunNoticesNow.IsEnabled = true;
             BtnRunNoticesNow.Content = "Check now";
             TxtNoticesStatus.Visibility = Visibility.Visible;
-            TxtNoticesStatus.Text = "✔ Ran — any fired checks added a task to your Planner.";
             // ChangesSaved is set even if the run threw, because the toggles were committed before
             // the run started.
             ChangesSaved = true;
