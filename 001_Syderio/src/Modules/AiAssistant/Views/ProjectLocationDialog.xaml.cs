@@ -934,15 +934,14 @@ public partial class ProjectLocationDialog : Window
             {
                 // Keep the key but blank the path — the user can pick manually
                 // in the inline mapping step right after.
-                if (!working.Purposes.ContainsKey(row.Purpose))
+                working.Purposes.TryGetValue(row.Purpose, out var existing);
+                working.Purposes[row.Purpose] = new PurposeBinding
                 {
-                    working.Purposes[row.Purpose] = new PurposeBinding
-                    {
-                        Path   = "",
-                        SetBy  = "auto-link",
-                        SetAt  = DateTime.UtcNow,
-                    };
-                }
+                    Path          = "",
+                    OutlookSource = existing?.OutlookSource,
+                    SetBy         = "auto-link",
+                    SetAt         = DateTime.UtcNow,
+                };
             }
         }
         return working;
