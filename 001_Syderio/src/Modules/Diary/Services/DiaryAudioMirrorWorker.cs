@@ -485,9 +485,9 @@ namespace Syderio.Modules.Diary.Services
 
         private string BuildFilename(AudioClaim claim)
         {
-            // Meeting names are date_subject or date_meeting_id8; voice notes are
-            // date_author_subject or date_author_voice_id8. Two notes on the same day with the
-            // same subject and author share a name, and the later one replaces the earlier file.
+            // Meeting names are date_subject_id8 or date_meeting_id8; voice notes are
+            // date_author_subject_id8 or date_author_voice_id8. The id8 suffix keeps two notes on
+            // the same day with the same subject and author from sharing a name.
             string datePrefix = DatePrefix(claim.RecordedAt);
             string ext        = ExtFromMime(claim.MimeType);
             string? subjectSlug = SubjectSlug(claim.Subject);
@@ -498,19 +498,19 @@ namespace Syderio.Modules.Diary.Services
                 string shortId = claim.AudioId.ToString()[..8];
                 if (subjectSlug is null)
                     return $"{datePrefix}_meeting_{shortId}.{ext}";
-                return $"{datePrefix}_{subjectSlug}.{ext}";
+                return $"{datePrefix}_{subjectSlug}_{shortId}.{ext}";
             }
             else
             {
                 string authorSlug = AuthorSlugFromEmail(claim.AuthorEmail);
                 authorSlug = SanitiseFilename(authorSlug);
+                string shortId = claim.AudioId.ToString()[..8];
 
                 if (subjectSlug is null)
                 {
-                    string shortId = claim.AudioId.ToString()[..8];
                     return $"{datePrefix}_{authorSlug}_voice_{shortId}.{ext}";
                 }
-                return $"{datePrefix}_{authorSlug}_{subjectSlug}.{ext}";
+                return $"{datePrefix}_{authorSlug}_{subjectSlug}_{shortId}.{ext}";
             }
         }
 
