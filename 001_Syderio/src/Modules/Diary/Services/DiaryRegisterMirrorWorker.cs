@@ -63,6 +63,8 @@ namespace Syderio.Modules.Diary.Services
         /// </summary>
         private volatile bool _running;
         private bool _disposed;
+        // Offset of the next page of unmirrored register photos for the orphan pass.
+        private int _orphanPhotoOffset;
 
         // Per-session mail circuit breaker: once tripped, the email passes
         // stand down until it allows sending again.
@@ -470,12 +472,14 @@ namespace Syderio.Modules.Diary.Services
             // this user authored.
             using var photosReq = new HttpRequestMessage(HttpMethod.Get,
                 "/rest/v1/diary_photos?parent_kind=in.(instruction,ncr,approval)&mirrored_at=is.null" +
-                $"&full_res_path=not.is.null&select=*&limit={BatchLimitPerTick}");
+                $"&full_res_path=not.is.null&select=*&order=id.asc&offset={_orphanPhotoOffset}&limit={BatchLimitPerTick}");
             photosReq.Headers.Add("Accept", "application/json");
             using var photosResp = await http.SendAsync(photosReq);
             if (!photosResp.IsSuccessStatusCode) return 0;
             var photosBody = await photosResp.Content.ReadAsStringAsync();
             using var photosDoc = JsonDocument.Parse(photosBody);
+            var photoRows = photosDoc.RootElement.ValueKind == JsonValueKind.Array ? photosDoc.RootElement.GetArrayLength() : 0;
+            _orphanPhotoOffset = photoRows < BatchLimitPerTick ? 0 : _orphanPhotoOffset + BatchLimitPerTick;
             if (photosDoc.RootElement.ValueKind != JsonValueKind.Array || photosDoc.RootElement.GetArrayLength() == 0) return 0;
 
             // Group by parent kind to minimise the join lookups.
@@ -1046,15 +1050,17 @@ namespace Syderio.Modules.Diary.Services
                             invalidRecipients.Add((rawEmail, rid));
                     }
                     // With no valid address left, the invalid ones are stamped in the sidecar
-                    // only. Their cloud sent_at stays null, so they still come back from the
-                    // query, and the sidecar filters them out each pass.
+                    // and their cloud sent_at is set, so they leave the pending query.
                     if (validRecipients.Count == 0)
                     {
                         // Stamp every non-email recipient off in the sidecar so we don't loop on them forever.
                         var now = DateTimeOffset.UtcNow;
                         var nowIso = now.ToString("o");
                         foreach (var (_, rid) in invalidRecipients)
+                        {
                             emailed[rid] = new EmailedSidecar.Entry(nowIso, "invalid-email-skipped", _workerId);
+                            await PatchRecipientSentAsync(http, rid, nowIso, null);
+                        }
                         await EmailedSidecar.WriteAsync(saveFolder, emailed);
                         Logger.Warn($"DiaryRegisterMirrorWorker: instruction {instructionId} has {recipients.Count} recipient(s) but none look like an email — marked sidecar-skipped.");
                         continue;
@@ -1109,7 +1115,10 @@ namespace Syderio.Modules.Diary.Services
                     // Invalid recipients are stamped as skipped only after the valid ones have
                     // been sent. On a failed send they stay pending and are revisited.
                     foreach (var (_, rid) in invalidRecipients)
+                    {
                         emailed[rid] = new EmailedSidecar.Entry(sentAt, "invalid-email-skipped", _workerId);
+                        await PatchRecipientSentAsync(http, rid, sentAt, null);
+                    }
                     await EmailedSidecar.WriteAsync(saveFolder, emailed);
                     sentCount += validRecipients.Count;
                     var msgId = sendResult.MailjetMessageId ?? "?";
