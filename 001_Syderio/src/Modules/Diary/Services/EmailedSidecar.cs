@@ -48,18 +48,11 @@ public static class EmailedSidecar
         // A missing file means nothing has been emailed yet, so callers get an empty map rather
         // than an error.
         if (!File.Exists(path)) return new();
-        try
-        {
-            var json = await File.ReadAllTextAsync(path);
-            var wire = JsonSerializer.Deserialize<Wire>(json);
-            return wire?.recipients ?? new();
-        }
-        catch
-        {
-            // Unreadable or corrupt JSON is treated as an empty map, so the next RecordAsync
-            // rewrites the file with only the new recipient.
-            return new();
-        }
+        // An unreadable or corrupt file throws rather than reading as empty, so a later write
+        // never replaces it with only the new recipients.
+        var json = await File.ReadAllTextAsync(path);
+        var wire = JsonSerializer.Deserialize<Wire>(json);
+        return wire?.recipients ?? new();
     }
 
     public static async Task WriteAsync(string folder, Dictionary<string, Entry> map)
