@@ -46,7 +46,7 @@ namespace Syderio.Modules.Diary.Views
             {
                 // Invariant culture is tried first so "12.5" works everywhere; the current culture
                 // is the fallback, so "12,5" also parses on a comma-decimal system.
-                if (!double.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)
+                if (!double.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
                     && !double.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed))
                 {
                     ShowError("Start km must be a number (or leave blank).");
