@@ -46,7 +46,7 @@ namespace Syderio.Modules.Diary.Views
             {
                 // Same parsing as check-in: invariant culture first, then the current culture, so
                 // both "12.5" and "12,5" are accepted.
-                if (!double.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed)
+                if (!double.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)
                     && !double.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed))
                 {
                     ShowError("End km must be a number (or leave blank).");
