@@ -24,6 +24,7 @@ public partial class EntryEditorDialog : Window
     private readonly Guid                   _targetId;
     private readonly DateTime               _entryDate;
     private DiaryEntry?                     _existing;
+    private bool                            _entryLoaded;
     private readonly Dictionary<string, bool> _sections;
 
     private List<ProjectProgrammeActivity> _todayActivities  = new();
@@ -104,6 +105,7 @@ public partial class EntryEditorDialog : Window
         {
             // When this is null, the form opens blank and the save path creates the entry.
             _existing = await _read.GetMyEntryAsync(_targetId, _entryDate);
+            _entryLoaded = true;
 
             if (_existing is not null)
             {
@@ -200,8 +202,14 @@ public partial class EntryEditorDialog : Window
         catch (Exception ex)
         {
             // Rows built before the failure stay in place and are still saved. The dialog stays
-            // open, so the user can still save the header fields.
+            // open, so once the entry itself has been read the user can still save the header fields.
             Logger.Warn($"EntryEditorDialog.LoadAllAsync failed: {ex.Message}");
+            if (!_entryLoaded)
+            {
+                BtnSave.IsEnabled = false;
+                ShowError("Could not load the existing entry — saving is unavailable. " + ex.Message);
+                return;
+            }
             ShowError("Could not load existing data — you can still save. " + ex.Message);
         }
     }
