@@ -30,6 +30,9 @@ public partial class PhotoLightbox : Window
     // "here's where it was expected" instead of a bare placeholder.
     private string? _lastMissingLocalPath;
 
+    // Bumped for each ShowCurrentAsync call so an older load that finishes late is dropped.
+    private int _loadGeneration;
+
     public PhotoLightbox(StorageHelper storage, DiaryTarget target,
                          IReadOnlyList<DiaryPhoto> photos, int startIndex)
     {
@@ -54,6 +57,7 @@ public partial class PhotoLightbox : Window
             return;
         }
 
+        var generation = ++_loadGeneration;
         var photo = _photos[_index];
 
         Title = $"Photo {_index + 1} of {_photos.Count}";
@@ -71,6 +75,7 @@ public partial class PhotoLightbox : Window
         _lastMissingLocalPath = null;
 
         var bmp = await ResolveBitmapAsync(photo);
+        if (generation != _loadGeneration) return;
         if (bmp == null)
         {
             // Neither full-res route had it. Fall back to the bucket thumbnail so
@@ -81,6 +86,7 @@ public partial class PhotoLightbox : Window
             if (!string.IsNullOrWhiteSpace(photo.ThumbnailPath))
             {
                 var thumbBytes = await _storage.DownloadBytesAsync(Bucket, photo.ThumbnailPath!);
+                if (generation != _loadGeneration) return;
                 if (thumbBytes != null) bmp = PhotoStrip.BytesToBitmap(thumbBytes);
             }
         }
