@@ -22,6 +22,12 @@ public partial class ProgrammeView : UserControl
     /// </summary>
     private List<ProjectProgrammeActivity>? _parsedActivities;
 
+    /// <summary>
+    /// Programme row created by an upload whose activity insert has not yet succeeded, reused on
+    /// retry of the same parsed file.
+    /// </summary>
+    private ProjectProgramme? _pendingProgramme;
+
     public ProgrammeView(DiaryReadService diary, DiaryWriteService write, SupabaseClient supabase, SiteSummary site)
     {
         InitializeComponent();
@@ -92,6 +98,7 @@ public partial class ProgrammeView : UserControl
         TxtParseError.Visibility = System.Windows.Visibility.Collapsed;
         BtnUpload.IsEnabled = false;
         _parsedActivities = null;
+        _pendingProgramme = null;
 
         try
         {
@@ -163,12 +170,17 @@ public partial class ProgrammeView : UserControl
             var sourcePath       = TxtFilePath.Text!;
             var originalFilename = System.IO.Path.GetFileName(sourcePath);
 
-            // 1. Create programme record
-            var prog = await _write.InsertProgrammeAsync(projectId, originalFilename, meta);
+            // 1. Create programme record, reusing the one from an earlier attempt on this file
+            var prog = _pendingProgramme;
+            if (prog == null)
+            {
+                prog = await _write.InsertProgrammeAsync(projectId, originalFilename, meta);
+                _pendingProgramme = prog;
 
-            // 2. Copy the source XML to the project's disk location so the
-            //    file matches the cloud record.
-            await TryCopySourceXmlToDiskAsync(sourcePath, originalFilename, prog);
+                // 2. Copy the source XML to the project's disk location so the
+                //    file matches the cloud record.
+                await TryCopySourceXmlToDiskAsync(sourcePath, originalFilename, prog);
+            }
 
             // 3. Batch-insert activities — stamp the programme_id from step 1
             var activityCount = _parsedActivities.Count;
@@ -187,6 +199,7 @@ public partial class ProgrammeView : UserControl
             TxtFilePath.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#9CA3AF")!;
             PreviewPanel.Visibility = System.Windows.Visibility.Collapsed;
             _parsedActivities = null;
+            _pendingProgramme = null;
 
             System.Windows.MessageBox.Show(
                 $"Programme v{prog.Version} uploaded — {activityCount} activities.",
