@@ -90,9 +90,16 @@ public partial class SetupDiaryDialog : Window
         }
         catch (Exception ex)
         {
-            // A load failure is only logged; the boxes keep their XAML defaults and Save stays in
-            // whatever state was set before the failure.
+            // A load failure is logged; the boxes keep their XAML defaults, and without edit rights
+            // the dialog is still made read-only.
             Logger.Warn("SetupDiaryDialog.LoadAsync: " + ex.Message);
+            if (!_canEdit)
+            {
+                SetAllTogglesEnabled(false);
+                ChkLocked.IsEnabled = false;
+                BtnSave.IsEnabled   = false;
+                BtnSave.Content     = "Read-only";
+            }
         }
     }
 
