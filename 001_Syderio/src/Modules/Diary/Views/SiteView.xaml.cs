@@ -63,8 +63,10 @@ public partial class SiteView
             RegisterMailFailures.Changed += OnRegisterMailFailuresChanged;
             RefreshFailedMail();
 
-            // Load sections, the day's entry and the registers in parallel
-            await Task.WhenAll(LoadSectionsAsync(), ReloadEntryAsync(), ReloadRegistersAsync());
+            // Load sections and the day's entry in parallel. The registers wait for the sections.
+            var entryTask = ReloadEntryAsync();
+            await LoadSectionsAsync();
+            await Task.WhenAll(entryTask, ReloadRegistersAsync());
         };
 
         Unloaded += (_, _) => RegisterMailFailures.Changed -= OnRegisterMailFailuresChanged;
