@@ -243,9 +243,18 @@ namespace Syderio.Modules.EmailArchive.Services
                             .Replace('\\', '/');
                     }
 
-                    // A failed fetch also returns null, so a new template replaces whatever
-                    // override the project has.
-                    var existing = await FetchExistingOverrideAsync(supabase, projectId.Value).ConfigureAwait(false);
+                    // A failed fetch skips the row, so a new template is only used when the
+                    // project has no override.
+                    ProjectTemplate? existing;
+                    try
+                    {
+                        existing = await FetchExistingOverrideAsync(supabase, projectId.Value).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        skipped++;
+                        continue;
+                    }
                     var merged = existing ?? new ProjectTemplate
                     {
                         Version = 2,
@@ -354,7 +363,8 @@ namespace Syderio.Modules.EmailArchive.Services
                 var url = "/rest/v1/project_meta" +
                           $"?project_id=eq.{projectId}&select=folder_template_override";
                 var resp = await http.GetAsync(url).ConfigureAwait(false);
-                if (!resp.IsSuccessStatusCode) return null;
+                if (!resp.IsSuccessStatusCode)
+                    throw new HttpRequestException($"status {(int)resp.StatusCode}");
 
                 var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 using var doc = JsonDocument.Parse(body);
@@ -370,7 +380,7 @@ namespace Syderio.Modules.EmailArchive.Services
             catch (Exception ex)
             {
                 Logger.Warn($"[EmailArchive] FetchExistingOverrideAsync({projectId}) failed: {ex.Message}");
-                return null;
+                throw;
             }
         }
 
