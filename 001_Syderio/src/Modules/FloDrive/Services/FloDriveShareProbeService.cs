@@ -54,10 +54,10 @@ namespace Syderio.Modules.FloDrive.Services
             // Needs at least a letter and a colon; an empty or null path never matches.
             if (trimmed.Length < 2 || trimmed[1] != ':') return false;
             if (char.ToUpperInvariant(trimmed[0]) != char.ToUpperInvariant(letter)) return false;
-            // Only the bare root matches: "Q:" and "Q:\" do, "Q:\Data" does not because its fourth
-            // character is a letter, and "Q:" followed by any other character after the colon does
+            // Only the bare root matches: "Q:" and "Q:\" do, "Q:\Data" does not because it has a fourth
+            // character, and "Q:" followed by any other character after the colon does
             // not either.
-            return trimmed.Length == 2 || trimmed[2] == '\\' || trimmed[2] == '/';
+            return trimmed.Length == 2 || (trimmed.Length == 3 && (trimmed[2] == '\\' || trimmed[2] == '/'));
         }
 
         /// <summary>The `Path=` line of one Shares value's lines, or null when the
