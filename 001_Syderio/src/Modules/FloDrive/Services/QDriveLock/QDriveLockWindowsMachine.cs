@@ -130,13 +130,15 @@ public sealed class QDriveLockWindowsMachine : IQDriveLockMachine
         // Closing input gives the script end of file after the single JSON line, so a read for
         // more input cannot wait forever.
         process.StandardInput.Close();
-        var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+        var stderrTask = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(600_000))
         {
             try { process.Kill(entireProcessTree: true); } catch { }
             return new QDriveOpResult(false, -1, "timed out");
         }
+        var stdout = stdoutTask.Result;
+        var stderr = stderrTask.Result;
         // Success means exit code 0 only. Both streams are joined so the probe parser can still
         // find its JSON line.
         return new QDriveOpResult(process.ExitCode == 0, process.ExitCode, (stdout + " " + stderr).Trim());
