@@ -195,8 +195,12 @@ public partial class FloDriveSetupWindow : Window
             foreach (var row in rows)
             {
                 if (string.IsNullOrWhiteSpace(row.FolderName) || string.IsNullOrWhiteSpace(row.ResilioLink)) continue;
-                row.LocalFolder = DerivePreferredLocalFolder(row.FolderName, row.PackExpectedLocalFolder);
-                row.LocalPathNote = BuildLocalPathNote(row.LocalFolder, row.PackExpectedLocalFolder);
+                row.LocalFolder = row.SourceKind == "Cloud"
+                    ? DeriveLocalFolderFromSubfolder(row.PackExpectedLocalFolder)
+                    : DerivePreferredLocalFolder(row.FolderName, row.PackExpectedLocalFolder);
+                row.LocalPathNote = row.SourceKind == "Cloud"
+                    ? "From Syderio's company folder list."
+                    : BuildLocalPathNote(row.LocalFolder, row.PackExpectedLocalFolder);
                 _connectionPackRows.Add(row);
             }
         }
@@ -1001,14 +1005,16 @@ public partial class FloDriveSetupWindow : Window
             return;
         }
 
-        // Every cloud row is dropped before the new list is applied, so folders removed from the
-        // company list disappear here too; file-loaded rows are left alone. The failure path above
+        // Cloud rows that are not in the new list are dropped after it is applied, so folders removed
+        // from the company list disappear here too; file-loaded rows are left alone. The failure path above
         // returns before this point, so a failed load keeps the previous cloud rows.
-        foreach (var cloudRow in _connectionPackRows.Where(r => r.SourceKind == "Cloud").ToList())
-            _connectionPackRows.Remove(cloudRow);
+        var currentCloudKeys = result.Folders.Select(f => $"cloud:{f.Id}").ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var folder in result.Folders)
             AddOrUpdateCloudFolder(folder);
+
+        foreach (var cloudRow in _connectionPackRows.Where(r => r.SourceKind == "Cloud" && !currentCloudKeys.Contains(r.PackPath)).ToList())
+            _connectionPackRows.Remove(cloudRow);
 
         UpdateConnectionPackLocalFolders();
         SaveConnectionPackRows();
@@ -1092,11 +1098,11 @@ public partial class FloDriveSetupWindow : Window
             return;
         }
 
-        // The Flo path is opened only when the drive root exists; otherwise Explorer opens the
+        // The Flo path is opened only when it exists; otherwise Explorer opens the
         // local backing folder, which is created first so that the open cannot fail.
         var floPath = $@"{SelectedLetter()}:\{row.FolderName}";
         Directory.CreateDirectory(row.LocalFolder);
-        if (Directory.Exists($@"{SelectedLetter()}:\"))
+        if (Directory.Exists(floPath))
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
