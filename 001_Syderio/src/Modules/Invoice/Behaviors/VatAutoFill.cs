@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -76,7 +77,8 @@ public static class VatAutoFill
 
         // Invariant culture, so a comma decimal separator will not parse and nothing changes; text
         // that fails to parse is ignored.
-        if (!decimal.TryParse(source.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var val)) return;
+        if (!decimal.TryParse(source.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var val)
+            || Regex.IsMatch(source.Text, @",(?!\d{3}(?!\d))")) return;
 
         var side = GetSide(source);
         // Fixed 15% here, whatever VatRate the record holds.
