@@ -210,7 +210,7 @@ public sealed class InvoiceBackupRestorer
         using var req = new HttpRequestMessage(HttpMethod.Get, qs);
         // Asks for at most one row, because the total is read from Content-Range and not from the
         // body.
-        req.Headers.Add("Range",  "0-0");
+        req.Headers.TryAddWithoutValidation("Range",  "0-0");
         req.Headers.Add("Prefer", "count=exact");
         using var resp = await http.SendAsync(req);
         // A failed request returns 0 instead of throwing, so the mismatch shows in the deltas
