@@ -34,6 +34,8 @@ namespace Syderio.Modules.Invoice.Services
         private readonly object _enqueueLock = new();
         private bool _draining;
         private bool _disposed;
+        private string _cursorEnqueuedAt = "";
+        private long _cursorId;
 
         public InvoiceMirrorWorker(ProjectNameLookup projectLookup)
         {
@@ -124,15 +126,28 @@ namespace Syderio.Modules.Invoice.Services
                     lock (_enqueueLock)
                     {
                         using var cmd = _queue.CreateCommand();
-                        // Oldest first, capped at 100 rows per drain; anything beyond waits for
-                        // the next 30-second tick.
-                        cmd.CommandText = @"SELECT id, table_name, row_id, project_id, operation, payload_json
-                                       FROM pending_mirrors ORDER BY enqueued_at LIMIT 100";
+                        // Oldest first from a cursor, capped at 100 rows per drain; the next
+                        // 30-second tick continues after the last row read, and a short batch
+                        // starts the cursor again from the oldest row.
+                        cmd.CommandText = @"SELECT id, table_name, row_id, project_id, operation, payload_json, enqueued_at
+                                       FROM pending_mirrors
+                                       WHERE enqueued_at > $e OR (enqueued_at = $e AND id > $i)
+                                       ORDER BY enqueued_at, id LIMIT 100";
+                        cmd.Parameters.AddWithValue("$e", _cursorEnqueuedAt);
+                        cmd.Parameters.AddWithValue("$i", _cursorId);
                         batch = new List<(long, string, string, string, string, string)>();
+                        string lastAt = "";
+                        long lastId = 0;
                         using var r = cmd.ExecuteReader();
                         while (r.Read())
+                        {
                             batch.Add((r.GetInt64(0), r.GetString(1), r.GetString(2),
                                        r.GetString(3), r.GetString(4), r.GetString(5)));
+                            lastAt = r.GetString(6);
+                            lastId = r.GetInt64(0);
+                        }
+                        if (batch.Count < 100) { _cursorEnqueuedAt = ""; _cursorId = 0; }
+                        else { _cursorEnqueuedAt = lastAt; _cursorId = lastId; }
                     }
 
                     int drained = 0;
