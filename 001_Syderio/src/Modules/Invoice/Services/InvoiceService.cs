@@ -228,7 +228,8 @@ public sealed class InvoiceService
             // a renumber that left updated_at stale would propagate the OLD F32 to
             // Ninox, which superseded-skips the UPSERT and silently reverts the number
             // (supersession rule False-Match, design §17 task #31).
-            var patch = new { invoice_number = newNumber, updated_at = DateTime.UtcNow.ToString("o") };
+            var renumberedAt = DateTime.UtcNow;
+            var patch = new { invoice_number = newNumber, updated_at = renumberedAt.ToString("o") };
             using var body = new StringContent(JsonSerializer.Serialize(patch), Encoding.UTF8, "application/json");
             // The same client is reused from the duplicate check, so any earlier Prefer header is
             // removed first; adding a second value would send two Prefer entries on the PATCH.
@@ -264,10 +265,21 @@ public sealed class InvoiceService
                 Logger.Warn($"Renumber: releasing old #{oldNumber} as gap failed — orphaned, recoverable via Reclaim: {gapEx.Message}");
             }
 
-            // The local copy was read before the PATCH, so only the number is set here and the
-            // mirror receives the old updated_at rather than the one just written.
+            // The local copy was read before the PATCH, so the row the server returned is
+            // preferred; otherwise the local copy gets the number and updated_at just written.
             inv.InvoiceNumber = newNumber;
-            _mirror?.EnqueueInvoiceUpsert(inv);
+            inv.UpdatedAt = renumberedAt;
+            var saved = inv;
+            try
+            {
+                var returned = DecodeRows(await patchResp.Content.ReadAsStringAsync());
+                if (returned.Count > 0) saved = returned[0];
+            }
+            catch (Exception decodeEx)
+            {
+                Logger.Warn("Renumber: response decode ignored: " + decodeEx.Message);
+            }
+            _mirror?.EnqueueInvoiceUpsert(saved);
             return (true, null);
         }
         catch (Exception ex)
