@@ -126,9 +126,9 @@ public sealed class PdfUploadService
                 throw new DirectoryNotFoundException($"Sensitive subbies folder not found at '{basePath}' — this machine may not have Sensitive access.");
 
             var safeName = SanitiseFilename(vendorName);
-            // Two payouts from the same vendor on the same day get the same name, and the
-            // overwrite below keeps only the last one.
-            var destName = $"{safeName} - {dateReceived:yyyy-MM-dd}.pdf";
+            // The payout id keeps names distinct for payouts from the same vendor on the same day,
+            // so the overwrite below only replaces a re-upload of the same payout.
+            var destName = $"{safeName} - {dateReceived:yyyy-MM-dd} - {payoutId}.pdf";
             var destPath = Path.Combine(basePath, destName);
 
             File.Copy(sourceFile, destPath, overwrite: true);
