@@ -19,8 +19,8 @@ namespace Syderio.Modules.Invoice.Services
         internal const int PageSize = 1000;
         private readonly SupabaseClient _supabase;
         /// <summary>
-        /// Names for ids; a rename replaces the name, but the old name still maps to the id in
-        /// _nameToId.
+        /// Names for ids; a rename replaces the name, and the old name stops mapping to the id in
+        /// _nameToId once a preload has read the full listing.
         /// </summary>
         private readonly ConcurrentDictionary<Guid, string> _cache = new();
         private readonly ConcurrentDictionary<string, Guid> _nameToId = new(StringComparer.OrdinalIgnoreCase);
@@ -63,6 +63,7 @@ namespace Syderio.Modules.Invoice.Services
                 string tenant = Uri.EscapeDataString(TenantFilter.ToString());
                 using var http = _supabase.CreateAuthenticatedHttp();
                 int offset = 0;
+                var seen = new HashSet<Guid>();
                 while (true)
                 {
                     using var resp = await http.GetAsync(
@@ -77,14 +78,21 @@ namespace Syderio.Modules.Invoice.Services
                     var rows = ParsePage(json);
                     foreach (var (id, name) in rows)
                     {
+                        seen.Add(id);
                         _cache[id] = name;
                         if (!string.IsNullOrWhiteSpace(name))
-                            _nameToId[name] = id;   // no eviction.
+                            _nameToId[name] = id;   // stale entries are evicted after the last page.
                     }
                     // A full last page costs one more request that returns no rows.
                     if (rows.Count < PageSize) break;   // last page
                     offset += PageSize;
                 }
+                // The full listing loaded; drop projects and names that are no longer current.
+                foreach (var id in _cache.Keys)
+                    if (!seen.Contains(id)) _cache.TryRemove(id, out _);
+                foreach (var kv in _nameToId)
+                    if (!_cache.TryGetValue(kv.Value, out var cur) || !string.Equals(cur, kv.Key, StringComparison.OrdinalIgnoreCase))
+                        _nameToId.TryRemove(kv.Key, out _);
             }
             catch (Exception ex)
             {
