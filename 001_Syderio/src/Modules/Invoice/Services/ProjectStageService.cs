@@ -433,6 +433,7 @@ public sealed class ProjectStageService
             updated_at = DateTime.UtcNow.ToString("o"),
         };
         using var http = _supabase.CreateAuthenticatedHttp();
+        http.DefaultRequestHeaders.Add("Prefer", "return=representation");
         var content = new StringContent(
             JsonSerializer.Serialize(payload),
             Encoding.UTF8,
@@ -444,6 +445,35 @@ public sealed class ProjectStageService
             var body = await resp.Content.ReadAsStringAsync();
             throw new InvalidOperationException(
                 $"Propose failed: {(int)resp.StatusCode} {body}");
+        }
+
+        // An empty array means no project_meta row exists yet; insert one carrying the proposal.
+        var json = await resp.Content.ReadAsStringAsync();
+        var doc = JsonDocument.Parse(json).RootElement;
+        if (doc.ValueKind == JsonValueKind.Array && doc.GetArrayLength() == 0)
+        {
+            var insertPayload = new
+            {
+                tenant_id = TenantContext.Require(),
+                project_id = projectId,
+                payload.proposed_stage,
+                payload.proposed_stage_by,
+                payload.proposed_stage_at,
+                payload.updated_at,
+                created_at = payload.updated_at,
+            };
+            using var http2 = _supabase.CreateAuthenticatedHttp();
+            var content2 = new StringContent(
+                JsonSerializer.Serialize(insertPayload),
+                Encoding.UTF8,
+                "application/json");
+            var insertResp = await http2.PostAsync("/rest/v1/project_meta", content2);
+            if (!insertResp.IsSuccessStatusCode)
+            {
+                var insertBody = await insertResp.Content.ReadAsStringAsync();
+                throw new InvalidOperationException(
+                    $"Propose INSERT failed: {(int)insertResp.StatusCode} {insertBody}");
+            }
         }
     }
 
