@@ -24,6 +24,7 @@ public partial class AppointmentBreakdownDialog : Window
     private readonly SupabaseClient _supabase;
     private readonly Guid _projectId;
     private readonly string _projectName;
+    private bool _loadFailed;
 
     public bool Saved { get; private set; }
 
@@ -49,6 +50,7 @@ public partial class AppointmentBreakdownDialog : Window
             if (!resp.IsSuccessStatusCode)
             {
                 Logger.Warn($"AppointmentBreakdownDialog load HTTP {(int)resp.StatusCode} — opening blank.");
+                _loadFailed = true;
                 return;
             }
             var json = await resp.Content.ReadAsStringAsync();
@@ -83,6 +85,7 @@ public partial class AppointmentBreakdownDialog : Window
         catch (Exception ex)
         {
             Logger.Warn("AppointmentBreakdownDialog load failed: " + ex.Message);
+            _loadFailed = true;
         }
     }
 
@@ -153,6 +156,12 @@ public partial class AppointmentBreakdownDialog : Window
 
     private async void BtnSave_Click(object sender, RoutedEventArgs e)
     {
+        if (_loadFailed)
+        {
+            MessageBox.Show("The appointment could not be loaded, so saving is not possible.", "Error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         try
         {
             var s1 = ParseOrZero(FeeStage1Box);
