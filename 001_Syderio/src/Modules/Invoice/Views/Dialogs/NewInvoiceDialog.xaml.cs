@@ -209,7 +209,7 @@ public partial class NewInvoiceDialog : Window
         {
             CreatedInvoice = await _invoiceService.CreateAsync(inv, _reservedNumber);
             // The flag is set right after the invoice is created, before the upload and the review
-            // step. A later failure then shows an error but does not hand the number back, because
+            // step. A later failure then does not hand the number back, because
             // it now belongs to a saved invoice.
             _committed = true;
 
@@ -227,24 +227,31 @@ public partial class NewInvoiceDialog : Window
             // another project, do a fresh lookup.
             if (reviewSubbiesAfterSave && CreatedInvoice != null)
             {
-                List<SubConsultantPayout> pending;
-                // The cached list is reused only when it was loaded for this same project.
-                // Otherwise a fresh lookup runs, and an exception from it lands in the catch below
-                // after the invoice is already saved.
-                if (_pendingForProjectId == projectId)
-                    pending = _pendingForProject;
-                else
-                    pending = await _payoutService.ListPendingForProjectAsync(projectId);
-
-                if (pending.Count > 0)
+                try
                 {
-                    var linkDlg = new LinkPendingPayoutsDialog(
-                        _payoutService,
-                        CreatedInvoice.Id,
-                        CreatedInvoice.InvoiceNumber,
-                        pending)
-                    { Owner = this };
-                    linkDlg.ShowDialog();
+                    List<SubConsultantPayout> pending;
+                    // The cached list is reused only when it was loaded for this same project.
+                    // Otherwise a fresh lookup runs; an exception from it or from the link dialog
+                    // is logged and the save still completes.
+                    if (_pendingForProjectId == projectId)
+                        pending = _pendingForProject;
+                    else
+                        pending = await _payoutService.ListPendingForProjectAsync(projectId);
+
+                    if (pending.Count > 0)
+                    {
+                        var linkDlg = new LinkPendingPayoutsDialog(
+                            _payoutService,
+                            CreatedInvoice.Id,
+                            CreatedInvoice.InvoiceNumber,
+                            pending)
+                        { Owner = this };
+                        linkDlg.ShowDialog();
+                    }
+                }
+                catch (Exception reviewEx)
+                {
+                    Logger.Warn("Pending-payout review (post-save) failed: " + reviewEx.Message);
                 }
             }
 
