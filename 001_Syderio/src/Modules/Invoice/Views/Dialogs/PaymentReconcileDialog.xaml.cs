@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -139,8 +140,9 @@ namespace Syderio.Modules.Invoice.Views.Dialogs
             }
 
             // Amount: try the invariant format first, then the current culture's.
-            if (!decimal.TryParse(AmountBox.Text, NumberStyles.Number,
-                    CultureInfo.InvariantCulture, out var amount) &&
+            if ((!decimal.TryParse(AmountBox.Text, NumberStyles.Number,
+                    CultureInfo.InvariantCulture, out var amount) ||
+                 Regex.IsMatch(AmountBox.Text, @",(?!\d{3}(?!\d))")) &&
                 !decimal.TryParse(AmountBox.Text, NumberStyles.Number,
                     CultureInfo.CurrentCulture, out amount))
             {
