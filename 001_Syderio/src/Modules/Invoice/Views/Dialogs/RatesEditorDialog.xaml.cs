@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -333,7 +334,8 @@ public partial class RatesEditorDialog : Window
         if (string.IsNullOrWhiteSpace(newText)) return false;
         // Parsing uses the invariant culture, so "1,500.50" is read as 1500.50, and a comma
         // decimal separator such as "1500,50" is rejected as invalid.
-        if (!decimal.TryParse(newText, NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
+        if (!decimal.TryParse(newText, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)
+            || Regex.IsMatch(newText, @",(?!\d{3}(?!\d))"))
         {
             MessageBox.Show("\"" + newText + "\" is not a valid number.", "Invalid input",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
