@@ -71,7 +71,7 @@ public sealed class InvoiceRow
             {
                 // Paid: invert so newest-paid sorts first under primary ASC.
                 long paidDay = DatePaid.HasValue ? ToDayEpoch(DatePaid.Value) : ToDayEpoch(DateInvoiced);
-                inner = (4611686018427387903L - paidDay); // long.MaxValue / 2
+                inner = (999_999_999_999L - paidDay); // stays below one bucket step
             }
             else if (StatusBucket == 3)
             {
