@@ -28,6 +28,7 @@ public partial class ReportingTab : System.Windows.Controls.UserControl
     private Syderio.Modules.Invoice.Services.PersonnelService? _personnelService;
     private System.Collections.Generic.Dictionary<(string Project, string Employee), double> _hoursMap = new(Syderio.Modules.Invoice.Services.ProjectEmployeeKeyComparer.Instance);
     private readonly Syderio.Modules.Invoice.Services.CloudPersonnelRateService? _cloudRates;
+    private int _reloadGen;
 
     public ReportingTab(InvoiceService invoiceService,
                         PayoutService payoutService,
@@ -174,6 +175,7 @@ public partial class ReportingTab : System.Windows.Controls.UserControl
 
     private async System.Threading.Tasks.Task ReloadAsync()
     {
+        var gen = ++_reloadGen;
         try
         {
             // Pull all invoices.
@@ -190,6 +192,7 @@ public partial class ReportingTab : System.Windows.Controls.UserControl
 
             // Rows are cleared before the rebuild. If a later step throws, the table can be left
             // partly filled while the summary labels keep their old values.
+            if (gen != _reloadGen) return;
             _rows.Clear();
             decimal totalAppt = 0, totalInvoiced = 0, totalPaid = 0, totalUnpaid = 0, totalOutstanding = 0;
             decimal dueNowSum, pwSum;
@@ -253,6 +256,7 @@ public partial class ReportingTab : System.Windows.Controls.UserControl
                         if (!rateCache.TryGetValue(employee, out var rates))
                         {
                             rates = await _cloudRates.GetRatesAtAsync(employee, asOf);
+                            if (gen != _reloadGen) return;
                             rateCache[employee] = rates;
                         }
                         // A missing cost rate marks the project incomplete, but a missing
@@ -308,6 +312,7 @@ public partial class ReportingTab : System.Windows.Controls.UserControl
 
             var subbiesDueNow = await _payoutService.ListForToPayTabAsync(PayoutFilter.DueNow);
             var subbiesComingUp = await _payoutService.ListForToPayTabAsync(PayoutFilter.ComingUp);
+            if (gen != _reloadGen) return;
 
             // Payouts are limited to the projects shown in the table. They sum amounts including
             // VAT, whereas the invoice figures exclude VAT.
