@@ -304,7 +304,7 @@ public sealed class FloPayContext
                     ? e.GetDecimal() : 0m;
 
             // Month 0 stands for a receipt that gives no calendar month as a whole number.
-            int month = r.TryGetProperty("calendar_month", out JsonElement m) && m.TryGetInt32(out int mn) ? mn : 0;
+            int month = r.TryGetProperty("calendar_month", out JsonElement m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt32(out int mn) ? mn : 0;
             string company = CompanyFromBreakdown(row.Breakdown) ?? fallbackCompany;
             // Parsing the receipt twice is harmless here: a receipt that is not JSON already threw
             // above, and one with no company falls to the caller's company.
