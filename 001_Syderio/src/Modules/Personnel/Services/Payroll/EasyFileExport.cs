@@ -162,13 +162,13 @@ public static class EasyFileExport
                 if (amt == 0 && code is not (4141 or 4142 or 4149))
                     continue;
                 // Codes outside CentCodes are truncated down to whole rands, for example 1234.99
-                // becomes 1234, while the total still adds the full 1234.99.
+                // becomes 1234, and the total adds the same 1234.
                 r.Num(code, zeroDecimal ? Math.Floor(amt).ToString("0", CultureInfo.InvariantCulture)
                     : amt.ToString("0.00", CultureInfo.InvariantCulture));
-                // Only codes 3601 to 4497 add to the 6030 total, so the 6030 value can be larger
-                // than the sum of the whole-rand values actually written.
+                // Only codes 3601 to 4497 add to the 6030 total, each with the value actually
+                // written.
                 if (code is >= 3601 and <= 4497)
-                    totalIt3a += amt;
+                    totalIt3a += zeroDecimal ? Math.Floor(amt) : amt;
             }
             if (cert.ReasonCode is { } rc)
                 r.Num(4150, rc.ToString("00", CultureInfo.InvariantCulture));
