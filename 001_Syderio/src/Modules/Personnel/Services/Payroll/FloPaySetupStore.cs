@@ -37,6 +37,7 @@ public sealed class FloPaySetupStore(SupabaseClient? supabase, string? localFold
 
         // A signed-in workspace owns the setup: the cloud copy wins, and a copy from a session
         // where the cloud was unreachable is moved up rather than left to fork away.
+        _movedUp = null;
         var cloud = await TryLoadCloudAsync(tenant);
         if (cloud is not null)
         {
@@ -95,8 +96,8 @@ public sealed class FloPaySetupStore(SupabaseClient? supabase, string? localFold
     }
 
     /// <summary>
-    /// This is kept on the instance and never cleared, so later loads through the same store keep
-    /// returning this copy.
+    /// This is kept on the instance and cleared at the start of every load, so only the load that
+    /// moved it up returns this copy.
     /// </summary>
     private FloPaySetup? _movedUp;
 
