@@ -29,12 +29,13 @@ public sealed class PayrollDataService
         _supabase = supabase;
     }
 
-    /// <summary>The tax year plus its brackets as one <see cref="PayrollTaxYear"/>. Null if unpublished.</summary>
+    /// <summary>The tax year plus its brackets as one <see cref="PayrollTaxYear"/>. Null if unpublished or its brackets cannot be read.</summary>
     public async Task<PayrollTaxYear?> GetTaxYearAsync(int taxYear)
     {
         var year = await FetchTaxYearAsync(taxYear);
         if (year == null) return null;
         var brackets = await FetchBracketsAsync(taxYear);
+        if (brackets == null) return null;
         return year with { Brackets = brackets };
     }
 
@@ -154,8 +155,8 @@ public sealed class PayrollDataService
             rulebookRejection = "The payroll rulebook is not installed with this copy of Syderio.";
         }
 
-        // The fallback reads the year row first, then its brackets. A failed bracket fetch still
-        // returns the year, with an empty bracket list and no warning.
+        // The fallback reads the year row first, then its brackets. A failed bracket fetch is
+        // logged and leaves the year unavailable.
         var year = await GetTaxYearAsync(taxYear);
         if (year == null)
             return null;
@@ -193,10 +194,12 @@ public sealed class PayrollDataService
         var url = $"/rest/v1/payroll_tax_bracket?tenant_id=eq.{Tenant}&tax_year=eq.{taxYear}" +
                   "&order=income_from.asc";
         var resp = await http.GetAsync(url);
-        // A failed bracket fetch gives an empty list, not null, and is not logged, unlike the year
-        // and package fetches.
+        // A failed bracket fetch gives null and is logged, like the year and package fetches.
         if (!resp.IsSuccessStatusCode)
-            return new List<TaxBracket>();
+        {
+            Logger.Warn($"Payroll: tax-bracket fetch failed {(int)resp.StatusCode}");
+            return null;
+        }
         // A body that deserializes to null is treated as no brackets instead of throwing.
         var rows = JsonSerializer.Deserialize<List<BracketDto>>(await resp.Content.ReadAsStringAsync(), JsonOpts)
                    ?? new List<BracketDto>();
