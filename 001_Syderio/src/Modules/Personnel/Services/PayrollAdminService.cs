@@ -251,20 +251,22 @@ public sealed class PayrollAdminService
             // unknown column per error. For example, if two columns are absent, the first retry
             // names the second one and the next pass removes it. If the error names none of these
             // columns, the loop makes no retry and the original failure is thrown below.
-            foreach (var col in fallbackColumns)
+            for (var i = 0; i < fallbackColumns.Length; i++)
             {
+                var col = fallbackColumns[i];
                 // The body is re-read on every pass, so it always reflects the latest retry's
                 // error, not the first one.
                 var bodyText = await resp.Content.ReadAsStringAsync();
                 // This is a plain substring match on the error text. Any error that merely
                 // mentions one of these names, such as a type error on that column, also causes
                 // the column to be dropped.
-                if (!bodyText.Contains(col, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!fullPayload.ContainsKey(col) || !bodyText.Contains(col, StringComparison.OrdinalIgnoreCase)) continue;
                 Syderio.Helpers.Logger.Warn($"Payroll: staff_pay_package.{col} column missing — saving without it. " +
                     "Architecture needs to add the column.");
                 fullPayload.Remove(col);
                 resp = await Post(fullPayload);
                 if (resp.IsSuccessStatusCode) break;
+                i = -1;
             }
         }
         // This throws if every retry failed. A save that succeeded only after dropping columns
