@@ -215,7 +215,7 @@ public sealed class SensitivePersonnelService
             changed_at = row.ChangedAt?.ToString("o"),
         };
         using var http = _supabase.CreateAuthenticatedHttp();
-        http.DefaultRequestHeaders.Add("Prefer", "return=representation");
+        http.DefaultRequestHeaders.Add("Prefer", "return=representation,resolution=merge-duplicates");
         var content = new StringContent(
             System.Text.Json.JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         // on_conflict names the (staff_id, effective_from) key that a repeated effective date
@@ -299,7 +299,7 @@ public sealed class SensitivePersonnelService
             changed_at = row.ChangedAt?.ToString("o"),
         };
         using var http = _supabase.CreateAuthenticatedHttp();
-        http.DefaultRequestHeaders.Add("Prefer", "return=representation");
+        http.DefaultRequestHeaders.Add("Prefer", "return=representation,resolution=merge-duplicates");
         var content = new StringContent(
             System.Text.Json.JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         // Rate rows share the (staff_id, effective_from) conflict key with salary rows.
