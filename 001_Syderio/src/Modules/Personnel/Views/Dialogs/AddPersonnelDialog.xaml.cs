@@ -174,7 +174,7 @@ namespace Syderio.Modules.Personnel.Views.Dialogs
                     {
                         // Invariant culture is tried first so "12000.50" parses anywhere; the
                         // current culture is the fallback for local separators.
-                        if (!decimal.TryParse(costStr, NumberStyles.Number, CultureInfo.InvariantCulture, out var annual)
+                        if (!decimal.TryParse(costStr, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var annual)
                             && !decimal.TryParse(costStr, NumberStyles.Number, CultureInfo.CurrentCulture, out annual))
                         {
                             bankSalaryWarnings.Add("Starting salary not saved: cost is not a number.");
