@@ -43,10 +43,10 @@ public partial class RateEditorDialog : Window
             return;
         }
 
-        // Invariant culture means a comma is read as a thousands separator, so "850,00" parses as
-        // 85000.
+        // Thousands separators are not allowed, so a comma such as in "850,00" is rejected rather
+        // than read as 85000.
         if (!decimal.TryParse(TxtRate.Text.Trim(),
-                System.Globalization.NumberStyles.Any,
+                System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture,
                 out var rate) || rate <= 0)
         {
