@@ -32,11 +32,11 @@ public partial class SalaryEditorDialog : Window
             if (DateTime.TryParse(existing.EffectiveFrom, out var d))
                 DpEffectiveFrom.SelectedDate = d;
             TxtAnnualCost.Text   = existing.TotalAnnualCost.ToString("F2", CultureInfo.InvariantCulture);
-            // Shows the override when one exists, else the hours last used, with no decimals, so
-            // 1787.5 shows as "1788".
+            // Shows the override when one exists, else the hours last used, keeping any decimals,
+            // so 1787.5 shows as "1787.5".
             TxtHours.Text        = (existing.WorkingHoursPerYearOverride
                                    ?? existing.WorkingHoursPerYearUsed)
-                                   .ToString("F0", CultureInfo.InvariantCulture);
+                                   .ToString(CultureInfo.InvariantCulture);
             TxtMonthlyGross.Text = existing.MonthlyGross?.ToString("F2", CultureInfo.InvariantCulture) ?? "";
             TxtBenefits.Text     = existing.Benefits?.ToString("F2", CultureInfo.InvariantCulture) ?? "";
             TxtNotes.Text        = existing.Notes ?? "";
@@ -122,10 +122,11 @@ public partial class SalaryEditorDialog : Window
                 out var b))
             benefits = b;
 
-        // A new record always stores the hours as an override. An edited one stores them only when
-        // they differ from the hours used before; retyping 1800 where 1800 was used keeps the
-        // override null.
+        // A new record always stores the hours as an override. An edited one stores them when it
+        // already had an override or when they differ from the hours used before; retyping 1800
+        // where 1800 was used keeps the override null.
         bool hasHoursOverride = _existing is null ||
+            _existing.WorkingHoursPerYearOverride is not null ||
             hours != _existing.WorkingHoursPerYearUsed;
 
         Result = new StaffSalaryRow
