@@ -232,6 +232,11 @@ public sealed class MyDetailsPanel : ScrollViewer
                 _state[f].Foreground = Brush("#FBBF24");
             }
         }
+        catch
+        {
+            _result.Foreground = Brush("#FBBF24");
+            _result.Text = "Something went wrong while sending or reloading your details. Check the notes above before trying again.";
+        }
         finally { _send.IsEnabled = true; }
     }
 
