@@ -134,7 +134,7 @@ public partial class MyProfileWindow : Window
             // Each section filters independently, so one failure never
             // leaves the rest of the profile stuck on "Loading…".
             await Task.WhenAll(LoadSalaryAsync(), LoadBankingAsync(), LoadPayslipsAsync(),
-                               _myDetails.LoadAsync(_me));
+                               LoadMyDetailsAsync(_me));
 
             // The main panel is revealed only after every section has finished, so partially
             // filled tabs are never shown mid-load.
@@ -252,7 +252,28 @@ public partial class MyProfileWindow : Window
         }
 
         // Certificates load after payslips, whether or not the payslip load succeeded.
-        await LoadCertificatesAsync();
+        try
+        {
+            await LoadCertificatesAsync();
+        }
+        catch (Exception ex)
+        {
+            Helpers.Logger.Warn($"MyProfileWindow: certificates load failed — {ex.Message}");
+            TxtCertificatesEmpty.Visibility = Visibility.Visible;
+        }
+    }
+
+    /// <summary>Loads the details panel; a failure there leaves the other sections usable.</summary>
+    private async Task LoadMyDetailsAsync(StaffMember me)
+    {
+        try
+        {
+            await _myDetails.LoadAsync(me);
+        }
+        catch (Exception ex)
+        {
+            Helpers.Logger.Warn($"MyProfileWindow: details load failed — {ex.Message}");
+        }
     }
 
     /// <summary>Loads the member's own tax certificates from the company project.</summary>
