@@ -93,6 +93,9 @@ public partial class PayrollTaxYearWindow : Window
             // read threw, the exception surfaces here and goes to the catch.
             await Task.WhenAll(yearTask, bracketTask, cpiTask);
 
+            // A later selection supersedes this load, so its results are dropped.
+            if (CboYear.SelectedItem is not TaxYearRow sel || sel.TaxYear != year) return;
+
             _currentYear = yearTask.Result;
             PopulateScalars(_currentYear);
 
@@ -309,6 +312,13 @@ public partial class PayrollTaxYearWindow : Window
         if (!int.TryParse(txt.Text.Trim(), out int newYear) || newYear < 2020 || newYear > 2050)
         {
             MessageBox.Show("Please enter a valid year between 2020 and 2050.", "Invalid year",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        if (_taxYears.Any(y => y.TaxYear == newYear))
+        {
+            MessageBox.Show($"Tax year {newYear} already exists.", "Invalid year",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
