@@ -183,9 +183,9 @@ namespace Syderio.Modules.Personnel.Views
             // Failure shows its reason, but the list is reloaded either way so it matches the
             // server.
             var result = await _client.RevokeInviteAsync(row.Id);
-            SetStatus(result.Ok ? null
-                : JoinMessages.Describe(result.Reason, JoinContext.Invite));
             await ReloadAsync();
+            if (!result.Ok)
+                SetStatus(JoinMessages.Describe(result.Reason, JoinContext.Invite));
         }
 
         private async void SendInvites_Click(object sender, RoutedEventArgs e)
@@ -315,11 +315,11 @@ namespace Syderio.Modules.Personnel.Views
             try
             {
                 var result = await _client.DecideJoinRequestAsync(row.Id, accept);
-                SetStatus(result.Ok ? null
-                    : JoinMessages.Describe(result.Reason, JoinContext.Decision));
                 // Reloads even after a failed decision so a request that was already handled
                 // elsewhere drops from the list.
                 await ReloadAsync();
+                if (!result.Ok)
+                    SetStatus(JoinMessages.Describe(result.Reason, JoinContext.Decision));
                 // Not awaited, so the watcher's own refresh cannot delay or fail this window. The
                 // watcher may be null.
                 if (_watcher != null) _ = _watcher.RefreshAsync();
