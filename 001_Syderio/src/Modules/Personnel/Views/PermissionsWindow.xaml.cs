@@ -60,7 +60,7 @@ public partial class PermissionsWindow : Window
             var target = _focusStaffId.HasValue ? _people.FirstOrDefault(p => p.StaffId == _focusStaffId.Value) : null;
             // In company-wide mode the first person is opened so the grid is never blank when
             // people exist.
-            target ??= _people.FirstOrDefault();
+            if (_focusStaffId is null) target ??= _people.FirstOrDefault();
     		if (target is not null)
     		{
     			LstPeople.SelectedItem = target;
@@ -101,8 +101,12 @@ public partial class PermissionsWindow : Window
         // _loading stays set until the rows are rebuilt, so setting CmbPosition.SelectedValue
         // below does not re-enter CmbPosition_SelectionChanged and overwrite PositionKey or
         // refetch defaults mid-load. If ListOverridesAsync or ListRoleDefaultsAsync throws,
-        // _loading is never cleared and the list, search and role handlers stay ignored.
-        _loading = true; _selected = person; _originalPosition = person.PositionKey;
+        // _loading is still cleared so the list, search and role handlers keep working.
+        _loading = true;
+        if (_selected is not null) _selected.PositionKey = _originalPosition;
+        _selected = person; _originalPosition = person.PositionKey;
+        try
+        {
         TxtPersonName.Text = person.Name;
         TxtPersonMeta.Text = person.DisplayLine + "  |  " + person.Email;
         TxtLoginWarning.Visibility = person.HasLogin ? Visibility.Collapsed : Visibility.Visible;
@@ -121,7 +125,9 @@ public partial class PermissionsWindow : Window
             var overrideLevel = overrides.TryGetValue(def.Key, out var explicitOverride) ? explicitOverride : "inherit";
             _permissionRows.Add(new PermissionEditRow(def, defaultLevel, overrideLevel));
         }
-        TxtStatus.Text = ""; _loading = false;
+        TxtStatus.Text = "";
+        }
+        finally { _loading = false; }
     }
 
     private async void LstPeople_SelectionChanged(object sender, SelectionChangedEventArgs e)
