@@ -91,7 +91,15 @@ public partial class RoleDefaultsWindow : Window
         InitializeComponent();
         _service = service;
         GridRoleDefaults.ItemsSource = _rows;
-        Loaded += async (_, _) => await LoadRolesAsync();
+        Loaded += async (_, _) =>
+        {
+            try { await LoadRolesAsync(); }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "Could not load roles.";
+                MessageBox.Show(this, ex.Message, "Role Defaults", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        };
     }
 
     private async System.Threading.Tasks.Task LoadRolesAsync(string? selectKey = null)
@@ -140,19 +148,22 @@ public partial class RoleDefaultsWindow : Window
         BtnSave.IsEnabled = !owner;
         _rows.Clear();
 
-        var defaults = await _service.ListRoleDefaultsAsync(role.Key);
-        // One row per known permission; stored defaults override the service's built-in level for
-        // that role.
-        foreach (var def in AccessRightsService.Permissions)
+        try
         {
-            var level = defaults.TryGetValue(def.Key, out var saved)
-                ? saved
-                : AccessRightsService.DefaultLevel(role.Key, def.Key);
-            _rows.Add(new RoleDefaultEditRow(def, level));
-        }
+            var defaults = await _service.ListRoleDefaultsAsync(role.Key);
+            // One row per known permission; stored defaults override the service's built-in level for
+            // that role.
+            foreach (var def in AccessRightsService.Permissions)
+            {
+                var level = defaults.TryGetValue(def.Key, out var saved)
+                    ? saved
+                    : AccessRightsService.DefaultLevel(role.Key, def.Key);
+                _rows.Add(new RoleDefaultEditRow(def, level));
+            }
 
-        TxtStatus.Text = "";
-        _loading = false;
+            TxtStatus.Text = "";
+        }
+        finally { _loading = false; }
     }
 
     private async void LstRoles_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -160,7 +171,14 @@ public partial class RoleDefaultsWindow : Window
         // Ignores selection changes caused by loading the list in code.
         if (_loading) return;
         if (LstRoles.SelectedItem is PositionDefinition role)
-            await SelectRoleAsync(role);
+        {
+            try { await SelectRoleAsync(role); }
+            catch (Exception ex)
+            {
+                TxtStatus.Text = "Could not load role defaults.";
+                MessageBox.Show(this, ex.Message, "Role Defaults", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
     }
 
     private async void BtnAddRole_Click(object sender, RoutedEventArgs e)
