@@ -168,7 +168,9 @@ namespace Syderio.Modules.Personnel.Views
                 _idRevealTimer?.Stop();
                 // Copy the revealed text back before masking. ApplyIdMasking overwrites the boxes
                 // with dots, so an edit made while revealed would otherwise be lost.
-                SyncRevealedIdEdits();
+                _realTaxNumber = NullIfBlank(TxtTaxNumber.Text);
+                _realIdNumber = NullIfBlank(TxtIdNumber.Text);
+                _realPassport = NullIfBlank(TxtPassportNumber.Text);
                 ApplyIdMasking();
             }
         }
@@ -387,6 +389,7 @@ namespace Syderio.Modules.Personnel.Views
                 // All seven reads run together. One failure leaves the grids showing whatever they
                 // held before and the add buttons disabled.
                 await Task.WhenAll(salaryTask, ratesTask, bankingTask, detailsTask, addressTask, ecTask, packagesTask);
+                if (_selectedStaff?.Id != person.Id) return;
 
                 GridSalary.ItemsSource   = await salaryTask;
                 GridRates.ItemsSource    = await ratesTask;
@@ -859,12 +862,12 @@ namespace Syderio.Modules.Personnel.Views
 
         private void PopulateOtherTab(StaffMember details, StaffAddressRow? address, StaffEmergencyContactRow? ec)
         {
+            // Every person's details load concealed, whatever the previous person's reveal state.
+            if (ChkRevealIds != null) ChkRevealIds.IsChecked = false; // every load starts concealed
             // Id numbers load masked; the reveal checkbox (handler above) re-renders them.
             _realTaxNumber = details.TaxNumber;
             _realIdNumber = details.IdNumber;
             _realPassport = details.PassportNumber;
-            // Every person's details load concealed, whatever the previous person's reveal state.
-            if (ChkRevealIds != null) ChkRevealIds.IsChecked = false; // every load starts concealed
             ApplyIdMasking();
             TxtDateOfBirth.Text  = details.DateOfBirth ?? "";
             TxtEmploymentStart.Text         = details.EmploymentStartDate ?? "";
