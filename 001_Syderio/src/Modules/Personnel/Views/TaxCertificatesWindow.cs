@@ -76,6 +76,9 @@ public sealed class TaxCertificatesWindow : Window
         bar.Children.Add(Label("Tax year ending Feb")); bar.Children.Add(_year);
         bar.Children.Add(_period);
         var load = MakeButton("Load", "#7C3AED"); load.Click += async (_, _) => await BuildAsync();
+        _company.SelectionChanged += (_, _) => SelectionChangedSinceLoad();
+        _year.TextChanged += (_, _) => SelectionChangedSinceLoad();
+        _period.SelectionChanged += (_, _) => SelectionChangedSinceLoad();
         bar.Children.Add(load);
         header.Children.Add(bar);
         DockPanel.SetDock(header, Dock.Top);
@@ -153,6 +156,16 @@ public sealed class TaxCertificatesWindow : Window
     /// follows the selections. It needs _ctx loaded.
     /// </summary>
     private TaxYearCertificates State => _ctx!.Setup.TaxYear(Company, TaxYearValue, PeriodMonth);
+
+    /// <summary>The shown boxes belong to the earlier selection, so they are dropped until the next Load.</summary>
+    private void SelectionChangedSinceLoad()
+    {
+        _set = null;
+        _paidBoxes.Clear();
+        _numberBoxes.Clear();
+        _body.Children.Clear();
+        _status.Text = "Selection changed: click Load.";
+    }
 
     private async Task BuildAsync()
     {
@@ -334,7 +347,8 @@ public sealed class TaxCertificatesWindow : Window
     private async Task ExportAsync()
     {
         if (_set == null || _ctx == null) return;
-        await SaveAsync();   // the numbers in the boxes go in the file, so they go in the record first
+        if (!await SaveAsync()) return;   // the numbers in the boxes go in the file, so they go in the record first
+        if (_set == null) return;
         // The file is built from the certificates of the last build, with the LIVE or TEST flag
         // taken from the check box at this moment.
         var export = EasyFileExport.Build(new EasyFileEmployer
@@ -359,7 +373,12 @@ public sealed class TaxCertificatesWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
         // UTF-8 without a byte-order mark.
-        File.WriteAllText(dlg.FileName, export.Csv, new UTF8Encoding(false));
+        try { File.WriteAllText(dlg.FileName, export.Csv, new UTF8Encoding(false)); }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Could not write the file:\n" + ex.Message, "Export e@syFile file", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         MessageBox.Show(this, $"Saved {Path.GetFileName(dlg.FileName)}.\n\nLayout built to SARS PAYE BRS – PAYE Employer Reconciliation V21.2 (Oct 2022). Still to verify with a TEST import into e@syFile:\n\n• "
             + string.Join("\n• ", export.LayoutToVerify), "e@syFile file saved", MessageBoxButton.OK, MessageBoxImage.Information);
     }
