@@ -83,7 +83,7 @@ internal static class PlannerCloudMerge
             .Select(g => g.First()).ToList();
 
         // A cloud stamp newer than the local row's lets the cloud win outright.
-        bool stampOverride = cloud.UpdatedAt is { } stamp && stamp.ToUniversalTime() > Utc(local.UpdatedAt);
+        bool stampOverride = cloud.UpdatedAt is { } stamp && Utc(stamp) > Utc(local.UpdatedAt);
 
         // Only fields that differ AND where the cloud moved away from the base.
         var differing = PlannerCloudFields.All.Where(f => l[f] != c[f]).ToList()
