@@ -252,7 +252,7 @@ public partial class PlannerView : UserControl
         // Projects
         if (_selectedProjects.Count > 0)
         {
-            if (r.ProjectName is null || !_selectedProjects.Contains(r.ProjectName)) return false;
+            if (r.ProjectName is null || !_selectedProjects.Contains(r.ProjectName, StringComparer.OrdinalIgnoreCase)) return false;
         }
 
         // Search
