@@ -9,7 +9,7 @@ internal static class ProjectSetupPolicy
     public static string CanonicalProjectPath(string projectName)
     {
         if (string.IsNullOrWhiteSpace(projectName)) throw new ArgumentException("Project name is required.", nameof(projectName));
-        return Path.GetFullPath(Path.Combine(@"Q:\Projects", projectName.Trim()));
+        return ProjectPathFromRelative(projectName.Trim());
     }
 
     public static string ProjectRelativePath(string absoluteProjectPath)
