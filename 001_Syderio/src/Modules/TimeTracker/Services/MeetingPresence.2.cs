@@ -167,17 +167,17 @@ public static class MeetingPresenceRule
             .Select(w => (window: w, app: ClassifyWindow(w, probe.DeviceUsers)))
             .Where(c => c.app != null)
             // Sound Recorder's window outlives the recording — the mic closes the instant she hits
-            // stop, so a window with no device holder behind it is just an app left open.
-            .Where(c => c.app != SoundRecorderApp || probe.MicrophoneInUse)
+            // stop, so a window with no device holder behind it is just an app left open. Its window
+            // can be hosted by ApplicationFrameHost, so the recorder's own name is matched too.
+            .Where(c => c.app != SoundRecorderApp || (probe.MicrophoneInUse && (HeldByProcess(probe.DeviceUsers, c.window.ProcessName)
+                || probe.DeviceUsers.Any(u => u.Contains("SoundRec", StringComparison.OrdinalIgnoreCase)))))
             // `named` marks a window whose title shows a meeting; `title` is that title with the
             // client's chrome stripped, or the app when nothing meaningful is left.
             .Select(c => (
                 c.window, c.app,
                 named: c.app != "Teams" || IsTeamsMeetingWindowTitle((c.window.Title ?? "").Trim()),
                 title: c.app == SoundRecorderApp ? SoundRecorderApp : CleanTitle(c.app, c.window.Title),
-                held: probe.DeviceUsers.Any(u =>
-                    u.Contains(c.window.ProcessName, StringComparison.OrdinalIgnoreCase)
-                    || c.window.ProcessName.Contains(u, StringComparison.OrdinalIgnoreCase))))
+                held: HeldByProcess(probe.DeviceUsers, c.window.ProcessName)))
             .Select(c => c.named
                 // ms-teams keeps the microphone the whole time she's signed in, so a Teams window
                 // with no meeting title carries no caller — the app name stands in for its title.
@@ -194,6 +194,14 @@ public static class MeetingPresenceRule
 
         var top = candidates[0];
         return new MeetingPresence(top.app, top.title, now);
+    }
+
+    private static bool HeldByProcess(IEnumerable<string> deviceUsers, string? processName)
+    {
+        if (string.IsNullOrEmpty(processName)) return false;
+        return deviceUsers.Any(u =>
+            u.Contains(processName, StringComparison.OrdinalIgnoreCase)
+            || processName.Contains(u, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
