@@ -353,6 +353,9 @@ public partial class BlockEditDialog : Window
 
     private void RebuildDropdown(string? preselect)
     {
+        _suppressProjectFilter = true;
+        CmbProject.ItemsSource = null;
+        _suppressProjectFilter = false;
         _dropdownItems.Clear();
 
         // A preselected name that is not in the list, such as an automatically recorded project,
