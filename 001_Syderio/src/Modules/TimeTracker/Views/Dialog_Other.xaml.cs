@@ -382,15 +382,14 @@ namespace Syderio.Modules.TimeTracker.Views
         {
             var snapshot = _db.GetBlocksForDate(date);
             _undoStack.Push((date, snapshot));
-            // Stack<T>.ToArray returns newest first, so this loop pushes the oldest of the array
-            // first... note arr[0] is newest; the range from Length - MaxUndoLevels keeps the last
-            // elements, which are the oldest entries.
+            // Stack<T>.ToArray returns newest first (arr[0] is newest), so the loop pushes the
+            // first MaxUndoLevels entries in reverse, leaving the newest on top.
             if (_undoStack.Count > MaxUndoLevels)
             {
                 // Trim bottom of stack — keep MaxUndoLevels, discard oldest
                 var arr = _undoStack.ToArray();
                 _undoStack.Clear();
-                for (int i = arr.Length - MaxUndoLevels; i < arr.Length; i++)
+                for (int i = MaxUndoLevels - 1; i >= 0; i--)
                     _undoStack.Push(arr[i]);
             }
         }
