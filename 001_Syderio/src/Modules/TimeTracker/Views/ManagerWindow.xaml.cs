@@ -42,8 +42,9 @@ public partial class ManagerWindow : Window
         _projects.Clear();
         var all = _sync.GetAllProjectsIncludingInactive();
 
-        if (!_showInactive)
-            all = all.Where(p => p.Active).ToList();
+        // Every project is kept in _projects. The inactive filter is applied by the grid's view.
+        System.Windows.Data.CollectionViewSource.GetDefaultView(_projects).Filter =
+            o => _showInactive || (o is SharedProject sp && sp.Active);
 
         // OrderByDescending on a bool puts active projects (true) before inactive ones. Each group
         // is then sorted by company, department and name, ignoring case.
@@ -64,10 +65,10 @@ public partial class ManagerWindow : Window
 
     private void ChkShowInactive_Changed(object sender, RoutedEventArgs e)
     {
-        // The tab is rebuilt from _sync on each toggle, because the inactive filter is applied at
-        // load time rather than in the grid.
+        // The grid's view is refiltered on each toggle, so unsaved edits in _projects are kept.
         _showInactive = ChkShowInactive.IsChecked == true;
-        LoadProjectsTab();
+        ProjectGrid.CommitEdit(DataGridEditingUnit.Row, true);
+        System.Windows.Data.CollectionViewSource.GetDefaultView(_projects).Refresh();
     }
 
     private void RefreshDropdownSources()
@@ -122,8 +123,8 @@ public partial class ManagerWindow : Window
             MessageBox.Show("Enter a project name.", "Required", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        // The check covers only the rows loaded into the grid. With "Show inactive" off, inactive
-        // project names are not compared.
+        // The check covers every loaded project, including inactive ones hidden while "Show
+        // inactive" is off.
         if (_projects.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
         {
             MessageBox.Show("A project with that name already exists.", "Duplicate", MessageBoxButton.OK, MessageBoxImage.Warning);
