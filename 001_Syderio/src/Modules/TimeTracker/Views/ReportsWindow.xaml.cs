@@ -299,7 +299,7 @@ public partial class ReportsWindow : Window
 
         // Accumulate: total hours, entry count, additional hours per (employee, project).
         var summaryRows = new Dictionary<(string Employee, string Project), (double Hours, int Entries, double AdditionalHours)>(new SummaryKeyComparer());
-        foreach (var g in _currentEntries.GroupBy(e => new { e.Employee, e.Project }))
+        foreach (var g in _currentEntries.GroupBy(e => (e.Employee, e.Project), new SummaryKeyComparer()))
         {
             // Split returns a tuple. The second item is the additional hours and the third is the
             // total for the group.
