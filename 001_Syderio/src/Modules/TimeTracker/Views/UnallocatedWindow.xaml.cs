@@ -97,8 +97,9 @@ namespace Syderio.Modules.TimeTracker.Views
             // one else.
             if (_db != null && selfScope)
             {
-                // Compared by date alone, so a day already listed is not added twice.
-                var already = days.Select(u => u.Date.Date).ToHashSet();
+                // Compared by date among the signed-in user's own rows, so a day already listed is not added twice.
+                var already = days.Where(u => u.Employee.Equals(_sync.UserName, StringComparison.OrdinalIgnoreCase))
+                                  .Select(u => u.Date.Date).ToHashSet();
                 foreach (DateTime d in GetIncompleteDaysForSelf(from, to))
                 {
                     if (already.Contains(d)) continue;
