@@ -137,7 +137,10 @@ public static class CaptureSettingsPolicy
         var roundedDown = RoundDownToSlot(dt, slotMinutes);
         // A time already on a boundary is returned unchanged; the next boundary can fall on the
         // following midnight.
-        return roundedDown < dt ? roundedDown.AddMinutes(slotMinutes) : roundedDown;
+        var next = roundedDown.AddMinutes(slotMinutes);
+        var nextHour = roundedDown.Date.AddHours(roundedDown.Hour + 1);
+        if (slotMinutes <= 60 && next > nextHour) next = nextHour;
+        return roundedDown < dt ? next : roundedDown;
     }
 
     public static string Serialize(CaptureSettingsFile file) =>
