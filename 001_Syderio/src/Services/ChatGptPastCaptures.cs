@@ -65,9 +65,9 @@ public static class ChatGptPastCaptures
         var (category, payload, evidence) = CodexContextProvider.SplitSignal(trimmed);
         // Rows carrying evidence text are not plain chat titles and are excluded.
         if (evidence.Length > 0) return "";
-        // When a category label is present the whole trimmed text, label included, is used as the
+        // When a category label is present it is dropped and only the payload is used as the
         // title.
-        var title = category.Length > 0 ? trimmed : payload;
+        var title = category.Length > 0 ? payload : payload;
         return CodexContextProvider.IsMeaningfulTaskTitle(title) && !AppSignal.IsGenericChatGptSignal(title) ? title : "";
     }
 
