@@ -229,6 +229,23 @@ public static class DesktopUpdateFolderSecurity
         }
     }
 
+    private static bool ContentsAreClean(string path, IReadOnlyCollection<string> trustedSids)
+    {
+        foreach (var entry in new DirectoryInfo(path).EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
+        {
+            if ((entry.Attributes & FileAttributes.ReparsePoint) != 0) return false;
+            FileSystemSecurity security = entry is DirectoryInfo dir ? dir.GetAccessControl() : ((FileInfo)entry).GetAccessControl();
+            if (!OwnerIsTrusted(security.GetOwner(typeof(SecurityIdentifier))?.Value, trustedSids)) return false;
+            // Only rules of its own survive the new folder rules. Those that let an identity that
+            // is not trusted change it count; the staged folder's own rules for trusted ones do not.
+            var own = security.GetAccessRules(true, false, typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>()
+                .Select(rule => new FolderAce(rule.IdentityReference.Value, rule.AccessControlType == AccessControlType.Allow,
+                                              InstallationDirectorySecurity.ExpandGenericRights(rule.FileSystemRights)));
+            if (FindUnsafeGrants(own, trustedSids, WriteRights).Count > 0) return false;
+        }
+        return true;
+    }
+
     private static DirectorySecurity BuildSecurity(FolderPlan plan)
     {
         var security = new DirectorySecurity();
@@ -275,7 +292,8 @@ public static class DesktopUpdateFolderSecurity
                 // was in it is looked at by a person instead of destroyed.
                 //
                 // A folder whose owner is missing or not trusted is set aside too: whoever owns it could
-                // change its rules again after they are set.
+                // change its rules again after they are set. The same goes for a folder holding anything
+                // with such an owner, a link, or rules of its own that let such an identity change it.
                 bool isLink = IsReparsePoint(path);
                 // exists is false when only a plain file sits at the path; that case falls through
                 // to File.Move.
@@ -285,7 +303,8 @@ public static class DesktopUpdateFolderSecurity
                 {
                     try
                     {
-                        owned = OwnerIsTrusted(ReadSecurity(path).Owner, plan.TrustedSids);
+                        owned = OwnerIsTrusted(ReadSecurity(path).Owner, plan.TrustedSids) &&
+                                ContentsAreClean(path, plan.TrustedSids);
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
