@@ -51,13 +51,14 @@ public static class FarmOnlyPolicy
 
     /// <summary>
     /// The mode to go into: farm-only when the cloud confirmed farm access, not farm-only when it
-    /// confirmed a company, and otherwise farm-only only for this device's remembered login.
+    /// confirmed a company or no access, and otherwise farm-only only for this device's remembered login.
     /// </summary>
     public static bool Resolve(FarmOnlyDecision decision, string? rememberedUserId, string? currentUserId) =>
         decision switch
         {
             FarmOnlyDecision.FarmOnly => true,
             FarmOnlyDecision.Company => false,
+            FarmOnlyDecision.NoAccess => false,
             _ => IsRememberedFor(rememberedUserId, currentUserId)
         };
 
