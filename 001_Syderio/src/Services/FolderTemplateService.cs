@@ -358,7 +358,7 @@ public sealed class FolderTemplateService
         var relativeNative = relative.Replace('/', Path.DirectorySeparatorChar);
         // A leading separator is trimmed before combining, because Path.Combine would otherwise
         // treat "\Mail" as rooted and drop the matter root.
-        if (!Path.IsPathRooted(relativeNative))
+        if (!Path.IsPathFullyQualified(relativeNative))
         {
             // The relative path is combined and normalised, then checked against the root. A
             // binding containing ".." that climbs above the matter root yields null instead of a
@@ -764,9 +764,14 @@ public sealed class FolderTemplateService
 
         // 1. Explicit notes key — the filer should set this once when creating a matter.
         var notesRoot = ReadProjectRootFromNotes(tpl);
-        // The notes root is used here only if it exists exactly as written. Unlike
-        // ResolveProjectRootStrict, a relative notes value is not joined to the Documents root in
-        // this path.
+        // The notes root is used here only if it exists. As in ResolveProjectRootStrict, a
+        // relative notes value is joined to the Documents root.
+        if (notesRoot != null && !Path.IsPathRooted(notesRoot))
+        {
+            var docsRoot = GetDocumentsRoot();
+            notesRoot = string.IsNullOrWhiteSpace(docsRoot) ? null : Path.Combine(docsRoot,
+                notesRoot.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
+        }
         if (notesRoot != null && Directory.Exists(notesRoot)) return notesRoot;
 
         // 2. Collect absolute purpose bindings. Any binding walkable to a segment
