@@ -67,47 +67,67 @@ namespace Syderio.Services.OwnerSetup
             {
                 return null;
             }
-            using HttpClient http = await HttpAsync().ConfigureAwait(false);
-
-            // ---- CONTRACT "ResolveCompanyAsync": the tenant's companies, matched by name ----
-            using (HttpResponseMessage resp = await http.GetAsync(
-                $"/rest/v1/companies?select=id,name&tenant_id=eq.{tenant:D}&limit=20", ct)
-                .ConfigureAwait(false))
+            try
             {
-                // A LOST READ IS AN EMPTY ANSWER. Timeout, lapsed token, server
-                // error - same reply as "no company".
-                if (!resp.IsSuccessStatusCode)
-                {
-                    return null;
-                }
-                // Read only after a success status; an error body is never parsed as a company
-                // list.
-                string body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                Guid? companyId = PickCompany(body, companyName);
-                if (companyId is null)
-                {
-                    return null;
-                }
+                using HttpClient http = await HttpAsync().ConfigureAwait(false);
 
-                // DEPARTMENT: the company's "General", linked only when the cloud
-                // answers with exactly one. A lost read or any other answer leaves it
-                // absent rather than guessing.
-                using (HttpResponseMessage dResp = await http.GetAsync(
-                    $"/rest/v1/departments?select=id,name&tenant_id=eq.{tenant:D}&company_id=eq.{companyId.Value:D}&name=eq.{Uri.EscapeDataString("General")}&limit=2", ct)
+                // ---- CONTRACT "ResolveCompanyAsync": the tenant's companies, matched by name ----
+                using (HttpResponseMessage resp = await http.GetAsync(
+                    $"/rest/v1/companies?select=id,name&tenant_id=eq.{tenant:D}&limit=20", ct)
                     .ConfigureAwait(false))
                 {
-                    // Stays null on a failed read, so a department lookup failure never loses the
-                    // company that was already found.
-                    Guid? departmentId = null;
-                    if (dResp.IsSuccessStatusCode)
+                    // A LOST READ IS AN EMPTY ANSWER. Timeout, lapsed token, server
+                    // error - same reply as "no company".
+                    if (!resp.IsSuccessStatusCode)
                     {
-                        string dBody = await dResp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-                        // limit=2 is what lets PickSingleId tell "one General" from "several": two
-                        // rows come back as a count of 2 and give null.
-                        departmentId = PickSingleId(dBody);
+                        return null;
                     }
-                    return new CloudCompany(companyId.Value, departmentId);
+                    // Read only after a success status; an error body is never parsed as a company
+                    // list.
+                    string body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                    Guid? companyId = PickCompany(body, companyName);
+                    if (companyId is null)
+                    {
+                        return null;
+                    }
+
+                    // DEPARTMENT: the company's "General", linked only when the cloud
+                    // answers with exactly one. A lost read or any other answer leaves it
+                    // absent rather than guessing.
+                    try
+                    {
+                        using (HttpResponseMessage dResp = await http.GetAsync(
+                            $"/rest/v1/departments?select=id,name&tenant_id=eq.{tenant:D}&company_id=eq.{companyId.Value:D}&name=eq.{Uri.EscapeDataString("General")}&limit=2", ct)
+                            .ConfigureAwait(false))
+                        {
+                            // Stays null on a failed read, so a department lookup failure never loses the
+                            // company that was already found.
+                            Guid? departmentId = null;
+                            if (dResp.IsSuccessStatusCode)
+                            {
+                                string dBody = await dResp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                                // limit=2 is what lets PickSingleId tell "one General" from "several": two
+                                // rows come back as a count of 2 and give null.
+                                departmentId = PickSingleId(dBody);
+                            }
+                            return new CloudCompany(companyId.Value, departmentId);
+                        }
+                    }
+                    catch (Exception ex) when ((ex is HttpRequestException
+                        || ex is TaskCanceledException
+                        || ex is System.IO.IOException) && !ct.IsCancellationRequested)
+                    {
+                        // A department read lost in transit leaves the department absent.
+                        return new CloudCompany(companyId.Value, null);
+                    }
                 }
+            }
+            catch (Exception ex) when ((ex is HttpRequestException
+                || ex is TaskCanceledException
+                || ex is System.IO.IOException) && !ct.IsCancellationRequested)
+            {
+                // A read lost in transit or to the timeout is the same reply as "no company".
+                return null;
             }
         }
 
