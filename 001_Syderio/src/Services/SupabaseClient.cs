@@ -410,6 +410,13 @@ namespace Syderio.Services
                         {
                             RefreshOutcome o = await DoHttpRefreshAsync(rt);
                             refreshed = o == RefreshOutcome.Ok;
+                            // A rejected refresh token ends the session, unless another refresh
+                            // has already replaced it in the meantime.
+                            if (o == RefreshOutcome.Invalid
+                                && string.Equals(rt, _refreshToken, StringComparison.Ordinal))
+                            {
+                                ClearLocalSession(clearStoredRefreshToken: true);
+                            }
                         }
                     }
                     catch (Exception ex)
