@@ -76,7 +76,8 @@ public sealed class TimesheetResend
             foreach (var day in csvByDate.OrderBy(k => k.Key, StringComparer.Ordinal))
             {
                 if (!DateTime.TryParseExact(day.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture,
-                        DateTimeStyles.None, out var d) || d.Date >= today) continue;
+                        DateTimeStyles.None, out var d) || d.Date >= today
+                        || d.Date < TimesheetRecovery.VerifyFloor) continue;
                 cloudByDay.TryGetValue(day.Key, out var cr);
                 // A day with no cloud rows for this machine counts every allocated local minute as
                 // uncovered; one minute of slack absorbs rounding from truncating times to whole
