@@ -119,7 +119,7 @@ namespace Syderio.Services
         /// <summary>
         /// Overwrites the whole assignments file with the caller's dictionary, with no re-read or
         /// merge, so rows written by another machine since the caller loaded are lost. Failures are
-        /// logged and swallowed: the caller gets no signal and the cache keeps its old contents.
+        /// logged and rethrown to the caller, and the cache keeps its old contents.
         /// </summary>
         public void SaveAssignments(Dictionary<string, HashSet<int>> assignments)
         {
@@ -134,7 +134,7 @@ namespace Syderio.Services
                     ReplaceAssignmentCache(assignments);
                 }
             }
-            catch (Exception ex) { Logger.Error("Failed to save assignments.csv", ex); }
+            catch (Exception ex) { Logger.Error("Failed to save assignments.csv", ex); throw; }
         }
 
         public int AddProjectStrict(string name, string department, string company, string projectManager)
