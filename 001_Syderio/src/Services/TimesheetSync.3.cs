@@ -95,6 +95,7 @@ namespace Syderio.Services
                     ? "the project list is still downloading from the Flo drive"
                     : $"the project list is unavailable at {path}";
                 UseProjectsCacheIfNothingBetter();
+                RefreshProjectManagerFlag();
                 return;
             }
 
@@ -700,7 +701,13 @@ namespace Syderio.Services
 
                 // Days carrying only unallocated or private-work rows are excluded by the default
                 // filter, so they count as missing here.
-                var personDays = GetTimeEntries(person, personFrom, to)
+                var personEntries = ReadTimeEntries(person, personFrom, to, out Exception? readFailure);
+                if (readFailure != null)
+                {
+                    Logger.Error("Failed to read time entries", readFailure);
+                    continue;
+                }
+                var personDays = personEntries
                     .Select(e => e.Date.Date)
                     .ToHashSet();
                 for (var date = personFrom; date <= to.Date; date = date.AddDays(1))
