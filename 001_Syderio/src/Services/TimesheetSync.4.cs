@@ -224,7 +224,8 @@ namespace Syderio.Services
                         if (toAppend.Count > 0)
                         {
                             canonical.AddRange(toAppend);
-                            WriteCsvWithLock(canonicalPath, canonical);
+                            if (!WriteCsvWithLock(canonicalPath, canonical))
+                                throw new IOException($"Could not write {canonicalPath}.");
                         }
 
                         // The orphan is quarantined even when zero rows were appended, so after
@@ -511,6 +512,7 @@ namespace Syderio.Services
                 // The in-memory roster is replaced only after the file write succeeds. A failed
                 // save leaves the previous list in memory.
                 _employees = employees.ToList();
+                CacheEmployeesSnapshot(_employees);
                 _employeesLoadSucceeded = true;
                 _employeesLoadError = "";
             }
