@@ -268,9 +268,9 @@ namespace Syderio.Services
                     FloSyncWrites.Written(path);
                     return true;
                 }
-                catch (IOException) when (i < 2)
+                catch (IOException)
                 {
-                    System.Threading.Thread.Sleep(300);
+                    if (i < 2) System.Threading.Thread.Sleep(300);
                 }
             }
 
