@@ -89,9 +89,9 @@ namespace Syderio.Views
 
                 // Case is ignored, so "Shop.com" counts as claimed when "shop.com" is in the list.
                 _alreadyClaimed = info.ClaimedDomains.Contains(_domain, StringComparer.OrdinalIgnoreCase);
-                // The tick starts on whether or not the domain is already claimed. SetTick hides
+                // The tick starts on only when the domain is already claimed. SetTick hides
                 // this from Domain_Changed, so the caption is refreshed by hand next.
-                SetTick(true);
+                SetTick(_alreadyClaimed);
                 UpdateLeaveButton();
             }
             catch (Exception ex)
