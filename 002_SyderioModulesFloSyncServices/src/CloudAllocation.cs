@@ -42,7 +42,11 @@ public static class CloudCompanyFile
         // member's cloud folder.
         if (!CloudMemberStore.IsInsideFolder(path, memberFolder))
             throw new InvalidOperationException("company file outside the cloud folder");
-        JsonObject o = ReadObject(memberFolder);
+        // A file that exists but cannot be read stops the update, so its other data is not lost.
+        string? text = File.Exists(path) ? File.ReadAllText(path) : null;
+        JsonObject o;
+        try { o = text is not null && JsonNode.Parse(text) is JsonObject r ? r : new JsonObject(); }
+        catch (JsonException) { o = new JsonObject(); }
         // The provider key is written on every update, whatever the change does.
         o["provider"] = CloudProviderInfo.Key(p);
         change(o);
