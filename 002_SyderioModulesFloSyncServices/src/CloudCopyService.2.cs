@@ -1548,6 +1548,8 @@ public sealed class CloudCopyService : IDisposable, ICloudDeleter
         // Folders no longer in the list drop their state.
         foreach (string id in _folderStates.Keys.Where(k => !list.Any(f => f.Id == k)).ToList())
             _folderStates.Remove(id);
+        // Every listed folder has a state, even one the run stops before.
+        foreach (FloSyncFolder f in list) _folderStates.TryAdd(f.Id, new FolderRunState());
         // The owner's speed limit, logged once.
         var limit = CloudBandwidthStore.Read(_memberFolder);
         string? bwLimit = limit.RcloneValue();
