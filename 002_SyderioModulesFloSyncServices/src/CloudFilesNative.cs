@@ -359,7 +359,7 @@ internal static class CloudFilesNative
     /// CfGetPlaceholderStateFromFindData returns PlaceholderStateInvalid, not 0, when it cannot
     /// classify the entry.
     /// </summary>
-    internal const uint PlaceholderStatePartiallyOnDisk = 0x10;
+    internal const uint PlaceholderStatePartiallyOnDisk = 0x20;
     internal const uint PlaceholderStateInvalid = 0xFFFFFFFF;
 
     /// <summary>CF_PLACEHOLDER_INFO_BASIC, the info class for CfGetPlaceholderInfo.</summary>
