@@ -32,10 +32,9 @@ public sealed record CloudSyncTarget(string Folder, bool Allowed, string? Refusa
         // A store that fails the store guard, or that is the site folder itself, is refused.
         if (!storeOk || (s != null && f != null && string.Equals(s, f, StringComparison.OrdinalIgnoreCase)))
             return new CloudSyncTarget(store, false, "the folder is not the FloSync store (files on demand)");
-        // A store not kept wholly on this PC still gets a reason, but Allowed is only what the
-        // store guard said.
+        // A store not kept wholly on this PC is refused, with a reason.
         if (!onDemand.KeepsEverything)
-            return new CloudSyncTarget(store, storeOk, "this PC is still going back to one normal folder, so the cloud sync waits for it (files not on this PC would look deleted)");
+            return new CloudSyncTarget(store, false, "this PC is still going back to one normal folder, so the cloud sync waits for it (files not on this PC would look deleted)");
         return new CloudSyncTarget(store, true);
     }
 }
