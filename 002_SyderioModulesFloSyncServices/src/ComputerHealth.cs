@@ -353,7 +353,6 @@ public static class ComputerHealthRules
             "out-of-date",
             "letting-go",
             "cloud-not-syncing",
-            "takeover-problem",
         };
 
     public static IEnumerable<(string DeviceId, HealthIssue Issue)> NoFoldersYet(HealthContext c)
