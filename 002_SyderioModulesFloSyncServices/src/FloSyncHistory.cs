@@ -228,7 +228,23 @@ public static class FloSyncHistory {
 		};
 		// Indentation must stay off: the file has one JSON object per line and is split on '\n'
 		// when read.
-		return o.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
+		var opts = new JsonSerializerOptions { WriteIndented = false, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+		string line = o.ToJsonString(opts);
+		var addedArr = (JsonArray)o["added"];
+		var removedArr = (JsonArray)o["removed"];
+		// Items are dropped from the end of the longer list until the line fits within
+		// MaxLineChars, so it is still read back.
+		while (line.Length > MaxLineChars && (addedArr.Count > 0 || removedArr.Count > 0)) {
+			var arr = addedArr.Count >= removedArr.Count ? addedArr : removedArr;
+			int excess = line.Length - MaxLineChars;
+			while (excess > 0 && arr.Count > 0) {
+				var last = arr[arr.Count - 1];
+				excess -= (last == null ? 4 : last.ToJsonString(opts).Length) + 1;
+				arr.RemoveAt(arr.Count - 1);
+			}
+			line = o.ToJsonString(opts);
+		}
+		return line;
 	}
 
 	// One line back. A bad line is not an entry (the caller skips it).
