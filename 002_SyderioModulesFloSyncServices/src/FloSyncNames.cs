@@ -227,8 +227,12 @@ public static class FloSyncNames
         if (clean == null) throw new ArgumentException(error);
 
         Directory.CreateDirectory(folder);
+        // A names file that exists but cannot be read or parsed stops the write instead of being
+        // replaced by a list holding only this rename.
+        var text = File.Exists(file) ? File.ReadAllText(file) : null;
+        if (!string.IsNullOrWhiteSpace(text)) JsonNode.Parse(text);
         // The on-disk list, with our rename put on top.
-        var map = Merge(Read(file), new Dictionary<string, FloSyncNameEntry>(StringComparer.OrdinalIgnoreCase)
+        var map = Merge(Parse(text), new Dictionary<string, FloSyncNameEntry>(StringComparer.OrdinalIgnoreCase)
         {
             [id] = new FloSyncNameEntry(clean, changedBy.Length > 128 ? changedBy[..128] : changedBy, nowUtc.ToUniversalTime()),
         });
