@@ -500,7 +500,7 @@ public sealed partial class FloSyncService : IDisposable, IFloSyncPageSource
         var name = topLevelName.Trim();
         var existing = ReadListFile();
         var entry = new FloSyncFolder(
-            FloSyncFolders.MakeId(name, existing.Folders.Select(f => f.Id)),
+            FloSyncFolders.MakeId(name, existing.Folders.Concat(existing.Removed).Select(f => f.Id)),
             name, name, _site.ActorLabel, DateTime.UtcNow, null,
             true, MyIdForTakeover, "full");
         var result = _folderStore.Add(entry, isOwner, !_keeper.HasGoodList);
