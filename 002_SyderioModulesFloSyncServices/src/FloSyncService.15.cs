@@ -19,25 +19,24 @@ namespace Syderio.Modules.FloSync.Services
             // The least destructive backstop: the folders stay configured and keep their file lists and versions, but Syncthing will not connect, index, send or scan them until FloSync turns them back on when it is healthy again.
             try
             {
-                if (_api is null)
+                if (_api is not null)
                 {
-                    return;
-                }
-                // A snapshot, so the wanted set can change during the awaits without breaking the
-                // loop.
-                foreach (var folder in AllWanted().ToList())
-                {
-                    // Every call stands alone so one bad folder never stops the rest.
-                    try
+                    // A snapshot, so the wanted set can change during the awaits without breaking the
+                    // loop.
+                    foreach (var folder in AllWanted().ToList())
                     {
-                        // Caps each pause at five seconds so an unresponsive API cannot hold up
-                        // the rest.
-                        using var stopWait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                        await _api.SetFolderPausedAsync(folder.Id, true, stopWait.Token).ConfigureAwait(false);
-                    }
-                    catch (Exception pauseOne)
-                    {
-                        FloSyncLog.WriteWarn("[FloSync] could not pause the folder " + folder.Name + ": " + pauseOne.Message);
+                        // Every call stands alone so one bad folder never stops the rest.
+                        try
+                        {
+                            // Caps each pause at five seconds so an unresponsive API cannot hold up
+                            // the rest.
+                            using var stopWait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                            await _api.SetFolderPausedAsync(folder.Id, true, stopWait.Token).ConfigureAwait(false);
+                        }
+                        catch (Exception pauseOne)
+                        {
+                            FloSyncLog.WriteWarn("[FloSync] could not pause the folder " + folder.Name + ": " + pauseOne.Message);
+                        }
                     }
                 }
             }
