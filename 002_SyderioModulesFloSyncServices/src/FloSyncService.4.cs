@@ -239,11 +239,12 @@ namespace Syderio.Modules.FloSync.Services
             if (info == null) return false;
             bool Has(JsonNode n)
             {
-                int? v = FloSyncService.ReadLocalFlags(n);
-                // Bit 8 of the flags is the deleted mark; both the local and the global record
+                bool? v = null;
+                try { v = n?["deleted"]?.GetValue<bool>(); } catch { }
+                // The deleted field is the deleted mark; both the local and the global record
                 // must carry it before a path counts as recorded, so a delete seen on only one
                 // side is never enough.
-                return v != null && (v.Value & 8) != 0;
+                return v == true;
             }
             return Has(info["local"]) && Has(info["global"]);
         }
