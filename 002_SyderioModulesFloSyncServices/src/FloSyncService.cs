@@ -161,7 +161,6 @@ namespace Syderio.Modules.FloSync.Services
                         || !FloSyncSite.IsKnownRegistryFolder(_registryFolder))
                         others = FloSyncRegistry.ReadAll(_registryFolder, self, DateTime.UtcNow);
                 }
-                if (others.Count == 0) return list;
                 var removed = _access.RemovedPcsNow();
                 foreach (var e in others.OrderBy(x => x.UserName, StringComparer.OrdinalIgnoreCase)
                                         .ThenBy(x => x.Machine, StringComparer.OrdinalIgnoreCase))
