@@ -235,7 +235,7 @@ public sealed partial class InPlaceEngine : IDisposable
         }
         else
         {
-            _deletedHere[from] = new SavedDeleteHere { Path = from, IsDir = false, Utc = DateTime.UtcNow };
+            _deletedHere[from] = new SavedDeleteHere { Path = from, IsDir = isDir, Utc = DateTime.UtcNow };
         }
         SaveSoon();
     }
