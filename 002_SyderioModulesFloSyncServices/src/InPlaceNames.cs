@@ -29,7 +29,7 @@ public static class InPlaceNames
 
     /// <summary>True for everything strictly below <paramref name="dir"/> (no trailing separator, "" = root).</summary>
     public static bool IsUnder(string rel, string dir) =>
-        rel.Length > dir.Length && rel.StartsWith(dir, StringComparison.OrdinalIgnoreCase) && rel[dir.Length] == '\\';
+        rel.Length > dir.Length && (dir.Length == 0 || (rel.StartsWith(dir, StringComparison.OrdinalIgnoreCase) && rel[dir.Length] == '\\'));
 
     /// <summary>True when <paramref name="rel"/> is inside a folder any of <paramref name="dirs"/> names. Each ancestor folder is looked up whole, since a folder sharing a prefix with a listed one is a different folder.</summary>
     public static bool IsUnderAny(string rel, IReadOnlySet<string>? dirs)
