@@ -54,8 +54,9 @@ public static class MyCopyScanner
         try
         {
             // Trailing backslashes are cut so that child paths built below never hold a doubled
-            // separator. The root itself has the empty relative path.
-            Walk(root.TrimEnd('\\'), "");
+            // separator, except that a drive root keeps one. The root itself has the empty relative path.
+            var start = root.TrimEnd('\\');
+            Walk(start.EndsWith(':') ? start + "\\" : start, "");
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
