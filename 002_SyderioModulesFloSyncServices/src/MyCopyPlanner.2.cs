@@ -39,19 +39,19 @@ public static class MyCopyPlanner
         // Code-folder markers are taken from the server listing as well as from the drive; a marker on
         // the drive only counts where its parent folder is already on the server.
         var serverDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "" };
-        foreach (var e in server.Values)
+        foreach (var (rel, e) in server)
         {
-            if (e.IsDirectory) serverDirs.Add(e.Rel);
+            if (e.IsDirectory) serverDirs.Add(rel);
             // Parents are added even when not listed themselves, so a file "a\b\c.txt" makes "a\b"
             // and "a" count as present.
-            for (var p = ParentOf(e.Rel); p.Length > 0; p = ParentOf(p)) serverDirs.Add(p);
+            for (var p = ParentOf(rel); p.Length > 0; p = ParentOf(p)) serverDirs.Add(p);
         }
         var roots = new List<string>();
-        foreach (var e in server.Values)
-            if (!e.IsDirectory && CodeRootSet.IsMarker(LeafOf(e.Rel))) roots.Add(e.Rel);
+        foreach (var (rel, e) in server)
+            if (!e.IsDirectory && CodeRootSet.IsMarker(LeafOf(rel))) roots.Add(rel);
         // A marker found only on the drive is admitted just where its folder already exists on the
         // server.
-        foreach (var o in input.Old)
+        foreach (var o in input.Old.Select(x => x with { Rel = x.Rel.Replace('/', '\\').Trim('\\') }))
             if (!o.IsDirectory && CodeRootSet.IsMarker(LeafOf(o.Rel))
                 && serverDirs.Contains(ParentOf(o.Rel))) roots.Add(o.Rel);
         var codeRoots = CodeRootSet.FromMarkers(roots);
@@ -299,7 +299,8 @@ public static class MyCopyPlanner
         {
             var target = Join(dir, n);
             if (planned.Contains(target)) return true;                  // taken by an earlier planned rel
-            if (!server.TryGetValue(target, out var t)) return false;   // free at the server: use it
+            if (!server.TryGetValue(target, out var t))                 // free at the server unless a folder is implied there
+                return server.Keys.Any(k => k.StartsWith(target + "\\", StringComparison.OrdinalIgnoreCase));
             // Reuse an earlier bring-in at the same place only when it really is this file — the
             // same size and the same bytes: a different file under a name that already exists must
             // still get its own copy.
