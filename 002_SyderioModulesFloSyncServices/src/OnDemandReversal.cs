@@ -52,6 +52,7 @@ public sealed class OnDemandReversal
     private readonly Func<string, long> _free;
     private readonly Func<string, bool> _internalAllowed;
     private readonly ReversalOptions _o;
+    private bool _stateUnreadable;
 
     public OnDemandReversal(ReversalPaths paths, string stateFilePath, string migrationStateFilePath,
         IReversalSteps steps, ReversalOptions? options = null)
@@ -118,6 +119,7 @@ public sealed class OnDemandReversal
 
     public ReversalState? ReadState()
     {
+        _stateUnreadable = false;
         try
         {
             if (!File.Exists(_stateFile)) return null;
@@ -132,8 +134,8 @@ public sealed class OnDemandReversal
         { return KeepCorruptAside(); }
         // IO/ACL errors are transient: it is not corrupt, only not readable
         // right now
-        catch (IOException) { return null; }
-        catch (UnauthorizedAccessException) { return null; }
+        catch (IOException) { _stateUnreadable = true; return null; }
+        catch (UnauthorizedAccessException) { _stateUnreadable = true; return null; }
     }
 
     /// <summary>A corrupt state is kept aside (for diagnostics) and the folder
@@ -257,6 +259,8 @@ public sealed class OnDemandReversal
     public async Task<ReversalResult> StageAsync(CancellationToken ct, TimeSpan? budget = null)
     {
         var st = ReadState();
+        if (st == null && _stateUnreadable)
+            return R(ReversalOutcome.Waiting, "the state file cannot be read right now");
         // staging or resuming are this step's own work; with a switch already
         // underway there is nothing to copy here anymore
         var phase = st?.Phase ?? "Idle";
