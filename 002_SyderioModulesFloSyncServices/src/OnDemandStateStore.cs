@@ -120,14 +120,15 @@ public static class OnDemandStateStore
         }
         catch (IOException)
         {
-            // Could not read it, perhaps another process has it open: act as if there were none.
-            return new(new OnDemandSavedState(), StateLoadStatus.Missing, null);
+            // Could not read it, perhaps another process has it open: it is there but unreadable,
+            // so it must not be written over. Nothing is set aside.
+            return new(new OnDemandSavedState(), StateLoadStatus.Corrupt, null);
         }
         catch (UnauthorizedAccessException)
         {
             // Access denied is treated like a locked file: the pass runs from an empty copy
-            // reported as Missing, and nothing is set aside.
-            return new(new OnDemandSavedState(), StateLoadStatus.Missing, null);
+            // reported as Corrupt, and nothing is set aside.
+            return new(new OnDemandSavedState(), StateLoadStatus.Corrupt, null);
         }
     }
 
