@@ -48,6 +48,7 @@ public sealed class SupabaseCompanyEngine : SupabaseTableStore, ICompanyEngineSo
     private readonly object _lock = new();
     private CompanyEngineRead? _last;
     private DateTime _lastAt;
+    private Guid? _lastTenant;
     public SupabaseCompanyEngine(SupabaseRest rest, Func<Guid?> tenant, SupabaseStoreCache? cache = null)
         : base(rest, tenant, cache) { }
     public static SupabaseCompanyEngine ForDesktop(
@@ -57,9 +58,10 @@ public sealed class SupabaseCompanyEngine : SupabaseTableStore, ICompanyEngineSo
                new SupabaseStoreCache(SupabaseStoreCache.FolderFor(site)));
     public CompanyEngineRead Read(DateTime nowUtc)
     {
+        var tenant = SafeTenant();
         lock (_lock)
         {
-            if (_last is not null)
+            if (_last is not null && _lastTenant == tenant)
             {
                 var age = nowUtc - _lastAt;
                 // Only a fresh, known answer is kept for the full five minutes; an unknown read or
@@ -76,7 +78,7 @@ public sealed class SupabaseCompanyEngine : SupabaseTableStore, ICompanyEngineSo
         CompanyEngineRead read;
         try { read = ReadNow(); }
         catch (Exception ex) { read = CompanyEngineRead.Unknown("the company switch could not be read: " + ex.Message); }
-        lock (_lock) { _last = read; _lastAt = nowUtc; }
+        lock (_lock) { _last = read; _lastAt = nowUtc; _lastTenant = tenant; }
         return read;
     }
     private CompanyEngineRead ReadNow()
