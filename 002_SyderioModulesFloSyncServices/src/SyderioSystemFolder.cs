@@ -226,7 +226,7 @@ public static class SyderioSystemFolder
         // ordinally so the same devices always give the same order and config comparisons stay
         // stable.
         IReadOnlyList<string> Devices(IEnumerable<FloSyncDeviceEntry> l) =>
-            new[] { myId }.Concat(l.Select(e => e.DeviceId)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.Ordinal).ToList()!;
+            new[] { myId }.Concat(l.Select(e => e.DeviceId)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.Ordinal).ToList()!;
 
         string root = SyderioSystemLayout.SystemRoot(siteRoot);
         // Anything that is not a valid device id would be written into every folder, so it is
