@@ -414,7 +414,12 @@ public sealed class SyderioSystemMover
                         // when both changed, the system copy is kept and the General copy
                         // is put beside it for the owner to look at.
                         if (st.MovedUtc != null && si.LastWriteTimeUtc <= st.MovedUtc)
-                        { CopyVerified(from, to); copied++; Log(st.Area, "changed in General only, copied: " + rel); }
+                        {
+                            CopyVerified(from, to); copied++; Log(st.Area, "changed in General only, copied: " + rel);
+                            // The system copy keeps the move time, so a later General-only change
+                            // still counts as untouched on the system side.
+                            File.SetLastWriteTimeUtc(to, st.MovedUtc.Value);
+                        }
                         else
                         {
                             // The name beside the system copy carries the first 8 hex characters
