@@ -158,7 +158,8 @@ public sealed class SyncthingHost : IDisposable
             // Cleared before the mutex is released so Owned never reports true for an engine no
             // longer held.
             _owned = false;
-            try { engine?.ReleaseMutex(); engine?.Dispose(); } catch { /* no lock held */ }
+            try { engine?.ReleaseMutex(); } catch { /* no lock held */ }
+            try { engine?.Dispose(); } catch { }
         }
     }
 
