@@ -353,14 +353,17 @@ public sealed class FloSyncBringInView : UserControl
         try { scan = await _h.Background!(() => _h.Scan!(path, mode, CancellationToken.None)); }
         catch (Exception ex)
         {
+            if (version != _scanVersion) return;   // a newer scan is in charge
             _scanning = false;
             _m.ClearScan();
+            // Next was disabled while scanning. The step is not rebuilt here, because a rebuild
+            // would start the same scan again at once.
+            foreach (var child in _buttons.Children) if (child is Button b) b.IsEnabled = true;
             ShowError("The folder could not be checked: " + ex.Message);
             return;
         }
         // Drops the result when another scan began after this one, so a slow scan cannot overwrite
-        // a newer one. The exception path above has no such check and clears the scan whatever the
-        // version.
+        // a newer one. The exception path above makes the same check.
         if (version != _scanVersion) return;   // a newer scan is in charge
         _scanning = false;
         _m.ApplyScan(scan!);
