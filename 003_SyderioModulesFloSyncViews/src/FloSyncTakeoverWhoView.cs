@@ -350,9 +350,13 @@ namespace Syderio.Modules.FloSync.Views
             // Asks here when the background check has not answered yet.
             if (_q.HasCode == null && _q.CheckCode != null)
             {
+                _starting = true;
+                _startButton.IsEnabled = false;
                 bool has;
                 try { has = await _q.CheckCode(); }
                 catch { has = false; }
+                _starting = false;
+                _startButton.IsEnabled = true;
                 ShowCode(has);
             }
             // Runs after the code question is settled, so the refusal sees the final HasCode.
