@@ -115,7 +115,7 @@ public sealed partial class FloSyncView : UserControl
         var placeholder = !slice.Small && !_peopleFilter.HasValue && _peopleSearch.Text.Trim().Length == 0;
         // The placeholder flag and the total are in the key so that going between the hint and the
         // list, or a change in the count shown in the hint, also redraws.
-        var listKey = placeholder + "|" + slice.Total + "|" + string.Join("\n", shown.Select(PersonSig));
+        var listKey = folder.Id + "|" + placeholder + "|" + slice.Total + "|" + string.Join("\n", shown.Select(PersonSig));
         if (listKey == _peopleListSig) return;
         _peopleListSig = listKey;
         _peopleList.Children.Clear();
