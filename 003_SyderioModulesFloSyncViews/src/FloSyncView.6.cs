@@ -245,10 +245,11 @@ namespace Syderio.Modules.FloSync.Views
                         path.Contains('\\') ? 1 : 0, true);
             }
 
-            // Sorting by canonical path puts each child directly after its parent, as "A" comes
-            // before "A\B".
+            // Sorting by canonical path, with the separator ranked below every name character,
+            // puts each child directly after its parent, as "A" comes before "A\B" and "A\B"
+            // before "A B".
             return rows.Values
-                .OrderBy(r => FloSyncAccess.CanonPath(r.RelativePath), StringComparer.OrdinalIgnoreCase)
+                .OrderBy(r => FloSyncAccess.CanonPath(r.RelativePath).Replace('\\', '\u0001'), StringComparer.OrdinalIgnoreCase)
                 .ToList();
         }
 
