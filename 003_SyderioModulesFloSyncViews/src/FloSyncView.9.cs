@@ -231,7 +231,7 @@ public sealed partial class FloSyncView : UserControl
         }
         if (r.Waiting)
         {
-            var cancel = DarkButton("Cancel the request", enabled: false, height: 26);
+            var cancel = DarkButton("Cancel the request", enabled: true, height: 26);
             cancel.Tag = "resilio-cancel:" + r.DeviceId;
             cancel.Click += (_, _) => ResilioCancel(r);
             buttons.Children.Add(cancel);
@@ -338,7 +338,7 @@ public sealed partial class FloSyncView : UserControl
     private UIElement? TreeShareSlot(FloSyncFileEntry e, string path)
     {
         if (!ShareButtonsShown()) { return null; }
-        var button = DarkButton("Share", enabled: false, height: 22);
+        var button = DarkButton("Share", enabled: true, height: 22);
         button.Tag = "tree-share:" + path;
         button.FontSize = 11.5;
         button.Margin = new Thickness(6, 0, 4, 0);
@@ -406,6 +406,12 @@ public sealed partial class FloSyncView : UserControl
         // The inline path replaces the whole record, Reading included, with what ReadSharedLinks
         // returns. The background path does the same when its task finishes.
         if (SharedLinksInline) { _sharedLinks = ReadSharedLinks(ctx); return; }
-        _ = Task.Run(() => ReadSharedLinks(ctx)).ContinueWith(done => _sharedLinks = done.Result, TaskScheduler.Default);
+        _ = Task.Run(() => ReadSharedLinks(ctx)).ContinueWith(done =>
+        {
+            // The answer is stored on the UI thread. A failed read clears Reading so a later build tries again.
+            Dispatcher.InvokeAsync(() => _sharedLinks = done.Status == TaskStatus.RanToCompletion
+                ? done.Result
+                : _sharedLinks with { Reading = false, ReadUtc = DateTime.UtcNow });
+        }, TaskScheduler.Default);
     }
 }
