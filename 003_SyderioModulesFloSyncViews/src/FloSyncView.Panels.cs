@@ -129,6 +129,8 @@ namespace Syderio.Modules.FloSync.Views
                     ? "Reading the links..."
                     : read.Missing
                         ? "Sharing outside the company is not available for your company yet."
+                        : !actor.SignedIn || !actor.CompanyKnown
+                            ? "Sign in to Syderio first, then try again."
                         : read.Error.Length > 0
                             ? "The links could not be read. " + PlainError(read.Error)
                             : "No shared links yet. Right-click a file or a folder on " +
