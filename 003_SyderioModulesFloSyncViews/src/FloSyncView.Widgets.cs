@@ -200,7 +200,7 @@ public sealed partial class FloSyncView
 			State.Synced => ("Up to date", White, PurpleDark),
 			State.Error => ("Problem", RedDark, White),
 			State.Paused => ("Paused", White, PurpleDark),
-			_ => (s.FolderStatus.StartsWith("Syncing", StringComparison.OrdinalIgnoreCase) ? s.FolderStatus : "Syncing", White, PurpleDark),
+			_ => (s.FolderStatus?.StartsWith("Syncing", StringComparison.OrdinalIgnoreCase) == true ? s.FolderStatus : "Syncing", White, PurpleDark),
 		};
 	}
 
