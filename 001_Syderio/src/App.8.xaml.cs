@@ -554,9 +554,10 @@ namespace Syderio
                     {
                         if (_supabase != null && _db != null && TenantContext.IsKnown)
                         {
-                            FolderTemplates = new FolderTemplateService(_supabase, _db, TenantContext.Require());
-                            await FolderTemplates.LoadAsync();
-                            await FolderTemplates.LoadMyProjectPathOverridesAsync();
+                            var loadedTemplates = new FolderTemplateService(_supabase, _db, TenantContext.Require());
+                            await loadedTemplates.LoadAsync();
+                            await loadedTemplates.LoadMyProjectPathOverridesAsync();
+                            FolderTemplates = loadedTemplates;
                         }
                     }
                     catch (Exception templateEx)
