@@ -632,10 +632,12 @@ public sealed class FolderTemplateService
         // absolute purpose bindings → candidate-root probe → first existing candidate.
         var baseRoot = ResolveProjectRoot(projectName, projectId);
         // Unlike the pin path above, this joins a relative binding under the root without checking
-        // containment or existence. A rooted binding replaces baseRoot entirely in Path.Combine.
+        // containment or existence. A fully qualified binding replaces baseRoot entirely in
+        // Path.Combine; a leading separator is trimmed first, as in ResolvePurposePathForRoot.
         if (baseRoot == null) return null; // root not yet known — give up, don't guess
 
         relative = relative.Replace('/', Path.DirectorySeparatorChar);
+        if (!Path.IsPathFullyQualified(relative)) relative = relative.TrimStart(Path.DirectorySeparatorChar);
         return Path.Combine(baseRoot, relative);
     }
 
@@ -668,7 +670,7 @@ public sealed class FolderTemplateService
 
         // Resolve the recorded root STRICTLY — null means no reliable root (never infer).
         string? root;
-        if (Path.IsPathRooted(relative))
+        if (Path.IsPathFullyQualified(relative))
         {
             root = relative;
             if (!Directory.Exists(root))
@@ -710,7 +712,7 @@ public sealed class FolderTemplateService
             // A relative purpose with no recorded root fails closed. The candidate-root inference
             // used by ResolvePath is deliberately not consulted for writes.
             if (strict == null) return null;
-            root = Path.Combine(strict, relative.Replace('/', Path.DirectorySeparatorChar));
+            root = Path.Combine(strict, relative.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
         }
         // Writes only ever get a directory that already exists. Creating it is left to
         // EnsureProjectFoldersAsync or the caller.
