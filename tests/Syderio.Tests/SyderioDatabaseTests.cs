@@ -44,6 +44,17 @@ public sealed class SyderioDatabaseTests : IDisposable
     }
 
     [Fact]
+    public void ATimeRangeAcrossMidnightGivesTheActivitiesOfBothDays()
+    {
+        using var db = new SyderioDatabase(DbPath);
+        db.InsertActivity(new ActivityRecord { Timestamp = At(23, 50), Date = Day, ProcessName = "WINWORD" });
+        db.InsertActivity(new ActivityRecord { Timestamp = new DateTime(2026, 3, 3, 0, 10, 0), Date = "2026-03-03", ProcessName = "EXCEL" });
+
+        Assert.Equal(new[] { "WINWORD", "EXCEL" },
+            db.GetActivitiesForTimeRange(At(23, 45), new DateTime(2026, 3, 3, 0, 15, 0)).Select(a => a.ProcessName));
+    }
+
+    [Fact]
     public void ARebuildReplacesOnlyTheAutomaticLayerAndARangeDeleteKeepsTouchingBlocks()
     {
         using var db = new SyderioDatabase(DbPath);

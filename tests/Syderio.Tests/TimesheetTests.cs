@@ -225,6 +225,21 @@ public sealed class TimesheetTests : IDisposable
     }
 
     [Fact]
+    public void StaffTakenOffTheRosterStayOffWhenItIsLoadedAgain()
+    {
+        Directory.CreateDirectory(Path.Combine(_folder, "shared", "Global"));
+        var sync = Sync();
+        static EmployeeInfo Person(string name) => new() { Name = name, Email = name.ToLowerInvariant() + "@test", Department = "Engineering", Role = "Engineer" };
+        sync.SaveEmployees(new[] { "Anna", "Ben", "Cara", "Dan" }.Select(Person).ToList());
+        sync.ReloadSharedData("roster saved");
+
+        sync.SaveEmployees(new List<EmployeeInfo> { Person("Anna") });
+        sync.ReloadSharedData("roster saved");
+
+        Assert.Equal(new[] { "Anna" }, sync.GetAllEmployees().Select(e => e.Name));
+    }
+
+    [Fact]
     public async Task ANewPcSeedsItsTimesheetFromTheCloudsTimeEntries()
     {
         Guid user = Guid.NewGuid(), alpha = Guid.NewGuid();
