@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using Syderio.Helpers;
@@ -51,7 +52,7 @@ public sealed class OpenNcrsCheck : IFloCheck
                 return FloCheckOutcome.Failed("The signed-in email address is unavailable, so open NCRs were not checked.");
 
             // 3-day SLA: only NCRs created before the cutoff date surface.
-            var cutoffDate = DateTime.UtcNow.AddDays(-3).ToString("yyyy-MM-dd");
+            var cutoffDate = DateTime.UtcNow.AddDays(-3).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             // The email is URL-escaped because it goes into the query string; the limit of 50 caps
             // the total reported.
             var path =
