@@ -61,4 +61,19 @@ public class MeetingSharedRecordingTests
         Assert.NotNull(first.UploadedAt);
         Assert.Equal((first.Id, first.UploadedAt, first.StoragePath), (again.Id, again.UploadedAt, again.StoragePath));
     }
+
+    [Fact]
+    public void AFiledOutputPassesTheCompletionCheckWhenTheMeetingsFolderEndsInASeparator()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var minutes = Path.Combine(folder, "2026-03-02 - Minutes of meeting 1 - Harbour wall.docx");
+        File.WriteAllBytes(minutes, Enumerable.Range(0, 2_000).Select(i => (byte)i).ToArray());
+        var selection = new MeetingOutputSelection(false, false, true, false);
+        var receipt = MeetingSharedCompletionReceiptBuilder.Build(MeetingOutputPlanningService.Create(selection, Guid.NewGuid()),
+            new[] { new MeetingSelectedOutputReceipt(MeetingOutputArtifact.Minutes, minutes, 2_000, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(minutes)))) });
+
+        var verified = Assert.Single(MeetingSharedCompletionFileVerifier.Verify(receipt, selection, folder + Path.DirectorySeparatorChar));
+
+        Assert.Equal((MeetingOutputArtifact.Minutes, minutes, 2_000L), (verified.Artifact, verified.FinalPath, verified.FileLength));
+    }
 }
