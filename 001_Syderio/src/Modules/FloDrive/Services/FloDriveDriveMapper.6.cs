@@ -478,7 +478,7 @@ try {
     }
 
     if (-not $persistentBefore) {
-        New-Item -Path $dos -Force | Out-Null
+        if (-not (Test-Path -LiteralPath $dos)) { New-Item -Path $dos -Force | Out-Null }
         New-ItemProperty -Path $dos -Name ($letter + ':') -Value $expectedPersistent -PropertyType String -Force | Out-Null
         $attemptedPersistent = $true
     }
