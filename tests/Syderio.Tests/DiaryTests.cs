@@ -40,4 +40,21 @@ public class DiaryTests
 
         Assert.Throws<InvalidOperationException>(() => MsProjectXmlParser.Parse("<Schedule/>"));
     }
+
+    [Fact]
+    public async Task TheEmailedSidecarIsNotReadAsEmptyWhileAnotherProgramHoldsIt()
+    {
+        var folder = Directory.CreateTempSubdirectory("diary-emailed").FullName;
+        try
+        {
+            var sent = new EmailedSidecar.Entry("2026-05-04T09:00:00Z", "1152921504", "PC1");
+            await EmailedSidecar.WriteAsync(folder, new() { ["r1"] = sent });
+
+            using (new FileStream(Path.Combine(folder, ".syderio-emailed.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                await Assert.ThrowsAnyAsync<IOException>(() => EmailedSidecar.ReadAsync(folder));
+
+            Assert.Equal(sent, (await EmailedSidecar.ReadAsync(folder))["r1"]);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }

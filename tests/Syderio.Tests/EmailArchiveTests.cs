@@ -1,5 +1,8 @@
+using Syderio.Data;
 using Syderio.Models;
 using Syderio.Modules.EmailArchive.Services;
+using Syderio.Modules.Invoice.Services;
+using Syderio.Services;
 using Xunit;
 
 namespace Syderio.Tests;
@@ -47,5 +50,44 @@ public class EmailArchiveTests
             lines[1..7]);
         Assert.Equal(lines[0], lines[7]);
         Assert.Equal(["", "See you there."], lines[8..]);
+    }
+
+    [Fact]
+    public async Task AFailedReadOfTheProjectsFilingOverrideLeavesItUnwritten()
+    {
+        var dir = Directory.CreateTempSubdirectory("emailmigration").FullName;
+        var db = new SyderioDatabase(Path.Combine(dir, "syderio.db"));
+        try
+        {
+            Guid user = Guid.NewGuid(), tenant = Guid.NewGuid(), acme = Guid.NewGuid();
+            var metaReads = 0;
+            var cloud = new CloudReplies(path => path switch
+            {
+                "/rest/v1/projects" => $"[{{\"id\":\"{acme}\",\"name\":\"Acme\"}}]",
+                "/rest/v1/project_meta" when metaReads++ == 0 => throw new HttpRequestException("network down"),
+                _ => "[]",
+            });
+            using var supabase = await cloud.SignedIn(db, user);
+            using var _ = CloudFake.Tenant(tenant);
+            var projects = new ProjectNameLookup(supabase);
+            await projects.PreloadAsync();
+            db.SaveFolderMapping(new FolderMapping
+            {
+                OutlookPath = @"\\me@firm.example\Inbox\Projects\Acme", OutlookName = "Acme", DiskPath = Path.Combine(dir, "Acme mail"),
+            });
+
+            var migrate = typeof(EmailFormatter).Assembly
+                .GetType("Syderio.Modules.EmailArchive.Services.EmailArchiveCacheRebuilder")!.GetMethod("RunMigrationIfNeededAsync")!;
+            await (Task)migrate.Invoke(null, new object[] { db, supabase, new FolderTemplateService(supabase, db, tenant), projects, tenant, true })!;
+
+            Assert.DoesNotContain(cloud.Seen, s => s.Uri.AbsolutePath == "/rest/v1/project_meta" && s.Body.Length > 0);
+            Assert.False(Assert.Single(db.GetAllFolderMappings()).Migrated);
+        }
+        finally
+        {
+            db.Dispose();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
     }
 }
