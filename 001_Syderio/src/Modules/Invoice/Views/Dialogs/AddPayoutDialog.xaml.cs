@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using Syderio.Modules.Invoice.Models;
@@ -96,6 +97,7 @@ public partial class AddPayoutDialog : Window
                 System.Globalization.CultureInfo.InvariantCulture, out var excl) ||
             !decimal.TryParse(InclBox.Text, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out var incl) ||
+            Regex.IsMatch(ExclBox.Text, @",(?!\d{3}(?!\d))") || Regex.IsMatch(InclBox.Text, @",(?!\d{3}(?!\d))") ||
             excl <= 0)
         {
             MessageBox.Show("Enter a valid amount.");

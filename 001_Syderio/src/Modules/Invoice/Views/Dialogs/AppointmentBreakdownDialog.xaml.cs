@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -149,7 +150,8 @@ public partial class AppointmentBreakdownDialog : Window
     private static decimal ParseOrZero(TextBox box)
     {
         if (box == null || string.IsNullOrWhiteSpace(box.Text)) return 0m;
-        if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)) return v;
+        if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)
+            && !Regex.IsMatch(box.Text, @",(?!\d{3}(?!\d))")) return v;
         if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out v)) return v;
         return 0m;
     }

@@ -382,6 +382,7 @@ public partial class EditInvoiceDialog : Window
                 System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var incl)
+            || System.Text.RegularExpressions.Regex.IsMatch(ExclBox.Text, @",(?!\d{3}(?!\d))")
             || excl <= 0)
         {
             MessageBox.Show("Enter a valid amount.");

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using Syderio.Modules.Invoice.Models;
@@ -60,7 +61,8 @@ public partial class MarkPaidWizard : Window
 
     private void Step2Next_Click(object sender, RoutedEventArgs e)
     {
-        if (!decimal.TryParse(Step2PaidAmount.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var amt) || amt <= 0)
+        if (!decimal.TryParse(Step2PaidAmount.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var amt)
+            || Regex.IsMatch(Step2PaidAmount.Text, @",(?!\d{3}(?!\d))") || amt <= 0)
         { MessageBox.Show("Invalid amount."); return; }
         _paidAmount = amt;
         // The note is kept only when the amount differs by more than one cent. A note typed

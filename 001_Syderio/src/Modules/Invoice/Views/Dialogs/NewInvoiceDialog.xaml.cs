@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -192,6 +193,7 @@ public partial class NewInvoiceDialog : Window
         // VatCalculator.ExclToIncl(1000.00, 0.15).
         if (!decimal.TryParse(ExclBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal exclVal)
             || !decimal.TryParse(InclBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal inclVal)
+            || Regex.IsMatch(ExclBox.Text, @",(?!\d{3}(?!\d))")
             || exclVal <= 0) { MessageBox.Show("Enter a valid amount."); return; }
 
         var inv = new Invoice

@@ -350,7 +350,8 @@ public partial class RatesEditorDialog : Window
     private bool TryWriteTace(RateRow row, DateTime when, string newText, string oldText)
     {
         if (string.IsNullOrWhiteSpace(newText)) return false;
-        if (!decimal.TryParse(newText, NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
+        if (!decimal.TryParse(newText, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)
+            || Regex.IsMatch(newText, @",(?!\d{3}(?!\d))"))
         {
             MessageBox.Show("\"" + newText + "\" is not a valid number.", "Invalid input",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
