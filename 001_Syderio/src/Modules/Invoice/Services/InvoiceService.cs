@@ -314,8 +314,9 @@ public sealed class InvoiceService
         }
 
         // Set to the same instant sent in the PATCH so the mirror delete carries the stored
-        // deleted_at; updated_at on this copy is not changed.
+        // deleted_at and updated_at.
         invoice.DeletedAt = now;
+        invoice.UpdatedAt = now;
         _mirror?.EnqueueInvoiceDelete(invoice);
     }
 
