@@ -51,4 +51,39 @@ public class InvoiceCloudTests
         Assert.Equal(new[] { "Geotech", "Survey" },
             (await payouts.ListForToPayTabAsync(PayoutFilter.DueNow)).Select(p => p.VendorName).OrderBy(v => v));
     }
+
+    [Fact]
+    public async Task AStageProposedForANewProjectIsKeptForASecondPersonToConfirm()
+    {
+        var cloud = new CloudFake();
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var stages = new ProjectStageService(supabase, db);
+        Guid project = Guid.NewGuid(), pm = Guid.NewGuid(), finance = Guid.NewGuid();
+
+        Assert.Equal(StageActionResult.Proposed, await stages.ApplyStageAsync(project, 3, pm));
+        Assert.Equal(StageActionResult.Confirmed, await stages.ApplyStageAsync(project, 3, finance));
+        Assert.Equal(3, (await stages.GetStateAsync(project)).CurrentStage);
+    }
+
+    [Fact]
+    public async Task BackupVerifyCountsTheCloudRowsAndMatchesTheBackup()
+    {
+        var root = Directory.CreateTempSubdirectory("invbackup").FullName;
+        var day = Directory.CreateDirectory(Path.Combine(root, "2026-03-02")).FullName;
+        File.WriteAllText(Path.Combine(day, "invoices.csv"),
+            "invoice_number,id,deleted_at\n41,a,\n40,b,2026-03-01T00:00:00Z\n");
+        File.WriteAllText(Path.Combine(day, "sub_consultant_payouts.csv"), "vendor_name,id,deleted_at\nGeotech,c,\n");
+        var cloud = new CloudReplies(path => path is "/rest/v1/invoices" or "/rest/v1/sub_consultant_payouts" ? "[{\"id\":\"x\"}]" : "[]");
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        using var supabase = await cloud.SignedIn(db, Guid.NewGuid());
+
+        var result = await new InvoiceBackupRestorer().VerifyAsync(root, supabase);
+
+        Assert.Equal((1, 1, 1, 1), (result.SupabaseInvoiceCount, result.BackupInvoiceCount, result.SupabasePayoutCount, result.BackupPayoutCount));
+        Assert.True(result.IsConsistent);
+    }
 }
