@@ -110,7 +110,7 @@ public sealed class PayrollAdminService
     {
         using var http = _supabase.CreateAuthenticatedHttp();
         var resp = await http.GetAsync($"/rest/v1/payroll_tax_bracket?tenant_id=eq.{Tenant}&tax_year=eq.{year}&order=income_from.asc");
-        if (!resp.IsSuccessStatusCode) return new List<BracketRow>();
+        resp.EnsureSuccessStatusCode();
         var list = JsonSerializer.Deserialize<List<BracketRow>>(await resp.Content.ReadAsStringAsync(), JsonOpts)
             ?? new List<BracketRow>();
         // The select has no column list, so TaxYear is set from the argument. That way every
