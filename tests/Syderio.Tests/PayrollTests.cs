@@ -92,4 +92,30 @@ public class PayrollTests
         Assert.Contains("<td>CELL PHONE ALLOWANCE</td><td class='num'></td><td class='num'></td><td class='num'>R 300.00</td>",
             PayslipPdf.BuildHtml("Acme", new StaffMember { Name = "Thabo" }, row, null));
     }
+
+    /// <summary>Answers one path with a server error; every other request goes on to the cloud.</summary>
+    private sealed class FailingPath(string path, HttpMessageHandler cloud) : DelegatingHandler(cloud)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri!.AbsolutePath == path
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError))
+                : base.SendAsync(request, ct);
+    }
+
+    [Fact]
+    public async Task AFailedBracketReadGivesNoPayRatherThanPayWithoutTax()
+    {
+        var cloud = new CloudReplies(path => path switch
+        {
+            "/rest/v1/payroll_tax_year" => "[{\"tax_year\":2026,\"primary_rebate\":17235,\"uif_rate\":0.01,\"uif_monthly_ceiling\":17712,\"sdl_rate\":0.01}]",
+            "/rest/v1/staff_pay_package" => "[{\"annual_gross_salary\":240000}]",
+            _ => "[]",
+        });
+        var supabase = await cloud.SignedIn(new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db")), Guid.NewGuid());
+        typeof(Syderio.Services.SupabaseClient).GetProperty("HttpHandlerOverride", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(supabase, new FailingPath("/rest/v1/payroll_tax_bracket", cloud));
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+
+        Assert.Null(await new PayrollDataService(supabase).ComputeAsync(Guid.NewGuid(), 2026));
+    }
 }
