@@ -159,6 +159,8 @@ public sealed class OnDemandEngine : IDisposable
         lock (_stateLock)
         {
             var loaded = OnDemandStateStore.Load(_o.StatePath);
+            // A remembrance that is there but could not be read, nor set aside, is not written over.
+            if (loaded.Status == StateLoadStatus.Corrupt && loaded.CorruptCopy is null) return;
             var state = loaded.Status == StateLoadStatus.Ok ? loaded.State! : new OnDemandSavedState { MigrationId = _o.MigrationId };
             if (state.Wanted.Contains(rel, StringComparer.OrdinalIgnoreCase)) return;
             state.Wanted.Add(rel);

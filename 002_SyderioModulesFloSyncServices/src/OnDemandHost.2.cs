@@ -605,6 +605,8 @@ public sealed class OnDemandHost : IDisposable
         {
             return;
         }
+        // A state file that is there but could not be read, nor set aside, is not written over.
+        if (existing.Status == StateLoadStatus.Corrupt && existing.CorruptCopy is null) return;
         // Earlier wanted entries are kept and the files already in the store, up to 3000, are
         // added, so nothing already downloaded becomes a bare placeholder.
         var wanted = new List<string>(existing.Status == StateLoadStatus.Ok ? existing.State!.Wanted : new List<string>());
