@@ -36,6 +36,7 @@ public sealed class SupabaseCloudDevices : SupabaseTableStore, ICloudDeviceSourc
 
     private CloudDeviceRead? _last;
     private DateTime _lastAt;
+    private Guid? _lastTenant;
     private readonly object _lock = new();
 
     public SupabaseCloudDevices(SupabaseRest rest, Func<Guid?> tenant, ICompanyEngineSource? engine,
@@ -60,9 +61,10 @@ public sealed class SupabaseCloudDevices : SupabaseTableStore, ICloudDeviceSourc
         // An injected clock overrides the caller's time, so tests control both the reuse window
         // and the saved time.
         var now = _now?.Invoke() ?? nowUtc;
+        var tenant = SafeTenant();
         lock (_lock)
         {
-            if (_last is not null)
+            if (_last is not null && _lastTenant == tenant)
             {
                 var since = now - _lastAt;
                 // A failed read is retried sooner than a good one is refreshed.
@@ -85,7 +87,7 @@ public sealed class SupabaseCloudDevices : SupabaseTableStore, ICloudDeviceSourc
 
         // Failures are stored too, so repeated calls wait RetryAfterFailure rather than hammering
         // the cloud.
-        lock (_lock) { _last = read; _lastAt = now; }
+        lock (_lock) { _last = read; _lastAt = now; _lastTenant = tenant; }
         return read;
     }
 

@@ -55,6 +55,7 @@ public sealed class SupabasePhoneStore : SupabaseTableStore, IPhoneStore
 
     private PhoneListRead? _last;
     private DateTime _lastAt;
+    private Guid? _lastTenant;
     private readonly object _lock = new();
 
     /// <summary>Why the last read came out the way it did, for the diagnostics.</summary>
@@ -81,8 +82,9 @@ public sealed class SupabasePhoneStore : SupabaseTableStore, IPhoneStore
 
     public PhoneListRead Read(bool force = false)
     {
+        Guid? tenant = SafeTenant();
         lock (_lock)
-            if (!force && _last is not null)
+            if (!force && _last is not null && _lastTenant == tenant)
             {
                 TimeSpan age = _now() - _lastAt;
                 TimeSpan reuse = _last.Status == PhoneReadStatus.Unreadable ? RetryAfterFailure : ReuseFor;
@@ -104,6 +106,7 @@ public sealed class SupabasePhoneStore : SupabaseTableStore, IPhoneStore
         {
             _last = read;
             _lastAt = _now();
+            _lastTenant = tenant;
             // LastReason is emptied on success, so it only ever describes the latest read.
             LastReason = read.Ok ? "" : read.Reason;
         }
