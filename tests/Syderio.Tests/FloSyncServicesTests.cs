@@ -74,4 +74,29 @@ public class FloSyncServicesTests
         Assert.Equal(MyCopyKind.Same, plan.Items.Single(i => i.Rel == "a.txt").Kind);
         Assert.Equal(MyCopyKind.OnlyMineNamed, plan.Items.Single(i => i.Rel == "b.txt").Kind);
     }
+
+    [Fact]
+    public void ADeleteCountsAsRecordedOnlyWhereSyncthingMarksItDeleted()
+    {
+        var deleted = System.Text.Json.Nodes.JsonNode.Parse(
+            "{\"local\":{\"deleted\":true,\"localFlags\":0},\"global\":{\"deleted\":true,\"localFlags\":0}}")!.AsObject();
+        Assert.True(FloSyncService.IsRecordedDelete(deleted));
+        // A file changed in a receive-only folder carries local flag 8 and is still there.
+        var receiveOnly = System.Text.Json.Nodes.JsonNode.Parse(
+            "{\"local\":{\"deleted\":false,\"localFlags\":8},\"global\":{\"deleted\":false,\"localFlags\":8}}")!.AsObject();
+        Assert.False(FloSyncService.IsRecordedDelete(receiveOnly));
+    }
+
+    [Fact]
+    public void AChangeOfManyFoldersIsStillReadBackFromTheHistory()
+    {
+        var by = new FloSyncActor("Anna", "anna", "", "anna", "PC1", "", false);
+        var paths = Enumerable.Range(1, 500)
+            .Select(i => $"Kunden\\M\u00fcller Stra\u00dfenbau GmbH\\Auftr\u00e4ge f\u00fcr Bauvorhaben im Gro\u00dfraum M\u00fcnchen\\Projekt {i:000} B\u00fcrogeb\u00e4ude S\u00fcd").ToList();
+        var entry = FloSyncHistory.ForStop(by, new DateTime(2026, 5, 4, 9, 0, 0, DateTimeKind.Utc),
+            FloSyncHistory.EveryoneTarget, "Everyone", paths, again: false);
+        var back = FloSyncHistory.Parse(FloSyncHistory.Serialize(entry));
+        Assert.NotNull(back);
+        Assert.Equal(paths[0], back.Removed[0]);
+    }
 }
