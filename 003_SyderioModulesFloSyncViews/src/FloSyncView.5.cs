@@ -63,7 +63,7 @@ public sealed partial class FloSyncView : UserControl
         // The signature holds everything the top block draws, including the manager check, because
         // the cloud rows and server menus depend on it; if any of these changes, the whole block
         // is rebuilt.
-        var top = slice.Summary + "\n" + string.Join("\n", slice.Problems.Select(p => p.Name + ":" + p.Problem))
+        var top = folder.Id + "|" + slice.Summary + "\n" + string.Join("\n", slice.Problems.Select(p => p.Name + ":" + p.Problem))
                 + "\n" + string.Join("\n", me.Select(x => x.c.Name + x.st.Line))
                 + "\n" + string.Join("\n", cloud.Select(c => c.Provider + "|" + c.Name + "|" + CloudCopyText.FolderStatusLine(c, folder.Id) + "|" + c.State + "|" + c.Linked + c.Allocated + "|" + c.Text + "|" + IsManager()))
                 + "\n" + string.Join("\n", slice.Servers.Select(PersonSig));
