@@ -240,6 +240,18 @@ public sealed class TimesheetTests : IDisposable
     }
 
     [Fact]
+    public void AnOpenSoundRecorderCountsAsARecordedMeetingOnlyWhileItHoldsTheMicrophone()
+    {
+        // Teams holds the microphone the whole time it is signed in.
+        var idle = new Syderio.Modules.AiAssistant.Services.MeetingProbe(true, false, new[] { "ms-teams" },
+            new[] { new Syderio.Modules.AiAssistant.Services.MeetingWindowInfo("ApplicationFrameHost", "Sound Recorder") });
+        Assert.Null(MeetingPresenceRule.Evaluate(idle, At(9, 0)));
+
+        var recording = idle with { DeviceUsers = new[] { "ms-teams", "Microsoft.WindowsSoundRecorder", "SoundRec" } };
+        Assert.Equal(MeetingPresenceRule.SoundRecorderApp, MeetingPresenceRule.Evaluate(recording, At(9, 0))?.App);
+    }
+
+    [Fact]
     public async Task ANewPcSeedsItsTimesheetFromTheCloudsTimeEntries()
     {
         Guid user = Guid.NewGuid(), alpha = Guid.NewGuid();
