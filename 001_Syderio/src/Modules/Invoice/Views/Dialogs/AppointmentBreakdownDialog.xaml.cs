@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -24,6 +25,7 @@ public partial class AppointmentBreakdownDialog : Window
     private readonly SupabaseClient _supabase;
     private readonly Guid _projectId;
     private readonly string _projectName;
+    private bool _loadFailed;
 
     public bool Saved { get; private set; }
 
@@ -49,6 +51,7 @@ public partial class AppointmentBreakdownDialog : Window
             if (!resp.IsSuccessStatusCode)
             {
                 Logger.Warn($"AppointmentBreakdownDialog load HTTP {(int)resp.StatusCode} — opening blank.");
+                _loadFailed = true;
                 return;
             }
             var json = await resp.Content.ReadAsStringAsync();
@@ -83,6 +86,7 @@ public partial class AppointmentBreakdownDialog : Window
         catch (Exception ex)
         {
             Logger.Warn("AppointmentBreakdownDialog load failed: " + ex.Message);
+            _loadFailed = true;
         }
     }
 
@@ -146,13 +150,20 @@ public partial class AppointmentBreakdownDialog : Window
     private static decimal ParseOrZero(TextBox box)
     {
         if (box == null || string.IsNullOrWhiteSpace(box.Text)) return 0m;
-        if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)) return v;
+        if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var v)
+            && !Regex.IsMatch(box.Text, @",(?!\d{3}(?!\d))")) return v;
         if (decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out v)) return v;
         return 0m;
     }
 
     private async void BtnSave_Click(object sender, RoutedEventArgs e)
     {
+        if (_loadFailed)
+        {
+            MessageBox.Show("The appointment could not be loaded, so saving is not possible.", "Error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         try
         {
             var s1 = ParseOrZero(FeeStage1Box);
