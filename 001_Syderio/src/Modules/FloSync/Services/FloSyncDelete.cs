@@ -88,20 +88,20 @@ public static class FloSyncDelete
             return new(FloSyncDeleteKind.SeparateShare, path, name, null, tickedFor, null, null);
 
         // On no computer and ticked for no computer.
-        string algın = path.Split('\\')[0];
+        string topFolder = path.Split('\\')[0];
 
-        if (FloSyncFolders.IsForbiddenRoot(algın))
+        if (FloSyncFolders.IsForbiddenRoot(topFolder))
             return new(FloSyncDeleteKind.Forbidden, path, name, null, tickedFor,
-                       Q(algın) + " is a company folder that is synced another way. It cannot be deleted from FloSync.", null);
+                       Q(topFolder) + " is a company folder that is synced another way. It cannot be deleted from FloSync.", null);
 
         bool resilio;
         // A throwing Resilio check counts as not Resilio, so the plan falls through to NotShared
         // instead of failing.
-        try { resilio = isResilioShare?.Invoke(algın) == true; }
+        try { resilio = isResilioShare?.Invoke(topFolder) == true; }
         catch { resilio = false; }
         if (resilio)
             return new(FloSyncDeleteKind.Resilio, path, name, null, tickedFor,
-                       Q(algın) + " is still synced by Resilio. It cannot be deleted from FloSync.", null);
+                       Q(topFolder) + " is still synced by Resilio. It cannot be deleted from FloSync.", null);
 
         return new(FloSyncDeleteKind.NotShared, path, name, null, tickedFor,
                    Q(name) + " is not shared by FloSync, so there is nothing to delete for everyone. Delete it in Explorer if it is not needed.", null);
