@@ -493,34 +493,34 @@ public static class FloSyncRingModel
     /// </summary>
     public static string LabelOf(PcLink l, string? thisPcId)
     {
-        double atob, btoa;
+        double firstRate, secondRate;
 
         // When this PC is end A, its uplink is BtoA, so the numbers are swapped; when it is end B,
         // its uplink is AtoB. With no such PC, the larger direction goes first, and a tie keeps A
         // to B.
         if (thisPcId != null && string.Equals(l.A, thisPcId, StringComparison.OrdinalIgnoreCase))
         {
-            atob = l.BtoA;
-            btoa = l.AtoB;
+            firstRate = l.BtoA;
+            secondRate = l.AtoB;
         }
         else if (thisPcId != null && string.Equals(l.B, thisPcId, StringComparison.OrdinalIgnoreCase))
         {
-            atob = l.AtoB;
-            btoa = l.BtoA;
+            firstRate = l.AtoB;
+            secondRate = l.BtoA;
         }
         else if (l.AtoB >= l.BtoA)
         {
-            atob = l.AtoB;
-            btoa = l.BtoA;
+            firstRate = l.AtoB;
+            secondRate = l.BtoA;
         }
         else
         {
-            atob = l.BtoA;
-            btoa = l.AtoB;
+            firstRate = l.BtoA;
+            secondRate = l.AtoB;
         }
 
         // The count is the total of both directions, whichever way the speeds were ordered.
-        return LinkLabelText.Full(atob, btoa, l.CountAtoB + l.CountBtoA);
+        return LinkLabelText.Full(firstRate, secondRate, l.CountAtoB + l.CountBtoA);
     }
 
     /// <summary>
