@@ -88,13 +88,13 @@ public sealed class CloudBisyncJob
         // the cloud root is put in place first; network storage has none to move
         if (!CloudProviderInfo.IsNetworkStorage(provider))
         {
-            var roof = await CloudRootMigration.EnsureAsync(_exe, env, _job, cloudRoot, ct, Runner)
+            var rootMove = await CloudRootMigration.EnsureAsync(_exe, env, _job, cloudRoot, ct, Runner)
                 .ConfigureAwait(false);
             // A cancelled or failed root move stops the run before anything is listed or copied.
-            if (roof.Cancelled) return new CloudSyncResult(false, false, "cancelled", 0, 0);
-            if (roof.Error != null) return new CloudSyncResult(false, false, roof.Error, 0, 0);
+            if (rootMove.Cancelled) return new CloudSyncResult(false, false, "cancelled", 0, 0);
+            if (rootMove.Error != null) return new CloudSyncResult(false, false, rootMove.Error, 0, 0);
             // a moved root: the next comparison starts afresh
-            if (roof.Moved) forceResync = true;
+            if (rootMove.Moved) forceResync = true;
         }
 
         var local = CloudCopyGuards.CountUploadableFiles(localFolder);
