@@ -260,8 +260,8 @@ public static class CloudCopyText
 
         // This PC is added to the count unless its own report is already among the fresh ones, so
         // it is never counted twice.
-        var own2 = own != null && fresh.Any(m => m.IsSame(own.Machine, own.User));
-        int connected = fresh.Count + (own2 ? 0 : 1);
+        var ownAmongFresh = own != null && fresh.Any(m => m.IsSame(own.Machine, own.User));
+        int connected = fresh.Count + (ownAmongFresh ? 0 : 1);
         var lastSync = fresh.Where(m => m.LastResult == "ok" && m.LastRunUtc != null)
             .Select(m => m.LastRunUtc).OrderByDescending(t => t)
             .FirstOrDefault();
@@ -280,9 +280,9 @@ public static class CloudCopyText
             var reason = messages.LastResult[5..].TrimStart(' ', ':');
             // "Problem: " without a PC name needs both the machine name and the machine-and-user
             // match, so another user on the same machine is still named.
-            bool own3 = string.Equals(messages.Machine, machine, StringComparison.OrdinalIgnoreCase)
+            bool problemIsOurs = string.Equals(messages.Machine, machine, StringComparison.OrdinalIgnoreCase)
                 && own != null && messages.IsSame(own.Machine, own.User);
-            var preface = own3 ? "Problem: " : "Problem on " + messages.Machine + ": ";
+            var preface = problemIsOurs ? "Problem: " : "Problem on " + messages.Machine + ": ";
             return new CloudCopySnapshot(p, CloudCopyState.Error, true, connected, lastSync, reason,
                 false, preface + reason, CloudAction.Disconnect, null, null, false, null, Folders: null);
         }
