@@ -76,8 +76,8 @@ public static class EmptyFolderFiles
     {
         // An empty name counts as ignored, as does any dot name.
         if (string.IsNullOrEmpty(name) || name[0] == '.') return true;
-        foreach (var tempo in new[] { ".rsls", ".rsl", ".flock", ".!sync" })
-            if (name.EndsWith(tempo, StringComparison.OrdinalIgnoreCase)) return true;
+        foreach (var tempSuffix in new[] { ".rsls", ".rsl", ".flock", ".!sync" })
+            if (name.EndsWith(tempSuffix, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
 
