@@ -13,7 +13,7 @@ public sealed partial class TakeoverEngine
     /// deleted here now arrives. A kept copy that is newer than the file that
     /// took its name waits to take its name back.
     /// </summary>
-    private TakeoverFolderState ApplyRulesOf15Oct(FloSyncFolder e, string folder, TakeoverFolderState st)
+    private TakeoverFolderState ApplyNewDeviceRule(FloSyncFolder e, string folder, TakeoverFolderState st)
     {
         // Only Due rows change; every other swap value is kept as it stands.
         if (st.Clashes.Any(cl => cl.Swap == TakeoverClashSwap.Due))

@@ -28,7 +28,7 @@ public sealed partial class TakeoverEngine
         }
 
         var before = StateOf(e.Id);
-        var st = ApplyRulesOf15Oct(e, path, before);
+        var st = ApplyNewDeviceRule(e, path, before);
         var letGo = EnsureLetGo(e, path);
         var from = (e.TakeoverFrom ?? "").Trim();
         var isSource = !string.IsNullOrEmpty(c.MyDeviceId) && string.Equals(from, c.MyDeviceId, StringComparison.OrdinalIgnoreCase);
