@@ -6,7 +6,7 @@ namespace Syderio.Modules.FloSync.Services;
 
 public sealed partial class TakeoverEngine
 {
-    // ---- rule of 15 Oct 2026 "everything lands as on a new device" -------
+    // ---- rule "everything lands as on a new device" -------
     /// <summary>
     /// The rule applied to a folder already being watched. A Due clash row
     /// becomes SourceStays. Every file that was kept off this computer as
