@@ -2,12 +2,11 @@ using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;
 
-// icon 436
 /// <summary>
 /// The "now: what FloSync is copying" file lines. Pure: the card-field codec with
 /// its limits, the multi-file line rule (1 -> "Busy now:", several -> "Getting now:"/"Sending now:"),
-/// the live tracker built from daemon DownloadProgress/ItemFinished events
-/// (#2081), the slowdown screen's one-tip-per-link text, and the Google Drive download reader.
+/// the live tracker built from daemon DownloadProgress/ItemFinished events,
+/// the slowdown screen's one-tip-per-link text, and the Google Drive download reader.
 /// </summary>
 public static class FloSyncBusyFiles
 {
@@ -244,7 +243,7 @@ public static class FloSyncBusyFiles
         return lines.Count == 0 ? null : string.Join("\n", lines);
     }
 
-    // --- Google Drive (icon 437) ---
+    // --- Google Drive ---
 
     /// <summary>
     /// The files to list while a Google Drive folder downloads, from what its sync window is showing:
@@ -270,8 +269,8 @@ public static class FloSyncBusyFiles
 
 /// <summary>
 /// Turns the engine's live event pushes into what this computer's faces show: a "DownloadProgress"
-/// snapshot replaces the set with the files it lists (#2230), ItemFinished removes the finished file,
-/// and other events are ignored. Pure: the Start page feeds it every poll's event batch in order (#2081).
+/// snapshot replaces the set with the files it lists, ItemFinished removes the finished file,
+/// and other events are ignored. Pure: the Start page feeds it every poll's event batch in order.
 /// </summary>
 public sealed class BusyFileTracker
 {
@@ -318,7 +317,7 @@ public sealed class BusyFileTracker
                 if (e["data"] is not JsonObject data) continue;
                 if (type == "DownloadProgress")
                 {
-                    // The engine's snapshot (relayed since #2230 as folder id → relative path → file
+                    // The engine's snapshot (relayed as folder id → relative path → file
                     // data) replaces what is reported in flight wholesale: a file that finished during a
                     // long window is simply not there anymore.
                     List<FloSyncBusyFile> snapshot = new();
