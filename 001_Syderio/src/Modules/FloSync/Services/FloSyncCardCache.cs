@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;
 
-// icon 432
 /// <summary>
 /// FloSync's LAST-GOOD card cache: a copy of each other computer's registry card, so a computer whose
 /// card vanished mid-run STILL shows what it was showing before the loss instead of a "waiting for a
@@ -219,7 +218,7 @@ public sealed class FloSyncCardCache
 
     /// <summary>
     /// How late a TIME-ONLY save may be (an idle computer's card stays the same and only its heartbeat
-    /// moves). Saving every 6 hours keeps an idle folder quiet (icon 429).
+    /// moves). Saving every 6 hours keeps an idle folder quiet.
     /// </summary>
     public static readonly TimeSpan TimeOnlySaveEvery = TimeSpan.FromHours(6);
 

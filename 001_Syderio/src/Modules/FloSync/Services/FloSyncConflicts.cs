@@ -17,7 +17,7 @@ public sealed record FloSyncConflictCopy(
     string FolderId = "",
     string FolderName = "");
 
-/// <summary>Syncthing conflict copies: detecting, naming, renaming our own (Phase 3a).</summary>
+/// <summary>Syncthing conflict copies: detecting, naming, renaming our own.</summary>
 public static class FloSyncConflicts
 {
     /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace Syderio.Modules.FloSync.Services;
 
-/// <summary>Phase 1 controls: kill switch, the one path FloSync is
+/// <summary>The controls: kill switch, the one path FloSync is
 /// allowed to manage, the registry share it points Syncthing at, and the
 /// local port of Syncthing's API.</summary>
 public static class FloSyncConstants

@@ -167,7 +167,7 @@ public static class FloSyncPathGuard
         return true;
     }
 
-    // Phase 1 overloads for the same defined figures, for existing callers.
+    // Overloads for the same defined figures, for existing callers.
     public static bool MayUseFolder(string path, bool qHealthy) =>
         qHealthy && IsAllowedFolderPath(path);
 

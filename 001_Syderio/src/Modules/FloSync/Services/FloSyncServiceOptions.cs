@@ -56,7 +56,7 @@ public sealed class FloSyncServiceOptions
     /// only when the real source wires.</summary>
     public Func<CloudProvider, CloudOAuthClient>? OAuthClient { get; init; }
 
-    /// <summary>Turn OFF to REFUSE in-place conversion (Q3, for the case where
+    /// <summary>Turn OFF to REFUSE in-place conversion (for the case where
     /// taking a folder over must NOT alter placeholders). Most group-2 folders
     /// ARE cloud placeholder folders, so enabled is the default; when it is off
     /// the placeholder-folder folders fall back to the stop-and-ask behaviour.</summary>
