@@ -9,7 +9,7 @@ namespace Syderio.Modules.FloSync.Services;
 /// The cloud copy of share settings and links, read and written over PostgREST as the signed-in
 /// user. Every request names the tenant and the cloud's row-level security then lets a user see
 /// their own company's rows and nothing else, so a leaked share token still names nothing outside
-/// this company (design.md §6.11).
+/// this company.
 ///
 /// Honest about failure: every read returns a <see cref="ShareRead{T}"/> that says whether it
 /// worked, and a write a <see cref="ShareWrite"/>, both carrying the cloud's own wording. Nothing
@@ -23,7 +23,7 @@ public sealed class ShareCloudRest : IShareCloud
     /// <summary>The links table.</summary>
     public const string LinksTable = "share_links";
 
-    /// <summary>The per-link event table (design.md §6.11 step 12).</summary>
+    /// <summary>The per-link event table.</summary>
     public const string EventsTable = "share_events";
 
     private readonly SupabaseRest _rest;
@@ -217,7 +217,7 @@ public sealed class ShareCloudRest : IShareCloud
     }
 
     /// <summary>
-    /// The links with these ids (draft removal, §6.11 step 10). An empty id set is a good,
+    /// The links with these ids (draft removal). An empty id set is a good,
     /// empty answer with no request made; a failure is reported as one.
     /// </summary>
     public ShareRead<IReadOnlyList<ShareLink>> ReadLinksById(IReadOnlyCollection<Guid> ids)
@@ -242,7 +242,7 @@ public sealed class ShareCloudRest : IShareCloud
     }
 
     /// <summary>
-    /// The newest few events of one link (§6.11 step 12). An empty answer means no traffic yet,
+    /// The newest few events of one link. An empty answer means no traffic yet,
     /// which is common and perfectly good; a cloud without <c>share_events</c> is reported like
     /// any other read so the missing-table stop-and-tell path applies.
     /// </summary>
@@ -262,7 +262,7 @@ public sealed class ShareCloudRest : IShareCloud
 
     /// <summary>
     /// Company-wide events of one action after a watermark id, oldest first in
-    /// <paramref name="limit"/> each (§6.12 step 4). The ascending order is what lets a caller
+    /// <paramref name="limit"/> each. The ascending order is what lets a caller
     /// page through a backlog by advancing the watermark.
     /// </summary>
     public ShareRead<IReadOnlyList<ShareEvent>> ReadEventsAfter(string action, long afterId, int limit)

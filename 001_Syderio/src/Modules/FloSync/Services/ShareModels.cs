@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Syderio.Modules.FloSync.Services;
 
-/// <summary>What a share link may share: one file, or a whole folder (design.md §6.11).</summary>
+/// <summary>What a share link may share: one file, or a whole folder.</summary>
 public static class ShareKinds
 {
     /// <summary>One file.</summary>
@@ -16,8 +16,7 @@ public static class ShareKinds
 }
 
 /// <summary>
-/// The company-wide share settings, one <c>share_settings</c> row on the cloud
-/// (design.md §6.11).
+/// The company-wide share settings, one <c>share_settings</c> row on the cloud.
 ///
 /// <para>These are guard rails set by company users; the service enforces them on every create,
 /// extend and revoke, and the install's own settings can only make something stricter, never
