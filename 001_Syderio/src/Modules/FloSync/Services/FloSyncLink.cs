@@ -37,13 +37,13 @@ namespace Syderio.Modules.FloSync.Services
     /// render; never a survey result. Ranking/skip are the per-device
     /// owner's truth; the AUTHORITATIVE direction read is AtoB (A asking
     /// after B), not peer-file presence - which is usually a stale
-    /// discovery trace after failback (FLO-208). AtoB / BtoA are quad HEALTH
+    /// discovery trace after failback. AtoB / BtoA are quad HEALTH
     /// shades per direction: health(A,B) IS A's inbound evidence of B
     /// (exactly what the .peers.health file-tier writer stores), so no
     /// amount blend hides a dead running link behind old throughput, and
     /// soft stays failback-only by construction.
     /// The per-block KIND count a PC row renders ("3/3/…"): scope =
-    /// "block" -> A's blocked-ancestry link facts about B (FLO-221; the
+    /// "block" -> A's blocked-ancestry link facts about B (the
     /// qualifier hover renders reason/when/who), "pc" -> the cross-PC
     /// .block-down.*.json markers. Pure data carried to the pane footer
     /// row.</summary>

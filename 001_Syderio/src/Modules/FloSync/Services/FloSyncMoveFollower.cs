@@ -3,7 +3,7 @@ using System.IO;
 namespace Syderio.Modules.FloSync.Services;
 
 /// <summary>
-/// 1.28.6 - following a folder someone else moved (INV-193). Each pass reconciles what the
+/// 1.28.6 - following a folder someone else moved. Each pass reconciles what the
 /// follow records say with what is actually on disk and on the server, then finishes every
 /// follow that has reached its end (the file arrived, or the new place is on the server).
 /// Kept or handed over - never forgotten while its state is unknown.

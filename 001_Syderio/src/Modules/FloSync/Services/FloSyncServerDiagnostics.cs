@@ -293,7 +293,7 @@ namespace Syderio.Modules.FloSync.Services
 
         /// <summary>Writes <c>engine-status.txt</c> atomically: a random temp
         /// name in the same folder, then Move(overwrite). Replacing a locked
-        /// target throws and the old report stays (FT-20260813-09).</summary>
+        /// target throws and the old report stays.</summary>
         public static void WriteAtomically(string dir, string text)
         {
             var path = Path.Combine(dir, FileName);

@@ -84,12 +84,12 @@ public sealed record TakeoverSnapshot(
     public bool IsEmpty => ResilioShares.Count == 0 && Folders.Count == 0;
 
     /// <summary>
-    /// D7: the "Old Copies in Resilio" group. Empty unless set.
+    /// The "Old Copies in Resilio" group. Empty unless set.
     /// </summary>
     public IReadOnlyList<OldCopyView> OldCopies { get; init; } = Array.Empty<OldCopyView>();
 
     /// <summary>
-    /// D8: PERMANENT set-aside copies, shaped for the shell view. Empty unless set.
+    /// PERMANENT set-aside copies, shaped for the shell view. Empty unless set.
     /// </summary>
     public IReadOnlyList<SetAsideView> SetAsides { get; init; } = Array.Empty<SetAsideView>();
 }
