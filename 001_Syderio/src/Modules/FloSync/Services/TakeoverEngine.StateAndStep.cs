@@ -6,14 +6,14 @@ namespace Syderio.Modules.FloSync.Services;
 
 public sealed partial class TakeoverEngine
 {
-    // ---- rule of 15 Oct 2026 "everything lands as on a new device" -------
+    // ---- rule "everything lands as on a new device" -------
     /// <summary>
     /// The rule applied to a folder already being watched. A Due clash row
     /// becomes SourceStays. Every file that was kept off this computer as
     /// deleted here now arrives. A kept copy that is newer than the file that
     /// took its name waits to take its name back.
     /// </summary>
-    private TakeoverFolderState ApplyRulesOf15Oct(FloSyncFolder e, string folder, TakeoverFolderState st)
+    private TakeoverFolderState ApplyNewDeviceRule(FloSyncFolder e, string folder, TakeoverFolderState st)
     {
         // Only Due rows change; every other swap value is kept as it stands.
         if (st.Clashes.Any(cl => cl.Swap == TakeoverClashSwap.Due))
