@@ -67,10 +67,10 @@ public partial class App : Application
         // Settings are read on the dispatcher thread because the background task below must not
         // touch the database directly. Only the exact text "true" in any casing counts as done;
         // null or any other value lets that pass run.
-        string flag1 = dispatcher.Invoke(() => db.GetSetting("TimesheetRecovery_20261006_Done"));
-        bool done1 = string.Equals(flag1, "true", StringComparison.OrdinalIgnoreCase);
-        string flag2 = dispatcher.Invoke(() => db.GetSetting("TimesheetRecovery_20261009_CloudDone"));
-        bool done2 = string.Equals(flag2, "true", StringComparison.OrdinalIgnoreCase);
+        string recoveryDoneSetting = dispatcher.Invoke(() => db.GetSetting("TimesheetRecovery_20261006_Done"));
+        bool recoveryDone = string.Equals(recoveryDoneSetting, "true", StringComparison.OrdinalIgnoreCase);
+        string cloudRecoveryDoneSetting = dispatcher.Invoke(() => db.GetSetting("TimesheetRecovery_20261009_CloudDone"));
+        bool cloudRecoveryDone = string.Equals(cloudRecoveryDoneSetting, "true", StringComparison.OrdinalIgnoreCase);
         // The snapshot is read once, before the background task starts, so the recovery passes
         // work on a fixed copy of the blocks even if new blocks are written meanwhile.
         Dictionary<string, List<Syderio.Models.TimeBlock>> snapshot = dispatcher.Invoke(readSnapshot);
@@ -114,13 +114,13 @@ public partial class App : Application
                 // The recovery pass runs only when recovery is requested and its flag was not
                 // already "true". getFlag returns the value captured before the task started, not
                 // a fresh read.
-                if (recoveryNeeded && !done1)
+                if (recoveryNeeded && !recoveryDone)
                 {
                     TimesheetRecoveryResult result = await recovery.RunAsync(
                         snapshot.Keys,
                         blocksForDate: d => snapshot[d],
                         cloud: mirror,
-                        getFlag: () => flag1,
+                        getFlag: () => recoveryDoneSetting,
                         setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("TimesheetRecovery_20261006_Done", v)),
                         audit: auditDecision,
@@ -131,13 +131,13 @@ public partial class App : Application
                 }
                 // The cloud retry has its own flag, so it can still run after the first pass is
                 // marked done.
-                if (recoveryNeeded && !done2)
+                if (recoveryNeeded && !cloudRecoveryDone)
                 {
                     TimesheetRecoveryResult result = await recovery.RunCloudRetryAsync(
                         snapshot.Keys,
                         blocksForDate: d => snapshot[d],
                         cloud: mirror,
-                        getFlag: () => flag2,
+                        getFlag: () => cloudRecoveryDoneSetting,
                         setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("TimesheetRecovery_20261009_CloudDone", v)),
                         audit: auditDecision,
@@ -177,17 +177,17 @@ public partial class App : Application
                 // skipped, and their flags stay unset for a later start.
                 if (mirror != null)
                 {
-                    string flag3 = dispatcher.Invoke(
+                    string unallocatedBackfillSetting = dispatcher.Invoke(
                         () => db.GetSetting("UnallocatedBackfill_20261009_Done"));
                     resend.RunUnallocatedBackfill(
                         snapshotAll.Keys,
                         blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                        getFlag: () => flag3,
+                        getFlag: () => unallocatedBackfillSetting,
                         setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("UnallocatedBackfill_20261009_Done", v)),
                         queuedDates: () => mirror.QueuedDates().ToList());
 
-                    string flag4 = dispatcher.Invoke(
+                    string redResendSetting = dispatcher.Invoke(
                         () => db.GetSetting("RedOnBookedResend_20261009_Done"));
                     var redResend = new RedOnBookedResend(
                         sync,
@@ -196,16 +196,16 @@ public partial class App : Application
                         prefix: "red-resend");
                     RedOnBookedResendResult rr = redResend.Run(
                         blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                        getFlag: () => flag4,
+                        getFlag: () => redResendSetting,
                         setFlagDone: v => dispatcher.Invoke(
                             () => db.SetSetting("RedOnBookedResend_20261009_Done", v)));
                     Logger.Info($"[RedOnBookedResend] {rr.Status}: {rr.DaysResent} resent, " +
                                 $"{rr.DaysLeft} left, {rr.DaysFailed} failed.");
 
                     // Meeting-lane resend: up to 31 days before today with this machine's meeting blocks.
-                    string flag5 = dispatcher.Invoke(
+                    string meetingLaneResendSetting = dispatcher.Invoke(
                         () => db.GetSetting("MeetingLaneResend_20261009_Done"));
-                    if (!string.Equals(flag5, "true", StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(meetingLaneResendSetting, "true", StringComparison.OrdinalIgnoreCase))
                     {
                         // Dates are compared as ordinal strings, which is valid only because both
                         // sides use the invariant yyyy-MM-dd format. Today is excluded, since it
@@ -237,7 +237,7 @@ public partial class App : Application
                             days: () => meetingDays);
                         RedOnBookedResendResult ml = meetingResend.Run(
                             blocksForDate: d => snapshotAll.TryGetValue(d, out var b) ? b : new List<Syderio.Models.TimeBlock>(),
-                            getFlag: () => flag5,
+                            getFlag: () => meetingLaneResendSetting,
                             setFlagDone: v => dispatcher.Invoke(
                                 () => db.SetSetting("MeetingLaneResend_20261009_Done", v)));
                         // The "NotListed" status also sets the done marker, so this pass is not
