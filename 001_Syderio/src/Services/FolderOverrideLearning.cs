@@ -47,14 +47,14 @@ namespace Syderio.Services
         public static bool Covers(string signal, string path)
         {
             if (string.IsNullOrWhiteSpace(signal) || string.IsNullOrWhiteSpace(path)) return false;
-            string helperInput = signal.Trim().Replace('/', '\\').TrimEnd('\\');
-            string path2 = path.Trim().Replace('/', '\\').TrimEnd('\\');
+            string signalPath = signal.Trim().Replace('/', '\\').TrimEnd('\\');
+            string normalizedPath = path.Trim().Replace('/', '\\').TrimEnd('\\');
             // Signals shorter than three characters (shorter than C:\) never cover anything; the
             // prefix test ignores case.
-            if (helperInput.Length < 3 || path2.Length < helperInput.Length || !path2.StartsWith(helperInput, StringComparison.OrdinalIgnoreCase)) return false;
+            if (signalPath.Length < 3 || normalizedPath.Length < signalPath.Length || !normalizedPath.StartsWith(signalPath, StringComparison.OrdinalIgnoreCase)) return false;
             // Requiring a separator after the prefix is what keeps C:\Work\A from covering
             // C:\Work\ABacus.
-            return path2.Length == helperInput.Length || path2[helperInput.Length] == '\\';
+            return normalizedPath.Length == signalPath.Length || normalizedPath[signalPath.Length] == '\\';
         }
 
         // True when `path` sits strictly INSIDE the root — a signal that is the root itself
@@ -77,31 +77,31 @@ namespace Syderio.Services
             // A single distinct path is returned as is, even when it is not rooted.
             if (list.Count == 1) return list[0];
             string[] first = Segments(list[0]);
-            int num = first.Length;
-            foreach (string item2 in list.Skip(1))
+            int commonDepth = first.Length;
+            foreach (string path in list.Skip(1))
             {
-                string[] array = Segments(item2);
-                int num2 = 0;
-                while (num2 < num && num2 < array.Length && array[num2].Equals(first[num2], StringComparison.OrdinalIgnoreCase))
+                string[] segments = Segments(path);
+                int shared = 0;
+                while (shared < commonDepth && shared < segments.Length && segments[shared].Equals(first[shared], StringComparison.OrdinalIgnoreCase))
                 {
-                    num2++;
+                    shared++;
                 }
-                num = num2;
+                commonDepth = shared;
             }
-            string text = Join(first.Take(num));
+            string common = Join(first.Take(commonDepth));
             // Trying both forms accepts a bare drive such as C:, which joins to "C:" with no
             // trailing separator; anything shorter, or paths that share nothing, yields null.
-            if (!IsRootedPath(text + "\\") && !IsRootedPath(text)) return null;
-            return text;
+            if (!IsRootedPath(common + "\\") && !IsRootedPath(common)) return null;
+            return common;
         }
 
         // The common ancestor of two recorded signals, kept only while it stays strictly
         // inside the root — the root itself proves nothing.
         public static string CommonSignal(string a, string b, string root)
         {
-            string text = DeepestCommon(new string[] { a, b });
-            if (text == null || !StrictlyInside(text, root)) return null;
-            return text;
+            string common = DeepestCommon(new string[] { a, b });
+            if (common == null || !StrictlyInside(common, root)) return null;
+            return common;
         }
 
         // A slot's folder evidence: among its non-idle rows not cleared by the user, the most
@@ -167,44 +167,44 @@ namespace Syderio.Services
             if (evidence == null) return FolderOverrideOutcome.None;
             // Choosing the folder rule's own project is undoing an override, not teaching one.
             if (string.Equals(chosen, evidence.FolderProject, StringComparison.OrdinalIgnoreCase)) return RemoveOverrides(evidence, chosen, rows);
-            string text = evidence.Signal;
+            string signal = evidence.Signal;
             // The current slot is the first of the MinCorrectedSlots needed.
-            int num = 1;
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal) { SlotId(date, start) };
-            string text2;
-            Dictionary<string, List<ActivityRecord>> dictionary;
-            text2 = start.Date.AddDays(-FolderOverrideLearning.LookbackDays).ToString("yyyy-MM-dd");
+            int correctedSlots = 1;
+            HashSet<string> countedSlots = new HashSet<string>(StringComparer.Ordinal) { SlotId(date, start) };
+            string since;
+            Dictionary<string, List<ActivityRecord>> rowsByDate;
+            since = start.Date.AddDays(-FolderOverrideLearning.LookbackDays).ToString("yyyy-MM-dd");
             // The current day's rows are cached so earlier corrections on the same date reuse them
             // instead of reading again.
-            dictionary = new Dictionary<string, List<ActivityRecord>>(StringComparer.Ordinal) { [date] = rows };
-            foreach (TimeBlockAllocationHistoryEntry item in _db.GetUserCorrectionsSince(text2, chosen))
+            rowsByDate = new Dictionary<string, List<ActivityRecord>>(StringComparer.Ordinal) { [date] = rows };
+            foreach (TimeBlockAllocationHistoryEntry item in _db.GetUserCorrectionsSince(since, chosen))
             {
                 // Unparsable times, corrections before From and slots already counted are skipped;
                 // the HashSet keyed by date and start time makes each slot count once, including
                 // the current one seeded above.
-                if (!Syderio.Helpers.BlockTime.TryParse(item.StartTime, out var start2, null) || !Syderio.Helpers.BlockTime.TryParse(item.EndTime, out var end2, null) || !TimeBlockPolicy.FolderOverrideLearningApplies(start2, From) || !hashSet.Add(SlotId(item.Date, start2))) continue;
-                if (!dictionary.TryGetValue(item.Date, out var value))
+                if (!Syderio.Helpers.BlockTime.TryParse(item.StartTime, out var start2, null) || !Syderio.Helpers.BlockTime.TryParse(item.EndTime, out var end2, null) || !TimeBlockPolicy.FolderOverrideLearningApplies(start2, From) || !countedSlots.Add(SlotId(item.Date, start2))) continue;
+                if (!rowsByDate.TryGetValue(item.Date, out var dayRows))
                 {
-                    value = dictionary[item.Date] = _db.GetActivitiesForDate(item.Date);
+                    dayRows = rowsByDate[item.Date] = _db.GetActivitiesForDate(item.Date);
                 }
-                FolderSlotEvidence folderSlotEvidence = FolderOverrideLearning.SlotEvidenceOf(value.Where((ActivityRecord a) => a.Timestamp >= start2 && a.Timestamp < end2));
+                FolderSlotEvidence slotEvidence = FolderOverrideLearning.SlotEvidenceOf(dayRows.Where((ActivityRecord a) => a.Timestamp >= start2 && a.Timestamp < end2));
                 // Roots are compared without trailing separators so C:\Work and C:\Work\ match.
-                if (!(folderSlotEvidence == null) && string.Equals(folderSlotEvidence.FolderProject, evidence.FolderProject, StringComparison.OrdinalIgnoreCase) && string.Equals(folderSlotEvidence.Root.TrimEnd('\\', '/'), evidence.Root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                if (!(slotEvidence == null) && string.Equals(slotEvidence.FolderProject, evidence.FolderProject, StringComparison.OrdinalIgnoreCase) && string.Equals(slotEvidence.Root.TrimEnd('\\', '/'), evidence.Root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 {
                     // The signal only narrows upward to a shared ancestor; a slot whose common
-                    // folder would reach the root itself is not counted, so num counts only slots
+                    // folder would reach the root itself is not counted, so correctedSlots counts only slots
                     // still agreeing on one folder.
-                    string text3 = FolderOverrideLearning.CommonSignal(text, folderSlotEvidence.Signal, evidence.Root);
-                    if (text3 != null)
+                    string narrowed = FolderOverrideLearning.CommonSignal(signal, slotEvidence.Signal, evidence.Root);
+                    if (narrowed != null)
                     {
-                        text = text3;
-                        num++;
+                        signal = narrowed;
+                        correctedSlots++;
                     }
                 }
             }
             // With MinCorrectedSlots at 2, one isolated correction only logs and returns
             // SingleCorrection.
-            if (num < FolderOverrideLearning.MinCorrectedSlots)
+            if (correctedSlots < FolderOverrideLearning.MinCorrectedSlots)
             {
                 Logger.Info($"[Learn] folder override: first correction of {evidence.Signal} from {evidence.FolderProject} to {chosen}; nothing learned yet.");
                 return FolderOverrideOutcome.SingleCorrection;
@@ -212,19 +212,19 @@ namespace Syderio.Services
             // Conflicting overrides for other projects under the same paths are dropped before
             // learning, but an override already at the learned signal is left for
             // LearnFolderOverride to replace.
-            foreach (AllocationMemory.FolderOverrideRule item2 in from r in _memory.FolderOverridesCovering(evidence.Paths)
-                                                                  where !string.Equals(r.Project, chosen, StringComparison.OrdinalIgnoreCase) && !r.Signal.Equals(text, StringComparison.OrdinalIgnoreCase)
-                                                                  select r)
+            foreach (AllocationMemory.FolderOverrideRule conflicting in from r in _memory.FolderOverridesCovering(evidence.Paths)
+                                                                        where !string.Equals(r.Project, chosen, StringComparison.OrdinalIgnoreCase) && !r.Signal.Equals(signal, StringComparison.OrdinalIgnoreCase)
+                                                                        select r)
             {
-                _memory.ForgetFolderOverride(item2.Signal);
+                _memory.ForgetFolderOverride(conflicting.Signal);
             }
             // Checked before learning, since afterwards the rule would always appear to exist.
-            bool flag2 = _memory.FolderOverridesCovering(new string[1] { text }).Any((AllocationMemory.FolderOverrideRule r) => r.Signal.Equals(text, StringComparison.OrdinalIgnoreCase) && string.Equals(r.Project, chosen, StringComparison.OrdinalIgnoreCase));
+            bool alreadyLearned = _memory.FolderOverridesCovering(new string[1] { signal }).Any((AllocationMemory.FolderOverrideRule r) => r.Signal.Equals(signal, StringComparison.OrdinalIgnoreCase) && string.Equals(r.Project, chosen, StringComparison.OrdinalIgnoreCase));
             // When memory refuses the rule, nothing is reported as learned even though earlier
             // conflicting overrides were already forgotten.
-            if (!_memory.LearnFolderOverride(text, chosen)) return FolderOverrideOutcome.None;
-            Logger.Info($"[Learn] folder override {(flag2 ? "taught again" : "learned")}: {text} -> {chosen} " + $"(instead of the folder rule {evidence.FolderProject}, {num} corrected slots).");
-            return flag2 ? FolderOverrideOutcome.Reinforced : FolderOverrideOutcome.Learned;
+            if (!_memory.LearnFolderOverride(signal, chosen)) return FolderOverrideOutcome.None;
+            Logger.Info($"[Learn] folder override {(alreadyLearned ? "taught again" : "learned")}: {signal} -> {chosen} " + $"(instead of the folder rule {evidence.FolderProject}, {correctedSlots} corrected slots).");
+            return alreadyLearned ? FolderOverrideOutcome.Reinforced : FolderOverrideOutcome.Learned;
         }
 
         // The person chose the folder rule's own project: forget recorded overrides under the
