@@ -320,17 +320,17 @@ public partial class MainWindow : Window
         try
         {
             // A failure in this pass is logged and the later passes still run on the same list.
-            var captened = ChatGptPastCaptures.Restamps(
+            var pastRestamps = ChatGptPastCaptures.Restamps(
                 activities,
                 ChatGptPastCaptures.ThisComputer(),
                 _tracker.Resolver);
-            if (captened.Count > 0)
+            if (pastRestamps.Count > 0)
             {
                 // Restamps is the set that changed, so no DB lookup at all.
-                _db.UpdateActivityResolutions(captened);
-                var captenedById = captened.ToDictionary(r => r.Id);
+                _db.UpdateActivityResolutions(pastRestamps);
+                var pastRestampsById = pastRestamps.ToDictionary(r => r.Id);
                 foreach (var a in activities)
-                    if (captenedById.TryGetValue(a.Id, out var value))
+                    if (pastRestampsById.TryGetValue(a.Id, out var value))
                     {
                         a.ProjectName = value.Project;
                         a.Confidence = value.Confidence;
