@@ -247,8 +247,8 @@ public partial class ReportsWindow : Window
         // Filter by company
         if (companyFilter != "(All)")
         {
-            var allProjectsc = _sync.GetAllProjectsIncludingInactive();
-            var companyProjectNames = allProjectsc.Where(p => p.Company.Equals(companyFilter, StringComparison.OrdinalIgnoreCase)).Select(p => p.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var allProjects = _sync.GetAllProjectsIncludingInactive();
+            var companyProjectNames = allProjects.Where(p => p.Company.Equals(companyFilter, StringComparison.OrdinalIgnoreCase)).Select(p => p.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             _currentEntries = _currentEntries.Where(e => companyProjectNames.Contains(e.Project)).ToList();
         }
 
