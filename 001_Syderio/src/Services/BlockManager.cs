@@ -581,14 +581,14 @@ namespace Syderio.Services
             double remote = remoteDesktopNeutral || remoteSessionEvidence
                 ? per * slotActs.Count(IsNeutralRemoteDesktop)
                 : 0;
-            double coliMinutes = per * slotActs.Count - remote;
+            double otherNonIdleMinutes = per * slotActs.Count - remote;
             // Remote session evidence rules out the remote-only verdict.
             bool remoteOnly = !remoteSessionEvidence && RemoteDesktopSlotPolicy.IsRemoteDesktopOnly(
-                remote, coliMinutes, slot);
+                remote, otherNonIdleMinutes, slot);
             // With evidence, any remote minutes are taken out; without it, the desktop policy
             // decides.
             bool leaveOut = remoteSessionEvidence ? remote > 1e-6
-                : RemoteDesktopSlotPolicy.IsNeutral(remote, coliMinutes, slot);
+                : RemoteDesktopSlotPolicy.IsNeutral(remote, otherNonIdleMinutes, slot);
             var counted = new List<SlotCountedActivity>();
             var cells = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             var detail = new Dictionary<string, Dictionary<string, double>>(StringComparer.OrdinalIgnoreCase);
