@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.IO;
 using System.Text;
@@ -10,9 +11,6 @@ using Syderio.Helpers;
 using Syderio.Modules.TimeTracker.ProjectSetup.Views;
 using Syderio.Modules.TimeTracker.Services;
 using Syderio.Services;
-using SupabaseHttpClient = System.Net.Http.HttpClient;
-using SupabaseHttpResponseMessage = System.Net.Http.HttpResponseMessage;
-using SupabaseStringContent = System.Net.Http.StringContent;
 namespace Syderio.Modules.TimeTracker.Views;
 public partial class ProjectsWindow : Window
 {
@@ -1588,7 +1586,7 @@ public partial class ProjectsWindow : Window
         var payload = overrideJson is null
             ? $"{{\"tenant_id\":\"{tenantId}\",\"project_id\":\"{projectId}\",\"folder_template_override\":null}}"
             : $"{{\"tenant_id\":\"{tenantId}\",\"project_id\":\"{projectId}\",\"folder_template_override\":{overrideJson}}}";
-        var content = new SupabaseStringContent(payload, Encoding.UTF8, "application/json");
+        var content = new StringContent(payload, Encoding.UTF8, "application/json");
         var resp = await http.PostAsync("/rest/v1/project_meta?on_conflict=tenant_id,project_id", content);
         if (!resp.IsSuccessStatusCode)
         {
