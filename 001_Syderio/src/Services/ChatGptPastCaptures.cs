@@ -62,13 +62,12 @@ public static class ChatGptPastCaptures
         var trimmed = (detail ?? "").Trim();
         if (!trimmed.StartsWith("[ChatGPT]", StringComparison.OrdinalIgnoreCase)) return "";
         trimmed = trimmed["[ChatGPT]".Length..].Trim();
-        var (category, payload, evidence) = CodexContextProvider.SplitSignal(trimmed);
+        var (_, payload, evidence) = CodexContextProvider.SplitSignal(trimmed);
         // Rows carrying evidence text are not plain chat titles and are excluded.
         if (evidence.Length > 0) return "";
         // When a category label is present it is dropped and only the payload is used as the
         // title.
-        var title = category.Length > 0 ? payload : payload;
-        return CodexContextProvider.IsMeaningfulTaskTitle(title) && !AppSignal.IsGenericChatGptSignal(title) ? title : "";
+        return CodexContextProvider.IsMeaningfulTaskTitle(payload) && !AppSignal.IsGenericChatGptSignal(payload) ? payload : "";
     }
 
     /// <summary>Title+time lookup into the ChatGPT session store.</summary>
