@@ -17,11 +17,13 @@ namespace Syderio.Modules.AiAssistant.Services;
 
 /// <summary>
 /// Prepares voice attachments for Whisper. Utterance WAVs are encoded to
-/// 12 kbps Ogg Opus; other media is encoded to 16 kbps AAC (MediaFoundation,
-/// in-box on Windows).
+/// 12 kbps Ogg Opus; other media is encoded to AAC at 44.1 kHz mono, about
+/// 96 kbps, the lowest the in-box encoder offers (MediaFoundation, in-box on
+/// Windows).
 ///
 /// Quality notes:
-///   - 16 kHz, matching the rate Whisper uses internally.
+///   - Opus at 16 kHz, matching the rate Whisper uses internally; AAC at 44.1 kHz,
+///     a rate the in-box encoder accepts.
 ///   - Mono. Stereo voice memos are downmixed (L+R)/2 (preserves both channels).
 ///   - Meeting sections use the highest bitrate, up to 24 kbps, that fits the upload limit.
 ///
@@ -707,7 +709,7 @@ public static class AudioCompressor
     }
 
     // ------------------------------------------------------------------
-    // Fallback: 16 kbps AAC via MediaFoundation (handles any readable media)
+    // Fallback: AAC at 44.1 kHz mono, about 96 kbps, via MediaFoundation (handles any readable media)
     // ------------------------------------------------------------------
     private static string? CompressForWhisperAac(string sourcePath)
     {
