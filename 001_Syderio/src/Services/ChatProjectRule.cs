@@ -6,8 +6,8 @@ using Syderio.Modules.AiAssistant.Services;
 
 namespace Syderio.Services;
 
-/// <summary>The Chat·project rule: a project chosen in a tracked AI chat wins this tracker (GitHub #5638,
-/// docs/SyderioCloud.md §3.8). Pure. Manual and cleared rows are never overwritten, and idle never
+/// <summary>The Chat·project rule: a project chosen in a tracked AI chat wins this tracker.
+/// Pure. Manual and cleared rows are never overwritten, and idle never
 /// becomes a chat bucket.</summary>
 public static class ChatProjectRule
 {
@@ -41,7 +41,7 @@ public static class ChatProjectRule
         return project.Length > 0 && !project.StartsWith('(') && !project.Equals(app, StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>"Claude|&lt;proj&gt;" / "ChatGPT|&lt;proj&gt;" when a detail names a remembered project (GitHub  #5646).</summary>
+    /// <summary>"Claude|&lt;proj&gt;" / "ChatGPT|&lt;proj&gt;" when a detail names a remembered project.</summary>
     public static (string App, string Project)? ChatProjectOf(string? detail)
     {
         var d = (detail ?? "").TrimStart();
@@ -83,7 +83,7 @@ public static class ChatProjectRule
         return ruleProject.Trim();
     }
 
-    /// <summary>The rows an import-time scan (#5646) should re-stamp as (id, project, confidence).</summary>
+    /// <summary>The rows an import-time scan should re-stamp as (id, project, confidence).</summary>
     public static List<(long Id, string Project, string Confidence)> Restamps(
         IEnumerable<ActivityRecord> activities, Func<string, string?> lookup, string today, bool userAction,
         Func<string, bool> isKnownProject)
