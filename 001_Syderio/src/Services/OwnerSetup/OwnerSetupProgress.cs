@@ -28,7 +28,7 @@ public sealed class OwnerSetupProgress
 
     /// <summary>
     /// Records that the time steps were offered, so the offer is made once
-    /// and never again (#108).
+    /// and never again.
     /// </summary>
     public static string OfferedKey(Guid tenant) => "FirstSetup." + tenant.ToString("N") + ".TimeStepsOffered";
 

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 /// <summary>
 /// The decisions behind the project step of a first-time owner setup:
-/// which scanned or typed names could become projects (#114, #122).
+/// which scanned or typed names could become projects.
 ///
 /// Everything here is a function of data already loaded. No window, no drive,
 /// no database, so the answers can be tested directly.
@@ -43,8 +43,7 @@ public static class ProjectCandidatePolicy
 
     /// <summary>
     /// Why this name cannot be added, or null when it is usable. Trimmed
-    /// before it is checked, so a trailing space cannot sneak a duplicate in
-    /// (#114, #100).
+    /// before it is checked, so a trailing space cannot sneak a duplicate in.
     /// </summary>
     public static string? NameProblem(string? name)
     {
@@ -67,8 +66,7 @@ public static class ProjectCandidatePolicy
 
     /// <summary>
     /// Whether a folder should start ticked. A folder an owner would dislike
-    /// adding starts unticked instead, which is the point of ticking at all
-    /// (#122).
+    /// adding starts unticked instead, which is the point of ticking at all.
     /// </summary>
     public static bool DefaultTicked(string name)
     {
@@ -94,7 +92,7 @@ public static class ProjectCandidatePolicy
     /// The candidates at one scan level, deduplicated against the names
     /// already taken. A name already taken is SHOWN, struck through and
     /// unticked, rather than hidden: an owner being missing something costs
-    /// far more than one being told a thing twice (#122).
+    /// far more than one being told a thing twice.
     /// </summary>
     public static IReadOnlyList<ProjectCandidate> FromLevel(
         ScanTree tree,
@@ -128,7 +126,7 @@ public static class ProjectCandidatePolicy
                 continue;
             }
             // The same label in two places: every staff timer button keys on
-            // the name, so the second one could never be used (#100).
+            // the name, so the second one could never be used.
             if (taken.Contains(name))
             {
                 result.Add(new ProjectCandidate(name, node.FullPath, relative,

@@ -3,7 +3,7 @@ namespace Syderio.Services.OwnerSetup;
 using System.Text.RegularExpressions;
 
 /// <summary>
-/// Suggests which level of the scan is the level of projects (#122).
+/// Suggests which level of the scan is the level of projects.
 ///
 /// Most companies file their work as client, then project, then stage, and
 /// a careless setup guesses the deepest level. The two it usually gets wrong
