@@ -10,7 +10,7 @@ namespace Syderio.Services
 {
     public partial class TimesheetSync
     {
-        // Hack #19 (concurrent-update safety): save the COMPLETE project list. The
+        // Concurrent-update safety: save the COMPLETE project list. The
         // caller owns a full working copy it read from the share and edited in place.
         // This method only guards the lost-update hazard: under an exclusive lock it
         // re-reads the share and merges back any rows that exist on disk but are

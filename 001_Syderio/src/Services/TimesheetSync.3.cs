@@ -277,7 +277,7 @@ namespace Syderio.Services
             // On failure the caller gets an empty list plus the exception message, and the
             // exception itself is logged here.
             entries.Clear();
-            Logger.Error("Failed to read time entries", failure); // Exception seam (CONVENTIONS §10)
+            Logger.Error("Failed to read time entries", failure); // Exception seam
             error = failure.Message;
             return false;
         }
