@@ -89,7 +89,7 @@ public sealed class InvoiceService
             throw new InvalidOperationException($"Update invoice failed: {(int)resp.StatusCode} {err}");
         }
 
-        // P8 — the mirror enqueue must carry the server-authored updated_at (not the
+        // The mirror enqueue must carry the server-authored updated_at (not the
         // client-local clock now, which UPSERT write-back stamps over Ninox's F32 and
         // which would falsely supersede Ninox's content edits).
         var saved = invoice;
@@ -110,7 +110,7 @@ public sealed class InvoiceService
     }
 
     /// <summary>Decodes a PostgREST representation with the per-client resolver —
-    /// DateTime columns must bypass the global Newtonsoft settings (A2 §C2 class).</summary>
+    /// DateTime columns must bypass the global Newtonsoft settings.</summary>
     public static List<Models.Invoice> DecodeRows(string json)
     {
         // A literal JSON null decodes to null and is returned as an empty list, so callers never
@@ -126,7 +126,7 @@ public sealed class InvoiceService
     {
         var userId = _supabase.CurrentUser?.Id ?? throw new InvalidOperationException("Not signed in");
 
-        // D8 F6 — every API-generated timestamp is UTC‑ISO.
+        // Every API-generated timestamp is UTC‑ISO.
         var patch = new
         {
             cancelled_at = DateTime.UtcNow.ToString("o"),
@@ -182,7 +182,7 @@ public sealed class InvoiceService
             try
             {
                 using var doc = JsonDocument.Parse(checkJson);
-                // A3 §A INV-6: the array may hold MULTIPLE deleted/cancelled rows for the
+                // The array may hold MULTIPLE deleted/cancelled rows for the
                 // same number (history persists) — if any active row exists, the number is
                 // actively taken and the message must say so; only an all-dead hit gets
                 // the "previously used by dead invoice" message.
@@ -227,7 +227,7 @@ public sealed class InvoiceService
             // supabase_to_ninox UPSERT write-back carries an F32 from updated_at, so
             // a renumber that left updated_at stale would propagate the OLD F32 to
             // Ninox, which superseded-skips the UPSERT and silently reverts the number
-            // (supersession rule False-Match, design §17 task #31).
+            // (supersession rule False-Match).
             var renumberedAt = DateTime.UtcNow;
             var patch = new { invoice_number = newNumber, updated_at = renumberedAt.ToString("o") };
             using var body = new StringContent(JsonSerializer.Serialize(patch), Encoding.UTF8, "application/json");
@@ -251,8 +251,8 @@ public sealed class InvoiceService
             // (3) Release the OLD number as a fresh gap. Ordered AFTER the invoice UPDATE
             //     succeeds — releasing first would open a window in which a SUB-TENANT
             //     counter could re-issue the just-freed number while the invoice row still
-            //     carried it (MT1.D8). If the release POST itself fails, the old number is
-            //     a legitimate ordinary gap and the P9 reclaim sweep heals it.
+            //     carried it. If the release POST itself fails, the old number is
+            //     a legitimate ordinary gap and the reclaim sweep heals it.
             try
             {
                 // Runs only after the PATCH succeeded, so the old number is never free while the
