@@ -9,7 +9,7 @@ using Syderio.Services;
 namespace Syderio.Modules.Personnel.Services;
 
 /// <summary>
-/// Round-3: data access for the staff-records module — staff list + add, salary history,
+/// Data access for the staff-records module — staff list + add, salary history,
 /// rate (chargeout) history, plus per-staff "my record" / document / avatar helpers.
 /// Talks to the existing `staff`, `staff_salary_history`, and `staff_rate_history` tables
 /// via authenticated PostgREST with the active tenant filter (manual TenantContext.Require()
@@ -177,7 +177,7 @@ public sealed class SensitivePersonnelService
                ?? new List<StaffSalaryRow>();
     }
 
-    /// <summary>Round 6 / F1 — UPSERT a salary row. Edits go through PATCH (row.Id is set);
+    /// <summary>UPSERT a salary row. Edits go through PATCH (row.Id is set);
     /// adds go through POST with `on_conflict=staff_id,effective_from` so the
     /// (staff_id, effective_from) unique index makes it a natural UPSERT. Stamps changed_by
     /// so every save leaves an attribution trail in the database itself.</summary>
@@ -340,7 +340,7 @@ public sealed class SensitivePersonnelService
     // ---- My own record / avatar / documents ------------
 
     /// <summary>
-    /// Round 4 / detail drawer. Fetches staff.company_entity (entity comes from the `staff`
+    /// For the detail drawer. Fetches staff.company_entity (entity comes from the `staff`
     /// row, not from `staff_identity`) plus the confidential identity columns on
     /// `staff_identity`. Empty fields stay null — the drawer abbreviates / shows the
     /// "employee hasn't filled this in" placeholder.
@@ -354,7 +354,7 @@ public sealed class SensitivePersonnelService
         {
             using var http = _supabase.CreateAuthenticatedHttp();
 
-            // staff: company_entity (round 4).
+            // staff: company_entity.
             var staffResp = await http.GetAsync(
                 $"/rest/v1/staff?id=eq.{staffId}&tenant_id=eq.{Tenant}&select=id,company_entity");
             if (staffResp.IsSuccessStatusCode)
@@ -387,7 +387,7 @@ public sealed class SensitivePersonnelService
             }
             else Logger.Warn($"Personnel: staff_identity read {(int)identityResp.StatusCode}");
 
-            // Start date — in its own statement so a database where the round-8 column has
+            // Start date — in its own statement so a database where the start-date column has
             // not been added yet still returns everything above.
             member.EmploymentStartDate = await ReadEmploymentStartAsync(http, staffId);
         }
@@ -474,7 +474,7 @@ public sealed class SensitivePersonnelService
             .EnsureSuccessStatusCode();
     }
 
-    /// <summary>Saves one banking-details field (round 8.2) — bank name, branch code,
+    /// <summary>Saves one banking-details field — bank name, branch code,
     /// account number, account holder or account type — creating the banking row if absent.
     /// A refused save reports a readable message instead of the raw database error.</summary>
     // Single-field banking/address saves live in one place so the two cannot drift.
@@ -528,8 +528,8 @@ public sealed class SensitivePersonnelService
         "street_address", "suburb", "city", "postal_code"
     };
 
-    /// <summary>Round 5.1 — saves the editable staff details (phone number, email address)
-    /// in round 5's own drawer. PATCH /rest/v1/staff?id=eq.{staffId} where `{column}` is the
+    /// <summary>Saves the editable staff details (phone number, email address)
+    /// in the detail drawer. PATCH /rest/v1/staff?id=eq.{staffId} where `{column}` is the
     /// provided value; returns null on success or a user-readable error string on failure.</summary>
     private static readonly HashSet<string> StaffColumns = new()
     {
@@ -567,7 +567,7 @@ public sealed class SensitivePersonnelService
 
     // ---- Personal details (staff_identity) -----------------------------------
 
-    /// <summary>Writes the confidential identity fields (round 4 §"Add staff member" / round 5
+    /// <summary>Writes the confidential identity fields (from "Add staff member" or
     /// edit mode). Each is sent only when not null. Also writes company entity and employee
     /// code directly to `staff` since that's where they live.
     /// Failures are logged, never thrown — the staff row was already created (or already
@@ -639,7 +639,7 @@ public sealed class SensitivePersonnelService
         }
     }
 
-    /// <summary>Address from staff_address (round 5).</summary>
+    /// <summary>Address from staff_address.</summary>
     public async Task<StaffAddressRow?> GetAddressAsync(Guid staffId)
     {
         // Any failure, thrown or returned as a status, yields null. Callers cannot tell "no
@@ -782,7 +782,7 @@ public sealed class SensitivePersonnelService
         }
     }
 
-    /// <summary>Round 3.1 / A10 — central staff lookup the detail drawer needs. One spot
+    /// <summary>Central staff lookup the detail drawer needs. One spot
     /// rather than the drawer assembling its own HTTP code.</summary>
     public async Task<StaffMember?> GetStaffByIdAsync(Guid staffId)
     {
@@ -827,7 +827,7 @@ public sealed class SensitivePersonnelService
         }
     }
 
-    /// <summary>Round 3.1 / A1 — full upload pipeline for a staff document. Puts the bytes
+    /// <summary>Full upload pipeline for a staff document. Puts the bytes
     /// into the `personnel-docs` Storage bucket at `{tenant_id}/{staff_id}/{doc_id}{ext}`
     /// (doc_id is a fresh GUID so repeated uploads of the same filename don't overwrite)
     /// then POSTs a `staff_documents` metadata row. Returns the saved metadata row.</summary>
@@ -874,7 +874,7 @@ public sealed class SensitivePersonnelService
         return JsonSerializer.Deserialize<List<StaffDocumentRow>>(json, JsonOpts)![0];
     }
 
-    /// <summary>Round 4 / A1 — downloads a staff document to a temp file and returns its
+    /// <summary>Downloads a staff document to a temp file and returns its
     /// absolute path, or null on any failure. The caller hands the file to the OS shell
     /// so Windows opens it with the registered app (PDF reader, image viewer, etc.).
     /// Filename is sanitised before being written to the temp dir so a malicious document
@@ -908,7 +908,7 @@ public sealed class SensitivePersonnelService
         }
     }
 
-    /// <summary>Round 3.1 / A2 — same upload pipeline as documents but into the
+    /// <summary>Same upload pipeline as documents but into the
     /// `staff-avatars` bucket and writing the path to `staff.avatar_path` instead of a
     /// documents row. `ext` is the source filename's extension (e.g. ".jpg") — the caller
     /// keeps the original so we don't have to guess from mime_type alone.</summary>
@@ -941,7 +941,7 @@ public sealed class SensitivePersonnelService
         return storagePath;
     }
 
-    /// <summary>Round 3.1 / A3 — pulls avatar bytes down from Supabase Storage so the UI
+    /// <summary>Pulls avatar bytes down from Supabase Storage so the UI
     /// can wrap them in a BitmapImage without exposing the bucket URL. The bucket is
     /// private; the authenticated client fetches the tenant's avatars.</summary>
     public async Task<byte[]?> GetAvatarBytesAsync(string? avatarPath)
@@ -951,7 +951,7 @@ public sealed class SensitivePersonnelService
         return await DownloadFromBucketAsync("staff-avatars", avatarPath);
     }
 
-    // ---- Per-business visibility setting (round 4 §2.5) ----------------------
+    // ---- Per-business visibility setting -------------------------------------
 
     /// <summary>Reads tenant_settings.staff_see_own_warnings via GET. Returns the current
     /// setting, defaulting to false on any failure — safer to hide than to accidentally
