@@ -341,7 +341,7 @@ public sealed partial class FloToolRegistry
     };
 
     // ── TOOL: complete_planner_task ──────────────────────────────────────────
-    // Bug fix 2026-05-07: Flo could mark a task complete via the new
+    // Flo could mark a task complete via the new
     // update_my_task tool BUT only if the model passed exactly the right
     // index. For 'mark X as done' phrasings, the model sometimes flailed
     // (called list_my_tasks then complained it couldn't find a tool).
@@ -572,7 +572,7 @@ public sealed partial class FloToolRegistry
             IEnumerable<PlannerTask> shown = scope switch
             {
                 // 'today' = OVERDUE + DUE TODAY + NO-DATE only — FUTURE-dated excluded.
-                // (Bug fix 2026-05-07 round 2: was `<= weekEnd`, which included tomorrow
+                // (It was `<= weekEnd`, which included tomorrow
                 // through next 6 days as "today" — confused with week-scope.)
                 // No-date tasks stay in (no way to place them in the future).
                 "today"   => mine.Where(t => !t.StartBy.HasValue || t.StartBy <= today),

@@ -260,7 +260,7 @@ namespace Syderio.Modules.AiAssistant.Services
                 ProposeProjectChange(),
                 // ---- v3.118: update_external_file --------------------------------------------
                 UpdateExternalFile(),
-                // ---- v3.122: Working Memory tools (ADR-011) ----------------------------
+                // ---- v3.122: Working Memory tools --------------------------------------
                 ReadProjectInstructions(),
                 UpdateProjectInstructions(),
                 RememberFact(),
@@ -444,7 +444,7 @@ namespace Syderio.Modules.AiAssistant.Services
 
         // v3.80 — Resolve an "assignee" string (single name, "Alex and Sam", "Alex, Sam",
         // "me", "my"...) into a list of canonical person names. "me"/"my" resolve to the signed-in user.
-        // A name that can't be matched is dropped — never guessed (ADR: do not invent people).
+        // A name that can't be matched is dropped — never guessed (do not invent people).
         private List<string> ResolveAssignees(string raw, IEnumerable<string> allPeople, string currentUser)
         {
             var result = new List<string>();
@@ -694,7 +694,7 @@ namespace Syderio.Modules.AiAssistant.Services
             return SafeFilingPurposes.Contains(purpose);
         }
 
-        // path backstop — block FILING a document under a sensitive bin in ANY project (ADR-008). A path
+        // path backstop — block FILING a document under a sensitive bin in ANY project. A path
         // segment counts as sensitive if it contains "sensitive", "personnel" or "human resources", or is
         // exactly "hr" (case-insensitive).
         internal static bool IsSensitivePath(string path)
