@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Syderio.Modules.FarmGent.Services;
-// These shapes mirror 0008_farm_records.sql for Phase 3. Models stay free of Supabase mapping
+// These shapes mirror 0008_farm_records.sql. Models stay free of Supabase mapping
 // attributes; the API service maps JSON into these pure records.
 namespace Syderio.Modules.FarmGent.Models;
 
