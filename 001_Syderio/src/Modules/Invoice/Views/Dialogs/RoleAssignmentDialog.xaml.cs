@@ -14,11 +14,11 @@ namespace Syderio.Modules.Invoice.Views.Dialogs
         private readonly SupabaseClient _supabase;
 
         // v4.0.39: filter to the logged-in user's tenant so dropdowns
-        // don't surface deactivated families. tenant MIGRATE §Phase C-6
-        // can layer super-admin impersonation on top via TenantContext.
+        // don't surface deactivated families. Super-admin impersonation
+        // can be layered on top via TenantContext.
         private static Guid TenantFilter => TenantContext.ReadFilter;
 
-        // Projects source from Supabase (Item D, 2026-06-01): the
+        // Projects source from Supabase: the
         // SupabaseProject table is the single source of truth and
         // supports duplicate names. Active status still comes from the
         // local ProjectsService — that's the only place the user can
@@ -55,7 +55,7 @@ namespace Syderio.Modules.Invoice.Views.Dialogs
         {
             try
             {
-                // Source project list from Supabase (Item D). Duplicate
+                // Source project list from Supabase. Duplicate
                 // names from Harvest now surface as separate rows
                 // instead of being dropped by an unhandled
                 // ToDictionary collision. PM picker filters out any
@@ -174,7 +174,7 @@ namespace Syderio.Modules.Invoice.Views.Dialogs
                      : AppRole.Staff;
 
             // Pick the project list for PM. Multi-select is now the
-            // default for the multi-grant flow (Item C).
+            // default for the multi-grant flow.
             List<PrjItem> selectedProjects = new();
             if (role == AppRole.Pm)
             {
@@ -197,7 +197,7 @@ namespace Syderio.Modules.Invoice.Views.Dialogs
                 if (role == AppRole.Pm)
                 {
                     // Insert one role_assignment per picked project
-                    // (Item C). Each row has its own UUID so the
+                    // Each row has its own UUID so the
                     // UNIQUE constraint blocks exact-duplicate grants.
                     int succeeded = 0, failed = 0;
                     // Projects are inserted one at a time and each failure is caught separately,
