@@ -14,7 +14,7 @@ public sealed record CloudFailedDayRow(
     string Date, string Slot, string Project, string Lane, string Machine,
     int HttpStatus, string ServerMessage, int Attempts, string FirstFailedUtc);
 
-/// <summary>Permanent failures row 1 (docs/SyderioCloud.md): one CSV per client machine and day,
+/// <summary>Permanent failures: one CSV per client machine and day,
 /// enumerating the remote days this client could not deliver — the row an admin reads
 /// instead of walking the client log. Best-effort in the timesheet-audit sense: share down or
 /// path unwritable is a status, never a throw.</summary>

@@ -4,7 +4,7 @@ namespace Syderio.Services;
 
 /// <summary>The feed's version.json: one record per arch leg, written by the CI upload job AFTER the
 /// package is byte-verified in the bucket (file set, sizes, hashes). The only thing a machine fetches
-/// from the feed is this file then its package (docs/Apr19-Build-and-OTA.md §3.6,§4.2).</summary>
+/// from the feed is this file then its package.</summary>
 public sealed record CloudReleaseManifest(string Version, string File, long Size, string Sha256, string PublishedAt);
 
 /// <summary>Durable memory for the cloud-update loop: the newest attempt (version + hash) and any

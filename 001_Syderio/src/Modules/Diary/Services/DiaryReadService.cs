@@ -257,7 +257,7 @@ public sealed class DiaryReadService
     }
 
     /// <summary>
-    /// Tenant's "who can edit which days" policy (TM-146 §6.5). Cached
+    /// Tenant's "who can edit which days" policy. Cached
     /// for the service's lifetime - the window setting changes rarely
     /// enough that per-call re-fetching is wasted round-trips.
     /// </summary>
