@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace Syderio.Modules.TimeTracker.Views
 {
-    /// <summary>Timeline block visual (BD-19).</summary>
+    /// <summary>Timeline block visual.</summary>
     public static class AmberBlockVisual
     {
         /// <summary>

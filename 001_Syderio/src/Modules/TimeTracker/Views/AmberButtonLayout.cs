@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace Syderio.Modules.TimeTracker.Views
 {
-    /// <summary>Pure geometry for block buttons (BD-19). Block-local coordinates (origin = block top-left).</summary>
+    /// <summary>Pure geometry for block buttons. Block-local coordinates (origin = block top-left).</summary>
     public sealed record AmberButtonLayoutResult(
         AmberButtonMode Mode,
         Rect Confirm,
@@ -41,7 +41,7 @@ namespace Syderio.Modules.TimeTracker.Views
         /// </summary>
         public static double ButtonWidth(string text) => TextWidth(text, FontSize) + ButtonPadding * 2;
 
-        /// <summary>Computes the layout of one block ("one intended action", BD-19).</summary>
+        /// <summary>Computes the layout of one block ("one intended action").</summary>
         public static AmberButtonLayoutResult Compute(double blockWidth, double blockHeight, string durationText)
         {
             // Uses the same 22 threshold as the font-size switch in AmberBlockVisual.Build; keep
@@ -76,7 +76,7 @@ namespace Syderio.Modules.TimeTracker.Views
                 AmberButtonMode.Buttons, confirmR, change, Math.Max(0, confirmR.Left - NameGap - OriginX), showMinutes, minutesWidth, "");
         }
 
-        /// <summary>"Change" for a split child (BD-19 child override): bottom-right, no Confirm.</summary>
+        /// <summary>"Change" for a split child (child override): bottom-right, no Confirm.</summary>
         public static Rect? SplitChange(double blockWidth, double blockHeight, bool overlapColumn)
         {
             // No button on overlap columns, on narrow blocks, or where the split detail does not

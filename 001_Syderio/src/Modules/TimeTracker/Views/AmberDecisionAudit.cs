@@ -11,8 +11,8 @@ public sealed record AmberAuditRow(
     string Outcome, string Basis, string Detail, string ProjectName, string Description, string EvidenceJson);
 
 /// <summary>
-/// The feedback row that records an explicit decision on an amber calendar block
-/// (design: amber slot window): <see cref="Confirm"/> when the block keeps its project and
+/// The feedback row that records an explicit decision on an amber calendar block:
+/// <see cref="Confirm"/> when the block keeps its project and
 /// <see cref="Change"/> when the person moved it to another project, so the two can be told
 /// apart later without re-deriving the difference from the projects alone.</summary>
 public static class AmberDecisionAudit
@@ -31,7 +31,7 @@ public static class AmberDecisionAudit
     public const string BasisConfirmButton = "amber_confirm_button";
     public const string BasisChangeDialog = "amber_change_dialog";
 
-    /// <summary>Builds one amber audit row (design: docs/amber-slot-window-design.md):
+    /// <summary>Builds one amber audit row:
     /// <c>AMBER_CONFIRM</c> when the picked project is the original one, <c>AMBER_CHANGE</c>
     /// when it differs. <paramref name="basis"/> records where the decision was made
     /// (<see cref="BasisConfirmButton"/> or <see cref="BasisChangeDialog"/>).</summary>

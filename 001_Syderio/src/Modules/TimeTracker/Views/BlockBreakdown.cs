@@ -7,7 +7,7 @@ using Syderio.Modules.AiAssistant.Services;
 namespace Syderio.Modules.TimeTracker.Views;
 
 /// <summary>
-/// PURE LOGIC for the block breakdown (design: docs/amber-slot-window-design.md).
+/// PURE LOGIC for the block breakdown.
 /// Turns an engine <see cref="SlotInsight"/> into the meaning of the bar: one bucket per
 /// project, a <c>Could not place</c> bucket for the part of the slot no project, not-counted
 /// or idle time accounts for, a <c>Not counted</c> bucket and an <c>Idle</c> bucket. The
