@@ -26,7 +26,7 @@ public class ProjectMeta : BaseModel
     [Column("created_at")] public DateTime CreatedAt { get; set; }
     [Column("updated_at")] public DateTime UpdatedAt { get; set; }
 
-    // WP-1 tier configuration. All nullable.
+    // Tier configuration. All nullable.
     [Column("fees_stage_1")] public decimal? FeesStage1 { get; set; }
     [Column("fees_stage_2")] public decimal? FeesStage2 { get; set; }
     [Column("fees_stage_3")] public decimal? FeesStage3 { get; set; }
@@ -40,7 +40,7 @@ public class ProjectMeta : BaseModel
     /// </summary>
     [Column("current_stage")] public int? CurrentStage { get; set; }
 
-    // WP-1 review state.
+    // Review state.
     [Column("last_review_at")] public DateTime? LastReviewAt { get; set; }
     [Column("last_reviewed_at_stage")] public int? LastReviewedAtStage { get; set; }
     /// <summary>
