@@ -1,6 +1,6 @@
 namespace Syderio.Services.CompanyJoin;
 
 /// <summary>
-/// Решение экрана partner_company_join_waiting (§9.2).
+/// Решение экрана partner_company_join_waiting.
 /// </summary>
 public sealed record WaitingEvaluation(WaitingState State, string? CompanyName);
