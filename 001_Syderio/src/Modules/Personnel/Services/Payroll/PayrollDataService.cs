@@ -21,7 +21,7 @@ public sealed class PayrollDataService
     private static Guid Tenant => TenantContext.ReadFilter;
 
     /// <summary>Where the last <see cref="GetTaxYearForRunAsync"/> read its tables from
-    /// ("rulebook" or "cloud"), so the screen can state it — rules-of-application.md #20.</summary>
+    /// ("rulebook" or "cloud"), so the screen can state it.</summary>
     public string LastTaxTableSource { get; private set; } = "";
 
     public PayrollDataService(SupabaseClient supabase)
@@ -109,7 +109,7 @@ public sealed class PayrollDataService
     // ------------------------------------------------------------------ fetch
 
     /// <summary>
-    /// The tax tables a run pays from (rules-of-application.md, rules 8 and 20). The shipped
+    /// The tax tables a run pays from. The shipped
     /// rulebook wins: when it has the year, the cloud copy is only compared against it and any
     /// moved primary rebate is reported as a warning. The tenant's own tables in Supabase are the
     /// fallback for a year the rulebook lacks or carries incompletely; null when neither has it.
@@ -129,7 +129,7 @@ public sealed class PayrollDataService
                 LastTaxTableSource = "rulebook";
 
                 // Where the cloud has the same row, name any figure that moved between the two —
-                // a difference is news, and it must not pass in silence (rule 20).
+                // a difference is news, and it must not pass in silence.
                 var cloud = await FetchTaxYearAsync(taxYear);
                 // Only the primary rebate is compared. A change in brackets, other rebates, UIF or
                 // SDL between rulebook and cloud raises no warning.
