@@ -123,7 +123,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Phase C: start mirroring invoice_batches from Supabase into local SQLite so
+    /// Start mirroring invoice_batches from Supabase into local SQLite so
     /// the Invoice module's "pull from SQLite" path finds them.
     /// </summary>
     private async Task StartInvoiceMirrorAsync()
@@ -140,7 +140,7 @@ public partial class App : Application
         _invoiceMirror.Start();
         Logger.Info("InvoiceMirrorWorker started.");
 
-        // TS4 Phase C.2b: mirror local TimeEntryBlock to Supabase. Face 2 only: Face 1 must
+        // Mirror local TimeEntryBlock to Supabase. Face 2 only: Face 1 must
         // not write captured time into the shared store.
         if (_sync != null && FaceCapturesTime)
         {
@@ -205,7 +205,7 @@ public partial class App : Application
             }
             catch (Exception tcwEx) { Logger.Warn("TimeEntriesCloudMirror attach failed: " + tcwEx.Message); }
 
-            // TS4 Phase C.3 — construct the cloud reader, then fire the staff-map fetch +
+            // Construct the cloud reader, then fire the staff-map fetch +
             // cloud→SQLite seed in the background.
             try
             {
