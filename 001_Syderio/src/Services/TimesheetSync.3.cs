@@ -150,7 +150,7 @@ namespace Syderio.Services
             RefreshProjectManagerFlag();
         }
 
-        // IT-SEC-27: if the live projects.csv read gave us nothing, fall back to this machine's last-known-good
+        // If the live projects.csv read gave us nothing, fall back to this machine's last-known-good
         // copy rather than leaving every shared-data-entry window empty/inert.
         private void UseProjectsCacheIfNothingBetter()
         {
@@ -511,7 +511,7 @@ namespace Syderio.Services
         /// <summary>Get all employee folder names — from the timesheet folders plus historic employee names,
         /// falling back to employees.csv when no folders are found.
         ///
-        /// Strictly a dropdown-population source; never a lookup seam (IT-SEC-20). Failure is
+        /// Strictly a dropdown-population source; never a lookup seam. Failure is
         /// logged (Logger.Warn — local diagnostic log only) but never rethrown.</summary>
         public List<string> GetAllPersonFolders()
         {
@@ -588,7 +588,7 @@ namespace Syderio.Services
 
         /// <summary>Active staff — the folders from GetAllPersonFolders whose employees.csv record is Active.
         /// A folder with no employees.csv row is dropped as well. Same dropdown-population-source rule as
-        /// GetAllPersonFolders above (IT-SEC-20).</summary>
+        /// GetAllPersonFolders above.</summary>
         public List<string> GetActivePersonFolders()
         {
             var activeNames = _employees
