@@ -582,7 +582,7 @@ public sealed partial class FloToolRegistry
                 // differ by whether a task carried a due date, so a user whose open tasks
                 // were all dated after Sunday asked "what are my outstanding tasks?", got a
                 // week window and was told "nothing outstanding", with no hint that the list
-                // existed under a wider window (grading Q60).
+                // existed under a wider window.
                 _         => mine
             };
             // Dated tasks first (earliest due first), undated last, then by project.

@@ -284,7 +284,7 @@ public partial class FarmGentView
         await SafeAsync(RenderReportAsync);
     }
 
-    // ---- the two day controls on the same screen (Q11) ----------------------------------
+    // ---- the two day controls on the same screen ----------------------------------------
     private void UpdateDayControls()
     {
         // _building stops setting DpDate.SelectedDate from firing a date change back into
@@ -293,7 +293,7 @@ public partial class FarmGentView
         try
         {
             TxtDayLabel.Text = FarmGentDayLabel.DayLabel(_date, _today);
-            BtnNextDay.IsEnabled = _date < _today;   // the next day can never pass today (Q11)
+            BtnNextDay.IsEnabled = _date < _today;   // the next day can never pass today
             DpDate.DisplayDateEnd = _today.ToDateTime(TimeOnly.MinValue);   // the picker cannot pass today either
             DpDate.SelectedDate = _date.ToDateTime(TimeOnly.MinValue);
             TxtSummaryDate.Text = _date.ToDateTime(TimeOnly.MinValue).ToString("dddd d MMMM yyyy", EnGb);
