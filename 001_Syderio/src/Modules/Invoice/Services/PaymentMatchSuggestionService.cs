@@ -2,7 +2,7 @@ namespace Syderio.Modules.Invoice.Services;
 
 /// <summary>
 /// A combination of unpaid invoices whose amounts add up to a payment amount.
-/// Amounts are exact cents (long) — never decimal/double arithmetic on money (MT2.D2).
+/// Amounts are exact cents (long) — never decimal/double arithmetic on money.
 /// </summary>
 /// <param name="InvoiceIds">The invoices in the combination.</param>
 /// <param name="TotalCents">The combination's total in cents.</param>
