@@ -199,8 +199,6 @@ BuildReTrimFunctions(letter),
             "finally { if ($ownsRecoveryMutex) { try { $recoveryMutex.ReleaseMutex() } catch { } }; $recoveryMutex.Dispose() }",
         }));
 
-        // ------------------------------------------------------------- B3 ---
-
         public static List<FloDriveOption> GetFixedDriveOptions(char floLetter)
         {
             // Collects the fixed, ready volumes that could hold the image, excluding the FloDrive
