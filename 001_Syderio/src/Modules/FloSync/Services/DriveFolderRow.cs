@@ -63,7 +63,7 @@ public static class DriveFolderRows
             {
                 bool res = false;
                 // The Resilio check runs only for folders found on disk, and a throwing check
-                // makes the row Other.
+                // makes the row Plain.
                 if (onDisk)
                 {
                     try { res = isResilio(name); }
