@@ -39,9 +39,9 @@ public partial class ProjectSummaryTab : UserControl
     // firing while this is set, so it doesn't duplicate a reload that is already running.
     private int _reloadsInFlight;
 
-    // Guards PopulatePeopleAsync against a stale await — a slow hours/rates query
-    // from project A could otherwise await and then clobber project B's freshly
-    // filled grids if the user switched projects mid-query.
+    // Guards ReloadAsync and PopulatePeopleAsync against a stale await — a slow invoice,
+    // meta, hours or rates query from project A could otherwise await and then clobber
+    // project B's freshly filled labels and grids if the user switched projects mid-query.
     private int _populateGen;
 
     // Observable rows
@@ -151,6 +151,9 @@ public partial class ProjectSummaryTab : UserControl
         // The counter is raised before the first await and lowered in the finally block, so it
         // stays balanced even when the reload throws.
         _reloadsInFlight++;
+        // Taken before the first await, the same way PopulatePeopleAsync takes it, so a newer
+        // reload makes this one stop after its next await.
+        var gen = ++_populateGen;
         try
         {
             // Named refresh (banner snooze / force-confirm / appointment save):
@@ -167,6 +170,7 @@ public partial class ProjectSummaryTab : UserControl
             // Total/Paid/Left-to-invoice reflects any just-saved invoice.
             // Hours/rates load afterward (below).
             var invoices = await _invoiceService.ListAsync(projectId, unpaidOnly: false, includeCancelled: false);
+            if (gen != _populateGen) return;  // user switched projects — stale result, bail
             // Cleared and refilled before any further await, so the invoice grid already holds
             // this project's rows even if a later step throws and the reload ends in the catch
             // below.
@@ -201,6 +205,7 @@ public partial class ProjectSummaryTab : UserControl
             {
                 Logger.Warn($"project_meta query failed: {mEx.Message}");
             }
+            if (gen != _populateGen) return;  // user switched projects — stale result, bail
             _currentMeta = meta;
             appointment = meta?.TotalAppointmentAmount;
 
@@ -215,6 +220,7 @@ public partial class ProjectSummaryTab : UserControl
             ApplyReviewBanner(meta);
             ApplyBreakdownCard(meta);
             await ApplyStaleProposalBannerAsync(projectId, projectName);
+            if (gen != _populateGen) return;  // user switched projects — stale result, bail
             await PopulatePeopleAsync(projectName);
         }
         catch (Exception ex)
@@ -307,8 +313,10 @@ public partial class ProjectSummaryTab : UserControl
     /// </summary>
     private async Task ApplyStaleProposalBannerAsync(Guid projectId, string projectName)
     {
-        // Hidden first, so an early return or an exception always leaves the banner collapsed.
+        // Hidden first, so an early return or an exception always leaves the banner collapsed,
+        // unless a newer reload has since shown its own.
         StaleProposalBanner.Visibility = Visibility.Collapsed;
+        var gen = _populateGen;
         try
         {
             // Only admins see this banner, since only admins can force a pending stage change.
@@ -318,6 +326,7 @@ public partial class ProjectSummaryTab : UserControl
             if (stageService == null) return;
 
             var state = await stageService.GetStateAsync(projectId);
+            if (gen != _populateGen) return;  // user switched projects — stale result, bail
             if (state.ProposedStage == null || state.ProposedAt == null) return;
 
             var proposedAtUtc = state.ProposedAt.Value.ToUniversalTime();
