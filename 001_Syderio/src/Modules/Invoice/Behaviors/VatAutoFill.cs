@@ -22,10 +22,18 @@ public static class VatAutoFill
     public static readonly DependencyProperty SideProperty =
         DependencyProperty.RegisterAttached("Side", typeof(string), typeof(VatAutoFill), new PropertyMetadata("Excl"));
 
+    /// <summary>
+    /// The record's VatRate as a fraction, set on both boxes of the pair; 15% when not set.
+    /// </summary>
+    public static readonly DependencyProperty RateProperty =
+        DependencyProperty.RegisterAttached("Rate", typeof(decimal), typeof(VatAutoFill), new PropertyMetadata(VatCalculator.DefaultVatRate));
+
     public static void SetPair(DependencyObject d, TextBox p) => d.SetValue(PairProperty, p);
     public static TextBox? GetPair(DependencyObject d) => (TextBox?)d.GetValue(PairProperty);
     public static void SetSide(DependencyObject d, string s) => d.SetValue(SideProperty, s);
     public static string? GetSide(DependencyObject d) => (string?)d.GetValue(SideProperty);
+    public static void SetRate(DependencyObject d, decimal r) => d.SetValue(RateProperty, r);
+    public static decimal GetRate(DependencyObject d) => (decimal)d.GetValue(RateProperty);
 
     /// <summary>
     /// Unsubscribing first keeps handlers from being added twice when Pair is set again.
@@ -81,8 +89,8 @@ public static class VatAutoFill
             || Regex.IsMatch(source.Text, @",(?!\d{3}(?!\d))")) return;
 
         var side = GetSide(source);
-        // Fixed 15% here, whatever VatRate the record holds.
-        decimal vatRate = 0.15m;
+        // The record's rate from the Rate property, so a record that is not at 15% keeps its own.
+        decimal vatRate = GetRate(source);
 
         if (side == "Excl")
         {

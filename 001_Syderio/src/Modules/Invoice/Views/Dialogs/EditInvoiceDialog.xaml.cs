@@ -431,7 +431,7 @@ public partial class EditInvoiceDialog : Window
         // A cleared date picker keeps the existing invoice date rather than storing null.
         _invoice.DateInvoiced = DatePicker.SelectedDate ?? _invoice.DateInvoiced;
         _invoice.AmountExclVat = excl;
-        _invoice.AmountInclVat = VatCalculator.ExclToIncl(excl, 0.15m);
+        _invoice.AmountInclVat = VatCalculator.ExclToIncl(excl, _invoice.VatRate);
         // Blank or whitespace-only notes are stored as null, and other notes are trimmed. The
         // display then shows "—" for both the null and the blank case.
         _invoice.Notes = string.IsNullOrWhiteSpace(NotesBox.Text) ? null : NotesBox.Text.Trim();
