@@ -30,8 +30,8 @@ namespace Syderio.Services
                 // Recurrences must be enabled after Sort("[Start]") and before Restrict, or
                 // recurring series come back as a single master item instead of one item per
                 // occurrence in the range.
-                items.IncludeRecurrences = true;
                 items.Sort("[Start]");
+                items.IncludeRecurrences = true;
                 // Overlap test: an item is kept when it starts before the range end and ends after
                 // the range start, so items straddling either edge are included. Dates use the
                 // current culture's short "g" format, which the Restrict filter parses.
