@@ -99,4 +99,12 @@ public class FloSyncServicesTests
         Assert.NotNull(back);
         Assert.Equal(paths[0], back.Removed[0]);
     }
+
+    [Fact]
+    public void ALinkLabelPutsThisComputersUploadFirst()
+    {
+        var link = new PcLink("AAA", "BBB", true, 100_000, 30_000);
+        Assert.Equal(LinkLabelText.Full(100_000, 30_000, default), FloSyncRingModel.LabelOf(link, "aaa"));
+        Assert.Equal(LinkLabelText.Full(30_000, 100_000, default), FloSyncRingModel.LabelOf(link, "bbb"));
+    }
 }

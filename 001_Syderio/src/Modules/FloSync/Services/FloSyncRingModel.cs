@@ -495,15 +495,15 @@ public static class FloSyncRingModel
     {
         double firstRate, secondRate;
 
-        // When this PC is end A, its uplink is BtoA, so the numbers are swapped; when it is end B,
+        // When this PC is end B, its uplink is BtoA, so the numbers are swapped; when it is end A,
         // its uplink is AtoB. With no such PC, the larger direction goes first, and a tie keeps A
         // to B.
-        if (thisPcId != null && string.Equals(l.A, thisPcId, StringComparison.OrdinalIgnoreCase))
+        if (thisPcId != null && string.Equals(l.B, thisPcId, StringComparison.OrdinalIgnoreCase))
         {
             firstRate = l.BtoA;
             secondRate = l.AtoB;
         }
-        else if (thisPcId != null && string.Equals(l.B, thisPcId, StringComparison.OrdinalIgnoreCase))
+        else if (thisPcId != null && string.Equals(l.A, thisPcId, StringComparison.OrdinalIgnoreCase))
         {
             firstRate = l.AtoB;
             secondRate = l.BtoA;
