@@ -78,6 +78,29 @@ public class DiaryCloudTests
     }
 
     [Fact]
+    public async Task AFinishedActivitySavedAgainKeepsItsFinishTime()
+    {
+        var cloud = new CloudFake();
+        var db = new SyderioDatabase(Path.Combine(Directory.CreateTempSubdirectory().FullName, "s.db"));
+        var supabase = cloud.Client(db);
+        await supabase.InitializeAsync();
+        await supabase.SignInAsync("site@test", "pw");
+        using var _ = CloudFake.Tenant(Guid.NewGuid());
+        var read = new DiaryReadService(supabase, db, null!, "site@test");
+        var write = new DiaryWriteService(supabase, read);
+        var entry = Guid.NewGuid();
+
+        await write.UpsertActivityStatusAsync(new DiaryActivityStatus { DiaryEntryId = entry, Status = "done", PracticallyFinished = true });
+        cloud.Rows("diary_activity_status").Single()["finished_at"] = "2026-03-05T10:00:00Z";
+        var status = Assert.Single(await read.ListActivityStatusForEntryAsync(entry));
+        status.ScopeNote = "Snagging done";
+        await write.UpsertActivityStatusAsync(status);
+
+        var saved = Assert.Single(await read.ListActivityStatusForEntryAsync(entry));
+        Assert.Equal(("Snagging done", new DateTime(2026, 3, 5, 10, 0, 0)), (saved.ScopeNote, saved.FinishedAt!.Value.ToUniversalTime()));
+    }
+
+    [Fact]
     public async Task EscalatedVerbalInstructionComesBackAsAnSiWithItsReference()
     {
         var cloud = new CloudFake { Rpc = (name, _) => name == "diary_alloc_formal_ref" ? "SI-004" : null };

@@ -843,8 +843,8 @@ public sealed class DiaryWriteService
         var isInsert = row.Id == Guid.Empty;
         if (isInsert) row.Id = Guid.NewGuid();
 
-        // Stamp / clear finished_at based on the boolean.
-        var practicallyFinishedAt = row.PracticallyFinished ? nowIso : null;
+        // Stamp / clear finished_at based on the boolean; a row already finished keeps its stamp.
+        var practicallyFinishedAt = row.PracticallyFinished ? row.FinishedAt?.ToString("o") ?? nowIso : null;
 
         if (isInsert)
         {
