@@ -431,6 +431,7 @@ public sealed partial class FloToolRegistry
                 return "I couldn't confirm the team's hours because the historic-hours file could not be read safely. "
                      + "No partial team total was returned. " + teamHistoricErr;
             }
+            teamHistoric = teamHistoric.Where(h => h.AsOfDate <= to).ToList();
             foreach (var grp in teamHistoric.GroupBy(h => h.Employee, StringComparer.OrdinalIgnoreCase))
             {
                 var key   = string.IsNullOrWhiteSpace(grp.Key) ? "(unknown)" : grp.Key;
@@ -566,8 +567,8 @@ public sealed partial class FloToolRegistry
         if (projectFilter != null)
             entries = entries.Where(e => string.Equals(e.Project, projectFilter, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        // Historic hours are filtered here by person, project and start date; only entries get the
-        // project filter above.
+        // Historic hours are filtered here by person, project and start date, then by end date;
+        // only entries get the project filter above.
         if (!sync.TryGetHistoricHoursFor(queryName, projectFilter, from,
                 out var historicHours, out var historicHoursError))
         {
@@ -575,6 +576,7 @@ public sealed partial class FloToolRegistry
             return $"I couldn't confirm {(isSelf ? "your" : queryName + "'s")} hours because the historic-hours file "
                  + $"could not be read safely. No partial total was returned. {historicHoursError}";
         }
+        historicHours = historicHours.Where(h => h.AsOfDate <= to).ToList();
         var extraHours = historicHours.Sum(h => h.Hours);    // hours entered before this app existed
 
         var totalHours     = entries.Sum(e => e.Hours) + extraHours;
