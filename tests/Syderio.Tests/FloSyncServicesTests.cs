@@ -66,13 +66,25 @@ public class FloSyncServicesTests
         var t = new DateTime(2026, 1, 5, 8, 0, 0, DateTimeKind.Utc);
         var plan = MyCopyPlanner.Plan(new MyCopyPlanInput
         {
-            Old = new[] { new MyCopyOldEntry("a.txt", false, 5, t), new MyCopyOldEntry("b.txt", false, 3, t) },
-            Server = new[] { new MyCopyServerEntry("a.txt", false, 5, t) },
-            Compare = (mine, server) => MyCopyContent.Same,
+            Old = new[] { new MyCopyOldEntry("a.txt", false, 5, t), new MyCopyOldEntry("b.txt", false, 3, t), new MyCopyOldEntry("c.txt", false, 4, t) },
+            Server = new[] { new MyCopyServerEntry("a.txt", false, 5, t), new MyCopyServerEntry("c.txt", false, 4, t) },
+            Compare = (mine, server) => mine == "c.txt" ? MyCopyContent.Different : MyCopyContent.Same,
             UserName = "anna",
         });
         Assert.Equal(MyCopyKind.Same, plan.Items.Single(i => i.Rel == "a.txt").Kind);
         Assert.Equal(MyCopyKind.OnlyMineNamed, plan.Items.Single(i => i.Rel == "b.txt").Kind);
+        // The list the person reads names every file that got their name, as its record counts them.
+        var named = plan.Items.Single(i => i.Rel == "c.txt");
+        Assert.Equal(MyCopyKind.Named, named.Kind);
+        var dir = Directory.CreateTempSubdirectory("flosync-mycopy").FullName;
+        try
+        {
+            var list = MyCopyList.Write(dir, "Projects", "anna", plan, new MyCopyJournal(dir, "j1"), dir, @"C:\Old", @"Q:\Projects",
+                MyCopyMode.CopyAndLeave, Array.Empty<string>(), Array.Empty<string>(), "done", t);
+            Assert.Contains("Got your name (2)", File.ReadAllText(list!));
+            Assert.Equal(2, MyCopyList.ReadSummary(dir, "Projects")!.GotYourName);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Fact]

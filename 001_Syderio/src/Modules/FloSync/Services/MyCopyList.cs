@@ -98,7 +98,7 @@ public static class MyCopyList
 
             // A replaced item appears twice: once here for taking the name, and again below with
             // where the server's version went.
-            Bullets("Got your name", plan.Items.Where(i => i.Kind is MyCopyKind.UserReplaces or MyCopyKind.WholeFolderNamed or MyCopyKind.OnlyMineNamed).Select(Got));
+            Bullets("Got your name", plan.Items.Where(i => i.Kind is MyCopyKind.UserReplaces or MyCopyKind.Named or MyCopyKind.WholeFolderNamed or MyCopyKind.OnlyMineNamed).Select(Got));
             Bullets("Copied into the drive under their own name", plan.Items.Where(i => i.Kind == MyCopyKind.CopyUp).Select(Up));
             Bullets("Your newer version took the name. The server's version is set aside", plan.Items.Where(i => i.Kind == MyCopyKind.UserReplaces).Select(Replaced));
             Bullets("Set aside outside the drive, in " + holdingRoot, plan.Items.Where(i => i.Kind == MyCopyKind.UserToHolding).Select(InHolding));
